@@ -1,0 +1,37 @@
+using System;
+
+namespace Telvevan.FibroViewLite.Plugin
+{
+    /// <summary>
+    /// Values combine as bits and are matched with HasFlag.
+    /// </summary>
+    [Flags]
+    public enum PluginEventType
+    {
+        None = 0,
+        Server = 1, // Running on server instead of client
+        Client = 1 << 1, // Running on client instead of server
+        ExamSelected = 1 << 2,
+        ExamArrived = 1 << 3,
+        ExamArchived = 1 << 4,
+        PatientInfo = 1 << 5,
+        BindPaitent = 1 << 6,
+        ExamUpdated = 1 << 7,
+        AfterInstalled = 1 << 8,
+        BeforeUninstalled = 1 << 9,
+        ServiceStarted = 1 << 10,
+        LicenseChanged = 1 << 11,
+        ConfigChanged = 1 << 12,
+        /// <summary>
+        /// Shares bit 6 with BindPaitent, so the two values are indistinguishable when matched.
+        /// </summary>
+        ExamAssigned = 1 << 6,
+
+        ReportPublished = 1 << 14,
+
+        /// <summary>
+        /// Contains the Server bit, so BatchPrint plugins also match plain Server events.
+        /// </summary>
+        BatchPrint = 1 << 13 | Server
+    }
+}

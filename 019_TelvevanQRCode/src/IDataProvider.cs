@@ -1,0 +1,10 @@
+using Telvevan.Core;
+using System.Threading.Tasks;
+
+namespace Telvevan.QRCode
+{
+    public interface IDataProvider<T>
+    {
+        Task<T> GetData(ParameterCollection parameters);
+    }
+}

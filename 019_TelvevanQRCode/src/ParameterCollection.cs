@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Telvevan.QRCode
+{
+    public class ParameterCollection : Dictionary<string, string>
+    {
+    }
+}

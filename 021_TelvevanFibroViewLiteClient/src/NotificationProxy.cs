@@ -1,0 +1,138 @@
+using System;
+using System.Threading.Tasks;
+using Telvevan.Core;
+using Telvevan.Core.Data;
+using Newtonsoft.Json;
+
+namespace Telvevan.FibroViewLite.Client
+{
+    public class NotificationProxy : INotificationService
+    {
+        private ILogger _log;
+        
+        private IServiceManager _serviceManager;        
+
+
+        public bool IsStarted { get; internal set; }
+
+
+        public NotificationProxy(String url)
+        {
+
+        }
+
+        
+        public NotificationProxy(IServiceContainer container)
+        {
+            _serviceManager = container.Resolve<IServiceManager>();
+            _log = container.Resolve<ILogger>();
+            SubscribeNotifications();
+        }
+        
+        public event EventHandler<ExamEventArgs> OnExamChanged;
+
+        public event EventHandler<WorklistEventArgs> OnWorklistChanged;
+
+        public event EventHandler<ServerEventArgs> OnServerEventArrived;
+
+        public event EventHandler<MessageEventArgs> OnMessageArrived;
+
+        public event EventHandler<PPEEventArgs> OnPPEArrived;
+
+        public event EventHandler<PatientEventArgs> OnPatientChanged;
+
+
+        private void SubscribeNotifications()
+        {
+            _log.Info("start to Subscribe notifications: ExamChanged, WorklistChanged.");
+            _serviceManager.Subscrible("ExamChanged", data =>
+            {
+                var lastExamChange = JsonConvert.DeserializeObject<ExamChange>(data.ToString());
+
+                if (lastExamChange != null)
+                {
+                    _log.Debug(String.Format("New Exam Received [{0}]", lastExamChange?.Exam?.ExamUID));
+                    OnExamChanged?.Invoke(this, new ExamEventArgs(lastExamChange));
+                }
+            });
+
+            _serviceManager.Subscrible("WorklistChanged", data =>
+            {
+                var lastWorklistChange = JsonConvert.DeserializeObject<WorklistChange>(data.ToString());
+
+                if (lastWorklistChange != null)
+                {
+                    _log.Debug(String.Format("Worklist event [{0}]", lastWorklistChange.UID));
+                    OnWorklistChanged?.Invoke(this, new WorklistEventArgs(lastWorklistChange));
+                }
+            });
+
+            _serviceManager.Subscrible("SendMessage", data =>
+            {
+                _log.Debug(String.Format("SendMessage [{0}]", data.ToString()));
+
+                var lastMessage = JsonConvert.DeserializeObject<SendMessages>(data.ToString());
+
+                OnMessageArrived?.Invoke(this, new MessageEventArgs(lastMessage));
+            });
+
+            _serviceManager.Subscrible("ServerEvent", data =>
+            {
+                var lastMessage = JsonConvert.DeserializeObject<ServerEventType>(data.ToString());
+
+                _log.Debug(String.Format("ServerEvent [{0}] Arrived", lastMessage));
+
+                OnServerEventArrived?.Invoke(this, new ServerEventArgs(lastMessage));
+            });
+
+            _serviceManager.Subscrible("PPEChanged", data =>
+            {
+                var ppeChanged = JsonConvert.DeserializeObject<PPEChanged>((string)data.ToString(), new JsonSerializerSettings()
+                {
+                    TypeNameHandling = TypeNameHandling.Auto,
+                    Converters = { new RealtimePPEKeyConverter() }
+                });
+                OnPPEArrived?.Invoke(this, new PPEEventArgs(ppeChanged));
+            });
+
+            _serviceManager.Subscrible("PatientChanged", data =>
+            {
+                var lastArrivedPatient = JsonConvert.DeserializeObject<PatientChange>(data.ToString());
+
+                OnPatientChanged?.Invoke(this, new PatientEventArgs(lastArrivedPatient));
+            });
+
+        }
+
+        public async Task Start()
+        {
+           
+        }
+
+        public async Task Stop()
+        {    
+
+
+        }
+
+        public void NotifyWorklistChanged(WorklistChange change)
+        {
+            throw new NotImplementedException();
+        }
+
+        public Task Notify(ExamChange examChange)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void NotifyServerEvent(ServerEventType type)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void NotifyPatientChanged(PatientChange change)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

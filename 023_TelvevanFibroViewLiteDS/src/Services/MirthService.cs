@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data.SqlClient;
+using System.Dynamic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Dapper.Contrib.Extensions;
+using Telvevan.Core;
+using Telvevan.Core.Data;
+using Telvevan.FibroViewLite.Client.ViewModels;
+using Telvevan.FibroViewLite.DS.Dtos;
+using Telvevan.FibroViewLite.DS.Entities;
+using Telvevan.FibroViewLite.DS.Repository;
+using LinqToDB;
+using MicroOrm.Dapper.Repositories;
+
+namespace Telvevan.FibroViewLite.DS.Services
+{
+  public class MirthService : BaseService
+  {
+    public MirthService(ILogger logger, IDataContextProvider dbProvider) : base(logger, dbProvider)
+    {
+
+    }
+
+    // 未知EMRからの生HL7メッセージを受け取る処理
+    public void AddRawEmrMessage(MirthMessage mirthMessageDto)
+    {
+      var emrMessage = db.GetTable<EmrMessage>();
+      var additionalField = db.GetTable<EmrMessageAdditionalField>();
+
+      // 既存チェック
+      if (emrMessage.FirstOrDefault(x => x.EmrMessageId == mirthMessageDto.metaData.messageId) != null)
+        return;
+
+      // Only the first request for a given messageId is stored; a repeat returns without writing,
+      // so resends from the engine are safe to accept.
+      var message = new EmrMessage
+      {
+        Uid = Guid.NewGuid().ToString(),                                // Uidは固有番号
+        EmrMessageId = mirthMessageDto.metaData.messageId,              // EmrMessageId(id)はMessageIdを使っていただく
+        Active = true,
+        Origin = DataOrigin.HL7.ToString(),
+        RawMessage = mirthMessageDto.raw,
+        SendingApplication = mirthMessageDto.metaData.sendingApplication ?? "unknownEmrName",
+        Event = mirthMessageDto.metaData.messageEvent,
+        Type = mirthMessageDto.metaData.messageType,
+        Updatedate = DateTime.Now
+      };
+      // The message row is inserted before its extra fields, and no transaction is opened here, so
+      // a failure partway leaves the message with only some of its fields.
+      db.Insert(message);
+
+      // A message with no additional fields is still stored; only the message row is written.
+      if (mirthMessageDto.metaData.additionalFields != null)
+      {
+        foreach (var f in mirthMessageDto.metaData.additionalFields)
+        {
+          // Each field is linked by the engine's messageId, not by the generated Uid, so lookups
+          // of fields go through EmrMessageId.
+          var field = new EmrMessageAdditionalField
+          {
+            EmrMessageId = mirthMessageDto.metaData.messageId,
+            Segment = f.Key,
+            Value = f.Value
+          };
+
+          db.Insert(field);
+        }
+      }
+    }
+
+    public object GetResults()
+    {
+      var dynamicObjects = new List<ExpandoObject>();    // Resultのリストを返す
+
+      var VelmetecResults = db.GetTable<VelmetecResult>();
+      var Patients = db.GetTable<Patient>();
+      var Doctors = db.GetTable<Doctor>();
+      var Worklists = db.GetTable<Worklist>();
+      var AdditionalFields = db.GetTable<EmrMessageAdditionalField>();
+
+      return dynamicObjects;
+    }
+
+    /// <summary>
+    ///  結果送信完了時にMirthChannelから呼ばれる。
+    /// </summary>
+    /// <param name="uid"></param>
+    public void Sent(string uid)
+    {
+      // An empty or unknown uid does nothing and raises no error, so the caller cannot tell it
+      // apart from a successful update.
+      if (!string.IsNullOrEmpty(uid))
+      {
+        var result = db.GetTable<VelmetecResult>().FirstOrDefault(x => x.Uid == uid);
+        if (result != null)
+        {
+          result.IsSent = true;
+          db.Update(result);
+        }
+      }
+    }
+
+    // Fibxファイルからレポートを取り出して返す
+    public Stream Report(string uid)
+    {
+      // Returns null when the uid is empty, no result matches, or the archive file is missing; the
+      // controller turns null into 204.
+      if (!string.IsNullOrEmpty(uid))
+      {
+        var result = db.GetTable<VelmetecResult>().FirstOrDefault(x => x.Uid == uid);
+        if (result != null)
+        {
+          // saveFolder comes from the "fibxfolder" app setting and is read once, when the class is
+          // first used.
+          var fibxPath = Path.Combine(saveFolder, result.ExamFileName);
+          if (File.Exists(fibxPath))
+          {
+            return ReadReportFromFibx(fibxPath);
+          }
+        }
+
+      }
+
+
+      return null;
+    }
+
+    /// <summary>
+    /// fibxファイルからレポートを取り出します。
+    /// </summary>
+    /// <param name="fibxPath"></param>
+    /// <returns></returns>
+    private Stream ReadReportFromFibx(string fibxPath)
+    {
+      // The PDF is copied into memory so the file and archive can be closed before the stream is
+      // returned; the caller owns the returned MemoryStream.
+      using (FileStream fileStream = new FileStream(fibxPath, FileMode.Open, FileAccess.Read))
+      {
+        using (ZipArchive archive = new ZipArchive(fileStream))
+        {
+          using (Stream stream = archive.GetEntry("Report.pdf").Open())
+          {
+            MemoryStream memory = new MemoryStream();
+            stream.CopyTo(memory);
+            // Rewinding to the start is needed, or the response would be sent from the end of the
+            // stream and come out empty.
+            memory.Position = 0;
+            return memory;
+          }
+        }
+      }
+    }
+
+    static string saveFolder = ConfigurationManager.AppSettings["fibxfolder"];
+
+
+
+  }
+
+}

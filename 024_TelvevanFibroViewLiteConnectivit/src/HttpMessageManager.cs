@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Telvevan.Core;
+
+namespace Telvevan.FibroViewLite.Connectivity
+{
+    /// <summary>
+    /// A message reaches every registered listener of its type, in registration order.
+    /// </summary>
+    public class HttpMessageManager : IHttpListenerManager, IHttpMessageProcessor
+    {
+        private ILogger _log;
+        public HttpMessageManager(ILogger log)
+        {
+            _log = log;
+        }
+
+        /// <summary>
+        /// Token handed back to subscribers; disposing only flags it, and the flagged entry is
+        /// dropped the next time its type is processed.
+        /// </summary>
+        internal class Listener : IDisposable
+        {
+            internal Action<Exception> OnError { get; set; }
+            internal Action<object> OnMessageArrived { get; set; }
+            internal bool IsDisposed { get; private set; }
+            internal string MessageType { get; set; }
+            public void Dispose()
+            {
+                IsDisposed = true;
+            }
+        }
+
+        private object _lockObj = new object();
+        Dictionary<string, List<Listener>> _listenerDic = new Dictionary<string, List<Listener>>();
+        /// <summary>
+        /// Several listeners may share one message type and the same handler may be registered
+        /// twice; each registration is delivered separately.
+        /// </summary>
+        public IDisposable Listen(string messageType, Action<object> onMessageArrived, Action<Exception> onError = null)
+        {
+            var ls = new Listener() { MessageType = messageType, OnMessageArrived = onMessageArrived, OnError = onError };
+            lock (_lockObj)
+            {
+                List<Listener> list;
+                if (_listenerDic.TryGetValue(messageType, out list))
+                    list.Add(ls);
+                else
+                    _listenerDic.Add(messageType, new List<Listener> { ls });
+                return ls;
+            }
+        }
+
+        public async Task<bool> Process(string messageType, string rawMassage)
+        {
+            try
+            {
+                if (_listenerDic.TryGetValue(messageType, out var list))
+                {
+                    // Purges disposed listeners before delivery, so a disposed listener receives
+                    // nothing further.
+                    list.RemoveAll(l => l.IsDisposed);
+                    foreach (var ls in list)
+                    {
+                        try
+                        {
+                            ls.OnMessageArrived?.Invoke(rawMassage);
+                        }
+                        catch (Exception e)
+                        {
+                            // The failing listener hears of its own error, then the rethrow stops
+                            // delivery to the listeners after it and the whole call logs and
+                            // returns false.
+                            ls?.OnError?.Invoke(e);
+                            throw;
+                        }
+
+                    }
+                    return true;
+                }
+                // False means no listener was ever registered for this type; true is returned even
+                // when every listener has been disposed.
+                return await Task.FromResult(false);
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex);
+                return false;
+            }
+
+        }
+    }
+}

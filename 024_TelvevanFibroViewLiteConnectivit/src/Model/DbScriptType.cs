@@ -1,0 +1,14 @@
+using Telvevan.FSConnect.Localization;
+
+namespace Telvevan.FibroViewLite.Connectivity.Model
+{
+	public enum DbScriptType
+	{
+		/// <summary>
+		/// Description resources are looked up by name through nameof, so renaming a resource key
+		/// breaks it at compile time.
+		/// </summary>
+		[LocalizedDescription(nameof(Resources.Connectivity_Field_SqlQuery), typeof(Resources))]SqlQuery,
+		[LocalizedDescription(nameof(Resources.Connectivity_Field_StoredProcedure), typeof(Resources))]StoredProcedure
+	}
+}

@@ -1,0 +1,12 @@
+namespace Telvevan.FibroViewLite.Connectivity.Model
+{
+	/// <summary>
+	/// How a request is authenticated; NoAuth sends no credentials.
+	/// </summary>
+	public enum HttpAuthTypes
+	{
+		NoAuth,
+		BasicAuth,
+		BearerToken
+	}
+}

@@ -1,0 +1,16 @@
+using Telvevan.Core;
+using Telvevan.Core.Properties;
+
+namespace Telvevan.FibroViewLite.Connectivity.Model
+{
+    public enum OutFileType
+    {
+        /// <summary>
+        /// Only Unspecified has a localized label; Pdf and Jpeg carry none.
+        /// </summary>
+        [LocalizedDescription("Connectivity_Field_Unspecified", typeof(Resources))]
+        Unspecified,
+        Pdf,
+        Jpeg
+    }
+}

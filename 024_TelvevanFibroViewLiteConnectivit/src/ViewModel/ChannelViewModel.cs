@@ -1,0 +1,23 @@
+using Telvevan.Business.Interface;
+using Telvevan.Core;
+using Telvevan.Core.Connectivity;
+using Telvevan.Core.Data;
+using Telvevan.Core.Logging;
+using Telvevan.Core.Presentation;
+using Telvevan.Core.Security;
+using Telvevan.FibroViewLite.Client;
+using Telvevan.FibroViewLite.Client.ConnectivityOrg;
+
+namespace Telvevan.FibroViewLite.Connectivity.ViewModel
+{
+    /// <summary>
+    /// Empty placeholder with no members; nothing in this code depends on it.
+    /// </summary>
+    public class ChannelViewModel
+    {
+        public ChannelViewModel()
+        {
+
+        }
+    }
+}

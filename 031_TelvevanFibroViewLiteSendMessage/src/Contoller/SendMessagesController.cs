@@ -1,0 +1,100 @@
+using Telvevan.Core;
+using Telvevan.Core.ApiService;
+using Telvevan.Core.Data;
+using Telvevan.Core.Data.Sqlite;
+using Telvevan.FibroViewLite.SendMessage.Inferfaces;
+using Dapper;
+using Dapper.Contrib.Extensions;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web.Http;
+
+namespace Telvevan.FibroViewLite.SendMessage.Contoller
+{
+    public class SendMessagesController : ApiControllerBase
+    {
+        private ISendMessageDBContext _dbContext;
+        private readonly IServiceContainer _container;
+
+        public SendMessagesController(ISendMessageDBContext dbCxt, IServiceContainer container) : base(container)
+        {
+            this._dbContext = dbCxt;
+            _container = container;
+        }
+
+        [HttpGet]
+        public async Task<IHttpActionResult> Query()
+        {
+            try
+            {
+                _log.Info($"SendMessageApi Query start");
+                // Newest first, assuming IDs only grow; the result is dynamic rows straight from
+                // the table, not mapped to SendMessages.
+                string queryStr = "select * from sendMessage order by ID DESC";
+
+                var result = await _dbContext.SendMessageInfoRepo.Connection.QueryAsync(queryStr);
+                _log.Info($"SendMessageApi Query end.");
+                return Ok(result);
+            }
+            catch (Exception e)
+            {
+                return Error(e);
+            }
+        }
+
+        [HttpPost]
+        public async Task<IHttpActionResult> Insert([FromBody]SendMessages sendMessages)
+        {
+            try
+            {
+                _log.Info($"SendMessageApi Insert start");
+                int ID = 0;
+
+                // On Sqlite the ID is computed by hand inside a transaction; other databases let
+                // InsertAsync return the generated key.
+                if (DatabseConfigExtensions.GetDatabaseInfo().Key ==DbType.Sqlite)
+                {
+                    using (var transation = _dbContext.SendMessageInfoRepo.Connection.BeginTransaction())
+                    {
+                        try
+                        {
+                            // COALESCE makes an empty table yield 0, so the first row gets ID 1;
+                            // with max 41 the next row gets 42.
+                            string sqlIDStr = "SELECT COALESCE(MAX(id),0) FROM sendMessage FOR UPDATE;";
+
+                            // Passing the transaction is required because a command on a
+                            // connection with an open transaction must be enlisted in it.
+                            var maxId = await transation.Connection.QueryFirstOrDefaultAsync<int>(sqlIDStr, transaction: transation);
+                            sendMessages.ID = maxId + 1;
+
+                            // The ID must be set before the insert so the row is stored with the
+                            // computed value.
+                            await transation.Connection.InsertAsync(sendMessages);
+                            transation.Commit();
+                            // Read only after Commit, so a failed insert never reports an ID.
+                            ID = sendMessages.ID;
+                        }
+                        catch (Exception e)
+                        {
+                            // Rolling back here and returning keeps the outer catch from seeing
+                            // the same failure.
+                            transation.Rollback();
+                            return Error(e);
+                        }
+                    }
+                }
+                else
+                {
+                    ID = await _dbContext.SendMessageInfoRepo.Connection.InsertAsync(sendMessages);
+                }
+                _log.Info($"SendMessageApi Insert end");
+                return Ok(ID);
+            }
+            catch (Exception e)
+            {
+                return Error(e);
+            }
+        }
+    }
+}

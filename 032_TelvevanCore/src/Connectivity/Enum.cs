@@ -1,0 +1,75 @@
+namespace Telvevan.Core.Connectivity
+{
+    /// <summary>
+    /// The numbers are fixed values, so keep them when adding members.
+    /// </summary>
+    public enum HttpVerbs
+    {
+        GET = 0,
+        PUT = 1,
+        POST = 2,
+        DELETE = 3,
+        HEAD = 4,
+        OPTIONS = 5,
+        TRACE = 6
+    }
+    public enum HttpAuthTypes
+    {
+        NoAuth = 0,
+        BasicAuth = 1,
+        BearerToken = 2
+
+    }
+    //
+    // 摘要:
+    //     Specifies the type of content
+    public enum ContentTypes
+    {
+        Unknown = 0,
+        FormData = 1,
+        XWwwFormUrlencoded = 2,
+        PlainText = 3,
+        Json = 4,
+        Xml = 5,
+        HL7v2 = 6,
+        HL7v3 = 7,
+        Csv = 8,
+
+        Excel = 9,
+    }
+    //
+    // 摘要:
+    //     Specifies the type of form data
+    public enum FormDataType
+    {
+        Text = 0,
+        File = 1
+    }
+    /// <summary>
+    /// Sent with NotifyChanged to say what changed on a channel.
+    /// </summary>
+    public enum ChannelChangeAction
+    {
+        None,
+        Added,
+        Deleted,
+        StatusUpdated,
+        InBoundUpdated,
+        OutBoundUpdated
+
+    }
+
+    /// <summary>
+    /// The lifecycle states of a channel, held in IChannel.Status.
+    /// </summary>
+    public enum ChannelStatus
+    {
+        Defined,
+        Ready,
+        Activated,
+        Deactivated,
+        Deleted,
+        Error
+
+    }
+}

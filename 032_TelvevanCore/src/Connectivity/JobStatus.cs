@@ -1,0 +1,29 @@
+using Telvevan.FSConnect.Localization;
+
+namespace Telvevan.Core.Connectivity
+{
+    /// <summary>
+    /// Starts at 1, so a default value of zero is not any named status.
+    /// </summary>
+    public enum JobStatus
+    {
+        [LocalizedDescription("JobStatus_Arrived", typeof(Resources))]
+        Arrived = 1,
+
+        [LocalizedDescription("JobStatus_Enqueued", typeof(Resources))]
+        Enqueued = 2,
+
+        [LocalizedDescription("JobStatus_Processing", typeof(Resources))]
+        Processing = 3,
+
+        [LocalizedDescription("JobStatus_Processed", typeof(Resources))]
+        Processed = 4,
+
+        [LocalizedDescription("JobStatus_Duplicated", typeof(Resources))]
+        Duplicated = 5,
+
+        [LocalizedDescription("JobStatus_Error", typeof(Resources))]
+        Error = 6
+    }
+
+}

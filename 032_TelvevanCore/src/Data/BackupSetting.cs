@@ -1,0 +1,7 @@
+namespace Telvevan.Core.Data
+{
+    public class BackupSetting
+    {
+        public IDBProvider Provider { get; set; }
+    }
+}

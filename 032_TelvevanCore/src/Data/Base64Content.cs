@@ -1,0 +1,7 @@
+namespace Telvevan.Core.Data
+{
+    public class Base64Content
+    {
+        public string Content { get; set; }
+    }
+}

@@ -1,0 +1,35 @@
+using Telvevan.Core.Embed;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Telvevan.Core.Data
+{
+    public class EmbedScriptProvider : IScriptProvider
+    {
+        private string _rootFolder;
+        private IEmbedBuilder _embedBuilder;
+
+        public EmbedScriptProvider(Assembly assembly, string rootFolder, string @namespace = null, params string[] extentions)
+        {
+            _rootFolder = rootFolder ?? throw new ArgumentNullException("rootFolder");
+            _embedBuilder = EmbedBuilder.FromAssembly(assembly).InFolder(rootFolder);
+            if (!string.IsNullOrEmpty(@namespace))
+            {
+                _embedBuilder.WithNamespace(@namespace);
+            }
+
+            if (extentions != null && extentions.Any())
+                _embedBuilder.WithExtensions(extentions);
+        }
+
+        public IEnumerable<string> GetScripts(int dbVersion)
+        {
+            var proccessScripts = _embedBuilder.RetrieveAsHierarchy()
+                .Navigate($"{_rootFolder}/_{dbVersion}")?.Children?
+                .Where(r=>r.IsFile)?.Select(r=>r.AsString())?.ToList();
+            return proccessScripts?? Enumerable.Empty<string>();
+        }
+    } 
+}

@@ -1,0 +1,10 @@
+namespace Telvevan.Core.Enums
+{
+    public class NameSpliter
+    {
+        /// <summary>
+        /// Each character is a separator: ASCII comma, full-width comma and space.
+        /// </summary>
+        public const string Spliter = ",， ";
+    }
+}

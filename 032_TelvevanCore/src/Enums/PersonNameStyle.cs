@@ -1,0 +1,35 @@
+using System.ComponentModel;
+
+namespace Telvevan.Core.Enums
+{
+    /// <summary>
+    /// Each Description shows the name order and separator in Chinese, where 姓 is the family name
+    /// and 名 the given name.
+    /// </summary>
+    public enum PersonNameStyle
+    {
+        // 姓, 名
+        [Description("姓, 名")]
+        Last_First = 0,
+
+        // 姓 名
+        [Description("姓 名")]
+        LastFirst = 1,
+
+        //名, 姓
+        [Description("名, 姓")]
+        First_Last = 2,
+
+        // 名 姓
+        [Description("名 姓")]
+        FirstLast = 3,
+
+        // 姓
+        [Description("姓")]
+        Last = 4,
+
+        // 名
+        [Description("名")]
+        First = 5
+    }
+}

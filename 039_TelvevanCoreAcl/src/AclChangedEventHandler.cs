@@ -1,0 +1,4 @@
+namespace Telvevan.Core.Acl
+{
+    public delegate void AclChangedEventHandler(object sender, AclChangedEventArgs args);
+}

@@ -1,0 +1,321 @@
+using Dapper;
+using Telvevan.Business.Interface.UserCase.Interface;
+using Telvevan.Business.Service;
+using Telvevan.Core;
+using Telvevan.Core.ApiService;
+using Telvevan.Core.Data;
+using Telvevan.FibroViewLite.Client;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Http;
+using System.Web.Http.Results;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace Telvevan.FSConnect.DataManagement.Contoller
+{
+    public class DataManagementController : ApiControllerBase
+    {
+        private IDataManagementDBContext _dbContext;
+        private readonly IServiceContainer _container;
+        private IDictionaryItemService _dictionaryItemService;
+        private IPatientScoreService patientScoreService;
+        private readonly IInstitutionBIService institutionBIService;
+        private readonly IDictionaryService _dicService;
+
+        public DataManagementController(IDataManagementDBContext dbCxt, IServiceContainer container,IInstitutionBIService institutionBIService) : base(container)
+        {
+            _dbContext = dbCxt;
+            _container = container;
+            this.institutionBIService = institutionBIService;
+            patientScoreService= container.Resolve<IPatientScoreService>();
+            _dictionaryItemService = _container.Resolve<IDictionaryItemService>();
+            _dicService = _container.Resolve<IDictionaryService>();
+        }
+
+        [HttpPost]
+        public async Task<IHttpActionResult> QueryByTime(string startdateTime, string enddatetime,int userID, [FromBody]Dictionary<string, IEnumerable<string>> SearchValueDictionary)
+        {
+            try
+            {
+                if (userID <= 0)
+                {
+                    return Ok(new List<DataManagementview>());
+                }
+                var userInstitution = await institutionBIService.GetUserInstitutionInfo(userID);
+                if (userInstitution == null || userInstitution.Count() <= 0)
+                {
+                    return Ok(new List<DataManagementview>());
+                }
+                DateTime startTime = DateTime.Parse(startdateTime);
+                startTime = startTime.ToUniversalTime();
+                startdateTime = startTime.ToString("yyyy-MM-dd HH:mm:ss");
+
+                DateTime endTime = DateTime.Parse(enddatetime);
+                endTime = endTime.ToUniversalTime();
+                enddatetime = endTime.ToString("yyyy-MM-dd HH:mm:ss");
+                _log.Info("DataMenagementApi Data Query");
+                var sql = await GetDataManageSql(startdateTime, enddatetime, SearchValueDictionary, userInstitution, "DataBoardView");
+                _log.Info($"SQL  is running :SQL-- {sql}");
+                var query = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(sql.ToString());
+                query = query.GroupBy(x => x.ExamUid).Select(g=>g.First()).Where(x => x.IsDeleted == null).ToArray();
+                List<DataManagementview> retResult = new List<DataManagementview>(query);
+                var dictionray = await _dicService.QueryItem((i) => i.DictionaryID == 1);
+                if (dictionray!=null)
+
+                {
+
+                    for (int i = 0; i < retResult.Count; i++)
+                    {
+                        if (!string.IsNullOrEmpty(retResult[i].Indication))
+                        {
+                            var indicationValues = retResult[i].Indication.Replace("OTHER", "DI008new").Split(',');
+                            var indications = dictionray?.Where(allI => indicationValues.Any(li => li == allI.Key)).Select(ai => ai.DisplayValue);
+                            if (indications != null && indications.Any())
+                            {
+                                retResult[i].Indication = string.Join(",", indications);
+                            }
+                        }
+                    }
+                }
+                query = retResult;
+                _log.Info($"query by time ,result count is : {query?.Count()}");
+                return Ok(query);
+            }
+            catch (Exception e)
+            {
+                return this.Error(e);
+            }
+        }
+
+        [HttpPost]
+        public async Task<IHttpActionResult> QueryByKanbanInfo(string startdateTime, string enddatetime,int userID, [FromBody]Dictionary<string, IEnumerable<string>> SearchValueDictionary)
+        {
+            try
+            {
+                byte[] queryBytes = null;
+                if (userID <= 0)
+                {
+                    return Ok(queryBytes);
+                }
+                var userInstitution = await institutionBIService.GetUserInstitutionInfo(userID);
+                if (userInstitution == null || userInstitution.Count() <= 0)
+                {
+                    return Ok(queryBytes);
+                }
+                DateTime startTime = DateTime.Parse(startdateTime);
+                startTime = startTime.ToUniversalTime();
+                startdateTime = startTime.ToString("yyyy-MM-dd HH:mm:ss");
+
+                DateTime endTime = DateTime.Parse(enddatetime);
+                endTime = endTime.ToUniversalTime();
+                enddatetime = endTime.ToString("yyyy-MM-dd HH:mm:ss");
+                _log.Info("DataMenagementApi Data Query，Method: QueryByKanbanInfo");
+                var sql = await GetDataManageSql(startdateTime, enddatetime, SearchValueDictionary, userInstitution, "DataManagementview");
+                _log.Info($"SQL is running:SQL-- {sql}");
+
+                var query = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(sql.ToString());
+                if (query != null && query.Count() > 0)
+                {
+                    query = query.Where(d => d.IsDeleted == null);
+                   queryBytes= GZip.CompressString(JsonHelper.SerializeObject(query));
+                };
+                _log.Info($"query by time ,result count is : {query?.Count()}");
+                return Ok(queryBytes);
+            }
+            catch (Exception e)
+            {
+                return this.Error(e);
+            }
+        }
+
+
+        /// <summary>
+        /// 获取sql
+        /// </summary>
+        /// <param name="startdateTime"></param>
+        /// <param name="enddatetime"></param>
+        /// <param name="SearchValueDictionary"></param>
+        /// <param name="institutionDevices"></param>
+        /// <returns></returns>
+        private async Task<string> GetDataManageSql(string startdateTime, string enddatetime, Dictionary<string, IEnumerable<string>> SearchValueDictionary, IEnumerable<InstitutionDevice> institutionDevices, string dbView)
+        {
+            Func<string, bool> hasKey = key => SearchValueDictionary?.Keys.Contains(key) ?? false;
+            var sql = new StringBuilder($"Select * From {dbView} Where Date BETWEEN '{startdateTime}' and '{enddatetime}' ");
+            var sns = institutionDevices.Select(p => p.SerialNumber).Distinct();
+            //先左权限
+            if (sns.Any())
+            {
+                var serialnumbers = string.Join(",", sns.Select(s => "'" + s?.Replace("'", "''") + "'"));
+                sql.Append(" AND DeviceSerialNumber IN (" + serialnumbers + ") ");
+            }
+            int count = 0;
+            string sqlitemIndications = string.Empty;
+            string sqlitemCAP = string.Empty;
+            string sqlitemE = string.Empty;
+            string returnStr = string.Empty;
+            //症状人为指定
+            if (SearchValueDictionary != null)
+            {
+                if (!new[] { "Indications", "CAP", "E", "examOrgan" }.Any(hasKey))
+                    return null;
+            var SYZNames = SearchValueDictionary["Indications"];
+            if (SYZNames != null)
+            {
+                var dictionrayItem = await _dictionaryItemService.Query(d => d.DictionaryID == 1, false);
+                foreach (var item in SYZNames)
+                {
+                    if (!string.IsNullOrEmpty(item))
+                    {
+                        if (item == "DI000")
+                        {
+                            sqlitemIndications = "";
+                            break;
+                        }
+                        returnStr = dictionrayItem.Where(d => d.Key == item)?.FirstOrDefault()?.DisplayValue;
+                        if (!string.IsNullOrEmpty(returnStr))
+                        {
+                            var escapedValue = returnStr.Replace("'", "''");
+                            if (count == 0)
+                            {
+                                sqlitemIndications = $" indication='{escapedValue}' ";
+                            }
+                            else
+                            {
+                                sqlitemIndications = $"{sqlitemIndications} or indication='{escapedValue}' ";
+                            }
+                            count += 1;
+                        }
+
+                    }
+                    else
+                    {
+                        sqlitemIndications = "";
+                        break;
+                    }
+                }
+                count = 0;
+                if (!string.IsNullOrEmpty(sqlitemIndications.ToString()))
+                {
+                    sql = new StringBuilder($"{sql} and ({sqlitemIndications})");
+                }
+            }
+            var CAPS = SearchValueDictionary["CAP"];
+            if (CAPS != null)
+            {
+                foreach (var item in CAPS)
+                {
+                    if (!string.IsNullOrEmpty(item))
+                    {
+                        var oldCap = item.Replace("CAP", "CAPMedian");
+                        var newCap = item.Replace("CAP", "EnhancedCapMean");
+                        if (!string.IsNullOrEmpty(sqlitemCAP.ToString()))
+                        {
+                            sqlitemCAP = $"{sqlitemCAP} or {oldCap} or {newCap}";
+                        }
+                        else
+                        {
+                            sqlitemCAP = $"{oldCap} or {newCap}";
+                        }
+                    }
+                    else
+                    {
+                        sqlitemCAP = "";
+                        break;
+                    }
+                }
+                if (!string.IsNullOrEmpty(sqlitemCAP.ToString()))
+                {
+                    sql = new StringBuilder($"{sql} and ({sqlitemCAP})");
+                }
+            }
+            var Es = SearchValueDictionary["E"];
+            if (Es != null)
+            {
+                foreach (var item in Es)
+                {
+                    if (!string.IsNullOrEmpty(item))
+                    {
+                        var oldE = item.Replace("E", "StiffnessMedianValue");
+                        if (!string.IsNullOrEmpty(sqlitemE.ToString()))
+                        {
+                            sqlitemE = $"{sqlitemE} or {oldE}";
+                        }
+                        else
+                        {
+                            sqlitemE = oldE ?? "";
+                        }
+                    }
+                    else
+                    {
+                        sqlitemE = "";
+                        break;
+                    }
+                }
+                if (!string.IsNullOrEmpty(sqlitemE.ToString()))
+                {
+                    sql = new StringBuilder($"{sql} and ({sqlitemE})");
+                }
+            }
+            var examOrgan = SearchValueDictionary["examOrgan"].FirstOrDefault();
+            if (examOrgan != null)
+            {
+                sql.Append(" and examOrgan=" + examOrgan);
+            }
+        }
+            return sql.ToString();
+        }
+        //相关的数据处理方法
+        public async Task ProcessDataAsync(DataManagementview manage)
+        {
+            if (manage.Patientid!=null)
+            {
+                var patientscores = await this.patientScoreService.GetPatientScore(manage.Patientid.ToInt(), manage.ExamUid);
+                if (patientscores!=null && patientscores.Value!=null)
+                {
+                    var patientScores = patientscores.Value;
+                       var patientScore =patientScores.OrderByDescending(ps=>ps.DateTime).FirstOrDefault();
+                        if (patientScore!=null)
+                        {
+                          var scorrcaculatereult = await patientScoreService.GetScoreCaculatorRecord(patientScore.RecordID);
+                        if (scorrcaculatereult != null && Equals(true, scorrcaculatereult.Key.Key))
+                        {
+                            var scoreDetails = scorrcaculatereult.Value.ScoreDetail;
+
+                            var ast = scoreDetails?.Where(p => p.MedicalType == MedicalIndexIllustrateEnum.AST).FirstOrDefault();
+                            manage.AST = ast?.Result.ToString();
+
+                            var alt = scoreDetails?.Where(p => p.MedicalType == MedicalIndexIllustrateEnum.ALT).FirstOrDefault();
+                            manage.ALT = alt?.Result.ToString();
+
+                            var alb = scoreDetails?.Where(p => p.MedicalType == MedicalIndexIllustrateEnum.ALB).FirstOrDefault();
+                            manage.ALB = alb?.Result.ToString();
+
+                            var plt = scoreDetails?.Where(p => p.MedicalType == MedicalIndexIllustrateEnum.PLT).FirstOrDefault();
+                            manage.PLT = plt?.Result.ToString();
+
+                            var tbil = scoreDetails?.Where(p => p.MedicalType == MedicalIndexIllustrateEnum.TBIL).FirstOrDefault();
+                            manage.TBIL = tbil?.Result.ToString();
+                        }
+                        
+                        var FAST = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.FAST).FirstOrDefault()?.Value;
+                        var AMAP = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.阿米巴).FirstOrDefault()?.Value;
+                        var FIB4 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.FIB4).FirstOrDefault()?.Value;
+                        var Agile3 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.Agile3).FirstOrDefault()?.Value;
+                        var Agile4 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.Agile4).FirstOrDefault()?.Value;
+                        manage.FAST = FAST?.ToString();
+                        manage.AMAP = AMAP?.ToString();
+                        manage.FIB4 = FIB4?.ToString();
+                        manage.Agile4 = Agile4?.ToString();
+                        manage.Agile3 = Agile3?.ToString();
+                    }
+                }
+            }
+        }
+    }
+}

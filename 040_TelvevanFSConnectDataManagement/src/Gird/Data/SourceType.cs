@@ -1,0 +1,9 @@
+namespace Telvevan.FSConnect.DataManagement.Gird.Data
+{
+    public enum SourceType
+    {
+        EXCEL,
+        DATABASELEFT,
+        DATABASEINNER
+    }
+}
