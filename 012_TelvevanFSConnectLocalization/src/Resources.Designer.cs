@@ -1401,6 +1401,15 @@ namespace Telvevan.FSConnect.Localization {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to File System Pickup.
+        /// </summary>
+        public static string Connectivity_InBound_FileSystemPickup {
+            get {
+                return ResourceManager.GetString("Connectivity_InBound_FileSystemPickup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to File Pickup.
         /// </summary>
         public static string Connectivity_InBound_ShareFolderPickup {

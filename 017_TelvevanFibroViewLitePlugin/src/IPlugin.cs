@@ -26,7 +26,7 @@ namespace Telvevan.FibroViewLite.Plugin
     public interface IPluginManager
     {
         Task ExecuteFirstEventType(PluginEventType eventType, Exam exam, Action<object> callback = null, IDictionary<string, object> parameters = null);
-        Task ExecuteEventType(PluginEventType eventType, Exam exam, Action<object> callback = null, IDictionary<string, object> parameters = null);
+        Task ExecuteEventType(PluginEventType eventType, Exam exam = null, Action<object> callback = null, IDictionary<string, object> parameters = null);
         void RegisterPlugin(IPlugin plugin, PluginMetaData metaData = null);
 
         int Count { get; }

@@ -32,6 +32,41 @@ namespace Telvevan.FibroViewLite.Plugin
         /// <summary>
         /// Contains the Server bit, so BatchPrint plugins also match plain Server events.
         /// </summary>
-        BatchPrint = 1 << 13 | Server
+        BatchPrint = 1 << 13 | Server,
+
+        // Names the callers and plugins use: aliases where one of the above is meant, so that a
+        // plugin answers the event its caller raises; the next free bits otherwise.
+        SerivceStart = ServiceStarted,
+        NewExamArrived = ExamArrived,
+        AfterLoadExam = ExamArrived,
+        ExamDownloadedExam = ExamArrived,
+        ExamFilesIntegrated = ExamArrived,
+        ExamItemUpdated = ExamUpdated,
+        ExamListRefreshed = ExamAssigned,
+        ExamItemGotReport = ReportPublished,
+        ConfigurationChange = ConfigChanged,
+        ImportLicense = LicenseChanged,
+        LicenseImport = LicenseChanged,
+        LicenseUpdated = LicenseChanged,
+        PatientSearchRequest = PatientInfo,
+        Customer = PatientInfo,
+        Print = BatchPrint,
+        ExamListUploadNewExam = BatchPrint,
+        /// <summary>
+        /// Carries no bit of its own: desktop notifications add it to the event they carry.
+        /// </summary>
+        InternalMessage = None,
+        ExamSave = 1 << 15,
+        FileCreated = ExamSave,
+        ExamPrint = 1 << 16,
+        ExamFinished = 1 << 17,
+        ExamReceived = 1 << 18,
+        ExamValidated = 1 << 19,
+        EMailResultSent = 1 << 20,
+        ClinicalStudyAssociated = 1 << 21,
+        ReportsScoped = 1 << 22,
+        SystemComponentScoped = 1 << 23,
+        LicenseScoped = 1 << 24,
+        SettingsScoped = 1 << 25
     }
 }

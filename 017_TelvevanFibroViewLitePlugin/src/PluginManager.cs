@@ -83,7 +83,7 @@ namespace Telvevan.FibroViewLite.Plugin
         /// <summary>
         /// Execute all plugins matching a specific event type
         /// </summary>
-        public async Task ExecuteEventType(PluginEventType eventType, Exam exam, Action<object> callback = null, IDictionary<string, object> parameters = null)
+        public async Task ExecuteEventType(PluginEventType eventType, Exam exam = null, Action<object> callback = null, IDictionary<string, object> parameters = null)
         {
             // One context is shared by all matching plugins, which may run concurrently.
             var context = new PluginContext(_container, exam, eventType, parameters);

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Telvevan.Core;
+using Telvevan.Core.Data;
 using Telvevan.Core.Messaging;
 using Telvevan.FSConnect.Localization;
 
@@ -12,7 +13,7 @@ namespace Telvevan.QRCode
     {
         public Task<MessageEx> GetData(ParameterCollection parameters)
         {
-            return null;
+            return Task.FromResult(ExamMessageDataProvider.GetExam(parameters)?.ToMessageEx());
         }
     }
 }

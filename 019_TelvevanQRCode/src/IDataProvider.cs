@@ -1,4 +1,5 @@
 using Telvevan.Core;
+using Telvevan.Core.Data;
 using System.Threading.Tasks;
 
 namespace Telvevan.QRCode

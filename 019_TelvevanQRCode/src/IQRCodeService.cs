@@ -1,11 +1,12 @@
 using Telvevan.Core;
+using Telvevan.Core.Data;
 
 namespace Telvevan.QRCode
 {
     public interface IQRCodeService<TMsg> where TMsg : class
     {
-        QRCode CreateQRCode(QRCodeCreationOptions options, ParameterCollection parameters, TMsg msg = null);
+        Core.Data.QRCode CreateQRCode(QRCodeCreationOptions options, ParameterCollection parameters, TMsg msg = null);
 
-        TMsg ParseMessage(QRCode qrCode, QRCodeParseOptions option);
+        TMsg ParseMessage(Core.Data.QRCode qrCode, QRCodeParseOptions option);
     }
 }

@@ -4,13 +4,6 @@ using System.ComponentModel;
 
 namespace Telvevan.QRCode
 {
-    public static class QRCodeConstant
-    {
-        public const string BINARY_ENCODING_MSGPACK = "MsgPack";
-        public const string BINARY_ENCODING_PROTOBUF = "Protobuf";
-
-    }
-
     [Flags]
     public enum QRCodeCreationOptions
     {

@@ -1,4 +1,5 @@
 using Telvevan.Core;
+using Telvevan.Core.Data;
 using Telvevan.Core.Messaging;
 using System;
 using System.IO;
@@ -6,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Telvevan.QRCode
 {
-    public class QRCodeService<TMsg> : IQRCodeService<TMsg> where TMsg : class
+    public class QRCodeService<TMsg> : IQRCodeService<TMsg>, IQRCodeClientService<TMsg> where TMsg : class
     {
         private IContentServiceFactory _contentServiceFactory;
         private IDataProvider<TMsg> _dataProvider;
@@ -22,9 +23,9 @@ namespace Telvevan.QRCode
             _contentService = _contentServiceFactory.Create<TMsg>();
         }
 
-        public QRCode CreateQRCode(QRCodeCreationOptions options, ParameterCollection parameters, TMsg msg = null)
+        public Core.Data.QRCode CreateQRCode(QRCodeCreationOptions options, ParameterCollection parameters, TMsg msg = null)
         {
-            var qrCode = new QRCode();
+            var qrCode = new Core.Data.QRCode();
             try
             {
                 var content = string.Empty;
@@ -87,7 +88,13 @@ namespace Telvevan.QRCode
             }
         }
 
-        public TMsg ParseMessage(QRCode qrCode, QRCodeParseOptions options)
+        /// <summary>
+        /// ScoreQRCOdeCreationOptions keeps the bits of QRCodeCreationOptions.
+        /// </summary>
+        public Core.Data.QRCode CreateScoreQRCode(ScoreQRCOdeCreationOptions options, ParameterCollection parameters, TMsg msg = null)
+            => CreateQRCode((QRCodeCreationOptions)options, parameters, msg);
+
+        public TMsg ParseMessage(Core.Data.QRCode qrCode, QRCodeParseOptions options)
         {
             if (qrCode == null)
             {

@@ -10,7 +10,7 @@ namespace Telvevan.QRCode
 
         }
 
-        public static IQRCodeService<T> Create<T>(IDataProvider<T> dataProvider,
+        public static IQRCodeClientService<T> Create<T>(IDataProvider<T> dataProvider,
             string key, string iv = null, BytesToStringEncoding encoding = BytesToStringEncoding.Hex) where T : class
         {
             return new QRCodeService<T>(new ContentServiceFactory(key, iv, encoding), dataProvider, new QRCodeImageService());

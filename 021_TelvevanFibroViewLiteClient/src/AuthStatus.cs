@@ -35,5 +35,25 @@ namespace Telvevan.FibroViewLite.Client
         LO_Success = 4001,
         LO_Error = 4002,
 
+        // Names UserManager and UserManagementService use for the codes above.
+        Unknow = None,
+        Successed = LI_Success,
+        FailedByNetworkError = LI_Error,
+        FailedByAccountNotExistent = LI_UserNotFound,
+        FailedByPasswordError = LI_WrongPassword,
+        FailedByLicenseError = LI_InvalidLicense,
+        FailedBySignErr = LI_InvalidParameter,
+        FailedByMigrateError = LI_MigrateDataTask,
+        FailedByMySqlConnecteError = LI_MySqlConnFail,
+        PasswordResetSuccessed = RP_Success,
+        PasswordResetFailed = RP_Error,
+        Success = RP_Success,
+        OtherFailed = RP_Error,
+        AccouontNotExist = RP_UserNotFound,
+        AccouontPasswordError = RP_WrongPasswordOrRecoveryCode,
+        AccouontLicenceError = RP_InvalidLicense,
+        ArgumentError = RP_InvalidParameter,
+        LogoutSuccessed = LO_Success,
+        LogoutFailed = LO_Error,
     }
 }

@@ -41,8 +41,7 @@ namespace Telvevan.FibroViewLite.Client
         /// <returns></returns>
         public async Task EndBackUp()
         {
-            // Posts to the same endpoint as BeginBackUp.
-            var resp = await _http.Post<object>(Url + "/BeginBackupTask", null);
+            var resp = await _http.Post<object>(Url + "/EndBackupTask", null);
         }
     }
 }

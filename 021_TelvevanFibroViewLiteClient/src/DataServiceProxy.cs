@@ -11,6 +11,7 @@ namespace Telvevan.FibroViewLite.Client
     public class DataServiceProxy
     {
         protected IWebClient lc;
+        protected IWebClient http => lc;
         protected IServiceManager serviceManager;
 
         protected string Url

@@ -24,7 +24,7 @@ namespace Telvevan.FibroViewLite.Client
             action_delete = "api/dictitem/delete";
             action_query = "api/dictitem/query";
             action_queryall = "api/dictitem/all";
-            action_querybyid = "api/dictitem/get/";
+            action_querybyid = "api/dictitem/get";
             action_update = "api/dictitem/update";
             // These two routes sit under the dictionary API, not dictitem, though the class serves
             // dictionary items.

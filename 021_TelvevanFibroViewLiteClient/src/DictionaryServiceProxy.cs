@@ -18,8 +18,7 @@ namespace Telvevan.FibroViewLite.Client
             action_delete = "api/dictionary/delete";
             action_query = "api/dictionary/query";
             action_queryall = "api/dictionary/all";
-            // The trailing slash plus the "/" that GetById adds gives "get//id".
-            action_querybyid = "api/dictionary/get/";
+            action_querybyid = "api/dictionary/get";
             action_update = "api/dictionary/update";
         }
     }

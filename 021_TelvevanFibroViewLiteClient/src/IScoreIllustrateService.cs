@@ -1,3 +1,4 @@
+using Telvevan.Core;
 using Telvevan.Core.Data;
 using System.Collections.Generic;
 using System.Threading.Tasks;

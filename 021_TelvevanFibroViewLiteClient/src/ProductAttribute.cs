@@ -8,7 +8,6 @@ using HtmlAgilityPack;
 using System.Net.NetworkInformation;
 using Telvevan.QRCode;
 using Microsoft.AspNet.SignalR.Client;
-using Telvevan.FibroViewLite.Client.Hubs;
 
 namespace Telvevan.FibroViewLite.Client
 {

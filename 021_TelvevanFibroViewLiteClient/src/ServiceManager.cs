@@ -76,14 +76,14 @@ namespace Telvevan.FibroViewLite.Client
 				else
 				{
 					var url = GetServiceEndpoint() + "/licenseinfo";
-					res = await new WebClient { Timeout = TimeSpan.FromSeconds(Timeout) }.Get<ActivationInfo>(url);
+					res = await new Core.WebClient { Timeout = TimeSpan.FromSeconds(Timeout) }.Get<ActivationInfo>(url);
 				}
 
 				if (!res.HasError)
 				{
 					if (!useCache)
 					{
-						FSCache.Set("GetActivationInfoAsync", res, absoluteExpiration: DateTime.Now.AddMinutes(10));
+						FSCache.Set("GetActivationInfoAsync", res, absoluteTime: DateTime.Now.AddMinutes(10));
 					}
 					_log.Debug($"Activation info: {res.Value}");
 					_activationInfo = res.Value;
@@ -110,7 +110,7 @@ namespace Telvevan.FibroViewLite.Client
 			try
 			{
 				var url = GetServiceEndpoint() + "/client/version.json";
-				var res = await new WebClient { Timeout = TimeSpan.FromSeconds(Timeout) }.Get<ClientVersion>(url);
+				var res = await new Core.WebClient { Timeout = TimeSpan.FromSeconds(Timeout) }.Get<ClientVersion>(url);
 
 				if (!res.HasError)
 				{
@@ -181,7 +181,7 @@ namespace Telvevan.FibroViewLite.Client
 
 			try
 			{
-				var response = await new WebClient { Timeout = TimeSpan.FromSeconds(5) }.Get<string>(ping_url);
+				var response = await new Core.WebClient { Timeout = TimeSpan.FromSeconds(5) }.Get<string>(ping_url);
 				result = !response.HasError;
 			}
 			catch
@@ -304,7 +304,7 @@ namespace Telvevan.FibroViewLite.Client
 		{
 			try
 			{
-				var client = new WebClient();
+				var client = new Core.WebClient();
 				var url = GetServiceEndpoint() + "/setlicense";
 				var content = new StringContent(lic);
 
@@ -337,7 +337,7 @@ namespace Telvevan.FibroViewLite.Client
 		{
 			try
 			{
-				var client = new WebClient();
+				var client = new Core.WebClient();
 				var url = GetServiceEndpoint() + "/refreshtoken";
 
 				var res = await client.Get<string>(url);
@@ -359,7 +359,7 @@ namespace Telvevan.FibroViewLite.Client
 		{
 			try
 			{
-				var client = new WebClient();
+				var client = new Core.WebClient();
 				var url = GetServiceEndpoint() + "/getlicensemodel";
 
 				var res = await client.Get<LicenseModeEnum>(url);

@@ -395,7 +395,7 @@ namespace Telvevan.FibroViewLite.Client
 
 		private async Task<string> DownloadFileImpl(string url)
 		{
-			using (var client = new WebClient())
+			using (var client = new System.Net.WebClient())
 			{
 				var file = System.IO.Path.GetTempFileName();
 				await client.DownloadFileTaskAsync(url, file).ConfigureAwait(false);

@@ -26,6 +26,7 @@ namespace Telvevan.FibroViewLite.Client
         private string action_getTaskById;
         private string action_getAll;
         private string action_stoptTask;
+        private string UpdateDicItem;
 
 
         public TaskWizardServiceProxy(IWebClient http, IServiceManager serviceManager) : base(http, serviceManager)
@@ -119,8 +120,8 @@ namespace Telvevan.FibroViewLite.Client
 
       
         /// <summary>
-        /// Sets the route names used by every call in this proxy, including the inherited
-        /// UpdateDicItem that UpdateTaskWizar reuses.
+        /// Sets the route names used by every call in this proxy, including UpdateDicItem, which
+        /// UpdateTaskWizar uses.
         /// </summary>
         public override void InitQueryUrl()
         {

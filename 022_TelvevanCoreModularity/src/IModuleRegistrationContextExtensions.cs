@@ -1,3 +1,5 @@
+using System;
+
 namespace Telvevan.Core.Modularity
 {
     public static class IModuleRegistrationContextExtensions
@@ -13,6 +15,27 @@ namespace Telvevan.Core.Modularity
         public static bool ClientSide(this IModuleRegistrationContext cxt)
         {
             return cxt.StartupEnvironment.HasFlag(StartupEnvironment.Client);
+        }
+
+        /// <summary>
+        /// Registers T under each of asTypes, or as itself when none is given.
+        /// </summary>
+        public static IModuleRegistrationContext Register<T>(this IModuleRegistrationContext cxt, params Type[] asTypes)
+        {
+            return cxt.Register(typeof(T), asTypes);
+        }
+
+        public static IModuleRegistrationContext RegisterSingleton<T>(this IModuleRegistrationContext cxt, params Type[] asTypes)
+        {
+            return cxt.RegisterSingleton(typeof(T), asTypes);
+        }
+
+        /// <summary>
+        /// One shared TImplementation serves TService.
+        /// </summary>
+        public static IModuleRegistrationContext RegisterSingleton<TImplementation, TService>(this IModuleRegistrationContext cxt) where TImplementation : TService
+        {
+            return cxt.RegisterSingleton(typeof(TImplementation), typeof(TService));
         }
     }
 }

@@ -9,5 +9,15 @@ namespace Telvevan.Core.Modularity
         Server = 1,
         Client = 2,
         ModuleTestingTool = 4,
+
+        // Names the modules use for the same sides.
+        ServerSide = Server,
+        API = Server,
+        Application = Server,
+        ClientSide = Client,
+        Desktop = Client,
+        WPFClient = Client,
+        WPFUserInterface = Client,
+        TestService = ModuleTestingTool,
     }
 }

@@ -1,6 +1,5 @@
 using AutoMapper;
 using Telvevan.Core.Connectivity;
-using Telvevan.Core.Models;
 using MicroOrm.Dapper.Repositories.Attributes.Joins;
 using Newtonsoft.Json;
 using System;
@@ -267,7 +266,7 @@ namespace Telvevan.Core.Data {
         public Expression<Func<Exam, bool>> Predicate { get; set; }
         public TimeRange TimeRange { get; set; }
         public string Devices { get; set; }
-        public int PublishStatus { get; set; }
+        public int? PublishStatus { get; set; }
         public bool IsDesc { get; set; }
         public string OrderField { get; set; }
         public bool IsScore { get; set; }

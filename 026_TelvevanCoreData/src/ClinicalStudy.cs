@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Telvevan.Core.Data.Resources;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using MicroOrm.Dapper.Repositories.Attributes.Joins;

@@ -13,6 +13,7 @@ namespace Telvevan.Core.Data
         /// <summary>
         /// Key length limit is checked by DataAnnotations validation, not by this class.
         /// </summary>
+        [Key]
         [Required, StringLength(100, ErrorMessage = "键名长度不能超过100个字符")]
         public string KeyName { get; set; }
 

@@ -21,7 +21,10 @@ namespace Telvevan.Core.Data
         [Description("临床")]
         Clinical = 2,
         [Description("评分")]
-        Score = 3
+        Score = 3,
+        Combi = 4,
+        Kidney = 5,
+        Vctq = 6,
     }
 
     /// <summary>
@@ -35,7 +38,8 @@ namespace Telvevan.Core.Data
         Spleen = 2,
         Clinical = 4,
         Score = 8,
-        All = Liver | Spleen | Clinical | Score
+        All = Liver | Spleen | Clinical | Score,
+        AiDiagnosis = 16,
     }
 
 
@@ -53,6 +57,17 @@ namespace Telvevan.Core.Data
         Ver2015 = 0,
         [Description("Ver.2024(新)")]
         Ver2024 = 1,
+
+        // Names callers use; each carries its member's description, since a name lookup of the
+        // value may return the alias.
+        [Description("Ver.2015(旧)")]
+        Old = Ver2015,
+        [Description("Ver.2015(旧)")]
+        Standard = Ver2015,
+        [Description("Ver.2024(新)")]
+        New = Ver2024,
+        [Description("Ver.2024(新)")]
+        Advance = Ver2024,
     }
 
     /// <summary>
@@ -86,6 +101,15 @@ namespace Telvevan.Core.Data
 
         LO_Success = 4001,
         LO_Error = 4002,
+
+        Success = RP_Success,
+        成功 = RP_Success,
+        ResetSuccess = RP_Success,
+        ResetFailed = RP_Error,
+        UserNotExist = RP_UserNotFound,
+        PasswordIncorrect = RP_WrongPasswordOrRecoveryCode,
+        LicenseInvalid = RP_InvalidLicense,
+        ParameterError = RP_InvalidParameter,
     }
 
     /// <summary>
@@ -110,6 +134,24 @@ namespace Telvevan.Core.Data
         Trial = 7,
         [Display(Name = "商用模式")]
         Business = 8,
+
+        DataBaseBcakuping = DbBackup,
+        DataBaseBcakupComplete = DbBackupFinished,
+        DeviceChange = DeviceUpdated,
+        Created = 9,
+        Updated = 10,
+        Deleted = 11,
+        Config = 12,
+        Device_Activation_Changed = 13,
+        Device_Activation_Removed = 14,
+        Device_Activation_Updated = 15,
+        LicenseModeChanged = 16,
+        LicenseUpdated = 17,
+        MobileDevicesChanged = 18,
+        InstitutionUsersChanged = 19,
+        UserChange = 20,
+        ReportingInfoChanged = 21,
+        ParamChange = 22,
     }
 
     /// <summary>
@@ -142,12 +184,19 @@ namespace Telvevan.Core.Data
         Update = 2,
         AddOrUpdate = 3,
         SorceUpdate = 4,
+
+        Create = Add,
+        New = Add,
+        Noraml = AddOrUpdate,
+        Modify = 8,
+        Replace = 16,
     }
 
     public enum ActionType
     {
         Channel = 0,
         Command = 1,
+        Customize = 2,
     }
 
     public enum ActionDataType
@@ -161,14 +210,31 @@ namespace Telvevan.Core.Data
         [Description("评分（Score）")]
         Score = 3,
         [Description("FS-Score融合报告")]
-        FS_Score = 4
+        FS_Score = 4,
+
+        [Description("FS报告（Exam）")]
+        Report = Exam,
+        [Description("FS-Score融合报告")]
+        Batch = FS_Score,
+        ExamResult = 5,
+        AiReport = 6,
+        BatchEvaluation = 7,
+        FibroGas = 8,
+        FibroMeter = 9,
     }
 
     public enum MQType
     {
         IBMMQ7_5_0_3 = 0,
         IBMMQ8_0_0_4 = 1,
-        BradeTixSDK = 2
+        BradeTixSDK = 2,
+
+        IBM731 = IBMMQ7_5_0_3,
+        IBM7_0_0_4 = IBMMQ7_5_0_3,
+        MQ7_0_0_4 = IBMMQ7_5_0_3,
+        YHMQ = BradeTixSDK,
+        Dradebex = BradeTixSDK,
+        DradeBex = BradeTixSDK,
     }
 
     /// <summary>
@@ -189,7 +255,51 @@ namespace Telvevan.Core.Data
         [LocalizedDescription("Worklist_Status_New", typeof(Resources))]
         NEW,
         [LocalizedDescription("Worklist_Status_ReportRecalled", typeof(Resources))]
-        REPORTRECALLED
+        REPORTRECALLED,
+
+        [LocalizedDescription("Worklist_Status_Scheduled", typeof(Resources))]
+        Scheduled = SCHEDULED,
+        [LocalizedDescription("Worklist_Status_Scheduled", typeof(Resources))]
+        NotArrive = SCHEDULED,
+        [LocalizedDescription("Worklist_Status_Scheduled", typeof(Resources))]
+        Pending = SCHEDULED,
+        [LocalizedDescription("Worklist_Status_Done", typeof(Resources))]
+        Done = DONE,
+        [LocalizedDescription("Worklist_Status_Done", typeof(Resources))]
+        Completed = DONE,
+        [LocalizedDescription("Worklist_Status_Done", typeof(Resources))]
+        Finished = DONE,
+        [LocalizedDescription("Worklist_Status_Done", typeof(Resources))]
+        Finish = DONE,
+        [LocalizedDescription("Worklist_Status_Canceled", typeof(Resources))]
+        Canceled = CANCELED,
+        [LocalizedDescription("Worklist_Status_Canceled", typeof(Resources))]
+        Cancel = CANCELED,
+        [LocalizedDescription("Worklist_Status_Reported", typeof(Resources))]
+        Reported = REPORTED,
+        [LocalizedDescription("Worklist_Status_Reported", typeof(Resources))]
+        FinishAndReportPublished = REPORTED,
+        [LocalizedDescription("Worklist_Status_New", typeof(Resources))]
+        Inactive = NEW,
+        [LocalizedDescription("Worklist_Status_New", typeof(Resources))]
+        Initial = NEW,
+        [LocalizedDescription("Worklist_Status_New", typeof(Resources))]
+        NotFoundOnHospital = NEW,
+        [LocalizedDescription("Worklist_Status_ReportRecalled", typeof(Resources))]
+        Recalled = REPORTRECALLED,
+        [LocalizedDescription("Worklist_Status_ReportRecalled", typeof(Resources))]
+        ReportIsrecall = REPORTRECALLED,
+        [LocalizedDescription("Worklist_Status_ReportRecalled", typeof(Resources))]
+        ReportResend = REPORTRECALLED,
+        [LocalizedDescription("Worklist_Status_Reported", typeof(Resources))]
+        ReportCompleted = REPORTED,
+        InProgress = 6,
+        Arrived = 7,
+        Waiting = 8,
+        Working = 9,
+        Released = 10,
+        Closed = 11,
+        unknowm = 12,
     }
 
     /// <summary>
@@ -204,12 +314,53 @@ namespace Telvevan.Core.Data
         Published = 1,
 
         [Description("已召回")]
-        Recalled = 2
+        Recalled = 2,
+
+        [Description("新建")]
+        Draft = New,
+        [Description("新建")]
+        Editing = New,
+        [Description("新建")]
+        Pending = New,
+        [Description("新建")]
+        UnPublish = New,
+        [Description("新建")]
+        ReportNonFinal = New,
+        [Description("新建")]
+        Reset = New,
+        [Description("已发布")]
+        Completed = Published,
+        [Description("已发布")]
+        Finish = Published,
+        [Description("已发布")]
+        HasBeenPublished = Published,
+        [Description("已发布")]
+        ReportFinal = Published,
+        [Description("已发布")]
+        Reported = Published,
+        [Description("已发布")]
+        Confirmed = Published,
+        [Description("已发布")]
+        Assigned = Published,
+        [Description("已召回")]
+        Recall = Recalled,
+        [Description("已召回")]
+        Recalling = Recalled,
+        [Description("已召回")]
+        Discarded = Recalled,
+        None = 3,
+        Received = 4,
     }
     public enum ReportOtherType
     {
         None=0,
         NewIndication =1,
+
+        Default = None,
+        IsNewIndicationValue = NewIndication,
+        ShouDong = NewIndication,
+        NewEvaluationParameterReport = NewIndication,
+        ST = 2,
     }
 
     public enum ScheduleType
@@ -223,6 +374,11 @@ namespace Telvevan.Core.Data
     {
         CustomScript = 0,
         CustomTrigger = 1,
+
+        Script = CustomScript,
+        CronTrigger = CustomScript,
+        Trigger = CustomTrigger,
+        StartByTime = CustomTrigger,
     }
 
     public enum ValueTypeEnum
@@ -236,12 +392,14 @@ namespace Telvevan.Core.Data
         DateTime = 3,
         [Display(Name = "二进制")]
         Binary = 4,
+        Other = 5,
     }
 
     public enum InstitutionImageTypeEnum
     {
         Logo = 1,       //设置系统顶部医院台标图片
         Sign = 2,       //设置系统顶部医院签名信息图片
+        电子签名 = Sign,
     }
 
     public enum DevicePropertyTypeEnum
@@ -312,6 +470,8 @@ namespace Telvevan.Core.Data
         /// </summary>
         V1 = FromObject | Encrypt | Anonymously | CreateContent | UrlIncluded
             | Aes | FixedIV | MsgPack | Protobuf | Base32 | UrlEncoded,
+
+        Version8 = 1 << 16,
     }
 
     /// <summary>
@@ -393,6 +553,11 @@ namespace Telvevan.Core.Data
 
         // V6：兼容旧版本，不使用UrlEncoded
         // V7：注意：V7优先使用UrlEncoded
+
+        [Browsable(false)]
+        V3 = UrlIncluded,
+        V2 = 1 << 16,
+        V7WHOSTMsg = 1 << 17,
     }
 
     /// <summary>
@@ -419,6 +584,9 @@ namespace Telvevan.Core.Data
         /// Default = 2 | 4 | 8 = 14.
         /// </summary>
         Default = FromContent | Encrypted | UrlIncluded,
+
+        ApPost = 1 << 8,
+        Adaptor = 1 << 9,
     }
 
     /// <summary>
@@ -481,6 +649,13 @@ namespace Telvevan.Core.Data
         PLT = 3,
         TBIL = 4,
         ALB = 5,
+
+        MedicalAST = AST,
+        MedicalALT = ALT,
+        MedicalPLT = PLT,
+        Platelet = PLT,
+        MedicalTBIL = TBIL,
+        MedicalAlb = ALB,
     }
 
     public enum ScoreIllustrateEnum
@@ -490,6 +665,9 @@ namespace Telvevan.Core.Data
         FIB4 = 3,
         AGILE3 = 4,
         AGILE4 = 5,
+
+        APRI = 6,
+        GPR = 7,
     }
 
     public enum PatientType
@@ -536,7 +714,11 @@ namespace Telvevan.Core.Data
         Doing,
         Success,
         Fail,
-        NotConnect
+        NotConnect,
+
+        Waitting = NotStarted,
+        Error = Fail,
+        Pause = 5,
     }
 
     /// <summary>
@@ -556,7 +738,16 @@ namespace Telvevan.Core.Data
         ///<summary> S2 Probe </summary> 
         S2 = 1 << 4,
         ///<summary> SP Probe </summary> 
-        SP = 1 << 5
+        SP = 1 << 5,
+
+        Spleen = SP,
+        WaistSpleenExam = SP,
+        GetSpleenStiffness = SP,
+        SplenomegalyScanCAP = SP,
+        USA = 1 << 6,
+        Meeting = 1 << 7,
+        Pancreas = 1 << 8,
+        WAND = 1 << 9,
     }
 
     /// <summary>
@@ -611,6 +802,8 @@ namespace Telvevan.Core.Data
     {
         Liver = 0,
         Spleen = 1,
+        SPLEEN = Spleen,
+        Pancreas = 2,
     }
 
 

@@ -1,6 +1,5 @@
 using System;
 using Telvevan.Core.Data.PPEModel;
-using Telvevan.Core.Models;
 using Newtonsoft.Json;
 
 namespace Telvevan.Core.Data {
@@ -40,7 +39,26 @@ namespace Telvevan.Core.Data {
             Deleted,
             ExamDone,
             Reported,
-            ReportRecalled
+            ReportRecalled,
+
+            Create = New,
+            Created = New,
+            Arrived = PatienArrived,
+            PatientArrival = PatienArrived,
+            Renew = AppointmentMade,
+            Updated = AppointmentMade,
+            Cancel = AppointmentCancelled,
+            Cancelled = AppointmentCancelled,
+            Delete = Deleted,
+            CheckFinished = ExamDone,
+            ExamFinished = ExamDone,
+            ReportReleased = Reported,
+            Finished = Reported,
+            WorkListReportCompleted = Reported,
+            Restated = ReportRecalled,
+            WorkListReportCompletedToAnalyzeCompleted = ReportRecalled,
+            ExamStarted = 8,
+            Suspended = 9
         }
     }
 
@@ -59,7 +77,8 @@ namespace Telvevan.Core.Data {
 
         public enum PatientChangedType {
             New,
-            Update
+            Update,
+            Edited = Update
         }
     }
 
@@ -87,7 +106,10 @@ namespace Telvevan.Core.Data {
             HANDY,
             Q,
             OTHER,
-            BOX
+            BOX,
+            Box = BOX,
+            VelmeTecBox = BOX,
+            Bands = BOX
         }
 
         public enum ExamChangeType {
@@ -98,7 +120,30 @@ namespace Telvevan.Core.Data {
             ReportPublished,
             CanPublshReport,
             ScoreReportPublish,//评分报告发布
-            ScoreReportRecall
+            ScoreReportRecall,
+
+            Create = New,
+            Created = New,
+            NewArrival = New,
+            NewExam = New,
+            Insert = New,
+            Update = Updated,
+            UpdateExam = Updated,
+            Modify = Updated,
+            Assign = AssignPatient,
+            ExamAssigned = AssignPatient,
+            Delete = Deleted,
+            ReportPublish = ReportPublished,
+            ReportCreated = ReportPublished,
+            Report = CanPublshReport,
+            ScoreReportCreated = ScoreReportPublish,
+            ExamAnalyzed = 8,
+            IntegrateExamFiles = 9,
+            Sent = 10,
+            Validated = 11,
+            EMailResultSent = 12,
+            IndicationUpdated = 13,
+            CommentUpdated = 14
         }
     }
 

@@ -42,6 +42,38 @@ namespace Telvevan.Core
         PublishScoreReport,
         RecallScoreReport,
         PublishFSScoreReport,
+
+        // Commands the senders and listeners use. The member name is the message type a channel
+        // listens for (Type.ToString()), so each has its own number.
+        CreateExamRecord,
+        DeleteExamRecord,
+        SendExamMsgToOper,
+        UploadReport,
+        RecallReport,
+        GetExamBasic,
+        WorklistOperationMessage,
+        Appointment,
+        Arriving,
+        Cancel,
+        ReportPublish,
+        FetchReportData,
+        ImagePublish,
+        WorklistPublish,
+        ScorePublish,
+        PreviewReport,
+        SyncPatientsWL,
+        ImageCopy,
+        CreateNewReport,
+        GetEquipmentParameters,
+        IsShowPatientInfoInReport,
+        ShowDeviceAndOperator,
+        IsEnableShowFatigueWarningInReport,
+        IsShowFatigueWarning,
+        ShowCartAndHospital,
+        IsShowTechQuality,
+        IsShowMeasurementInProgress,
+        IsShowQrCode,
+
         Other = 99
     }
 
@@ -69,6 +101,13 @@ namespace Telvevan.Core
         PrimaryInstitution = 10,  // 基层医疗机构
         [Description("定点医疗机构")]
         DesignatedInstitution = 20, // 定点医疗机构
+
+        DAS = 30,
+
+        Hospital = 40,
+
+        // Name callers use for the member above.
+        Default = NotRated,
     }
 
     /// <summary>
@@ -82,7 +121,37 @@ namespace Telvevan.Core
         [Display(Name = "试用模式")]
         Trial = 1 << 1,             // 试用模式    0b010
         [Display(Name = "商用模式")]
-        Business = 1 << 2           // 商用模式    0b100
+        Business = 1 << 2,          // 商用模式    0b100
+
+        // Modes callers use that have no member above, each with its own bit.
+        PaidCapacity = 1 << 3,
+        PaidExam = 1 << 4,
+        Unmetered = 1 << 5,
+        Local = 1 << 6,
+        Self = 1 << 7,
+        Remote = 1 << 8,
+        Professional = 1 << 9,
+        Default = 1 << 10,
+        Activated = 1 << 11,
+        Record_Network = 1 << 12,
+        Fentavel = 1 << 13,
+        Full = 1 << 14,
+        LHM = 1 << 15,
+        Onsite = 1 << 16,
+        Offline = 1 << 17,
+        Basic = 1 << 18,
+        LowCorporatePrice = 1 << 19,
+        zhc = 1 << 20,
+
+        None = 0,
+
+        // Names callers use for the members above.
+        Unknown = None,
+        PublicWelFareMode = PublicWelfare,
+        szjk = PublicWelfare,
+        OpenSource = PublicWelfare,
+        Normal = PublicWelfare,
+        TrialMode = Trial
     }
 
     /// <summary>
@@ -130,6 +199,15 @@ namespace Telvevan.Core
         [Description("制造商")]
         Manufacturer = PrimaryDoctors | DesignatedHospitalDoctors | Administrator | Service | CollectionDoctor | AnalyticalDoctor | Operator, //制造商
 
+        // Roles the user management views use. Role codes are compared with member names, so
+        // each has its own bit.
+        REC = 1 << 7,
+        APP_MGR = 1 << 8,
+        SYS_MGR = 1 << 9,
+        访客 = 1 << 10,
+        专家 = 1 << 11,
+        系统管理员 = 1 << 12,
+
     }
 
 
@@ -138,6 +216,13 @@ namespace Telvevan.Core
         NotLogin,
         Logon,
         Locked,
+        Normal,
+
+        // Names callers use for the members above.
+        NotLogged = NotLogin,
+        Login = Logon,
+        LoggedIn = Logon,
+        Logged = Logon,
     }
 
 }

@@ -24,6 +24,10 @@ namespace Telvevan.Core
         /// A null extendAdditional leaves both ExtendAdditional and UserInfo null; otherwise
         /// UserInfo is taken from its User at construction and is not kept in step afterwards.
         /// </summary>
+        public FsConnectCommand()
+        {
+        }
+
         public FsConnectCommand(ExtendProperty extendAdditional)
         {
             if (extendAdditional != null)

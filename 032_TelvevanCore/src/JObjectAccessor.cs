@@ -9,7 +9,7 @@ namespace Telvevan.Core
     /// <summary>
     /// Exposes JSON members through dynamic access. For example, accessor.name reads obj["name"].
     /// </summary>
-    public class JObjectAccessor : DynamicObject
+    public class JObjectAccessor : System.Dynamic.DynamicObject
     {
         private JToken obj;
 

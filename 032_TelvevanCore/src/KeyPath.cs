@@ -53,6 +53,11 @@ namespace Telvevan.Core
                 _keys.AddLast(key);
         }
 
+        public static KeyPath Parse(string value)
+        {
+            return new KeyPath(value);
+        }
+
         public static implicit operator KeyPath(string value)
         {
             return new KeyPath(value);

@@ -40,5 +40,11 @@ namespace Telvevan.Core.Acl
         /// </summary>
         [AclAlias("*")]
         All = Pro | Ftp,
+
+        // Names the plugins and views use for the features above.
+        Unknown = None,
+        Exam_Print_Score = AutoPrint,
+        EditPatient = AutoBindPatient,
+        CanConfigure = Ftp,
     }
 }

@@ -43,11 +43,10 @@ namespace Telvevan.Core.Acl
         private void ServiceManager_Activated(object sender, ActivationEventArgs e)
         {
             var modules = e.ActivationInfo?.License?.Modules;
-            // Enum.TryParse here is case-sensitive and rejects short aliases such as "PRO", so EDC
-            // is only added when modules already uses full member names.
-            if (_configuration.GetValue<bool>("EnableEDC") && Enum.TryParse(modules, out AclEnum result))
+            // The licence lists its modules by alias ("PRO") or by name; both parse here.
+            if (_configuration.GetValue<bool>("EnableEDC") && !string.IsNullOrEmpty(modules))
             {
-                result |= AclEnum.EDC;
+                var result = AclParser.Parse(modules) | AclEnum.EDC;
                 // Writing back the names, e.g. "Pro, EDC", lets Parse rebuild the same flags.
                 modules = result.ToString();
             }

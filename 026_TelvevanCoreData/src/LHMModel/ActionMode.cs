@@ -14,5 +14,9 @@ namespace Telvevan.Core.Data.LHMModel
         Action_DevicePPE,
         Action_ExamReport,
         Action_PDFReportPushSwitch,
+
+        DevicePPE = Action_DevicePPE,
+        ExamReport = Action_ExamReport,
+        PDFReportPushSwitch = Action_PDFReportPushSwitch,
     }
 }

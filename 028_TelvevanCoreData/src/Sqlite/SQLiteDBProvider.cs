@@ -95,7 +95,7 @@ namespace Telvevan.Core.Data.Sqlite
             string backupFile = $"Temp{Name}{DbType}.{DateTime.Now.ToString("yyyyMMdd_HHmmss")}";
 
             using (var source = new SQLiteConnection(ConnectionString))
-            using (var destination = new SQLiteConnection($"Data Source={fileBasedOptions.Destination}\\{backupFile};Password=REPLACE_WITH_BACKUP_PASSWORD;Pooling=true"))
+            using (var destination = new SQLiteConnection($"Data Source={System.IO.Path.Combine(fileBasedOptions.Destination, backupFile)};Password=REPLACE_WITH_BACKUP_PASSWORD;Pooling=true"))
             {
                 //打开数据库
                 source.Open();

@@ -1,4 +1,3 @@
-using Telvevan.Core.Tools;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -17,7 +17,9 @@ namespace Telvevan.Core.Connectivity
     {
         NoAuth = 0,
         BasicAuth = 1,
-        BearerToken = 2
+        BearerToken = 2,
+        Basic = BasicAuth,
+        Bearer = BearerToken
 
     }
     //
@@ -36,6 +38,39 @@ namespace Telvevan.Core.Connectivity
         Csv = 8,
 
         Excel = 9,
+
+        JsonArray = 10,
+
+        Auto = 11,
+
+        Binary = 12,
+
+        DICOM = 13,
+
+        DbPolling = 14,
+
+        MqApi = 15,
+
+        KeyValue = 16,
+
+        Message = 17,
+
+        // Names callers use for the members above.
+        UnSupport = Unknown,
+        Normal = Unknown,
+        json = Json,
+        JSON = Json,
+        APPLICATION_JSON = Json,
+        XML = Xml,
+        TEXT_XML = Xml,
+        Text = PlainText,
+        TextPlain = PlainText,
+        TEXT_PLAIN = PlainText,
+        FormUrlEncoded = XWwwFormUrlencoded,
+        URL_ENCODED = XWwwFormUrlencoded,
+        FORM_URLENCODED = XWwwFormUrlencoded,
+        HL7V2 = HL7v2,
+        MSH = HL7v2,
     }
     //
     // 摘要:
@@ -55,8 +90,19 @@ namespace Telvevan.Core.Connectivity
         Deleted,
         StatusUpdated,
         InBoundUpdated,
-        OutBoundUpdated
+        OutBoundUpdated,
 
+        // Names callers use for the members above.
+        ChannelAdded = Added,
+        Create = Added,
+        ChannelDeleted = Deleted,
+        Delete = Deleted,
+        ChannelStatusUpdated = StatusUpdated,
+        UpdateStatus = StatusUpdated,
+        ChannelInBoundUpdated = InBoundUpdated,
+        InBoundChanged = InBoundUpdated,
+        ChannelOutBoundUpdated = OutBoundUpdated,
+        OutBoundChanged = OutBoundUpdated
     }
 
     /// <summary>
@@ -69,7 +115,18 @@ namespace Telvevan.Core.Connectivity
         Activated,
         Deactivated,
         Deleted,
-        Error
+        Error,
 
+        Cloned,
+
+        // Names callers use for the members above.
+        New = Defined,
+        Idle = Defined,
+        ReadyToDeploy = Defined,
+        Scheduled = Ready,
+        Running = Activated,
+        Stop = Deactivated,
+        NotOperating = Deactivated,
+        Failure = Error
     }
 }

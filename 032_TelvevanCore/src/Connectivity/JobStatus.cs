@@ -1,4 +1,5 @@
 using Telvevan.FSConnect.Localization;
+using System.ComponentModel;
 
 namespace Telvevan.Core.Connectivity
 {
@@ -23,7 +24,32 @@ namespace Telvevan.Core.Connectivity
         Duplicated = 5,
 
         [LocalizedDescription("JobStatus_Error", typeof(Resources))]
-        Error = 6
+        Error = 6,
+
+        // Names callers use for the members above; hidden from lists, with the same description.
+        [Browsable(false), LocalizedDescription("JobStatus_Arrived", typeof(Resources))]
+        New = Arrived,
+
+        [Browsable(false), LocalizedDescription("JobStatus_Enqueued", typeof(Resources))]
+        Queued = Enqueued,
+
+        [Browsable(false), LocalizedDescription("JobStatus_Enqueued", typeof(Resources))]
+        PreparingAndQueuing = Enqueued,
+
+        [Browsable(false), LocalizedDescription("JobStatus_Processing", typeof(Resources))]
+        Start = Processing,
+
+        [Browsable(false), LocalizedDescription("JobStatus_Processed", typeof(Resources))]
+        Success = Processed,
+
+        [Browsable(false), LocalizedDescription("JobStatus_Processed", typeof(Resources))]
+        Completed = Processed,
+
+        [Browsable(false), LocalizedDescription("JobStatus_Processed", typeof(Resources))]
+        Finished = Processed,
+
+        [Browsable(false), LocalizedDescription("JobStatus_Duplicated", typeof(Resources))]
+        Duplicate = Duplicated
     }
 
 }

@@ -6,7 +6,12 @@ namespace Telvevan.Core.Connectivity
     public enum MessageProcessType
     {
         Queued = 0,
-        ExecuteImmediately = 1
+        ExecuteImmediately = 1,
+
+        // Names callers use for the members above.
+        Queue = Queued,
+        Immediate = ExecuteImmediately,
+        Direct = ExecuteImmediately
     }
 
 }

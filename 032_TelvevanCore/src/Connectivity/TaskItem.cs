@@ -11,7 +11,13 @@ namespace Telvevan.Core.Connectivity
 
         Warn = 1,
 
-        Error = 2
+        Error = 2,
+
+        Success = 3,
+
+        Warning = Warn,
+
+        Completed = Success
     }
 
     /// <summary>
@@ -20,6 +26,17 @@ namespace Telvevan.Core.Connectivity
     [Obfuscation(Feature = "renaming", Exclude = true)]
     public class TaskItem
     {
+        public TaskItem()
+        {
+        }
+
+        public TaskItem(TaskItemStatus status, string message, Exception exception = null)
+        {
+            Status = status;
+            Message = message;
+            Exception = exception;
+        }
+
         public TaskItemStatus Status { get; set; }
 
         public string Message { get; set; }

@@ -16,6 +16,10 @@ namespace Telvevan.Core.Data
         Idle = 1,
         InProgress = 2,
         Stopped = 3,
-        Error = 4
+        Error = 4,
+
+        // Names the backup manager uses for the members above.
+        Running = Idle,
+        Backuping = InProgress
     }
 }

@@ -1,16 +1,20 @@
 using System;
+using System.Configuration;
 using System.IO;
 
 namespace Telvevan.Core.Data
 {
     public static class DBSqlLiteConfig
     {
+        // The server's conf folder (config.json, connect_config.sqlite): appSettings "Server.ConfigRoot", by default the Windows path.
+        private static string ConfigRoot => ConfigurationManager.AppSettings["Server.ConfigRoot"] ?? @"C:\telvevan\velmetecconnect\server\conf";
+
         public static string GetConnectConfigSqlLiteConfig()
         {
             var cacheKey = "GetConSqlLiteConfigInfo";
             var function = new Func<string>(() => {
-                var folder = EnsureDirectory(@"C:\telvevan\velmetecconnect\server\conf");
-                var connectString = $"Data Source={folder.FullName}\\connect_config.sqlite; Password=<db-password>;Pooling=true";
+                var folder = EnsureDirectory(ConfigRoot);
+                var connectString = $"Data Source={Path.Combine(folder.FullName, "connect_config.sqlite")}; Password=<db-password>;Pooling=true";
                 return connectString;
             });
 
@@ -40,9 +44,9 @@ namespace Telvevan.Core.Data
         {
             var cacheKey = "GetDBConfigDir";
             var function = new Func<KeyValue<HybridConfiguration, string>>(()=> {
-                var configFile = @"C:\telvevan\velmetecconnect\server\conf\config.json";
+                var configFile = Path.Combine(ConfigRoot, "config.json");
                 var config = new HybridConfiguration(configFile, "config.json");
-                var dbFolder = EnsureDirectory(Path.GetFullPath(config.GetStringValue("Server.WorkspaceRoot") + "\\db")).FullName;
+                var dbFolder = EnsureDirectory(Path.GetFullPath(Path.Combine(config.GetStringValue("Server.WorkspaceRoot"), "db"))).FullName;
                 return new KeyValue<HybridConfiguration, string> { Key = config, Value = dbFolder };
             });
 

@@ -19,12 +19,31 @@ namespace Telvevan.Core.Data
 
         SQLServer = 1,
 
-        [SupportedDbType]
+        [SupportedDbTypeAttribute]
         SQLite = 2,
 
-        [SupportedDbType]
+        [SupportedDbTypeAttribute]
         MySQL = 3,
 
-        Oracle = 4
+        Oracle = 4,
+
+        Postgres = 5,
+
+        // Names callers use for the members above.
+        [LocalizedDescription("Connectivity_Field_Undefined", typeof(Resources))]
+        NotDefined = Undefined,
+        [LocalizedDescription("Connectivity_Field_Undefined", typeof(Resources))]
+        Unknown = Undefined,
+        Sql = SQLServer,
+        MSSQL = SQLServer,
+        SqlServer = SQLServer,
+        Sqlite = SQLite,
+        SqlLite = SQLite,
+        sqlite = SQLite,
+        MySql = MySQL,
+        Mysql = MySQL,
+        mySql = MySQL,
+        MYSQL = MySQL,
+        MySQL5 = MySQL
     }
 }

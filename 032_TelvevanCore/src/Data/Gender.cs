@@ -26,5 +26,35 @@ namespace Telvevan.Core.Data
         /// <summary>Other</summary>
         [Display(Name = "其他")]
         Other = 3,
+
+        // Names callers use for the members above, with the same labels (ToString may give an
+        // alias, and the labels are read from the field of that name).
+        [Display(Name = "未知")]
+        [LocalizedDescription("GenderEnum_Unknown", typeof(Resources))]
+        Undefined = UNKNOWN,
+
+        [Display(Name = "未知")]
+        [LocalizedDescription("GenderEnum_Unknown", typeof(Resources))]
+        Unknown = UNKNOWN,
+
+        [Display(Name = "未知")]
+        [LocalizedDescription("GenderEnum_Unknown", typeof(Resources))]
+        Unknow = UNKNOWN,
+
+        [Display(Name = "未知")]
+        [LocalizedDescription("GenderEnum_Unknown", typeof(Resources))]
+        NA = UNKNOWN,
+
+        [Display(Name = "未知")]
+        [LocalizedDescription("GenderEnum_Unknown", typeof(Resources))]
+        None = UNKNOWN,
+
+        [Display(Name = "男")]
+        [LocalizedDescription("GenderEnum_Male", typeof(Resources))]
+        M = Male,
+
+        [Display(Name = "女")]
+        [LocalizedDescription("GenderEnum_Female", typeof(Resources))]
+        F = Female,
     }
 }

@@ -17,6 +17,21 @@ namespace Telvevan.Core.Data
 
         /// <summary>UNKNOWN</summary>
         [Description("未知")]
-        UNKNOWN = 2
+        UNKNOWN = 2,
+
+        // Names callers use for the members above, with the same descriptions (ToString may
+        // give an alias, and the description is read from the field of that name).
+        [Description("是")]
+        是 = YES,
+        [Description("是")]
+        Yes = YES,
+        [Description("是")]
+        Is = YES,
+        [Description("否")]
+        NO = No,
+        [Description("未知")]
+        NA = UNKNOWN,
+        [Description("未知")]
+        NoInformation = UNKNOWN
     }
 }

@@ -19,6 +19,9 @@ namespace Telvevan.Core.Data
 
         GreaterThanOrEqual = 6,
 
-        LessThanOrEqual = 7
+        LessThanOrEqual = 7,
+
+        // The fuzzy exam search's name for a contains match.
+        SpecialValue = StringContains
     }
 }

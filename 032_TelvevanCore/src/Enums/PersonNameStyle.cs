@@ -30,6 +30,22 @@ namespace Telvevan.Core.Enums
 
         // 名
         [Description("名")]
-        First = 5
+        First = 5,
+
+        // Names callers use for the members above; hidden from lists, with the same description.
+        [Browsable(false), Description("姓, 名")]
+        LastNameFirstName_WithDelimiter = Last_First,
+
+        [Browsable(false), Description("姓 名")]
+        LastNameFirstName_WithoutDelimiter = LastFirst,
+
+        [Browsable(false), Description("姓 名")]
+        EasternLastFirst = LastFirst,
+
+        [Browsable(false), Description("名, 姓")]
+        FirstNameLastName_WithDelimiter = First_Last,
+
+        [Browsable(false), Description("名 姓")]
+        FirstNameLastName_WithoutDelimiter = FirstLast
     }
 }

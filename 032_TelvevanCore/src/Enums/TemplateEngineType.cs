@@ -9,5 +9,8 @@ namespace Telvevan.Core.Enums
         DotLiquid = 0,
 
         RazorEngine = 1, 
+
+        // Razor templates are C#.
+        CSharp = RazorEngine,
     }
 }

@@ -10,6 +10,12 @@ namespace Telvevan.Core.Data.Model.Enum
         FsWorklistWriter = 2,  // 通过本地工具WLW导入
         BriteVelQRCode = 3,  // 通过二维码扫描导入
         LORLAREN_QRCode = 4,
-    
+
+        Manual = VelmeTecConnect,
+        MANUAL = VelmeTecConnect,
+        System = 5,
+        Internal = 6,
+        Insurance = 7,
+        OtherPatient = 8,
     }
 }

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Telvevan.Business.Interface.UserCase.Interface;
 
 using Telvevan.Core;
-using Telvevan.Core.Linq;
 namespace Telvevan.Business.Service
 {
     public class BackupFileService : IBackupFileService

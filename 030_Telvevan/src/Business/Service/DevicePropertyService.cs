@@ -105,7 +105,7 @@ namespace Telvevan.Business.Service
             return false;
         }
 
-        public async Task<IEnumerable<(string IssueTo, string InstitutionId,string Device)>> GetIssToAndInstitutionIDByDeviceNumber(string devices)
+        public async Task<IEnumerable<(string, string, string)>> GetIssToAndInstitutionIDByDeviceNumber(string devices)
         {
             if (string.IsNullOrEmpty(devices))
             {

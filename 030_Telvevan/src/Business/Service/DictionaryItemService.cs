@@ -35,6 +35,53 @@ namespace Telvevan.Business.Service
         }
 
         /// <summary>
+        /// Adds the item through the dictionary service (same duplicate-label rule) and returns the
+        /// stored row, or null when it was not added.
+        /// </summary>
+        public async Task<DictionaryItem> Create(DictionaryItem model)
+        {
+            if (await _svc.AddItem(model) <= 0)
+            {
+                return null;
+            }
+            var dictionaryID = model.DictionaryID;
+            return (await _svc.QueryItem(d => d.DictionaryID == dictionaryID))
+                .Where(d => d.Key == model.Key && d.Value == model.Value).OrderBy(d => d.ID).LastOrDefault();
+        }
+
+        public async Task<bool> Delete(string id)
+        {
+            return await _svc.DeleteItem(id.ToInt());
+        }
+
+        public async Task<bool> DeleteModel(ExtendMessageData<DictionaryItem> model)
+        {
+            return await _svc.DeleteItem(model.MessgaeData.ID);
+        }
+
+        public async Task<IEnumerable<DictionaryItem>> GetAll(bool withDetails = false)
+        {
+            return await _dbContext.DictionaryItemRepo.FindAllAsync();
+        }
+
+        public async Task<DictionaryItem> GetById(string id)
+        {
+            var itemId = id.ToInt();
+            return (await _svc.QueryItem(d => d.ID == itemId)).FirstOrDefault();
+        }
+
+        public async Task<IEnumerable<DictionaryItem>> GetByIds(IEnumerable<string> ids)
+        {
+            var itemIds = ids.Select(i => i.ToInt()).ToList();
+            return await _svc.QueryItem(d => itemIds.Contains(d.ID));
+        }
+
+        public async Task<bool> Update(DictionaryItem model)
+        {
+            return await _svc.UpdateItem(model);
+        }
+
+        /// <summary>
         /// 根据代码类别查询代码表最后一项
         /// </summary>
         /// <param name="dictionaryID"></param>
@@ -108,7 +155,7 @@ namespace Telvevan.Business.Service
                     }
                     return dicModel;
 
-                }, absoluteExpiration: DateTime.Now.AddMinutes(1));
+                }, absoluteTime: DateTime.Now.AddMinutes(1));
                 string str = string.Empty;
                 // DictionaryItems stays null when the item table is empty, which the item lookup
                 // below would dereference.

@@ -45,9 +45,9 @@ namespace Telvevan.Business.Service
         public async Task<Exam> CreateExam(Exam exam)
         {
             var uid = exam.ExamUID;
-            // InstitutionId is taken from the device's Institution property only when one exists.
-            // Otherwise the value passed in is kept.
-            var deviceProperty = await _devicePropertyService.GetByDeviceAndProperty(exam.DeviceSerialNumber, DevicePropertyTypeEnum.Institution.ToString());
+            // InstitutionId is taken from the institution the device is bound to (its BindInstitutionID
+            // property) only when one exists. Otherwise the value passed in is kept.
+            var deviceProperty = await _devicePropertyService.GetByDeviceAndProperty(exam.DeviceSerialNumber, DevicePropertyTypeEnum.BindInstitutionID.ToString());
             if (deviceProperty is not null)
             {
                 exam.InstitutionId = deviceProperty.Value;
@@ -401,7 +401,7 @@ namespace Telvevan.Business.Service
             return false;
         }
 
-        public Task<KeyValue<string, string>> PublishReport(ExtendMessageData<Report> userMessageData)
+        public Task<KeyValue<string, string>> PublishReport(ExtendMessageData<Core.Data.Report> userMessageData)
         {
             throw new NotImplementedException();
         }

@@ -17,7 +17,6 @@ using Telvevan.Business.Interface.UserCase.Interface;
 using Telvevan.Business.Service.UserCase.Interface;
 using Telvevan.Core;
 using Telvevan.Core.Common;
-using Telvevan.Core.Contract;
 using Telvevan.Core.Data;
 using Telvevan.Core.Data.PPEModel;
 using Telvevan.Core.Data.Sqlite;
@@ -947,11 +946,11 @@ namespace Telvevan.Business.Service
                             // The Can* and Enable* switches are both set from the same license
                             // flag. A license that grants a feature also turns it on, and one that
                             // denies it also turns it off.
-                            _config.SetValue(nameof(_config.CanEnableScores), licenseSignInfo.EnableScores);
-                            _config.SetValue(nameof(_config.EnableScores), licenseSignInfo.EnableScores);
+                            _config.SetValue("CanEnableScores", licenseSignInfo.EnableScores);
+                            _config.SetValue("EnableScores", licenseSignInfo.EnableScores);
 
-                            _config.SetValue(nameof(_config.CanEnableUSView), licenseSignInfo.EnableUSView);
-                            _config.SetValue(nameof(_config.EnableUSView), licenseSignInfo.EnableUSView);
+                            _config.SetValue("CanEnableUSView", licenseSignInfo.EnableUSView);
+                            _config.SetValue("EnableUSView", licenseSignInfo.EnableUSView);
 
                             // Any mode other than Onsite is saved as Offline. Only the Onsite case
                             // raises a reporting change event.

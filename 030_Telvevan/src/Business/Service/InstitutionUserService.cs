@@ -107,7 +107,7 @@ namespace Telvevan.Business.Service
                 _log.Info($"GetByInstitutionIdAsync -  InstitutionId: {institutionId}");
                 if (!string.IsNullOrEmpty(institutionId))
                 {
-                    var sql = "select * from insititution_user where InstitutionId = @institutionId";
+                    var sql = "select * from institution_user where InstitutionId = @institutionId";
                     return await _dbContext.InstitutionUserRepo.Connection.QueryAsync<InstitutionUser>(sql, new { institutionId });
                 }
                 return null;
@@ -146,7 +146,7 @@ namespace Telvevan.Business.Service
                 // Only userId is checked, so an empty institutionId still runs the query.
                 if (!string.IsNullOrEmpty(userId))
                 {
-                    var sql = "select * from insititution_user where institutionId = @institutionId and UserId = @userId";
+                    var sql = "select * from institution_user where institutionId = @institutionId and UserId = @userId";
                     return await _dbContext.InstitutionUserRepo.Connection.QueryAsync<InstitutionUser>(sql, new { institutionId, userId });
                 }
                 return null;

@@ -7,18 +7,11 @@ using System.Threading.Tasks;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using Telvevan.Business.Interface;
-using Telvevan.Business.Interface.Common;
-using Telvevan.Business.Interface.ContractEntity;
 using Telvevan.Business.Service;
 using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Data.Model;
 using Telvevan.Core.Data.Sqlite;
-using Telvevan.Core.Exception;
-using Telvevan.Core.Extensions;
-using Telvevan.Core.Filters;
-using Telvevan.Plugin;
-using Telvevan.Plugin.Abstraction;
 
 namespace Telvevan.FibroViewLite.Service
 {

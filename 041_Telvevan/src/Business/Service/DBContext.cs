@@ -229,11 +229,11 @@ namespace Telvevan.Business.Service
                 return new DapperRepository<Role>(_connProvider.CreateConnection(), MicroOrm.Dapper.Repositories.SqlGenerator.ESqlConnector.MySQL);
             }
         }
-        public IDapperRepository<Report> ReportRepo
+        public IDapperRepository<Core.Data.Report> ReportRepo
         {
             get
             {
-                return new DapperRepository<Report>(_connProvider.CreateConnection(), MicroOrm.Dapper.Repositories.SqlGenerator.ESqlConnector.MySQL);
+                return new DapperRepository<Core.Data.Report>(_connProvider.CreateConnection(), MicroOrm.Dapper.Repositories.SqlGenerator.ESqlConnector.MySQL);
             }
         }
         public IDapperRepository<DatabaseConfig> DatabaseConfigRepo

@@ -40,7 +40,7 @@ namespace Telvevan.Business.Service
         IDapperRepository<ChannelMessage> ChannelMessageRepo { get; }
         IDapperRepository<User> UserRepo { get; }
         IDapperRepository<Role> RoleRepo { get; }
-        IDapperRepository<Report> ReportRepo { get; }
+        IDapperRepository<Core.Data.Report> ReportRepo { get; }
         IDapperRepository<DatabaseConfig> DatabaseConfigRepo { get; }
         IDapperRepository<Dictionary> DictionaryRepo { get; }
         IDapperRepository<DictionaryItem> DictionaryItemRepo { get; }

@@ -40,9 +40,9 @@ namespace Telvevan.Business.Service.UserCase
             examBIService = container.Resolve<IExamBIService>();
         }
 
-        public async Task<bool> PublishReport(ExtendMessageData<Report> userMessageData)
+        public async Task<bool> PublishReport(ExtendMessageData<Core.Data.Report> userMessageData)
         {
-            Report report = userMessageData.MessgaeData;
+            Core.Data.Report report = userMessageData.MessgaeData;
             var userProperty = userMessageData.UserInfo;
             // An exam that fails the check returns false before any file or row is written.
             var checkResult = await examBIService.CheckExam(report.Exam);
@@ -87,7 +87,7 @@ namespace Telvevan.Business.Service.UserCase
                     if (worklisUids != null && worklisUids.Count() > 0)
                     {
                         strSqlw = "update fsconnect_worklist set Status=@Status,Ts=@Ts WHERE ExamUid = @ExamUid";
-                        var w = await conn.ExecuteAsync(strSqlw, new { Status = (int)WorkListStatus.ReportCompleted, Ts = timestampEx, ExamUid }, trans);
+                        var w = await conn.ExecuteAsync(strSqlw, new { Status = (int)WorklistStatus.ReportCompleted, Ts = timestampEx, ExamUid }, trans);
                         sqlSuccess = w > 0;
                     }
                     #endregion

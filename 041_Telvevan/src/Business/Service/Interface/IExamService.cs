@@ -40,7 +40,7 @@ namespace Telvevan.Business.Service.Interface
         /// the check.
         /// </summary>
         Task<bool> CanPublishReport(System.Tuple<Exam,string> tuple);
-        Task<KeyValue<string,string>> PublishReport(ExtendMessageData<Report> userMessageData);
+        Task<KeyValue<string,string>> PublishReport(ExtendMessageData<Core.Data.Report> userMessageData);
         Task<KeyValue<string, string>> PublishScoreReport(ExtendMessageData<ReportScore> userMessageData);
         Task<KeyValue<string, string>> RecallScoreReport(ExtendMessageData<ReportScore> userMessageData);
         Task<KeyValue<bool, string>> RecallReport(ExtendMessageData<Exam> userMessageData);

@@ -50,7 +50,7 @@ namespace Telvevan.Business.Service.UserCase.Interface
         /// </summary>
         /// <param name="userMessageData"></param>
         /// <returns>is paass the core of software</returns>
-        Task<bool> PublishReport(ExtendMessageData<Report> userMessageData);
+        Task<bool> PublishReport(ExtendMessageData<Core.Data.Report> userMessageData);
 
         /// <summary>
         /// Publishes a collection of fat and stiffness score reports, the kind PublishReport leaves

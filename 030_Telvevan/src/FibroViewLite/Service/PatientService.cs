@@ -6,7 +6,6 @@ using Telvevan.Business.Service.UserCase;
 using Telvevan.Business.Service.UserCase.Interface;
 using Telvevan.Core;
 using Telvevan.Core.Data;
-using Telvevan.FibroViewLite.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -173,6 +172,44 @@ namespace Telvevan.FibroViewLite.Service
                 _log.Error(ex);
                 return null;
             }
+        }
+        #endregion
+
+        #region IDataService<Patient>
+        /// <summary>
+        /// Marks the patient deleted (isdeleted=1), as the patient list and GetAll leave such rows out.
+        /// </summary>
+        public async Task<bool> Delete(string id)
+        {
+            var result = await _dbContext.PatientRepo.Connection.ExecuteAsync("update fsconnect_patient set isdeleted=1 where ID=@id", new { id = id.ToInt() });
+            _log.Debug($"PatientApi Deleted [{id}][{result}]");
+            return result > 0;
+        }
+
+        public Task<bool> DeleteModel(ExtendMessageData<Patient> model)
+        {
+            return Delete(model?.MessgaeData?.ID.ToString());
+        }
+
+        public async Task<IEnumerable<Patient>> GetAll(bool withDetails = false)
+        {
+            return await _dbContext.PatientRepo.FindAllAsync(x => x.IsDeleted == false || x.IsDeleted == null);
+        }
+
+        public async Task<Patient> GetById(string id)
+        {
+            return (await QueryById(id))?.FirstOrDefault();
+        }
+
+        public async Task<IEnumerable<Patient>> GetByIds(IEnumerable<string> ids)
+        {
+            var intIds = (ids ?? Enumerable.Empty<string>()).Select(i => i.ToInt()).ToList();
+            return await _dbContext.PatientRepo.FindAllAsync(p => intIds.Contains(p.ID));
+        }
+
+        public async Task<IEnumerable<Patient>> Query(Expression<Func<Patient, bool>> query, bool withDetails = false)
+        {
+            return await _dbContext.PatientRepo.FindAllAsync(query);
         }
         #endregion
     }

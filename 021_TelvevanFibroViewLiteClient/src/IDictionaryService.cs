@@ -1,0 +1,11 @@
+using Telvevan.Core.Data;
+
+namespace Telvevan.FibroViewLite.Client
+{
+    /// <summary>
+    /// Dictionaries, on the shared data service contract (DictionaryServiceProxy).
+    /// </summary>
+    public interface IDictionaryService : IDataService<Dictionary>
+    {
+    }
+}
