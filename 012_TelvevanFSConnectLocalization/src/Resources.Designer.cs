@@ -6370,5 +6370,95 @@ namespace Telvevan.FSConnect.Localization {
                 return ResourceManager.GetString("Yes", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Delete user.
+        /// </summary>
+        public static string AuditLog_DeleteUser_Operate {
+            get {
+                return ResourceManager.GetString("AuditLog_DeleteUser_Operate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User deleted.
+        /// </summary>
+        public static string AuditLog_DeleteUser_SuccessResult {
+            get {
+                return ResourceManager.GetString("AuditLog_DeleteUser_SuccessResult", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Failed.
+        /// </summary>
+        public static string AuditLog_Faile {
+            get {
+                return ResourceManager.GetString("AuditLog_Faile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Display Name.
+        /// </summary>
+        public static string DisplayName {
+            get {
+                return ResourceManager.GetString("DisplayName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User Management.
+        /// </summary>
+        public static string ManagementOfUsers {
+            get {
+                return ResourceManager.GetString("ManagementOfUsers", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The patient&apos;s consent for follow-up is required..
+        /// </summary>
+        public static string PatientConsentForFollowUpHint {
+            get {
+                return ResourceManager.GetString("PatientConsentForFollowUpHint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The consent of the patient&apos;s parent or guardian is required..
+        /// </summary>
+        public static string PatientGuardianSignatureHint {
+            get {
+                return ResourceManager.GetString("PatientGuardianSignatureHint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The patient needs the consent of a parent or guardian..
+        /// </summary>
+        public static string PatientParentGuardianHint {
+            get {
+                return ResourceManager.GetString("PatientParentGuardianHint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The patient has already been processed..
+        /// </summary>
+        public static string PatientProcessedHint {
+            get {
+                return ResourceManager.GetString("PatientProcessedHint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The user was deleted..
+        /// </summary>
+        public static string UserManagementViewModel_DeleteSuccess {
+            get {
+                return ResourceManager.GetString("UserManagementViewModel_DeleteSuccess", resourceCulture);
+            }
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace Telvevan.Business.Tests
 
             Assert.Equal(new[] { "LIC-B" }, (await institutions.Query()).Select(i => i.InstitutionId));
             Assert.Equal(new[] { "SN-2" }, (await institutions.GetLicDevices()).Select(d => d.SerialNumber));
-            var page = await institutions.QueryInstitutionPagination(new InstitutionFilter { PageIndex = 0, PageSize = 10, InstitutionName = "Clinic" });
+            var page = await institutions.QueryInstitutionPagination(new InstitutionFilter { PageIndex = 0, PageSize = 10, InstitutionName = "Clinic LIC" });
             Assert.Equal(2, page.ItemsCount);
             Assert.Equal(new[] { false, true }, page.Data.OrderBy(i => i.InstitutionId).Select(i => i.IsActive));
         }

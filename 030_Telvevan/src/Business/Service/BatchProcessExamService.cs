@@ -56,15 +56,14 @@ namespace Telvevan.Business.Service
                     }
                     if (filter.PublishStatus == 1)
                     {
-                        // This fragment has no leading space, so it depends on the preceding SQL
-                        // ending in whitespace.
-                        querySql += "and BatchProcessDataView.ScoreReportStatus=1 ";
+                        // The leading space keeps the fragment apart from the device list before it.
+                        querySql += " and BatchProcessDataView.ScoreReportStatus=1 ";
                     }
                     else if (filter.PublishStatus == 2)
                     {
                         // PublishStatus 2 selects every row whose status is not 1; any value other
                         // than 1 or 2 adds no status condition.
-                        querySql += "and (BatchProcessDataView.ScoreReportStatus!=1 or BatchProcessDataView.ScoreReportStatus = 0)  ";
+                        querySql += " and (BatchProcessDataView.ScoreReportStatus!=1 or BatchProcessDataView.ScoreReportStatus = 0)  ";
                     }
                     var checkCount = Convert.ToInt32(_dbCxt.BatchProcessViewDataRepo.Connection.ExecuteScalar(queryCountSql));
                     var orderSql = " order by CreateTime desc ";

@@ -173,15 +173,14 @@ namespace Telvevan.Business.Service
                 {
                     if(filter.PublishStatus == 1)
                     {
-                        // This fragment starts with no leading space. It therefore relies on the
-                        // SQL built so far ending in whitespace.
-                        sql += "and exam.ReportStatus=1 ";
+                        // The leading space keeps the fragment apart from the device list before it.
+                        sql += " and exam.ReportStatus=1 ";
                     }    
                     else if (filter.PublishStatus == 2)
                     {
                         // ReportStatus of NULL also counts as unpublished. Without the IS NULL
                         // test, rows with no status would fall out of both filters.
-                        sql += "and (exam.ReportStatus!=1 or exam.ReportStatus IS NULL)  ";
+                        sql += " and (exam.ReportStatus!=1 or exam.ReportStatus IS NULL)  ";
                     }
                 }
                 var recordsTotal = Convert.ToInt32(_dbContext.ChannelMessageRepo.Connection.ExecuteScalar(recordsTotalSql));

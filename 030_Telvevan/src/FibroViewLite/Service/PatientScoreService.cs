@@ -248,22 +248,22 @@ namespace Telvevan.FibroViewLite.Service
                 {
                     switch (item)
                     {
-                        case ScoreIllustrateEnum.Fast:
+                        case ScoreIllustrateEnum.FAST:
                             // Union keeps each lab value once across several scores. For example,
                             // Fib4 together with Agile3 still gives AST, ALT and PLT only once
                             // each.
                             result = result.Union(fast).ToList();
                             break;
-                        case ScoreIllustrateEnum.Amap:
+                        case ScoreIllustrateEnum.AMAP:
                             result = result.Union(amap).ToList();
                             break;
-                        case ScoreIllustrateEnum.Fib4:
+                        case ScoreIllustrateEnum.FIB4:
                             result = result.Union(fib4).ToList();
                             break;
-                        case ScoreIllustrateEnum.Agile3:
+                        case ScoreIllustrateEnum.AGILE3:
                             result = result.Union(agile3).ToList();
                             break;
-                        case ScoreIllustrateEnum.Agile4:
+                        case ScoreIllustrateEnum.AGILE4:
                             result = result.Union(agile4).ToList();
                             break;
                     }
@@ -808,7 +808,7 @@ namespace Telvevan.FibroViewLite.Service
                 {
                     switch (item)
                     {
-                        case ScoreIllustrateEnum.Fast:
+                        case ScoreIllustrateEnum.FAST:
                             // Only AST is checked for FAST here, because this path has no exam and
                             // so no LSM or CAP.
                             if (!(req.AST != null && req.AST.Value > 0))
@@ -817,7 +817,7 @@ namespace Telvevan.FibroViewLite.Service
                                 reqError.Append($"\n\n");
                             }
                             break;
-                        case ScoreIllustrateEnum.Amap:
+                        case ScoreIllustrateEnum.AMAP:
                             // The summary condition must match the per-field checks below, so that
                             // a failing aMAP always lists at least one reason.
                             if (!(req.TBIL != null && req.TBIL.Value >= 0 && req.ALB != null && req.ALB > 0 && req.PLT != null && req.PLT.Value >= 0 && age != null && gender != null))
@@ -872,7 +872,7 @@ namespace Telvevan.FibroViewLite.Service
                     // score nor a message.
                     switch (item)
                     {
-                        case ScoreIllustrateEnum.Fast:
+                        case ScoreIllustrateEnum.FAST:
                             // FAST needs LSM, CAP and AST all above zero. A CAP that defaulted to
                             // 0.0 because the exam lacked it fails here.
                             if (LSM != null && LSM.Value > 0 && CAP != null && CAP.Value > 0 &&
@@ -881,12 +881,12 @@ namespace Telvevan.FibroViewLite.Service
                                 var fastScore = ScoreCaculator.Fast(LSM.Value, CAP.Value, req.AST.Value);
                                 scoreCalculationList.Add(new Core.Data.ScoreCalculation
                                 {
-                                    IllustrateID = (int)ScoreIllustrateEnum.Fast,
+                                    IllustrateID = (int)ScoreIllustrateEnum.FAST,
                                     PatientID = req.PatientID,
                                     Result = fastScore.FAST,
                                     CreateTime = DateTime.UtcNow
                                 });
-                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Fast, Value = fastScore.FAST });
+                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.FAST, Value = fastScore.FAST });
                             }
                             else
                             {
@@ -908,7 +908,7 @@ namespace Telvevan.FibroViewLite.Service
                                 reqError.Append($"\n\n");
                             }
                             break;
-                        case ScoreIllustrateEnum.Amap:
+                        case ScoreIllustrateEnum.AMAP:
                             // aMAP needs TBIL >= 0, ALB > 0, PLT >= 0, a known age and a known
                             // gender.
                             if (req.TBIL != null && req.TBIL.Value >= 0 && req.ALB != null && req.ALB > 0 && req.PLT != null && req.PLT.Value >= 0 && age != null && gender != null)
@@ -918,12 +918,12 @@ namespace Telvevan.FibroViewLite.Service
                                 var mapScore = ScoreCaculator.CalculateAMAP((uint)age.Value, (uint)gender.Value, req.TBIL.Value, req.ALB.Value, req.PLT.Value);
                                 scoreCalculationList.Add(new Core.Data.ScoreCalculation
                                 {
-                                    IllustrateID = (int)ScoreIllustrateEnum.Amap,
+                                    IllustrateID = (int)ScoreIllustrateEnum.AMAP,
                                     PatientID = req.PatientID,
                                     Result = mapScore,
                                     CreateTime = DateTime.UtcNow
                                 });
-                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Amap, Value = mapScore });
+                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.AMAP, Value = mapScore });
                             }
                             else
                             {
@@ -953,7 +953,7 @@ namespace Telvevan.FibroViewLite.Service
                                 reqError.Append($"\n\n");
                             }
                             break;
-                        case ScoreIllustrateEnum.Fib4:
+                        case ScoreIllustrateEnum.FIB4:
                             // FIB-4 needs AST > 0, ALT > 0, PLT >= 0 and a known age. Gender and
                             // diabetes status are not used.
                             if (req.AST != null && req.AST.Value > 0 && req.PLT != null && req.PLT.Value >= 0 && req.ALT != null && req.ALT.Value > 0 && age != null)
@@ -961,12 +961,12 @@ namespace Telvevan.FibroViewLite.Service
                                 var fib4Score = ScoreCaculator.CalculateFIB4((uint)age.Value, req.AST.Value, req.PLT.Value, req.ALT.Value);
                                 scoreCalculationList.Add(new Core.Data.ScoreCalculation
                                 {
-                                    IllustrateID = (int)ScoreIllustrateEnum.Fib4,
+                                    IllustrateID = (int)ScoreIllustrateEnum.FIB4,
                                     PatientID = req.PatientID,
                                     Result = fib4Score,
                                     CreateTime = DateTime.UtcNow
                                 });
-                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Fib4, Value = fib4Score });
+                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.FIB4, Value = fib4Score });
                             }
                             else
                             {
@@ -990,7 +990,7 @@ namespace Telvevan.FibroViewLite.Service
                                 reqError.Append($"\n\n");
                             }
                             break;
-                        case ScoreIllustrateEnum.Agile3:
+                        case ScoreIllustrateEnum.AGILE3:
                             // Agile 3+ needs LSM, AST, ALT and PLT as for the others, plus
                             // diabetes status, gender and age.
                             if (LSM != null && LSM.Value > 0 && req.AST != null && req.AST.Value > 0 && req.PLT != null && req.PLT.Value >= 0 && req.ALT != null && req.ALT.Value > 0 && DM != null && gender != null && age != null)
@@ -1001,12 +1001,12 @@ namespace Telvevan.FibroViewLite.Service
                                 var agile3Score = ScoreCaculator.CalculateAgile3(LSM.Value, req.PLT.Value, req.ALT.Value, req.AST.Value, DM.Value, (uint)gender.Value, (uint)age.Value);
                                 scoreCalculationList.Add(new Core.Data.ScoreCalculation
                                 {
-                                    IllustrateID = (int)ScoreIllustrateEnum.Agile3,
+                                    IllustrateID = (int)ScoreIllustrateEnum.AGILE3,
                                     PatientID = req.PatientID,
                                     Result = agile3Score,
                                     CreateTime = DateTime.UtcNow
                                 });
-                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Agile3, Value = agile3Score });
+                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.AGILE3, Value = agile3Score });
                             }
                             else
                             {
@@ -1044,7 +1044,7 @@ namespace Telvevan.FibroViewLite.Service
                                 reqError.Append($"\n\n");
                             }
                             break;
-                        case ScoreIllustrateEnum.Agile4:
+                        case ScoreIllustrateEnum.AGILE4:
                             // Agile 4 uses the same inputs as Agile 3+ except age, so a missing
                             // birth date does not block it.
                             if (LSM != null && LSM.Value > 0 && req.AST != null && req.AST.Value > 0 && req.PLT != null && req.PLT.Value >= 0 && req.ALT != null && req.ALT.Value > 0 && DM != null && gender != null)
@@ -1054,12 +1054,12 @@ namespace Telvevan.FibroViewLite.Service
                                 var agile4Score = ScoreCaculator.CalculateAgile4(LSM.Value, req.PLT.Value, req.ALT.Value, req.AST.Value, (uint)gender.Value, DM.Value);
                                 scoreCalculationList.Add(new Core.Data.ScoreCalculation
                                 {
-                                    IllustrateID = (int)ScoreIllustrateEnum.Agile4,
+                                    IllustrateID = (int)ScoreIllustrateEnum.AGILE4,
                                     PatientID = req.PatientID,
                                     Result = agile4Score,
                                     CreateTime = DateTime.UtcNow
                                 });
-                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Agile4, Value = agile4Score });
+                                scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.AGILE4, Value = agile4Score });
                             }
                             else
                             {
@@ -1228,24 +1228,24 @@ namespace Telvevan.FibroViewLite.Service
                                     // matching case are skipped.
                                     switch ((ScoreIllustrateEnum)i.IllustrateID)
                                     {
-                                        case ScoreIllustrateEnum.Fast:
-                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Fast, Value = i.Result });
+                                        case ScoreIllustrateEnum.FAST:
+                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.FAST, Value = i.Result });
                                             model.FAST = i.Result;
                                             break;
-                                        case ScoreIllustrateEnum.Amap:
-                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Amap, Value = i.Result });
+                                        case ScoreIllustrateEnum.AMAP:
+                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.AMAP, Value = i.Result });
                                             model.AMAP = i.Result;
                                             break;
-                                        case ScoreIllustrateEnum.Fib4:
-                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Fib4, Value = i.Result });
+                                        case ScoreIllustrateEnum.FIB4:
+                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.FIB4, Value = i.Result });
                                             model.FIB4 = i.Result;
                                             break;
-                                        case ScoreIllustrateEnum.Agile3:
-                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Agile3, Value = i.Result });
+                                        case ScoreIllustrateEnum.AGILE3:
+                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.AGILE3, Value = i.Result });
                                             model.AGILE3 = i.Result;
                                             break;
-                                        case ScoreIllustrateEnum.Agile4:
-                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.Agile4, Value = i.Result });
+                                        case ScoreIllustrateEnum.AGILE4:
+                                            scoreResult.Add(new KeyValue<ScoreIllustrateEnum, double> { Key = ScoreIllustrateEnum.AGILE4, Value = i.Result });
                                             model.AGILE4 = i.Result;
                                             break;
                                     }
@@ -1320,24 +1320,24 @@ namespace Telvevan.FibroViewLite.Service
                         {
                             switch ((ScoreIllustrateEnum)item.IllustrateID)
                             {
-                                case ScoreIllustrateEnum.Fast:
-                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.Fast);
+                                case ScoreIllustrateEnum.FAST:
+                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.FAST);
                                     result.FAST = item.Result;
                                     break;
-                                case ScoreIllustrateEnum.Amap:
-                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.Amap);
+                                case ScoreIllustrateEnum.AMAP:
+                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.AMAP);
                                     result.AMAP = item.Result;
                                     break;
-                                case ScoreIllustrateEnum.Fib4:
-                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.Fib4);
+                                case ScoreIllustrateEnum.FIB4:
+                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.FIB4);
                                     result.FIB4 = item.Result;
                                     break;
-                                case ScoreIllustrateEnum.Agile3:
-                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.Agile3);
+                                case ScoreIllustrateEnum.AGILE3:
+                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.AGILE3);
                                     result.AGILE3 = item.Result;
                                     break;
-                                case ScoreIllustrateEnum.Agile4:
-                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.Agile4);
+                                case ScoreIllustrateEnum.AGILE4:
+                                    result.ScoreTypeList.Add(ScoreIllustrateEnum.AGILE4);
                                     result.AGILE4 = item.Result;
                                     break;
                             }
