@@ -8,7 +8,7 @@ using AutoMapper;
 using Telvevan.FibroViewLite.ExpertInstitution.Client;
 using Telvevan.QRCode;
 
-namespace Telvevan.FibroViewLite.Reporting.Desktop
+namespace Telvevan.FibroViewLite.Reporting.Desktop.ReportModel
 {
     /// <summary>
     /// Base for report classes: creates the shared config, web client, object mapper and every
@@ -91,14 +91,13 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
         }
 
         /// <summary>
-        /// The config file path is fixed, so the file must exist at this location on the machine
-        /// running reports.
+        /// The config file is the appSettings key Reporting.ClientConfigFile, by default the fixed
+        /// desktop path, so the file must exist there on the machine running reports.
         /// </summary>
         private static IConfiguration LoadClientConfigs()
         {
             return new HybridConfiguration(
-                fullFilePathName: @"C:\telvevan\velmetecconnect\desktop\conf\config.json",
-                reloadCallback: null);
+                System.Configuration.ConfigurationManager.AppSettings["Reporting.ClientConfigFile"] ?? @"C:\telvevan\velmetecconnect\desktop\conf\config.json");
         }
         protected BatchProcessService _batchProcessService;
         protected InstitutionImageClientService _institutionImageClientService;

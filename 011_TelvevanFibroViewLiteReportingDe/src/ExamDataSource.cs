@@ -1004,19 +1004,19 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
                     {
                         switch (item.Key)
                         {
-                            case ScoreIllustrateEnum.Fib4:
+                            case ScoreIllustrateEnum.FIB4:
                                 msgV7.FIB4 = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Fast:
+                            case ScoreIllustrateEnum.FAST:
                                 msgV7.Fast = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Amap:
+                            case ScoreIllustrateEnum.AMAP:
                                 msgV7.AMAP = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Agile3:
+                            case ScoreIllustrateEnum.AGILE3:
                                 msgV7.Agile3 = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Agile4:
+                            case ScoreIllustrateEnum.AGILE4:
                                 msgV7.Agile4 = item.Value.ToString();
                                 break;
                         }
@@ -1078,19 +1078,19 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
                     {
                         switch (item.Key)
                         {
-                            case ScoreIllustrateEnum.Fib4:
+                            case ScoreIllustrateEnum.FIB4:
                                 msgV7.FIB4 = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Fast:
+                            case ScoreIllustrateEnum.FAST:
                                 msgV7.Fast = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Amap:
+                            case ScoreIllustrateEnum.AMAP:
                                 msgV7.AMAP = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Agile3:
+                            case ScoreIllustrateEnum.AGILE3:
                                 msgV7.Agile3 = item.Value.ToString();
                                 break;
-                            case ScoreIllustrateEnum.Agile4:
+                            case ScoreIllustrateEnum.AGILE4:
                                 msgV7.Agile4 = item.Value.ToString();
                                 break;
                         }
@@ -1324,7 +1324,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
 
         private static IConfiguration LoadClientConfigs()
         {
-            string clientConfig = @"C:\telvevan\velmetecconnect\desktop\conf\config.json";
+            string clientConfig = System.Configuration.ConfigurationManager.AppSettings["Reporting.ClientConfigFile"] ?? @"C:\telvevan\velmetecconnect\desktop\conf\config.json";
             return new HybridConfiguration(clientConfig);
         }
         /// <summary>

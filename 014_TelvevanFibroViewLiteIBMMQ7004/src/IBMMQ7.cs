@@ -182,6 +182,9 @@ namespace Telvevan.FibroViewLite.IBMMQ7_0_0_4
 
         public IDictionary<string,object> Listen()
         {
+            // Each call returns only what it read itself: "msg" holds one message, and the rest wait
+            // for the next call.
+            ReceiveMessage.Clear();
             try
             {
                 string queueName = Setting.QueueName;
@@ -197,7 +200,7 @@ namespace Telvevan.FibroViewLite.IBMMQ7_0_0_4
                     // The depth is read once when the queue is opened. Messages that arrive later
                     // are left for the next call.
                     int queueDepth = queue.CurrentDepth;
-                    while (queueDepth-- > 0)
+                    while (queueDepth-- > 0 && !ReceiveMessage.ContainsKey("msg"))
                     {
                         MQMessage queueMessage = new MQMessage();
                         MQGetMessageOptions getMQMessageOptions = new MQGetMessageOptions();

@@ -78,7 +78,7 @@ namespace BindExamPatientPlugin
                     {
                         Code = exam.Code,
                         Contact = exam.ContactNumber,
-                        DateOfBirth = exam?.DateOfBirth == null ? (DateTimeOffset?) null : exam.DateOfBirth.GetValueOrDefault(),
+                        DateOfBirth = exam?.DateOfBirth == null ? (DateTime?) null : exam.DateOfBirth.GetValueOrDefault(),
                         FirstName = exam.FirstName,
                         LastName = exam.LastName,
                         Gender = exam.Gender,
@@ -95,7 +95,7 @@ namespace BindExamPatientPlugin
                     // The exam is updated in memory before the service call, so the callback
                     // receives the new patient ID.
                     exam.PatientId = patient.ID.ToString();
-                    await _examService.AssignToPatient(exam.ExamUID, patient.ID, _userManager?.CurrentUser);
+                    await _examService.AssignToPatient(exam.ExamUID, patient.ID, Tuple.Create(_userManager?.CurrentUser, UserInfo.SessionID));
                 }
 
                 callback?.Invoke(exam);
@@ -111,7 +111,7 @@ namespace BindExamPatientPlugin
         /// Values above 1000 are divided by 1000 and rounded to one decimal, e.g. 72500 becomes
         /// 72.5; 1000 or less, and null, pass through unchanged.
         /// </summary>
-        private double? NormalizeWeight(int? weight)
+        private double? NormalizeWeight(double? weight)
         {
             return weight > 1000 ? Math.Round(weight.Value / 1000.0, 1) : weight;
         }

@@ -65,8 +65,9 @@ namespace Telvevan.FibroViewLite.Plugin
         EMailResultSent = 1 << 20,
         ClinicalStudyAssociated = 1 << 21,
         ReportsScoped = 1 << 22,
-        SystemComponentScoped = 1 << 23,
-        LicenseScoped = 1 << 24,
-        SettingsScoped = 1 << 25
+        // AppTracker's scopes: the server's start, licence and configuration events.
+        SystemComponentScoped = ServiceStarted,
+        LicenseScoped = LicenseChanged,
+        SettingsScoped = ConfigChanged
     }
 }

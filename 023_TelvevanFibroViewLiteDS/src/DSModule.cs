@@ -1,5 +1,4 @@
 using Telvevan.Core;
-using Telvevan.Core.Configuration;
 using Telvevan.Core.Data;
 using Telvevan.Core.Data.Sqlite;
 using Telvevan.Core.Modularity;
@@ -113,7 +112,7 @@ namespace Telvevan.FibroViewLite.DS
                 .AddApiRoute("FibroViewApi", "api.worklist.recheckverify", "api/worklist/recheckverify/{id}", new { WorkList = "RecheckVerify" })
                 ;
 
-            context.RegisterSingleton<Services.WorkListService>();
+            context.RegisterSingleton<Services.WorkListService>(typeof(Services.WorkListService), typeof(Telvevan.Business.Interface.UserCase.Interface.IWorklistService));
             context.RegisterSingleton<DbContext, IDbContext>();
             context.RegisterSingleton<DataContextProvider, IDataContextProvider>();
 

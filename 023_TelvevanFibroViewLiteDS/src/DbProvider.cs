@@ -1,6 +1,5 @@
 using Telvevan.Core.MicroOrm;
 using Telvevan.FibroViewLite.DS.Dtos;
-using Telvevan.FibroViewLite.DS.Resfresh;
 using LinqToDB;
 using MicroOrm.Dapper.Repositories;
 using MicroOrm.Dapper.Repositories.SqlGenerator;
@@ -8,11 +7,6 @@ using System.Data;
 
 namespace Telvevan.FibroViewLite.DS
 {
-    public interface IDbContext
-    {
-
-    }
-
     internal class DbContext : IDbContext
     {
         private Telvevan.Core.Data.IDBProvider _connProvider;

@@ -16,13 +16,13 @@ namespace Telvevan.FibroViewLite.DS
         /// </summary>
         /// <param name="db"></param>
         /// <returns></returns>
-        internal static Device GetDeviceByToken(this IDataContext db, string token)
+        internal static Dtos.Device GetDeviceByToken(this IDataContext db, string token)
         {
             if (string.IsNullOrEmpty(token))
             {
                 return null;
             }
-            return db.GetTable<Device>().FirstOrDefault(x => x.SigninToken == token);
+            return db.GetTable<Dtos.Device>().FirstOrDefault(x => x.SigninToken == token);
         }
 
         /// <summary>
@@ -31,13 +31,13 @@ namespace Telvevan.FibroViewLite.DS
         /// <param name="db"></param>
         /// <param name="id"></param>
         /// <returns></returns>
-        internal static Device GetDeviceById(this IDataContext db, string id)
+        internal static Dtos.Device GetDeviceById(this IDataContext db, string id)
         {
             if (string.IsNullOrEmpty(id))
             {
                 return null;
             }
-            return db.GetTable<Device>().FirstOrDefault(x => x.Uid == id);
+            return db.GetTable<Dtos.Device>().FirstOrDefault(x => x.Uid == id);
         }
 
 
@@ -67,10 +67,10 @@ namespace Telvevan.FibroViewLite.DS
                     return Guid.NewGuid().ToString();
                 }
 
-                var device = db.GetTable<Device>().FirstOrDefault(x => x.Model == model && x.SerialNumber == serialNumber);
+                var device = db.GetTable<Dtos.Device>().FirstOrDefault(x => x.Model == model && x.SerialNumber == serialNumber);
                 if (device == null)
                 {
-                    device = new Device
+                    device = new Dtos.Device
                     {
                         Uid = Guid.NewGuid().ToString(),
                         Active = IsActive(ai, serialNumber),
@@ -122,7 +122,7 @@ namespace Telvevan.FibroViewLite.DS
             var model = request.Model;
             var sn = request.SN;
 
-            var deviceDb = db.GetTable<Device>().FirstOrDefault(x => x.Model == model && x.SerialNumber == sn);
+            var deviceDb = db.GetTable<Dtos.Device>().FirstOrDefault(x => x.Model == model && x.SerialNumber == sn);
             if (deviceDb != null)
             {
                 deviceDb.SigninToken = null;

@@ -473,7 +473,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                         if (success)
                         {
                             // Notify channel change and stop the channel first, then commit the transaction.
-                            await this._connectivityManager.NotifyChanged(ChannelChangeAction.Delete, id);
+                            await this._connectivityManager.NotifyChanged(ChannelChangeAction.Delete, id, null);
                             trans.Commit();
                             using (var ctivityConn = this._dbContext.GetConnection())
                             {

@@ -1,8 +1,6 @@
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Windows.Controls;
-using Telvevan.Business.Interface.Service;
 using Telvevan.Core;
 using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
@@ -10,12 +8,9 @@ using Telvevan.Core.Data.MySql;
 using Telvevan.Core.Data.MySql.Schema;
 using Telvevan.Core.Data.Schema;
 using Telvevan.Core.Data.Sqlite;
-using Telvevan.Core.Impl;
 using Telvevan.Core.Modularity;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Connectivity.Service;
-using Telvevan.FibroViewLite.Connectivity.View;
-using Telvevan.FibroViewLite.Connectivity.ViewModel;
 using Telvevan.FsConnect.OpenAPI.Connectivity;
 using System;
 using System.IO;
@@ -23,7 +18,7 @@ using Telvevan.External.BradaLix;
 
 namespace Telvevan.FibroViewLite.Connectivity
 {
-    public class ConnectivityModule : IModule
+    public partial class ConnectivityModule : IModule
     {
         /// <summary>
         /// Target schema versions are kept per engine and per store. They move independently, so
@@ -236,112 +231,9 @@ namespace Telvevan.FibroViewLite.Connectivity
 
             if (context.StartupEnvironment.HasFlag(StartupEnvironment.WPFUserInterface))
             {
-                context.RegisterView("ConnectivityManagementView", typeof (ConnectivityManagementView));
-                context.RegisterView("MessageManagementView", typeof (MessageManagementView));
-                context.RegisterView("MessageEditView", typeof (MessageEditView));
-
-                // Message Template Management
-                context.RegisterView("MessageTemplateManagementView", typeof (MessageTemplateManagementView));
-                context.RegisterView("NewChannelView", typeof (NewChannelView));
-                context.RegisterView("UpdateChannelView", typeof (UpdateChannelView));
-                context.RegisterView("ChannelEditorView", typeof (ChannelEditorView));
-                context.RegisterView("MessageTemplateEditView", typeof (MessageTemplateEditView));
-                context.RegisterView("MessagePickerView", typeof (MessagePickerView));
-                context.RegisterView("AuditLogManagementView", typeof (AuditLogManagementView));
-                // Each view is both named for navigation and registered as a type, so it can be
-                // looked up by name and constructed by the container.
-                context.Register<AuditLogManagementView>();
-                context.Register<AuditLogManagementViewModel>();
-
-                context.RegisterView("InstitutionManagementView", typeof(InstitutionManagementView));
-                context.Register<InstitutionManagementView>();
-                context.Register<InstitutionManagementViewModel>();
-
-                context.RegisterView("EditInstitutionView", typeof (EditInstitutionView));
-                context.Register<EditInstitutionView>();
-                context.Register<EditInstitutionViewModel>();
-
-                context.RegisterView("ViewInstitutionView", typeof (ViewInstitutionView));
-                context.Register<ViewInstitutionView>();
-                context.Register<ViewInstitutionViewModel>();
-
-
-                // Quartz查询界面
-                context.RegisterView("QuartzTaskView", typeof (QuartzTaskView));
-                context.Register<QuartzTaskView>();
-                context.Register<QuartzTaskViewModel>();
-
-                // Task编辑界面
-                context.RegisterView("TaskEditView", typeof(TaskEditView));
-                context.Register<TaskEditView>();
-                context.Register<TaskEditViewModel>();
-
-                context.Register<MessagePickerView>();
-                context.Register<MessagePickerViewModel>();
-
-                // Message Template Management
-                context.Register<ConnectivityManagementView>();
-                context.Register<ConnectivityManagementViewModel>();
-                context.Register<MessageManagementView>();
-                context.Register<MessageManagementViewModel>();
-                context.Register<MessageEditView>();
-                context.Register<MessageEditViewModel>();
-                context.Register<NewChannelViewModel>();
-                context.Register<ChannelLogViewer>();
-                context.Register<ChannelLogViewerViewModel>();
-                context.Register<ChannelEditorViewModel>();
-                context.Register<MessageTemplateManagementView>();
-                context.Register<MessageTemplateManagementViewModel>();
-                context.Register<MessageTemplateEditView>();
-                context.Register<MessageTemplateEditViewModel>();
-
-                context.Register<BlankEditorView>();
-                context.Register<DbConnectionEditorView>();
-                context.Register<DbPollingEditorView>();
-                context.Register<DbConnectionEditorViewModel>();
-                context.Register<DbPollingEditorViewModel>();
-
-                context.Register<IbmMqCnnectionEditorView>();
-                context.Register<IbmMqCnnectionNewEditorView>();
-                context.Register<IbmMqSubscriblerEditorView>();
-                context.Register<IbmMqConnectionEditorViewModel>();
-                context.Register<IbmMqConnectionEditorNewViewModel>();
-
-                context.Register<FolderPickupEditorView>();
-                context.Register<FolderPickupEditorViewModel>();
-                context.Register<FileWriterEditorView>();
-                context.Register<FileWriterEditorViewModel>();
-                context.Register<DicomReportPublisherEditorView>();
-                context.Register<DicomSettingEditorView>();
-                context.Register<DicomSettingEditorViewModel>();
-                context.Register<MLLPConnectionListenserSettingView>();
-                context.Register<MLLPConnectionPublisherSettingView>();
-                context.Register<MLLPConnectionSettingViewModel>();
-                context.Register<HttpInboundSettingEditorView>();
-                context.Register<HttpInboundSettingEditorViewModel>();
-
-                context.Register<FsWorklistWriterSettingView>();
-                context.Register<FsWorklistWriterSettingViewModel>();
-                context.Register<DebugView>();
-                context.Register<DebugViewModel>();
-
-                context.Register<FsConnectCommandListenerSettingView>();
-                context.Register<FsConnectCommandListenerSettingViewModel>();
-
-                context.Register<HttpSettingEditorView>();
-                context.Register<HttpSettingEditorViewModel>();
-
-                context.Register<ESCloudWorklistListenerSettingEditorView>();
-                context.Register<ESCloudWorklistListenerSettingEditorViewModel>();
-                context.Register<ESCloudExamPublisherSettingEditorView>();
-                context.Register<ESCloudExamPublisherSettingEditorViewModel>();
-                // FolderPickupEditorView and its view model are registered a second time here.
-                context.Register<FolderPickupEditorView>();
-                context.Register<FolderPickupEditorViewModel>();
-
-
-
-
+                // The views are WPF types: they stay in their own method, so the server never
+                // compiles a method that names them.
+                RegisterViews(context);
             }
 
             // These proxies and the message handlers below are registered in every startup
@@ -362,6 +254,11 @@ namespace Telvevan.FibroViewLite.Connectivity
             MessageHandlerManager.Current.Add<BS005MessageHandler>();
             MessageHandlerManager.Current.Add<BS320MessageHandler>();
         }
+
+        /// <summary>
+        /// Registers the WPF screens (ConnectivityModule.Views.cs, built with the desktop).
+        /// </summary>
+        partial void RegisterViews(IModuleRegistrationContext context);
 
         /// <summary>
         /// Picks the embedded script folder and target version for the engine, then lets the helper

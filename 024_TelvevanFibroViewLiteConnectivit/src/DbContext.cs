@@ -65,6 +65,14 @@ namespace Telvevan.FibroViewLite.Connectivity
                 return new DapperRepository<MessageTemplate>(_fsChannelProvider.CreateConnection(), new NewSqlGenerator<MessageTemplate>(ESqlConnector.MySQL, false));
             }
         }
+
+        public IDapperRepository<TaskEditInfo> TaskEditInfoRepo
+        {
+            get
+            {
+                return new DapperRepository<TaskEditInfo>(_connProvider.CreateConnection(), ESqlConnector.MySQL);
+            }
+        }
                 
         public IDbTransaction BeginTransaction(IsolationLevel? il = null)
         {

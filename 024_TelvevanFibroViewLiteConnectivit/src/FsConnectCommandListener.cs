@@ -23,7 +23,7 @@ namespace Telvevan.FibroViewLite.Connectivity
 
         private ILogger _log;
 
-        private IExamService _examService;
+        private Business.Service.Interface.IExamService _examService;
 
         private IPatientScoreService _patientScoreService;
 
@@ -38,7 +38,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             _container = container;
             _log = _container.Resolve<ILogger>();
             _serverWorkSpace = container.Resolve<IServerWorkspace>();
-            _examService = _container.Resolve<IExamService>();
+            _examService = _container.Resolve<Business.Service.Interface.IExamService>();
             _patientScoreService = _container.Resolve<IPatientScoreService>();
             _batchProcessService = _container.Resolve<IBatchProcessService>();
             _setting = setting;
@@ -120,7 +120,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             return base64ImageRepresentation;
         }
 
-        private async Task<IDictionary<string, object>> LoadData(ChannelContext context, FsConnectCommand command)
+        private async Task<IDictionary<string, object>> LoadData(ChannelContext context, Core.FsConnectCommand command)
         {
             // The upper-case member names are the keys the outbound side reads from the returned
             // dictionary, so renaming one changes the payload.
@@ -204,9 +204,9 @@ namespace Telvevan.FibroViewLite.Connectivity
                 if (exam?.Worklist?.ExamUid != exam?.ExamUID)
                     exam.Worklist.ExamUid = exam.ExamUID;
                 data.EXAM = exam;
-                if (exam != null && (command.Type == CommandType.ReportPublish || command.Type == CommandType.ImagePublish || command.Type == CommandType.ScorePublish))
+                if (exam != null && (command.Type == Core.CommandType.ReportPublish || command.Type == Core.CommandType.ImagePublish || command.Type == Core.CommandType.ScorePublish))
                 {
-                    var worklistService = context.Container.Resolve<IWorklistService>();
+                    var worklistService = context.Container.Resolve<Business.Interface.UserCase.Interface.IWorklistService>();
                     // For publish commands the worklist is queried again by uid and the entry with
                     // the latest Ts wins. It replaces any worklist set earlier and also pulls in
                     // its linked message.
@@ -231,17 +231,17 @@ namespace Telvevan.FibroViewLite.Connectivity
             // WorklistId.
             switch (command.Type)
             {
-                case CommandType.ReportPublish:
-                case CommandType.FetchReportData:
-                case CommandType.ImagePublish:
+                case Core.CommandType.ReportPublish:
+                case Core.CommandType.FetchReportData:
+                case Core.CommandType.ImagePublish:
                     await LoadReportData(context, command, data);
                     break;
 
-                case CommandType.WorklistPublish:
-                case CommandType.ScorePublish:
-                case CommandType.PreviewReport:
-                case CommandType.SyncPatientsWL:
-                case CommandType.ImageCopy:
+                case Core.CommandType.WorklistPublish:
+                case Core.CommandType.ScorePublish:
+                case Core.CommandType.PreviewReport:
+                case Core.CommandType.SyncPatientsWL:
+                case Core.CommandType.ImageCopy:
                     if (!string.IsNullOrEmpty(command.WorklistId))
                     {
                         await LoadWorklistData(context, command, data);
@@ -281,7 +281,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             return exam;
         }
 
-        private async Task LoadReportData(ChannelContext context, FsConnectCommand command, dynamic data)
+        private async Task LoadReportData(ChannelContext context, Core.FsConnectCommand command, dynamic data)
         {
             var parameter = command.Parameter as string;
             if (!string.IsNullOrEmpty(parameter))
@@ -299,13 +299,13 @@ namespace Telvevan.FibroViewLite.Connectivity
             }
         }
 
-        private async Task LoadWorklistData(ChannelContext context, FsConnectCommand command, dynamic data)
+        private async Task LoadWorklistData(ChannelContext context, Core.FsConnectCommand command, dynamic data)
         {
             if (!string.IsNullOrEmpty(command.WorklistId))
             {
 
                 context.Info("Loading worklist data");
-                var workListService = context.Container.Resolve<IWorklistService>();
+                var workListService = context.Container.Resolve<Business.Interface.UserCase.Interface.IWorklistService>();
                 var wl = await workListService.GetById(command.WorklistId);
                 data.WORKLIST = wl;
                 await LoadMessageData(context, data, wl);
@@ -345,7 +345,7 @@ namespace Telvevan.FibroViewLite.Connectivity
         /// dropped without an error and the message keeps no data. JSON "null" parses to a null
         /// command and still returns true.
         /// </summary>
-        private bool TryParseCommand(string raw, out FsConnectCommand command)
+        private bool TryParseCommand(string raw, out Core.FsConnectCommand command)
         {
             try
             {
@@ -356,7 +356,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 }
                 else
                 {
-                    command = JsonConvert.DeserializeObject<FsConnectCommand>(raw);
+                    command = JsonConvert.DeserializeObject<Core.FsConnectCommand>(raw);
                     return true;
                 }
             }

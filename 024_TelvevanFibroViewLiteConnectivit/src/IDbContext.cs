@@ -11,13 +11,13 @@ namespace Telvevan.FibroViewLite.Connectivity
 		/// <summary>
 		/// A null isolation level is accepted by the signature.
 		/// </summary>
-		IDbTransaction BeginTransaction(IsolationLevel? il);
+		IDbTransaction BeginTransaction(IsolationLevel? il = null);
 
 		/// <summary>
 		/// Begins on the FS channel connection, not the main one; use GetFSChannelConnection with
 		/// it.
 		/// </summary>
-		IDbTransaction BeginFSChannelTransaction(IsolationLevel? il);
+		IDbTransaction BeginFSChannelTransaction(IsolationLevel? il = null);
 
 		IDapperRepository<ChannelInstance> ChannelRepo { get; }
 
@@ -30,6 +30,11 @@ namespace Telvevan.FibroViewLite.Connectivity
 		IDapperRepository<ChannelMessage> ChannelMessageRepo { get; }
 
 		IDapperRepository<MessageTemplate> MessageTemplateRepo { get; }
+
+		/// <summary>
+		/// Task wizard jobs, kept in the connectivity store beside channel_message.
+		/// </summary>
+		IDapperRepository<TaskEditInfo> TaskEditInfoRepo { get; }
 
 		IDbConnection GetConnection();
 		IDbConnection GetFSChannelConnection();

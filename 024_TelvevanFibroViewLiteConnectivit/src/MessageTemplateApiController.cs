@@ -84,7 +84,7 @@ namespace Telvevan.FibroViewLite.Connectivity
 
                 // GetPagedSql builds the paged SQL from the total, page size and index; the same
                 // parameters are reused for it below.
-                PaginationResponse<MessageTemplate> messageTemplatesWithPagination = PaginationExtension.GetPagedSql<MessageTemplate>(sql + whereSql + " order by CreatedAt", count, pageSize, pageIndex, out string outSql);
+                PaginationResponse<MessageTemplate> messageTemplatesWithPagination = PaginationOutExtensions.GetPagedSql<MessageTemplate>(sql + whereSql + " order by CreatedAt", count, pageSize, pageIndex, out string outSql);
 
                 using (var conn = _dbContext.GetFSChannelConnection())
                 {

@@ -68,11 +68,11 @@ namespace Garvoza.FSConnect.LogManagementModule.http
         /// </summary>
         private string GetLogFilePath()
         {
-           var mainPath =  "c:" + _serverWorkspace.Root.FullName.Split(':')[1];
+           var mainPath =  _serverWorkspace.Root.FullName;
             if (Directory.Exists(mainPath))
             {
                 DirectoryInfo folder = new DirectoryInfo(mainPath);
-                return folder.GetFiles(@"log\logfile.txt")[0].FullName;
+                return folder.GetFiles(Path.Combine("log", "logfile.txt"))[0].FullName;
             }
             else
             {

@@ -13,7 +13,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
     /// - Manage Dictionary table
     /// </summary>
 
-    public class DictionaryManagementModule : IModule
+    public partial class DictionaryManagementModule : IModule
     {
         #region public members
         public string ID => "DictionaryManagementModule";
@@ -36,11 +36,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
             // Register client views
             if (context.ClientSide())
             {
-                // The view is looked up by this name, so it must match the name used wherever the
-                // view is requested.
-                context.RegisterView("DictionaryManagementView", typeof(DictionaryManagementView));
-                context.RegisterSingleton(typeof(DictionaryManagementView));
-                context.RegisterSingleton(typeof(DictionaryManagementViewModel));
+                RegisterViews(context);
             }
 
             if (context.ServerSide())
@@ -66,6 +62,11 @@ namespace Telvevan.FSConnect.DictionaryManagement
                 .AddApiRoute(ID, "dictitemupdate", "api/dictitem/update", new { controller = "DictionaryService", action = "UpdateItem" })
                 .AddApiRoute(ID, "dictitemdetele", "api/dictitem/delete/{id}", new { controller = "DictionaryService", action = "DeleteItem" })
                 .AddApiRoute(ID, "dictitemquery", "api/dictitem/query", new { controller = "DictionaryService", action = "ItemQuery" })
+                .AddApiRoute(ID, "dictitemgetbyid", "api/dictitem/get/{id}", new { controller = "DictionaryService", action = "ItemGetById" })
+                .AddApiRoute(ID, "dictitemall", "api/dictitem/all", new { controller = "DictionaryService", action = "ItemGetAll" })
+                .AddApiRoute(ID, "dictcodetoindicationname", "api/dictionary/codeToIndicationNameConvert/{indicationKey}", new { controller = "DictionaryService", action = "CodeToIndicationNameConvert" })
+                .AddApiRoute(ID, "dictcodetoindicationnames", "api/dictionary/codeToIndicationNamesConvert", new { controller = "DictionaryService", action = "CodeToIndicationNamesConvert" })
+                .AddApiRoute(ID, "dictitemgetkeybydisplayvalue", "GetKeyByDisplayValue", new { controller = "DictionaryService", action = "GetKeyByDisplayValue" })
                 .AddApiRoute(ID, "dictlastitemquery", "api/dictitem/queryLastItemByDictionaryID/{DictionaryID}", new { controller = "DictionaryService", action = "QueryLastItemByDictionaryID" });
             }
         }
@@ -83,5 +84,11 @@ namespace Telvevan.FSConnect.DictionaryManagement
             await Task.Yield();
         }
         #endregion
+
+        /// <summary>
+        /// The WPF views (DictionaryManagementModule.Views.cs): kept out of OnRegister so that the
+        /// server, which cannot load WPF, never compiles a method naming them.
+        /// </summary>
+        partial void RegisterViews(IModuleRegistrationContext context);
     }
 }

@@ -8,7 +8,7 @@ using RazorEngine.Templating;
 
 namespace Telvevan.External.BradaLix
 {
-    public class BS002MessageHandler : IMessageHandler
+    public partial class BS002MessageHandler : IMessageHandler
     {
         public string Id => "EC1D8DA9-2806-431B-80C7-AA4997A90CC9";
 

@@ -1,5 +1,4 @@
 using Telvevan.FsConnect.OpenAPI.Connectivity;
-using Telvevan.External.BradaLix.Properties;
 using Newtonsoft.Json;
 using RazorEngine;
 using RazorEngine.Templating;
@@ -11,14 +10,6 @@ namespace Telvevan.External.BradaLix
 {
 	public partial class BS004MessageHandler : IMessageHandler
 	{
-		public string Id
-		{
-			get
-			{
-				return "BradaLix_BS004";
-			}
-		}
-
 		private string GenerateXML(IDictionary<string, object> dic)
 		{
 			string text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "External/Templates/BS004_Template.cshtml"));

@@ -6,7 +6,7 @@ using Telvevan.External.BradaLix;
 
 namespace Telvevan.External.BradaLix
 {
-    public class BS004MessageHandler : IMessageHandler
+    public partial class BS004MessageHandler : IMessageHandler
     {
         public IDictionary<string, object> Parse(string raw)
         {

@@ -5,8 +5,6 @@ using System.IO;
 using System.Dynamic;
 using RazorEngine;
 using RazorEngine.Templating;
-using Telvevan.FsConnect.Extensions;
-using Telvevan.FsConnect.Utils;
 using Newtonsoft.Json;
 
 namespace Telvevan.External.BradaLix

@@ -59,6 +59,9 @@ namespace Telvevan.FibroViewLite.SendMessage
         }
         private void RegisterServerSide(IModuleRegistrationContext context)
         {
+            // SendMessagesController takes the database context in its constructor.
+            context.Register(typeof(SendMessagesDBContext), typeof(ISendMessageDBContext));
+
             // Route templates are relative to this API registration, so the client builds its
             // addresses as endpoint plus "/query" and "/insert"; renaming a template breaks
             // SendMessageService.

@@ -90,7 +90,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
         // POST api/<controller>
         [HttpPost]
-        public async Task<IHttpActionResult> Update([FromBody] Device device)
+        public async Task<IHttpActionResult> Update([FromBody] Dtos.Device device)
         {
             try
             {

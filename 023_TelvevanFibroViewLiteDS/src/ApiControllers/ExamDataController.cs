@@ -2,13 +2,8 @@ using Telvevan.Core;
 using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
 using Telvevan.Core.Data.Sqlite;
-using Telvevan.Core.Extensions;
-using Telvevan.Core.WbSocketHelper;
-using Telvevan.Core.WbSocketHelpers;
 using Telvevan.FibroViewLite.DS.Entities;
-using Telvevan.FibroViewLite.DS.Repository.Models;
 using Telvevan.FibroViewLite.DS.Services;
-using Telvevan.FibroViewLite.DS.Shared;
 using Telvevan.FibroViewLite.DS.Validator;
 using log4net;
 using System;
@@ -75,7 +70,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
                 var response = await _examDataService.SavePatient(request, Device).ConfigureAwait(false);
               
                 var dbTypeConfig = DatabseConfigExtensions.GetDatabaseInfo();
-                Exam examForPublish = null;
+                Telvevan.Core.Data.Exam examForPublish = null;
                 if (response.PatientId !=null && response.PatientId.GetValueOrDefault() != -1)
                 {
                     var worklist = (await _worklistService.Query(w => w.PatientId == response.PatientId && w.ExamUid == null && w.Active == true && (w.IsDeleted == null || w.IsDeleted == false), false)).ToList();
@@ -86,7 +81,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
                         foreach (var w in worklist)
                         {
                             w.Ts = now;
-                            w.Status = WorklistStatus.InProgress;
+                            w.Status = Telvevan.Core.Data.WorklistStatus.InProgress;
                             w.ExamUid = request.FibxUid;
                             //fill more info from exam 
                             if (examByUid != null)

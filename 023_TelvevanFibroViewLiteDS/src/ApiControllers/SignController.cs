@@ -8,7 +8,6 @@ using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.DS.Entities;
 using Telvevan.FibroViewLite.DS.Services;
-using Telvevan.FibroViewLite.DS.Shared;
 using Telvevan.FibroViewLite.Client;
 
 namespace Telvevan.FibroViewLite.DS.ApiControllers

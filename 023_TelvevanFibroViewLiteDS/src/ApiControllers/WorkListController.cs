@@ -125,62 +125,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             try
             {
                 _log.Info("Calling Worklist QueryHIS.");
-                IEnumerable<IChannel> runningChannels = this._connectivity.GetRunningChannels() ?? Enumerable.Empty<IChannel>();
-                foreach (var channel in runningChannels)
-                {
-                    try
-                    {
-                        if (channel.SupportPatientSearch)
-                        {
-                            MessageData message = BuildPatientSearchFilter(id,targetDevices);
-                            string data = JsonConvert.SerializeObject(message.Value);
-                            await channel.Execute(data, message, ContentTypes.json);
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        _log.Error(e);
-                    }
-
-                }
-
-                bool matchWorklistUid = this._configuration.GetValue<bool>("QueryHIS.MatchWorklistUid");
-                bool matchEmrMessageId = this._configuration.GetValue<bool>("QueryHIS.MatchEmrMessageId");
-
-                if (matchWorklistUid)
-                {
-                    var worklistByUId = (await this.workListServices.Query(w => w.Uid == id, true)).FirstOrDefault();
-                    if (worklistByUId != null)
-                    {
-                        return Json(new[] { worklistByUId });
-                    }
-                    else
-                    {
-                        return Json(new Worklist[] { });
-                    }
-                }
-                else if (matchEmrMessageId)
-                {
-                    var worklistsByEmrMessageId = (await this.workListServices.Query(w => w.EmrMessageId == id, true)).FirstOrDefault();
-                    if (worklistsByEmrMessageId != null)
-                    {
-                        return Json(new[] { worklistsByEmrMessageId });
-                    }
-                    else
-                    {
-                        return Json(new Worklist[] { });
-                    }
-                }
-                else
-                {
-                    List<Worklist> worklists = (await this.workListServices.Query(w => (w.Patient.DsPatientUid == id || w.Patient.Code == id) && w.ExamUid == null, true)).ToList();
-                    if (worklists.Any())
-                    {
-                        return Json(new[] { worklists.OrderBy(x => x.Ts).LastOrDefault() });
-                    }
-                    List<Worklist> worklistsClone = (await this.workListServices.Query(w => w.Patient.DsPatientUid == id || w.Patient.Code == id, true)).ToList();
-                    return Json(worklistsClone);
-                }
+                return Json(await this.workListServices.QueryHIS(id, targetDevices));
             }
             catch (Exception exception)
             {
@@ -193,86 +138,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             try
             {
                 _log.Info("Calling Worklist QueryHISNew.");
-                IEnumerable<IChannel> runningChannels = this._connectivity.GetRunningChannels() ?? Enumerable.Empty<IChannel>();
-                foreach (var channel in runningChannels)
-                {
-                    try
-                    {
-                        if (channel.SupportPatientSearch)
-                        {
-                            MessageData message = BuildNewPatientSearchFilter(patientuid,workListID,cardID,other,inPatientID,targetDevices);
-                            string data = JsonConvert.SerializeObject(message.Value);
-                            await channel.Execute(data, message, ContentTypes.json);
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        _log.Error(e);
-                    }
-
-                }
-                if (!string.IsNullOrEmpty(patientuid))
-                {
-                    List<Worklist> worklists = (await this.workListServices.Query(w => (w.Patient.DsPatientUid == patientuid || w.Patient.Code == patientuid) && w.ExamUid == null, true)).ToList();
-                    if (worklists.Any())
-                    {
-                        return Json(new[] { worklists.OrderBy(x => x.Ts).LastOrDefault() });
-                    }
-                    List<Worklist> worklistsClone = (await this.workListServices.Query(w => w.Patient.DsPatientUid == patientuid || w.Patient.Code == patientuid, true)).ToList();
-                    return Json(worklistsClone);
-                }
-                else if (!string.IsNullOrEmpty(inPatientID))
-                {
-                    var worklistsById = (await this.workListServices.Query(w => w.InPatientNo == inPatientID, true)).FirstOrDefault();
-                    if (worklistsById != null)
-                    {
-                        return Json(new[] { worklistsById });
-                    }
-                    else
-                    {
-                        return Json(new Worklist[] { });
-                    }
-                }
-                else if (!string.IsNullOrEmpty(cardID))
-                {
-                    var worklistsByHos = (await this.workListServices.Query(w => w.Patient.HospitalCardNo == cardID, true)).FirstOrDefault();
-                    if (worklistsByHos != null)
-                    {
-                        return Json(new[] { worklistsByHos });
-                    }
-                    else
-                    {
-                        return Json(new Worklist[] { });
-                    }
-                }
-                else if (!string.IsNullOrEmpty(other))
-                {
-                    var worklistsByHos = (await this.workListServices.Query(w => w.Patient.DataField1 == other || w.Patient.DataField2 == other || w.Patient.LongDataField == other, true)).FirstOrDefault();
-                    if (worklistsByHos != null)
-                    {
-                        return Json(new[] { worklistsByHos });
-                    }
-                    else
-                    {
-                        return Json(new Worklist[] { });
-                    }
-                }
-                else if (!string.IsNullOrEmpty(workListID))
-                {
-                    var worklistsById = (await this.workListServices.Query(w => w.Uid == workListID, true)).FirstOrDefault();
-                    if (worklistsById != null)
-                    {
-                        return Json(new[] { worklistsById });
-                    }
-                    else
-                    {
-                        return Json(new Worklist[] { });
-                    }
-                }
-                else
-                {
-                    return Json(new Worklist[] { });
-                }
+                return Json(await this.workListServices.QueryHISNew(patientuid, inPatientID, workListID, cardID, targetDevices, other));
             }
             catch (Exception exception)
             {
@@ -291,30 +157,6 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
                 data.Add(filter.Field.Replace(".", "_"), filter.Value);
             }
 
-            return data;
-        }
-        private static MessageData BuildPatientSearchFilter(string id,string targetDevices)
-        {
-            MessageData data = new MessageData(new
-            {
-                Id = id,
-                PatientId = id,
-                TargetDevices = targetDevices
-            });
-
-            return data;
-        }
-        private static MessageData BuildNewPatientSearchFilter(string patient_uid, string worklist_uid, string card_id, string other, string inpatient_uid, string targetDevices)
-        {
-            MessageData data = new MessageData(new
-            {
-                patient_uid = patient_uid,
-                worklist_uid = worklist_uid,
-                card_id = card_id,
-                other = other,
-                inpatient_uid = inpatient_uid,
-                TargetDevices = targetDevices
-            });
             return data;
         }
         [HttpGet]
@@ -416,7 +258,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             {
                 _log.Info("Worklist Api GetAll");
 
-                var worklists = await this.workListServices.Query(w => w.Status != WorklistStatus.Completed, details);
+                var worklists = await this.workListServices.Query(w => w.Status != Telvevan.Core.Data.WorklistStatus.Completed, details);
                 return Json(worklists);
             }
             catch (Exception ex)
@@ -435,7 +277,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             {
                 _log.Info(string.Format("Worklist Api GetRange {0}", filter));
 
-                var worklists = await GetWorkList(filter);
+                var worklists = await this.workListServices.GetWorkList(filter);
 
                 return Json(worklists);
             }
@@ -454,19 +296,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             try
             {
                 _log.Info(string.Format("Worklist Api GetWorkListPage {0}", filter));
-                var list = await GetWorkList(filter);
-                //remove error data
-                list = list.Where(x => x.Patient != null);
-                //take page
-                var worklists = new PaginationResponse<Worklist>
-                (
-                    list.OrderByDescending(x => x.Ts)
-                    .Skip(filter.PageIndex * filter.PageSize)
-                    .Take(filter.PageSize).ToList(),
-                    list.Count(),
-                    filter.PageIndex,
-                    filter.PageSize
-                );
+                var worklists = await this.workListServices.GetWorkListPage(filter);
 
                 return Json(worklists);
             }
@@ -474,22 +304,6 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             {
                 return Error(ex);
             }
-        }
-        async Task<IEnumerable<Worklist>> GetWorkList(WorklistFilter filter)
-        {
-
-
-            DateTime? beginTime = filter.TimeRange.From ?? null;
-            DateTime? endTime = filter.TimeRange.To ?? null;
-
-            // filter 的时间段 全部算utc时间
-            if (filter.Label == "当日")
-            {
-                beginTime = DateTime.Now.Date.ToUniversalTime();
-            }
-            
-            var worklists = await this.workListServices.GetByRange(beginTime, endTime, filter.WorkListStatusArray, filter.FuzzySearch, filter.Devices, null, filter.InstitutionId);
-            return worklists;
         }
         [HttpPost]
         public async Task<IHttpActionResult> GetRangeTimeBegin([FromBody]WorklistFilter filter)

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Telvevan.Core.Base;
 
 namespace Telvevan.FibroViewLite.DS.Entities
 {

@@ -1,8 +1,5 @@
-using EmitMapper;
 using Telvevan.Core;
 using Telvevan.Core.Data;
-using Telvevan.Core.Configuration;
-using Telvevan.FibroViewLite.DS.DbContexts;
 using Telvevan.FibroViewLite.DS.Dtos;
 using MicroOrm.Dapper.Repositories.DbContext;
 using System;
@@ -38,25 +35,6 @@ namespace Telvevan.FibroViewLite.DS.Services
         {
             this.logger = logger;
             this.dbContext = dbContext;
-        }
-
-        /// <summary>
-        /// 映射
-        /// </summary>
-        /// <typeparam name="TFrom"></typeparam>
-        /// <typeparam name="TTo"></typeparam>
-        /// <param name="model"></param>
-        /// <returns></returns>
-        protected TTo Mapping<TFrom, TTo>(TFrom model)
-        {
-            var mapper = ObjectMapperManager.DefaultInstance.GetMapper<TFrom, TTo>();
-            return mapper.Map(model);
-        }
-
-        protected TTo Mapping<TFrom, TTo>(TFrom model, IMappingConfigurator mappingConfigurator)
-        {
-            var mapper = ObjectMapperManager.DefaultInstance.GetMapper<TFrom, TTo>(mappingConfigurator);
-            return mapper.Map(model);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using Telvevan.Core;
 using Telvevan.FibroViewLite.DS.Dtos;
 using Telvevan.FibroViewLite.DS.Repository;
 using LinqToDB;
+using LinqToDB.Async;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -39,7 +39,7 @@ namespace Telvevan.FibroViewLite.DS.Services
 
         }
 
-        public async Task<FibxUploadResponseInteral> SavePatient(PatientUploadRequest req, Device device = null)
+        public async Task<FibxUploadResponseInteral> SavePatient(PatientUploadRequest req, Dtos.Device device = null)
         {
             if (req == null)
             {
@@ -119,7 +119,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             return false;
         }
 
-        public async Task<bool> CanPublisReport(Exam exam)
+        public async Task<bool> CanPublisReport(Telvevan.Core.Data.Exam exam)
         {
             await _userManager.CreateAuditLog(
                 new AuditLog()
@@ -165,7 +165,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             return pid;
         }
 
-        private void UpdatePatient(PatientUploadRequest patientUploadRequest, Device device, Patient patient)
+        private void UpdatePatient(PatientUploadRequest patientUploadRequest, Dtos.Device device, Patient patient)
         {
             if (int.TryParse(patientUploadRequest.Patient.Uid, out var id))
             {

@@ -9,7 +9,6 @@ using System.Linq;
 using Dapper.Contrib.Extensions;
 using Telvevan.Core;
 using Telvevan.Core.Data;
-using Telvevan.FibroViewLite.Client.ViewModels;
 using Telvevan.FibroViewLite.DS.Dtos;
 using Telvevan.FibroViewLite.DS.Entities;
 using Telvevan.FibroViewLite.DS.Repository;
@@ -20,9 +19,62 @@ namespace Telvevan.FibroViewLite.DS.Services
 {
   public class MirthService : BaseService
   {
+    private IDataContext db;
+
     public MirthService(ILogger logger, IDataContextProvider dbProvider) : base(logger, dbProvider)
     {
+      db = dbProvider.GetDb();
+    }
 
+    // EMRからのworklistを登録する: the patient is matched by pidPatient (DsPatientUid) and the
+    // request by visit.uid; both are inserted when new and updated otherwise.
+    public MirthWorkList AddWorkList(MirthWorkList mirthWorkListDto)
+    {
+      var p = mirthWorkListDto.patient;
+      var v = mirthWorkListDto.visit;
+
+      var patient = string.IsNullOrEmpty(p.pidPatient) ? null : db.GetTable<Patient>().FirstOrDefault(x => x.DsPatientUid == p.pidPatient);
+      var isNewPatient = patient == null;
+      patient = patient ?? new Patient { Active = true, DsPatientUid = p.pidPatient, Code = p.pidPatient };
+      patient.FirstName = p.givenName;
+      patient.LastName = p.lastName;
+      patient.DateOfBirth = p.born;
+      patient.Doctor = p.doctor?.name;
+      patient.EmrMessageId = mirthWorkListDto.emrMessageId;
+      patient.Origin = DataOrigin.HL7.ToString();
+      patient.Ts = DateTime.UtcNow;
+      if (Enum.TryParse(p.gender.ToString(), out Gender gender))
+      {
+        patient.Gender = gender;
+      }
+      if (isNewPatient)
+        patient.ID = db.InsertWithInt32Identity(patient);
+      else
+        db.Update(patient);
+
+      if (string.IsNullOrEmpty(v.uid))
+        v.uid = Guid.NewGuid().ToString();
+      var worklist = db.GetTable<Worklist>().FirstOrDefault(x => x.Uid == v.uid);
+      var isNewWorklist = worklist == null;
+      worklist = worklist ?? new Worklist { Uid = v.uid, Active = true };
+      worklist.PatientId = patient.ID;
+      worklist.EmrMessageId = mirthWorkListDto.emrMessageId;
+      worklist.SendingApplication = mirthWorkListDto.sendingApplication;
+      worklist.Origin = DataOrigin.HL7.ToString();
+      worklist.Status = (Telvevan.Core.Data.WorklistStatus)(int)v.status;
+      worklist.ApplyDocName = v.doctorName;
+      worklist.IsArrived = v.arrived;
+      worklist.Comment = v.comment;
+      worklist.TimeBegin = v.timeBegin?.UtcDateTime;
+      worklist.TimeEnd = v.timeEnd?.UtcDateTime;
+      worklist.TimeArrival = v.timeArrival?.UtcDateTime;
+      worklist.Ts = DateTime.UtcNow;
+      if (isNewWorklist)
+        db.Insert(worklist);
+      else
+        db.Update(worklist);
+
+      return mirthWorkListDto;
     }
 
     // 未知EMRからの生HL7メッセージを受け取る処理

@@ -1,5 +1,4 @@
 using Telvevan.Core;
-using Telvevan.FibroViewLite.DS.Contracts;
 using Telvevan.FibroViewLite.DS.Entities;
 using Telvevan.FibroViewLite.DS.Repository;
 using System;

@@ -51,6 +51,22 @@ namespace Telvevan.FibroViewLite.DS.Services
         }
 
 
+        /// <summary>
+        /// deprecated since 3.4.4 (UploadFibxChunck replaces it): the whole fibx comes in one request
+        /// and is written as a single part.
+        /// </summary>
+        public FibxUploadResponse UploadFibx(FibxUploadRequest req, Dtos.Device device)
+        {
+            var res = new FibxUploadResponse { IsUploadSuccess = "false", IsUploadCompleted = false };
+            if (WriteFibxToFile(req.FileName, new SortedList<int, FibxUploadRequest> { { 0, req } }).GetAwaiter().GetResult())
+            {
+                res.IsUploadSuccess = "true";
+                res.IsUploadCompleted = true;
+                Uploaded?.Invoke(this, new FibxUploadedEventArgs(req.FileName));
+            }
+            return res;
+        }
+
         public async Task<FibxUploadResponse> UploadFibxChunck(FibxUploadRequest req)
         {
             FibxUploadResponse res = new FibxUploadResponse

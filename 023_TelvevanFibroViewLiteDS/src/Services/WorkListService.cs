@@ -8,14 +8,16 @@ using System.Threading.Tasks;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using Telvevan.Business.Interface.UserCase;
-using Telvevan.Business.Interface.UserCase.Exam;
 using Telvevan.Business.Interface.UserCase.Interface;
 using Telvevan.Core;
 using Telvevan.Core.Data;
+using Telvevan.Core.Connectivity;
+using Telvevan.Core.Pagination;
 using Telvevan.Core.Data.Sqlite;
 using Telvevan.FibroViewLite.DS.Dtos;
 using Telvevan.FibroViewLite.DS.Entities;
 using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
 
 namespace Telvevan.FibroViewLite.DS.Services
 {
@@ -28,7 +30,7 @@ namespace Telvevan.FibroViewLite.DS.Services
     {
         private const string DATE_MIN = "0001-01-01";
         private const string DATE_MAX = "9999-12-31";
-        private static KeyValue<DbType, string> dbTypeConfig = DatabseConfigExtensions.GetFSDataBaseConnStr();
+        private static KeyValue<Telvevan.Core.Data.DbType, string> dbTypeConfig = DatabseConfigExtensions.GetFSDataBaseConnStr();
         private IServiceContainer _container;
         private INotificationService _notification;
         private ILogger _log;
@@ -40,7 +42,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             _notification = _container.Resolve<INotificationService>();
         }
 
-        public TransfertModelWorklists FindTransfertModelWorklistToday(Device device = null)
+        public TransfertModelWorklists FindTransfertModelWorklistToday(Dtos.Device device = null)
         {
             try
             {
@@ -49,7 +51,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                 var today = DateTime.Now.Date.ToUniversalTime();
                 var next = today.AddDays(1);
 
-                if (dbTypeConfig.Key == DbType.mySql)
+                if (dbTypeConfig.Key == Telvevan.Core.Data.DbType.mySql)
                 {
                     // On MySQL the upper bound is tomorrow's local midnight, not the UTC value.
                     // The lower bound stays in UTC.
@@ -61,7 +63,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                    // The database returns every pending, active, unexamined arrival since today.
                    // The upper time bound, the device check and the requirement for a DS patient
                    // uid are applied afterwards in memory.
-                   worklists=dbContext.WorklistRepo.FindAll<Patient>(w =>w.TimeArrival >= today && w.Active == true && w.PatientId != null && w.ExamUid == null&& w.Status==WorklistStatus.Pending&&
+                   worklists=dbContext.WorklistRepo.FindAll<Patient>(w =>w.TimeArrival >= today && w.Active == true && w.PatientId != null && w.ExamUid == null&& w.Status==Telvevan.Core.Data.WorklistStatus.Pending&&
                     (w.IsDeleted==null||w.IsDeleted==false),w=>w.Patient).ToList() ;
                 };
                 return GetTransfertModelWorklists(
@@ -98,7 +100,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             return arr.Contains(device);
         }
 
-        public TransfertModelWorklists FindTransfertModelWorklistsWithCriteria(WorklistRequest req, Device device = null)
+        public TransfertModelWorklists FindTransfertModelWorklistsWithCriteria(WorklistRequest req, Dtos.Device device = null)
         {
             try
             {
@@ -115,12 +117,12 @@ namespace Telvevan.FibroViewLite.DS.Services
                 IEnumerable<Worklist> worklists;
                 if (isMin)
                 {
-                    worklists = dbContext.WorklistRepo.FindAll<Patient>(w =>w.Active == true && w.ExamUid == null && w.Status == WorklistStatus.Pending &&
+                    worklists = dbContext.WorklistRepo.FindAll<Patient>(w =>w.Active == true && w.ExamUid == null && w.Status == Telvevan.Core.Data.WorklistStatus.Pending &&
                     (w.IsDeleted == null || w.IsDeleted == false),w=>w.Patient) ;
                 }
                 else
                 {
-                    worklists = dbContext.WorklistRepo.FindAll<Patient>(w =>w.TimeBegin >= begin && w.Active == true && w.ExamUid == null && w.Status == WorklistStatus.Pending &&
+                    worklists = dbContext.WorklistRepo.FindAll<Patient>(w =>w.TimeBegin >= begin && w.Active == true && w.ExamUid == null && w.Status == Telvevan.Core.Data.WorklistStatus.Pending &&
                     (w.IsDeleted == null || w.IsDeleted == false), w => w.Patient);
                 }
 
@@ -407,11 +409,11 @@ namespace Telvevan.FibroViewLite.DS.Services
             try
             {
                 IDbConnection conn = null;
-                if (dbTypeConfig.Key == DbType.sqlite)
+                if (dbTypeConfig.Key == Telvevan.Core.Data.DbType.sqlite)
                 {
                     conn = new SQLiteConnection(dbTypeConfig.Value);
                 }
-                else if (dbTypeConfig.Key == DbType.mySql)
+                else if (dbTypeConfig.Key == Telvevan.Core.Data.DbType.mySql)
                 {
                     conn = new MySqlConnection(dbTypeConfig.Value);
                 }
@@ -482,11 +484,11 @@ namespace Telvevan.FibroViewLite.DS.Services
                                     {
                                         if (worklist.TimeBegin.HasValue)
                                         {
-                                            worklist.Status = WorklistStatus.Pending;
+                                            worklist.Status = Telvevan.Core.Data.WorklistStatus.Pending;
                                         }
                                         else
                                         {
-                                            worklist.Status = WorklistStatus.ToBeFinished;
+                                            worklist.Status = Telvevan.Core.Data.WorklistStatus.ToBeFinished;
                                         }
                                     }
 
@@ -529,7 +531,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                                     // For MySQL the InsertAsync result is forced to 1. The row
                                     // therefore always counts as created and the Created
                                     // notification is always sent.
-                                    if (dbTypeConfig.Key == DbType.mySql)
+                                    if (dbTypeConfig.Key == Telvevan.Core.Data.DbType.mySql)
                                     {
                                         r = 1;
                                     }
@@ -761,31 +763,31 @@ namespace Telvevan.FibroViewLite.DS.Services
         /// </summary>
         private void NotifyWorklistChange(Worklist worklist)
         {
-            if (worklist.Status == WorklistStatus.Cancelled)
+            if (worklist.Status == Telvevan.Core.Data.WorklistStatus.Cancelled)
             {
                 this.NotifyWorklistChange(WorklistChange.WorklistChangedType.Cancelled, worklist.Uid);
                 return;
             }
 
-            if (worklist.Status == WorklistStatus.Pending)
+            if (worklist.Status == Telvevan.Core.Data.WorklistStatus.Pending)
             {
                 this.NotifyWorklistChange(WorklistChange.WorklistChangedType.Updated, worklist.Uid);
                 return;
             }
 
-            if (worklist.Status == WorklistStatus.Acquiring)
+            if (worklist.Status == Telvevan.Core.Data.WorklistStatus.Acquiring)
             {
                 this.NotifyWorklistChange(WorklistChange.WorklistChangedType.ExamStarted, worklist.Uid, worklist.ExamUid);
                 return;
             }
 
-            if (worklist.Status == WorklistStatus.Finished)
+            if (worklist.Status == Telvevan.Core.Data.WorklistStatus.Finished)
             {
                 this.NotifyWorklistChange(WorklistChange.WorklistChangedType.ExamFinished, worklist.Uid);
                 return;
             }
 
-            if (worklist.Status == WorklistStatus.Suspended)
+            if (worklist.Status == Telvevan.Core.Data.WorklistStatus.Suspended)
             {
                 this.NotifyWorklistChange(WorklistChange.WorklistChangedType.Suspended, worklist.Uid);
             }
@@ -1154,6 +1156,260 @@ namespace Telvevan.FibroViewLite.DS.Services
             return query;
         }
 
+        public async Task<IEnumerable<Worklist>> QueryHIS(string id,string targetDevices)
+        {
+            try
+            {
+                IEnumerable<IChannel> runningChannels = _container.Resolve<IConnectivityManager>().GetRunningChannels() ?? Enumerable.Empty<IChannel>();
+                foreach (var channel in runningChannels)
+                {
+                    try
+                    {
+                        if (channel.SupportPatientSearch)
+                        {
+                            MessageData message = BuildPatientSearchFilter(id,targetDevices);
+                            string data = JsonConvert.SerializeObject(message.Value);
+                            await channel.Execute(data, message, ContentTypes.json);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        _log.Error(e);
+                    }
+
+                }
+
+                bool matchWorklistUid = _container.Resolve<IConfiguration>().GetValue<bool>("QueryHIS.MatchWorklistUid");
+                bool matchEmrMessageId = _container.Resolve<IConfiguration>().GetValue<bool>("QueryHIS.MatchEmrMessageId");
+
+                if (matchWorklistUid)
+                {
+                    var worklistByUId = (await this.Query(w => w.Uid == id, true)).FirstOrDefault();
+                    if (worklistByUId != null)
+                    {
+                        return new[] { worklistByUId };
+                    }
+                    else
+                    {
+                        return new Worklist[] { };
+                    }
+                }
+                else if (matchEmrMessageId)
+                {
+                    var worklistsByEmrMessageId = (await this.Query(w => w.EmrMessageId == id, true)).FirstOrDefault();
+                    if (worklistsByEmrMessageId != null)
+                    {
+                        return new[] { worklistsByEmrMessageId };
+                    }
+                    else
+                    {
+                        return new Worklist[] { };
+                    }
+                }
+                else
+                {
+                    List<Worklist> worklists = (await this.Query(w => (w.Patient.DsPatientUid == id || w.Patient.Code == id) && w.ExamUid == null, true)).ToList();
+                    if (worklists.Any())
+                    {
+                        return new[] { worklists.OrderBy(x => x.Ts).LastOrDefault() };
+                    }
+                    List<Worklist> worklistsClone = (await this.Query(w => w.Patient.DsPatientUid == id || w.Patient.Code == id, true)).ToList();
+                    return worklistsClone;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError(ex);
+                throw;
+            }
+        }
+
+        public async Task<IEnumerable<Worklist>> QueryHISNew(string patientuid, string inPatientID, string workListID, string cardID, string targetDevices, string other)
+        {
+            try
+            {
+                IEnumerable<IChannel> runningChannels = _container.Resolve<IConnectivityManager>().GetRunningChannels() ?? Enumerable.Empty<IChannel>();
+                foreach (var channel in runningChannels)
+                {
+                    try
+                    {
+                        if (channel.SupportPatientSearch)
+                        {
+                            MessageData message = BuildNewPatientSearchFilter(patientuid,workListID,cardID,other,inPatientID,targetDevices);
+                            string data = JsonConvert.SerializeObject(message.Value);
+                            await channel.Execute(data, message, ContentTypes.json);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        _log.Error(e);
+                    }
+
+                }
+                if (!string.IsNullOrEmpty(patientuid))
+                {
+                    List<Worklist> worklists = (await this.Query(w => (w.Patient.DsPatientUid == patientuid || w.Patient.Code == patientuid) && w.ExamUid == null, true)).ToList();
+                    if (worklists.Any())
+                    {
+                        return new[] { worklists.OrderBy(x => x.Ts).LastOrDefault() };
+                    }
+                    List<Worklist> worklistsClone = (await this.Query(w => w.Patient.DsPatientUid == patientuid || w.Patient.Code == patientuid, true)).ToList();
+                    return worklistsClone;
+                }
+                else if (!string.IsNullOrEmpty(inPatientID))
+                {
+                    var worklistsById = (await this.Query(w => w.InPatientNo == inPatientID, true)).FirstOrDefault();
+                    if (worklistsById != null)
+                    {
+                        return new[] { worklistsById };
+                    }
+                    else
+                    {
+                        return new Worklist[] { };
+                    }
+                }
+                else if (!string.IsNullOrEmpty(cardID))
+                {
+                    var worklistsByHos = (await this.Query(w => w.Patient.HospitalCardNo == cardID, true)).FirstOrDefault();
+                    if (worklistsByHos != null)
+                    {
+                        return new[] { worklistsByHos };
+                    }
+                    else
+                    {
+                        return new Worklist[] { };
+                    }
+                }
+                else if (!string.IsNullOrEmpty(other))
+                {
+                    var worklistsByHos = (await this.Query(w => w.Patient.DataField1 == other || w.Patient.DataField2 == other || w.Patient.LongDataField == other, true)).FirstOrDefault();
+                    if (worklistsByHos != null)
+                    {
+                        return new[] { worklistsByHos };
+                    }
+                    else
+                    {
+                        return new Worklist[] { };
+                    }
+                }
+                else if (!string.IsNullOrEmpty(workListID))
+                {
+                    var worklistsById = (await this.Query(w => w.Uid == workListID, true)).FirstOrDefault();
+                    if (worklistsById != null)
+                    {
+                        return new[] { worklistsById };
+                    }
+                    else
+                    {
+                        return new Worklist[] { };
+                    }
+                }
+                else
+                {
+                    return new Worklist[] { };
+                }
+            }
+            catch (Exception ex)
+            {
+                LogError(ex);
+                throw;
+            }
+        }
+
+        private static MessageData BuildPatientSearchFilter(string id,string targetDevices)
+        {
+            MessageData data = new MessageData(new
+            {
+                Id = id,
+                PatientId = id,
+                TargetDevices = targetDevices
+            });
+
+            return data;
+        }
+        private static MessageData BuildNewPatientSearchFilter(string patient_uid, string worklist_uid, string card_id, string other, string inpatient_uid, string targetDevices)
+        {
+            MessageData data = new MessageData(new
+            {
+                patient_uid = patient_uid,
+                worklist_uid = worklist_uid,
+                card_id = card_id,
+                other = other,
+                inpatient_uid = inpatient_uid,
+                TargetDevices = targetDevices
+            });
+            return data;
+        }
+
+        public async Task<PaginationResponse<Worklist>> GetWorkListPage(WorklistFilter filter)
+        {
+            try
+            {
+                var list = await GetWorkList(filter);
+                //remove error data
+                list = list.Where(x => x.Patient != null);
+                //take page
+                var worklists = new PaginationResponse<Worklist>
+                (
+                    list.OrderByDescending(x => x.Ts)
+                    .Skip(filter.PageIndex * filter.PageSize)
+                    .Take(filter.PageSize).ToList(),
+                    list.Count(),
+                    filter.PageIndex,
+                    filter.PageSize
+                );
+
+                return worklists;
+            }
+            catch (Exception ex)
+            {
+                LogError(ex);
+                throw;
+            }
+        }
+        public async Task<IEnumerable<Worklist>> GetWorkList(WorklistFilter filter)
+        {
+
+
+            DateTime? beginTime = filter.TimeRange.From ?? null;
+            DateTime? endTime = filter.TimeRange.To ?? null;
+
+            // filter 的时间段 全部算utc时间
+            if (filter.Label == "当日")
+            {
+                beginTime = DateTime.Now.Date.ToUniversalTime();
+            }
+            
+            var worklists = await this.GetByRange(beginTime, endTime, filter.WorkListStatusArray, filter.FuzzySearch, filter.Devices, null, filter.InstitutionId);
+            return worklists;
+        }
+
+        public async Task<IEnumerable<Worklist>> QueryHISNew(string patientuid, string targetDevices)
+        {
+            return await QueryHISNew(patientuid, null, null, null, targetDevices, null);
+        }
+
+        public async Task<bool> MakeAppointment(string id, DateTimeOffset dateTime, string targetDevice, UserInfo userInfo)
+        {
+            return await Appointment(id, dateTime, targetDevice);
+        }
+
+        public async Task<bool> PatientArrived(string id, UserInfo userInfo, DateTimeOffset? dateTime = null, bool active = false, string targetDevice = null)
+        {
+            return await PatientArrived(id, dateTime ?? DateTimeOffset.UtcNow, active, targetDevice);
+        }
+
+        public async Task<bool> DeleteModel(ExtendMessageData<Worklist> model)
+        {
+            return await Delete(model?.MessgaeData?.Uid);
+        }
+
+        public async Task<IEnumerable<Worklist>> GetByIds(IEnumerable<string> ids)
+        {
+            var uids = (ids ?? Enumerable.Empty<string>()).ToList();
+            return await Query(w => uids.Contains(w.Uid), true);
+        }
+
         public async Task<bool> CreateOrUpdate(IEnumerable<Worklist> worklists, UpdateType patientUpdateType, UpdateType worklsitUpdateType)
         {
             return await AddOrUpdate(worklists, patientUpdateType, worklsitUpdateType);
@@ -1182,7 +1438,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                 // Re-check passes when no other active, arrived, pending request with no exam
                 // exists for the same patient and device from today onward.
                 var work = await Query(x => x.Uid != uid && x.PatientId == worklist.PatientId && x.Active == true && x.IsArrived == true && x.TargetDevice == worklist.TargetDevice
-                && x.Status == WorklistStatus.Pending && x.ExamUid == null && x.TimeBegin >= DateTimeOffset.Now.Date, false);
+                && x.Status == Telvevan.Core.Data.WorklistStatus.Pending && x.ExamUid == null && x.TimeBegin >= DateTimeOffset.Now.Date, false);
 
                 return work != null && work.Where(x => x.IsDeleted != true).Count() == 0;
             }

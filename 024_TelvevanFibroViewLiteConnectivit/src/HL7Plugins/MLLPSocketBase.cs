@@ -71,7 +71,7 @@ namespace HL7Plugins
                                 count = receiveSocket.Receive(bytes, bytes.Length, SocketFlags.None);
                                 readBytes += count;
 
-                                bytesBuffer.AddRange(bytes.CopyBytes(0, count));
+                                bytesBuffer.AddRange(HL7V2ByteHelper.CopyBytes(bytes, 0, count));
 
                                 if (HL7V2MessageHelper.FindHL7Message(bytesBuffer, out byte[] messageBuffer, out byte[] remainBuffer))
                                 {

@@ -157,7 +157,7 @@ namespace HL7Plugins
             Utility.ArchiveHL7Inbound(this._workSpace?.BackupRoot.FullName, message, this._log);
 
             HL7V2MessageHeader messageHeader = HL7V2MessageHelper.GetMessageHeader(message);
-            string messageAcknowledgment = HL7V2MessageHelper.GetMessageAcknowledgment(message);
+            HL7V2MessageAcknowledgment messageAcknowledgment = HL7V2MessageHelper.GetMessageAcknowledgment(message);
             string ackMessage;
 
             if (AutoAck)

@@ -121,7 +121,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                     var rows = PollingDataRows(ref clog, newData);
                     foreach (var row in rows)
                     {
-                        var msg = JobMessage.NewArrive(JsonConvert.SerializeObject(row), null, Name, null, ContentTypes.JSON);
+                        var msg = JobMessage.NewArrive(JsonConvert.SerializeObject(row), null, Name, null, Core.Connectivity.ContentTypes.JSON);
                         // An ExternalId column, when present, is copied onto the message as a
                         // string.
                         if (row.ContainsKey("ExternalId"))
@@ -304,7 +304,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 {
                     // Each new message gets its own clone of message.Data, so merging one row does
                     // not change the data of other messages or of the request.
-                    var newMessage = JobMessage.NewArrive(JsonConvert.SerializeObject(dataRow), message.Data.Clone() as MessageData, null, null, ContentTypes.JSON);
+                    var newMessage = JobMessage.NewArrive(JsonConvert.SerializeObject(dataRow), message.Data.Clone() as MessageData, null, null, Core.Connectivity.ContentTypes.JSON);
                     if (dataRow.ContainsKey("ExternalId"))
                     {
                         newMessage.ExternalId = $"{dataRow["ExternalId"]}";
@@ -335,7 +335,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 {
                     // In the multi-row path each message carries the cloned request data, and its
                     // row is available only in RawMessage.
-                    var newMessage = JobMessage.NewArrive(JsonConvert.SerializeObject(row), message.Data.Clone() as MessageData, null, null, ContentTypes.JSON);
+                    var newMessage = JobMessage.NewArrive(JsonConvert.SerializeObject(row), message.Data.Clone() as MessageData, null, null, Core.Connectivity.ContentTypes.JSON);
                     if (row.ContainsKey("ExternalId"))
                     {
                         newMessage.ExternalId = $"{row["ExternalId"]}";

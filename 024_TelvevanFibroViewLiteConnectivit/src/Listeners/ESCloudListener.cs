@@ -46,13 +46,13 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
         private ChannelContext _context;
 
-        private ILogger _log;
+        private Core.ILogger _log;
 
         private object _lockObj = new object();
 
         private bool _isProcessing;
 
-        DiscoveryResponse _disco;
+        DiscoveryDocumentResponse _disco;
 
         TokenResponse _tokenResponse;
 
@@ -138,7 +138,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
         public void Start(ChannelContext context)
         {
             _context = context ?? throw new ArgumentNullException(nameof(context));
-            _log = context.Container.Resolve<ILogger>();
+            _log = context.Container.Resolve<Core.ILogger>();
 
             _log.Info($"{Name}: starts, channelId={context?.ChannelId}");
 
@@ -186,7 +186,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
         {
             try
             {
-                var logCache = _context.NewChannelLog(source: Name);
+                var logCache = _context.NewChannelLog(tag: Name);
                 var dicts = await this.PollingESCloudWorklists(_settings, logCache);
 
                 foreach (var dic in dicts)

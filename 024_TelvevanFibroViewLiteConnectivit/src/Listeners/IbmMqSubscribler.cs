@@ -72,7 +72,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 var messages = PollQueueMessages(ref clog);
                 foreach (var item in messages)
                 {
-                    var msg = JobMessage.NewArrive(item, tag: Name, contentType: ContentTypes.MqApi);
+                    var msg = JobMessage.NewArrive(item, tag: Name, contentType: Core.Connectivity.ContentTypes.MqApi);
                     await _context.EnqueueMessage(msg);
                 }
                 await _context.CommitLog(clog.ClogId);

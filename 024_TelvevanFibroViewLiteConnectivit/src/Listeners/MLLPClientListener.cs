@@ -47,7 +47,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 var cLog = _context.NewChannelLog(null, this.Name);
 
                 var jobMessage = JobMessage.NewArrive(message.JsonMessage, null, this.Name,
-                    null, ContentTypes.Message);
+                    null, Core.Connectivity.ContentTypes.Message);
                 cLog.Info($"get 1 message from hl7server[MSH:{message.MessageHeader.MSH}].");
                 await _context.EnqueueMessage(jobMessage);
                 await _context.CommitLog(cLog.ClogId);

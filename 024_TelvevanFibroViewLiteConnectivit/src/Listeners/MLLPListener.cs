@@ -85,7 +85,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
         private void OnMessageArrived(string message)
         {
             _context?.Info("Message Arrived:" + Environment.NewLine + message);
-            _context?.EnqueueMessage(JobMessage.NewArrive(message, null, null, null, ContentTypes.HL7v2));
+            _context?.EnqueueMessage(JobMessage.NewArrive(message, null, null, null, Core.Connectivity.ContentTypes.HL7v2));
             _context?.CommitLog();
         }
 
@@ -100,7 +100,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             {
                 switch (message.RawContentType)
                 {
-                    case ContentTypes.HL7v2:
+                    case Core.Connectivity.ContentTypes.HL7v2:
                         string json = HL7V2MessageHelper.ToJson(message.RawMessage, out var _);
                         IDictionary<string, object> dict = JsonConvert.DeserializeObject<IDictionary<string, object>>(json);
                         message.Data = new MessageData(dict);

@@ -10,6 +10,13 @@ namespace Telvevan.FibroViewLite.Connectivity.Model
 		XWwwFormUrlencoded,
 		PlainText,
 		Json,
-		Xml
+		Xml,
+
+		// Names the HTTP task uses for the members above.
+		APPLICATION_JSON = Json,
+		TEXT_XML = Xml,
+		TEXT_PLAIN = PlainText,
+		URL_ENCODED = XWwwFormUrlencoded,
+		FORM_URLENCODED = XWwwFormUrlencoded
 	}
 }

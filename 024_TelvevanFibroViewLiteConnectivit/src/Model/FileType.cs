@@ -13,6 +13,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Model
 		/// <summary>
 		/// Text is the second value after ExamReport; order sets the stored numbers.
 		/// </summary>
-		Text
+		Text,
+		/// <summary>
+		/// The base64 file in the message's REPORT field (or what ExtractFileExpression renders).
+		/// </summary>
+		AttachmentData
 	}
 }

@@ -7,6 +7,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Model
 	{
 		NoAuth,
 		BasicAuth,
-		BearerToken
+		BearerToken,
+
+		// Names the HTTP task uses for the members above.
+		Basic = BasicAuth,
+		Bearer = BearerToken
 	}
 }

@@ -8,7 +8,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Model
         /// <summary>
         /// Only Unspecified has a localized label; Pdf and Jpeg carry none.
         /// </summary>
-        [LocalizedDescription("Connectivity_Field_Unspecified", typeof(Resources))]
+        [Telvevan.FSConnect.Localization.LocalizedDescription("Connectivity_Field_Unspecified", typeof(Resources))]
         Unspecified,
         Pdf,
         Jpeg

@@ -14,6 +14,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Model
 		[LocalizedDescription(nameof(Resources.Connectivity_Field_WindowsTimer), typeof(Resources))]
 		WindowsTimer,
 		[LocalizedDescription(nameof(Resources.Connectivity_Field_Quartz), typeof(Resources))]
-		Quartz
+		Quartz,
+
+		// Name the DB polling listener uses for WindowsTimer.
+		[System.ComponentModel.Browsable(false), LocalizedDescription(nameof(Resources.Connectivity_Field_WindowsTimer), typeof(Resources))]
+		TimerInterval = WindowsTimer
 	}
 }

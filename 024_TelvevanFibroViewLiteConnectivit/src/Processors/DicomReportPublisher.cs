@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Telvevan.Core;
-using Telvevan.Core.SharedModel.Model;
 
 namespace Telvevan.FibroViewLite.Connectivity.Processors
 {

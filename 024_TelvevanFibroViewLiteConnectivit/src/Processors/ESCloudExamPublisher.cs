@@ -1,8 +1,5 @@
 using Telvevan.Core.Connectivity;
-using Telvevan.Core.Connectivity.Models;
-using Telvevan.Core.Connectivity.Processors;
 using Telvevan.Core.Data;
-using Telvevan.Core.Runtime;
 using Telvevan.FibroViewLite.Connectivity.Model;
 using IdentityModel.Client;
 using Newtonsoft.Json;
@@ -22,7 +19,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
     public class ESCloudExamPublisher : IOutBoundProcessor
     {
         private ESCloudExamPublisherSettings _settings;
-        private DiscoveryResponse _disco;
+        private DiscoveryDocumentResponse _disco;
         private TokenResponse _tokenResponse;
         /// <summary>
         /// UTC instant set to the token lifetime minus 600 seconds. TokenExpired adds its own
@@ -270,7 +267,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
             les.Date = exam.Date;
             les.ExamType = exam.ExamType;
             // Every exam type other than Spleen is sent as Liver.
-            les.Organ = exam.ExamType == ExamType.Spleen ? Organ.Spleen : Organ.Liver;
+            les.Organ = exam.ExamType == ExamType.Spleen ? Model.Organ.Spleen : Model.Organ.Liver;
             les.StiffnessMedian = exam.StiffnessMedian;
             les.StiffnessIQR = exam.StiffnessIQR;
             les.CAPMedian = exam.CAPMedian;
@@ -337,24 +334,24 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
         /// Matches the first two characters case-insensitively, for example "fp123" gives FSPro.
         /// Strings shorter than 2 characters give Unknown.
         /// </summary>
-        private static DeviceType GetDeviceTypeFromSN(string serialNumber)
+        private static Model.DeviceType GetDeviceTypeFromSN(string serialNumber)
         {
             if (string.IsNullOrEmpty(serialNumber) || serialNumber.Length < 2)
-                return DeviceType.Unknown;
+                return Model.DeviceType.Unknown;
 
             switch (serialNumber.Substring(0, 2).ToUpper())
             {
                 case "FP":
-                    return DeviceType.FSPro;
+                    return Model.DeviceType.FSPro;
 
                 case "FH":
-                    return DeviceType.FSHandy;
+                    return Model.DeviceType.FSHandy;
 
                 case "FQ":
-                    return DeviceType.FSQ;
+                    return Model.DeviceType.FSQ;
 
                 default:
-                    return DeviceType.Unknown;
+                    return Model.DeviceType.Unknown;
             }
         }
 
@@ -362,16 +359,16 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
         /// Exact, case-sensitive match. Returns null rather than Unknown so that the caller can
         /// fall back to the serial number.
         /// </summary>
-        private static DeviceType? GetDeviceTypeFromModel(string deviceModel)
+        private static Model.DeviceType? GetDeviceTypeFromModel(string deviceModel)
         {
             switch (deviceModel)
             {
                 case "502TOUCH":
-                    return DeviceType.FS502Touch;
+                    return Model.DeviceType.FS502Touch;
                 case "530COMPACT":
-                    return DeviceType.FS530Compact;
+                    return Model.DeviceType.FS530Compact;
                 case "J":
-                    return DeviceType.FSPro;
+                    return Model.DeviceType.FSPro;
                 default:
                     return null;
             }

@@ -1,6 +1,5 @@
 using Telvevan.Core.Connectivity;
 using Telvevan.FibroViewLite.Connectivity.Model;
-using Telvevan.FibroViewLite.Connectivity.Processors.File;
 using Telvevan.FibroViewLite.Connectivity.Tasks.DB;
 using Telvevan.FibroViewLite.Connectivity.Tasks.IO;
 using System;

@@ -149,7 +149,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
             context.Info($"ExternalId {message.ExternalId }]");
             var patientUpdateType = _setting.PatientUpdateType;
             var worklistUpdateType = _setting.WorklistUpdateType;
-            var wlsvc = context.Container.Resolve<IWorklistService>();
+            var wlsvc = context.Container.Resolve<Business.Interface.UserCase.Interface.IWorklistService>();
             // ParseWorklist returns at most one worklist, because a message carries a single item.
             var worklists = await ParseWorklist(message.ID, message.Data, context, context.Channel.Name, worklistUpdateType, patientUpdateType);
 
@@ -367,7 +367,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 if (TryGetValue(KEY_UID, item, out uid) && uid != null)
                 {
                     var id = uid.ToString();
-                    var wlTmp = await cxt.Container.Resolve<IWorklistService>().GetById(id);
+                    var wlTmp = await cxt.Container.Resolve<Business.Interface.UserCase.Interface.IWorklistService>().GetById(id);
                     if (wlTmp != null)
                     {
                         isNew = false;

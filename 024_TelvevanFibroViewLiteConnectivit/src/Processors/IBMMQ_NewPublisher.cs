@@ -1,9 +1,6 @@
 using Telvevan.Core.Connectivity;
-using Telvevan.Core.Connectivity.Models;
-using Telvevan.Core.Connectivity.Processors;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Connectivity.Model;
-using Telvevan.FibroViewLite.Connectivity.Processors.MQ;
 using Telvevan.FibroViewLite.Connectivity.Tasks.MQ;
 using Telvevan.FibroViewLite.IBMMQ.Common;
 using Telvevan.FibroViewLite.IBMMQ7_0_0_4;

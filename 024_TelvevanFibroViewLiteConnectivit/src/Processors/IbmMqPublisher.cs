@@ -1,8 +1,5 @@
 using Telvevan.Core.Connectivity;
-using Telvevan.Core.Connectivity.Models;
-using Telvevan.Core.Connectivity.Processors;
 using Telvevan.FibroViewLite.Connectivity.Model;
-using Telvevan.FibroViewLite.Connectivity.Processors.MQ;
 using Telvevan.FibroViewLite.Connectivity.Tasks.MQ;
 using Telvevan.FsConnect.OpenAPI.Connectivity;
 using System;

@@ -4,6 +4,7 @@ using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Connectivity.Model;
 using Polly;
+using NHapiTools.Base.Net;
 using System;
 using System.Text;
 using System.Threading.Tasks;

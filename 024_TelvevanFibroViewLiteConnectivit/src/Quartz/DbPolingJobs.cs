@@ -1,7 +1,6 @@
 using Telvevan.Core;
 using Telvevan.Core.ApiService;
 using Telvevan.Core.Connectivity;
-using Telvevan.FibroViewLite.Connectivity.Extension;
 using Telvevan.FibroViewLite.Connectivity.Model;
 using Telvevan.FibroViewLite.Connectivity.Tasks.DB;
 using Newtonsoft.Json;
@@ -74,7 +73,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
                     {
                         // Each row is serialised to JSON. An "ExternalId" column, if present, is
                         // copied onto the message so downstream code can correlate it.
-                        var jobMessage = JobMessage.NewArrive(JsonConvert.SerializeObject(data), null, this.Name, null, ContentTypes.DbPolling);
+                        var jobMessage = JobMessage.NewArrive(JsonConvert.SerializeObject(data), null, this.Name, null, Core.Connectivity.ContentTypes.DbPolling);
 
                         if (data.ContainsKey("ExternalId"))
                         {

@@ -27,9 +27,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
     public class TaskWizardJobs : IJob
     {
         private bool _isProcessing = false;
-        public IExamService _examService;
-        public IWorklistService _worklisttService;
-        public IPatientService _patientService;
+        public Business.Service.Interface.IExamService _examService;
+        public Business.Interface.UserCase.Interface.IWorklistService _worklisttService;
+        public Business.Service.UserCase.Interface.IPatientService _patientService;
         public IPatientScoreService _patientScoreService;
 
         ConcurrentQueue<BatchProcessDataView> cq;
@@ -299,10 +299,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
             channel = context.MergedJobDataMap.GetValue<IChannel>((KeyPath)"channel");
             taskEditInfo = context.MergedJobDataMap.GetValue<TaskEditInfo>((KeyPath)"taskEditInfo");
             quartzExpression = context.MergedJobDataMap.GetValue<string>((KeyPath)"quartzExpression");
-            _worklisttService = context.MergedJobDataMap.GetValue<IWorklistService>((KeyPath)"_worklisttService");
-            _patientService = context.MergedJobDataMap.GetValue<IPatientService>((KeyPath)"_patientService");
+            _worklisttService = context.MergedJobDataMap.GetValue<Business.Interface.UserCase.Interface.IWorklistService>((KeyPath)"_worklisttService");
+            _patientService = context.MergedJobDataMap.GetValue<Business.Service.UserCase.Interface.IPatientService>((KeyPath)"_patientService");
             _patientScoreService = context.MergedJobDataMap.GetValue<IPatientScoreService>((KeyPath)"_patientScoreService");
-            _examService = context.MergedJobDataMap.GetValue<IExamService>((KeyPath)"_examService");
+            _examService = context.MergedJobDataMap.GetValue<Business.Service.Interface.IExamService>((KeyPath)"_examService");
             _processor = context.MergedJobDataMap.GetValue<IChannelMessageProcessor>((KeyPath)"_processor");
             _fsScoreReportService = context.MergedJobDataMap.GetValue<IFSScoreReportService>((KeyPath)"_fsScoreReportService");
             _clientConfiguration = context.MergedJobDataMap.GetValue<IConfiguration>((KeyPath)"_clientConfiguration");

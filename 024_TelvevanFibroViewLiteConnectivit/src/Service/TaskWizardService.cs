@@ -7,12 +7,9 @@ using Telvevan.Core;
 using Telvevan.Core.ApiService;
 using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
-using Telvevan.FibroViewLite.Connectivity.Exceptions;
-using Telvevan.FibroViewLite.Connectivity.Extension;
 using Telvevan.FibroViewLite.Connectivity.Interface;
 using Telvevan.FibroViewLite.Connectivity.Model;
 using Telvevan.FibroViewLite.Connectivity.Quartz;
-using Telvevan.FibroViewLite.Connectivity.Tasks.Api;
 using Quartz;
 using Quartz.Impl;
 using System;
@@ -22,7 +19,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static Telvevan.FibroViewLite.Client.AppConfigExtension;
 
 namespace Telvevan.FibroViewLite.Connectivity.Service
 {

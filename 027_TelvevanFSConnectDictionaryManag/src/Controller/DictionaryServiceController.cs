@@ -1,3 +1,4 @@
+using Telvevan.Business.Interface.UserCase.Interface;
 using Telvevan.Core;
 using Telvevan.Core.ApiService;
 using Telvevan.Core.Data;
@@ -163,6 +164,81 @@ namespace Telvevan.FSConnect.DictionaryManagement.Controller
             {
                 var rep = await _svc.DeleteItem(id);
                 return Json(rep);
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
+        [HttpGet]
+        public async Task<IHttpActionResult> ItemGetById(int id)
+        {
+            try
+            {
+                _log.Info($"Dictionary Api GetById DictItem [{id}]");
+                var res = await _svc.QueryItem(d => d.ID == id);
+                return Json(res);
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
+        [HttpGet]
+        public async Task<IHttpActionResult> ItemGetAll()
+        {
+            try
+            {
+                _log.Info($"Dictionary Api GetAll DictItem");
+                var res = await _svc.QueryItem(d => d.ID >= 0);
+                return Json(res);
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
+        [HttpGet]
+        public async Task<IHttpActionResult> CodeToIndicationNameConvert(string indicationKey)
+        {
+            try
+            {
+                _log.Info($"Dictionary Api CodeToIndicationNameConvert [{indicationKey}]");
+                var res = await _container.Resolve<IDictionaryService>().CodeToIndicationNameConvert(indicationKey);
+                return Json(res);
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
+        [HttpPost]
+        public async Task<IHttpActionResult> CodeToIndicationNamesConvert([FromBody] Dictionary<string, string> keyValuePairs)
+        {
+            try
+            {
+                _log.Info($"Dictionary Api CodeToIndicationNamesConvert");
+                var res = await _container.Resolve<IDictionaryService>().CodeToIndicationNamesConvert(keyValuePairs);
+                return Json(res);
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
+        [HttpPost]
+        public async Task<IHttpActionResult> GetKeyByDisplayValue([FromBody] string displayValue)
+        {
+            try
+            {
+                _log.Info($"Dictionary Api GetKeyByDisplayValue [{displayValue}]");
+                var res = await _container.Resolve<IDictionaryItemService>().GetKeyByDisplayValue(displayValue);
+                return Json(res);
             }
             catch (Exception ex)
             {

@@ -55,7 +55,10 @@ namespace Telvevan.FibroViewLite.SendMessage.Contoller
                 // InsertAsync return the generated key.
                 if (DatabseConfigExtensions.GetDatabaseInfo().Key ==DbType.Sqlite)
                 {
-                    using (var transation = _dbContext.SendMessageInfoRepo.Connection.BeginTransaction())
+                    // A repository's connection comes closed; a transaction needs it open.
+                    var connection = _dbContext.SendMessageInfoRepo.Connection;
+                    connection.Open();
+                    using (var transation = connection.BeginTransaction())
                     {
                         try
                         {

@@ -14,6 +14,11 @@ namespace Telvevan.Core.Connectivity
 
         public string Error { get; set; }
 
+        /// <summary>
+        /// A response without error text is a success (023 WorkListController, 024 HttpListenerController read it).
+        /// </summary>
+        public bool IsSuccess => string.IsNullOrEmpty(Error);
+
         public static MessageResponse Create(object response, MessageData data, ContentTypes contentType)
         {
             return new MessageResponse { Response = response, Data = data, ContentType = contentType };

@@ -1,6 +1,7 @@
 // Stand-in for Telerik.Reporting (not served by any registry): ReportProcessor renders a report source into a
 // plain document that lists the report's name, its parameters and its data source's fields: a PDF for "PDF",
-// page images (System.Drawing) for "IMAGE" in the deviceInfo OutputFormat (jpeg, TIF, png, bmp, gif).
+// page images (System.Drawing) for "IMAGE" in the deviceInfo OutputFormat (jpeg, TIF, png, bmp, gif); PrintReport
+// prints those pages through System.Drawing.Printing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -80,6 +81,32 @@ namespace Telerik.Reporting.Processing
             catch (Exception)
             {
                 return false;
+            }
+        }
+
+        /// <summary>The print controller PrintReport uses (the System.Drawing default when null).</summary>
+        public System.Drawing.Printing.PrintController PrintController { get; set; }
+
+        /// <summary>Prints the rendered pages (as IMAGE renders them) on the printer of the settings.</summary>
+        public void PrintReport(ReportSource reportSource, System.Drawing.Printing.PrinterSettings printerSettings)
+        {
+            var document = ReportDocumentText.From(reportSource);
+            var deviceInfo = new Hashtable { ["OutputFormat"] = "png" };
+            var pages = ImageRenderer.Render(document, deviceInfo, out _, out _);
+            int next = 0;
+            using (var print = new System.Drawing.Printing.PrintDocument { DocumentName = document.Title })
+            {
+                if (printerSettings != null)
+                    print.PrinterSettings = printerSettings;
+                if (PrintController != null)
+                    print.PrintController = PrintController;
+                print.PrintPage += (sender, e) =>
+                {
+                    using (var image = System.Drawing.Image.FromStream(new MemoryStream(pages[next])))
+                        e.Graphics.DrawImage(image, e.PageBounds);
+                    e.HasMorePages = ++next < pages.Count;
+                };
+                print.Print();
             }
         }
 

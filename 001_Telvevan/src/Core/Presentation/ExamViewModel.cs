@@ -72,7 +72,7 @@ namespace Telvevan.Core.Presentation
             get
             {
                 var dateTimeOffset = _exam.Date;
-                return dateTimeOffset?.LocalDateTime;
+                return dateTimeOffset?.ToLocalTime();
             }
         }
         public string CAP => ConvertZeroToNull(string.Format("{0}", _exam.CAPMedian));
@@ -217,7 +217,7 @@ namespace Telvevan.Core.Presentation
                 // Without a patient the new value is dropped, and the getter keeps returning the
                 // exam's date of birth.
                 if (Patient != null)
-                    Patient.DateOfBirth = value;
+                    Patient.DateOfBirth = value?.DateTime;
             }
         }
 

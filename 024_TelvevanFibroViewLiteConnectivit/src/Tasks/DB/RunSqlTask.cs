@@ -8,7 +8,6 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DB
     using System.Data;
     using System.Data.Common;
     using System.Data.SQLite;
-    using System.Linq.Dynamic;
     using System.Text;
     using System.Linq;
     using DbType = System.Data.DbType;
@@ -82,7 +81,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DB
                 // never validated.
                 if (DbScriptType == DbScriptType.StoredProcedure && !string.IsNullOrWhiteSpace(StoredProcedureExecuteValidateExpression))
                 {
-                    var query = System.Linq.Dynamic.DynamicExpression.ParseLambda<List<IDictionary<string, object>>, bool>(StoredProcedureExecuteValidateExpression).Compile();
+                    var query = System.Linq.Dynamic.Core.DynamicExpressionParser.ParseLambda<List<IDictionary<string, object>>, bool>(null, false, StoredProcedureExecuteValidateExpression).Compile();
                     var paramList = resultSet.ToList();
                     if (query != null && query(paramList) == false)
                     {

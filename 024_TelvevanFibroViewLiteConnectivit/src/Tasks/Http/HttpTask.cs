@@ -31,7 +31,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
         private readonly HttpFileWriter _httpFileWriter;
 
         //ESCloud
-        private DiscoveryResponse _disco = null;
+        private DiscoveryDocumentResponse _disco = null;
         private TokenResponse _tokenResponse = null;
         private DateTime _tokenExpired;
 
@@ -67,9 +67,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
             // Error() does not return, so with a null Setting the next check throws instead of
             // reporting.
             if (this.Setting == null)
-                task.Error("HttpSetting is null or empty");
+                task.Error("HttpSetting is null or empty", null);
             if (string.IsNullOrWhiteSpace(this.Setting.Url))
-                task.Error("HttpSetting.Url is null or empty");
+                task.Error("HttpSetting.Url is null or empty", null);
 
             task.Info($"[{Setting.Verb}] {Setting.Url}");
             task.Info($"-authentication: {Setting.AuthType}, user={Setting.AuthUserName}");
@@ -233,7 +233,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
 
                 // Basic and Bearer apply only off the cloud path, where the token set at line 136
                 // must not be replaced.
-                if (Setting.AuthType == HttpAuthTypes.Basic && !Setting.IsESCloud)
+                if (Setting.AuthType == Model.HttpAuthTypes.Basic && !Setting.IsESCloud)
                 {
                     // User and password are joined as "user:password" and ASCII encoded, so
                     // non-ASCII characters become '?'.
@@ -241,7 +241,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
                             Convert.ToBase64String(byteArray));
                 }
-                else if (Setting.AuthType == HttpAuthTypes.Bearer && !Setting.IsESCloud)
+                else if (Setting.AuthType == Model.HttpAuthTypes.Bearer && !Setting.IsESCloud)
                 {
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Setting.AuthToken);
                 }
@@ -264,27 +264,27 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
                         contentMediaType = new System.Net.Mime.ContentType(contentType)?.MediaType;
 
                 //request content
-                if (!string.IsNullOrEmpty(Setting.ContentText) && Setting.Verb != HttpVerbs.GET)
+                if (!string.IsNullOrEmpty(Setting.ContentText) && Setting.Verb != Model.HttpVerbs.GET)
                 {
-                    if (Setting.ContentType == ContentTypes.APPLICATION_JSON)
+                    if (Setting.ContentType == Model.ContentTypes.APPLICATION_JSON)
                     {
                         contentMediaType = contentMediaType ?? "application/json";
                         var content = new StringContent(Setting.ContentText, Encoding.UTF8, contentMediaType);
                         request.Content = content;
                     }
-                    else if (Setting.ContentType == ContentTypes.TEXT_XML)
+                    else if (Setting.ContentType == Model.ContentTypes.TEXT_XML)
                     {
                         contentMediaType = contentMediaType ?? "application/xml";
                         var content = new StringContent(Setting.ContentText, Encoding.UTF8, contentMediaType);
                         request.Content = content;
                     }
-                    else if (Setting.ContentType == ContentTypes.TEXT_PLAIN)
+                    else if (Setting.ContentType == Model.ContentTypes.TEXT_PLAIN)
                     {
                         contentMediaType = contentMediaType ?? "text/plain";
                         var content = new StringContent(Setting.ContentText, Encoding.UTF8, contentMediaType);
                         request.Content = content;
                     }
-                    else if (Setting.ContentType == ContentTypes.URL_ENCODED || Setting.ContentType == ContentTypes.FORM_URLENCODED)
+                    else if (Setting.ContentType == Model.ContentTypes.URL_ENCODED || Setting.ContentType == Model.ContentTypes.FORM_URLENCODED)
                     {
                         contentMediaType = contentMediaType ?? "application/x-www-form-urlencoded";
                         // This body is built from ContentForms and not from ContentText; the block
@@ -655,23 +655,23 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
             return null;
         }
 
-        private HttpMethod TryConvert(HttpVerbs verb)
+        private HttpMethod TryConvert(Model.HttpVerbs verb)
         {
             switch (verb)
             {
-                case HttpVerbs.GET:
+                case Model.HttpVerbs.GET:
                     return HttpMethod.Get;
-                case HttpVerbs.PUT:
+                case Model.HttpVerbs.PUT:
                     return HttpMethod.Put;
-                case HttpVerbs.POST:
+                case Model.HttpVerbs.POST:
                     return HttpMethod.Post;
-                case HttpVerbs.DELETE:
+                case Model.HttpVerbs.DELETE:
                     return HttpMethod.Delete;
-                case HttpVerbs.HEAD:
+                case Model.HttpVerbs.HEAD:
                     return HttpMethod.Head;
-                case HttpVerbs.OPTIONS:
+                case Model.HttpVerbs.OPTIONS:
                     return HttpMethod.Options;
-                case HttpVerbs.TRACE:
+                case Model.HttpVerbs.TRACE:
                     return HttpMethod.Trace;
                 default:
                     // Other verbs, such as PATCH, are sent by their enum name.

@@ -82,11 +82,11 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.IO
 
             if (!Enum.IsDefined(typeof(OutFileTarget), Setting.FileTarget))
             {
-                return result.Error($"{Setting.FileTarget} is not supported.");
+                return result.Error($"{Setting.FileTarget} is not supported.", null);
             }
             if (this.SourceFileBytes == null)
             {
-                return result.Error($"SourceFile is null.");
+                return result.Error($"SourceFile is null.", null);
             }
             return result;
         }

@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using System.Linq.Dynamic;
 using System.Runtime.Serialization;
 using System.Text;
-using NHapi.Base.Model;
-using NHapi.Base.Parser;
-using NHapiTools.Base;
 using Newtonsoft.Json;
 
 namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq.Dynamic;
 using System.Threading;
 using System.Threading.Tasks;
 using Telvevan.Core;
@@ -181,7 +180,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
                     if (!string.IsNullOrEmpty(Setting.MessageFilterCondition))
                     {
                         var dictionary = message.Parameters;
-                        var func = System.Linq.Dynamic.DynamicExpression.ParseLambda<HL7V2ParameterDictionary, bool>(
+                        var func = System.Linq.Dynamic.Core.DynamicExpressionParser.ParseLambda<HL7V2ParameterDictionary, bool>(null, false,
                             Setting.MessageFilterCondition,
                             dictionary).Compile();
 

@@ -23,7 +23,7 @@ namespace Telvevan.ModuleManament.Service
             // among its flags; other environments get no IModuleInfoService from this module.
             if (context.StartupEnvironment.HasFlag(StartupEnvironment.API))
             {
-                context.Register(typeof(Telvevan.Core.Modularity.ModuleInfoService), typeof(IModuleInfoService));
+                context.Register(typeof(ModuleInfoService), typeof(IModuleInfoService));
             }
         }
 

@@ -382,7 +382,7 @@ namespace Telvevan.Core.Connectivity
             engine.SetValue("message", msg);
             engine.SetValue("$", msg);
             engine.SetValue("log", new Action<object>(context.Info));
-            engine.SetValue("logerror", new Action<object>(o => context.Error(o)));
+            engine.SetValue("logerror", new Action<object>(o => context.Error(o, null)));
 
             // Script errors are logged and not rethrown, so the pipeline carries on with whatever
             // changes the script made before it failed.

@@ -3,8 +3,6 @@ using Telvevan.Business.Service.UserCase.Interface;
 using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Data.Model;
-using Telvevan.Core.Extensions;
-using Telvevan.Core.Presenters;
 using Newtonsoft.Json;
 using Dapper;
 using System;
@@ -29,8 +27,6 @@ using Org.BouncyCastle.Crypto.Digests;
 using System.IO;
 using IdentityModel.Client;
 using Polly;
-using NHapi.Base.Parser;
-using NHapiTools.Base.Validation;
 using System.Security.Cryptography;
 using Telvevan.FibroViewLite.ExpertInstitution.Client;
 
@@ -44,7 +40,7 @@ namespace Telvevan.Core.Connectivity
         private IPatientScoreService _patientScoreService;
         private IMessageHubProxy _msgHub;
            
-        private readonly IWorklistService _worklistService;
+        private readonly Business.Interface.UserCase.Interface.IWorklistService _worklistService;
         private readonly Business.Service.Interface.IExamService _examService;
         private readonly IDevicePropertyProxy _devicePropertyService;
 
@@ -55,7 +51,7 @@ namespace Telvevan.Core.Connectivity
             _log = _container.Resolve<ILogger>();
             _patientScoreService = _container.Resolve<IPatientScoreService>();
 
-            _worklistService = _container.Resolve<IWorklistService>();
+            _worklistService = _container.Resolve<Business.Interface.UserCase.Interface.IWorklistService>();
             _examService = _container.Resolve<Business.Service.Interface.IExamService>();
             _devicePropertyService = container.Resolve<IDevicePropertyProxy>();
             _institutionService = container.Resolve<IInstitutionService>();
@@ -303,7 +299,7 @@ namespace Telvevan.Core.Connectivity
         {
             try
             {
-                var _dicItemService = _container.Resolve<IDictionaryItemService>();
+                var _dicItemService = _container.Resolve<Business.Interface.UserCase.Interface.IDictionaryItemService>();
 
                 var item = _dicItemService.GetDicItem(dicName, disValue);
                 return item?.Result;
@@ -509,7 +505,7 @@ namespace Telvevan.Core.Connectivity
         {
             if (exam != null)
             {
-                var dataList = _container.Resolve<IPPEExamService>()?.GetPPEExamByExamUidAsync(exam?.ExamUID);
+                var dataList = _container.Resolve<Business.Service.UserCase.Interface.IPPEExamService>()?.GetPPEExamByExamUidAsync(exam?.ExamUID);
                 if (dataList == null)
                     return null;
                 return dataList.Result?.PpekeyUId.ToString();
@@ -520,7 +516,7 @@ namespace Telvevan.Core.Connectivity
         {
             if (!string.IsNullOrEmpty(indicationsCode))
             {
-                var result = _container.Resolve<IDictionaryItemService>().CodeToIndicationNameConvert(indicationsCode);
+                var result = _container.Resolve<Business.Interface.UserCase.Interface.IDictionaryItemService>().CodeToIndicationNameConvert(indicationsCode);
                 return result?.Result.ToString();
             }
             return string.Empty;

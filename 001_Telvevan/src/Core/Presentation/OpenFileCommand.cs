@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Input;
 
-namespace Telvevan.FibroViewLite.Desktop.Command
+namespace Telvevan.Core.Presentation
 {
     public class OpenFileCommand : ICommand
     {

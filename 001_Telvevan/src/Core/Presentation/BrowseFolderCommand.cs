@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Windows.Input;
 
-namespace Telvevan.FibroViewLite.Desktop.Command
+namespace Telvevan.Core.Presentation
 {
     public class BrowseFolderCommand : ICommand
     {
