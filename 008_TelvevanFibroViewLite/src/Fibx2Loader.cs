@@ -35,23 +35,23 @@ namespace Telvevan.FibroViewLite
         private readonly IConfiguration _config;
         private readonly IQRCodeService _qrcoderService;
         private readonly IChannelMessageProcessor _processor;
-        private readonly IDictionaryItemService _dictionaryItemService;
-        private readonly IPatientService _patientService;
+        private readonly Business.Interface.UserCase.Interface.IDictionaryItemService _dictionaryItemService;
+        private readonly Business.Service.UserCase.Interface.IPatientService _patientService;
         private readonly ILogger _log;
         private readonly IServiceContainer _serviceContainer;
-        private readonly Lazy<IWorklistService> _worklistService;
+        private readonly Lazy<Business.Interface.UserCase.Interface.IWorklistService> _worklistService;
         bool isBox;
 
-        public Fibx2Loader(IServiceContainer serviceContainer, ILogger logger, IServerWorkspace workspace, IQRCodeService qrCodeService, IConfiguration config, Lazy<IWorklistService> worklistService)
+        public Fibx2Loader(IServiceContainer serviceContainer, ILogger logger, IServerWorkspace workspace, IQRCodeService qrCodeService, IConfiguration config, Lazy<Business.Interface.UserCase.Interface.IWorklistService> worklistService)
         {
             this._log = logger;
             this._serviceContainer = serviceContainer;
             _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));
-            _patientService = serviceContainer.Resolve<IPatientService>();
+            _patientService = serviceContainer.Resolve<Business.Service.UserCase.Interface.IPatientService>();
             _config = config ?? throw new ArgumentNullException(nameof(config));
             _qrcoderService = qrCodeService ?? throw new ArgumentNullException(nameof(qrCodeService));
             _processor = serviceContainer.Resolve<IChannelMessageProcessor>();
-            _dictionaryItemService = serviceContainer.Resolve<IDictionaryItemService>();
+            _dictionaryItemService = serviceContainer.Resolve<Business.Interface.UserCase.Interface.IDictionaryItemService>();
             _examService = serviceContainer.Resolve<IExamService>();
             _worklistService = worklistService;
             _serviceManager = serviceContainer.Resolve<IServiceManager>();
@@ -299,7 +299,7 @@ namespace Telvevan.FibroViewLite
                             // 如果不存在，创建新的patient
                             _log.Info("[BOX]Patient table does not exist in the database， begin to create patient");
                             var patient = assets.BOXExam.Patient;
-                            var p = new Patient();
+                            var p = new Telvevan.Core.Data.Patient();
                             p.Active = 1 == patient.Active;
                             p.DsPatientUid = patient.UID;
                             // The timestamp is the last update time, or the creation time when the
@@ -441,11 +441,11 @@ namespace Telvevan.FibroViewLite
                     // The flag is cleared only after the notification, so the next load starts as
                     // non-box.
                     isBox = false;
-                    var command = new FsConnectCommand()
+                    var command = new Telvevan.Core.FsConnectCommand()
                     {
-                        CommandName = CommandType.SendExamMsgToOper.ToString(),
+                        CommandName = Telvevan.Core.CommandType.SendExamMsgToOper.ToString(),
                         ExamUid = exam.ExamUID,
-                        Type = CommandType.SendExamMsgToOper
+                        Type = Telvevan.Core.CommandType.SendExamMsgToOper
                     };
                     // 发送消息队列
                     // 当检查文件为PS230设备导入时,发送消息给检查员用户

@@ -39,9 +39,19 @@ namespace Telvevan.FibroViewLite
 			return await Task.FromResult(true);
         }
 
-        public Task<ActivationInfo> GetActivationInfoAsync()
+        /// <summary>
+        /// The server reads its licence through its own licenseinfo route, as the desktop's
+        /// ServiceManager does, and raises Activated with it.
+        /// </summary>
+        public async Task<ActivationInfo> GetActivationInfoAsync()
         {
-            throw new NotImplementedException();
+            var res = await new WebClient().Get<ActivationInfo>(_url.TrimEnd('/') + "/licenseinfo");
+            if (res.HasError)
+            {
+                throw new InvalidOperationException(res.Error);
+            }
+            Activated?.Invoke(this, new ActivationEventArgs(res.Value));
+            return res.Value;
         }
 
         public Task<LicenseModeEnum> GetLicenseModeAsync()

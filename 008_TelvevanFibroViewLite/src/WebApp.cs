@@ -23,13 +23,8 @@ using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Logging;
 using Telvevan.Core.Common;
-using Telvevan.Core.Extensions;
 using System.Linq;
-using Telvevan.Core.DataRecord;
-using Telvevan.Core.DataRecordPlugin;
-using Telvevan.FibroViewLite.DS.Models;
 using Telvevan.FibroViewLite.Service;
-using Telvevan.FibroViewLite.Plugin.FileWalker;
 using Microsoft.AspNet.SignalR.Infrastructure;
 using Telvevan.Core.Modularity;
 using Telvevan.Core.Acl;
@@ -37,8 +32,6 @@ using Telvevan.Core.SystemInfo;
 using MySql.Data.MySqlClient;
 using Telvevan.Business.Service;
 using Telvevan.FibroViewLite.Service.Interface;
-using Telvevan.Business.Models.DbModels;
-using Telvevan.FibroViewLite.ViewModels.Sync;
 using Dapper;
 
 namespace Telvevan.FibroViewLite
@@ -135,6 +128,9 @@ namespace Telvevan.FibroViewLite
             var bindExamPatient = _scope.ResolveNamed<Plugin.IPlugin>("BindExamPatient");
             _pluginManager.RegisterPlugin(bindExamPatient, null);
 
+            var appTracker = _scope.ResolveNamed<Plugin.IPlugin>("AppTracker");
+            _pluginManager.RegisterPlugin(appTracker, null);
+
             _moduleManager = _scope.Resolve<IModuleManager>();
             var container = _scope.Resolve<Core.IServiceContainer>();
             _moduleManager.Startup(container);
@@ -165,7 +161,7 @@ namespace Telvevan.FibroViewLite
             _reoprtApiService = _scope.Resolve<IReoprtApiService>();
             _reoprtApiService.Init();
 
-            LogCleanupUtility.CleanOldLogs(@"C:\telvevan\velmetecconnect\server\log\",15, "*.log", "yyyyMMdd", this.Logger);
+            LogCleanupUtility.CleanOldLogs(Path.Combine(_scope.Resolve<IServerWorkspace>().Root.FullName, "log"), 15, "*.log", "yyyyMMdd", this.Logger);
 
             var rptMrg = _scope.Resolve<IReportTemplateManager>();
             rptMrg.Init();

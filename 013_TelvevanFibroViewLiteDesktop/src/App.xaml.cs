@@ -1,5 +1,3 @@
-using Telvevan.FibroViewLite.Desktop.Resources.Themes;
-using Telvevan.FibroViewLite.Localization;
 using log4net;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
@@ -19,7 +17,6 @@ namespace Telvevan.FibroViewLite.Desktop
     using System.Windows.Threading;
     using System.Net.NetworkInformation;
     using Telvevan.Core.Acl;
-    using Client.Entities;
     using Telvevan.Core.Messaging;
     using Telvevan.FSConnect.Localization;
 

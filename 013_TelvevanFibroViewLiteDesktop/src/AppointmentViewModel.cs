@@ -43,7 +43,7 @@ namespace Telvevan.FibroViewLite.Desktop
 
         private Worklist _worklist;
 
-        private ExamViewModel _selectedExam;
+        private Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel _selectedExam;
 
         private WorklistItemViewModel _worklistViewModel;
 
@@ -335,14 +335,14 @@ namespace Telvevan.FibroViewLite.Desktop
 
         }
 
-        async Task<ExamViewModel?> GetExamById(string? examId)
+        async Task<Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel?> GetExamById(string? examId)
         {
             if (examId != null)
             {
                 var exam = await _examService.GetById(examId);
                 if (exam != null)
                 {
-                    return new ExamViewModel(_container, exam, exam.Patient, false);
+                    return new Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel(_container, exam, exam.Patient, false);
                 }
             }
             return null;
@@ -693,7 +693,7 @@ namespace Telvevan.FibroViewLite.Desktop
             set { _dataField2 = value; RaisePropertyChanged(nameof(DataField2)); }
         }
 
-        public ExamViewModel? SelectedExam
+        public Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel? SelectedExam
         {
             get
             {
@@ -898,17 +898,17 @@ namespace Telvevan.FibroViewLite.Desktop
             {
                 if (!SelectedDateTime.HasValue)
                 {
-                    base.ShowNotification(NotificationType.Warning, "", Resources.Appointment_Message_PleaseChooseAppointmentTime );
+                    base.ShowNotification(NotificationType.Warning, "", Telvevan.FSConnect.Localization.Resources.Appointment_Message_PleaseChooseAppointmentTime );
                     return;
                 }
                 if (Devices?.Count > 0 && SelectedDevice == null)
                 {
-                    base.ShowNotification(NotificationType.Warning, "", Resources.Appointment_Message_PleaseSelectAppointmentDepartmentEquipment);
+                    base.ShowNotification(NotificationType.Warning, "", Telvevan.FSConnect.Localization.Resources.Appointment_Message_PleaseSelectAppointmentDepartmentEquipment);
                     return;
                 }
                 if (this.SelectedPatient == null)
                 {
-                    base.ShowNotification(NotificationType.Warning, "", Resources.Appointment_Message_PleaseSelectAppointmentPatient);
+                    base.ShowNotification(NotificationType.Warning, "", Telvevan.FSConnect.Localization.Resources.Appointment_Message_PleaseSelectAppointmentPatient);
                     return;
 
                 }
@@ -1211,7 +1211,7 @@ namespace Telvevan.FibroViewLite.Desktop
                 {
                     View = "PatientPickerView",
                     Size = new Size(800, 600),
-                    Title = Resources.Label_ChoosePatient,
+                    Title = Telvevan.FSConnect.Localization.Resources.Label_ChoosePatient,
                     OpenModal = true,
                     CanClose = true,
                     CanExecute = () => true,
@@ -1384,7 +1384,7 @@ namespace Telvevan.FibroViewLite.Desktop
                        {
                            View = "ExamPickerView",
                            Size = new Size(800, 630),
-                           Title = Resources.Label_LinkToExam,
+                           Title = Telvevan.FSConnect.Localization.Resources.Label_LinkToExam,
                            OpenModal = true,
                            CanClose = true,
                            Callback = new Action<ChildWindowResult>(SetLinkedExam)
@@ -1440,7 +1440,7 @@ namespace Telvevan.FibroViewLite.Desktop
                        {
                            View = "ConnectivityModuleMessagePickerView",
                            Size = new Size(830, 630),
-                           Title = Resources.Label_LinkChannelMessage,
+                           Title = Telvevan.FSConnect.Localization.Resources.Label_LinkChannelMessage,
                            OpenModal = true,
                            CanClose = true,
                            Callback = new Action<ChildWindowResult>(SetLinkedMessage)
@@ -1475,7 +1475,7 @@ namespace Telvevan.FibroViewLite.Desktop
                 if (result.Result == true)
                 {
 
-                    if (result.Payload is ExamViewModel exam)
+                    if (result.Payload is Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel exam)
                     {
 
                         SelectedExam = exam;

@@ -85,7 +85,7 @@ namespace Telvevan.FibroViewLite.Desktop
 
                 Telerik.Windows.Controls.LocalizationManager.Manager = new Telerik.Windows.Controls.LocalizationManager
                 {
-                    ResourceManager = Resources.ResourceManager
+                    ResourceManager = Telvevan.FSConnect.Localization.Resources.ResourceManager
                 };
 
                 //set global xaml language
@@ -622,6 +622,7 @@ namespace Telvevan.FibroViewLite.Desktop
             moduleManager.Load(new PPEManagementModule());
             moduleManager.Load(new InstitutionUserModule());
             moduleManager.Load(new TimingTaskModule.TimingTaskModule());
+            moduleManager.Load(new Telvevan.FibroViewLite.ClinicalResearch.ClinicalResearchModule());
 
             // This local shadows the _container field; the field is only assigned later in Run,
             // after the main window is shown. The continuation below captures this local, so it

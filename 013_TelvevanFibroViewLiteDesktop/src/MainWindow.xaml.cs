@@ -12,7 +12,6 @@ using Telvevan.FibroViewLite.Desktop.ViewModel;
 using Telvevan.FSConnect.DataManagement.View;
 using Telvevan.FSConnect.DataManagement.ViewModel;
 using Microsoft.Win32;
-using Telvevan.FibroViewLite.Desktop.Transfer;
 using Telvevan.FibroViewLite.Desktop.Model;
 using System.Windows.Media;
 using System.Windows.Controls;

@@ -1007,7 +1007,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 // are excluded, while untagged rows are shared by all machines.
                 string query = "SELECT * FROM channel_message WHERE " +
                     $"ChannelId = {channelId} AND Status <= 3 " +
-                    $"AND (MachineName IS NULL || MachineName='{Environment.MachineName}')";
+                    $"AND (MachineName IS NULL OR MachineName='{Environment.MachineName}')";
                 using (var conn = this._dbContext.GetConnection())
                 {
                     var data = await conn.QueryAsync<ChannelMessage>(query);
@@ -1441,9 +1441,9 @@ namespace Telvevan.FibroViewLite.Connectivity
         [HttpPost]
         public async Task<IHttpActionResult> Resend([FromUri] int channelid, [FromBody]ChannelMessage message)
         {
-            // A resend is a new insert of the posted message in the channel tables' transaction.
-            // The existing row is left untouched.
-            using (var trans = this._dbContext.BeginFSChannelTransaction())
+            // A resend is a new insert of the posted message in the message store (channel_message
+            // is in the connectivity DB). The existing row is left untouched.
+            using (var trans = this._dbContext.BeginTransaction())
             using (var conn = trans.Connection)
             {
                 try

@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Telvevan.Core;
+using Telvevan.Core.Connectivity;
 
 namespace Telvevan.FibroViewLite.Connectivity
 {
     /// <summary>
     /// A message reaches every registered listener of its type, in registration order.
     /// </summary>
-    public class HttpMessageManager : IHttpListenerManager, IHttpMessageProcessor
+    public class HttpMessageManager : IHttpListenerManager, IHttpMessageProcessor, IChannelMessageProcessor
     {
         private ILogger _log;
         public HttpMessageManager(ILogger log)
@@ -89,6 +90,17 @@ namespace Telvevan.FibroViewLite.Connectivity
                 return false;
             }
 
+        }
+
+        /// <summary>
+        /// The same delivery for callers that resolve IChannelMessageProcessor (the server's
+        /// controllers and services): false becomes an error response.
+        /// </summary>
+        async Task<MessageResponse> IChannelMessageProcessor.Process(string messageType, string rawMassage)
+        {
+            return await Process(messageType, rawMassage)
+                ? MessageResponse.Create(true, null, ContentTypes.Json)
+                : MessageResponse.CreateError($"no listener took the message of type {messageType}.", false, null, ContentTypes.Json);
         }
     }
 }

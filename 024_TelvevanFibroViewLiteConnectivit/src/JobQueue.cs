@@ -68,7 +68,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                         // The file is named ExternalId plus a UTC timestamp in yyyyMMdd_HHmmss
                         // form. The save is not awaited, so the method returns before the write
                         // finishes, and Forget passes any failure to the log.
-                        _workspace.SaveToFile($"messages\\{_channelId}\\duplicate", $"{message.ExternalId}.{DateTime.UtcNow.ToString("yyyyMMdd_HHmmss")}", message.RawMessage).Forget(_log);
+                        _workspace.SaveToFile(System.IO.Path.Combine("messages", _channelId.ToString(), "duplicate"), $"{message.ExternalId}.{DateTime.UtcNow.ToString("yyyyMMdd_HHmmss")}", message.RawMessage).Forget(_log);
 
                         _log.Info($"JobQueue [channel#{_channelId}]: a duplicate message is saved. message: {message}");
                         return -1;

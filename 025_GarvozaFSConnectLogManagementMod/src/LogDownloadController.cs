@@ -1,6 +1,7 @@
 using Telvevan.Core;
 using Newtonsoft.Json;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -61,6 +62,27 @@ namespace Garvoza.FSConnect.LogManagementModule.http
             }
 
             return Json<LogHttpInfo>(systemResponse);
+        }
+
+        /// <summary>
+        /// Restarts the server the way the database migration does (MigratedataQuartzJob): the
+        /// service's restart script script/netstart.cmd beside the server.
+        /// </summary>
+        [HttpPost]
+        public async Task<IHttpActionResult> RebootService()
+        {
+            try
+            {
+                await Task.Run(() =>
+                {
+                    Process.Start(Environment.CurrentDirectory + "/script/netstart.cmd");
+                });
+                return Ok(true);
+            }
+            catch (Exception e)
+            {
+                return InternalServerError(e);
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using Garvoza.FSConnect.LogManagementModule.http;
+using Garvoza.FSConnect.LogManagementModule.Intrtface;
 using System.Threading.Tasks;
 using Telvevan.Core;
 using Telvevan.Core.Modularity;
@@ -6,8 +7,9 @@ using Telvevan.Core.Modularity;
 namespace Garvoza.FSConnect.LogManagementModule
 {
     /// <summary>
-    /// Log management: the server serves its log file (LogDownloadController), the desktop fetches
-    /// it with LogHttpClient.
+    /// Log management: the server serves its log file and restarts on request
+    /// (LogDownloadController); the desktop shows the server log (LogManagementView, through
+    /// LogHttpClient) and asks for the restart (ILogManagementService).
     /// </summary>
     public class LogMgrModule : IModule
     {
@@ -24,12 +26,25 @@ namespace Garvoza.FSConnect.LogManagementModule
             if (context.ServerSide())
             {
                 context.RegisterApi(ID, typeof(LogDownloadController).Assembly)
-                .AddApiRoute(ID, "logdownload", "api/LogDownload/Download", new { controller = "LogDownload", action = "Download" });
+                .AddApiRoute(ID, "logdownload", "api/LogDownload/Download", new { controller = "LogDownload", action = "Download" })
+                .AddApiRoute(ID, "logreboot", "api/LogDownload/RebootService", new { controller = "LogDownload", action = "RebootService" });
             }
             if (context.ClientSide())
             {
                 context.Register(typeof(LogHttpClient));
+                context.Register(typeof(LogManagementService), typeof(ILogManagementService));
+                RegisterViews(context);
             }
+        }
+
+        /// <summary>
+        /// The WPF screen, in a method of its own so that the server, which cannot load WPF, never
+        /// compiles a method naming it.
+        /// </summary>
+        private void RegisterViews(IModuleRegistrationContext context)
+        {
+            context.Register(typeof(LogManagementView));
+            context.Register(typeof(LogManagementViewModel));
         }
 
         public async Task OnStartup(IServiceContainer container, StartupEnvironment environment)

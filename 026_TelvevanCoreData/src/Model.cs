@@ -300,6 +300,14 @@ namespace Telvevan.Core.Data
         Released = 10,
         Closed = 11,
         unknowm = 12,
+
+        // Names 023 WorkListService uses (NotifyWorklistChange, Add); Suspended has no counterpart.
+        [LocalizedDescription("Worklist_Status_Canceled", typeof(Resources))]
+        Cancelled = CANCELED,
+        Acquiring = InProgress,
+        [LocalizedDescription("Worklist_Status_New", typeof(Resources))]
+        ToBeFinished = NEW,
+        Suspended = 13,
     }
 
     /// <summary>

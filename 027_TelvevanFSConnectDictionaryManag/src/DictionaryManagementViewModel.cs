@@ -452,7 +452,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
                     userViewModel.UpdateTime = DateTime.UtcNow.ToLongDateString();                    
                     userViewModel.IsValid = true;
                     var isSuccess = await _userService.CreatrUserAsync(userViewModel);
-                    if (isSuccess is bool && isSuccess)
+                    if (isSuccess is bool && (bool)isSuccess)
                     {
                         _log.Info("Create user by user dictionary items successfully.");
                     }
@@ -491,7 +491,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
                         userViewModel.ExtendID = dictItem.ExternalID;
 
                         var updateUser = await _userService.EditAsync(userViewModel);
-                        if (updateUser)
+                        if (updateUser is true)
                         {
                             _log.Info("[UpdateUserByDictionaryItem] success. ");
                         }

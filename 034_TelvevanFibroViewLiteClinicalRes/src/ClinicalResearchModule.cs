@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Telvevan.FibroViewLite.ClinicalResearch
 {
-    public class ClinicalResearchModule : Core.Modularity.IModule
+    public partial class ClinicalResearchModule : Core.Modularity.IModule
     {
         public string ID { get; } = "ClinicalResearchModule";
 
@@ -17,22 +17,15 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
 
         public void OnRegister(IModuleRegistrationContext context)
         {
+            // Both sides get the HTTP proxy for IClinicalResearchService (the server's
+            // AutoResolveSubjectByCode plugin calls the server's own API through it), and the
+            // server side gets the Dapper repositories behind the API.
+            context.Register(typeof(ClinicalResearchServiceProxy), typeof(IClinicalResearchService));
             // Client and Server are flags, so one process can register both sides.
             if (context.StartupEnvironment.HasFlag(StartupEnvironment.Client))
             {
-                // The client gets the HTTP proxy for IClinicalResearchService, and the server side
-                // gets the Dapper repositories behind the API.
-                context.Register(typeof(ClinicalResearchServiceProxy), typeof(IClinicalResearchService));
                 //Views
-                context.RegisterView("ClinicalResearchView", typeof(ClinicalResearchView));
-                context.RegisterView("NewClinicalResearchView", typeof(NewClinicalResearchView));
-                context.RegisterView("ExportOptionsView", typeof(ExportOptionsView));
-                context.RegisterView("EditSubjectView", typeof(EditSubjectView));
-
-                context.Register(typeof(ClinicalResearchViewModel));
-                context.Register(typeof(NewClinicalResearchViewModel));
-                context.Register(typeof(ExportOptionsViewModel));
-                context.Register(typeof(EditSubjectViewModel));
+                RegisterViews(context);
             }
             if (context.StartupEnvironment.HasFlag(StartupEnvironment.Server))
             {
@@ -70,6 +63,17 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             }
         }
 
+
+        public async Task OnShutdown(StartupEnvironment environment)
+        {
+            await Task.Yield();
+        }
+
+        /// <summary>
+        /// The WPF views (ClinicalResearchModule.Views.cs): kept out of OnRegister so that the
+        /// server, which cannot load WPF, never compiles a method naming them.
+        /// </summary>
+        partial void RegisterViews(IModuleRegistrationContext context);
 
         private static void RegisterServerSide(IModuleRegistrationContext context)
         {

@@ -67,7 +67,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             {
                 // Both ids are placed in the URL and the body is null; the server route binds them
                 // from the path.
-                var response = await _http.Post<bool>($"{_url}/{action_addexam}/{subjectid}/{examuid}", null);
+                var response = await http.Post<bool>($"{Url}{action_addexam}/{subjectid}/{examuid}", null);
                 // A service error is turned into an exception, so callers never see a false result
                 // for a failed request, only for a request the server answered with false.
                 if (response.HasError)
@@ -93,7 +93,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             {
                 // The subject goes in the body; the returned subject carries the ID assigned by
                 // the server, which callers need before adding exams.
-                var response = await _http.Post<Core.Data.Subject>($"{_url}/{action_addsubject}", subject);
+                var response = await http.Post<Core.Data.Subject>($"{Url}{action_addsubject}", subject);
                 if (response.HasError)
                 {
                     throw new Exception(response.Error);
@@ -119,7 +119,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                 // This path is written inline instead of through an action field and must stay in
                 // step with the subjectbystudy/{studyId} route; details is sent as the query
                 // string True or False.
-                var response = await _http.Get<System.Collections.Generic.IEnumerable<Core.Data.Subject>>($@"{_url}/subjectbystudy/{studyid}?details={withDetails}");
+                var response = await http.Get<System.Collections.Generic.IEnumerable<Core.Data.Subject>>($@"{Url}subjectbystudy/{studyid}?details={withDetails}");
                 if (response.HasError)
                 {
                     // Same rule as AddExam: a reported error becomes an exception rather than an

@@ -27,7 +27,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             {
                 if (context.Data != null && context.Data is ClinicalStudy)
                 {
-                    var options = context.Configuration.GetValue<ExportOptions>(ExportOptions.RootName);
+                    var options = context.Configuration.GetValue<ExportOptions>("options");
                     var study = context.Data as ClinicalStudy;
 
                     // The chosen template's path wins; the configured per-renderer template is the
@@ -110,7 +110,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             // A subject without exams gets only its code; its other cells stay empty.
             if (firstExam != null)
             {
-                ws.SetValue(row, col++, firstExam.Date?.LocalDateTime);
+                ws.SetValue(row, col++, firstExam.Date?.ToLocalTime());
                 ws.SetValue(row, col++, firstExam.DeviceModel);
                 ws.SetValue(row, col++, firstExam.ExamType.ToString());
 
@@ -154,22 +154,22 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                 // fspreviouslast
                 ws.SetValue(row, col++, fspreviouslast?.StiffnessMedian);
                 ws.SetValue(row, col++, fspreviouslast?.CAPMedian);
-                ws.SetValue(row, col++, fspreviouslast?.Date?.LocalDateTime);
+                ws.SetValue(row, col++, fspreviouslast?.Date?.ToLocalTime());
 
                 // fslast
                 ws.SetValue(row, col++, fslast?.StiffnessMedian);
                 ws.SetValue(row, col++, fslast?.CAPMedian);
-                ws.SetValue(row, col++, fslast?.Date?.LocalDateTime);
+                ws.SetValue(row, col++, fslast?.Date?.ToLocalTime());
 
                 // touchpreviouslast
                 ws.SetValue(row, col++, touchpreviouslast?.StiffnessMedian);
                 ws.SetValue(row, col++, touchpreviouslast?.CAPMedian);
-                ws.SetValue(row, col++, touchpreviouslast?.Date?.LocalDateTime);
+                ws.SetValue(row, col++, touchpreviouslast?.Date?.ToLocalTime());
 
                 // touchlast
                 ws.SetValue(row, col++, touchlast?.StiffnessMedian);
                 ws.SetValue(row, col++, touchlast?.CAPMedian);
-                ws.SetValue(row, col++, touchlast?.Date?.LocalDateTime);
+                ws.SetValue(row, col++, touchlast?.Date?.ToLocalTime());
 
                 // mean FSLastE
                 ws.SetValue(row, col++, (fspreviouslast?.StiffnessMedian + fslast?.StiffnessMedian) / 2);

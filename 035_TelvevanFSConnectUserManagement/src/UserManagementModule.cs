@@ -4,17 +4,14 @@ namespace Telvevan.FSConnect.UserManagement
     using Telvevan.Core.Modularity;
     using Telvevan.FSConnect.UserManagement.DBContexts;
     using Telvevan.FSConnect.UserManagement.Services;
-    using Telvevan.FSConnect.UserManagement.View;
-    using Telvevan.FSConnect.UserManagement.ViewModel;
     using System.Threading.Tasks;
-    using Telvevan.FibroViewLite.Client.Telvevan.FSConnect.ViewModel;
-    using Telvevan.Core.Services;
+    using Telvevan.FibroViewLite.Client;
 
     /// <summary>
     /// Registers the user-management screens, view models and data services with the host, for the
     /// client side and the server side alike.
     /// </summary>
-    public class UserManagementModule : IModule
+    public partial class UserManagementModule : IModule
     {
         public string ID => "UserManagementModule";
 
@@ -28,40 +25,13 @@ namespace Telvevan.FSConnect.UserManagement
         {
             context.ServerSide();
 
-            // Every screen pairs a view name with singleton view and view-model types, so each
-            // screen and its state exist once per container.
+            // The screens are WPF: registered only in a process with the client side, which
+            // loads WPF (the server cannot).
             if (context.ClientSide())
             {
-                context.RegisterView(nameof(UserManagementView), typeof(UserManagementView));
-                context.RegisterSingleton(typeof(UserManagementView));
-                context.RegisterSingleton(typeof(UserManagementViewModel));
-
-                context.RegisterView(nameof(ViewUserView), typeof(ViewUserView));
-                context.RegisterSingleton(typeof(ViewUserView));
-                context.RegisterSingleton(typeof(ViewUserViewModel));
-
-                context.RegisterView(nameof(EditUserView), typeof(EditUserView));
-                context.RegisterSingleton(typeof(EditUserView));
-                context.RegisterSingleton(typeof(EditUserViewModel));
-
-                context.RegisterView(nameof(ResetPasswordView), typeof(ResetPasswordView));
-                context.RegisterSingleton(typeof(ResetPasswordView));
-                context.RegisterSingleton(typeof(ResetPasswordViewModel));
-
-                context.RegisterView(nameof(CreateUserView), typeof(CreateUserView));
-                context.RegisterSingleton(typeof(CreateUserView));
-                context.RegisterSingleton(typeof(CreateUserViewModel));
+                RegisterViews(context);
             }
 
-            // The server registers only the list screen; the other four screens exist only when
-            // the client-side branch runs.
-            if (context.StartupEnvironment.HasFlag(StartupEnvironment.Server))
-            {
-                context.RegisterView(nameof(UserManagementView), typeof(UserManagementView));
-                context.RegisterSingleton(typeof(UserManagementView));
-                context.RegisterSingleton(typeof(UserManagementViewModel));
-            }       
-            
             // Services and the data context are registered outside both branches, so each
             // environment resolves them.
             context.Register(typeof(UserManagementService), typeof(IUserManagementService));
@@ -69,6 +39,12 @@ namespace Telvevan.FSConnect.UserManagement
             context.Register(typeof(UserService), typeof(IUserService));
 
         }
+
+        /// <summary>
+        /// The WPF screens (UserManagementModule.Views.cs), kept out of OnRegister so that the
+        /// server, which cannot load WPF, never compiles a method naming them.
+        /// </summary>
+        partial void RegisterViews(IModuleRegistrationContext context);
 
         /// <summary>
         /// Nothing to release; the yield only gives the method an await, keeping it asynchronous.

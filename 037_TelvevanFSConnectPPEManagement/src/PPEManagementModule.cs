@@ -3,11 +3,10 @@ using Telvevan.Core.Modularity;
 
 using System;
 using System.Threading.Tasks;
-using System.Windows;
 
 namespace Telvevan.FSConnect.PPEManagement
 {
-    public class PPEManagementModule : IModule
+    public partial class PPEManagementModule : IModule
     {
         public string ID { get { return "PPEManagementModule"; } }
 
@@ -27,33 +26,32 @@ namespace Telvevan.FSConnect.PPEManagement
             }
             if (context.ClientSide())
             {
-                //Enregistre un type de view et son view model pour la gestion interne à l'application
-                context.RegisterView("PPEManagementView", typeof(Telvevan.FSConnect.PPEManagement.View.PPEManagementView));
-                context.Register(typeof(View.PPEManagementView));
-                context.Register(typeof(ViewModel.PPEManagementViewModel));
-
-                context.RegisterView("PPEExamDataView", typeof(Telvevan.FSConnect.PPEManagement.View.PPEExamDataView));
-                context.Register(typeof(View.PPEExamDataView));
-                context.Register(typeof(ViewModel.PPEExamDataViewModel));
+                RegisterViews(context);
             }
             // This block runs in addition to the client-side block, so a process that is both
             // client and test service registers the management view twice.
             if (context.StartupEnvironment.HasFlag(StartupEnvironment.TestService))
             {
-                context.RegisterView("PPEManagementView", typeof(Telvevan.FSConnect.PPEManagement.View.PPEManagementView));
-                context.Register(typeof(Telvevan.FSConnect.PPEManagement.View.PPEManagementView));
-                context.Register(typeof(Telvevan.FSConnect.PPEManagement.ViewModel.PPEManagementViewModel));
+                RegisterTestServiceViews(context);
             }
 
             // Service proxies and the database context are registered on every side, whatever the
             // startup environment.
-            context.Register(typeof(Telvevan.FSConnect.PPEManagement.Services.PPEManagementServiceProxy), typeof(Telvevan.FSConnect.PPEManagement.Services.IPPEManagementService));
+            context.Register(typeof(Telvevan.FibroViewLite.Client.PPEManagementServiceProxy), typeof(Telvevan.FibroViewLite.Client.IPPEManagementService));
 
             context.Register(typeof(Telvevan.FSConnect.PPEManagement.DBContext.PPEManagementDBContext), typeof(Telvevan.FSConnect.PPEManagement.DBContext.IPPEManagementDBContext));
 
-            context.Register(typeof(Telvevan.FSConnect.PPEManagement.Services.PPEExamServiceProxy), typeof(Telvevan.FSConnect.PPEManagement.Services.IPPEExamService));
+            context.Register(typeof(Telvevan.FibroViewLite.Client.PPEExamServiceProxy), typeof(Telvevan.FibroViewLite.Client.IPPEExamService));
 
         }
+
+        /// <summary>
+        /// The WPF screens (PPEManagementModule.Views.cs), kept out of OnRegister so that the
+        /// server, which cannot load WPF, never compiles a method naming them.
+        /// </summary>
+        partial void RegisterViews(IModuleRegistrationContext context);
+
+        partial void RegisterTestServiceViews(IModuleRegistrationContext context);
 
         /// <summary>
         /// Builds one API registration holding every route for both controllers; the assembly is
@@ -78,6 +76,7 @@ namespace Telvevan.FSConnect.PPEManagement
                     new Route {Name = "ppe_remove", RouteTemplate = "ppe_remove", Defaults = new {controller = "PPEManagement",  action="Remove"  }},
                     new Route {Name = "ppe_serverUtcTime", RouteTemplate = "syncppe/ServerUtcTime", Defaults = new {controller = "PPEManagement",  action="GetServerUtcTime"  }},
                     new Route {Name = "ppe_importedPpeRecord", RouteTemplate = "syncppe/ImportedPpeRecord", Defaults = new {controller = "PPEManagement",  action="SynchronizeImportedPpeRecord"  }},
+                    new Route {Name = "ppe_alertstring", RouteTemplate = "GetAlertString/{device}/{remainingCount}/{remainingNumberOdDay}", Defaults = new {controller = "PPEManagement",  action="GetAlertString"  }},
                     new Route {Name = "ppe_querybydevices", RouteTemplate = "ppe_querybydevices", Defaults = new {controller = "PPEManagement",  action="QueryByDevicesAsync"  }},
 
                     new Route {Name = "ppeexam_add", RouteTemplate = "ppeexam_add", Defaults = new {controller = "PPEExam",  action="Add"  }},

@@ -1,12 +1,10 @@
 using System.Reflection;
 using System.Threading.Tasks;
 using Telvevan.Core;
-using Telvevan.Core.Localization;
 using Telvevan.Core.Logging;
 using Telvevan.Core.Modularity;
 using Telvevan.FSConnect.DataManagement.Interfaces;
-using Telvevan.FSConnect.DataManagement.View;
-using Telvevan.FSConnect.DataManagement.ViewModel;
+using Telvevan.FSConnect.DataManagement.Contoller;
 using Telvevan.FSConnect.Localization;
 namespace Telvevan.FSConnect.DataManagement
 {
@@ -14,7 +12,7 @@ namespace Telvevan.FSConnect.DataManagement
     /// Plug-in entry point: registers views, view models, the data service and, on the server, the
     /// web routes that serve exam statistics.
     /// </summary>
-    public class DataManagementModule : IModule
+    public partial class DataManagementModule : IModule
     {
         public string ID
         {
@@ -50,49 +48,14 @@ namespace Telvevan.FSConnect.DataManagement
             }
             if (context.ClientSide())
             {
-                // Singleton registrations here may overlap with the plain registrations below for
-                // the same types; which one wins depends on the container.
-                context.RegisterView("DataManagementView", typeof(DataManagementView));             
-                context.RegisterSingleton(typeof(DataManagementView));
-                context.RegisterSingleton(typeof(DataManagementViewModel));  
+                RegisterViews(context);
             }
 
             // This block checks the startup flag directly rather than ClientSide(), and registers
             // every screen of the module as a new instance per resolve.
             if (context.StartupEnvironment.HasFlag(StartupEnvironment.ClientSide))
             {
-                context.RegisterView("DataManagementView", typeof(DataManagementView));
-                context.Register(typeof(DataManagementView));
-                context.Register(typeof(DataManagementViewModel));
-                //数据统计
-                context.RegisterView("DataStatisticsView", typeof(DataStatisticsView));
-                context.Register(typeof(DataStatisticsView));
-                context.Register(typeof(DataStatisticsViewModel));
-                //统计报表
-                context.RegisterView("DataStatisticsReportView", typeof(DataStatisticsReportView));
-                context.Register(typeof(DataStatisticsReportView));
-                context.Register(typeof(DataStatisticsReportViewModel));
-                //PieChartZoomView
-                context.RegisterView("PieChartZoomView", typeof(PieChartZoomView));
-                context.Register(typeof(PieChartZoomView));
-                context.Register(typeof(PieChartZoomViewModel));
-                //高级查询
-                context.RegisterView("ExpressionView", typeof(ExpressionView));
-                context.Register(typeof(ExpressionView));
-                context.Register(typeof(ExpressionViewModel));
-                context.RegisterView("ExpressionTempleteView", typeof(ExpressionTempleteView));
-                context.Register(typeof(ExpressionTempleteView));
-                context.Register(typeof(ExpressionTempleteViewModel));
-
-                //检查统计
-                context.RegisterView("ReportStatisticsView", typeof(ReportStatisticsView));
-                context.Register(typeof(ReportStatisticsView));
-                context.Register(typeof(ReportStatisticsViewModel));
-
-                //通过个数统计
-                context.RegisterView("ReportPassStatisticsView", typeof(ReportPassStatisticsView));
-                context.Register(typeof(ReportPassStatisticsView));
-                context.Register(typeof(ReportPassStatisticsViewModel));
+                RegisterClientSideViews(context);
             }
 
             // Registered on both sides, outside the checks, so every process can resolve
@@ -101,11 +64,23 @@ namespace Telvevan.FSConnect.DataManagement
         }
 
         /// <summary>
+        /// The WPF screens (DataManagementModule.Views.cs), kept out of OnRegister so that the
+        /// server, which cannot load WPF, never compiles a method naming them.
+        /// </summary>
+        partial void RegisterViews(IModuleRegistrationContext context);
+
+        partial void RegisterClientSideViews(IModuleRegistrationContext context);
+
+        /// <summary>
         /// Maps URL templates to controller actions found in this assembly; route names must stay
         /// unique within the registration.
         /// </summary>
         private static void RegisterServerSide(IModuleRegistrationContext context)
         {
+            // DataManagementController and DataStatisticsController take the database context in
+            // their constructors.
+            context.Register(typeof(DataManagementDBContext), typeof(IDataManagementDBContext));
+
             // Assembly points Web API at this module's controllers, so the controller names in
             // Defaults must match classes compiled here.
             context.RegisterApi(new ApiRegistration

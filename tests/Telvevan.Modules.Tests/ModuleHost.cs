@@ -81,8 +81,10 @@ namespace Telvevan.Modules.Tests
             b.RegisterInstance(Modules).As<IModuleManager>();
 
             var apis = Modules.GetApiRegistration().ToList();
-            b.RegisterAssemblyTypes(apis.Select(a => a.Assembly).Distinct().ToArray())
-                .Where(t => typeof(ApiController).IsAssignableFrom(t));
+            // Module assemblies with WPF screens throw from GetTypes under Mono: their loadable types
+            // hold the controllers.
+            b.RegisterTypes(apis.Select(a => a.Assembly).Distinct().SelectMany(LoadableTypes)
+                .Where(t => t.IsClass && t.IsVisible && !t.IsAbstract && typeof(ApiController).IsAssignableFrom(t)).ToArray());
             _container = b.Build();
             Services = new AutofacServiceContainer(_container);
             Modules.Startup(Services);
@@ -104,12 +106,26 @@ namespace Telvevan.Modules.Tests
             // 032 WebClient posts a plain string as the form body "=value".
             config.Formatters.Add(new System.Web.Http.ModelBinding.JQueryMvcFormUrlEncodedFormatter(config));
             config.DependencyResolver = new AutofacResolver(_container);
+            // As the server's AssembliesModuleResolver: controllers come from the modules' API assemblies.
+            config.Services.Replace(typeof(System.Web.Http.Dispatcher.IAssembliesResolver), new ModuleAssemblies(Modules));
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
             HttpServer = new HttpServer(config);
             Http = new InMemoryWebClient(HttpServer);
         }
 
         public T Get<T>() => Services.Resolve<T>();
+
+        private static IEnumerable<Type> LoadableTypes(System.Reflection.Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
+        }
 
         public int Execute(string sql, object param = null)
         {
@@ -153,6 +169,13 @@ namespace Telvevan.Modules.Tests
             request.RequestUri = new UriBuilder(uri) { Path = System.Text.RegularExpressions.Regex.Replace(uri.AbsolutePath, "/{2,}", "/") }.Uri;
             return base.SendAsync(request, cancellationToken);
         }
+    }
+
+    public class ModuleAssemblies : System.Web.Http.Dispatcher.IAssembliesResolver
+    {
+        private readonly IModuleManager _modules;
+        public ModuleAssemblies(IModuleManager modules) => _modules = modules;
+        public ICollection<System.Reflection.Assembly> GetAssemblies() => _modules.GetApiRegistration().Select(a => a.Assembly).Distinct().ToList();
     }
 
     public class AutofacResolver : IDependencyResolver

@@ -65,21 +65,21 @@ namespace Telvevan.Modules.Tests
         public async Task ModuleInfo_KeepsModuleJson_ThatTheModuleManagerLoads()
         {
             var infos = _host.Get<IModuleInfoService>();
-            var assembly = typeof(Garvoza.FSConnect.LogManagementModule.LogMgrModule).Assembly.Location;
+            var assembly = typeof(Telvevan.FibroViewLite.TimingTaskModule.TimingTaskModule).Assembly.Location;
             File.Copy(assembly, Path.Combine(_host.Workspace.GetFolder("module").FullName, Path.GetFileName(assembly)), true);
 
-            await infos.Add(new ModuleInfo { Id = "LogMgrModule", Version = 1, Location = Path.GetFileName(assembly) });
+            await infos.Add(new ModuleInfo { Id = "TimingTaskModule", Version = 1, Location = Path.GetFileName(assembly) });
             await infos.Add(new ModuleInfo { Id = "Missing", Version = 1, Location = "missing.dll" });
             await infos.Update(new ModuleInfo { Id = "Missing", Version = 2, Location = "missing.dll" });
             Assert.Equal(2, (await infos.GetById("Missing")).Version);
-            Assert.Equal(new[] { "LogMgrModule" }, (await infos.GetInstalled()).Select(m => m.Id));
+            Assert.Equal(new[] { "TimingTaskModule" }, (await infos.GetInstalled()).Select(m => m.Id));
             Assert.Equal("Missing", (await infos.Delete(new ModuleInfo { Id = "Missing" })).Id);
-            Assert.Equal(new[] { "LogMgrModule" }, (await infos.GetAll()).Select(m => m.Id));
+            Assert.Equal(new[] { "TimingTaskModule" }, (await infos.GetAll()).Select(m => m.Id));
 
             var manager = new ModuleManager(new AutofacServiceRegister(new ContainerBuilder()), StartupEnvironment.Server, new ESLogger("modules-tests"), _host.Workspace);
             await manager.LoadInstalled();
-            Assert.Equal(new[] { "LogMgrModule" }, manager.Modules.Select(m => m.ID));
-            Assert.Contains(manager.GetApiRegistration(), a => a.Id == "LogMgrModule");
+            Assert.Equal(new[] { "TimingTaskModule" }, manager.Modules.Select(m => m.ID));
+            Assert.Contains(manager.GetApiRegistration(), a => a.Id == "BatcProcessAPI");
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -28,7 +29,14 @@ namespace Telvevan.Plugins.Tests
 
         public string Url { get; }
 
-        public BlockingCollection<(string Method, string PathAndQuery, string Body)> Requests { get; } = new BlockingCollection<(string, string, string)>();
+        private BlockingCollection<(string Method, string PathAndQuery, string Body)> Requests { get; } = new BlockingCollection<(string, string, string)>();
+
+        /// <summary>The next request received, waiting up to ten seconds for it.</summary>
+        public (string Method, string PathAndQuery, string Body) NextRequest()
+        {
+            Xunit.Assert.True(Requests.TryTake(out var request, TimeSpan.FromSeconds(10)), "no request reached " + Url);
+            return request;
+        }
 
         private async Task Serve()
         {
@@ -50,8 +58,8 @@ namespace Telvevan.Plugins.Tests
     }
 
     /// <summary>
-    /// The smallest FTP server FtpWebRequest uploads to: login, PWD, TYPE, PASV and STOR; stored
-    /// files are kept in memory by name.
+    /// The smallest FTP server FtpWebRequest uploads to in active mode (032 FtpClient): login, PWD,
+    /// TYPE, PORT and STOR; stored files are kept in memory by name.
     /// </summary>
     sealed class FtpPeer : IDisposable
     {
@@ -95,7 +103,7 @@ namespace Telvevan.Plugins.Tests
                 var stream = client.GetStream();
                 var reader = new StreamReader(stream, Encoding.ASCII);
                 var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                TcpListener data = null;
+                IPEndPoint dataPeer = null;
                 await writer.WriteLineAsync("220 ready");
                 string line;
                 while ((line = await reader.ReadLineAsync()) != null)
@@ -108,21 +116,20 @@ namespace Telvevan.Plugins.Tests
                         case "USER": User = arg; await writer.WriteLineAsync("331 password please"); break;
                         case "PASS": await writer.WriteLineAsync("230 logged in"); break;
                         case "PWD": await writer.WriteLineAsync("257 \"/\" is the current directory"); break;
-                        case "PASV":
-                            data = new TcpListener(IPAddress.Loopback, 0);
-                            data.Start();
-                            var port = ((IPEndPoint)data.LocalEndpoint).Port;
-                            await writer.WriteLineAsync($"227 Entering Passive Mode (127,0,0,1,{port / 256},{port % 256})");
+                        case "PORT":
+                            var n = arg.Split(',').Select(int.Parse).ToArray();
+                            dataPeer = new IPEndPoint(IPAddress.Parse(string.Join(".", n.Take(4))), n[4] * 256 + n[5]);
+                            await writer.WriteLineAsync("200 PORT ok");
                             break;
                         case "STOR":
-                            await writer.WriteLineAsync("150 ready for data");
-                            using (var conn = await data.AcceptTcpClientAsync())
+                            await writer.WriteLineAsync("150 opening data connection");
+                            using (var conn = new TcpClient())
                             using (var content = new MemoryStream())
                             {
+                                await conn.ConnectAsync(dataPeer.Address, dataPeer.Port);
                                 await conn.GetStream().CopyToAsync(content);
                                 Files[arg.TrimStart('/')] = content.ToArray();
                             }
-                            data.Stop();
                             await writer.WriteLineAsync("226 stored");
                             break;
                         case "QUIT": await writer.WriteLineAsync("221 bye"); return;

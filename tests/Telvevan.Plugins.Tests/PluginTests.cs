@@ -173,7 +173,7 @@ namespace Telvevan.Plugins.Tests
                 await plugins.ExecuteEventType(PluginEventType.ExamFinished, new Exam { ExamUID = "E1" }, o => answer = o,
                     new Dictionary<string, object> { { "uploadUrl", cloud.Url + "/sync?exam=E1" } });
 
-                var request = cloud.Requests.Take();
+                var request = cloud.NextRequest();
                 Assert.Equal(("GET", "/sync?exam=E1"), (request.Method, request.PathAndQuery));
                 Assert.True((bool)((JObject)((Response<object>)answer).Value)["synced"]);
             }
@@ -190,7 +190,7 @@ namespace Telvevan.Plugins.Tests
 
                 await plugins.ExecuteEventType(PluginEventType.ConfigurationChange);
 
-                var post = tracker.Requests.Take();
+                var post = tracker.NextRequest();
                 Assert.Equal(("POST", "/track"), (post.Method, post.PathAndQuery));
                 // The plugin's own codec (010 ContentService): no CRC, no encryption flag, Base32 text.
                 var message = (JObject)new ContentService<object>(new AesEncryptService(new StaticKeyProvider("00")), new Base32Converter(), BinaryEncoding<object>.Encodings)

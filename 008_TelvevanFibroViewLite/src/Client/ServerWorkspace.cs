@@ -2,6 +2,7 @@ using log4net.Config;
 using Microsoft.Owin.Builder;
 using Microsoft.Owin.Hosting;
 using System;
+using System.Configuration;
 using System.IO;
 using Telvevan.Core.Data;
 using Telvevan.Core;
@@ -13,7 +14,6 @@ using Telvevan.Core.Modularity;
 using Telvevan.Core.Acl;
 using Telvevan.Core.Licensing;
 using Telvevan.Core.SystemInfo;
-using Telvevan.FibroViewLite.ViewModels.JSON;
 using Telvevan.Core.Common;
 using ICSharpCode.SharpZipLib.Zip;
 
@@ -32,9 +32,10 @@ namespace Telvevan.FibroViewLite.Client
         {
             _log = log ?? throw new ArgumentNullException(nameof(log));
 
-            // ConfigRoot always sits under the default root, even when another workspace root is
-            // configured.
-            ConfigRoot = EnsureDirectory(DEFAULT_ROOT).CreateSubdirectory("conf");
+            // ConfigRoot is appSettings "Server.ConfigRoot" (the folder of config.json, as 032
+            // DBSqlLiteConfig reads it), by default conf under the default root, whatever the
+            // configured workspace root.
+            ConfigRoot = EnsureDirectory(ConfigurationManager.AppSettings["Server.ConfigRoot"] ?? DEFAULT_ROOT + @"\conf");
 
             Root = EnsureRoot(serverWorkspaceRoot, DEFAULT_ROOT);
             // CreateSubdirectory returns existing folders, so restarting does not fail on them.

@@ -1,7 +1,6 @@
 using Telvevan.Core;
 using Telvevan.Core.ApiService;
 using Telvevan.FibroViewLite.Plugin;
-using Telvevan.FibroViewLite.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -58,7 +57,8 @@ namespace Telvevan.FibroViewLite.Controllers
         {
             try
             {
-                return NotFound();
+                // The disk shares of this machine (Windows share API), with their trustees.
+                return Json(NetShare.GetShares("localhost", 0));
             }
             catch (Exception ex)
             {

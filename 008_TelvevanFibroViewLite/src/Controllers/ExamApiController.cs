@@ -868,6 +868,26 @@ namespace Telvevan.FibroViewLite.Controllers
         }
 
         /// <summary>
+        /// 根据UID列表获取检查 (route exambyids; the client posts the uids)
+        /// </summary>
+        /// <param name="ids">uids</param>
+        /// <returns></returns>
+        [HttpPost]
+        public async Task<IHttpActionResult> GetByIds([FromBody] IEnumerable<string> ids)
+        {
+            try
+            {
+                var rst = await _examService.GetByIds(ids ?? Enumerable.Empty<string>());
+                _log.Debug($"ExamApi GetByIds [{rst?.Count()} exams found]");
+                return Json(rst);
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
+        /// <summary>
         /// 根据UID获取检查
         /// </summary>
         /// <param name="id">uid</param>

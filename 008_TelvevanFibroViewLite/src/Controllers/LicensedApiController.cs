@@ -9,7 +9,6 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Helpers;
 using Telvevan.Core.Licensing;
 using Telvevan.Core.Licensing.License;
-using Telvevan.FibroViewLite.Server;
 using Telvevan.FibroViewLite.Service;
 
 namespace Telvevan.FibroViewLite.Controllers

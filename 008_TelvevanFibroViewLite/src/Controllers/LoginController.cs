@@ -10,7 +10,6 @@ using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Middlewares.Session;
 using Telvevan.FibroViewLite.Service;
 using Telvevan.FibroViewLite.ViewModels;
-using Telvevan.FibroViewLite.ViewModels.Common;
 using Newtonsoft.Json;
 using System.Data;
 using System.Data.SQLite;

@@ -1,14 +1,13 @@
 using Dapper;
+using Dapper.Contrib.Extensions;
 using Telvevan.Business.Interface.UserCase.Interface;
 using Telvevan.Business.Service;
 using Telvevan.Business.Service.UserCase.Interface;
 using Telvevan.Core;
 using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
-using Telvevan.Core.Data.TaskDS;
 using Telvevan.Core.Enums;
 using Telvevan.Core.Licensing.License;
-using Telvevan.Core.Presets;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Service;
 using Newtonsoft.Json;
@@ -39,7 +38,7 @@ namespace Telvevan.FibroViewLite.Controllers
         private readonly IExamBIService examBIService;
         private readonly IReportService _reportService;
         private readonly IFSScoreReportService _fsScoreReportService;
-        private readonly IDictionaryService _svc;
+        private readonly Business.Interface.UserCase.Interface.IDictionaryService _svc;
         private readonly IConfiguration _clientConfiguration;
         private readonly Telvevan.FibroViewLite.Connectivity.Interface.ITaskWizardService _taskWizardService;
 
@@ -60,7 +59,7 @@ namespace Telvevan.FibroViewLite.Controllers
             _examSignService = container.Resolve<IExamSignService>();
             _institutionImageService = container.Resolve<IInstitutionImageService>();
             _examService = container.Resolve<IExamService>();
-            _svc = container.Resolve<IDictionaryService>();
+            _svc = container.Resolve<Business.Interface.UserCase.Interface.IDictionaryService>();
             _notifyService = container.Resolve<INotificationService>();
             _commandService = container.Resolve<ICommandService>();
             _processor = _container.Resolve<IChannelMessageProcessor>();
@@ -1007,7 +1006,7 @@ namespace Telvevan.FibroViewLite.Controllers
             switch (reportStatus)
             {
                 case ReportStatus.Published:
-                    var publishCommand = new FsConnectCommand(extendAdditional)
+                    var publishCommand = new Telvevan.Core.FsConnectCommand(extendAdditional)
                         {
                             Type = Core.CommandType.PublishScoreReport,
                             CommandName = "PublishScoreReport",
@@ -1026,7 +1025,7 @@ namespace Telvevan.FibroViewLite.Controllers
                         }).Forget(_log);
                         break;
                     case ReportStatus.Discarded:
-                        var recallCommand = new FsConnectCommand(extendAdditional)
+                        var recallCommand = new Telvevan.Core.FsConnectCommand(extendAdditional)
                         {
                             Type = Core.CommandType.RecallScoreReport,
                             CommandName = "RecallScoreReport",
@@ -1053,11 +1052,12 @@ namespace Telvevan.FibroViewLite.Controllers
         }
 
         /// <summary>
-        /// Client configuration is read from a fixed absolute path on the local disk.
+        /// Client configuration is read from the desktop's config file on the local disk
+        /// (appSettings "Desktop.ConfigFile").
         /// </summary>
         private static IConfiguration LoadClientConfigs()
         {
-            return new HybridConfiguration("C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json");
+            return new HybridConfiguration(System.Configuration.ConfigurationManager.AppSettings["Desktop.ConfigFile"] ?? "C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json");
         }
 
         /// <summary>
@@ -1071,7 +1071,7 @@ namespace Telvevan.FibroViewLite.Controllers
             switch (reportStatus)
             {
                 case ReportStatus.Published:
-                    var publishCommand = new FsConnectCommand(extendAdditional)
+                    var publishCommand = new Telvevan.Core.FsConnectCommand(extendAdditional)
                     {
                         Type = PublishExamReport,
                         CommandName = "PublishExamReport",
@@ -1101,9 +1101,9 @@ namespace Telvevan.FibroViewLite.Controllers
                     }
                     break;
                 case ReportStatus.Discarded:
-                    var recallCommand = new FsConnectCommand(extendAdditional)
+                    var recallCommand = new Telvevan.Core.FsConnectCommand(extendAdditional)
                     {
-                        Type = PublishExamReportRecalled,
+                        Type = ReportRecalled,
                         CommandName = "ReportRecalled",
                         ExamUid = examid,
                         Parameter = string.Empty

@@ -73,7 +73,7 @@ namespace Telvevan.FibroViewLite.Controllers
 
                 // ForPage fills count and totalPage through ref, and they are copied onto the
                 // request object, which is sent back as the response.
-                var page = roleinfoList.ForPage(pageRequest.PageSize, pageRequest.PageIndex, ref count, ref totalPage);
+                var page = roleinfoList.ForPage(pageRequest.PageSize, pageRequest.PageIndex, out count, out totalPage);
                 var lst = new List<RoleViewModel>();
                 foreach (var item in page)
                 {

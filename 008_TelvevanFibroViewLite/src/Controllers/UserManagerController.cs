@@ -1,4 +1,3 @@
-using Welvira.Core.Logging;
 using Telvevan.Business.Interface.UserCase.Interface;
 using Telvevan.Business.Service;
 using Telvevan.Core;

@@ -1,4 +1,5 @@
 using Telvevan.Core;
+using Telvevan.Core.Data;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections.Generic;

@@ -53,11 +53,11 @@ namespace Telvevan.FibroViewLite.Service
             StagingFolder = dataDir ?? _workSpace.StagingRoot.FullName;
             if (!DataSolutionolder.EndsWith(@"\") && !DataSolutionolder.EndsWith("/"))
             {
-                DataSolutionolder += @"\";
+                DataSolutionolder += Path.DirectorySeparatorChar;
             }
             if (!StagingFolder.EndsWith(@"\") && !StagingFolder.EndsWith("/"))
             {
-                StagingFolder += @"\";
+                StagingFolder += Path.DirectorySeparatorChar;
             }
             if (!Directory.Exists(DataSolutionolder))
             {

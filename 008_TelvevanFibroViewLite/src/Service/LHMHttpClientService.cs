@@ -11,9 +11,7 @@ using Telvevan.Core.Data.PPEModel;
 using Telvevan.Core.SystemInfo;
 using Telvevan.Core.SystemInfo.Providers;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Client.ServiceManager;
 using Telvevan.FibroViewLite.DS;
-using Welvira.Core.Logging;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -49,11 +47,11 @@ namespace Telvevan.FibroViewLite.Service
         private IServiceContainer _container;
         private IConfiguration _config;
         private ILogger _log;
-        private IDbContext dbContext;
-        private IWorklistService _worklistService;
-        private IPPEManagementService ppeService;
-        private IExamService _examService;
-        private IPatientService patientService;
+        private Business.Service.IDbContext dbContext;
+        private Business.Interface.UserCase.Interface.IWorklistService _worklistService;
+        private Business.Service.UserCase.Interface.IPPEManagementService ppeService;
+        private Business.Service.Interface.IExamService _examService;
+        private Business.Service.UserCase.Interface.IPatientService patientService;
         private IReportCacheService _cacheService;
         private IServiceManager _serviceManager;
         private Telvevan.Core.ActivationInfo _activationInfo;
@@ -74,11 +72,11 @@ namespace Telvevan.FibroViewLite.Service
         {
             _container = container;
             _log = container.Resolve<ILogger>();
-            _worklistService = container.Resolve<IWorklistService>();
-            dbContext = container.Resolve<IDbContext>();
-            ppeService =  container.Resolve<IPPEManagementService>();
-            _examService = container.Resolve<IExamService>();
-            patientService = container.Resolve<IPatientService>();
+            _worklistService = container.Resolve<Business.Interface.UserCase.Interface.IWorklistService>();
+            dbContext = container.Resolve<Business.Service.IDbContext>();
+            ppeService =  container.Resolve<Business.Service.UserCase.Interface.IPPEManagementService>();
+            _examService = container.Resolve<Business.Service.Interface.IExamService>();
+            patientService = container.Resolve<Business.Service.UserCase.Interface.IPatientService>();
             _cacheService = container.Resolve<IReportCacheService>();
             _serviceManager = container.Resolve<IServiceManager>();
             _config = _container.Resolve<IConfiguration>();
@@ -365,7 +363,7 @@ namespace Telvevan.FibroViewLite.Service
                 // still gets cached or posted, with no ExamUid.
                 var report = await CreateReporthSingle(exam);
                 report.XExamsStatus = examsStatus;
-                string serializeString = Newtonsoft.Json.JsonConvert.SerializeObject(new List<Report> { report }, Newtonsoft.Json.Formatting.Indented, this.JsonSerializerSettings);
+                string serializeString = Newtonsoft.Json.JsonConvert.SerializeObject(new List<Core.Data.LHMModel.Report> { report }, Newtonsoft.Json.Formatting.Indented, this.JsonSerializerSettings);
                 string jsonBody = Newtonsoft.Json.JsonConvert.SerializeObject(new LHMRequestMsg
                 {
                     Action = this.ActionsDictionary[Core.Data.LHMModel.ActionMode.ExamReport],
@@ -415,7 +413,7 @@ namespace Telvevan.FibroViewLite.Service
         /// 缓存到Sql中
         /// </summary>
         /// <returns></returns>
-        private async Task<bool> CacheToSQL(Report report, string reportType="Normal")
+        private async Task<bool> CacheToSQL(Core.Data.LHMModel.Report report, string reportType="Normal")
         {
             // The return value means "go ahead and send now". It is false when the report has just
             // been cached, and also when the service is disabled.
@@ -607,7 +605,7 @@ namespace Telvevan.FibroViewLite.Service
                         {
                             // Only FileName and ExamUid are read from the deserialized copy. The
                             // payload field sends the stored JSON text as it is.
-                            var report = Newtonsoft.Json.JsonConvert.DeserializeObject<Report>(reportCache.ContentStr);
+                            var report = Newtonsoft.Json.JsonConvert.DeserializeObject<Core.Data.LHMModel.Report>(reportCache.ContentStr);
                             var multipartFormContent = new MultipartFormDataContent
                             {
                                 { new StringContent("V1.0.0"), "version" },
@@ -859,16 +857,16 @@ namespace Telvevan.FibroViewLite.Service
         /// 将 FibroView 中的检查报告信息映射到 LHM 的报告信息中
         /// </summary>
         /// <param name="exam"></param>
-        private async Task<Report> CreateReporthSingle(Exam exam, string reportType = "Normal")
+        private async Task<Core.Data.LHMModel.Report> CreateReporthSingle(Exam exam, string reportType = "Normal")
         {
             if (exam == null)
             {
-                return new Report();
+                return new Core.Data.LHMModel.Report();
             }
             // Copies every Exam property whose JSON name matches a Report property. The explicit
             // assignments below cover the fields whose names differ or that are computed.
             var serializeString = Newtonsoft.Json.JsonConvert.SerializeObject(exam);
-            var report = Newtonsoft.Json.JsonConvert.DeserializeObject<Report>(serializeString);
+            var report = Newtonsoft.Json.JsonConvert.DeserializeObject<Core.Data.LHMModel.Report>(serializeString);
 
             report.IsEnhancedCAP = exam.IsEnhancedAlgorithm;
             // True when Indication contains "new" (case-sensitive). A null Indication gives false,

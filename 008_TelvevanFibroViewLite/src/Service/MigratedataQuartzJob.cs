@@ -18,13 +18,9 @@ using Telvevan.Core.Data.PPEModel;
 using Telvevan.Core.Data.Sqlite;
 using Telvevan.Core.Logging;
 using Telvevan.Core.SystemInfo;
-using Telvevan.FibroViewLite.Client.SSOClients;
 using Telvevan.FibroViewLite.DS.Dtos;
-using Telvevan.FibroViewLite.Plugin.InternalLogic;
 using Telvevan.FibroViewLite.ViewModels;
-using Telvevan.LicenseServer.Connectivity.Actors;
 using log4net;
-using MicroOrm.Dapper.Repositories.Attributes.Queries;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using Quartz;
@@ -131,14 +127,14 @@ namespace Telvevan.FibroViewLite.Service
                             }
                             // A new record moves to Begin. It is saved to SQLite only after the
                             // target has answered the test query.
-                            if(migrateDataConfig.State == (int)MigrateStateEnum.Created)
+                            if(migrateDataConfig.State == (int)MigratedataState.NotStarted)
                             {
 
                                 //更新状态为开始迁移
-                                migrateDataConfig.State = (int)MigrateStateEnum.Begin;
+                                migrateDataConfig.State = (int)MigratedataState.Doing;
                             }
                             //如果失败状态，则是尝试去处理表结构
-                            if (migrateDataConfig.State == (int)MigrateStateEnum.Fail)
+                            if (migrateDataConfig.State == (int)MigratedataState.Fail)
                             {
                                 // A retry counts as one more attempt. Once Attempts reaches 3, the
                                 // record query stops selecting it. Notes holds the per-table
@@ -207,7 +203,7 @@ namespace Telvevan.FibroViewLite.Service
                 }
 
                 //如果是尝试操作，则表结构初始化为成功
-                if (migrateDataConfig.State == (int)MigrateStateEnum.Fail)
+                if (migrateDataConfig.State == (int)MigratedataState.Fail)
                 {
                     // A retry starts out as a success. Any table that fails again sets IsOk back
                     // to false through AddMigratedataInfo.
@@ -219,7 +215,7 @@ namespace Telvevan.FibroViewLite.Service
                 {
                     // A failed record re-copies only the FSConnect tables listed in Notes.
                     // Otherwise every table is copied.
-                    if (migrateDataConfig.State == (int)MigrateStateEnum.Fail)
+                    if (migrateDataConfig.State == (int)MigratedataState.Fail)
                     {
                         //重试执行
                         await RetryMigrateFSDataToMySql(mySqlFSConnString, migratedataInfoModel);
@@ -246,7 +242,7 @@ namespace Telvevan.FibroViewLite.Service
                     var _sqlLiteConnectivityConnString = Core.Data.DBSqlLiteConfig.GetConnectivitySqlLiteConfig();
                     // On retry, only the first Connectivity failure entry is looked at, and it is
                     // only re-run when it names channel_message.
-                    if (migrateDataConfig.State == (int)MigrateStateEnum.Fail)
+                    if (migrateDataConfig.State == (int)MigratedataState.Fail)
                     {
                         //重试执行
                         var table1 = migratedataInfoModel.DataTableInfo.FirstOrDefault(p => p.DataBase == DataBaseEnum.Connectivity);
@@ -268,7 +264,7 @@ namespace Telvevan.FibroViewLite.Service
                 if (!string.IsNullOrEmpty(mySqlConnectivityLogConnString))
                 {
                     var sqlLiteConnectivityLogConnString = Core.Data.DBSqlLiteConfig.GetConnectivityLogSqlLiteConfig();
-                    if (migrateDataConfig.State == (int)MigrateStateEnum.Fail)
+                    if (migrateDataConfig.State == (int)MigratedataState.Fail)
                     {
                         //重试执行
                         var connectivityLogTableError = migratedataInfoModel.DataTableInfo.FirstOrDefault(p => p.DataBase == DataBaseEnum.ConnectivityLog);
@@ -338,7 +334,7 @@ namespace Telvevan.FibroViewLite.Service
                         };
                         // A global error replaces the whole per-table list in Notes with a single
                         // entry holding the serialized exception.
-                        migrateDataConfig.State = (int)MigrateStateEnum.Fail;
+                        migrateDataConfig.State = (int)MigratedataState.Fail;
                         //全局异常时不再回滚了，赋值为3，即不会重试了
                         migrateDataConfig.Attempts = 3;
                         migrateDataConfig.UpdateTime = DateTime.UtcNow;
@@ -452,7 +448,7 @@ namespace Telvevan.FibroViewLite.Service
                         if (migratedataInfoModel.IsOk)
                         {
                             //更新为完成
-                            migrateDataConfig.State = (int)MigrateStateEnum.Over;
+                            migrateDataConfig.State = (int)MigratedataState.Success;
 
                             //更新数据库配置
                             await conn.InsertAsync(new DatabaseConfig()
@@ -475,7 +471,7 @@ namespace Telvevan.FibroViewLite.Service
                         else
                         {
                             //更新为失败
-                            migrateDataConfig.State = (int)MigrateStateEnum.Fail;
+                            migrateDataConfig.State = (int)MigratedataState.Fail;
                         }
                         //更新日期
                         migrateDataConfig.UpdateTime = DateTime.UtcNow;
@@ -521,7 +517,7 @@ namespace Telvevan.FibroViewLite.Service
             //第五步：迁移SQLite中Subject数据到MySql
             AddMigratedataInfo<Subject>(migratedataInfoModel, await MigrateDateToMySql<Subject>(sqlLiteFSConnString, mySqlFSConnString, "ID asc", queryPageSize: 20000, insertPageSize: 2000));
             //第六步：迁移SQLite中Device数据到MySql
-            AddMigratedataInfo<Device>(migratedataInfoModel, await MigrateDateToMySql<Device>(sqlLiteFSConnString, mySqlFSConnString, "SigninTime asc", queryPageSize: 20000, insertPageSize: 2000));
+            AddMigratedataInfo<Core.Data.Device>(migratedataInfoModel, await MigrateDateToMySql<Core.Data.Device>(sqlLiteFSConnString, mySqlFSConnString, "SigninTime asc", queryPageSize: 20000, insertPageSize: 2000));
             //第七步：迁移SQLite中Dictionary数据到MySql
             AddMigratedataInfo<Dictionary>(migratedataInfoModel, await MigrateDateToMySql<Dictionary>(sqlLiteFSConnString, mySqlFSConnString, "ID asc", queryPageSize: 20000, insertPageSize: 2000));
             //第八步：迁移SQLite中DictionaryItem数据到MySql
@@ -627,7 +623,7 @@ namespace Telvevan.FibroViewLite.Service
                             break;
                         case "fsconnect_device":
                             //第六步：迁移SQLite中Device数据到MySql
-                            AddMigratedataInfo<Device>(migratedataInfoModel, await MigrateDateToMySql<Device>(sqlLiteFSConnString, mySqlFSConnString, "SigninTime asc", queryPageSize: 20000, insertPageSize: 2000));
+                            AddMigratedataInfo<Core.Data.Device>(migratedataInfoModel, await MigrateDateToMySql<Core.Data.Device>(sqlLiteFSConnString, mySqlFSConnString, "SigninTime asc", queryPageSize: 20000, insertPageSize: 2000));
                             break;
                         case "fsconnect_dictionary":
                             //第七步：迁移SQLite中Dictionary数据到MySql

@@ -1,7 +1,6 @@
 #region using
 using System;
 using System.IO;
-using Telvevan.FibroViewLite.Common;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Telvevan.FibroViewLite.Service.Interface;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Telvevan.Core.Presentation;
-using Telvevan.Core.Presentation.Extentions;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;

@@ -81,6 +81,17 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
             var window = new ChildWindowViewmodel(windowID, content, this);
 
+            // A view that is a window of its own (WebView) cannot sit inside the container: it opens
+            // as a window owned by the main window, and its Tag carries its container (payload).
+            if (content.View is Window ownWindow)
+            {
+                ownWindow.Tag = window;
+                ownWindow.Owner = Window.GetWindow(this);
+                ownWindow.Closed += (s, e) => window.Close(null);
+                ownWindow.Show();
+                return window;
+            }
+
             contentContainer.Items.Add(window);
 
             UpdateBackgroudMask();

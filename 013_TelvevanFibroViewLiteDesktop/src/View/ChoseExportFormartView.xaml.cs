@@ -1,14 +1,9 @@
 using System.Windows;
 using Telvevan.QRCode;
-using Telvevan.Core.Log;
 using Telvevan.Core.SystemInfo;
 using Telvevan.Core.Presentation;
 using Telvevan.Core.Acl;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
-using Telvevan.Core.Presentation.Extentions;
-using Telvevan.FibroViewLite.Desktop.ViewModel.WindowsViewModel;
-using Telvevan.FibroViewLite.Controls;
-using Telvevan.FibroViewLite.Desktop.Utils;
 using System.Windows.Controls;
 using Telvevan.FibroViewLite.Desktop.Model;
 using ZXing;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Telvevan.Core.Presentation.Extentions;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 
 namespace Telvevan.FibroViewLite.Desktop.View

@@ -4,7 +4,6 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using Telerik.Windows.Controls.Data.PropertyGrid;
-using Telerik.Windows.Controls.Data.ValueFilter;
 using Telerik.Windows.Controls.GridView;
 
 namespace Telvevan.FibroViewLite.Desktop.View

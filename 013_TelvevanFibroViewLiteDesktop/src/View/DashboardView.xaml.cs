@@ -1,5 +1,4 @@
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Controls;
 using Telvevan.FibroViewLite.Data;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using System.Windows;

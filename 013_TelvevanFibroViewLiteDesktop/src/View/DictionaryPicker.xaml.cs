@@ -1,7 +1,6 @@
 using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Resources;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -2,15 +2,7 @@ using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.MessageEvent;
 using Telvevan.Core.Presentation;
-using Telvevan.Core.Utils;
-using Telvevan.FibroViewLite.Client.Localization.UI;
-using Telvevan.FibroViewLite.Desktop.Localization;
-using Telvevan.FibroViewLite.Desktop.Localization.UI;
-using Telvevan.FibroViewLite.Desktop.Service;
-using Telvevan.FibroViewLite.Desktop.Shared.ControlUtils;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
-using Telvevan.FibroViewLite.Persistence.ContextManagement.CookieDAO;
-using Telvevan.FibroViewLite.Service.Report;
 using Telvevan.FSConnect.Localization;
 using System;
 using System.Collections.Generic;
@@ -28,7 +20,7 @@ using UserControl = System.Windows.Controls.UserControl;
 using MessageBox = Telvevan.Core.Presentation.CustomMessageBox;
 using Telvevan.Core.Messaging;
 using System.Threading.Tasks;
-using static Telvevan.FibroViewLite.Desktop.Shared.ControlUtils.DictionaryPicker;
+using static Telvevan.FibroViewLite.Desktop.View.DictionaryPicker;
 namespace Telvevan.FibroViewLite.Desktop.View
 {
     /// <summary>

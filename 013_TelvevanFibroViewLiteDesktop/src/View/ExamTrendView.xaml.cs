@@ -1,7 +1,6 @@
 using Telvevan.FibroViewLite.Client;
 using System.Windows.Controls;
 using System.Windows;
-using Telvevan.FibroViewLite.Controls.TelvevanV2;
 using Telvevan.FibroViewLite.Data;
 
 namespace Telvevan.FibroViewLite.Desktop.View

@@ -1,4 +1,3 @@
-using Telvevan.FibroViewLite.Desktop.Service;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using System.Windows.Controls;
 using System.Windows.Resources;

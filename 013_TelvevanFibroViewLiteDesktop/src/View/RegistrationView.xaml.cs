@@ -1,6 +1,7 @@
 using System.Windows;
 using Telvevan.Core.Presentation;
 using System.Windows.Controls;
+using Telvevan.FibroViewLite.Desktop.ViewModel;
 
 namespace Telvevan.FibroViewLite.Desktop.View
 {

@@ -4,11 +4,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Telvevan.Core;
-using Telvevan.Core.BitmapExtensions;
 using Telvevan.Core.Presentation;
 using System.Windows.Controls.Primitives;
 using Telerik.Windows.Controls;
-using Telvevan.FibroViewLite.Desktop.Config;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 
 namespace  Telvevan.FibroViewLite.Desktop.View

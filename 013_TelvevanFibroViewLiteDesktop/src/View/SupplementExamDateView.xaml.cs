@@ -1,6 +1,5 @@
 using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
-using Telvevan.FibroViewLite.Desktop.DI;
 using Telerik.Windows.Controls;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using System.Collections.Generic;

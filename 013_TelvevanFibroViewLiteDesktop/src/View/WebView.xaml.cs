@@ -1,6 +1,5 @@
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Desktop.DI;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using System.Windows;
 using System.Windows.Interop;
@@ -25,12 +24,22 @@ namespace Telvevan.FibroViewLite.Desktop.View
         }
 
         /// <summary>
+        /// Used when the view is opened by name ("WebView") through a child-window command: the
+        /// address is the command's payload, which the container puts in Tag.
+        /// </summary>
+        public WebView(WebViewModel vm) : this((string)null)
+        {
+            _viewmodel = vm;
+            vm.Init(this);
+        }
+
+        /// <summary>
         /// Navigation waits for the browser control to load, so the URL is only requested once the
         /// control exists.
         /// </summary>
         private void WebBrowser_Loaded(object sender, RoutedEventArgs e)
         {
-            webBrowser.Navigate(_url.ToString());
+            webBrowser.Navigate(_url ?? ((Tag as IViewContainer)?.Payload)?.ToString());
         }
 
         private void btnClose_Click(object sender, RoutedEventArgs e)

@@ -7,7 +7,6 @@ using System.Runtime.Remoting.Messaging;
 using Telerik.Windows.Controls.ScheduleView;
 using Telerik.Windows.Controls;
 using System.Windows.Input;
-using Telvevan.FibroViewLite.Desktop.Util;
 using Telvevan.Core;
 
 namespace Telvevan.FibroViewLite.Desktop.View

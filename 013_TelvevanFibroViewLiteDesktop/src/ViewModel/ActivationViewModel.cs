@@ -80,7 +80,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         public bool AppIsActivated => ActivationInfo?.IsActivated ?? false;
         public string ServiceEndpoint => _serviceManager?.GetServiceEndpoint();
-        public string LicenseMention => AppIsActivated ? Resources.Activation_Message_Licensed : Resources.Activation_Message_NotLicensed;
+        public string LicenseMention => AppIsActivated ? Telvevan.FSConnect.Localization.Resources.Activation_Message_Licensed : Telvevan.FSConnect.Localization.Resources.Activation_Message_NotLicensed;
 
         /// <summary>
         /// 许可文本内容
@@ -393,18 +393,18 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                         {
-                            this.ErrorMessage = Resources.Activation_InvalidCodeOrUnlicensed;
+                            this.ErrorMessage = Telvevan.FSConnect.Localization.Resources.Activation_InvalidCodeOrUnlicensed;
                         }
                         else
                         {
-                            this.ErrorMessage = string.Format(Resources.Activation_OnlineActivationError, $"{(int)response.StatusCode} {response.StatusCode}");
+                            this.ErrorMessage = string.Format(Telvevan.FSConnect.Localization.Resources.Activation_OnlineActivationError, $"{(int)response.StatusCode} {response.StatusCode}");
                         }
                     }
                 }
             }
             catch(Exception exp)
             {
-                this.ErrorMessage = string.Format(Resources.Activation_OnlineActivationError, exp.Message);
+                this.ErrorMessage = string.Format(Telvevan.FSConnect.Localization.Resources.Activation_OnlineActivationError, exp.Message);
             }
             return null;
         }

@@ -4,7 +4,6 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Enums;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Controls;
 using Telvevan.FibroViewLite.Desktop.Command;
 using Telvevan.FibroViewLite.Plugin;
 using Telvevan.FSConnect.Localization;
@@ -325,7 +324,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     if (examLink.Any(examData => examData.ReportStatus == ReportStatus.Published))
                     {
                         MessageBoxResult r1 = CustomMessageBox.Show("是否重新发布已发布过的报告？",
-                           Resources.UserConfirm,
+                           Telvevan.FSConnect.Localization.Resources.UserConfirm,
                            MessageBoxButton.YesNo,
                                     MessageBoxImage.Question);
                         // Closing the dialog returns None and aborts the run. Answering No keeps
@@ -342,7 +341,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     if (examLink.Count > 200) //新加批量处理上限
                     {
                         CustomMessageBox.Show($"批量处理单次上限200个，数量超过最大值！",
-                            Resources.UserConfirm,
+                            Telvevan.FSConnect.Localization.Resources.UserConfirm,
                             MessageBoxButton.YesNo,
                             MessageBoxImage.Question);
                         return;
@@ -350,7 +349,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     if (examLink.Any())
                     {
                         MessageBoxResult r = CustomMessageBox.Show($"有{examLink.Count}个报告即将发布，是否发布？",
-                            Resources.UserConfirm,
+                            Telvevan.FSConnect.Localization.Resources.UserConfirm,
                             MessageBoxButton.YesNo,
                             MessageBoxImage.Question);
                         if (r == MessageBoxResult.None) { return; }
@@ -396,7 +395,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 if (examLink != null && examLink.Count() > 200)
                 {
                     CustomMessageBox.Show($"批量处理上限200个，数量超过最大值！",
-                                                    Resources.UserConfirm,
+                                                    Telvevan.FSConnect.Localization.Resources.UserConfirm,
                                                     MessageBoxButton.YesNo,
                                                     MessageBoxImage.Question);
                     return;
@@ -617,31 +616,31 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             var filters = new ObservableCollection<ExamFilter>();
             filters.Add(new ExamFilter()
             {
-                Label = Resources.MainWindow_Filter_Today,
+                Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_Today,
                 Predicate = e => e.Date > DateTime.Now.Date.ToUniversalTime() && e.IsDeleted == null,
                 TimeRange = new TimeRange() { From = DateTime.Today }
             });
             filters.Add(new ExamFilter()
             {
-                Label = Resources.MainWindow_Filter_LastSevenDays,
+                Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastSevenDays,
                 Predicate = e => e.Date > DateTime.Now.AddDays(-7).ToUniversalTime() && e.IsDeleted == null,
                 TimeRange = new TimeRange() { From = DateTime.Today.AddDays(-7) }
             });
             filters.Add(new ExamFilter()
             {
-                Label = Resources.MainWindow_Filter_LastThirtyDays,
+                Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastThirtyDays,
                 Predicate = e => e.Date > DateTime.Now.AddDays(-30).ToUniversalTime() && e.IsDeleted == null,
                 TimeRange = new TimeRange() { From = DateTime.Today.AddDays(-30) }
             });
             filters.Add(new ExamFilter()
             {
-                Label = Resources.MainWindow_Filter_LastOneYear,
+                Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastOneYear,
                 Predicate = e => e.Date > DateTime.Now.AddDays(-365).ToUniversalTime() && e.IsDeleted == null,
                 TimeRange = new TimeRange() { From = DateTime.Today.AddDays(-365) }
             });
             filters.Add(new ExamFilter()
             {
-                Label = Resources.MainWindow_Filter_All,
+                Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_All,
                 Predicate = e => e.IsDeleted == null,
                 TimeRange = new TimeRange()
             });
@@ -1544,7 +1543,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // Capacity is pre-sized at about 18 × 20 characters per row. This is only an
                     // allocation hint, not a limit.
                     sb = new StringBuilder(data.Length * 18 * 20);
-                    sb.AppendLine(Resources.Text_Export_Header_Csv);
+                    sb.AppendLine(Telvevan.FSConnect.Localization.Resources.Text_Export_Header_Csv);
                     for (int i = 0; i < data.Length; i++)
                     {
                         var item = data[i];
@@ -1616,7 +1615,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                     stream.Write(bytes, 0, bytes.Length);
                                     stream.Close();
                                 }
-                                this._messageService.ShowMessage(Resources.Message_Export_Succeed, 2000, 80);
+                                this._messageService.ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_Export_Succeed, 2000, 80);
                             }
                             catch (Exception ex)
                             {

@@ -298,7 +298,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 View = nameof(Telvevan.FibroViewLite.Desktop.View.CreatePatientView),
                 Size = new Size(624, 468),
-                Title = Resources.Title_ChildWindow_Create_Paitent,
+                Title = Telvevan.FSConnect.Localization.Resources.Title_ChildWindow_Create_Paitent,
                 Callback = action
             }));
             // The new-patient form is prefilled from the exam's demographic fields so the user

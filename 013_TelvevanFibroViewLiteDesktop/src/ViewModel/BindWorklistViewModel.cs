@@ -388,11 +388,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
             _filters = new ObservableCollection<ExamFilter>()
             {
-                new ExamFilter() { Label=Resources.MainWindow_Filter_Today, Predicate = e=> e.Date > DateTime.Now.Date.ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.Today } },
-                new ExamFilter() { Label=Resources.MainWindow_Filter_LastSevenDays, Predicate = e=> e.Date > DateTime.Now.AddDays(-7).ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.Today.AddDays(-7) } },
-                new ExamFilter() { Label=Resources.MainWindow_Filter_LastThirtyDays, Predicate = e=> e.Date > DateTime.Now.AddDays(-30).ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.Today.AddDays(-30) } },
-                new ExamFilter() { Label=Resources.MainWindow_Filter_LastOneYear, Predicate = e=> e.Date > DateTime.Now.AddYears(-1).ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.UtcNow.AddYears(-1) } },
-                new ExamFilter() { Label=Resources.MainWindow_Filter_All, Predicate = e=> e.IsDeleted==null, TimeRange = new TimeRange() },
+                new ExamFilter() { Label=Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_Today, Predicate = e=> e.Date > DateTime.Now.Date.ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.Today } },
+                new ExamFilter() { Label=Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastSevenDays, Predicate = e=> e.Date > DateTime.Now.AddDays(-7).ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.Today.AddDays(-7) } },
+                new ExamFilter() { Label=Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastThirtyDays, Predicate = e=> e.Date > DateTime.Now.AddDays(-30).ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.Today.AddDays(-30) } },
+                new ExamFilter() { Label=Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastOneYear, Predicate = e=> e.Date > DateTime.Now.AddYears(-1).ToUniversalTime() && e.IsDeleted==null, TimeRange = new TimeRange() { From = DateTime.UtcNow.AddYears(-1) } },
+                new ExamFilter() { Label=Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_All, Predicate = e=> e.IsDeleted==null, TimeRange = new TimeRange() },
             };
             Filters = _filters;
             // Index 2 is the 30-day entry, so the default selection matches the first load's time

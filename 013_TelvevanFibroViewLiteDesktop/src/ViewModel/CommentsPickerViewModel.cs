@@ -272,7 +272,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     using (File.Create(scriptPath)) { }
                 }
                 File.WriteAllText(scriptPath, content, Encoding.UTF8);
-                ShowMessage(Resources.Save_Succeed);
+                ShowMessage(Telvevan.FSConnect.Localization.Resources.Save_Succeed);
             }
             catch (Exception e)
             {

@@ -423,7 +423,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 
                 //Add report page
-                OpenChildWindow("NewReportTemplateView", Resources.Title_ChildWindow_Add_ReportTemplate, 340, 300,
+                OpenChildWindow("NewReportTemplateView", Telvevan.FSConnect.Localization.Resources.Title_ChildWindow_Add_ReportTemplate, 340, 300,
                     NewReportTemplateCallback, new ReportTemplateModel() { File = fileName });
             }
         }

@@ -1,4 +1,3 @@
-using Garvoza.LogManageModule;
 using log4net;
 using Telvevan.Core;
 using Telvevan.Core.Data;

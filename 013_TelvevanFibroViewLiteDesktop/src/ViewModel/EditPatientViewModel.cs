@@ -2,7 +2,6 @@ using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Controls;
 using Telvevan.FSConnect.Localization;
 using System;
 using System.Windows;
@@ -407,7 +406,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // empty.
                 if (string.IsNullOrWhiteSpace(FirstName) && string.IsNullOrWhiteSpace(LastName))
                 {
-                    ShowNotification(NotificationType.Warning, Resources.Label_PatientInfoIncomplete);
+                    ShowNotification(NotificationType.Warning, Telvevan.FSConnect.Localization.Resources.Label_PatientInfoIncomplete);
                     return;
                 }
                 // Only a patient with a positive ID is updated; without one, the code falls
@@ -444,12 +443,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // A failed update keeps the window open so the user can retry or cancel.
                     if (!updateResult)
                     {
-                        this.ShowNotification(NotificationType.Error, Resources.Label_PatientUpdateFailed);
+                        this.ShowNotification(NotificationType.Error, Telvevan.FSConnect.Localization.Resources.Label_PatientUpdateFailed);
 
                         return;
                     }
                 }
-                ShowMessage(Resources.Save_Succeed);
+                ShowMessage(Telvevan.FSConnect.Localization.Resources.Save_Succeed);
                 ViewContainer.Close(true);
             }
             catch (Exception ex)

@@ -149,11 +149,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             Filters = new ObservableCollection<ExamFilter>()
             {
-                new ExamFilter { Label = Resources.MainWindow_Filter_Today, Predicate = e => e.Date > DateTime.Today.ToUniversalTime() && e.IsDeleted == null },
-                new ExamFilter { Label = Resources.MainWindow_Filter_LastSevenDays, Predicate = e => e.Date > DateTime.Today.AddDays(-7).ToUniversalTime()  && e.IsDeleted == null},
-                new ExamFilter { Label = Resources.MainWindow_Filter_LastThirtyDays, Predicate = e => e.Date > DateTime.Today.AddDays(-30).ToUniversalTime()  && e.IsDeleted == null},
-                new ExamFilter { Label = Resources.MainWindow_Filter_LastOneYear, Predicate = e => e.Date > DateTime.Today.AddYears(-1).ToUniversalTime()  && e.IsDeleted == null},
-                new ExamFilter { Label = Resources.MainWindow_Filter_All, Predicate = e=> e.IsDeleted == null},
+                new ExamFilter { Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_Today, Predicate = e => e.Date > DateTime.Today.ToUniversalTime() && e.IsDeleted == null },
+                new ExamFilter { Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastSevenDays, Predicate = e => e.Date > DateTime.Today.AddDays(-7).ToUniversalTime()  && e.IsDeleted == null},
+                new ExamFilter { Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastThirtyDays, Predicate = e => e.Date > DateTime.Today.AddDays(-30).ToUniversalTime()  && e.IsDeleted == null},
+                new ExamFilter { Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastOneYear, Predicate = e => e.Date > DateTime.Today.AddYears(-1).ToUniversalTime()  && e.IsDeleted == null},
+                new ExamFilter { Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_All, Predicate = e=> e.IsDeleted == null},
             };
             // Selecting the first filter, Today, starts the first search through the
             // SelectedFilter setter.

@@ -13,14 +13,8 @@ using System.Windows.Threading;
 using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Enums;
-using Telvevan.Core.Message;
 using Telvevan.Core.Presentation;
-using Telvevan.FibroViewLite.Desktop.ChildWindow.UsImage;
-using Telvevan.FibroViewLite.Desktop.Helper;
-using Telvevan.FibroViewLite.Desktop.HTTP;
-using Telvevan.FibroViewLite.Desktop.Messaging;
 using Telvevan.FibroViewLite.Desktop.Model;
-using Telvevan.FibroViewLite.Desktop.Service;
 using Telvevan.FibroViewLite.Desktop.View;
 using Telvevan.FSConnect.Localization;
 using Telerik.Reporting;
@@ -73,7 +67,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // grow.
                     var capacity = data.Length * 18 * 20;
                     sb = new StringBuilder(capacity);
-                    sb.AppendLine(Resources.Text_Export_Header_Csv);
+                    sb.AppendLine(Telvevan.FSConnect.Localization.Resources.Text_Export_Header_Csv);
                     for (var i = 0; i < data.Length; i++)
                     {
                         var item = data[i];
@@ -167,7 +161,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 }
 
 
-                                _messageService.ShowMessage(Resources.Message_Export_Succeed, duration: 2000);
+                                _messageService.ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_Export_Succeed, duration: 2000);
                             }
                             catch (Exception ex)
                             {
@@ -765,7 +759,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 if (SelectedExam == null) return;
 
-                SetBusy(true, Resources.Message_Recall_Report_InProgress);
+                SetBusy(true, Telvevan.FSConnect.Localization.Resources.Message_Recall_Report_InProgress);
                 Institution bindednstitution = new Institution();
                 var deviceProper = await _deviceProperyService.GetByDeviceAndProperty(SelectedExam.Device,
                 Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindingInstitution));
@@ -812,7 +806,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // both stay in step.
                     SelectedExam.GetExam().ReportStatus = Core.Data.ReportStatus.Recalled;
                     SelectedExam.ReportStatus = Core.Data.ReportStatus.Recalled;
-                    ShowMessage(Resources.Message_Recall_Report);
+                    ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_Recall_Report);
                 }
             }
             catch (Exception ex)
@@ -848,7 +842,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private void Delete()
         {
-            if (MessageBox.Show("确认从系统删除此检查？", Resources.UserConfirm, MessageBoxButton.YesNo,
+            if (MessageBox.Show("确认从系统删除此检查？", Telvevan.FSConnect.Localization.Resources.UserConfirm, MessageBoxButton.YesNo,
                     MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 Task.Run(DeleteInternal).Forget(_log);
@@ -1020,7 +1014,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         View = "CommentsPickerView",
                         Size = new Size(800, 600),
-                        Title = Resources.Label_ChooseComments,
+                        Title = Telvevan.FSConnect.Localization.Resources.Label_ChooseComments,
                         OpenModal = true,
                         CanClose = true,
                         CanExecute = () => true,

@@ -62,7 +62,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
                 if (_activationInfo?.IsActivated != true)
                 {
-                    ShowErrorMessage(new Exception(Resources.Error_NotActivated));
+                    ShowErrorMessage(new Exception(Telvevan.FSConnect.Localization.Resources.Error_NotActivated));
                     return;
                 }
                 if (!IsRealTime)

@@ -8,25 +8,18 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using System.Linq;
 using Telvevan.Scores;
-using Telvevan.Core.Data.StudyFile;
 using Telvevan.FibroViewLite.Client;
 using log4net;
 using System.IO;
 using Microsoft.Win32;
-using Telvevan.Core.Pdf;
-using Telvevan.Core.Localization;
 using Telvevan.Core;
 using Telvevan.FSConnect.Localization;
 using Telvevan.Core.Acl;
-using Telvevan.Core.Presentation.CommandWpf;
-using Telvevan.Core.Threading;
 using Telvevan.Core.Helper;
-using Telvevan.FibroViewLite.Connectivity.Plugins;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using Telvevan.FibroViewLite.Desktop.View;
 using Telvevan.FibroViewLite.SendMessage;
 using Newtonsoft.Json;
-using Telvevan.Core.DI;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {

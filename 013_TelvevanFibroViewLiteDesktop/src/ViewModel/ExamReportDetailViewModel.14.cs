@@ -9,17 +9,12 @@ using Telvevan.Core.Data;
 using Telvevan.Core;
 using Telvevan.FibroViewLite.Connectivity;
 using System.Windows.Threading;
-using Telvevan.FibroViewLite.Messaging;
 using Telvevan.QRCode;
-using Telvevan.SendMessage;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Backup;
-using Telvevan.FibroViewLite.Controls.Control;
 using Telvevan.FibroViewLite.Plugin;
 using System.Windows;
 using Telvevan.Core.SystemInfo;
 using System.IO.Compression;
-using Telvevan.Core.DI;
 using Telerik.Reporting.Processing;
 using Telvevan.Core.Helpers;
 using Newtonsoft.Json;
@@ -32,8 +27,6 @@ using System.Windows.Controls;
 using Telerik.Reporting;
 using Telerik.ReportViewer.Common;
 using Telerik.ReportViewer.Wpf;
-using Telerik.Reporting.Cache;
-using Telerik.Reporting.Cache.File;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Telvevan.Common.Implementations;
 using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
@@ -15,21 +14,14 @@ using Telvevan.Core.SystemInfo;
 using Telvevan.Core.Acl;
 using System.Windows.Input;
 using Telvevan.Core.Enums;
-using Telvevan.QRCode.Implementations;
 using Telvevan.Core.Modularity;
-using Telvevan.Common.Utilities;
 using Telvevan.FSConnect.Localization;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Controls;
 using Telvevan.FibroViewLite.Plugin;
-using Telvevan.FibroViewLite.Desktop.Common.Controls;
 using System.Runtime.CompilerServices;
 using System.Windows.Controls;
-using J = Telvevan.Desktop.Resource.Localization;
+using J = Telvevan.FSConnect.Localization;
 using Telvevan.Common;
-using Telvevan.Common.Extensions;
-using Telvevan.Core.Controls;
-using Telvevan.Scores.ViewModel;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {
@@ -369,7 +361,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         if (!_consumerToken.Token.IsCancellationRequested)
                         {
-                            ShowNotification(NotificationType.Message, Resources.Exam_Message_AutoPublish);
+                            ShowNotification(NotificationType.Message, Telvevan.FSConnect.Localization.Resources.Exam_Message_AutoPublish);
                             //检查
                             if (examViewModel != null)
                             {

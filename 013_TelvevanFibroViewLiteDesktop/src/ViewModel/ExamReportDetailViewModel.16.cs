@@ -14,23 +14,16 @@ using Telerik.Reporting;
 using System.Windows;
 using Telerik.Reporting.Processing;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.ItemsControls;
 using System.Windows.Controls;
 using System.Windows.Xps.Serialization;
 using System.Windows.Xps;
 using System.IO.Packaging;
-using Virtuoso.Server.Data;
 using Telvevan.Common;
-using Telvevan.FibroViewLite.Client.Service;
-using Telvevan.FibroViewLite.Phantoms;
-using Telvevan.FibroViewLite.Desktop.View.Screen;
 using Telvevan.Core.Common;
 using Telvevan.FibroViewLite.Desktop.View;
 using static Telvevan.FSConnect.Localization.Resources;
 using real = System.Double;
-using Luckysheet.MVVM;
 using Telvevan.Core.Modularity;
-using Luckysheet.LuckyTools;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {

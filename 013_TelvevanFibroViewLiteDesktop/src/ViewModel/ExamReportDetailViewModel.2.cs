@@ -310,7 +310,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             // localized publish message.
                             ExecuteOnUIThread((u) =>
                             {
-                                var m = $"{Resources.Message_Publish_Report}{System.Environment.NewLine}{u}";
+                                var m = $"{Telvevan.FSConnect.Localization.Resources.Message_Publish_Report}{System.Environment.NewLine}{u}";
                                 if (updateScoreResult != null && updateScoreResult.Key)
                                 {
                                     this.SelectedPatientScorce.ReportStatus = ReportStatus.Published;

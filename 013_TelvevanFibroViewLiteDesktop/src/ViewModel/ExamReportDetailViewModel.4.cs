@@ -4,15 +4,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
     using Telvevan.Core.Acl;
     using Telvevan.Core.Data;
     using Telvevan.Core.Data.Model;
-    using Telvevan.Core.Data.Utils;
     using Telvevan.Core.Modularity;
     using Telvevan.Core.Presentation;
     using Telvevan.Core.SystemInfo;
     using Telvevan.FibroViewLite.Client;
-    using Telvevan.FibroViewLite.Desktop.CommandAgrs;
     using Telvevan.FibroViewLite.Desktop.Command;
-    using Telvevan.FibroViewLite.Desktop.Common;
-    using Telvevan.FibroViewLite.Desktop.Enum;
     using Telvevan.FibroViewLite.SendMessage;
     using Telvevan.FSConnect.Localization;
     using Telvevan.Scores;
@@ -34,7 +30,6 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
     using Telerik.Reporting.Processing;
     using Telerik.Windows.Controls;
     using ICSharpCode.AvalonEdit.Document;
-    using Telerik.Windows.Controls.Navigation;
     using System.Windows.Media;
     using System.Windows.Media.Effects;
     using System.Windows.Data;
@@ -43,19 +38,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
     using Telvevan.QRCode;
     using System.Windows;
     using Telerik.ReportViewer.Common;
-    using static Telerik.Reporting.ReportsFileChangeWatcher;
-    using Telvevan.FibroViewLite.UI;
     using Telvevan.FibroViewLite.Desktop.Model;
     using System.Windows.Threading;
     using Telvevan.FibroViewLite.Plugin;
     using System.Windows.Shapes;
     using System.Windows.Controls.Primitives;
     using Telerik.Windows.Controls.Data;
-    using MasterDetailGrid;
-    using QRCoder;
     using System.Drawing;
     using System.Windows.Forms;
-    using Gecko;
     using Telvevan.Common;
     using log4net;
     using System.Data.Common;
@@ -63,13 +53,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
     using System.Collections.Specialized;
     using Telerik.ReportViewer.Wpf;
     using System.Windows.Documents;
-    using Telerik.Windows.Controls.RichTextBoxUI;
-    using Telerik.Reporting.Services;
     using Telvevan.FibroViewLite.Desktop.Properties;
     using System.Drawing.Printing;
     using System.Threading;
-    using Telerik.Reporting.Drawing;
-    using Telvevan.Core.Extensions;
     using Newtonsoft.Json.Serialization;
     using static System.Net.Mime.MediaTypeNames;
     using Application = System.Windows.Application;
@@ -82,7 +68,6 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
     using System.Printing;
     using Brush = System.Windows.Media.Brush;
     using Rectangle = System.Windows.Shapes.Rectangle;
-    using RichTextBox = Telerik.Windows.Controls.RichTextBox;
     using TextBox = System.Windows.Controls.TextBox;
     using Binding = System.Windows.Data.Binding;
 

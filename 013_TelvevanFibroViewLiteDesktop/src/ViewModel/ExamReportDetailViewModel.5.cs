@@ -5,14 +5,10 @@ using Telvevan.Core.MessageEvent;
 using Telvevan.Core.Presentation;
 using Telvevan.Core.SystemInfo;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Controls.Message;
 using Telvevan.FibroViewLite.Desktop;
-using Telvevan.FibroViewLite.Desktop.Config;
 using Telvevan.FibroViewLite.Desktop.Model;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using Telvevan.FibroViewLite.Desktop.View;
-using Telvevan.FibroViewLite.Enums;
-using Telvevan.FibroViewLite.SDKProxy;
 using Telvevan.FSConnect.Localization;
 using log4net;
 using System;
@@ -29,19 +25,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Linq;
-using Telvevan.FibroViewLite.Client.Proxy;
 using Telvevan.FibroViewLite.Connectivity;
 using Telerik.Windows.Data;
-using PersonalInfoInputArgs = Telvevan.FibroViewLite.Desktop.ViewModel.PersonalInfoInputArgs;
-using STRUtility = Telvevan.FibroViewLite.Desktop.Helper.STRUtility;
 using Telerik.Windows.Controls.GridView;
 using IdentityModel.Client;
 using System.Net.Http;
-using Telvevan.Core.Net;
-using Telvevan.FSConnect.ServerManagement;
 using System.Runtime.ExceptionServices;
-using Telvevan.FibroViewLite.Desktop.Helper;
-using Telvevan.FibroViewLite.Desktop.Core;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {

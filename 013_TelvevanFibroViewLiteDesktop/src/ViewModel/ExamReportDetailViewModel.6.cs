@@ -4,7 +4,6 @@ using Telvevan.Core.Presentation;
 using Telvevan.Core.SystemInfo;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Desktop;
-using Telvevan.FibroViewLite.Desktop.Helper;
 using Telvevan.FibroViewLite.Desktop.Model;
 using Telvevan.FibroViewLite.Desktop.View;
 using Telvevan.FibroViewLite.Plugin;
@@ -54,7 +53,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             if (change.ExamUID != SelectedExam?.UID)
             {
                 var remoteReportUrl = change.ReportUrl;
-                var msg = Resources.Message_Publish_Report + Environment.NewLine + remoteReportUrl;
+                var msg = Telvevan.FSConnect.Localization.Resources.Message_Publish_Report + Environment.NewLine + remoteReportUrl;
                 // The message is queued at ApplicationIdle, so it waits until the UI has finished
                 // its pending work.
                 ExecuteOnUIThread(() =>
@@ -113,7 +112,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }, DispatcherPriority.ApplicationIdle);
             // When no patient record is known, the name falls back to the exam's own fields with
             // no separator, e.g. "Li" + "Wei" gives "LiWei".
-            ShowNotification(NotificationType.Information, string.Format(Resources.Label_ExamAssigned, patient?.FullName ?? exam.LastName + exam.FirstName));
+            ShowNotification(NotificationType.Information, string.Format(Telvevan.FSConnect.Localization.Resources.Label_ExamAssigned, patient?.FullName ?? exam.LastName + exam.FirstName));
         }
         private async Task ExamUpdateArrived(Exam item)
         {
@@ -155,7 +154,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     HandledExam = Exams[i];
                 }
             }, item, patient, DispatcherPriority.ApplicationIdle);
-            ShowNotification(NotificationType.Information, string.Format(Resources.Label_ExamUpdate, patient?.FullName ?? item.LastName + item.FirstName));
+            ShowNotification(NotificationType.Information, string.Format(Telvevan.FSConnect.Localization.Resources.Label_ExamUpdate, patient?.FullName ?? item.LastName + item.FirstName));
         }
         private async Task NewExamArrived(Exam item)
         {
@@ -222,11 +221,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // instead of by patient name.
                 if (exam.IsClinicalStudy)
                 {
-                    ShowMessage(String.Format(Resources.Label_NewExamArrived, "[" + exam.StudyCode + "]-" + exam.SubjectId));
+                    ShowMessage(String.Format(Telvevan.FSConnect.Localization.Resources.Label_NewExamArrived, "[" + exam.StudyCode + "]-" + exam.SubjectId));
                 }
                 else
                 {
-                    ShowMessage(string.Format(Resources.Label_NewExamArrived, p?.FullName ?? exam.LastName + exam.FirstName));
+                    ShowMessage(string.Format(Telvevan.FSConnect.Localization.Resources.Label_NewExamArrived, p?.FullName ?? exam.LastName + exam.FirstName));
                 }
             }, item, patient, DispatcherPriority.ApplicationIdle);
         }
@@ -242,7 +241,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // message.
             if (string.IsNullOrEmpty(sn))
             {
-                msg = Resources.Error_DeviceSNEmpty;
+                msg = Telvevan.FSConnect.Localization.Resources.Error_DeviceSNEmpty;
                 return false;
             }
 
@@ -250,7 +249,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             var pass = license?.IsDeviceLicensed(sn) ?? false;
             if (!pass)
             {
-                msg = Resources.Error_LicenseInfoNotMatchDevice;
+                msg = Telvevan.FSConnect.Localization.Resources.Error_LicenseInfoNotMatchDevice;
             }
             return pass;
         }

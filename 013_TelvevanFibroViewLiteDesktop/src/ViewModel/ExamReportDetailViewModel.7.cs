@@ -1,9 +1,6 @@
 using Telvevan.Core;
-using Telvevan.Core.Configuration;
 using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
-using Telvevan.Core.Utils;
-using Telvevan.FibroViewLite.Desktop.Helper;
 using Telvevan.FibroViewLite.Desktop.Model;
 using Telvevan.FSConnect.Localization;
 using System;
@@ -90,7 +87,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         Exams = new ObservableCollection<ExamViewModel>(
                             investigations.OrderByDescending(e => e.ExamTime));
 
-                        _messageService.ShowMessage(string.Format(Resources.Label_ExamLoaded, Exams.Count),
+                        _messageService.ShowMessage(string.Format(Telvevan.FSConnect.Localization.Resources.Label_ExamLoaded, Exams.Count),
                             timerMillseconds: 2000,
                             lastUpdateDistance: 80);
                     }, DispatcherPriority.ApplicationIdle);
@@ -621,7 +618,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 if (_copy.GetValue<bool>(KeyPaths.RequireConsentOfParentsOrGuardians))
                                 {
-                                    MessageBox.Show(Resources.PatientGuardianSignatureHint);
+                                    MessageBox.Show(Telvevan.FSConnect.Localization.Resources.PatientGuardianSignatureHint);
                                     return;
                                 }
                             }
@@ -629,7 +626,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 if (_copy.GetValue<bool>(KeyPaths.RequireConsentForPatientsAged65andOver))
                                 {
-                                    MessageBox.Show(Resources.PatientConsentForFollowUpHint);
+                                    MessageBox.Show(Telvevan.FSConnect.Localization.Resources.PatientConsentForFollowUpHint);
                                     return;
                                 }
                             }
@@ -645,17 +642,17 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 var hintMessage = new StringBuilder(string.Empty).AppendLine(""); 
                                 if (isGuardianConsentRequired)
                                 {
-                                    hintMessage.AppendLine(Resources.PatientParentGuardianHint);
+                                    hintMessage.AppendLine(Telvevan.FSConnect.Localization.Resources.PatientParentGuardianHint);
                                 }
 
                                 if (isFollowUpConsentRequired)
                                 {
-                                    hintMessage.AppendLine(Resources.PatientConsentForFollowUpHint);
+                                    hintMessage.AppendLine(Telvevan.FSConnect.Localization.Resources.PatientConsentForFollowUpHint);
                                 }
 
                                 if (equals)
                                 {
-                                    _messageService.ShowMessage(Resources.PatientProcessedHint);
+                                    _messageService.ShowMessage(Telvevan.FSConnect.Localization.Resources.PatientProcessedHint);
                                     _userManager.SystemChangedMessage($"已经对报告单{PatientName}（单号：{ExamId}）的退出操作");
                                 }
                                 else

@@ -19,20 +19,9 @@ using Telerik.Reporting;
 using Telerik.ReportViewer.Common;
 
 using Telvevan.FSConnect.Localization;
-using Telvevan.FSConnect.Application.Utils;
-using Telvevan.FibroViewLite.ReportRender;
-using Telvevan.FibroViewLite.ReportRender.DetailReportClasses;
-using Telvevan.FibroViewLite.ReportRender.PatientReportClasses;
 using Telerik.Reporting.Processing;
-using Telvevan.FibroViewLite.Desktop.OutDataService;
-using Telvevan.FibroViewLite.Controls;
 using System.Security.Cryptography;
 using System.Windows.Threading;
-using Telvevan.FSConnect.Application.ViewModel;
-using Telvevan.FibroViewLite.Desktop.Service.SerialPortService;
-using Telvevan.FSConnect.Application.MessageService;
-using Telvevan.FibroViewLite.Desktop.ExamImportJob;
-using Telvevan.FibroViewLite.Desktop.OutSystemShare;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {

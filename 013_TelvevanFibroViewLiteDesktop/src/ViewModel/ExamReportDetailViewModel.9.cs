@@ -14,22 +14,11 @@ using System.Windows;
 using Telvevan.Core;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.Core.Enums;
-using Garvoza.FSConnect.LogManagementModule.Repositories;
-using Telvevan.QRCoder;
 using Telerik.Reporting;
-using Telerik.Windows.Controls.Scheduling.Reminders;
 using Telvevan.FSConnect.DataManagement;
-using Telvevan.Telvevan.Common.Utils.Extensions;
-using Telvevan.Scores.Utils.Extensions;
-using System.Windows.Interactivity;
 using DotLiquid;
 using System.Resources;
-using Telvevan.FibroViewLite.Plugin.Data;
-using Telvevan.FSConnect.DataManagement.Repositories.ReportRender;
-using Microsoft.IdentityModel.Tokens;
-using Telvevan.Core.Data.DataService;
 using Newtonsoft.Json;
-using PatientViewModel = Telvevan.FibroViewLite.Client.PatientViewModel;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using System.Windows.Input;
 using System.Drawing.Design;
@@ -37,21 +26,10 @@ using System.Net.NetworkInformation;
 using Telvevan.FSConnect.Localization;
 using System.Net.Http;
 using Telvevan.QRCode;
-using Telvevan.FibroViewLite.Desktop.Utils;
 using System.Windows.Interop;
-using Telvevan.Core.VelmeTecAdapter.Model;
-using Telvevan.FibroViewLite.Desktop.Services;
 using System.Windows.Controls;
-using Telvevan.FSConnect.DataManagement.Repositories.DataService;
 using Keyboard = System.Windows.Input.Keyboard;
-using Telvevan.Core.VelmeTecAdapter;
-using ExamViewModel = Telvevan.FibroViewLite.Client.ExamViewModel;
-using Telvevan.FibroViewLite.Plugin.Model;
-using Telvevan.Core.Security;
 using System.Security.Cryptography;
-using Telvevan.FSConnect.DataManagement.Repositories;
-using Telvevan.FibroViewLite.Plugin.Presentation;
-using Telvevan.FibroViewLite.Plugin.Services;
 using Microsoft.Win32;
 using Mouse = System.Windows.Input.Mouse;
 using MessageBoxResult = System.Windows.MessageBoxResult;
@@ -148,7 +126,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         await _worklistSvc.Create(worklist);
                         // Patient is dereferenced without a null check. A worklist without a
                         // patient throws here, after Create has already saved it.
-                        ShowNotification(NotificationType.Info, "", "[" + worklist.Patient.LastName + worklist.Patient.FirstName + "]" + Resources.Worklist_Message_PatientArrived);
+                        ShowNotification(NotificationType.Info, "", "[" + worklist.Patient.LastName + worklist.Patient.FirstName + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_PatientArrived);
                         return;
                     }
                 }
@@ -174,7 +152,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 newWorklist.TimeArrival = DateTime.UtcNow;
                 await CopyTempWorkList(newWorklist, exam);
                 await _worklistSvc.Create(newWorklist);
-                ShowNotification(NotificationType.Info, "", "[" + newWorklist.Patient.LastName + newWorklist.Patient.FirstName + "]" + Resources.Worklist_Message_PatientArrived);
+                ShowNotification(NotificationType.Info, "", "[" + newWorklist.Patient.LastName + newWorklist.Patient.FirstName + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_PatientArrived);
             }
             catch (Exception ex)
             {
@@ -428,7 +406,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         {
                             View = "BindPatientView",
                             Size = new System.Windows.Size(730d, 500d),
-                            Title = Resources.Title_ChildWindow_Bind_Paitent,
+                            Title = Telvevan.FSConnect.Localization.Resources.Title_ChildWindow_Bind_Paitent,
                             Callback = action
                         })))
                     .Execute(SelectedExam);
@@ -556,7 +534,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     ExecuteOnUIThread(() =>
                     {
-                        _messageService.ShowMessage(Resources.Error_Empty_Input, 2000, 80);
+                        _messageService.ShowMessage(Telvevan.FSConnect.Localization.Resources.Error_Empty_Input, 2000, 80);
                     });
                     return;
                 }
@@ -604,7 +582,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                    select new ExamViewModel(_container, e, a);
                     
                     Exams = new ObservableCollection<ExamViewModel>(examInfo.OrderByDescending(e => e.ExamTime));
-                    _messageService.ShowMessage(string.Format(Resources.Label_ExamLoaded, Exams.Count), 2000, 80);
+                    _messageService.ShowMessage(string.Format(Telvevan.FSConnect.Localization.Resources.Label_ExamLoaded, Exams.Count), 2000, 80);
                     // IsBusy is cleared only after the list is built on the UI thread, so the
                     // empty branch does not clear it here.
                     IsBusy = false;
@@ -612,7 +590,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             else
             {
-                _messageService.ShowMessage(string.Format(Resources.Label_ExamLoaded, 0), 2000, 80);
+                _messageService.ShowMessage(string.Format(Telvevan.FSConnect.Localization.Resources.Label_ExamLoaded, 0), 2000, 80);
             }
         }
         /// <summary>

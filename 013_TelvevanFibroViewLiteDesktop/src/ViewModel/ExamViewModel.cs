@@ -587,10 +587,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 if (_exam.IsEnhancedAlgorithm != true)
                 {
-                    return Resources.ExamInfoPane_Label_CAP;
+                    return Telvevan.FSConnect.Localization.Resources.ExamInfoPane_Label_CAP;
                 }
                 else {
-                    return Resources.ExamInfoPane_Label_CAPMean;
+                    return Telvevan.FSConnect.Localization.Resources.ExamInfoPane_Label_CAPMean;
                 }
             }
         }
@@ -600,9 +600,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 if (_exam.IsEnhancedAlgorithm != true)
                 {
-                    return Resources.ExamInfoPane_Label_IQR;
+                    return Telvevan.FSConnect.Localization.Resources.ExamInfoPane_Label_IQR;
                 }
-                else { return Resources.ExamInfoPane_Label_SD; }
+                else { return Telvevan.FSConnect.Localization.Resources.ExamInfoPane_Label_SD; }
             }
         }
 

@@ -1,10 +1,8 @@
 using Telvevan.Core;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Controls;
 using Telvevan.FibroViewLite.SendMessage;
 using Telvevan.FSConnect.Localization;
-using Garvoza.LogManageModule;
 using log4net;
 using System;
 using System.Collections.ObjectModel;

@@ -1,6 +1,5 @@
 using Telvevan.Core;
 using Telvevan.Core.Data;
-using Telvevan.Core.Interfaces;
 using Telvevan.Core.Presentation;
 using Telvevan.Data;
 using Telvevan.FibroViewLite.Client;

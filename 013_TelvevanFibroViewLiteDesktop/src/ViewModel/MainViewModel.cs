@@ -1427,10 +1427,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             switch (e.EventType)
             {
                 case ServerEventType.DataBaseBcakuping:
-                    ShowNotification(NotificationType.Success, Resources.Main_Message_DateBaseBcakuping);
+                    ShowNotification(NotificationType.Success, Telvevan.FSConnect.Localization.Resources.Main_Message_DateBaseBcakuping);
                     break;
                 case ServerEventType.DataBaseBcakupComplete:
-                    ShowNotification(NotificationType.Success, Resources.Main_Message_dataBaseBackupComplete);
+                    ShowNotification(NotificationType.Success, Telvevan.FSConnect.Localization.Resources.Main_Message_dataBaseBackupComplete);
                     break;
                 case ServerEventType.LicenseModeChanged:
                     // The restart must run on the UI thread. Forms Restart starts a new process,
@@ -1513,7 +1513,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                      {
                                          View = "SettingView",
                                          Size = new System.Windows.Size(1020, 720),
-                                         Title = Resources.MainWindow_Button_Setting,
+                                         Title = Telvevan.FSConnect.Localization.Resources.MainWindow_Button_Setting,
                                          OpenModal = true,
                                          CanClose = true
                                      }));
@@ -1566,7 +1566,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                      {
                                          View = "ActivationView",
                                          Size = new System.Windows.Size(600, 360),
-                                         Title = Resources.Title_ChildWindow_Activation_Wizard,
+                                         Title = Telvevan.FSConnect.Localization.Resources.Title_ChildWindow_Activation_Wizard,
                                          OpenModal = true,
                                          CanClose = true,
                                          Callback = r =>
@@ -1742,7 +1742,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private void CloseWindow()
         {
-            if (CustomMessageBox.Show(Resources.ConfirmCloseWindow, Resources.UserConfirm, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            if (CustomMessageBox.Show(Telvevan.FSConnect.Localization.Resources.ConfirmCloseWindow, Telvevan.FSConnect.Localization.Resources.UserConfirm, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 ExecuteOnUIThread(() =>
                 {
@@ -1768,7 +1768,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _serviceManager.ServiceDisconnected += (object s, EventArgs a) =>
             {
                 IsServerConnected = false;
-                ShowMessage(Resources.Message_Service_Disconnected);
+                ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_Service_Disconnected);
                 UpdateStatusBar();
                 _ = Task.Run(async () =>
                  {
@@ -1855,14 +1855,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 switch (_userManager?.CurrentUser.Status)
                 {
                     case UserStatus.Login:
-                        return _userManager?.CurrentUser?.UserName + "(" + _userManager?.CurrentUser?.RoleName + ") " + Resources.LoginView_Status_Logon;
+                        return _userManager?.CurrentUser?.UserName + "(" + _userManager?.CurrentUser?.RoleName + ") " + Telvevan.FSConnect.Localization.Resources.LoginView_Status_Logon;
                     case UserStatus.Locked:
-                        return _userManager?.CurrentUser?.UserName + "(" + _userManager?.CurrentUser?.RoleName + ") " + Resources.LoginView_Status_Locked;
+                        return _userManager?.CurrentUser?.UserName + "(" + _userManager?.CurrentUser?.RoleName + ") " + Telvevan.FSConnect.Localization.Resources.LoginView_Status_Locked;
                     default:
                         break;
                 }
             }
-            return Resources.LoginView_Status_NotLogin ?? "";
+            return Telvevan.FSConnect.Localization.Resources.LoginView_Status_NotLogin ?? "";
         }
 
         /// <summary>
@@ -1996,7 +1996,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 string statusBarMessage = string.Empty;
                 if (!IsServerConnected)
                 {
-                    statusBarMessage = Resources.Server_Connect_Status_Disconnected ?? "";
+                    statusBarMessage = Telvevan.FSConnect.Localization.Resources.Server_Connect_Status_Disconnected ?? "";
                 }
                 _log.Debug(statusBarMessage);
                 ExecuteOnUIThread(m =>
@@ -2018,11 +2018,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 string serverConnectStatusMessage = string.Empty;
                 if (IsServerConnected)
                 {
-                    serverConnectStatusMessage = string.Concat(Resources.Server_Connect_Status_Connected, "(", _serviceManager.GetServiceEndpoint(), ")");
+                    serverConnectStatusMessage = string.Concat(Telvevan.FSConnect.Localization.Resources.Server_Connect_Status_Connected, "(", _serviceManager.GetServiceEndpoint(), ")");
                 }
                 else
                 {
-                    serverConnectStatusMessage = Resources.Server_Connect_Status_Disconnected ?? "";
+                    serverConnectStatusMessage = Telvevan.FSConnect.Localization.Resources.Server_Connect_Status_Disconnected ?? "";
                 }
 
                 ExecuteOnUIThread(m =>
@@ -2043,7 +2043,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private void RefreshActivationInfo()
         {
-            string formatedRemark = Resources.Label_Activation_Status + Resources.Activation_Item_IssueTo + ActivationInfo?.License?.IssueTo + "(" + ActivationInfo?.License?.VelmeTecDevices + ")";
+            string formatedRemark = Telvevan.FSConnect.Localization.Resources.Label_Activation_Status + Telvevan.FSConnect.Localization.Resources.Activation_Item_IssueTo + ActivationInfo?.License?.IssueTo + "(" + ActivationInfo?.License?.VelmeTecDevices + ")";
             
             ExecuteOnUIThread((m) =>
             {
@@ -2131,7 +2131,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                      {
                                          View = "ClinicalResearchModuleClinicalResearchView",
                                          Size = new System.Windows.Size(1024,600),
-                                         Title = Resources.Title_ChildWindow_Clinical_Research,
+                                         Title = Telvevan.FSConnect.Localization.Resources.Title_ChildWindow_Clinical_Research,
                                          OpenModal = true,
                                          CanClose = true,
                                          Callback = r =>
@@ -2368,8 +2368,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             var lang = DisplayLanguage;
             var culture = _langManager.GetCulture(lang);
-            var message = Resources.ResourceManager.GetString("Message_RestartToChangeLanguage", culture);
-            var title = Resources.ResourceManager.GetString("Watermark_SelectDisplayLanguage", culture);
+            var message = Telvevan.FSConnect.Localization.Resources.ResourceManager.GetString("Message_RestartToChangeLanguage", culture);
+            var title = Telvevan.FSConnect.Localization.Resources.ResourceManager.GetString("Watermark_SelectDisplayLanguage", culture);
             CustomMessageBox.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Information);
             _configuration.SetValue("DisplayLanguage", lang.ToString());
             _configuration.Save();
@@ -2435,7 +2435,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 IsBusy = true;
                 CanDropFile = false;
-                BusyContent = Resources.Label_UploadingExamFile;
+                BusyContent = Telvevan.FSConnect.Localization.Resources.Label_UploadingExamFile;
 
                 int uploaded = 0;
                 foreach (var item in files)
@@ -2506,7 +2506,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     }
                 }
 
-                ShowNotification(NotificationType.Success, Resources.Label_UploadExamFileSuccess);
+                ShowNotification(NotificationType.Success, Telvevan.FSConnect.Localization.Resources.Label_UploadExamFileSuccess);
             }
             catch (Exception e)
             {

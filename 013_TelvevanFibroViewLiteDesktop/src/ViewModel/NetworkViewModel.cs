@@ -2,14 +2,12 @@ using Telvevan.Core.Presentation;
 using Telvevan.FSConnect.Localization;
 using Telvevan.Core;
 using System;
-using Telvevan.FibroViewLite.Controls;
 using Telerik.Windows.Controls;
 using Telvevan.Core.Data;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using Telvevan.FibroViewLite.Client.Events;
 using System.Timers;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel

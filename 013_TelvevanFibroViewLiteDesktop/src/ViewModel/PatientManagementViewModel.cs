@@ -506,7 +506,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private async void Delete()
         {
-            MessageBoxResult result = CustomMessageBox.Show(Resources.Label_DeletePatientWarnning, Resources.Label_DeletePatientConfirm, MessageBoxButton.OKCancel);
+            MessageBoxResult result = CustomMessageBox.Show(Telvevan.FSConnect.Localization.Resources.Label_DeletePatientWarnning, Telvevan.FSConnect.Localization.Resources.Label_DeletePatientConfirm, MessageBoxButton.OKCancel);
             if (result != MessageBoxResult.OK)
             {
                 return;

@@ -142,7 +142,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     View = "CreatePatientView",
                     Size = new Size(800, 600),
-                    Title = Resources.Title_ChildWindow_Create_Paitent,
+                    Title = Telvevan.FSConnect.Localization.Resources.Title_ChildWindow_Create_Paitent,
                     Callback = CreatePatientCallback
                 }));
             }
@@ -160,7 +160,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // and an insert then throws.
                     Patients.Insert(0, newPatient);
                     SelectedPatient = newPatient;
-                    ShowNotification(NotificationType.Information, Resources.Patient_Message_HadCreatedPatient + ": " + newPatient.FullName);
+                    ShowNotification(NotificationType.Information, Telvevan.FSConnect.Localization.Resources.Patient_Message_HadCreatedPatient + ": " + newPatient.FullName);
                 }
             }
         }

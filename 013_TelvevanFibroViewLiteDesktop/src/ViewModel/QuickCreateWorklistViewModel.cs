@@ -3,14 +3,12 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Data.Model.Enum;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Controls;
 using Telvevan.FibroViewLite.ExpertInstitution.Client;
 using Telvevan.FSConnect.Localization;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telvevan.Core.Service;
 using System.Collections.ObjectModel;
 using System.Windows;
 
@@ -287,7 +285,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 if (string.IsNullOrWhiteSpace(FirstName)
                && string.IsNullOrWhiteSpace(LastName))
                 {
-                    ShowNotification(NotificationType.Info, Resources.Label_PatientInfoIncomplete);
+                    ShowNotification(NotificationType.Info, Telvevan.FSConnect.Localization.Resources.Label_PatientInfoIncomplete);
                     return;
                 }
                 // Age holds either a date string or a plain number of years. The 1900 and
@@ -342,7 +340,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 var existPatient = ps.FirstOrDefault();
                 if (existPatient != null)
                 {
-                    var result = CustomMessageBox.Show(string.Format(Resources.Message_Existed_Patient, existPatient?.FullName + " " + existPatient.Code), string.Empty, MessageBoxButton.YesNoCancel, MessageBoxImage.Asterisk);
+                    var result = CustomMessageBox.Show(string.Format(Telvevan.FSConnect.Localization.Resources.Message_Existed_Patient, existPatient?.FullName + " " + existPatient.Code), string.Empty, MessageBoxButton.YesNoCancel, MessageBoxImage.Asterisk);
                     if (result == MessageBoxResult.Yes)
                     {
                         this.ViewContainer.Payload = existPatient;
@@ -364,8 +362,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     var workLists = await _worklistService.Query(w => w.Uid == CheckUpPatientNo);
                     if (workLists.FirstOrDefault() != null)
                     {
-                        string.Format(Resources.Message_Existed_WL);
-                        ShowNotification(NotificationType.Error, Resources.Message_Existed_WL);
+                        string.Format(Telvevan.FSConnect.Localization.Resources.Message_Existed_WL);
+                        ShowNotification(NotificationType.Error, Telvevan.FSConnect.Localization.Resources.Message_Existed_WL);
                         return;
                     }
                 }
@@ -427,7 +425,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     Result = "成功",
                 });
 
-                ShowMessage(Resources.Save_Succeed);
+                ShowMessage(Telvevan.FSConnect.Localization.Resources.Save_Succeed);
 
                 this.ViewContainer.Payload = worklist;
                 this.ViewContainer.Close(true);

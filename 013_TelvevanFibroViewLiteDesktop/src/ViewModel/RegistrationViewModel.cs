@@ -2,7 +2,6 @@ using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Desktop.Localization;
 using Telvevan.QRCode;
 using System;
 using System.Collections.Generic;

@@ -2,10 +2,10 @@ using Autofac;
 using Telvevan.Core;
 using Telvevan.Core.Common;
 using Telvevan.Core.Data;
+using Telvevan.Core.Enums;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Desktop.BarCodeScanner;
-using Telvevan.FibroViewLite.Desktop.Plugin;
 using Telvevan.FibroViewLite.Desktop.View;
 using Telvevan.FibroViewLite.ExpertInstitution.Client;
 using Telvevan.FSConnect.DataManagement.ViewModel;
@@ -2410,7 +2410,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             try
             {
                 await request.GetResponseAsync();
-                this.ShowMessage(Resources.Message_Test_Succeed);
+                this.ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_Test_Succeed);
             }
             catch (Exception ex)
             {
@@ -3089,7 +3089,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             if (string.IsNullOrEmpty(AutoExportOutput)
                 && (EnableAutoExportImage || EnableAutoExportJson || EnableAutoExportXml))
             {
-                _messageService.ShowMessage(Resources.Message_AutoExportOutputEmpty, 2000, 80);
+                _messageService.ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_AutoExportOutputEmpty, 2000, 80);
                 return;
             }
 
@@ -3589,7 +3589,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // Checks for a running designer by process name before starting another one maximized.
             if (Process.GetProcessesByName("Telerik.ReportDesigner.exe").Length > 0)
             {
-                _messageService.ShowMessage(Resources.Message_DesignerIsRunning, 2000, 80);
+                _messageService.ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_DesignerIsRunning, 2000, 80);
             }
             else
             {

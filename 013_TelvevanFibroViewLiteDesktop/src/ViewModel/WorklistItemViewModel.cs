@@ -179,7 +179,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         public string Active
         {
-            get { return _worklist.Active == true ? Resources.Label_Active : Resources.Label_Deactive; }
+            get { return _worklist.Active == true ? Telvevan.FSConnect.Localization.Resources.Label_Active : Telvevan.FSConnect.Localization.Resources.Label_Deactive; }
         }
 
         public string ChargeStates
@@ -242,7 +242,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 var status = GetStatus(_worklist.Status);
                 // A deleted entry shows as "<status>/<deleted label>"; with a null or unlisted
                 // status only "/<deleted label>" remains.
-                return $"{status}{(_worklist.IsDeleted == true ? "/" + Resources.Connectivity_Status_Deleted : string.Empty)}";
+                return $"{status}{(_worklist.IsDeleted == true ? "/" + Telvevan.FSConnect.Localization.Resources.Connectivity_Status_Deleted : string.Empty)}";
             }
         }
 
@@ -276,22 +276,22 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 switch (status.Value)
                 {
                     case WorklistStatus.Canceled:
-                        result = Resources.Worklist_Status_Canceled;
+                        result = Telvevan.FSConnect.Localization.Resources.Worklist_Status_Canceled;
                         break;
                     case WorklistStatus.Done:
-                        result = Resources.Worklist_Status_Done;
+                        result = Telvevan.FSConnect.Localization.Resources.Worklist_Status_Done;
                         break;
                     case WorklistStatus.Scheduled:
-                        result = Resources.Worklist_Status_Scheduled;
+                        result = Telvevan.FSConnect.Localization.Resources.Worklist_Status_Scheduled;
                         break;
                     case WorklistStatus.Inactive:
-                        result = Resources.Worklist_Status_New;
+                        result = Telvevan.FSConnect.Localization.Resources.Worklist_Status_New;
                         break;
                     case WorklistStatus.Reported:
-                        result = Resources.Worklist_Status_Reported;
+                        result = Telvevan.FSConnect.Localization.Resources.Worklist_Status_Reported;
                         break;
                     case WorklistStatus.ReportResend:
-                        result = Resources.Worklist_Status_ReportRecalled;
+                        result = Telvevan.FSConnect.Localization.Resources.Worklist_Status_ReportRecalled;
                         break;
                     default:
                         break;

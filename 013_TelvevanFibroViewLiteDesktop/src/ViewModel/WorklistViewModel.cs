@@ -97,7 +97,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private bool CanSendBox()
         {
-            return SelectedWorklist?.Active == Resources.Label_Active;
+            return SelectedWorklist?.Active == Telvevan.FSConnect.Localization.Resources.Label_Active;
         }
 
         private void SendWorklistToBOX()
@@ -283,30 +283,30 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         public enum PageSizeEnums
         {
-            [LocalizedDescription("PageSizeEnums_Size10", typeof(Resources))] PageSize1 = 10,
+            [LocalizedDescription("PageSizeEnums_Size10", typeof(Telvevan.FSConnect.Localization.Resources))] PageSize1 = 10,
 
-            [LocalizedDescription("PageSizeEnums_Size20", typeof(Resources))] PageSize2 = 20,
+            [LocalizedDescription("PageSizeEnums_Size20", typeof(Telvevan.FSConnect.Localization.Resources))] PageSize2 = 20,
 
-            [LocalizedDescription("PageSizeEnums_Size30", typeof(Resources))] PageSize3 = 30,
+            [LocalizedDescription("PageSizeEnums_Size30", typeof(Telvevan.FSConnect.Localization.Resources))] PageSize3 = 30,
 
-            [LocalizedDescription("PageSizeEnums_Size40", typeof(Resources))] PageSize4 = 40,
+            [LocalizedDescription("PageSizeEnums_Size40", typeof(Telvevan.FSConnect.Localization.Resources))] PageSize4 = 40,
 
-            [LocalizedDescription("PageSizeEnums_Size50", typeof(Resources))] PageSize5 = 50,
+            [LocalizedDescription("PageSizeEnums_Size50", typeof(Telvevan.FSConnect.Localization.Resources))] PageSize5 = 50,
         };
 
         public enum HisValuesEnums
         {
-            [LocalizedDescription("HisValuesEnums_1", typeof(Resources))] HisValues1 = 1,
+            [LocalizedDescription("HisValuesEnums_1", typeof(Telvevan.FSConnect.Localization.Resources))] HisValues1 = 1,
 
-            [LocalizedDescription("HisValuesEnums_2", typeof(Resources))] HisValues2 = 2,
+            [LocalizedDescription("HisValuesEnums_2", typeof(Telvevan.FSConnect.Localization.Resources))] HisValues2 = 2,
 
-            [LocalizedDescription("HisValuesEnums_3", typeof(Resources))] HisValues3 = 3,
+            [LocalizedDescription("HisValuesEnums_3", typeof(Telvevan.FSConnect.Localization.Resources))] HisValues3 = 3,
 
-            [LocalizedDescription("HisValuesEnums_4", typeof(Resources))] HisValues4 = 4,
+            [LocalizedDescription("HisValuesEnums_4", typeof(Telvevan.FSConnect.Localization.Resources))] HisValues4 = 4,
 
-            [LocalizedDescription("HisValuesEnums_5", typeof(Resources))] HisValues5 = 5,
+            [LocalizedDescription("HisValuesEnums_5", typeof(Telvevan.FSConnect.Localization.Resources))] HisValues5 = 5,
 
-            [LocalizedDescription("HisValuesEnums_6", typeof(Resources))] HisValues6 = 6,
+            [LocalizedDescription("HisValuesEnums_6", typeof(Telvevan.FSConnect.Localization.Resources))] HisValues6 = 6,
         };
 
         private IEnumerable<EnumMemberViewModel> _availablePageSizes;
@@ -513,21 +513,21 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             switch (type)
             {
                 case WorklistChange.WorklistChangedType.Create:
-                    return "[" + name + "]" + Resources.Worklist_Message_AddWaitingRecord;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_AddWaitingRecord;
                 case WorklistChange.WorklistChangedType.PatientArrival:
-                    return "[" + name + "]" + Resources.Worklist_Message_PatientArrived;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_PatientArrived;
                 case WorklistChange.WorklistChangedType.Cancel:
-                    return "[" + name + "]" + Resources.Worklist_Message_AppointmentCancelledSuccessfully;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_AppointmentCancelledSuccessfully;
                 case WorklistChange.WorklistChangedType.Renew:
-                    return "[" + name + "]" + Resources.Worklist_Message_AppointmentSuccess;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_AppointmentSuccess;
                 case WorklistChange.WorklistChangedType.Delete:
-                    return "[" + name + "]" + Resources.Worklist_Message_WaitingRecordsRemoved;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_WaitingRecordsRemoved;
                 case WorklistChange.WorklistChangedType.ReportReleased:
-                    return "[" + name + "]" + Resources.Worklist_Message_InspectionReportReleased;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_InspectionReportReleased;
                 case WorklistChange.WorklistChangedType.CheckFinished:
-                    return "[" + name + "]" + Resources.Worklist_Message_CheckCompleted;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_CheckCompleted;
                 case WorklistChange.WorklistChangedType.ReportRecalled:
-                    return "[" + name + "]" + Resources.Worklist_Message_InspectionReportRecalled;
+                    return "[" + name + "]" + Telvevan.FSConnect.Localization.Resources.Worklist_Message_InspectionReportRecalled;
                 default:
                     return "[" + name + "]" + type.ToString();
             }
@@ -763,7 +763,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 new WorklistFilter()
                 {
-                    Label = Resources.MainWindow_Filter_Today,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_Today,
                     TimeRange = new TimeRange
                     {
                         From = DateTime.Today
@@ -772,7 +772,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 new WorklistFilter()
                 {
-                    Label = Resources.MainWindow_Filter_LastSevenDays,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastSevenDays,
                     TimeRange = new TimeRange
                     {
                         From = DateTime.Today.AddDays(-7)
@@ -781,7 +781,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 new WorklistFilter()
                 {
-                    Label = Resources.MainWindow_Filter_LastThirtyDays,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastThirtyDays,
                     TimeRange = new TimeRange
                     {
                         From = DateTime.Today.AddDays(-30)
@@ -790,7 +790,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 new WorklistFilter()
                 {
-                    Label = Resources.MainWindow_Filter_LastOneYear,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastOneYear,
                     TimeRange = new TimeRange
                     {
                         From = DateTime.UtcNow.AddYears(-1)
@@ -799,7 +799,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 new WorklistFilter()
                 {
-                    Label = Resources.MainWindow_Filter_All,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_All,
                     TimeRange = new TimeRange
                     {
                     }
@@ -1595,7 +1595,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         else
                         {
 
-                            base.ShowNotification(NotificationType.Warning, Resources.Worklist_Message_MakeAnotherAppointmentToConfirm, Resources.Worklist_Message_DontRepeatAppointment);
+                            base.ShowNotification(NotificationType.Warning, Telvevan.FSConnect.Localization.Resources.Worklist_Message_MakeAnotherAppointmentToConfirm, Telvevan.FSConnect.Localization.Resources.Worklist_Message_DontRepeatAppointment);
 
                         }
                     }
@@ -1624,7 +1624,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 View = "MakeAppointmentView",
                                 Size = new Size(624d, 468d),
-                                Title = Resources.Label_SelectAppointmentDate,
+                                Title = Telvevan.FSConnect.Localization.Resources.Label_SelectAppointmentDate,
                                 OpenModal = true,
                                 CanClose = true,
                                 CanExecute = CanOpenAppointment,
@@ -1678,7 +1678,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 View = "QuickCreatPatientView",
                                 Size = new Size(800d, 660d),
-                                Title = Resources.Title_ChildWindow_Create_Paitent,
+                                Title = Telvevan.FSConnect.Localization.Resources.Title_ChildWindow_Create_Paitent,
                                 Callback = obj =>this.PatientCreated(obj,true),
                                 CanExecute = ()=> {
                                     return _configuration.GetValue<bool>("EnableWorklistFastCreation");
@@ -2032,7 +2032,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 View = "NewAppointmentView",
                                 Size = new Size(800d, 630d),
-                                Title = Resources.Worklist_Action_NewAppointment,
+                                Title = Telvevan.FSConnect.Localization.Resources.Worklist_Action_NewAppointment,
                                 OpenModal = true,
                                 CanClose = true,
                                 CanExecute = () =>
@@ -2060,7 +2060,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 View = "NewAppointmentView",
                                 Size = new Size(800d, 630d),
-                                Title = Resources.Worklist_Action_EditAppointment,
+                                Title = Telvevan.FSConnect.Localization.Resources.Worklist_Action_EditAppointment,
                                 OpenModal = true,
                                 CanClose = true,
                                 Callback = (result) => this.ProcessWorklist(result),
@@ -2321,11 +2321,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     int count = worklists.Count();
                     Worklists = new ObservableCollection<WorklistItemViewModel>(ToWorklistViewModel(worklists));
-                    ShowNotification(NotificationType.Information, string.Format(Resources.Message_PatientInfo_Found, count));
+                    ShowNotification(NotificationType.Information, string.Format(Telvevan.FSConnect.Localization.Resources.Message_PatientInfo_Found, count));
                 }
                 else
                 {
-                    ShowNotification(NotificationType.Information, Resources.Message_PatientInfo_NotFound);
+                    ShowNotification(NotificationType.Information, Telvevan.FSConnect.Localization.Resources.Message_PatientInfo_NotFound);
                 }
                 PatientUid = string.Empty;
                 InputHisTxt = string.Empty;

@@ -76,21 +76,21 @@ namespace Telvevan.FibroViewLite.Desktop.Wrapper
                 case "DataFolder":
                     var allow = Directory.Exists(value);
                     if (!allow)
-                        yield return Resources.Invalid_Setting_DataFolder;
+                        yield return Telvevan.FSConnect.Localization.Resources.Invalid_Setting_DataFolder;
                     break;
                 case "Institution":
                 case "ReportTitle":
                 case "Physician":
                 case "PhysicianCode":
                     if (hasEmoticon)
-                        yield return Resources.Error_Input_Invalid_Character;
+                        yield return Telvevan.FSConnect.Localization.Resources.Error_Input_Invalid_Character;
                     break;
                 case "InstitutionImagePath":
                     // The path must exist and contain "jpg", "bmp" or "png" as a lowercase
                     // substring anywhere in it.
                     if (!File.Exists(value) || (
                         !value.Contains("jpg") && !value.Contains("bmp") && !value.Contains("png")))
-                        yield return Resources.Error_Image;
+                        yield return Telvevan.FSConnect.Localization.Resources.Error_Image;
                     break;
             }
         }

@@ -14,7 +14,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
     private MirthService service;
     public MirthController(IServiceContainer serviceContainer) : base(serviceContainer)
     {
-      service = new MirthService(_log, dbProvider);
+      service = new MirthService(_log, dbProvider) { WorkListService = serviceContainer.Resolve<WorkListService>() };
     }
 
     [HttpPost]

@@ -26,54 +26,52 @@ namespace Telvevan.FibroViewLite.DS.Services
       db = dbProvider.GetDb();
     }
 
-    // EMRからのworklistを登録する: the patient is matched by pidPatient (DsPatientUid) and the
-    // request by visit.uid; both are inserted when new and updated otherwise.
+    /// <summary>
+    /// The worklist service the EMR's worklists are stored through (set by MirthController).
+    /// </summary>
+    public WorkListService WorkListService { get; set; }
+
+    // EMRからのworklistを登録する: stored as the desktop's worklists are, the patient matched by
+    // pidPatient (DsPatientUid) and the request by visit.uid, each added when new and updated when changed.
     public MirthWorkList AddWorkList(MirthWorkList mirthWorkListDto)
     {
       var p = mirthWorkListDto.patient;
       var v = mirthWorkListDto.visit;
-
-      var patient = string.IsNullOrEmpty(p.pidPatient) ? null : db.GetTable<Patient>().FirstOrDefault(x => x.DsPatientUid == p.pidPatient);
-      var isNewPatient = patient == null;
-      patient = patient ?? new Patient { Active = true, DsPatientUid = p.pidPatient, Code = p.pidPatient };
-      patient.FirstName = p.givenName;
-      patient.LastName = p.lastName;
-      patient.DateOfBirth = p.born;
-      patient.Doctor = p.doctor?.name;
-      patient.EmrMessageId = mirthWorkListDto.emrMessageId;
-      patient.Origin = DataOrigin.HL7.ToString();
-      patient.Ts = DateTime.UtcNow;
+      var patient = new Patient
+      {
+        Active = true,
+        DsPatientUid = p.pidPatient,
+        Code = p.pidPatient,
+        FirstName = p.givenName,
+        LastName = p.lastName,
+        DateOfBirth = p.born,
+        Doctor = p.doctor?.name,
+        EmrMessageId = mirthWorkListDto.emrMessageId,
+        Origin = DataOrigin.HL7.ToString()
+      };
       if (Enum.TryParse(p.gender.ToString(), out Gender gender))
       {
         patient.Gender = gender;
       }
-      if (isNewPatient)
-        patient.ID = db.InsertWithInt32Identity(patient);
-      else
-        db.Update(patient);
 
-      if (string.IsNullOrEmpty(v.uid))
-        v.uid = Guid.NewGuid().ToString();
-      var worklist = db.GetTable<Worklist>().FirstOrDefault(x => x.Uid == v.uid);
-      var isNewWorklist = worklist == null;
-      worklist = worklist ?? new Worklist { Uid = v.uid, Active = true };
-      worklist.PatientId = patient.ID;
-      worklist.EmrMessageId = mirthWorkListDto.emrMessageId;
-      worklist.SendingApplication = mirthWorkListDto.sendingApplication;
-      worklist.Origin = DataOrigin.HL7.ToString();
-      worklist.Status = (Telvevan.Core.Data.WorklistStatus)(int)v.status;
-      worklist.ApplyDocName = v.doctorName;
-      worklist.IsArrived = v.arrived;
-      worklist.Comment = v.comment;
-      worklist.TimeBegin = v.timeBegin?.UtcDateTime;
-      worklist.TimeEnd = v.timeEnd?.UtcDateTime;
-      worklist.TimeArrival = v.timeArrival?.UtcDateTime;
-      worklist.Ts = DateTime.UtcNow;
-      if (isNewWorklist)
-        db.Insert(worklist);
-      else
-        db.Update(worklist);
-
+      var worklist = new Worklist
+      {
+        Uid = v.uid,
+        Active = v.arrived,
+        Patient = patient,
+        EmrMessageId = mirthWorkListDto.emrMessageId,
+        SendingApplication = mirthWorkListDto.sendingApplication,
+        Origin = DataOrigin.HL7.ToString(),
+        Status = (Telvevan.Core.Data.WorklistStatus)(int)v.status,
+        ApplyDocName = v.doctorName,
+        IsArrived = v.arrived,
+        Comment = v.comment,
+        TimeBegin = v.timeBegin?.UtcDateTime,
+        TimeEnd = v.timeEnd?.UtcDateTime,
+        TimeArrival = v.timeArrival?.UtcDateTime
+      };
+      WorkListService.Add(worklist, UpdateType.AddOrUpdate, UpdateType.AddOrUpdate).GetAwaiter().GetResult();
+      v.uid = worklist.Uid;
       return mirthWorkListDto;
     }
 

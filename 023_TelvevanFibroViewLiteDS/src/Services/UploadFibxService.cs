@@ -33,11 +33,11 @@ namespace Telvevan.FibroViewLite.DS.Services
 
             if (!DataSolutionolder.EndsWith("\\") && !DataSolutionolder.EndsWith("/"))
             {
-                DataSolutionolder += "\\";
+                DataSolutionolder += Path.DirectorySeparatorChar;
             }
             if (!StagingFolder.EndsWith("\\") && !StagingFolder.EndsWith("/"))
             {
-                StagingFolder += "\\";
+                StagingFolder += Path.DirectorySeparatorChar;
             }
 
             if (!Directory.Exists(DataSolutionolder))

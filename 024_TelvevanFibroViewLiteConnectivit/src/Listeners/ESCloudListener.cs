@@ -69,7 +69,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
         public string Name => "ESCloudWorklistListener";
 
-        public InBoundMethod Type => InBoundMethod.Database;
+        public InBoundMethod Type => InBoundMethod.ESCloud;
 
         private readonly Timer _timer = new Timer();
 

@@ -53,7 +53,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
                 // Without an ACK template the method returns before any server is created, so
                 // nothing is bound and no messages are received on this channel.
-                if (this.Setting.ACKTemplateID.Equals(string.Empty))
+                if (string.IsNullOrEmpty(this.Setting.ACKTemplateID))
                 {
                     _logger.Error($"ACK Template ID is not set for channel#{context.ChannelId}, MLLP Listener will not send ACK response.");
                     return;

@@ -689,7 +689,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
 
         private static IConfiguration LoadClientConfigs()
         {
-            return new HybridConfiguration("C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json", null);
+            // The desktop's config file: appSettings "Connectivity.ClientConfigFile", by default the Windows path.
+            return new HybridConfiguration(System.Configuration.ConfigurationManager.AppSettings["Connectivity.ClientConfigFile"] ?? "C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json", null);
         }
 
         /// <summary>

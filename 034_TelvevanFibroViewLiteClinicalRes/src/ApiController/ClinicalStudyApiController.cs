@@ -45,7 +45,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch.ApiController
 
             _repo = _container.Resolve<IDapperRepository<ClinicalStudy>>(
                 new NamedParameter("connection", provider.CreateConnection()),
-                new NamedParameter("sqlConnector", SqlGenerator.ESqlConnector.MySQL));
+                new NamedParameter("sqlConnector", MicroOrm.Dapper.Repositories.SqlGenerator.ESqlConnector.MySQL));
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch.ApiController
 
             _subjectRepo = _container.Resolve<IDapperRepository<Subject>>(
                 new NamedParameter("connection", provider.CreateConnection()),
-                new NamedParameter("sqlConnector", SqlGenerator.ESqlConnector.MySQL));
+                new NamedParameter("sqlConnector", MicroOrm.Dapper.Repositories.SqlGenerator.ESqlConnector.MySQL));
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Telvevan.Core.Communication;
 using Telvevan.Core.Presentation;
 using Telvevan.FSConnect.UserManagement.ViewModel;
 

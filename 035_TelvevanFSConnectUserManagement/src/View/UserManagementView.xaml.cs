@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using Telvevan.Core.Acl;
 using Telvevan.Core.Presentation;
 using Telvevan.FSConnect.UserManagement.ViewModel;
-using Telvevan.FibroViewLite.Client.Telvevan.FSConnect;
 
 
 namespace Telvevan.FSConnect.UserManagement.View

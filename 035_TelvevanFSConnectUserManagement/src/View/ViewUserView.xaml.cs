@@ -1,9 +1,6 @@
 using System.Windows.Controls;
-using Telvevan.Core.Communication;
 using Telvevan.Core.Presentation;
 using Telvevan.FSConnect.UserManagement.ViewModel;
-using Telvevan.FibroViewLite.Client.Telvevan.FSConnect;
-using Telvevan.Core.Communication.ServiceCommunication;
 
 namespace Telvevan.FSConnect.UserManagement.View
 {

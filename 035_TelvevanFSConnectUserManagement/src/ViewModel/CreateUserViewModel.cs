@@ -9,7 +9,6 @@ using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.ExpertInstitution.Client;
 using Telvevan.FSConnect.Localization;
 using Telvevan.FSConnect.UserManagement.Common;
-using Telvevan.FSConnect.UserManagement.Events;
 using Telvevan.FSConnect.UserManagement.Services;
 using System;
 using System.Collections.Generic;
@@ -49,7 +48,7 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
         private string _extendID;
         private BitmapImage _imageSouce;
         private bool _isValid;
-        private readonly Telvevan.FSConnect.UserManagement.Services.IUserManagementService _userManagementService;
+        private readonly Telvevan.FibroViewLite.Client.IUserManagementService _userManagementService;
         private readonly Telvevan.FibroViewLite.Client.IConfigurationService _configService;
         #endregion
 

@@ -421,7 +421,7 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                 {
                     strid = string.Join(",", SelectedInstitution.Select(s => s.InstitutionId));
                 }
-                var result = await _userManagementService.EditAsync(new UserViewModel
+                var result = (bool)await _userManagementService.EditAsync(new UserViewModel
                 {
                     ID = ID,
                     Name = Name,

@@ -152,8 +152,8 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel {
             // together, with duplicates removed.
             if (ValidateModel("Account", "Password2", "ComfirmPassword", "Password")) {
                 var status = await _userManagementService.ResetPasswordAsync(UserViewModel);
-                await _userManager.CreateAuditLog(new Telvevan.Core.Data.AuditLog { Place = "用户管理", Operate = "重置用户密码" + ",用户账号:" + Account + ",显示名称:" + Name, Result = status == AuthStatus.成功 ? "成功" : "失败" });
-                if (status == AuthStatus.成功) {
+                await _userManager.CreateAuditLog(new Telvevan.Core.Data.AuditLog { Place = "用户管理", Operate = "重置用户密码" + ",用户账号:" + Account + ",显示名称:" + Name, Result = status == Telvevan.FibroViewLite.Client.AuthStatus.Success ? "成功" : "失败" });
+                if (status == Telvevan.FibroViewLite.Client.AuthStatus.Success) {
                     ShowMessage("[" + Account + "] " + Resources.LoginView_Message_ResetPasswordSuccess);
                     Password = string.Empty;
                     ComfirmPassword = string.Empty;

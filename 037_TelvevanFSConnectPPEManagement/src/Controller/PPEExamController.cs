@@ -2,7 +2,7 @@ using Telvevan.Common.QRCoder;
 using Telvevan.Core;
 using Telvevan.Core.ApiService;
 using Telvevan.Core.Data;
-using Telvevan.FSConnect.PPEManagement.Services;
+using Telvevan.Business.Service;
 using System;
 using System.Threading.Tasks;
 using System.Web.Http;

@@ -2,7 +2,7 @@ using Telvevan.Common.QRCoder;
 using Telvevan.Core;
 using Telvevan.Core.ApiService;
 using Telvevan.Core.Data;
-using Telvevan.FSConnect.PPEManagement.Services;
+using Telvevan.Business.Service;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -203,6 +203,23 @@ namespace Telvevan.FSConnect.PPEManagement.Controller
                 }
 
                 return Ok(true);
+            }
+            catch (Exception e)
+            {
+
+                return Error(e.Message ?? "");
+            }
+
+        }
+
+        [HttpPost]
+        public async Task<IHttpActionResult> GetAlertString(string device, int remainingCount, int remainingNumberOdDay)
+        {
+            try
+            {
+                var result = await ppeService.GetAlertString(device, remainingCount, remainingNumberOdDay);
+
+                return Ok(result);
             }
             catch (Exception e)
             {

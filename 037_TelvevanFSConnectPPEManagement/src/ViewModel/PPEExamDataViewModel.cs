@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 using Telvevan.Core;
+using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.FSConnect.DataManagement.Module;
 

@@ -8,7 +8,6 @@ using Telvevan.FibroViewLite.ExpertInstitution.Client;
 using Telvevan.FSConnect.Localization;
 using Telvevan.FSConnect.PPEManagement.Commons;
 using Telvevan.FSConnect.PPEManagement.Model;
-using Telvevan.FSConnect.PPEManagement.Services;
 using Telerik.Windows.Data;
 using System;
 using System.Collections.Generic;
@@ -75,9 +74,9 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
         private const string AES_IV = @"<AES_IV_BASE64_PLACEHOLDER>";
 
         /// <summary>
-        /// PPEViewModel
+        /// Model.PPEViewModel
         /// </summary>
-        private ObservableCollection<PPEViewModel> pPEViewModels;
+        private ObservableCollection<Model.PPEViewModel> pPEViewModels;
 
         private IPPEManagementService ppeService;
 
@@ -100,7 +99,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
             ppeexamService = container.Resolve<IPPEExamService>();
             PPENotifyItemChanged = container.Resolve<INotificationService>();
 
-            PPEViewModels = new ObservableCollection<PPEViewModel>();
+            PPEViewModels = new ObservableCollection<Model.PPEViewModel>();
 
             Devices = new ObservableCollection<string>();
             SelectedDevices = new ObservableCollection<string>();
@@ -109,13 +108,13 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
             _institutionUserService = container.Resolve<IInstitutionUserServiceProxy>();
             _institutionService = container.Resolve<IInstitutionService>();
 
-            this.RemoveCommand = new RelayCommand<PPEViewModel>(p => this.Remove(p));
+            this.RemoveCommand = new RelayCommand<Model.PPEViewModel>(p => this.Remove(p));
             this.AddCommand = new RelayCommand(() => this.Add());
 
             this.RefreshCommand = new RelayCommand(() => this.Refresh());
             this.GetAllCommand = new RelayCommand(() => this.GetAll());
 
-            this.ViewExamCommand = new RelayCommand<PPEViewModel>(e => ViewExam(e));
+            this.ViewExamCommand = new RelayCommand<Model.PPEViewModel>(e => ViewExam(e));
 
             this.SelectedPageSize = PageSizeEnums.PageSize1;
 
@@ -223,7 +222,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
 
                         if (allPPE != null)
                         {
-                            ObservableCollection<PPEViewModel> list = new ObservableCollection<PPEViewModel>();
+                            ObservableCollection<Model.PPEViewModel> list = new ObservableCollection<Model.PPEViewModel>();
                             allPPE.ToList().ForEach((ppe) =>
                             {
                                 list.Add(ppe.ToPPEViewModel());
@@ -232,7 +231,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
                             {
                                 PPEViewModels.Clear();
 
-                                PPEViewModels = new ObservableCollection<PPEViewModel>(list?.Where(p => SelectedDevices.Contains(p.VelmeTecDevice)));
+                                PPEViewModels = new ObservableCollection<Model.PPEViewModel>(list?.Where(p => SelectedDevices.Contains(p.VelmeTecDevice)));
                                 this.RaisePropertyChanged(nameof(PPEViewModels));
 
                                 AllTimes = PPEViewModels.Where(s => s.ExpireOn >= DateTime.Now.Date).Sum(p => p.RemainingTimes);
@@ -249,7 +248,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
         /// <summary>
         /// 查看 PPE 对应的考试列表
         /// </summary>
-        private void ViewExam(PPEViewModel e)
+        private void ViewExam(Model.PPEViewModel e)
         {
             try
             {
@@ -283,7 +282,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
         {
             try
             {
-                RealtimePPEKeyPayload ppedata = e.Changed.RealtimePPEKeyPayload;
+                RealtimePPEKeyPayload ppedata = (RealtimePPEKeyPayload)e.Changed.RealtimePPEKeyPayload;
                 if (ppedata != null)
                 {
                     if (e.Changed.Type == PPEChanged.PPEChangedType.Update)
@@ -352,7 +351,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
             }
         }
 
-        public ObservableCollection<PPEViewModel> PPEViewModels
+        public ObservableCollection<Model.PPEViewModel> PPEViewModels
         {
             get { return this.pPEViewModels; }
             set
@@ -400,13 +399,13 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
 
         public RelayCommand AddCommand { get; set; }
 
-        public RelayCommand<PPEViewModel> RemoveCommand { get; private set; }
+        public RelayCommand<Model.PPEViewModel> RemoveCommand { get; private set; }
 
         public RelayCommand RefreshCommand { get; set; }
 
         public RelayCommand GetAllCommand { get; set; }
 
-        public RelayCommand<PPEViewModel> ViewExamCommand { get; set; }
+        public RelayCommand<Model.PPEViewModel> ViewExamCommand { get; set; }
 
         /// <summary>
         /// 当页面被加载时
@@ -474,7 +473,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
 
                     if (validDevice != null)
                     {
-                        ObservableCollection<PPEViewModel> list = new ObservableCollection<PPEViewModel>();
+                        ObservableCollection<Model.PPEViewModel> list = new ObservableCollection<Model.PPEViewModel>();
                         validDevice?.ToList().ForEach((ppe) =>
                         {
                             list.Add(ppe.ToPPEViewModel());
@@ -483,7 +482,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
                         this.ExecuteOnUIThread(() =>
                         {
                             PPEViewModels.Clear();
-                            PPEViewModels = new ObservableCollection<PPEViewModel>(list);
+                            PPEViewModels = new ObservableCollection<Model.PPEViewModel>(list);
                             this.RaisePropertyChanged(nameof(PPEViewModels));
 
                             AllTimes = PPEViewModels.Where(s => s.ExpireOn >= DateTime.Now.Date).Sum(p => p.RemainingTimes);
@@ -519,7 +518,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
                     var ppes = await ppeService.QueryByDevicesAsync(SelectedDevices);
                     if (ppes != null)
                     {
-                        ObservableCollection<PPEViewModel> list = new ObservableCollection<PPEViewModel>();
+                        ObservableCollection<Model.PPEViewModel> list = new ObservableCollection<Model.PPEViewModel>();
                         ppes.ToList().ForEach((ppe) =>
                         {
                             list.Add(ppe.ToPPEViewModel());
@@ -527,7 +526,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
                         this.ExecuteOnUIThread(() =>
                         {
                             PPEViewModels.Clear();
-                            PPEViewModels = new ObservableCollection<PPEViewModel>(list);
+                            PPEViewModels = new ObservableCollection<Model.PPEViewModel>(list);
 
                             AllTimes = PPEViewModels.Where(s => s.ExpireOn >= DateTime.Now.Date).Sum(p => p.RemainingTimes);
 
@@ -724,7 +723,7 @@ namespace Telvevan.FSConnect.PPEManagement.ViewModel
         /// <summary>
         /// 删除PPE KEY
         /// </summary>
-        private void Remove(PPEViewModel p)
+        private void Remove(Model.PPEViewModel p)
         {
             try
             {

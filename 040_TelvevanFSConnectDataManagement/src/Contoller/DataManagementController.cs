@@ -23,10 +23,10 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
     {
         private IDataManagementDBContext _dbContext;
         private readonly IServiceContainer _container;
-        private IDictionaryItemService _dictionaryItemService;
+        private Business.Interface.UserCase.Interface.IDictionaryItemService _dictionaryItemService;
         private IPatientScoreService patientScoreService;
         private readonly IInstitutionBIService institutionBIService;
-        private readonly IDictionaryService _dicService;
+        private readonly Business.Interface.UserCase.Interface.IDictionaryService _dicService;
 
         public DataManagementController(IDataManagementDBContext dbCxt, IServiceContainer container,IInstitutionBIService institutionBIService) : base(container)
         {
@@ -34,8 +34,8 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
             _container = container;
             this.institutionBIService = institutionBIService;
             patientScoreService= container.Resolve<IPatientScoreService>();
-            _dictionaryItemService = _container.Resolve<IDictionaryItemService>();
-            _dicService = _container.Resolve<IDictionaryService>();
+            _dictionaryItemService = _container.Resolve<Business.Interface.UserCase.Interface.IDictionaryItemService>();
+            _dicService = _container.Resolve<Business.Interface.UserCase.Interface.IDictionaryService>();
         }
 
         [HttpPost]
@@ -304,10 +304,10 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
                         }
                         
                         var FAST = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.FAST).FirstOrDefault()?.Value;
-                        var AMAP = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.阿米巴).FirstOrDefault()?.Value;
+                        var AMAP = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.AMAP).FirstOrDefault()?.Value;
                         var FIB4 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.FIB4).FirstOrDefault()?.Value;
-                        var Agile3 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.Agile3).FirstOrDefault()?.Value;
-                        var Agile4 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.Agile4).FirstOrDefault()?.Value;
+                        var Agile3 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.AGILE3).FirstOrDefault()?.Value;
+                        var Agile4 = patientScore?.ScoreResult?.Where(s => s.Key == ScoreIllustrateEnum.AGILE4).FirstOrDefault()?.Value;
                         manage.FAST = FAST?.ToString();
                         manage.AMAP = AMAP?.ToString();
                         manage.FIB4 = FIB4?.ToString();

@@ -28,7 +28,7 @@ namespace Telvevan.FSConnect.DataManagement.Interfaces
         Task<Dictionary<string, object>> GetDeptPercentage();
         Task<DataManagementview> GetNewData(string ExamUid);
 
-        Task<List<DataManagementview>> QueryByKanbanInfo(DateTime startdatetime, DateTime enddateTime, int userID, Dictionary<string, IEnumerable<object>> SearchValueDictionary);
+        Task<List<DataManagementview>> QueryByKanbanInfo(DateTime startdatetime, DateTime enddateTime, int userID, Dictionary<string, IEnumerable<object>> SearchValueDictionary = null);
 
         Task<IEnumerable<ReportStatisticsModel>> QueryReportStatistics(DateTime startdatetime, DateTime enddateTime, string institutionId, string deviceSerialNumber);
 

@@ -14,7 +14,7 @@ using OxyPlot.Series;
 
 namespace Telvevan.FSConnect.DataManagement.View
 {
-    public partial class DataStatisticsView : IView
+    public partial class DataStatisticsView : Telvevan.Core.Presentation.IView
     {
         /// <summary>
         /// The view model is given the view first, then all four OxyPlot views share one controller

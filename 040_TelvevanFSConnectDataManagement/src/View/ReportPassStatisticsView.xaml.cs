@@ -1,5 +1,4 @@
 using Telvevan.Core.Presentation;
-using Telvevan.FSConnect.DataManagement.EventAggrator;
 using Telvevan.FSConnect.DataManagement.ViewModel;
 using System;
 using System.Windows;

@@ -158,7 +158,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 };
                 // Only Excel-typed fields are enriched from lookup sheets; all fields still become
                 // grid and export columns.
-                if (colName.Type == ExportType.Excel)
+                if (colName.Type == SourceType.EXCEL)
                 {
                     excelFields.Add(colName);
                 }
@@ -189,7 +189,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     DataMemberBinding = new Binding("1"),
                     IsFilterable = false
                 };
-                if (colName.Type == ExportType.Excel)
+                if (colName.Type == SourceType.EXCEL)
                 {
                     excelFields.Add(colName);
                 }
@@ -698,7 +698,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     DataMemberBinding = new Binding("1"),
                     IsFilterable = false
                 };
-                if (colName.Type == ExportType.Excel)
+                if (colName.Type == SourceType.EXCEL)
                 {
                     excelFields.Add(colName);
                 }

@@ -1,3 +1,4 @@
+using Telvevan.Core;
 using Telvevan.Core.Presentation;
 using Telvevan.FSConnect.DataManagement.Common;
 using Telvevan.FSConnect.DataManagement.Gird;

@@ -1,5 +1,4 @@
 using Telvevan.Core;
-using Telvevan.Core.Input;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroView.ChartsPlugin.Models;
 using System.Collections.ObjectModel;

@@ -11,11 +11,9 @@ namespace Telerik.Windows.Controls
 
         public ResourceManager ResourceManager { get; set; }
 
-        public CultureInfo Culture { get; set; }
-
         public virtual string GetStringOverride(string key)
         {
-            return ResourceManager?.GetString(key, Culture ?? CultureInfo.CurrentUICulture);
+            return ResourceManager?.GetString(key, CultureInfo.CurrentUICulture);
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for Telerik UI for WPF (not served by any registry): the RadGridView event arguments and enums the
 // screens handle (row edit ended, adding a new item, deleting, sorting).
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Windows;
 using Telerik.Windows.Controls;
 
@@ -53,17 +52,11 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewSortingEventArgs : CancelRoutedEventArgs
     {
-        public GridViewSortingEventArgs(GridViewColumn column, ListSortDirection? oldSortDirection, ListSortDirection? newSortDirection)
+        public GridViewSortingEventArgs(GridViewColumn column)
         {
             Column = column;
-            OldSortDirection = oldSortDirection;
-            NewSortDirection = newSortDirection;
         }
 
         public GridViewColumn Column { get; }
-
-        public ListSortDirection? OldSortDirection { get; }
-
-        public ListSortDirection? NewSortDirection { get; set; }
     }
 }

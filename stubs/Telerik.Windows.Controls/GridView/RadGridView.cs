@@ -24,9 +24,6 @@ namespace Telerik.Windows.Controls
     public enum ExportFormat
     {
         Csv,
-        Text,
-        Html,
-        ExcelML,
     }
 
     public class GridViewExportOptions
@@ -149,9 +146,7 @@ namespace Telerik.Windows.Controls
             var column = eventArgs.Column as GridViewColumn;
             if (column != null && Sorting != null)
             {
-                var old = column.SortDirection;
-                var next = old == ListSortDirection.Ascending ? ListSortDirection.Descending : ListSortDirection.Ascending;
-                var args = new GridViewSortingEventArgs(column, old, next);
+                var args = new GridViewSortingEventArgs(column);
                 Sorting(this, args);
                 if (args.Cancel)
                 {
@@ -163,13 +158,13 @@ namespace Telerik.Windows.Controls
         }
 
         /// <summary>
-        /// Writes the rows as the grid shows them (filtered and sorted), one line per row, the visible columns
-        /// separated by commas (tabs for Text), values quoted where needed.
+        /// Writes the rows as the grid shows them (filtered and sorted) as CSV: one line per row, the visible
+        /// columns separated by commas, values quoted where needed.
         /// </summary>
         public void Export(Stream stream, GridViewExportOptions options)
         {
             options = options ?? new GridViewExportOptions();
-            var separator = options.Format == ExportFormat.Text ? "\t" : ",";
+            const string separator = ",";
             var columns = base.Columns.Where(c => c.Visibility == Visibility.Visible).OrderBy(c => c.DisplayIndex).ToList();
             var writer = new StreamWriter(stream, options.Encoding ?? Encoding.UTF8);
             if (options.ShowColumnHeaders)

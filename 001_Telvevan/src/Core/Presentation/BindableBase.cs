@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 
 namespace Telvevan.Core.Presentation
@@ -22,14 +24,37 @@ namespace Telvevan.Core.Presentation
             return true;
         }
 
+        protected bool SetProperty<T>(ref T storage, T value, Expression<Func<T>> propertyExpression)
+        {
+            return SetProperty(ref storage, value, GetPropertyName(propertyExpression));
+        }
+
         public void RaisePropertyChanged(string propertyName)
         {
             OnPropertyChanged(propertyName);
         }
 
+        /// <summary>Raises PropertyChanged for the property the expression names: RaisePropertyChanged(() => Name).</summary>
+        public void RaisePropertyChanged<T>(Expression<Func<T>> propertyExpression)
+        {
+            OnPropertyChanged(GetPropertyName(propertyExpression));
+        }
+
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        protected void OnPropertyChanged<T>(Expression<Func<T>> propertyExpression)
+        {
+            OnPropertyChanged(GetPropertyName(propertyExpression));
+        }
+
+        private static string GetPropertyName<T>(Expression<Func<T>> propertyExpression)
+        {
+            if (propertyExpression?.Body is MemberExpression member)
+                return member.Member.Name;
+            throw new ArgumentException("The expression must name a property.", nameof(propertyExpression));
         }
     }
 }

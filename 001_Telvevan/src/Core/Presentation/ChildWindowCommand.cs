@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Windows.Input;
 
 namespace Telvevan.Core.Presentation
 {
@@ -9,7 +8,7 @@ namespace Telvevan.Core.Presentation
     /// becomes the payload the view model receives. Resolved from the container with
     /// NamedParameter("options", OpenWindowOptions).
     /// </summary>
-    public class ChildWindowCommand : ICommand
+    public class ChildWindowCommand : RelayCommand
     {
         // Views opened with ReuseWindowIfOpened that are still open, by view name.
         private static readonly ConcurrentDictionary<string, IViewContainer> _openedWindows = new ConcurrentDictionary<string, IViewContainer>();
@@ -19,37 +18,14 @@ namespace Telvevan.Core.Presentation
         private readonly OpenWindowOptions _options;
 
         public ChildWindowCommand(IServiceContainer container, IChildWindowService childWindowService, OpenWindowOptions options)
+            : base(() => { }, options?.CanExecute)
         {
             _container = container ?? throw new ArgumentNullException(nameof(container));
             _childWindowService = childWindowService ?? throw new ArgumentNullException(nameof(childWindowService));
             _options = options ?? throw new ArgumentNullException(nameof(options));
         }
 
-        public event EventHandler CanExecuteChanged
-        {
-            add
-            {
-                if (_options.CanExecute != null)
-                    CommandManager.RequerySuggested += value;
-            }
-            remove
-            {
-                if (_options.CanExecute != null)
-                    CommandManager.RequerySuggested -= value;
-            }
-        }
-
-        public void RaiseCanExecuteChanged()
-        {
-            CommandManager.InvalidateRequerySuggested();
-        }
-
-        public bool CanExecute(object parameter)
-        {
-            return _options.CanExecute == null || _options.CanExecute();
-        }
-
-        public void Execute(object parameter)
+        public override void Execute(object parameter)
         {
             var viewName = _options.View;
             if (_options.ReuseWindowIfOpened && viewName != null && _openedWindows.ContainsKey(viewName))

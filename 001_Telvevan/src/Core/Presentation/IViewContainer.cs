@@ -12,7 +12,7 @@ namespace Telvevan.Core.Presentation
 
         IDispatcher Dispatcher { get; }
 
-        void Close(bool? result);
+        void Close(bool? result = null);
 
         int ShowNotification(NotificationType type, string title, string content);
     }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
@@ -30,6 +32,12 @@ namespace Telvevan.Core.Presentation
         private string _busyContent;
         private bool _isActive;
         private IViewContainer _viewContainer;
+        private readonly HashSet<string> _dirtyProperties = new HashSet<string>();
+
+        /// <summary>For design-time data: no services.</summary>
+        protected ViewModelBase()
+        {
+        }
 
         protected ViewModelBase(IServiceContainer container)
         {
@@ -44,8 +52,9 @@ namespace Telvevan.Core.Presentation
             _configurationService = container.Resolve<IConfigurationService>();
             _enumHelper = container.Resolve<IEnumHelper>();
 
-            _serviceManager.ServiceConnected += ServiceManager_ServiceConnected;
-            _serviceManager.ServiceDisconnected += ServiceManager_ServiceDisconnected;
+            // Weak subscriptions: the long-lived service manager does not keep every view model alive.
+            WeakEventManager<IServiceManager, EventArgs>.AddHandler(_serviceManager, nameof(IServiceManager.ServiceConnected), ServiceManager_ServiceConnected);
+            WeakEventManager<IServiceManager, EventArgs>.AddHandler(_serviceManager, nameof(IServiceManager.ServiceDisconnected), ServiceManager_ServiceDisconnected);
         }
 
         #region View
@@ -56,7 +65,7 @@ namespace Telvevan.Core.Presentation
         public IViewContainer ViewContainer
         {
             get => _viewContainer;
-            private set => SetProperty(ref _viewContainer, value);
+            protected set => SetProperty(ref _viewContainer, value);
         }
 
         public virtual void Init(IView view)
@@ -66,8 +75,12 @@ namespace Telvevan.Core.Presentation
             view.Loaded += View_Loaded;
         }
 
+        /// <summary>True once the view has loaded.</summary>
+        public bool ViewLoaded { get; private set; }
+
         private void View_Loaded(object sender, RoutedEventArgs e)
         {
+            ViewLoaded = true;
             ViewContainer = FindViewContainer(_view as DependencyObject);
             OnViewContainerFound();
             OnViewLoaded();
@@ -96,6 +109,12 @@ namespace Telvevan.Core.Presentation
             if (obj is Visual || obj is System.Windows.Media.Media3D.Visual3D)
                 parent = VisualTreeHelper.GetParent(obj);
             return parent ?? LogicalTreeHelper.GetParent(obj);
+        }
+
+        /// <summary>True when running inside a XAML designer.</summary>
+        public bool IsInDesignMode()
+        {
+            return DesignerProperties.GetIsInDesignMode(new DependencyObject());
         }
 
         internal virtual void OnViewContainerFound()
@@ -167,6 +186,38 @@ namespace Telvevan.Core.Presentation
         {
         }
 
+        /// <summary>Marks a property as changed by the user (or, with false, as unchanged).</summary>
+        protected void SetDirty(string propertyName, bool isDirty = true)
+        {
+            lock (_dirtyProperties)
+            {
+                if (isDirty)
+                    _dirtyProperties.Add(propertyName);
+                else
+                    _dirtyProperties.Remove(propertyName);
+            }
+        }
+
+        /// <summary>True when the property was marked changed since the last ClearDirtyCheck.</summary>
+        protected bool IsDirty(string propertyName)
+        {
+            lock (_dirtyProperties)
+                return _dirtyProperties.Contains(propertyName);
+        }
+
+        /// <summary>True when a property was marked changed since the last ClearDirtyCheck.</summary>
+        protected bool HasChange()
+        {
+            lock (_dirtyProperties)
+                return _dirtyProperties.Count > 0;
+        }
+
+        protected void ClearDirtyCheck()
+        {
+            lock (_dirtyProperties)
+                _dirtyProperties.Clear();
+        }
+
         #endregion
 
         #region Threads
@@ -190,6 +241,11 @@ namespace Telvevan.Core.Presentation
         }
 
         public void ExecuteOnUIThread<T>(Action<T> action, T arg, DispatcherPriority priority = DispatcherPriority.Normal)
+        {
+            ExecuteOnUIThread(() => action(arg), priority);
+        }
+
+        public void ExecuteOnUIThread<T>(T arg, DispatcherPriority priority, Action<T> action)
         {
             ExecuteOnUIThread(() => action(arg), priority);
         }
@@ -254,6 +310,24 @@ namespace Telvevan.Core.Presentation
             ExecuteOnUIThread(() => _messageService?.ShowSendMessage(fromName, toName, msgType, title, content, onClick));
         }
 
+        /// <summary>
+        /// Opens the view registered under viewName as a modal child window of the given size; the payload goes
+        /// to its view model and the callback gets the result when it closes.
+        /// </summary>
+        protected void OpenChildWindow(string viewName, string title, double width, double height, Action<ChildWindowResult> callback, object payload = null)
+        {
+            var command = _container.Resolve<ChildWindowCommand>(new NamedParameter("options", new OpenWindowOptions
+            {
+                View = viewName,
+                Title = title,
+                Size = new Size(width, height),
+                OpenModal = true,
+                CanClose = true,
+                Callback = callback,
+            }));
+            command.Execute(payload);
+        }
+
         public MessageDialogResult ShowOkCancelDialog(string message, string caption, MessageBoxImage image = MessageBoxImage.None)
         {
             var result = CustomMessageBox.Show(message, caption, MessageBoxButton.OKCancel, image);
@@ -264,6 +338,9 @@ namespace Telvevan.Core.Presentation
 
         #region Configuration
 
+        /// <summary>The local configuration (the one GetConfigValue reads).</summary>
+        public IConfiguration Configuration => _configuration;
+
         public T GetConfigValue<T>(string key)
         {
             return _configuration.GetValue<T>(key);
@@ -272,7 +349,7 @@ namespace Telvevan.Core.Presentation
         /// <summary>
         /// Sets the local setting and saves the configuration.
         /// </summary>
-        public void SetConfigValue(string key, object value)
+        public void SetConfigValue<T>(string key, T value)
         {
             _configuration.SetValue(key, value);
             _configuration.Save();

@@ -599,7 +599,7 @@ namespace Telvevan.FibroViewLite.WindowsService.Configurations
             config.Routes.MapHttpRoute(
                 name: "qr",
                 routeTemplate: "api/qr/{id}",
-                defaults: new { controller = "QRCodeApi", action = "Get" }
+                defaults: new { controller = "QRCodeApi", action = "Post" }
             );
 
             config.Routes.MapHttpRoute(

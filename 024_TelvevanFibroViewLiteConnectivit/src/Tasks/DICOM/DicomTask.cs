@@ -460,7 +460,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DICOM
                 if (_workspace != null && _configuration.GetValue<bool>("DICOM.DumpOutput"))
                 {
                     var dicomOutDir = _workspace.BackupRoot.CreateSubdirectory("dicom_outbound");
-                    await dicomFile.SaveAsync(dicomOutDir.FullName + "\\" + studyInstanceUID + "_" + DateTime.Now.ToString(@"yyyyMMddHHmmss") + ".dcm");
+                    await dicomFile.SaveAsync(Path.Combine(dicomOutDir.FullName, studyInstanceUID + "_" + DateTime.Now.ToString(@"yyyyMMddHHmmss") + ".dcm"));
                 }
             }
             catch (Exception exception)

@@ -8,7 +8,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
 {
     internal class HttpFileWriter
     {
-        internal const string DefaultOut = @"C:\telvevan\velmetecconnect\server\conn\http";
+        // Under appSettings "Connectivity.ConnRoot", by default the Windows path.
+        internal static readonly string DefaultOut = Path.Combine(System.Configuration.ConfigurationManager.AppSettings["Connectivity.ConnRoot"] ?? @"C:\telvevan\velmetecconnect\server\conn", "http");
 
         private bool _isEnabled;
         private readonly string _outPath;

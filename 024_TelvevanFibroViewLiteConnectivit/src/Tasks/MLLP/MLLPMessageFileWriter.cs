@@ -6,7 +6,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
 {
     public class MLLPMessageFileWriter
     {
-        private const string ConnDirectory = @"C:\telvevan\velmetecconnect\server\conn";
+        // Root of the message copies: appSettings "Connectivity.ConnRoot", by default the Windows path.
+        private static readonly string ConnDirectory = System.Configuration.ConfigurationManager.AppSettings["Connectivity.ConnRoot"] ?? @"C:\telvevan\velmetecconnect\server\conn";
 
         public string Host { get; }
         public int Port { get; }

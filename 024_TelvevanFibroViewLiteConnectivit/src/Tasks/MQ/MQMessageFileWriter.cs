@@ -13,7 +13,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MQ
     /// </summary>
     internal class MQMessageFileWriter
     {
-        private const string Conn = @"C:\telvevan\velmetecconnect\server\conn";
+        // Root of the message copies: appSettings "Connectivity.ConnRoot", by default the Windows path.
+        private static readonly string Conn = System.Configuration.ConfigurationManager.AppSettings["Connectivity.ConnRoot"] ?? @"C:\telvevan\velmetecconnect\server\conn";
         private readonly IbmMqConnectionSetting _setting;
         private string _inDir, _outDir;
         public MQMessageFileWriter(IbmMqConnectionSetting setting)

@@ -75,9 +75,12 @@ namespace Telvevan.FSConnect.HISCalling
             context.RegisterSingleton(typeof(HISCallingService), new Type[] { typeof(IHISCallingService) });
 
             context.Register(typeof(HISCallingServiceProxy), new Type[] { typeof(IHISCallingServiceProxy) });
-            // Registered after HISCallingService under the same interface, so which one Resolve
-            // returns depends on the container's rules for duplicate registrations.
-            context.Register(typeof(HISCallingServiceClientSide), new Type[] { typeof(IHISCallingService) });
+            // The client variant replaces HISCallingService (the last registration wins) only off
+            // the server: on the server it would hand every item back to the server's own API.
+            if (!context.StartupEnvironment.HasFlag(StartupEnvironment.ServerSide))
+            {
+                context.Register(typeof(HISCallingServiceClientSide), new Type[] { typeof(IHISCallingService) });
+            }
         }
 
         public async Task OnShutdown(StartupEnvironment environment)

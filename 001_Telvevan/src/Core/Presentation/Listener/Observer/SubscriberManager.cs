@@ -24,15 +24,6 @@ namespace Telvevan.Core.Presentation.Listener.Observer
             }
         }
 
-        public static void Unregister(string key, Action<T> handler)
-        {
-            lock (_sync)
-            {
-                if (_subscribers.TryGetValue(key, out var list))
-                    list.Remove(handler);
-            }
-        }
-
         public static void Publish(string key, T message)
         {
             Action<T>[] handlers;

@@ -1,0 +1,27 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Telvevan.Core;
+using Telvevan.FSConnect.UserManagement.Services;
+using Xunit;
+
+namespace Telvevan.Modules2.Tests
+{
+    /// <summary>035: the user service the module registers (the screens' other calls go to 008's UserManager routes).</summary>
+    public class UserManagementTests : IClassFixture<Modules2Host>
+    {
+        private readonly Modules2Host _host;
+        public UserManagementTests(Modules2Host host) => _host = host;
+
+        [Fact]
+        public async Task UserService_ReadsAUserAndTheValidAccountsOfAnInstitution()
+        {
+            _host.Execute(@"insert into user (Account, Name, InstitutionId, IsValid) values
+                ('alice', 'Alice', 'INST-1,INST-2', 1), ('bob', 'Bob', 'INST-2', 1), ('carol', 'Carol', 'INST-1', 0)");
+            var users = _host.Get<IUserService>();
+            var alice = _host.Query<int>("select ID from user where Account = 'alice'").Single();
+
+            Assert.Equal("Alice", (await users.GetUserById(alice.ToString())).Name);
+            Assert.Equal(new[] { "alice" }, await users.GetAllAccount(new Institution { InstitutionId = "INST-1" }));
+        }
+    }
+}
