@@ -8,11 +8,9 @@ using System.Windows.Input;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using Telvevan.Core;
-using Telvevan.Core.Network;
 using Telvevan.Core.Connectivity;
 using Telvevan.Core.Presentation;
 using Telvevan.Core.Data;
-using Telvevan.Core.Extensions;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Connectivity.View;
 using System.Windows.Forms;
@@ -435,7 +433,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     {
                         var fs = dialog.OpenFile();
                         // The log is exported as CSV and written as UTF-8 bytes.
-                        var txt = await Logs.ToCsvString();
+                        var txt = await Utility.ToCsvString(Logs);
                         var bytes = Encoding.UTF8.GetBytes(txt);  //使用 windows-1252 时,中文出现乱码
                         await fs.WriteAsync(bytes, 0, bytes.Length);
                         fs.Close();

@@ -2,7 +2,6 @@ using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Connectivity.Processors;
-using Telvevan.FibroViewLite.Data.Edit;
 using Telvevan.FSConnect.Localization;
 using System;
 using System.Linq;

@@ -1,14 +1,10 @@
 using Telvevan.Core;
 using Telvevan.Core.Connectivity;
-using Telvevan.Core.Connectivity.SimpleTasking;
 using Telvevan.Core.Data;
 using Telvevan.Core.Pagination;
 using Telvevan.Core.Presentation;
-using Telvevan.Core.Resources;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Connectivity.Tasks.MLLP;
-using Telvevan.FibroViewLite.Domain;
-using FibroViewLite.Common.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -19,10 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Data;
 using Telvevan.FSConnect.Localization;
-using Telvevan.Core.Connectivity.HL7;
-using NHapi.Base.Parser;
-using NHapi.Base.Model;
-using NHapi.Base.Util;
 
 namespace Telvevan.FibroViewLite.Connectivity
 {

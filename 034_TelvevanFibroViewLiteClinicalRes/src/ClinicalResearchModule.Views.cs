@@ -10,6 +10,8 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             context.RegisterView("NewClinicalResearchView", typeof(NewClinicalResearchView));
             context.RegisterView("ExportOptionsView", typeof(ExportOptionsView));
             context.RegisterView("EditSubjectView", typeof(EditSubjectView));
+            // The desktop's main window shows the EDC browser under this module's "EDCView".
+            context.RegisterView("EDCView", typeof(View.EDCView));
 
             context.Register(typeof(ClinicalResearchViewModel));
             context.Register(typeof(NewClinicalResearchViewModel));

@@ -92,8 +92,10 @@ namespace Telvevan.Connectivity.Tests
             b.RegisterInstance(_modules).As<IModuleManager>();
 
             var apis = _modules.GetApiRegistration().ToList();
-            b.RegisterAssemblyTypes(apis.Select(a => a.Assembly).Distinct().ToArray())
-                .Where(t => typeof(ApiController).IsAssignableFrom(t));
+            // The module's assembly also holds its WPF screens, whose types Mono cannot load: the
+            // controllers are taken from the types that do load.
+            b.RegisterTypes(apis.Select(a => a.Assembly).Distinct().SelectMany(LoadableTypes)
+                .Where(IsController).ToArray());
             _container = b.Build();
             Services = new AutofacServiceContainer(_container);
 
@@ -110,6 +112,7 @@ namespace Telvevan.Connectivity.Tests
                     TypeNameHandling = TypeNameHandling.Objects
                 }
             });
+            config.Services.Replace(typeof(System.Web.Http.Dispatcher.IHttpControllerTypeResolver), new System.Web.Http.Dispatcher.DefaultHttpControllerTypeResolver(IsController));
             config.DependencyResolver = new AutofacResolver(_container);
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
 
@@ -119,6 +122,19 @@ namespace Telvevan.Connectivity.Tests
             for (int i = 0; i < 300 && !manager.IsStarted; i++)
                 Task.Delay(100).Wait();
             Assert.True(manager.IsStarted);
+        }
+
+        /// <summary>
+        /// The name is checked first: on Mono, asking whether a type that has a WPF-typed field
+        /// derives from ApiController throws.
+        /// </summary>
+        public static bool IsController(Type t) =>
+            t != null && t.Name.EndsWith("Controller") && t.IsClass && t.IsVisible && !t.IsAbstract && typeof(System.Web.Http.Controllers.IHttpController).IsAssignableFrom(t);
+
+        private static IEnumerable<Type> LoadableTypes(System.Reflection.Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
         public T Get<T>() => Services.Resolve<T>();

@@ -6,7 +6,9 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Http.Controllers;
 using System.Web.Http.Dependencies;
+using System.Web.Http.Dispatcher;
 using Autofac;
 using Dapper;
 using Microsoft.AspNet.SignalR.Client;
@@ -77,6 +79,7 @@ namespace Telvevan.Modules2.Tests
             b.RegisterInstance(Config).As<IConfiguration>();
             b.RegisterInstance(ServiceManager).As<IServiceManager>();
             b.RegisterInstance(Hub).As<IMessageHubProxy>();
+            b.RegisterInstance(new QuietNotifications()).As<INotificationService>();
             b.Register(c => Http).As<IWebClient>();
             b.RegisterType<AclManager>().As<IAclManager>().SingleInstance();
             b.RegisterType<PluginManager>().As<IPluginManager>().UsingConstructor(typeof(IServiceContainer)).SingleInstance();
@@ -94,16 +97,22 @@ namespace Telvevan.Modules2.Tests
             b.RegisterType<ExamBIService>().As<IExamBIService>();
             b.RegisterType<PPEService>().As<Telvevan.Business.Service.UserCase.Interface.IPPEManagementService>();
             b.RegisterType<InstitutionBIService>().As<IInstitutionBIService>();
+            b.RegisterType<InstitutionUserService>().As<IInstitutionUserService>();
+            b.RegisterType<DevicePropertyService>().As<IDevicePropertyService>();
+            b.RegisterType<Telvevan.FibroViewLite.Service.UserService>().As<Telvevan.FibroViewLite.Service.IUserService>();
 
             Modules = new ModuleManager(new AutofacServiceRegister(b), StartupEnvironment.Server, log, Workspace);
             Modules.Load(new Telvevan.FibroViewLite.ClinicalResearch.ClinicalResearchModule());
             Modules.Load(new Telvevan.FSConnect.UserManagement.UserManagementModule());
             Modules.Load(new Telvevan.FSConnect.PPEManagement.PPEManagementModule());
+            Modules.Load(new Telvevan.FSConnect.DataManagement.DataManagementModule());
             b.RegisterInstance(Modules).As<IModuleManager>();
 
             var apis = Modules.GetApiRegistration().ToList();
-            b.RegisterAssemblyTypes(apis.Select(a => a.Assembly).Distinct().ToArray())
-                .Where(t => typeof(ApiController).IsAssignableFrom(t));
+            // The module assemblies also hold their WPF screens, whose types Mono cannot load: the
+            // controllers are taken from the types that do load.
+            b.RegisterTypes(apis.Select(a => a.Assembly).Distinct().SelectMany(LoadableTypes)
+                .Where(IsController).ToArray());
             _container = b.Build();
             Services = new AutofacServiceContainer(_container);
             Modules.Startup(Services);
@@ -124,10 +133,24 @@ namespace Telvevan.Modules2.Tests
             });
             // 032 WebClient posts a plain string as the form body "=value".
             config.Formatters.Add(new System.Web.Http.ModelBinding.JQueryMvcFormUrlEncodedFormatter(config));
+            config.Services.Replace(typeof(IHttpControllerTypeResolver), new DefaultHttpControllerTypeResolver(IsController));
             config.DependencyResolver = new AutofacResolver(_container);
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
             HttpServer = new HttpServer(config);
             Http = new InMemoryWebClient(HttpServer);
+        }
+
+        /// <summary>
+        /// The name is checked first: on Mono, asking whether a type that has a WPF-typed field
+        /// derives from ApiController throws.
+        /// </summary>
+        public static bool IsController(Type t) =>
+            t != null && t.Name.EndsWith("Controller") && t.IsClass && t.IsVisible && !t.IsAbstract && typeof(IHttpController).IsAssignableFrom(t);
+
+        private static IEnumerable<Type> LoadableTypes(System.Reflection.Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
         public T Get<T>() => Services.Resolve<T>();
@@ -173,7 +196,7 @@ namespace Telvevan.Modules2.Tests
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
         {
             var uri = request.RequestUri;
-            request.RequestUri = new UriBuilder(uri) { Path = System.Text.RegularExpressions.Regex.Replace(uri.AbsolutePath, "/{2,}", "/") }.Uri;
+            request.RequestUri = new Uri(uri.GetLeftPart(UriPartial.Authority) + System.Text.RegularExpressions.Regex.Replace(uri.AbsolutePath, "/{2,}", "/") + uri.Query);
             return base.SendAsync(request, cancellationToken);
         }
     }
@@ -225,6 +248,24 @@ namespace Telvevan.Modules2.Tests
         public void SendMessage(SendMessages sendMessage) { }
         public void PPEChanged(PPEChanged changed) { lock (PPEChanges) PPEChanges.Add(changed); }
         public void PatientChanged(PatientChange patientChange) { }
+    }
+
+    /// <summary>The server's exam/worklist notifications, which no test here reads.</summary>
+    public class QuietNotifications : INotificationService
+    {
+        public bool IsStarted => true;
+        public Task Start() => Task.CompletedTask;
+        public Task Stop() => Task.CompletedTask;
+        public event EventHandler<ExamEventArgs> OnExamChanged;
+        public event EventHandler<WorklistEventArgs> OnWorklistChanged;
+        public event EventHandler<ServerEventArgs> OnServerEventArrived;
+        public event EventHandler<MessageEventArgs> OnMessageArrived;
+        public event EventHandler<PPEEventArgs> OnPPEArrived;
+        public event EventHandler<PatientEventArgs> OnPatientChanged;
+        public Task Notify(ExamChange examChange) => Task.CompletedTask;
+        public void NotifyWorklistChanged(WorklistChange change) { }
+        public void NotifyServerEvent(ServerEventType type) { }
+        public void NotifyPatientChanged(PatientChange change) { }
     }
 
     /// <summary>The proxies' server endpoint: the in-memory server.</summary>

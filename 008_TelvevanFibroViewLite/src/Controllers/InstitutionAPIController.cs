@@ -201,6 +201,7 @@ namespace Telvevan.FibroViewLite.Controllers
         /// </summary>
         /// <param name="institution"></param>
         /// <returns></returns>
+        [HttpPost, HttpDelete]
         public async Task<IHttpActionResult> Delete(Institution institution)
         {
             try

@@ -16,7 +16,7 @@ namespace Telvevan.FibroViewLite.Desktop.Behaviors
         DependencyProperty.RegisterAttached("Acl", typeof(AclEnum), typeof(UIElement), new PropertyMetadata(AclEnum.Unknown, OnAclChanged));
 
         public static readonly DependencyProperty UsageProperty =
-        DependencyProperty.RegisterAttached("Usage", typeof(AclUsage), typeof(UIElement), new PropertyMetadata(AclUsage.IsEnabled | AclUsage.IsVisible));
+        DependencyProperty.RegisterAttached("Usage", typeof(AclUsage), typeof(UIElement), new PropertyMetadata(AclUsage.Enability | AclUsage.Visibility));
 
         public static readonly DependencyProperty RoleProperty =
         DependencyProperty.Register("Role", typeof(RoleEnum), typeof(UIElement), new PropertyMetadata(RoleEnum.None, OnRoleChanged));
@@ -157,11 +157,11 @@ namespace Telvevan.FibroViewLite.Desktop.Behaviors
             }
             bool granted = aclGranted && roleGranted && licModelGranted;
 
-            if (aclUsage.HasFlag(AclUsage.IsVisible))
+            if (aclUsage.HasFlag(AclUsage.Visibility))
             {
                 uiElement.Visibility = granted ? Visibility.Visible : Visibility.Collapsed;
             }
-            if (aclUsage.HasFlag(AclUsage.IsEnabled))
+            if (aclUsage.HasFlag(AclUsage.Enability))
             {
                 uiElement.IsEnabled = granted;
             }

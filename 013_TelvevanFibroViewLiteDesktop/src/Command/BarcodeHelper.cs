@@ -54,7 +54,7 @@ namespace Telvevan.FibroViewLite.Desktop.Command
                 stringBuilder.Append(content);
                 if (encrpytContent && !useFixedIv)
                 {
-                    stringBuilder.AppendFormat("/{0}", Telvevan.Core.Base32Encoder.ToString(iv));
+                    stringBuilder.AppendFormat("/{0}", new Telvevan.Core.Messaging.Base32Converter().ToString(iv));
                 }
                 content = stringBuilder.ToString();
 
@@ -78,7 +78,7 @@ namespace Telvevan.FibroViewLite.Desktop.Command
                 iv = null;
             }
 
-            return Telvevan.Core.Base32Encoder.ToString(msBytes);
+            return new Telvevan.Core.Messaging.Base32Converter().ToString(msBytes);
         }
 
         public static bool TryInterprete<T>(Bitmap qrcode, out T model, bool isContentEncrypted = true)
@@ -242,10 +242,10 @@ namespace Telvevan.FibroViewLite.Desktop.Command
                 version = ary[3];
                 if (ary.Length == 6)
                 {
-                    iv = Telvevan.Core.Base32Encoder.ToBytes(ary[5]);
+                    iv = new Telvevan.Core.Messaging.Base32Converter().ToBytes(ary[5]);
                 }
 
-                return Telvevan.Core.Base32Encoder.ToBytes(ary[4]);
+                return new Telvevan.Core.Messaging.Base32Converter().ToBytes(ary[4]);
             }
             catch (System.Exception)
             {

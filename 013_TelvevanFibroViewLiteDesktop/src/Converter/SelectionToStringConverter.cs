@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Data;
 using Telvevan.FibroViewLite.Desktop.Model;
+using Telvevan.Core.Presentation;
 
 namespace Telvevan.FibroViewLite.Desktop.Converter
 {

@@ -49,7 +49,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             }
 
             // Relies on the grid column being named after the IndicationVersion property.
-            var column = this.radGridView.Columns[nameof(ScoreIndication.IndicationVersion)];
+            var column = this.radGridView.Columns[nameof(ReportTemplateModelV1.IndicationVersion)];
             var countryFilter = column.ColumnFilterDescriptor;
             // Notifications are suspended so the clear and the add reach the grid as a single
             // filter change, showing only rows with the parsed version.

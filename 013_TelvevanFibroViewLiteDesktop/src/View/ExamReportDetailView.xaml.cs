@@ -212,7 +212,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
                 {
                     if (evm != null)
                     {
-                        vm.Exams = new ObservableCollection<ExamViewModel>(evm);
+                        vm.Exams = new ObservableCollection<Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel>(evm);
                         // The previously handled exam is reselected when it is still in the new
                         // first page. When it is absent, IndexOf gives -1 and the first item is
                         // selected.
@@ -268,7 +268,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
                 {
                     if (evm != null)
                     {
-                        vm.Exams = new ObservableCollection<ExamViewModel>(evm);
+                        vm.Exams = new ObservableCollection<Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel>(evm);
                     }
                 });
             });
@@ -302,7 +302,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
                         {
                             if (evm != null)
                             {
-                                vm.Exams = new ObservableCollection<ExamViewModel>(evm);
+                                vm.Exams = new ObservableCollection<Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel>(evm);
                             }
                         });
                     });
@@ -321,7 +321,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
                         {
                             if (evm != null)
                             {
-                                vm.Exams = new ObservableCollection<ExamViewModel>(evm);
+                                vm.Exams = new ObservableCollection<Telvevan.FibroViewLite.Desktop.ViewModel.ExamViewModel>(evm);
                             }
                         });
                     });

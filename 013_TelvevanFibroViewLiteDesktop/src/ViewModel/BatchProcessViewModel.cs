@@ -1708,7 +1708,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         var currentInstitution = new Core.Institution();
                         // The institution comes from the device's institution property. When the
                         // device has none, an empty Institution object is sent.
-                        var device = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.Institution));
+                        var device = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                         if (device != null)
                         {
                             currentInstitution = await this._institutionService.QueryByInstitutionIdAsync(device.Value, null);

@@ -762,7 +762,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 SetBusy(true, Telvevan.FSConnect.Localization.Resources.Message_Recall_Report_InProgress);
                 Institution bindednstitution = new Institution();
                 var deviceProper = await _deviceProperyService.GetByDeviceAndProperty(SelectedExam.Device,
-                Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindingInstitution));
+                Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                 if (deviceProper != null)
                 {
                     bindednstitution = await _institutionService.QueryByInstitutionIdAsync(deviceProper.Value);

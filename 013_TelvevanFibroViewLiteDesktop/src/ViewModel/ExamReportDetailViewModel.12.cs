@@ -32,15 +32,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 LSMValue = SelectedExam?.Stiffness;
                 // A score type absent from ScoreResult gives a null entry, which leaves that field
                 // null instead of "0".
-                KeyValue<ScoreIllustrateEnum, double> keyValue = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.FIB_4).FirstOrDefault();
+                KeyValue<ScoreIllustrateEnum, double> keyValue = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.FIB4).FirstOrDefault();
                 FIB4Value = keyValue?.Value.ToString();
-                KeyValue<ScoreIllustrateEnum, double> keyValue2 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.FAST_SCORE).FirstOrDefault();
+                KeyValue<ScoreIllustrateEnum, double> keyValue2 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.FAST).FirstOrDefault();
                 FASTValue = keyValue2?.Value.ToString();
                 KeyValue<ScoreIllustrateEnum, double> keyValue3 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.AMAP).FirstOrDefault();
                 AMAPValue = keyValue3?.Value.ToString();
-                KeyValue<ScoreIllustrateEnum, double> keyValue4 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.AGILE3_Highest).FirstOrDefault();
+                KeyValue<ScoreIllustrateEnum, double> keyValue4 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.AGILE3).FirstOrDefault();
                 AGILE3Value = keyValue4?.Value.ToString();
-                KeyValue<ScoreIllustrateEnum, double> keyValue5 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.AGILE4_Highest).FirstOrDefault();
+                KeyValue<ScoreIllustrateEnum, double> keyValue5 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.AGILE4).FirstOrDefault();
                 AGILE4Value = keyValue5?.Value.ToString();
             }
         }
@@ -49,7 +49,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// Handles live exam notifications. async void means every failure must be caught inside,
         /// which the outer catch does.
         /// </summary>
-        private async void OnPropertyChanged(object sender, ExamEventArgs e)
+        private async void OnExamChanged(object sender, ExamEventArgs e)
         {
             try
             {

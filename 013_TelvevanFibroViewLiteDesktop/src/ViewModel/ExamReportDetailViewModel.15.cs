@@ -27,7 +27,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {
     public partial class ExamReportDetailViewModel : ViewModelBase
     {
-        private async Task HandleConsumeCollectionChanged(ExamViewModel examViewModel, bool isBatchPublish = false)
+        private async Task PublishInternal(ExamViewModel examViewModel, bool isBatchPublish = false)
         {
             _log.Info($"开始发布 - {examViewModel.Name}- {examViewModel.PatientName}");
 
@@ -115,7 +115,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         Institution institution = new Institution();
                         // When the device has no institution property, an empty Institution is
                         // sent instead of null.
-                        var deviceProperty = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.InstitutionId));
+                        var deviceProperty = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                         if (deviceProperty != null)
                         {
                             institution = await this._institutionService.QueryByInstitutionIdAsync(deviceProperty.Value, null);
@@ -207,7 +207,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private async Task UpdatePersonnel()
+        private async Task LoadDictItemsAsync()
         {
             PersonDictItems = PersonDictItems ?? new ObservableCollection<string>();
             // SingleOrDefault throws when more than one dictionary has this name.
@@ -233,7 +233,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         }
 
-        private async Task AlertMessage(Action continueCall)
+        private async Task OpenQCAlarmView(Action continueCall)
         {
             // The second-review title applies only when the patient has two or more exams and the
             // selected one is not the earliest by exam time.
@@ -324,7 +324,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _alertMessgaeCommand?.Execute(commandParms);
         }
 
-        private async Task CheckPublishReport()
+        private async Task RaiseShowPublishedReport()
         {
             CanShowPublishedReport = false;
             if (SelectedExam?.ReportStatus == ReportStatus.Published)

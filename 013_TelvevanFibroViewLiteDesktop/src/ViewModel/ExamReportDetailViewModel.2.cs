@@ -267,7 +267,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                             // The property is looked up by the enum member's name, so renaming
                             // BindedinstitutionID changes the stored key it matches.
-                            var b = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindedinstitutionID));
+                            var b = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                             if (b != null)
                             {
                                 bindednstitution = await this._institutionService.QueryByInstitutionIdAsync(b.Value);

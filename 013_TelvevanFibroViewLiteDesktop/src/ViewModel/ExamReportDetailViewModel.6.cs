@@ -137,7 +137,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // Only an active worklist entry that is not deleted for this patient and exam
                     // counts. A null IsDeleted is treated as not deleted. With no match,
                     // WorklistUid becomes null.
-                    var queryResult = await _worklistSvc.Query(w => w.PatientId == patient.ID && w.ExamUid == examVm.UID && w.Active == true && (w.IsDeleted == null || w.IsDeleted == false), trackChanges: false);
+                    var queryResult = await _worklistSvc.Query(w => w.PatientId == patient.ID && w.ExamUid == examVm.UID && w.Active == true && (w.IsDeleted == null || w.IsDeleted == false), withDetails: false);
                     item.WorklistUid = queryResult.FirstOrDefault()?.Uid;
                 }
             }
@@ -438,7 +438,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 switch (orderByExamsEnum)
                 {
-                    case OrderByExamsEnum.ExamTime:
+                    case OrderByExamsEnum.Date:
                         if (Descending)
                         {
                             Exams = new ObservableCollection<ExamViewModel>(Exams?.OrderByDescending(e => e.ExamTime));

@@ -88,8 +88,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             investigations.OrderByDescending(e => e.ExamTime));
 
                         _messageService.ShowMessage(string.Format(Telvevan.FSConnect.Localization.Resources.Label_ExamLoaded, Exams.Count),
-                            timerMillseconds: 2000,
-                            lastUpdateDistance: 80);
+                            duration: 2000,
+                            height: 80);
                     }, DispatcherPriority.ApplicationIdle);
 
                     IsBusy = false;

@@ -507,35 +507,35 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     // Predicates compare stored UTC dates against local day boundaries converted
                     // to UTC; "Today" starts at local midnight.
-                    Label = Localization.Resources.MainWindow_Filter_Today,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_Today,
                     Predicate = e => e.Date > DateTime.Now.Date.ToUniversalTime() && e.IsDeleted == null,
                     TimeRange = new TimeRange { From = DateTime.Today }
                 },
 
                 new ExamFilter
                 {
-                    Label = Localization.Resources.MainWindow_Filter_LastSevenDays,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastSevenDays,
                     Predicate = e => e.Date > DateTime.Now.AddDays(-7).ToUniversalTime() && e.IsDeleted == null,
                     TimeRange = new TimeRange { From = DateTime.Today.AddDays(-7) }
                 },
 
                 new ExamFilter
                 {
-                    Label = Localization.Resources.MainWindow_Filter_LastThirtyDays,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastThirtyDays,
                     Predicate = e => e.Date > DateTime.Now.AddDays(-30).ToUniversalTime() && e.IsDeleted == null,
                     TimeRange = new TimeRange { From = DateTime.Today.AddDays(-30) }
                 },
 
                 new ExamFilter
                 {
-                    Label = Localization.Resources.MainWindow_Filter_LastOneYear,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_LastOneYear,
                     Predicate = e => e.Date > DateTime.Now.AddYears(-1).ToUniversalTime() && e.IsDeleted == null,
                     TimeRange = new TimeRange { From = DateTime.UtcNow.AddYears(-1) }
                 },
 
                 new ExamFilter
                 {
-                    Label = Localization.Resources.MainWindow_Filter_All,
+                    Label = Telvevan.FSConnect.Localization.Resources.MainWindow_Filter_All,
                     Predicate = e => e.IsDeleted == null,
                     TimeRange = new TimeRange(),
                 }

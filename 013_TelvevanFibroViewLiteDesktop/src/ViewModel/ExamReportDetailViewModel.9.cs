@@ -208,7 +208,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// 异步设置评分报告模板
         /// </summary>
         /// <param name="model"> 评分患者</param>
-        private void SetScoreReportSource(PatientScoreTempViewModel model, Action callback)
+        private void SetScoreReportSource(PatientScoreTempViewModel model, Action callback = null)
         {
             if (model != null)
             {
@@ -235,7 +235,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// <summary>
         /// 异步设置报告模板
         /// </summary>
-        private void SetReportSource(ExamViewModel examViewModel, Action callback)
+        private void SetReportSource(ExamViewModel examViewModel, Action callback = null)
         {
             ExamViewModel ev = examViewModel;
             try

@@ -469,7 +469,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _userManager.LoginSuccessedEvent += (u) => ExecuteOnBackgroudThread(this.Login);
             // NamedParameter is matched by the parameter name "conf", so the manager shares this
             // view model's configuration instance.
-            _reportTemplateManager = scope.Resolve<IReportTemplateManager>(new NamedParameter("conf", _configuration));
+            _reportTemplateManager = scope.Resolve<IReportTemplateManager>(new Telvevan.Core.NamedParameter("conf", _configuration));
             _reportTemplateManager.Changed += ReportTemplateManager_Changed;
             _dictionaryItemService = scope.Resolve<IDictionaryItemService>();
             _deviceProperyService = scope.Resolve<IDevicePropertyProxy>();
@@ -540,7 +540,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // No exam is selected, so there is nothing to bind and no dialog is opened.
                 if (SelectedExam == null) { return; }
 
-                _container.Resolve<ChildWindowCommand>(new NamedParameter("options",
+                _container.Resolve<ChildWindowCommand>(new Telvevan.Core.NamedParameter("options",
                     new OpenWindowOptions()
                     {
                         View = "BindWorklistView",

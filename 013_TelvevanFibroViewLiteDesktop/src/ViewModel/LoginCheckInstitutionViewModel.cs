@@ -84,7 +84,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         userData.InstitutionId = this.SelectedInstitution?.InstitutionId;
                         userData.InstitutionId = SelectedInstitution?.InstitutionId;
                         userData.IsValid = true;
-                        var result = await _userService.EditAsync(userData);
+                        var result = (bool)await _userService.EditAsync(userData);
                         var result2nd = await _institutionUserService.BindAsync(SelectedInstitution?.InstitutionId, Userid);
                         // Device binding is skipped when TargetDevices is null, empty or 10
                         // characters or longer; the user edit and bind above still run.

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using IdentityModel;
 using IdentityModel.Client;
 using Telvevan.Core;
 using Telvevan.Core.Data;

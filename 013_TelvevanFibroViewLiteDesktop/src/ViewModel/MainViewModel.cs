@@ -256,6 +256,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
+        /// <summary>
+        /// Called when another main tab is opened: the exam report list reloads when its tab is
+        /// shown again (ExamReportDetailViewModel.RefreshFilterList reads the flag).
+        /// </summary>
+        public void UpdateRefreshState(bool isNeedRefresh)
+        {
+            _serviceManager.IsNeedRefresh = isNeedRefresh;
+        }
+
         public void RefreshEDC(string url)
         {
             if (EDCView is BrowserView)
@@ -2058,7 +2067,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private async Task<string> GetShareFolderInfo()
         {
             var shareFolder = await _configService.GetInfo("share");
-            return shareFolder.Name;
+            return (string)((dynamic)shareFolder).Name;
         }
 
         public void Close(bool? result)

@@ -98,7 +98,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _serviceManager = scope.Resolve<IServiceManager>();
             // The template manager receives the clone, so templates it adds land in the working
             // copy.
-            _reportTemplateManager = scope.Resolve<IReportTemplateManager>(new NamedParameter("conf", _copy));
+            _reportTemplateManager = scope.Resolve<IReportTemplateManager>(new Telvevan.Core.NamedParameter("conf", _copy));
             _deviceService = scope.Resolve<IDeviceService>();
             _clientWorkSpace = scope.Resolve<IClientWorkspace>();
             _dictionaryItemService = _container.Resolve<IDictionaryItemService>();
@@ -2637,7 +2637,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 if (_activationWindowCommand == null)
                 {
-                    _activationWindowCommand = _container.Resolve<ChildWindowCommand>(new NamedParameter("options", new OpenWindowOptions()
+                    _activationWindowCommand = _container.Resolve<ChildWindowCommand>(new Telvevan.Core.NamedParameter("options", new OpenWindowOptions()
                     {
                         View = "ActivationView",
                         Size = new Size(600, 360),
@@ -2708,7 +2708,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 if (_eulaWindowCommand == null)
                 {
                     _eulaWindowCommand = _container.Resolve<ChildWindowCommand>(
-                    new NamedParameter("options", new OpenWindowOptions()
+                    new Telvevan.Core.NamedParameter("options", new OpenWindowOptions()
                     {
                         View = "WebView",
                         Size = new Size(600, 500),

@@ -25,7 +25,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private Exam _exam;
         private string _examUid;
 
-        public WorklistItemViewModel(IServiceContainer container, Worklist worklist, IEnumerable<Device> devices, Exam exam = null) : base(container)
+        public WorklistItemViewModel(IServiceContainer container, Worklist worklist, IEnumerable<Device> devices = null, Exam exam = null) : base(container)
         {
             _worklist = worklist;
             _devices = devices;

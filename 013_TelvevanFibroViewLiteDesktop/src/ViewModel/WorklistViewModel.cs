@@ -2106,7 +2106,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             try
             {
 
-                IEnumerable<Worklist> worklists = await _worklistService.GetByRangeTimeBegin(_range.Start.ToUniversalTime(), _range.End.ToUniversalTime());
+                IEnumerable<Worklist> worklists = await _worklistService.GetByRangeTimeBegin(_range.Start.ToUniversalTime(), _range.End.ToUniversalTime(), null);
                 if (worklists != null)
                 {
                     // Deferred query: ShowInScheduleView and ToAppointment run when the collection

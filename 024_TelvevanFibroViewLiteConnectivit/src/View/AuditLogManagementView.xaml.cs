@@ -23,6 +23,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             // Init runs after InitializeComponent so the view model sees the named XAML elements
             // and can set up bindings.
             _vm.Init(this);
+            ComboBoxSelectedItems.Sync(cbPlaces, _vm, nameof(AuditLogManagementViewModel.SelectedPlaces), () => _vm.SelectedPlaces);
         }
 
         private void MessagesPager_PageIndexChanged(object sender, Telerik.Windows.Controls.PageIndexChangedEventArgs e)

@@ -5,7 +5,6 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Connectivity.ViewModel;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Data.DataForm;
 using Telerik.Windows.Controls.GridView;
 
 namespace Telvevan.FibroViewLite.Connectivity.View

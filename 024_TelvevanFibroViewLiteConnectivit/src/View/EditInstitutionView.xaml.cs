@@ -20,6 +20,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             InitializeComponent();
             this.vm = vm;
             this.vm.Init(this);
+            ComboBoxSelectedItems.Sync(cbDevices, this.vm, nameof(EditInstitutionViewModel.SelectedDevice), () => this.vm.SelectedDevice);
             
         }
 

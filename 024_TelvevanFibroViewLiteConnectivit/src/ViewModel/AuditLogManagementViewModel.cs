@@ -12,7 +12,6 @@ using Telvevan.FSConnect.Localization;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using System.Windows.Forms;
-using Telerik.Windows.Controls.GridView.Summaries;
 using System.Windows;
 using System.Windows.Threading;
 using OfficeOpenXml;

@@ -228,9 +228,11 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             }
         }
 
+        // The payload sets the channel before OnViewLoaded creates the debug and log views; their
+        // Loaded handlers send the channel ID then.
         private void SettingDebugView()
         {
-            if (_selectedChannel != null && _debugView.IsLoaded)
+            if (_selectedChannel != null && _debugView?.IsLoaded == true)
             {
                 ((DebugViewModel)_debugView.DataContext)?.SetChannelId(_selectedChannel.ID);
             }
@@ -238,7 +240,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 
         private void SettingLogView()
         {
-            if (_selectedChannel != null && _logViewer.IsLoaded)
+            if (_selectedChannel != null && _logViewer?.IsLoaded == true)
             {
                 ((ChannelLogViewerViewModel)_logViewer.DataContext)?.SetChannelId(_selectedChannel.ID);
             }

@@ -4,9 +4,7 @@ using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
 using Telvevan.Core.Logging;
 using Telvevan.Core.Presentation;
-using Telvevan.Core.Security;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.Client.ConnectivityOrg;
 
 namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 {

@@ -21,7 +21,6 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
     using System.Windows.Input;
     using System.Windows.Threading;
 
-    using Window = Telvevan.Core.Presentation.Window;
 
     /// <summary>
     /// Implements the channel management view model behavior

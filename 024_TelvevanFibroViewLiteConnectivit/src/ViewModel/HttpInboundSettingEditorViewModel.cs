@@ -10,7 +10,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
     /// </summary>
     public class HttpInboundSettingEditorViewModel : ViewModelBase
     {
-        private ContentTypes _type;
+        private Model.ContentTypes _type;
 
         public HttpInboundSettingEditorViewModel(IServiceContainer container) : base(container)
         {
@@ -20,13 +20,13 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// Shared by all instances; a value outside this list can still be assigned in code through
         /// ContentType.
         /// </summary>
-        private static ContentTypes[] _types = new[]
+        private static Model.ContentTypes[] _types = new[]
         {
-               ContentTypes.Json ,
-               ContentTypes.Xml
+               Model.ContentTypes.Json ,
+               Model.ContentTypes.Xml
             };
 
-        public ContentTypes[] AvaliableContentTypes
+        public Model.ContentTypes[] AvaliableContentTypes
         {
             get
             {
@@ -34,7 +34,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             }
         }
 
-        public ContentTypes ContentType
+        public Model.ContentTypes ContentType
         {
             get
             {

@@ -25,16 +25,16 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// </summary>
         private const int DefaultTimeout = 20;
         private string _httpUrl;
-        private HttpVerbs _selectedHttpVerb;
+        private Model.HttpVerbs _selectedHttpVerb;
         private IEnumerable<EnumMemberViewModel> _availableHttpVerbs;
-        private HttpAuthTypes _selectedHttpAuthType;
+        private Model.HttpAuthTypes _selectedHttpAuthType;
         private IEnumerable<EnumMemberViewModel> _availableHttpAuthTypes;
         private string _authUserName;
         private string _authPassword;
         private string _authToken;
         private ObservableCollection<KeyValueItem> _parameters;
         private ObservableCollection<KeyValueItem> _headers;
-        private ContentTypes _selectedContentType;
+        private Model.ContentTypes _selectedContentType;
         private IEnumerable<EnumMemberViewModel> _availableContentTypes;
         private string _contentText;
         private ObservableCollection<KeyValueItem> _contentForms;
@@ -99,17 +99,17 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// <summary>
         /// http请求方法
         /// </summary>
-        public IEnumerable<EnumMemberViewModel> AvailableHttpVerbs => _availableHttpVerbs ?? (_availableHttpVerbs = EnumDataSource.FromType<HttpVerbs>());
+        public IEnumerable<EnumMemberViewModel> AvailableHttpVerbs => _availableHttpVerbs ?? (_availableHttpVerbs = EnumDataSource.FromType<Model.HttpVerbs>());
 
         /// <summary>
         /// http授权类型
         /// </summary>
-        public IEnumerable<EnumMemberViewModel> AvailableHttpAuthTypes => _availableHttpAuthTypes ?? (_availableHttpAuthTypes = EnumDataSource.FromType<HttpAuthTypes>());
+        public IEnumerable<EnumMemberViewModel> AvailableHttpAuthTypes => _availableHttpAuthTypes ?? (_availableHttpAuthTypes = EnumDataSource.FromType<Model.HttpAuthTypes>());
 
         /// <summary>
         /// 内容类型
         /// </summary>
-        public IEnumerable<EnumMemberViewModel> AvailableContentTypes => _availableContentTypes ?? (_availableContentTypes = EnumDataSource.FromType<ContentTypes>());
+        public IEnumerable<EnumMemberViewModel> AvailableContentTypes => _availableContentTypes ?? (_availableContentTypes = EnumDataSource.FromType<Model.ContentTypes>());
 
         /// <summary>
         /// 请求参数
@@ -172,7 +172,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// <summary>
         /// 当前选择的http请求方法
         /// </summary>
-        public HttpVerbs SelectedHttpVerb
+        public Model.HttpVerbs SelectedHttpVerb
         {
             get
             {
@@ -192,7 +192,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// <summary>
         /// 当前选择的http授权类型
         /// </summary>
-        public HttpAuthTypes SelectedHttpAuthType
+        public Model.HttpAuthTypes SelectedHttpAuthType
         {
             get
             {
@@ -273,7 +273,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// <summary>
         /// 当前选择的Http内容类型
         /// </summary>
-        public ContentTypes SelectedContentType
+        public Model.ContentTypes SelectedContentType
         {
             get
             {

@@ -1,6 +1,5 @@
 using Telvevan.Core;
 using IdentityModel;
-using NHapi.Base.Model;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

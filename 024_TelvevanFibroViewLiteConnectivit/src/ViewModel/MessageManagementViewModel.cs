@@ -7,7 +7,6 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
     using Telvevan.Core.Logging;
     using Telvevan.Core.Pagination;
     using Telvevan.Core.Presentation;
-    using Telvevan.Core.Threading;
     using Telvevan.FibroViewLite.Client;
     using Telvevan.FSConnect.Localization;
     using Telerik.Windows.Controls;

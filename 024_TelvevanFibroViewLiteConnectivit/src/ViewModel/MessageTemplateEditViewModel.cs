@@ -2,7 +2,6 @@ using Telvevan.Core;
 using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
 using Telvevan.Core.Enums;
-using Telvevan.Core.MessageQueue;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FSConnect.Localization;

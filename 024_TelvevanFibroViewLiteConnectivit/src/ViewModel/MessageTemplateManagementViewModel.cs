@@ -1,6 +1,5 @@
 using Telvevan.Core;
 using Telvevan.Core.Data;
-using Telvevan.Core.MessageQueue;
 using Telvevan.Core.Pagination;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
@@ -18,8 +17,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Docking;
-using Telerik.Windows.Controls.Navigation;
 using Telerik.Windows.Data;
 
 namespace Telvevan.FibroViewLite.Connectivity.ViewModel

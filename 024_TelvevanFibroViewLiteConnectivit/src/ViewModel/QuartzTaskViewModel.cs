@@ -1,4 +1,3 @@
-using ICSharpCode.AvalonEdit.Utils;
 using Quartz;
 using System;
 using System.Collections.ObjectModel;

@@ -3,12 +3,9 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.Core;
 using Telvevan.Core.ApiService;
-using Telvevan.FibroViewLite.Client.Models;
-using Telvevan.FibroViewLite.Client.ViewModel;
 using System.Security.AccessControl;
 using Telerik.Windows.Controls.GridView;
 using System.Windows;
-using Telvevan.Core.Presentation.Service;
 namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 {
     public class ShareFolderPickupEditorViewModel : ViewModelBase

@@ -13,9 +13,7 @@ using System.IO;
 using Telvevan.Core;
 using System.Windows.Threading;
 using Jint;
-using Telvevan.FibroViewLite.Connectivity.Event;
 using Telvevan.FibroViewLite.Connectivity.View;
-using ICSharpCode.AvalonEdit.Utils;
 using Telerik.Windows.Controls;
 
 namespace Telvevan.FibroViewLite.Connectivity.ViewModel

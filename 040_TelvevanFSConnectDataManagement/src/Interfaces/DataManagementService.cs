@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Telvevan.Core;
 using Telvevan.Core.Data;
@@ -32,7 +33,7 @@ namespace Telvevan.FSConnect.DataManagement.Interfaces
 			{
 				return (await this._http.Post<IEnumerable<DataManagementview>>(
 						string.Format($"{Url}//queryByTime/{startdatetime:yyyy-MM-dd HH:mm:ss}/{enddateTime:yyyy-MM-dd HH:mm:ss}/{userID}"),
-						SearchValueDictionary))
+						SearchValueDictionary?.ToDictionary(p => p.Key, p => p.Value?.Select(v => v?.ToString()))))
 					.Value;
 
 
@@ -57,7 +58,7 @@ namespace Telvevan.FSConnect.DataManagement.Interfaces
 			try
 			{
 
-				var x = await this._http.Post<byte[]>($"{Url}//queryByKanbanInfo/{startdatetime:yyyy-MM-dd HH:mm:ss}/{enddateTime:yyyy-MM-dd HH:mm:ss}/{userID}", SearchValueDictionary);
+				var x = await this._http.Post<byte[]>($"{Url}//queryByKanbanInfo/{startdatetime:yyyy-MM-dd HH:mm:ss}/{enddateTime:yyyy-MM-dd HH:mm:ss}/{userID}", SearchValueDictionary?.ToDictionary(p => p.Key, p => p.Value?.Select(v => v?.ToString())));
 				List<DataManagementview> result = new List<DataManagementview>();
 				if (x.Value != null)
 				{

@@ -1,0 +1,59 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+using Telerik.Windows.Controls;
+
+namespace Telvevan.FibroViewLite.Connectivity.View
+{
+    /// <summary>
+    /// Keeps the SelectedItems of a multiple-selection RadComboBox and a view model's selection
+    /// collection in step: the view model's collection is shown when its property changes, and
+    /// the user's picks are added to or removed from it.
+    /// </summary>
+    internal static class ComboBoxSelectedItems
+    {
+        public static void Sync(RadComboBox combo, INotifyPropertyChanged vm, string propertyName, Func<IList> selection)
+        {
+            bool syncing = false;
+            vm.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName != propertyName)
+                {
+                    return;
+                }
+                syncing = true;
+                try
+                {
+                    combo.SelectedItems.Clear();
+                    foreach (object item in new ArrayList((ICollection)selection() ?? new object[0]))
+                    {
+                        combo.SelectedItems.Add(item);
+                    }
+                }
+                finally
+                {
+                    syncing = false;
+                }
+            };
+            combo.SelectionChanged += (s, e) =>
+            {
+                IList target = selection();
+                if (syncing || target == null)
+                {
+                    return;
+                }
+                foreach (object item in e.RemovedItems)
+                {
+                    target.Remove(item);
+                }
+                foreach (object item in e.AddedItems)
+                {
+                    if (!target.Contains(item))
+                    {
+                        target.Add(item);
+                    }
+                }
+            };
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Telvevan.FSConnect.DataManagement.Interfaces;
+using Xunit;
+
+namespace Telvevan.Modules2.Tests
+{
+    /// <summary>040: the exam data queries, the statistics and the report statistics, through the
+    /// module's client service and routes. Each class has a database of its own.</summary>
+    public class DataManagementQueryTests : IClassFixture<Modules2Host>
+    {
+        private readonly Modules2Host _host;
+        public DataManagementQueryTests(Modules2Host host) => _host = host;
+
+        private static readonly DateTime Start = new DateTime(2024, 3, 1), End = new DateTime(2024, 3, 31, 23, 59, 59);
+
+        /// <summary>User 5 belongs to INST-1, whose devices are SN-1 (licensed) and SN-2 (not).</summary>
+        private void Arrange()
+        {
+            _host.Execute("insert into fsconnect_dictionary_item (DictionaryID, `Key`, DisplayValue) values (1, 'I001', 'Hepatitis B'), (1, 'I002', 'Fatty liver')");
+            _host.Execute("insert into institution_user (InstitutionId, UserID) values ('INST-1', 5)");
+            _host.Execute("insert into lic_device (SerialNumber, IsValid) values ('SN-1', 1)");
+            _host.Execute("insert into institution_device (InstitutionId, SerialNumber, IsValid) values ('INST-1', 'SN-1', 1), ('INST-1', 'SN-2', 1)");
+            _host.Execute(@"insert into exam (ExamUID, DeviceSerialNumber, Date, Indication, CAPMedian, StiffnessMedianValue, IsDeleted) values
+                ('K1', 'SN-1', '2024-03-10 08:00:00', 'Hepatitis B', 200, 60, null),
+                ('K2', 'SN-1', '2024-03-11 08:00:00', 'Hepatitis B', 300, 60, null),
+                ('K3', 'SN-1', '2024-03-12 08:00:00', 'Fatty liver', 200, 60, null),
+                ('K4', 'SN-2', '2024-03-12 08:00:00', 'Hepatitis B', 200, 60, null),
+                ('K5', 'SN-1', '2024-03-12 08:00:00', 'Hepatitis B', 200, 60, 1),
+                ('K6', 'SN-1', '2024-05-01 08:00:00', 'Hepatitis B', 200, 60, null)");
+        }
+
+        [Fact]
+        public async Task KanbanQuery_ReturnsTheUsersLicensedExamsOfThePeriod_ByIndicationAndCap()
+        {
+            Arrange();
+            IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
+            var filters = new Dictionary<string, IEnumerable<object>>
+            {
+                ["Indications"] = new object[] { "I001" },
+                ["CAP"] = new object[] { "CAP < 238" },
+                ["E"] = new object[] { "E<210" },
+                ["examOrgan"] = new object[] { 0 },
+            };
+
+            Assert.Equal(new[] { "K1" }, (await service.QueryByKanbanInfo(Start, End, 5, filters)).Select(r => r.ExamUid));
+            Assert.Equal(new[] { "K1", "K2", "K3" }, (await service.QueryByKanbanInfo(Start, End, 5)).Select(r => r.ExamUid).OrderBy(u => u));
+            Assert.Empty(await service.QueryByKanbanInfo(Start, End, 6, filters));
+        }
+    }
+
+    public class DataStatisticsTests : IClassFixture<Modules2Host>
+    {
+        private readonly Modules2Host _host;
+        public DataStatisticsTests(Modules2Host host) => _host = host;
+
+        [Fact]
+        public async Task Statistics_CountIndicationsDepartmentsAndCapAndStiffnessBands()
+        {
+            _host.Execute("insert into fsconnect_worklist (Uid, ApplyDeptName) values ('W1', 'Hepatology'), ('W2', 'Gastro')");
+            _host.Execute(@"insert into exam (ExamUID, ESUID, WorklistUid, Indication, EnhancedCapMean, StiffnessMedianValue) values
+                ('S1', 'ES-1', 'W1', 'Hepatitis B', 230, 100),
+                ('S2', 'ES-2', 'W1', 'Hepatitis B', 250, 110),
+                ('S3', 'ES-3', 'W2', 'Fatty liver', 300, 130)");
+            IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
+
+            var indications = await service.GetIndicationPercentage();
+            Assert.Equal(2L, Convert.ToInt64(indications["Hepatitis B"]));
+            Assert.Equal(1L, Convert.ToInt64(indications["Fatty liver"]));
+            Assert.Equal(2L, Convert.ToInt64((await service.GetDeptPercentage())["Hepatology"]));
+            var cap = await service.GetCAPStatisticsValue();
+            Assert.Equal((1, 1, 1), (cap.CAP238, cap.CAP249_259, cap.CAP292));
+            var e = await service.GetEStatisticsValue();
+            Assert.Equal((1, 1, 1), (e.F2F3, e.F3F4, e.F5F6));
+            Assert.Equal("S2", (await service.GetNewData("ES-2")).ExamUid);
+        }
+
+        /// <summary>The desktop's statistics report runs the SQL of its template through the server.</summary>
+        [Fact]
+        public async Task DataStatistics_RunsTheReportTemplatesSql()
+        {
+            _host.Execute("insert into exam (ExamUID, Code) values ('Q1', 'C-1'), ('Q2', 'C-2')");
+            IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
+
+            var rows = await service.QueryDataStatistics("select ExamUID, Code from exam where ExamUID like 'Q%' order by ExamUID");
+
+            Assert.Equal(new[] { "C-1", "C-2" }, rows.Select(r => r["Code"]));
+        }
+
+        [Fact]
+        public async Task ReportStatistics_CountReportsAndVisitorsPerInstitutionDevice()
+        {
+            _host.Execute("insert into institutions (InstitutionId, IssueTo, IsActive) values ('INST-R', 'Clinic R', 1)");
+            _host.Execute(@"insert into exam (ExamUID, InstitutionId, DeviceSerialNumber, PatientId, Date) values
+                ('R1', 'INST-R', 'SN-R', 'P1', '2024-02-10 08:00:00'),
+                ('R2', 'INST-R', 'SN-R', 'P1', '2024-02-11 08:00:00'),
+                ('R3', 'INST-R', 'SN-R', 'P2', '2024-02-12 08:00:00'),
+                ('R4', 'INST-R', 'SN-R', 'P3', '2024-04-01 08:00:00')");
+            IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
+
+            var row = (await service.QueryReportStatistics(new DateTime(2024, 2, 1), new DateTime(2024, 2, 29), "INST-R", "SN-R")).Single();
+
+            Assert.Equal(("Clinic R", 3, 2), (row.InstitutionName, row.Reports, row.Visitors));
+            Assert.NotNull(await service.QueryPassReportStatistics(new DateTime(2024, 2, 1), new DateTime(2024, 2, 29), "INST-R", "SN-R"));
+        }
+    }
+}

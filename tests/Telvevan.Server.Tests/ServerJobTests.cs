@@ -1,0 +1,276 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Autofac;
+using ICSharpCode.SharpZipLib.Zip;
+using Newtonsoft.Json.Linq;
+using Telvevan.Core;
+using Telvevan.Core.Data;
+using Telvevan.Core.Logging;
+using Telvevan.FibroViewLite;
+using Telvevan.FibroViewLite.Client;
+using Xunit;
+
+namespace Telvevan.Server.Tests
+{
+    /// <summary>
+    /// One test per job group of the server, each through the 021 client the desktop uses where there is one.
+    /// </summary>
+    [Collection("server")]
+    public class ServerJobTests
+    {
+        private readonly ServerHost _host;
+
+        public ServerJobTests(ServerHost host)
+        {
+            _host = host;
+        }
+
+        private async Task<JObject> PostJson(string path, object body)
+        {
+            using (var client = new HttpClient())
+            {
+                var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+                var response = await client.PostAsync(_host.Url + "/" + path, content);
+                return JObject.Parse(await response.Content.ReadAsStringAsync());
+            }
+        }
+
+        private static async Task<T> Eventually<T>(Func<T> get, Func<T, bool> done, int seconds = 30)
+        {
+            var value = get();
+            for (var i = 0; i < seconds * 4 && !done(value); i++)
+            {
+                await Task.Delay(250);
+                value = get();
+            }
+            return value;
+        }
+
+        private Exam NewExam(string institutionId = null) => new Exam
+        {
+            ExamUID = Guid.NewGuid().ToString("N"),
+            Code = "P-" + Guid.NewGuid().ToString("N").Substring(0, 8),
+            FirstName = "Ann",
+            LastName = "Lee",
+            DeviceSerialNumber = "SN-1",
+            InstitutionId = institutionId,
+            Date = DateTime.UtcNow,
+        };
+
+        /// <summary>Without a licence file and the issuer's certificate, login is refused.</summary>
+        [Fact]
+        public async Task Login_is_refused_without_licence()
+        {
+            var result = await PostJson("api/Login/SignIn", new { Account = "admin", Password = "admin" });
+            Assert.False(result.Value<bool>("success"));
+        }
+
+        /// <summary>Behind the licence gate: a user made through UserManager has a hash PasswordHash validates, and a
+        /// stored session (table sessions) named by the _SessionID cookie gives GetLoginUser that user.</summary>
+        [Fact]
+        public async Task Users_sessions_and_roles()
+        {
+            var users = new UserManagementService(_host.Http, _host.ServiceManager);
+            await users.CreatrUserAsync(new UserViewModel { Account = "nurse1", Name = "Nurse", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
+            var user = await users.GetUserByAccount("nurse1");
+            Assert.True(PasswordHash.ValidatePassword("secret1", user.Password));
+            Assert.False(PasswordHash.ValidatePassword("wrong", user.Password));
+
+            _host.Execute("insert into sessions (session_id, expires, data) values ('s-1', @e, @d)",
+                new { e = DateTime.Now.AddHours(1), d = $"<Properties><UserID>{user.ID}</UserID><Name>Nurse</Name></Properties>" });
+            using (var client = new HttpClient())
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, _host.Url + "/api/Login/GetLoginUser");
+                request.Headers.Add("Cookie", "_SessionID=s-1");
+                var body = await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+                Assert.Contains("nurse1", body);
+            }
+
+            var roles = await _host.Http.Get<JToken>(_host.Url + "/api/RoleManager/GetAll");
+            Assert.False(roles.HasError, roles.Error);
+        }
+
+        /// <summary>Institutions are added and listed through the desktop's InstitutionService.</summary>
+        [Fact]
+        public async Task Institutions_add_and_query()
+        {
+            var service = new FibroViewLite.ExpertInstitution.Client.InstitutionService(_host.Http, _host.ServiceManager);
+            await service.AddAsync(new[] { new Institution { Name = "Clinic A", ESInstituionId = "ES-A" } });
+            var all = await service.QueryAsync();
+            Assert.Contains(all, i => i.Name == "Clinic A");
+        }
+
+        /// <summary>Exams: create, update, assign, delete through ExamServiceProxy; the expression query is refused
+        /// without a licence, the query behind it finds the exam.</summary>
+        [Fact]
+        public async Task Exams_create_query_update_assign_delete()
+        {
+            var exams = new ExamServiceProxy(_host.Http, _host.ServiceManager);
+            var exam = NewExam();
+            var created = await exams.Create(Tuple.Create(exam, (string)null));
+            Assert.Equal(exam.ExamUID, created.ExamUID);
+
+            var refused = await exams.QueryByDevices(e => e.ExamUID == exam.ExamUID);
+            Assert.Empty(refused ?? Enumerable.Empty<Exam>());
+            var found = await _host.Get<Business.Service.Interface.IExamService>().QueryByExamUid(exam.ExamUID);
+            Assert.Single(found);
+
+            created.Comments = "checked";
+            Assert.True(await exams.Update(Tuple.Create(created, (string)null)));
+            Assert.Equal("checked", _host.Query<string>("select Comments from exam where ExamUID=@id", new { id = exam.ExamUID }).Single());
+
+            var patient = await new PatientServiceProxy(_host.Http, _host.ServiceManager).Create(new Patient { Code = "PX-" + exam.Code, FirstName = "Ann", LastName = "Lee" });
+            Assert.True(await exams.AssignToPatient(exam.ExamUID, patient.ID, Tuple.Create(new UserInfo(), (string)null)));
+            Assert.Equal(patient.ID.ToString(), _host.Query<string>("select PatientId from exam where ExamUID=@id", new { id = exam.ExamUID }).Single());
+
+            Assert.True(await exams.Delete(exam.ExamUID));
+        }
+
+        private static byte[] Fibx(string examUid)
+        {
+            var xml = $"<Report><Patient><Code>C-{examUid.Substring(0, 6)}</Code><Firstname>Bo</Firstname><Lastname>Ma</Lastname></Patient>" +
+                      $"<Institution><Name>Clinic</Name></Institution><Exam><ExamUID>{examUid}</ExamUID><Operator>op</Operator>" +
+                      "<Device><Model>M</Model><SerialNumber>SN-9</SerialNumber></Device></Exam></Report>";
+            using (var ms = new MemoryStream())
+            {
+                using (var zip = new ZipOutputStream(ms) { IsStreamOwner = false })
+                {
+                    zip.PutNextEntry(new ZipEntry("ExamReport.xml"));
+                    var bytes = Encoding.UTF8.GetBytes(xml);
+                    zip.Write(bytes, 0, bytes.Length);
+                    zip.CloseEntry();
+                }
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>A .fibx dropped into the monitoring folder is moved to staging, loaded and stored, then backed up.</summary>
+        [Fact]
+        public async Task Exam_file_intake_from_monitoring_folder()
+        {
+            var uid = Guid.NewGuid().ToString("N");
+            File.WriteAllBytes(Path.Combine(_host.ServerWorkspace.MonitoringRoot.FullName, uid + ".fibx"), Fibx(uid));
+            var stored = await Eventually(() => _host.Query<string>("select Code from exam where ExamUID=@uid", new { uid }).SingleOrDefault(), c => c != null);
+            Assert.Equal("C-" + uid.Substring(0, 6), stored);
+            Assert.True(await Eventually(() => File.Exists(Path.Combine(_host.ServerWorkspace.BackupRoot.FullName, uid + ".fibx")), b => b));
+        }
+
+        /// <summary>An exam file is uploaded whole (uploadexamfile) and in base64 chunks (uploadfibxchunk); both reach the
+        /// intake and are stored.</summary>
+        [Fact]
+        public async Task Exam_file_upload_whole_and_in_chunks()
+        {
+            var exams = new ExamServiceProxy(_host.Http, _host.ServiceManager);
+            var whole = Guid.NewGuid().ToString("N");
+            var path = Path.Combine(Path.GetTempPath(), whole + ".fibx");
+            File.WriteAllBytes(path, Fibx(whole));
+            await exams.UploadExamFile(path);
+
+            var chunked = Guid.NewGuid().ToString("N");
+            var bytes = Fibx(chunked);
+            var half = bytes.Length / 2;
+            var parts = new[] { bytes.Take(half).ToArray(), bytes.Skip(half).ToArray() };
+            UploadResult last = null;
+            for (var i = 0; i < parts.Length; i++)
+                last = await exams.UploadFibxChunk(new FibxChunck { FileName = chunked + ".fibx", Order = i, Total = parts.Length, FibxStream = Convert.ToBase64String(parts[i]) });
+            Assert.NotNull(last);
+
+            foreach (var uid in new[] { whole, chunked })
+                Assert.NotNull(await Eventually(() => _host.Query<string>("select ExamUID from exam where ExamUID=@uid", new { uid }).SingleOrDefault(), c => c != null));
+        }
+
+        /// <summary>Patients are created and found by code; the score illustrations are listed.</summary>
+        [Fact]
+        public async Task Patients_and_scores()
+        {
+            var patients = new PatientServiceProxy(_host.Http, _host.ServiceManager);
+            var code = "PC-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await patients.Create(new Patient { Code = code, FirstName = "Cy", LastName = "Ng", Gender = Gender.Female });
+            Assert.Single(await patients.GetByCode(code));
+
+            var scores = await new ScoreIllustrateService(_host.Http, _host.ServiceManager).GetAllScoreIllustrates();
+            Assert.Contains(scores, s => s.ID == (int)ScoreIllustrateEnum.FIB4);
+        }
+
+        /// <summary>Configuration values are set and read back through ConfigurationServiceProxy.</summary>
+        [Fact]
+        public async Task Configuration_set_and_get()
+        {
+            var config = new ConfigurationServiceProxy(_host.Http, _host.ServiceManager);
+            await config.SetString("Reporting.Standard.LicInstitutionName", "Clinic B");
+            Assert.Equal("Clinic B", await config.Get<string>("Reporting.Standard.LicInstitutionName"));
+        }
+
+        /// <summary>Report templates are added and listed; the report statistics answer.</summary>
+        [Fact]
+        public async Task Report_templates_and_statistics()
+        {
+            var added = await PostJson("api/ReportTemplate/AddOrUpdate", new ReportTemplateModelV1 { DisplayName = "Liver", FileName = "liver.trdp", IsActivate = true });
+            var all = await _host.Http.Get<JToken>(_host.Url + "/api/ReportTemplate/GetAll");
+            Assert.Contains("liver.trdp", all.Value.ToString());
+
+            var stats = await _host.Http.Get<JToken>(_host.Url + "/report/statistics/exam");
+            Assert.False(stats.HasError, stats.Error);
+        }
+
+        /// <summary>Device properties are added and read back through DevicePropertyProxy.</summary>
+        [Fact]
+        public async Task Device_properties()
+        {
+            var proxy = new DevicePropertyProxy(_host.Http, _host.ServiceManager);
+            Assert.True(await proxy.Add(new DeviceProperty { Device = "SN-7", Property = "BindInstitutionID", Value = "I-7" }));
+            var property = await proxy.GetByDeviceAndProperty("SN-7", "BindInstitutionID");
+            Assert.Equal("I-7", property.Value);
+        }
+
+        /// <summary>An exam created for an institution is pushed over SignalR to a desktop client in that group.</summary>
+        [Fact]
+        public async Task SignalR_push_reaches_client()
+        {
+            var serviceManager = new ServiceManager(new Configuration(), new ESLogger("server-tests"));
+            Assert.True(await serviceManager.Connect(_host.Url, "inst-9"));
+            var b = new ContainerBuilder();
+            b.RegisterInstance(serviceManager).As<IServiceManager>();
+            b.RegisterInstance(new ESLogger("server-tests")).As<ILogger>();
+            var notifications = new NotificationProxy(new AutofacServiceContainer(b.Build()));
+            var received = new TaskCompletionSource<ExamChange>();
+            notifications.OnExamChanged += (s, e) => received.TrySetResult(e.ExamChange);
+
+            var exam = NewExam("inst-9");
+            await new ExamServiceProxy(_host.Http, _host.ServiceManager).Create(Tuple.Create(exam, (string)null));
+            var pushed = await Task.WhenAny(received.Task, Task.Delay(TimeSpan.FromSeconds(30)));
+            Assert.Same(received.Task, pushed);
+            Assert.Equal(exam.ExamUID, received.Task.Result.Exam.ExamUID);
+        }
+
+        /// <summary>Content files are served with the API token (refreshtoken) and refused without it.</summary>
+        [Fact]
+        public async Task Static_content_needs_the_api_token()
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(_host.ServerWorkspace.ContentRoot.FullName, "exam-1"));
+            File.WriteAllText(Path.Combine(dir.FullName, "note.txt"), "hello");
+            var token = (await _host.Http.Get<string>(_host.Url + "/refreshtoken")).Value;
+
+            using (var client = new HttpClient())
+            {
+                Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(_host.Url + "/content/exam-1/note.txt")).StatusCode);
+                Assert.Equal("hello", await client.GetStringAsync(_host.Url + "/content/exam-1/note.txt?token=" + token));
+                Assert.Contains("note.txt", await client.GetStringAsync(_host.Url + "/content/exam-1/?token=" + token));
+            }
+        }
+
+        /// <summary>The QR route reaches QRCodeApi (the hidden QR keys are not in the project, so it answers an error).</summary>
+        [Fact]
+        public async Task QR_route_reaches_its_action()
+        {
+            var result = await PostJson("api/qr/x", new Dictionary<string, string> { { "id", "none" } });
+            Assert.NotNull(result);
+        }
+    }
+}
