@@ -43,5 +43,14 @@ namespace Telvevan.FibroViewLite.Desktop
             // Callers should check IsReady or wait for Ready first.
             throw new Exception("Child Window Container is unavailable");
         }
+
+        /// <summary>
+        /// Closes the open child windows that match (e.g. the alarm windows the report screen
+        /// closes after publishing); called on the UI thread.
+        /// </summary>
+        public void CloseWhere(Func<ChildWindowViewmodel, bool> match)
+        {
+            (_childWindowContainer as View.ChildWindowContainer)?.CloseWhere(match);
+        }
     }
 }

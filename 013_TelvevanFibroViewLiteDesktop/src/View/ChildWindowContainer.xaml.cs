@@ -111,6 +111,14 @@ namespace Telvevan.FibroViewLite.Desktop.View
             }
         }
 
+        public void CloseWhere(Func<ChildWindowViewmodel, bool> match)
+        {
+            foreach (var window in contentContainer.Items.OfType<ChildWindowViewmodel>().Where(match).ToList())
+            {
+                window.Close(null);
+            }
+        }
+
         private static readonly Brush maskBrush = new SolidColorBrush(Colors.Black) { Opacity = 0.75 };
 
         /// <summary>

@@ -129,39 +129,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             if (!CanShowPublishedReport) SetSelectedExam(SelectedExam);
         }
 
-        private async Task ShowReportLevelAlarm(ExamViewModel value)
+        private async Task ShowValidationMessgaeTipOnLoaded(ExamViewModel value)
         {
             // The short delay and ApplicationIdle priority let pending UI work finish before the
             // alarm appears.
             await Task.Delay(TimeSpan.FromMilliseconds(200));
             ExecuteOnUIThread(() => ShowEValueAlarm(value?.Stiffness, value?.ReportStatus), DispatcherPriority.ApplicationIdle);
-        }
-
-        private async Task<bool> HaveReliabilityValue(ExamViewModel viewModel)
-        {
-            if (viewModel?.ReportStatus == null || viewModel.ReportStatus == ExamReportStatus.NotFound)
-                return false;
-            // These dictionary lookups are awaited for their effect before the synchronous lookups
-            // below use the same categories.
-            await _dictionaryItemManager.GetDictionaryItem(Telvevan.Core.DictionaryItemHelper.ReliabilityCriteria);
-            await _dictionaryItemManager.GetDictionaryItem(Telvevan.Core.DictionaryItemHelper.LSRvalue);
-            await _dictionaryItemManager.GetDictionaryItem(Telvevan.Core.DictionaryItemHelper.IQRvalue);
-            var e = this._examingManager.GetExam(viewModel.ExamId);
-            if (e == null) return false;
-            var dictItems = _dictionaryItemManager.GetDictionaryItemsByCategory(DictionaryItem.Keys.Indication_category);
-            // An exam with no indication matching a dictionary key is treated as unreliable.
-            var item = dictItems.FirstOrDefault(ai => e.Indication.Contains(ai.Key));
-            if (item == null) return false;
-            var lsr = e.Reliability.LSR;
-            // LSR and IQR are converted to the unit of the current app mode before they are
-            // compared with the indication's threshold.
-            var item1 = _dictionaryItemManager.GetUnitOfDictionaryItem(DictionaryItem.Keys.LSR, (decimal)lsr, _currentAppMode.IsMPa);
-            var lsrValue = item1.Value;
-            var iqr = viewModel.IQRvalue;
-            var item2 = _dictionaryItemManager.GetUnitOfDictionaryItem(DictionaryItem.Keys.IQR, (decimal)iqr, _currentAppMode.IsMPa);
-            var iqrValue = item2.Value;
-            var bValid = await _examingManager.IsReliabilityValueAsync(e, (double)lsrValue, (double)iqrValue, (double)item.Value);
-            return bValid;
         }
     }
 }

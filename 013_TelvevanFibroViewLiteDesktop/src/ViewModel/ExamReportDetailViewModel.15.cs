@@ -177,7 +177,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // place of the raw message.
                     if (Equals(ex.Message, "Not Is Disconnected"))
                     {
-                        this.ShowMessage(J.Resources.Sentence_NetworkError);
+                        this.ShowMessage(J.Resources.Message_Service_Disconnected);
                     }
                     else
                     {

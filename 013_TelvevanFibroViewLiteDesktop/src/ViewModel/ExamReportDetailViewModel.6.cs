@@ -726,74 +726,74 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                        {
                            switch (dataTmp.Value.Name.Trim())
                            {
-                               case ReportTemplates.D0CT01EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0CT01EN, LicenseModeEnum.PaidExam);
+                               case ViewModel.ReportTemplates.D0CT01EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0CT01EN, LicenseModeEnum.PaidExam);
                                    break;
-                               case ReportTemplates.D0CT011EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0CT011EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0CT011EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0CT011EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0ST0131EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0ST0131EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0ST0131EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0ST0131EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0CT02EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0CT02EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0CT02EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0CT02EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0ST011EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0ST011EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0ST011EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0ST011EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0ST022EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0ST022EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0ST022EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0ST022EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0ST031EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0ST031EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0ST031EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0ST031EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0CT031EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0CT031EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0CT031EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0CT031EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0ST041EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0ST041EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0ST041EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0ST041EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0CT041EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0CT041EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0CT041EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0CT041EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0CT051EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0CT051EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0CT051EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0CT051EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0BT011EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0BT011EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0BT011EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0BT011EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.D0CT06EN:  //AP
-                                   await AddDataByLicenseModel(ReportTemplates.D0CT06EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.D0CT06EN:  //AP
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0CT06EN, LicenseModeEnum.PaidCapacity);
                                    break;
                                // This name is matched on purpose but never added to the list.
-                               case ReportTemplates.D0ST02EN2: //FP legacy
+                               case ViewModel.ReportTemplates.D0ST02EN2: //FP legacy
                                    break;
-                               case ReportTemplates.F0ST101CN:
-                                   await AddDataByLicenseModel(ReportTemplates.F0ST101CN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.F0ST101CN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.F0ST101CN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.F0CT101CN:
-                                   await AddDataByLicenseModel(ReportTemplates.F0CT101CN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.F0CT101CN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.F0CT101CN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.F0CT102CN:
-                                   await AddDataByLicenseModel(ReportTemplates.F0CT102CN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.F0CT102CN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.F0CT102CN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.F0CT103CN:
-                                   await AddDataByLicenseModel(ReportTemplates.F0CT103CN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.F0CT103CN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.F0CT103CN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.F0BT101EN:
-                                   await AddDataByLicenseModel(ReportTemplates.F0BT101EN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.F0BT101EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.F0BT101EN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.F0CT104CN:
-                                   await AddDataByLicenseModel(ReportTemplates.F0CT104CN, LicenseModeEnum.PaidCapacity);
+                               case ViewModel.ReportTemplates.F0CT104CN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.F0CT104CN, LicenseModeEnum.PaidCapacity);
                                    break;
-                               case ReportTemplates.F0CT105CN:
-                                   await AddDataByLicenseModel(ReportTemplates.F0CT105CN, LicenseModeEnum.Unmetered);
+                               case ViewModel.ReportTemplates.F0CT105CN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.F0CT105CN, LicenseModeEnum.Unmetered);
                                    break;
-                               case ReportTemplates.D0ST051EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0ST051EN, LicenseModeEnum.Unmetered);
+                               case ViewModel.ReportTemplates.D0ST051EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0ST051EN, LicenseModeEnum.Unmetered);
                                    break;
-                               case ReportTemplates.D0ST061EN:
-                                   await AddDataByLicenseModel(ReportTemplates.D0ST061EN, LicenseModeEnum.Unmetered);
+                               case ViewModel.ReportTemplates.D0ST061EN:
+                                   await AddDataByLicenseModel(ViewModel.ReportTemplates.D0ST061EN, LicenseModeEnum.Unmetered);
                                    break;
                            }
                        }

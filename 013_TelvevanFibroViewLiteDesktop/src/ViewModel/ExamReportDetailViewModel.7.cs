@@ -544,8 +544,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         Task.Run(async () =>
                         {
-                            var uc = await GetDefaultUltraSoundComment(SelectedExam.Patient.PrimaryPhysician);
-                            var es = await GetDefaultUltraSoundComment(SelectedExam.Patient.PrimaryPhysician, _selectedExam.IsSpleenExam);
+                            var uc = await GetDefaultUltraSoundComment(SelectedExam.Patient.Doctor);
+                            var es = await GetDefaultUltraSoundComment(SelectedExam.Patient.Doctor, _selectedExam.IsSpleenExam);
                             if (string.IsNullOrWhiteSpace(SelectedExam.UltrasoundComment))
                             {
                                 SelectedExam.UltrasoundComment = uc;

@@ -358,6 +358,23 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
+        /// <summary>
+        /// Consent flags the report screen sets from the patient's age when the exam is selected.
+        /// </summary>
+        public ExamFlags? Flags { get; set; }
+
+        /// <summary>
+        /// Default ultrasound and elastography comments of the report screen (single elastic image mode).
+        /// </summary>
+        public string UltrasoundComment { get; set; }
+
+        public string ElasticComment { get; set; }
+
+        /// <summary>
+        /// The exam's data; an exam of an ObbeVik device is an ObbeVikExamData.
+        /// </summary>
+        public Exam ExamData => _exam;
+
         public String PatientFirstname
         {
             get

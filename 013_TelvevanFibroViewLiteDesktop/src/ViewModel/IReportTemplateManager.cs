@@ -24,5 +24,23 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// By default no file sync is done. Callers can await the reload.
         /// </summary>
         Task Reload(bool isSyncFile = false);
+
+        /// <summary>
+        /// The server's report templates by id: Name is the template file name without extension,
+        /// Usage the report mode.
+        /// </summary>
+        Task<IDictionary<int, ServerReportTemplate>> GetAll();
+    }
+
+    /// <summary>
+    /// A report template held by the server (/api/ReportTemplate/GetAll).
+    /// </summary>
+    public class ServerReportTemplate
+    {
+        public string Name { get; set; }
+
+        public int Usage { get; set; }
+
+        public ReportTemplateModelV1 Template { get; set; }
     }
 }

@@ -65,6 +65,17 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
+        public async Task<IDictionary<int, ServerReportTemplate>> GetAll()
+        {
+            var templates = await _reportTemplateService.GetAllAsync() ?? Enumerable.Empty<ReportTemplateModelV1>();
+            return templates.ToDictionary(t => t.Id, t => new ServerReportTemplate
+            {
+                Name = System.IO.Path.GetFileNameWithoutExtension(t.FileName),
+                Usage = (int)t.ReportMode,
+                Template = t
+            });
+        }
+
         public IEnumerable<ReportTemplateModel> GetReportTemplates()
         {
             // Callers never get null, even when settings hold no template list.
