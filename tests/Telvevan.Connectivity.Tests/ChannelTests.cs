@@ -1,39 +1,54 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Moq;
 using Newtonsoft.Json;
+using Telvevan.Core;
 using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Connectivity.Model;
 using Xunit;
+using static Telvevan.Connectivity.Tests.ConnectivityHost;
 
 namespace Telvevan.Connectivity.Tests
 {
-    public class ChannelTests : IClassFixture<ConnectivityHostFixture>
+    /// <summary>
+    /// Channels fed by the server itself (HTTP drop, httpinbound commands, MLLP) and the outbound
+    /// processors that answer at once (file, DB, HTTP, MLLP, DICOM report), each created through the
+    /// 021 connectivity proxy as the admin screens create them.
+    /// </summary>
+    [Collection("connectivity")]
+    public class ChannelTests
     {
         private readonly ConnectivityHost _host;
 
-        public ChannelTests(ConnectivityHostFixture fixture) => _host = fixture.Host;
+        public ChannelTests(ConnectivityHost host) => _host = host;
 
-        private static string Setting(object setting) =>
-            JsonConvert.SerializeObject(setting, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+        private IConnectivityService Service => _host.Get<IConnectivityService>();
+
+        private static InBoundSetting HttpDrop() => new InBoundSetting { Type = InBoundMethod.Http, Content = Setting(new HttpListenerSetting { ContentType = Telvevan.FibroViewLite.Connectivity.Model.ContentTypes.Json }) };
+
+        private Task<HttpResponseMessage> Drop(int channelId, object body) =>
+            _host.Post($"drop/{channelId}", new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
 
         [Fact]
         public async Task HttpDropRunsScriptWritesFileAndAnswersFromTheResponseTemplate()
         {
             var folder = Directory.CreateDirectory(Path.Combine(_host.Workspace.Root.FullName, "out")).FullName;
-            var service = _host.Get<IConnectivityService>();
-            var channel = await service.AddChannel(new ChannelInstance
+            var channel = await Service.AddChannel(new ChannelInstance
             {
                 Name = "drop-to-file",
                 Status = ChannelStatus.Running,
                 MessageProcessType = MessageProcessType.Direct,
                 Script = "message.Data.name = message.Data.name.toUpperCase();",
                 ResponseTemplate = "Hello {{name}}",
-                InBound = new InBoundSetting { Type = InBoundMethod.Http, Content = Setting(new HttpListenerSetting { ContentType = Telvevan.FibroViewLite.Connectivity.Model.ContentTypes.Json }) },
+                InBound = HttpDrop(),
                 OutBound = new OutBoundSetting
                 {
                     Type = OutBoundMethod.FileWriter,
@@ -50,29 +65,90 @@ namespace Telvevan.Connectivity.Tests
             });
             Assert.True(channel.ID > 0);
 
-            var response = await _host.Post($"drop/{channel.ID}", new StringContent("{\"name\":\"abc\"}", Encoding.UTF8, "application/json"));
+            var response = await Drop(channel.ID, new { name = "abc" });
 
             Assert.Equal("Hello ABC", await response.Content.ReadAsStringAsync());
             Assert.Equal("patient ABC", File.ReadAllText(Path.Combine(folder, "ABC.txt")));
-            var stored = _host.Query<ChannelMessage>(_host.Database + "_connectivity", "select * from channel_message where ChannelId=@id", new { id = channel.ID }).Single();
-            Assert.True(stored.IsSuccess);
+            Assert.True(_host.Messages(channel.ID).Single().IsSuccess);
         }
-    }
 
-    public class MllpChannelTests : IClassFixture<ConnectivityHostFixture>
-    {
-        private readonly ConnectivityHost _host;
+        [Fact]
+        public async Task HttpDropInQueueModeAnswersAtOnceAndTheDbWriterInsertsTheRow()
+        {
+            _host.Execute("create table drop_rows (name varchar(40), age int)");
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "drop-queue-to-db",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Queue,
+                ResponseTemplate = "queued {{name}}",
+                InBound = HttpDrop(),
+                OutBound = new OutBoundSetting
+                {
+                    Type = OutBoundMethod.DbWriter,
+                    Content = Setting(new DbConnectionSetting
+                    {
+                        ConnectionString = _host.ConnectionString(_host.Database),
+                        DbProvider = DbType.MySQL,
+                        SqlScript = "insert into drop_rows(name, age) values(@name, @age)",
+                        StoredProcedureArguments = new Telerik.Windows.Data.ObservableItemCollection<StoredProcedureArgument>
+                        {
+                            new StoredProcedureArgument { ArgumentName = "@name", ArgumentType = System.Data.DbType.String, ParameterDirection = System.Data.ParameterDirection.Input, ArgumentMapping = "{{name}}" },
+                            new StoredProcedureArgument { ArgumentName = "@age", ArgumentType = System.Data.DbType.Int32, ParameterDirection = System.Data.ParameterDirection.Input, ArgumentMapping = "{{age}}" },
+                        },
+                    }),
+                },
+            });
 
-        public MllpChannelTests(ConnectivityHostFixture fixture) => _host = fixture.Host;
+            var response = await Drop(channel.ID, new { name = "ann", age = 41 });
+
+            Assert.Equal("queued ann", await response.Content.ReadAsStringAsync());
+            var rows = await Eventually(() => _host.Query<string>(_host.Database, "select concat(name, ':', age) from drop_rows").ToList(), r => r.Count > 0);
+            Assert.Equal(new[] { "ann:41" }, rows);
+            Assert.True((await Eventually(() => _host.Messages(channel.ID), m => m.Single().IsSuccess == true)).Single().IsSuccess);
+        }
+
+        [Fact]
+        public async Task HttpSenderSendsTheRenderedRequestAndChecksTheAnswer()
+        {
+            using (var peer = new LocalHttpServer(r => (200, "application/json", "{\"ok\":true}")))
+            {
+                var channel = await Service.AddChannel(new ChannelInstance
+                {
+                    Name = "drop-to-http",
+                    Status = ChannelStatus.Running,
+                    MessageProcessType = MessageProcessType.Direct,
+                    InBound = HttpDrop(),
+                    OutBound = new OutBoundSetting
+                    {
+                        Type = OutBoundMethod.HttpSender,
+                        Content = Setting(new HttpSetting
+                        {
+                            Url = peer.Url + "/orders/{{id}}",
+                            Verb = Telvevan.FibroViewLite.Connectivity.Model.HttpVerbs.POST,
+                            ContentType = Telvevan.FibroViewLite.Connectivity.Model.ContentTypes.APPLICATION_JSON,
+                            ContentText = "{\"patient\":\"{{name}}\"}",
+                            AuthType = Telvevan.FibroViewLite.Connectivity.Model.HttpAuthTypes.Bearer,
+                            AuthToken = "t0k",
+                            AssertScript = "$.StructContent.ok == true",
+                        }),
+                    },
+                });
+
+                await Drop(channel.ID, new { id = "7", name = "ann" });
+
+                var request = peer.Requests.Single();
+                Assert.Equal("POST /orders/7 Bearer t0k", $"{request.Method} {request.Path} {request.Authorization}");
+                Assert.Equal("{\"patient\":\"ann\"}", request.Body);
+                Assert.True(_host.Messages(channel.ID).Single().IsSuccess);
+            }
+        }
 
         [Fact]
         public async Task MllpListenerAcknowledgesAndQueuesTheMessage()
         {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var channel = await _host.Get<IConnectivityService>().AddChannel(new ChannelInstance
+            int port = FreePort();
+            var channel = await Service.AddChannel(new ChannelInstance
             {
                 Name = "mllp-in",
                 Status = ChannelStatus.Running,
@@ -90,20 +166,153 @@ namespace Telvevan.Connectivity.Tests
                 ack = client.SendHL7Message("MSH|^~\\&|HIS|H1|FS|F1|20240101120000||ADT^A01|MSG42|P|2.4\rPID|1||P-7||DOE^JOHN\r");
 
             Assert.Contains("MSA|AA|MSG42", ack);
-            ChannelMessage stored = null;
-            for (int i = 0; i < 100 && stored?.IsSuccess != true; i++)
-            {
-                await Task.Delay(100);
-                stored = _host.Query<ChannelMessage>(_host.Database + "_connectivity", "select * from channel_message where ChannelId=@id", new { id = channel.ID }).FirstOrDefault();
-            }
+            var stored = (await Eventually(() => _host.Messages(channel.ID), m => m.FirstOrDefault()?.IsSuccess == true)).FirstOrDefault();
             Assert.True(stored?.IsSuccess);
             Assert.Contains("MSG42", stored.RawMessage);
         }
+
+        [Fact]
+        public async Task MllpSenderSendsTheTemplatedMessageToTheHl7Server()
+        {
+            var template = await _host.Get<IMessageTemplateService>().Create(new MessageTemplate
+            {
+                TemplateID = Guid.NewGuid().ToString(),
+                TemplateName = "adt-a08",
+                TemplateText = "MSH|^~\\&|FS|F1|HIS|H1|||ADT^A08|{{id}}|P|2.4\rPID|1||{{code}}||{{name}}",
+                TemplateEngine = Telvevan.Core.Enums.TemplateEngineType.DotLiquid,
+                ContentType = Telvevan.Core.Connectivity.ContentTypes.HL7v2,
+            });
+            var server = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            server.Start();
+            var received = Task.Run(() =>
+            {
+                using (var socket = server.AcceptTcpClient())
+                {
+                    var stream = socket.GetStream();
+                    var message = new MemoryStream();
+                    int b;
+                    while ((b = stream.ReadByte()) >= 0 && b != 0x1C)
+                        if (b != 0x0B)
+                            message.WriteByte((byte)b);
+                    stream.ReadByte();
+                    var ack = Encoding.UTF8.GetBytes("\x0bMSH|^~\\&|HIS|H1|FS|F1|||ACK|1|P|2.4\rMSA|AA|M-5\r\x1c\r");
+                    stream.Write(ack, 0, ack.Length);
+                    return Encoding.UTF8.GetString(message.ToArray());
+                }
+            });
+            try
+            {
+                var channel = await Service.AddChannel(new ChannelInstance
+                {
+                    Name = "drop-to-mllp",
+                    Status = ChannelStatus.Running,
+                    MessageProcessType = MessageProcessType.Direct,
+                    InBound = HttpDrop(),
+                    OutBound = new OutBoundSetting
+                    {
+                        Type = OutBoundMethod.MLLPSender,
+                        Content = Setting(new MLLPConnectionSetting { Host = "127.0.0.1", Port = ((System.Net.IPEndPoint)server.LocalEndpoint).Port, ClientReceiveEncoding = "UTF-8", MessageTemplateID = template.TemplateID }),
+                    },
+                });
+
+                await Drop(channel.ID, new { id = "M-5", code = "P-5", name = "DOE^ANN" });
+
+                Assert.Equal("MSH|^~\\&|FS|F1|HIS|H1|||ADT^A08|M-5|P|2.4\rPID|1||P-5||DOE^ANN", await received);
+                Assert.True(_host.Messages(channel.ID).Single().IsSuccess);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task FsConnectReportCommandOnHttpInboundIsStoredAsDicomReport()
+        {
+            var exam = Exams.SetUp(_host, "EX-DCM");
+            var device = Directory.CreateDirectory(Dicom.Network.Client.DicomClient.DeviceFolder("127.0.0.1", 11112, "PACS-" + _host.Database)).FullName;
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "report-to-pacs",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Queue,
+                InBound = new InBoundSetting { Type = InBoundMethod.FsConnect, Content = Setting(new FsConnectCommandListenerSetting { MessageType = Telvevan.Core.CommandType.ReportPublish.ToString() }) },
+                OutBound = new OutBoundSetting
+                {
+                    Type = OutBoundMethod.DicomReporter,
+                    Content = Setting(new DicomSetting { Host = "127.0.0.1", Port = 11112, ServerAET = "PACS-" + _host.Database, ClientAET = "FSC", Modality = "OT" }),
+                },
+            });
+
+            var response = await _host.Post("httpinbound", new StringContent(JsonConvert.SerializeObject(new Telvevan.Core.FsConnectCommand
+            {
+                Type = Telvevan.Core.CommandType.ReportPublish,
+                ExamUid = exam.ExamUID,
+                Parameter = "jpeg:" + Exams.JpegBase64(),
+            }), Encoding.UTF8, "application/json"));
+
+            Assert.Equal("true", await response.Content.ReadAsStringAsync());
+            var store = Path.Combine(device, "store");
+            var stored = await Eventually(() => Directory.Exists(store) ? Directory.GetFiles(store).Select(File.ReadAllText).ToList() : new List<string>(), f => f.Count > 0);
+            await Service.UpdateChannelStatus(channel.ID, ChannelStatus.Stop);
+            Assert.Contains("P-EX-DCM", stored.Single());
+        }
+
+        [Fact]
+        public async Task ScriptQueuesAHisCallThatTheClientsPull()
+        {
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "calling",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Direct,
+                Script = "util.QueueCallingItem(message.Data.wl, 'please come in ' + message.Data.name, 'room 3', 'EV-1', message.Data.name, 'C-1', 'A12', '');",
+                InBound = HttpDrop(),
+                OutBound = new OutBoundSetting { Type = OutBoundMethod.None, Content = "{}" },
+            });
+            var calling = _host.Get<IHISCallingServiceProxy>();
+
+            await Drop(channel.ID, new { wl = "WL-3", name = "LI LEI" });
+            Assert.True(await calling.Queue(new CallingItem { WorklistUid = "WL-4", Content = "next", TimeStamp = DateTimeOffset.Now }));
+
+            var items = (await calling.Dequeue()).ToList();
+            Assert.Equal(new[] { "WL-3:please come in LI LEI:room 3", "WL-4:next:" }, items.Select(i => $"{i.WorklistUid}:{i.Content}:{i.Location}"));
+            Assert.Empty(await calling.Dequeue());
+        }
     }
 
-    public class ConnectivityHostFixture : System.IDisposable
+    /// <summary>An exam of the server's exam service (041 IExamService), with its report image in the content root.</summary>
+    internal static class Exams
     {
-        public ConnectivityHost Host { get; } = new ConnectivityHost();
-        public void Dispose() => Host.Dispose();
+        public static Exam SetUp(ConnectivityHost host, string examUid)
+        {
+            var exam = new Exam
+            {
+                ExamUID = examUid,
+                Source = examUid + ".fibx",
+                WorklistUid = "WL-" + examUid,
+                Worklist = new Worklist { Uid = "WL-" + examUid },
+                Date = DateTime.UtcNow,
+                ExamType = ExamType.M,
+                Patient = new Patient { Code = "P-" + examUid, LastName = "DOE", FirstName = "JANE", Gender = Gender.Female },
+            };
+            var folder = Directory.CreateDirectory(Path.Combine(host.Workspace.ContentRoot.FullName, examUid)).FullName;
+            File.WriteAllBytes(Path.Combine(folder, "ImageReport.png"), Convert.FromBase64String(JpegBase64()));
+            host.Exams.Setup(e => e.GetById(examUid)).ReturnsAsync(exam);
+            host.Scores.Setup(s => s.GetScoreCaculatorRecord(It.IsAny<int>()))
+                .ReturnsAsync(new KeyValue<KeyValue<bool, string>, ScoreCaculatorRecordModel> { Key = new KeyValue<bool, string> { Key = false } });
+            return exam;
+        }
+
+        public static string JpegBase64()
+        {
+            using (var bitmap = new System.Drawing.Bitmap(4, 3))
+            using (var stream = new MemoryStream())
+            {
+                bitmap.SetPixel(1, 1, System.Drawing.Color.Red);
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                return Convert.ToBase64String(stream.ToArray());
+            }
+        }
     }
 }

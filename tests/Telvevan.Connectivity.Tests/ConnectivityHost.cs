@@ -27,6 +27,12 @@ using Xunit;
 
 namespace Telvevan.Connectivity.Tests
 {
+    /// <summary>One server for every test class: it takes some seconds to start its channels.</summary>
+    [CollectionDefinition("connectivity")]
+    public class ConnectivityCollection : ICollectionFixture<ConnectivityHost>
+    {
+    }
+
     /// <summary>
     /// The connectivity module as the server joins it: a ModuleManager in the Server environment
     /// loads ConnectivityModule into Autofac and starts it; its API registration becomes Web API
@@ -43,6 +49,14 @@ namespace Telvevan.Connectivity.Tests
         public IServiceContainer Services { get; }
         public HttpServer HttpServer { get; }
         public IWebClient Http { get; }
+        public IConfiguration Config { get; }
+        // The server's business services the channels call (worklists, exams, scores, reports).
+        public Mock<Telvevan.Business.Interface.UserCase.Interface.IWorklistService> Worklists { get; } = new Mock<Telvevan.Business.Interface.UserCase.Interface.IWorklistService>();
+        public Mock<Telvevan.Business.Service.Interface.IExamService> Exams { get; } = new Mock<Telvevan.Business.Service.Interface.IExamService>();
+        public Mock<Telvevan.Business.Interface.UserCase.Interface.IPatientScoreService> Scores { get; } = new Mock<Telvevan.Business.Interface.UserCase.Interface.IPatientScoreService>();
+        public Mock<Telvevan.Business.Service.UserCase.Interface.IBatchProcessService> BatchProcess { get; } = new Mock<Telvevan.Business.Service.UserCase.Interface.IBatchProcessService>();
+        public Mock<Telvevan.Business.Service.UserCase.Interface.IReportService> Reports { get; } = new Mock<Telvevan.Business.Service.UserCase.Interface.IReportService>();
+        public Mock<Telvevan.Business.Service.UserCase.Interface.IFSScoreReportService> ScoreReports { get; } = new Mock<Telvevan.Business.Service.UserCase.Interface.IFSScoreReportService>();
         private readonly IContainer _container;
         private readonly ModuleManager _modules;
 
@@ -63,10 +77,19 @@ namespace Telvevan.Connectivity.Tests
                     : n.IndexOf("xml", StringComparison.OrdinalIgnoreCase) >= 0 ? "application/xml" : "text/plain");
             File.WriteAllText(configFile, JsonConvert.SerializeObject(new
             {
-                Server = new { Db = new { Type = "MySql", ConnectionString = Server + "database=" + Database + ";" } },
+                Server = new { Db = new { Type = "MySql", ConnectionString = Server + "database=" + Database + ";" }, EndPoint = "http://localhost" },
                 Connectivity = new { HttpListenerResponseContentTypeHeaders = headers },
+                // Clients speak the calling queue (they pull it through api/calling/dequeue).
+                EnableClientCalling = true,
+                DICOM = new { TransferSyntaxUID = "1.2.840.10008.1.2.1", OrgRootId = "1.2.3" },
             }));
             var log = new ESLogger("connectivity-tests");
+            if (Environment.GetEnvironmentVariable("CONN_TEST_LOG") is string logFile) // TEMP-DEBUG
+            {
+                var appender = new log4net.Appender.FileAppender { File = logFile, AppendToFile = false, Layout = new log4net.Layout.PatternLayout("%date %-5level %message%newline") };
+                appender.ActivateOptions();
+                log4net.Config.BasicConfigurator.Configure(appender);
+            }
 
             var config = new HttpConfiguration();
             HttpServer = new HttpServer(config);
@@ -75,20 +98,26 @@ namespace Telvevan.Connectivity.Tests
             var b = new ContainerBuilder();
             b.RegisterInstance(log).As<ILogger>();
             b.RegisterInstance(Workspace).As<IServerWorkspace>().As<IWorkspace>();
-            b.RegisterInstance(new Telvevan.Core.Configuration(configFile)).As<IConfiguration>();
+            Config = new Telvevan.Core.Configuration(configFile);
+            b.RegisterInstance(Config).As<IConfiguration>();
             b.RegisterInstance(new TestServiceManager()).As<IServiceManager>();
             b.RegisterInstance(Http).As<IWebClient>();
             b.RegisterInstance(new Mock<IMessageHubProxy>().Object).As<IMessageHubProxy>();
             b.Register(c => new AutofacServiceContainer(c.Resolve<ILifetimeScope>())).As<IServiceContainer>();
-            // What the script utility and the task wizard resolve from the server's business
-            // services; the channels under test call none of them.
-            b.RegisterInstance(new Mock<Telvevan.Business.Interface.UserCase.Interface.IWorklistService>().Object).As<Telvevan.Business.Interface.UserCase.Interface.IWorklistService>();
-            b.RegisterInstance(new Mock<Telvevan.Business.Service.Interface.IExamService>().Object).As<Telvevan.Business.Service.Interface.IExamService>();
-            b.RegisterInstance(new Mock<Telvevan.Business.Interface.UserCase.Interface.IPatientScoreService>().Object).As<Telvevan.Business.Interface.UserCase.Interface.IPatientScoreService>();
+            // What the listeners, writers, script utility and task wizard resolve from the server's
+            // business services (041); the tests set up what each job asks of them.
+            b.RegisterInstance(Worklists.Object).As<Telvevan.Business.Interface.UserCase.Interface.IWorklistService>();
+            b.RegisterInstance(Exams.Object).As<Telvevan.Business.Service.Interface.IExamService>();
+            b.RegisterInstance(Scores.Object).As<Telvevan.Business.Interface.UserCase.Interface.IPatientScoreService>();
+            b.RegisterInstance(BatchProcess.Object).As<Telvevan.Business.Service.UserCase.Interface.IBatchProcessService>();
+            b.RegisterInstance(Reports.Object).As<Telvevan.Business.Service.UserCase.Interface.IReportService>();
+            b.RegisterInstance(ScoreReports.Object).As<Telvevan.Business.Service.UserCase.Interface.IFSScoreReportService>();
+            b.RegisterInstance(new Mock<Telvevan.Business.Service.UserCase.Interface.IPatientService>().Object).As<Telvevan.Business.Service.UserCase.Interface.IPatientService>();
             b.RegisterInstance(new Mock<Telvevan.FibroViewLite.ExpertInstitution.Client.IInstitutionService>().Object).As<Telvevan.FibroViewLite.ExpertInstitution.Client.IInstitutionService>();
 
             _modules = new ModuleManager(new AutofacServiceRegister(b), StartupEnvironment.Server, log, Workspace);
             _modules.Load(new ConnectivityModule());
+            _modules.Load(new Telvevan.FSConnect.HISCalling.HISCallingModule());
             b.RegisterInstance(_modules).As<IModuleManager>();
 
             var apis = _modules.GetApiRegistration().ToList();
@@ -151,12 +180,50 @@ namespace Telvevan.Connectivity.Tests
                 return conn.Query<T>(sql, param);
         }
 
+        public string ConnectionString(string database) => Server + "database=" + database + ";";
+
+        public void Execute(string sql, object param = null)
+        {
+            using (var conn = new MySqlConnection(Server + "database=" + Database + ";"))
+                conn.Execute(sql, param);
+        }
+
+        /// <summary>The stored messages of a channel, oldest first.</summary>
+        public IList<ChannelMessage> Messages(int channelId) =>
+            Query<ChannelMessage>(Database + "_connectivity", "select * from channel_message where ChannelId=@id order by ID", new { id = channelId }).ToList();
+
+        /// <summary>Polls until done (channels work on their own threads and timers).</summary>
+        public static async Task<T> Eventually<T>(Func<T> get, Func<T, bool> done, int seconds = 20)
+        {
+            var value = get();
+            for (var i = 0; i < seconds * 10 && !done(value); i++)
+            {
+                await Task.Delay(100);
+                value = get();
+            }
+            return value;
+        }
+
+        /// <summary>A channel setting as the editors store it (JSON with $type where declared types are abstract).</summary>
+        public static string Setting(object setting) =>
+            JsonConvert.SerializeObject(setting, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public void Dispose()
         {
             _modules.Shutdown().Wait(TimeSpan.FromSeconds(10));
             HttpServer.Dispose();
             _container.Dispose();
             MySqlConnection.ClearAllPools();
+            if (Environment.GetEnvironmentVariable("CONN_TEST_LOG") == null) // TEMP-DEBUG
             using (var conn = new MySqlConnection(Server))
                 foreach (var db in new[] { Database, Database + "_connectivity", Database + "_connectivity_log" })
                     conn.Execute($"DROP DATABASE IF EXISTS `{db}`;");

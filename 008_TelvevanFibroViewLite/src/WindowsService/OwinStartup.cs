@@ -114,8 +114,7 @@ namespace Telvevan.FibroViewLite.WindowsService
 
             // Controllers of this assembly and of every module API, built with their dependencies.
             var controllerAssemblies = new AssembliesModuleResolver(moduleManager).GetAssemblies().Distinct().ToArray();
-            var controllers = controllerAssemblies.SelectMany(LoadableTypes)
-                .Where(t => t.IsClass && t.IsVisible && !t.IsAbstract && typeof(ApiController).IsAssignableFrom(t)).ToList();
+            var controllers = controllerAssemblies.SelectMany(LoadableTypes).Where(IsController).ToList();
             foreach (var controller in controllers)
             {
                 builder.RegisterType(controller);
@@ -136,6 +135,7 @@ namespace Telvevan.FibroViewLite.WindowsService
             config.Formatters.Add(new XmlMediaTypeFormatter { UseXmlSerializer = true });
             config.Formatters.Add(new JQueryMvcFormUrlEncodedFormatter(config));
             config.Services.Replace(typeof(IAssembliesResolver), new AssembliesModuleResolver(moduleManager));
+            config.Services.Replace(typeof(IHttpControllerTypeResolver), new DefaultHttpControllerTypeResolver(IsController));
             config.DependencyResolver = new AutofacWebApiDependencyResolver(container);
 
             // Session and token middlewares, SignalR, static files, then Web API.
@@ -372,6 +372,15 @@ namespace Telvevan.FibroViewLite.WindowsService
             {
                 return e.Types.Where(t => t != null);
             }
+        }
+
+        /// <summary>
+        /// A Web API controller, tested by name first: asking a WPF-typed class whether it is a
+        /// controller throws under Mono.
+        /// </summary>
+        private static bool IsController(Type t)
+        {
+            return t != null && t.Name.EndsWith("Controller") && t.IsClass && t.IsVisible && !t.IsAbstract && typeof(System.Web.Http.Controllers.IHttpController).IsAssignableFrom(t);
         }
 
         private static FileServerOptions FileServer(DirectoryInfo root, bool browse, Microsoft.Owin.StaticFiles.ContentTypes.IContentTypeProvider contentTypes)

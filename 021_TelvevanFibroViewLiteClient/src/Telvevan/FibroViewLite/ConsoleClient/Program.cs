@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Threading;
 using Telvevan.Core;
@@ -16,7 +17,8 @@ namespace Telvevan.FibroViewLite.ConsoleClient
             Thread.Sleep(2000);
             // Blocks on the query task; a failed request or a query that throws surfaces here as
             // an AggregateException.
-            Console.WriteLine(new WebClient().Query<Core.Data.Exam>("http://localhost:5000/examquery", exam => exam.Timestamp != null).Result.Any());
+            var server = ConfigurationManager.AppSettings["Server.EndPoint"] ?? "http://localhost:5000";
+            Console.WriteLine(new WebClient().Query<Core.Data.Exam>(server.TrimEnd('/') + "/examquery", exam => exam.Timestamp != null).Result.Any());
             Console.Read();
         }
 

@@ -1,0 +1,364 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Moq;
+using Newtonsoft.Json;
+using Telvevan.Core;
+using Telvevan.Core.Connectivity;
+using Telvevan.Core.Data;
+using Telvevan.FibroViewLite.Client;
+using Telvevan.FibroViewLite.Connectivity;
+using Telvevan.FibroViewLite.Connectivity.Listeners;
+using Telvevan.FibroViewLite.Connectivity.Model;
+using Telvevan.FibroViewLite.Connectivity.Processors;
+using Xunit;
+using static Telvevan.Connectivity.Tests.ConnectivityHost;
+
+namespace Telvevan.Connectivity.Tests
+{
+    /// <summary>
+    /// Channels whose inbound fetches on its own (timers, Quartz, folder watcher): databases,
+    /// HTTP, folders and Excel files, IBM MQ, a DICOM worklist and ES Cloud, each against a local
+    /// peer. Every polled item is written to a file (or handed to the worklist service) so the
+    /// test sees what reached the outbound.
+    /// </summary>
+    [Collection("connectivity")]
+    public class PollingChannelTests
+    {
+        private readonly ConnectivityHost _host;
+
+        public PollingChannelTests(ConnectivityHost host) => _host = host;
+
+        private IConnectivityService Service => _host.Get<IConnectivityService>();
+
+        private string NewFolder(string name) => Directory.CreateDirectory(Path.Combine(_host.Workspace.Root.FullName, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6))).FullName;
+
+        private static OutBoundSetting FileWriter(string folder, string content, string path) => new OutBoundSetting
+        {
+            Type = OutBoundMethod.FileWriter,
+            Content = Setting(new FileWriterSetting
+            {
+                FileType = FileType.Text,
+                Content = content,
+                FileTarget = OutFileTarget.CurrentMachine,
+                DestinationFolder = folder,
+                RelativeFilePath = path,
+                SkipWriteAccessCheck = true,
+            }),
+        };
+
+        /// <summary>Starts the channel, waits for the files its outbound writes, then stops it.</summary>
+        private async Task<IDictionary<string, string>> Run(ChannelInstance channel, string folder, int files, int seconds = 20)
+        {
+            channel.Status = ChannelStatus.Running;
+            channel.MessageProcessType = MessageProcessType.Queue;
+            channel = await Service.AddChannel(channel);
+            try
+            {
+                return await Eventually(() => Directory.GetFiles(folder).OrderBy(f => f).ToDictionary(Path.GetFileName, File.ReadAllText), f => f.Count >= files && f.Values.All(v => v.Length > 0), seconds);
+            }
+            finally
+            {
+                await Service.UpdateChannelStatus(channel.ID, ChannelStatus.Stop);
+            }
+        }
+
+        [Fact]
+        public async Task DbPollingOnTheTimerReadsTheRowsOfASqliteFile()
+        {
+            var source = Path.Combine(_host.Workspace.Root.FullName, "his.sqlite");
+            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
+            {
+                conn.Open();
+                Dapper.SqlMapper.Execute(conn, "create table orders (ExternalId text, name text); insert into orders values ('O-1', 'ann'), ('O-2', 'bob');");
+            }
+            var folder = NewFolder("dbtimer");
+
+            var files = await Run(new ChannelInstance
+            {
+                Name = "sqlite-poll",
+                InBound = new InBoundSetting
+                {
+                    Type = InBoundMethod.DbPolling,
+                    Content = Setting(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders", Interval = 1, PollingType = PollingType.TimerInterval }),
+                },
+                OutBound = FileWriter(folder, "{{name}}", "{{ExternalId}}.txt"),
+            }, folder, 2);
+
+            Assert.Equal(new Dictionary<string, string> { ["O-1.txt"] = "ann", ["O-2.txt"] = "bob" }, files);
+        }
+
+        [Fact]
+        public async Task DbPollingOnAQuartzScheduleReadsTheRowsOfMariaDb()
+        {
+            _host.Execute("create table appointments (ExternalId varchar(10), name varchar(20)); insert into appointments values ('A-1', 'cid');");
+            var folder = NewFolder("dbquartz");
+
+            var files = await Run(new ChannelInstance
+            {
+                Name = "mariadb-quartz",
+                InBound = new InBoundSetting
+                {
+                    Type = InBoundMethod.DbPolling,
+                    Content = Setting(new DbConnectionSetting { ConnectionString = _host.ConnectionString(_host.Database), DbProvider = DbType.MySQL, SqlScript = "select ExternalId, name from appointments", PollingType = PollingType.Quartz, QuartzExpression = "0/1 * * * * ?" }),
+                },
+                OutBound = FileWriter(folder, "{{name}}", "{{ExternalId}}.txt"),
+            }, folder, 1);
+
+            Assert.Equal(new Dictionary<string, string> { ["A-1.txt"] = "cid" }, files);
+        }
+
+        [Fact]
+        public async Task HttpPollingSplitsTheAnswerIntoOneMessagePerItem()
+        {
+            using (var peer = new LocalHttpServer(r => (200, "application/json", "{\"items\":[{\"id\":\"h1\",\"name\":\"dan\"},{\"id\":\"h2\",\"name\":\"eve\"}]}")))
+            {
+                var folder = NewFolder("httppoll");
+
+                var files = await Run(new ChannelInstance
+                {
+                    Name = "http-poll",
+                    InBound = new InBoundSetting
+                    {
+                        Type = InBoundMethod.HttpPolling,
+                        Content = Setting(new HttpSetting
+                        {
+                            Url = peer.Url + "/worklist",
+                            Verb = Telvevan.FibroViewLite.Connectivity.Model.HttpVerbs.GET,
+                            Parameters = new Dictionary<string, string> { ["ward"] = "3" },
+                            Interval = 1,
+                            AssertScript = "$.StatusCode == 200",
+                            EnumerateResultByPath = "$.StructContent.items",
+                            IdExpression = "$.id",
+                        }),
+                    },
+                    OutBound = FileWriter(folder, "{{name}}", "{{id}}.txt"),
+                }, folder, 2);
+
+                Assert.Equal(new Dictionary<string, string> { ["h1.txt"] = "dan", ["h2.txt"] = "eve" }, files);
+                Assert.Equal("?ward=3", peer.Requests.First().Query);
+            }
+        }
+
+        [Fact]
+        public async Task FolderPickupReadsTheFilesThereAndThoseDroppedLaterAndBacksThemUp()
+        {
+            var inbox = NewFolder("inbox");
+            var folder = NewFolder("pickup");
+            File.WriteAllText(Path.Combine(inbox, "a.json"), "{\"id\":\"f1\",\"name\":\"fay\"}");
+            File.WriteAllText(Path.Combine(inbox, "skip.txt"), "not picked");
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "folder-pickup",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Queue,
+                // The pickup editor offers Auto, Text and Binary: the script reads the file's text.
+                Script = "var o = JSON.parse(message.RawMessage); message.IsExitKeyAdd('id', o.id); message.IsExitKeyAdd('name', o.name);",
+                InBound = new InBoundSetting { Type = InBoundMethod.FileSystemListener, Content = Setting(new FileSystemListenerSetting { Path = inbox, FileFilter = "*.json", ContentType = Telvevan.Core.Connectivity.ContentTypes.Auto }) },
+                OutBound = FileWriter(folder, "{{name}}", "{{id}}.txt"),
+            });
+            try
+            {
+                await Eventually(() => Directory.GetFiles(folder), f => f.Length == 1);
+                File.WriteAllText(Path.Combine(inbox, "b.json"), "{\"id\":\"f2\",\"name\":\"gus\"}");
+
+                var files = await Eventually(() => Directory.GetFiles(folder).OrderBy(f => f).Select(File.ReadAllText).ToList(), f => f.Count == 2 && f.All(v => v.Length > 0));
+
+                Assert.Equal(new[] { "fay", "gus" }, files);
+                Assert.Equal(new[] { "skip.txt" }, Directory.GetFiles(inbox).Select(Path.GetFileName));
+                Assert.Equal(new[] { "a.json", "b.json" }, Directory.GetFiles(Path.Combine(_host.Workspace.BackupRoot.FullName, channel.ID.ToString())).Select(Path.GetFileName).OrderBy(f => f));
+            }
+            finally
+            {
+                await Service.UpdateChannelStatus(channel.ID, ChannelStatus.Stop);
+            }
+        }
+
+        [Fact]
+        public async Task ExcelPickupHandsTheSheetRowsToTheScript()
+        {
+            var inbox = NewFolder("excel");
+            var folder = NewFolder("excelout");
+            using (var package = new OfficeOpenXml.ExcelPackage(new FileInfo(Path.Combine(inbox, "patients.xlsx"))))
+            {
+                var sheet = package.Workbook.Worksheets.Add("patients");
+                sheet.Cells["A1"].Value = "Name";
+                sheet.Cells["B1"].Value = "Code";
+                sheet.Cells["A2"].Value = "hal";
+                sheet.Cells["B2"].Value = "X-1";
+                sheet.Cells["A3"].Value = "ivy";
+                sheet.Cells["B3"].Value = "X-2";
+                package.Save();
+            }
+
+            var files = await Run(new ChannelInstance
+            {
+                Name = "excel-pickup",
+                Script = "var rows = JSON.parse(message.RawMessage); message.IsExitKeyAdd('names', rows.map(function (r) { return r.Name + '/' + r.Code; }).join(','));",
+                InBound = new InBoundSetting { Type = InBoundMethod.FileSystemListener, Content = Setting(new FileSystemListenerSetting { Path = inbox, FileFilter = "*.xlsx", ContentType = Telvevan.Core.Connectivity.ContentTypes.Excel }) },
+                OutBound = FileWriter(folder, "{{names}}", "rows.txt"),
+            }, folder, 1);
+
+            Assert.Equal("hal/X-1,ivy/X-2", files["rows.txt"]);
+        }
+
+        [Fact]
+        public async Task IbmMqPublisherPutsTheHl7v3StatusOfALinkedOrderThatTheSubscriberParses()
+        {
+            var mq = new IbmMqConnectionSetting
+            {
+                Host = "mq-" + _host.Database,
+                Port = 1414,
+                Channel = "SVRCONN",
+                QueueManager = "QM1",
+                QueueName = "BS004.IN",
+                CCSID = 1208,
+                Interval = 1,
+                MessageHandler = new Telvevan.External.BradaLix.BS004MessageHandler(),
+            };
+            // The HIS order that made the exam's worklist: its data goes back to the HIS with the status.
+            var exam = Exams.SetUp(_host, "EX-MQ");
+            var order = await Service.UpsertChannelMessage(new ChannelMessage
+            {
+                ChannelId = 999,
+                RawMessage = "<BS002/>",
+                StructMessage = JsonConvert.SerializeObject(new Dictionary<string, object> { ["患者ID"] = "P-MQ", ["就诊号"] = "V-MQ", ["申请单"] = new[] { new { 检查申请单编号 = "A-MQ", 医嘱 = new[] { new { 医嘱号 = "O-MQ" } } } } }),
+                Status = JobStatus.Success,
+                IsSuccess = true,
+                ArrivedAt = DateTime.UtcNow,
+            });
+            _host.Worklists.Setup(w => w.Query(It.IsAny<System.Linq.Expressions.Expression<Func<Worklist, bool>>>(), true))
+                .ReturnsAsync(new[] { new Worklist { Uid = exam.WorklistUid, MessageId = order.ToString() } });
+            var sender = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "image-to-mq",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Queue,
+                InBound = new InBoundSetting { Type = InBoundMethod.FsConnect, Content = Setting(new FsConnectCommandListenerSetting { MessageType = Telvevan.Core.CommandType.ImagePublish.ToString() }) },
+                OutBound = new OutBoundSetting { Type = OutBoundMethod.IbmMqWriter, Content = Setting(mq) },
+            });
+            var folder = NewFolder("mqin");
+
+            await _host.Post("httpinbound", new StringContent(JsonConvert.SerializeObject(new Telvevan.Core.FsConnectCommand { Type = Telvevan.Core.CommandType.ImagePublish, ExamUid = exam.ExamUID }), Encoding.UTF8, "application/json"));
+            var files = await Run(new ChannelInstance
+            {
+                Name = "from-mq",
+                Script = "message.Data.line = message.Data['患者ID'] + '|' + message.Data['就诊号'] + '|' + message.Data['医嘱'][0]['医嘱号'];",
+                InBound = new InBoundSetting { Type = InBoundMethod.IbmMq, Content = Setting(mq) },
+                OutBound = FileWriter(folder, "{{line}}", "bs004.txt"),
+            }, folder, 1);
+            await Service.UpdateChannelStatus(sender.ID, ChannelStatus.Stop);
+
+            Assert.Equal("P-MQ|V-MQ|O-MQ", files["bs004.txt"]);
+            Assert.True(_host.Messages(sender.ID).Single().IsSuccess);
+        }
+
+        [Fact]
+        public async Task DicomWorklistItemsBecomeWorklistsOfTheServer()
+        {
+            var ae = "MWL-" + _host.Database;
+            var device = Directory.CreateDirectory(Path.Combine(Dicom.Network.Client.DicomClient.DeviceFolder("127.0.0.1", 104, ae), "worklist")).FullName;
+            File.WriteAllText(Path.Combine(device, "1.json"), JsonConvert.SerializeObject(new Dictionary<string, object>
+            {
+                ["PatientName"] = "ROE^JANE",
+                ["PatientID"] = "P-MWL",
+                ["AccessionNumber"] = "ACC-1",
+                ["PatientSex"] = "F",
+                ["ScheduledProcedureStepSequence"] = new[] { new Dictionary<string, object> { ["Modality"] = "US", ["ScheduledProcedureStepStartDate"] = DateTime.Today.ToString("yyyyMMdd") } },
+            }));
+            var written = new TaskCompletionSource<Worklist>();
+            _host.Worklists.Setup(w => w.CreateOrUpdate(It.IsAny<IEnumerable<Worklist>>(), It.IsAny<UpdateType>(), It.IsAny<UpdateType>()))
+                .Callback<IEnumerable<Worklist>, UpdateType, UpdateType>((w, p, u) => written.TrySetResult(w.Single()))
+                .ReturnsAsync(true);
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "mwl-to-worklist",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Queue,
+                InBound = new InBoundSetting
+                {
+                    Type = InBoundMethod.Dicom,
+                    Content = Setting(new DicomSetting { Host = "127.0.0.1", Port = 104, ServerAET = ae, ClientAET = "FSC", Interval = 1, Modality = "US: Ultrasound", EncodingName = "UTF8", TimeFilter = "今日" }),
+                },
+                OutBound = new OutBoundSetting
+                {
+                    Type = OutBoundMethod.WorklistWriter,
+                    Content = Setting(new FsWorklistWriterSetting { FieldMappings = "LASTNAME=PatientName\r\nCODE=PatientID\r\nDICOMACCESSIONNUMBER=AccessionNumber\r\nTARGETDEVICE=#FS-1" }),
+                },
+            });
+            try
+            {
+                var worklist = await Task.WhenAny(written.Task, Task.Delay(20000)) == written.Task ? written.Task.Result : null;
+
+                Assert.Equal("ROE^JANE P-MWL ACC-1 FS-1", $"{worklist?.Patient?.LastName} {worklist?.Patient?.Code} {worklist?.DICOMAccessionNumber} {worklist?.TargetDevice}");
+                Assert.Equal("ACC-1", _host.Messages(channel.ID).First().ExternalId);
+            }
+            finally
+            {
+                await Service.UpdateChannelStatus(channel.ID, ChannelStatus.Stop);
+            }
+        }
+
+        [Fact]
+        public async Task EsCloudCheckInsArePolledAndExamsArePublished()
+        {
+            using (var cloud = new LocalHttpServer(r =>
+            {
+                switch (r.Path)
+                {
+                    case "/.well-known/openid-configuration":
+                        return (200, "application/json", JsonConvert.SerializeObject(new Dictionary<string, string> { ["issuer"] = r.Server, ["token_endpoint"] = r.Server + "/connect/token", ["jwks_uri"] = r.Server + "/.well-known/jwks" }));
+                    case "/.well-known/jwks":
+                        return (200, "application/json", "{\"keys\":[]}");
+                    case "/connect/token":
+                        return (200, "application/json", "{\"access_token\":\"cloud-token\",\"expires_in\":3600,\"token_type\":\"Bearer\"}");
+                    case "/api/events":
+                        return (200, "application/json", "{\"data\":[{\"id\":\"E1\",\"status\":\"Started\"}]}");
+                    case "/api/events/E1/participations/checkin":
+                        return (200, "application/json", "[{\"id\":\"C1\",\"name\":\"jon\"}]");
+                    default:
+                        return (200, "application/json", "{}");
+                }
+            }))
+            {
+                var folder = NewFolder("escloud");
+                var files = await Run(new ChannelInstance
+                {
+                    Name = "escloud-worklist",
+                    InBound = new InBoundSetting
+                    {
+                        Type = InBoundMethod.ESCloud,
+                        Content = Setting(new ESCloudWorklistSettings { ESCloudAuthority = cloud.Url, ClientId = "fsc", ClientSecret = "s", Url = cloud.Url + "/api/events", Device = "FS-1", Interval = 1 }),
+                    },
+                    OutBound = FileWriter(folder, "{{name}} {{EventId}} {{TargetDevice}}", "{{id}}.txt"),
+                }, folder, 1);
+                Assert.Equal("jon E1 FS-1", files["C1.txt"]);
+                Assert.Contains(cloud.Requests, r => r.Path == "/api/events" && r.Query == "?page=1&pageSize=100&status=Started&code=FS-1" && r.Authorization == "Bearer cloud-token");
+
+                var exam = Exams.SetUp(_host, "EX-ESC");
+                var publisher = await Service.AddChannel(new ChannelInstance
+                {
+                    Name = "exam-to-escloud",
+                    Status = ChannelStatus.Running,
+                    MessageProcessType = MessageProcessType.Queue,
+                    InBound = new InBoundSetting { Type = InBoundMethod.FsConnect, Content = Setting(new FsConnectCommandListenerSetting { MessageType = Telvevan.Core.CommandType.ExamArrived.ToString() }) },
+                    OutBound = new OutBoundSetting
+                    {
+                        Type = OutBoundMethod.ESCloud,
+                        Content = Setting(new ESCloudExamPublisherSettings { ESCloudAuthority = cloud.Url, ClientId = "fsc", ClientSecret = "s", ExamPostUrl = cloud.Url + "/api/exams", EventPostUrl = cloud.Url + "/api/events/E1/status" }),
+                    },
+                });
+                await _host.Post("httpinbound", new StringContent(JsonConvert.SerializeObject(new Telvevan.Core.FsConnectCommand { Type = Telvevan.Core.CommandType.ExamArrived, ExamUid = exam.ExamUID }), Encoding.UTF8, "application/json"));
+
+                var status = await Eventually(() => cloud.Requests.FirstOrDefault(r => r.Path == "/api/events/E1/status"), r => r != null);
+                Assert.Equal("{\"status\":\"Completed\"}", status?.Body);
+                Assert.Contains("\"fsExamUid\":\"EX-ESC\"", cloud.Requests.Single(r => r.Path == "/api/exams").Body);
+                await Service.UpdateChannelStatus(publisher.ID, ChannelStatus.Stop);
+            }
+        }
+    }
+}
