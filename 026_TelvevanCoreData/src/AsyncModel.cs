@@ -251,6 +251,7 @@ namespace Telvevan.Core.Data {
     /// 检索词
     /// </summary>
     public class ExamFilter {
+        public ReportStatus? ReportStatus { get; set; }
         public string Name { get; set; }
         public string Code { get; set; }
         public string ExamUID { get; set; }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Telvevan.Core.Data
 {
     /// <summary>
@@ -8,5 +10,11 @@ namespace Telvevan.Core.Data
         public string UID { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
+        public string Code { get; set; }
+        public DateTime? BirthDate { get; set; }
+        public Gender? Gender { get; set; }
+        public int Active { get; set; }
+        public DateTime? CreateTime { get; set; }
+        public DateTime? UpdateTime { get; set; }
     }
 }

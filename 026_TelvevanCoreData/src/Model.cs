@@ -40,6 +40,23 @@ namespace Telvevan.Core.Data
         Score = 8,
         All = Liver | Spleen | Clinical | Score,
         AiDiagnosis = 16,
+        Abdomen = 32,
+        FibroPortable = 64,
+        PDF = 128,
+        DOCX = 256,
+        EMAIL = 512,
+        Combi = 1024,
+        Kidney = 2048,
+        Vctq = 4096,
+
+        // Names callers use for the members above.
+        Indecent = None,
+        LiverModel = Liver,
+        Report = Liver,
+        Standard = Liver,
+        Serialization = Liver,
+        Spleenreport = Spleen,
+        ScoreReport = Score,
     }
 
 

@@ -33,6 +33,7 @@ namespace Telvevan.Connectivity.Tests
         private Task<ChannelInstance> AddDropChannel(string name, string script = null, string responseTemplateId = null) => Service.AddChannel(new ChannelInstance
         {
             Name = name,
+            EnableDetailLog = true,
             Status = ChannelStatus.Running,
             MessageProcessType = MessageProcessType.Direct,
             Script = script,
@@ -53,7 +54,7 @@ namespace Telvevan.Connectivity.Tests
             var channel = await AddDropChannel("api-messages", "log('got ' + message.Data.name);");
             await Drop(channel.ID, new { name = "kim" });
 
-            var page = await Service.QueryMessage(10, 1, new ChannelMessageFilter { ChannelId = channel.ID });
+            var page = await Service.QueryMessage(10, 0, new ChannelMessageFilter { ChannelId = channel.ID });
             var message = await Service.GetMessageById(page.Data.Single().ID);
             var logs = await Service.GetChannelLogs(channel.ID);
             var statistic = await Service.GetChannelStatistic(channel.ID);
@@ -63,7 +64,7 @@ namespace Telvevan.Connectivity.Tests
             Assert.Equal("{\"name\":\"kim\"}", message.RawMessage);
             Assert.Contains(logs, l => l.Message.Contains("got kim"));
             Assert.Equal("1 1", $"{statistic.Received} {statistic.Success}");
-            Assert.Equal(2, (await Service.QueryMessage(10, 1, new ChannelMessageFilter { ChannelId = channel.ID })).ItemsCount);
+            Assert.Equal(2, (await Service.QueryMessage(10, 0, new ChannelMessageFilter { ChannelId = channel.ID })).ItemsCount);
             Assert.True(await Service.CleanLog(channel.ID));
             Assert.Empty(await Service.GetChannelLogs(channel.ID));
         }
@@ -75,7 +76,7 @@ namespace Telvevan.Connectivity.Tests
             await users.CreateAuditLog(new AuditLog { Place = "通道管理", Operate = "保存通道脚本成功", Result = "成功" });
             await users.CreateAuditLog(new AuditLog { Place = "报告", Operate = "print", Result = "成功" });
 
-            var page = await users.QueryAuditLogPagination(10, 1, new AuditLogFilter { Place = new[] { "通道管理" }, StartTime = DateTime.Now.AddMinutes(-5) });
+            var page = await users.QueryAuditLogPagination(10, 0, new AuditLogFilter { Place = new[] { "通道管理" }, StartTime = DateTime.Now.AddMinutes(-5) });
             var places = await users.GetAuditLogPlaceNames();
 
             Assert.Equal("保存通道脚本成功", page.Data.Single().Operate);
@@ -101,7 +102,7 @@ namespace Telvevan.Connectivity.Tests
             var channel = await AddDropChannel("api-template", responseTemplateId: template.TemplateID);
 
             Assert.Equal("{\"ok\":true,\"patient\":\"lee\"}", await Drop(channel.ID, new { name = "lee" }));
-            var page = await templates.QueryMessageTemplatesWithPagination(10, 1, new MessageTemplateFilter { TemplateName = "ack" });
+            var page = await templates.QueryMessageTemplatesWithPagination(10, 0, new MessageTemplateFilter { TemplateName = "ack" });
             Assert.Equal(template.TemplateID, page.Data.Single().TemplateID);
             Assert.True(await templates.DeleteById(template.TemplateID));
             Assert.DoesNotContain(await templates.GetAll(false), t => t.TemplateID == template.TemplateID);
@@ -120,6 +121,7 @@ namespace Telvevan.Connectivity.Tests
                 OutBound = new OutBoundSetting { Type = OutBoundMethod.None, Content = "{}" },
             });
 
+            Assert.True(await Service.UpdateChannelEnableDetailLog(channel.ID, true));
             var result = await Service.RunNewTest(channel.ID, "{\"a\":1,\"b\":2}", Telvevan.Core.Connectivity.ContentTypes.Json);
 
             Assert.Equal("total=3", Newtonsoft.Json.Linq.JObject.FromObject(result.Data)["Response"]?.ToString());
