@@ -22,7 +22,13 @@ namespace Telvevan.Server.Tests
             Assert.Equal("Welcome", ping.Value);
 
             var info = await _host.ServiceManager.GetActivationInfoAsync();
-            Assert.False(info.IsActivated);
+            Assert.Equal((int)Telvevan.Core.Licensing.LicenseStatus.Missing, (int)info.Status);
+
+            // A signed licence cannot be checked without the issuer's certificate: it is refused and not stored.
+            var licence = "{\"Data\":\"e30=\",\"Signature\":\"AAAA\"}";
+            var applied = await _host.Http.Post<ActivationInfo>(_host.Url + "/setlicense", new System.Net.Http.StringContent(licence));
+            Assert.NotEqual(ActivationStatus.VALID, applied.Value.Status);
+            Assert.False(System.IO.File.Exists(System.IO.Path.Combine(_host.ServerWorkspace.ConfigRoot.FullName, "License.lic")));
         }
     }
 }

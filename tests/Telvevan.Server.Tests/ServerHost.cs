@@ -53,14 +53,7 @@ namespace Telvevan.Server.Tests
             var confRoot = Directory.CreateDirectory(Path.GetFullPath(ConfigurationManager.AppSettings["Server.ConfigRoot"]));
             foreach (var file in confRoot.GetFiles())
                 file.Delete();
-            File.WriteAllText(Path.Combine(confRoot.FullName, "config.json"), JsonConvert.SerializeObject(new
-            {
-                Server = new
-                {
-                    WorkspaceRoot = Workspace.FullName,
-                    Db = new { Type = "MySql", ConnectionString = MySqlServer + "database=" + Database + ";" },
-                },
-            }));
+            File.WriteAllText(Path.Combine(confRoot.FullName, "config.json"), JsonConvert.SerializeObject(Settings()));
 
             Url = "http://127.0.0.1:" + FreePort();
             App = new WebApp();
@@ -69,6 +62,22 @@ namespace Telvevan.Server.Tests
             Scope = (ILifetimeScope)typeof(WebApp).GetField("_scope", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(App);
             ServiceManager = new ServerSideServiceManager(Url);
             Http = new SessionedWebClient(Url);
+        }
+
+        /// <summary>
+        /// The server's config.json of this run (the defaults file beside the exe completes it); a fixture of another
+        /// test project may add its own keys.
+        /// </summary>
+        protected virtual Dictionary<string, object> Settings()
+        {
+            return new Dictionary<string, object>
+            {
+                ["Server"] = new Dictionary<string, object>
+                {
+                    ["WorkspaceRoot"] = Workspace.FullName,
+                    ["Db"] = new { Type = "MySql", ConnectionString = MySqlServer + "database=" + Database + ";" },
+                },
+            };
         }
 
         private IEnumerable<string> Databases => new[] { Database, Database + "_connectivity", Database + "_connectivity_log" };

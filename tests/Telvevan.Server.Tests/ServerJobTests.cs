@@ -31,13 +31,13 @@ namespace Telvevan.Server.Tests
             _host = host;
         }
 
-        private async Task<JObject> PostJson(string path, object body)
+        private async Task<JToken> PostJson(string path, object body)
         {
             using (var client = new HttpClient())
             {
                 var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(_host.Url + "/" + path, content);
-                return JObject.Parse(await response.Content.ReadAsStringAsync());
+                return JToken.Parse(await response.Content.ReadAsStringAsync());
             }
         }
 
@@ -63,12 +63,21 @@ namespace Telvevan.Server.Tests
             Date = DateTime.UtcNow,
         };
 
-        /// <summary>Without a licence file and the issuer's certificate, login is refused.</summary>
+        /// <summary>The desktop's administrator login: a wrong password is refused as such, the right one by the licence
+        /// gate (no licence file, no issuer certificate).</summary>
         [Fact]
-        public async Task Login_is_refused_without_licence()
+        public async Task Admin_login_is_refused_by_the_licence_gate()
         {
-            var result = await PostJson("api/Login/SignIn", new { Account = "admin", Password = "admin" });
-            Assert.False(result.Value<bool>("success"));
+            var users = new UserManagementService(_host.Http, _host.ServiceManager);
+            await users.CreatrUserAsync(new Telvevan.Data.UserViewModel { Account = "admin1", Name = "Admin", Password = "secret1", Password2 = "secret1", RoleCode = "administrator" });
+            var login = new UserManager(_host.Http, new Configuration(), _host.ServiceManager, log4net.LogManager.GetLogger("server-tests"));
+            Assert.NotEqual(FibroViewLite.Client.AuthStatus.Successed, await login.AdminLogin(_host.Url, "admin1", "secret1"));
+
+            // The answers UserManager.AdminLogin gets (it posts { username, password }).
+            async Task<string> Refusal(string password) =>
+                ((JToken)(await _host.Http.Post<object>(_host.Url + "/api/Login/AdminSignIn", new { username = "admin1", password })).Value).Value<string>("msg");
+            Assert.Equal("用户名或密码错误", await Refusal("wrong"));
+            Assert.Equal("非法License", await Refusal("secret1"));
         }
 
         /// <summary>Behind the licence gate: a user made through UserManager has a hash PasswordHash validates, and a
@@ -77,7 +86,7 @@ namespace Telvevan.Server.Tests
         public async Task Users_sessions_and_roles()
         {
             var users = new UserManagementService(_host.Http, _host.ServiceManager);
-            await users.CreatrUserAsync(new UserViewModel { Account = "nurse1", Name = "Nurse", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
+            await users.CreatrUserAsync(new Telvevan.Data.UserViewModel { Account = "nurse1", Name = "Nurse", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
             var user = await users.GetUserByAccount("nurse1");
             Assert.True(PasswordHash.ValidatePassword("secret1", user.Password));
             Assert.False(PasswordHash.ValidatePassword("wrong", user.Password));
@@ -101,9 +110,9 @@ namespace Telvevan.Server.Tests
         public async Task Institutions_add_and_query()
         {
             var service = new FibroViewLite.ExpertInstitution.Client.InstitutionService(_host.Http, _host.ServiceManager);
-            await service.AddAsync(new[] { new Institution { Name = "Clinic A", ESInstituionId = "ES-A" } });
+            await service.AddAsync(new[] { new Institution { Title = "Clinic A", InstitutionId = "ES-A", IssueTo = "Clinic A" } });
             var all = await service.QueryAsync();
-            Assert.Contains(all, i => i.Name == "Clinic A");
+            Assert.Contains(all, i => i.Title == "Clinic A");
         }
 
         /// <summary>Exams: create, update, assign, delete through ExamServiceProxy; the expression query is refused
@@ -116,9 +125,9 @@ namespace Telvevan.Server.Tests
             var created = await exams.Create(Tuple.Create(exam, (string)null));
             Assert.Equal(exam.ExamUID, created.ExamUID);
 
-            var refused = await exams.QueryByDevices(e => e.ExamUID == exam.ExamUID);
-            Assert.Empty(refused ?? Enumerable.Empty<Exam>());
-            var found = await _host.Get<Business.Service.Interface.IExamService>().QueryByExamUid(exam.ExamUID);
+            // examquery answers {message: "no valid license"}, which the proxy cannot read as exams.
+            await Assert.ThrowsAnyAsync<Exception>(() => exams.QueryByDevices(e => e.ExamUID == exam.ExamUID));
+            var found = await _host.Get<Business.Service.IDbContext>().ExamRepo.FindAllAsync(e => e.ExamUID == exam.ExamUID);
             Assert.Single(found);
 
             created.Comments = "checked";
@@ -249,7 +258,7 @@ namespace Telvevan.Server.Tests
             Assert.Equal(exam.ExamUID, received.Task.Result.Exam.ExamUID);
         }
 
-        /// <summary>Content files are served with the API token (refreshtoken) and refused without it.</summary>
+        /// <summary>Static files: content with the API token (refreshtoken) and refused without it, the report folder, client updates.</summary>
         [Fact]
         public async Task Static_content_needs_the_api_token()
         {
@@ -262,15 +271,26 @@ namespace Telvevan.Server.Tests
                 Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(_host.Url + "/content/exam-1/note.txt")).StatusCode);
                 Assert.Equal("hello", await client.GetStringAsync(_host.Url + "/content/exam-1/note.txt?token=" + token));
                 Assert.Contains("note.txt", await client.GetStringAsync(_host.Url + "/content/exam-1/?token=" + token));
+
+                // Published reports are listed with the report page template; client update files are served as is.
+                File.WriteAllText(Path.Combine(_host.ServerWorkspace.ReportRoot.FullName, "r-1.pdf"), "%PDF");
+                var listing = await client.GetStringAsync(_host.Url + "/report/");
+                Assert.Contains("r-1.pdf", listing);
+                Assert.Contains("breadcrumb", listing);
+                File.WriteAllText(Path.Combine(_host.ServerWorkspace.PublishRoot.FullName, "version.json"), "{\"version\":\"1.0\"}");
+                Assert.Contains("1.0", await client.GetStringAsync(_host.Url + "/client/version.json"));
             }
         }
 
-        /// <summary>The QR route reaches QRCodeApi (the hidden QR keys are not in the project, so it answers an error).</summary>
+        /// <summary>POST api/qr/{id} makes the QR content of an exam (plain content, FromObject | CreateContent).</summary>
         [Fact]
-        public async Task QR_route_reaches_its_action()
+        public async Task QR_code_of_an_exam()
         {
-            var result = await PostJson("api/qr/x", new Dictionary<string, string> { { "id", "none" } });
-            Assert.NotNull(result);
+            var exam = NewExam();
+            await new ExamServiceProxy(_host.Http, _host.ServiceManager).Create(Tuple.Create(exam, (string)null));
+            var options = (int)(QRCodeCreationOptions.FromObject | QRCodeCreationOptions.CreateContent);
+            var qr = await PostJson($"api/qr/{exam.ExamUID}?options={options}", new Dictionary<string, string> { { "id", exam.ExamUID } });
+            Assert.False(string.IsNullOrEmpty(qr.Value<string>("Content")), qr.ToString());
         }
     }
 }

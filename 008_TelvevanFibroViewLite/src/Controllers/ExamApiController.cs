@@ -533,7 +533,7 @@ namespace Telvevan.FibroViewLite.Controllers
         /// <param name="tuple"></param>
         /// <returns></returns>
         [HttpPost]
-        public async Task<IHttpActionResult> Update([FromBody] (Exam Item1, string Item2) tuple)
+        public async Task<IHttpActionResult> Update([FromBody] Tuple<Exam, string> tuple)
         {
             try
             {
@@ -552,7 +552,7 @@ namespace Telvevan.FibroViewLite.Controllers
         /// <param name="tuple"></param>
         /// <returns></returns>
         [HttpPost]
-        public async Task<IHttpActionResult> UpdateQuery([FromBody] (Exam Item1, string Item2) tuple)
+        public async Task<IHttpActionResult> UpdateQuery([FromBody] Tuple<Exam, string> tuple)
         {
             try
             {
@@ -617,11 +617,11 @@ namespace Telvevan.FibroViewLite.Controllers
         /// </summary>
         /// <returns></returns>
         [HttpPost]
-        public async Task<IHttpActionResult> UpdateComment([FromBody] (Exam Item1, string Item2) tuple)
+        public async Task<IHttpActionResult> UpdateComment([FromBody] Tuple<Exam, string> tuple)
         {
             try
             {
-                bool response = await _examService.UpdateComment(tuple);
+                bool response = await _examService.UpdateComment(tuple.ToValueTuple());
                 return Json(response);
             }
             catch (Exception ex)
@@ -636,7 +636,7 @@ namespace Telvevan.FibroViewLite.Controllers
         /// <param name="tuple">Exam:考察;string:sessionID</param>
         /// <returns></returns>
         [HttpPost]
-        public async Task<IHttpActionResult> CanPublishReport([FromBody] (Exam Item1, string Item2) tuple)
+        public async Task<IHttpActionResult> CanPublishReport([FromBody] Tuple<Exam, string> tuple)
         {
             try
             {
@@ -660,11 +660,11 @@ namespace Telvevan.FibroViewLite.Controllers
         /// <param name="tuple"></param>
         /// <returns></returns>
         [HttpPost]
-        public async Task<IHttpActionResult> AssignPatient(string examuid, int patientid, [FromBody] (UserInfo Item1, string Item2) tuple)
+        public async Task<IHttpActionResult> AssignPatient(string examuid, int patientid, [FromBody] Tuple<UserInfo, string> tuple)
         {
             try
             {
-                bool response = await _examService.AssignToPatient(examuid, patientid, tuple);
+                bool response = await _examService.AssignToPatient(examuid, patientid, tuple.ToValueTuple());
                 return Ok(response);
             }
             catch (Exception ex)
@@ -679,7 +679,7 @@ namespace Telvevan.FibroViewLite.Controllers
         /// <param name="tuple">Exam:需要创建的检查;string:sessionID</param>
         /// <returns></returns>
         [HttpPost]
-        public async Task<IHttpActionResult> Create([FromBody] (Exam Item1, string Item2) tuple)
+        public async Task<IHttpActionResult> Create([FromBody] Tuple<Exam, string> tuple)
         {
             try
             {

@@ -236,12 +236,12 @@ namespace Telvevan.FibroViewLite.Controllers
         /// <param name="tuple"></param>
         /// <returns></returns>
         [HttpPost]
-        public async Task<IHttpActionResult> Update([FromBody] (Patient patient, string session) tuple)
+        public async Task<IHttpActionResult> Update([FromBody] Tuple<Patient, string> tuple)
         {
             try
             {
-                Patient patient = tuple.patient;
-                string session = tuple.session;
+                Patient patient = tuple.Item1;
+                string session = tuple.Item2;
                 if (patient == null)
                 {
                     return BadRequest();
@@ -274,12 +274,12 @@ namespace Telvevan.FibroViewLite.Controllers
         }
 
         [HttpPost]
-        public async Task<IHttpActionResult> UpdatePatientQuery([FromBody] (Patient patient, string session) tuple)
+        public async Task<IHttpActionResult> UpdatePatientQuery([FromBody] Tuple<Patient, string> tuple)
         {
             try
             {
-                Patient patient = tuple.patient;
-                string session = tuple.session;
+                Patient patient = tuple.Item1;
+                string session = tuple.Item2;
                 if (patient == null)
                 {
                     return BadRequest();

@@ -3,6 +3,10 @@ namespace Telvevan.FibroViewLite.ViewModels
     public class LoginOnViewModel
     {
         public string Account { get; set; }
+        /// <summary>
+        /// The desktop (021 UserManager) sends the account under the name "username".
+        /// </summary>
+        public string Username { get => Account; set => Account = value; }
         public string Password { get; set; }
         /// <summary>
         /// The private setter means JSON binding leaves this false; only SetRoleCheckOrNot changes

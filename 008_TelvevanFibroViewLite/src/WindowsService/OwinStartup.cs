@@ -26,6 +26,7 @@ using Telvevan.Business.Service.UserCase.Interface;
 using Telvevan.Common.QRCoder;
 using Telvevan.Core;
 using Telvevan.Core.Acl;
+using Telvevan.Core.ApiService;
 using Telvevan.Core.Data;
 using Telvevan.Core.Data.MySql;
 using Telvevan.Core.Data.MySql.Schema;
@@ -138,7 +139,7 @@ namespace Telvevan.FibroViewLite.WindowsService
             config.Services.Replace(typeof(IHttpControllerTypeResolver), new DefaultHttpControllerTypeResolver(IsController));
             config.DependencyResolver = new AutofacWebApiDependencyResolver(container);
 
-            // Session and token middlewares, SignalR, static files, then Web API.
+            // Session and token middlewares, SignalR, static files, Web API, then the report folder.
             app.UseSessionMiddleware(new SessionMiddlewareOptions
             {
                 Store = dbType == DbType.MySql ? new InMySQLSessionStore(connectionString) : (ISessionStore)new InMemorySessionStore()
@@ -156,18 +157,27 @@ namespace Telvevan.FibroViewLite.WindowsService
                 content.UseToken(configuration);
                 content.UseFileServer(FileServer(workspace.ContentRoot, true, new FibxContentTypeProvider()));
             });
+            app.Map("/client", client => client.UseFileServer(FileServer(workspace.PublishRoot, false, new ExtendedContentTypeProvider())));
+
+            app.UseWebApi(config);
+
+            // The published reports come after Web API, which has routes under report/ too
+            // (statistics, indication images): what no route matches falls through to the files.
             app.Map("/report", report =>
             {
                 var options = FileServer(workspace.ReportRoot, true, new FibxContentTypeProvider());
                 options.DirectoryBrowserOptions.Formatter = new ReportDirectoryFormatter();
                 report.UseFileServer(options);
             });
-            app.Map("/client", client => client.UseFileServer(FileServer(workspace.PublishRoot, false, new ExtendedContentTypeProvider())));
-
-            app.UseWebApi(config);
 
             DotLiquidRegister.RegisterSafeTypes();
             DotLiquidRegister.RegisterFitlers();
+
+            // The SQLite to MySQL migration the set-up wizard records runs as a Quartz job, every minute until
+            // the server has switched (the job then unschedules itself).
+            const string migrateExpression = "0 0/1 * * * ?";
+            QuartzBase.StartQuartzJob<MigratedataQuartzJob>(migrateExpression, "migratedataJobs", "migratedataTrigger", "migratedataGroup",
+                new Quartz.JobDataMap { { "_quartzExpression", migrateExpression } }, logger);
             return this;
         }
 
