@@ -47,6 +47,8 @@ namespace Telvevan.Core.Connectivity
 
         DICOM = 13,
 
+        DbPolling = 14,
+
         MqApi = 15,
 
         KeyValue = 16,
@@ -55,7 +57,6 @@ namespace Telvevan.Core.Connectivity
 
         // Names callers use for the members above.
         UnSupport = Unknown,
-        DbPolling = Json,
         Normal = Unknown,
         json = Json,
         JSON = Json,
