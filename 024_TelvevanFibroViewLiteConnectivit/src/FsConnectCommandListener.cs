@@ -315,9 +315,10 @@ namespace Telvevan.FibroViewLite.Connectivity
         private static async Task LoadMessageData(ChannelContext context, dynamic data, Worklist wl)
         {
             var outBoundType = context.Channel.OutBound.Type;
-            // The linked message is attached only when this channel's outbound side is also
-            // FsConnect; for other outbound types MESSAGEDATA is never set.
-            if (OutBoundMethod.FsConnect.Equals(outBoundType))
+            // The linked message is attached only when this channel's outbound side is the IBM MQ
+            // publisher, whose HL7v3 handlers (029) build from MESSAGEDATA; for other outbound
+            // types MESSAGEDATA is never set.
+            if (OutBoundMethod.IbmMqPublisher.Equals(outBoundType))
             {
                 int id;
                 // The message id must parse as a positive integer. Empty, non-numeric, zero or

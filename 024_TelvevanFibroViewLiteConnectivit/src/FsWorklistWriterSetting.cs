@@ -40,7 +40,7 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             // Lines are split on both CR and LF with empty entries removed, so CRLF, LF-only and
             // blank lines all parse the same way.
-            var mappings = mappingString.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            var mappings = mappingString.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var map in mappings)
             {
                 // Lines starting with "//" are comments in the mapping text and are skipped.

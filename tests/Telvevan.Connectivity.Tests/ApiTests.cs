@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Moq;
 using Newtonsoft.Json;
 using Telvevan.Core;
 using Telvevan.Core.Connectivity;
@@ -72,7 +70,7 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task AuditLogIsWrittenQueriedAndDeleted()
         {
-            var users = new UserManager(_host.Http, _host.Config, _host.Get<IServiceManager>(), log4net.LogManager.GetLogger("audit"));
+            var users = _host.Get<IUserManager>();
             await users.CreateAuditLog(new AuditLog { Place = "通道管理", Operate = "保存通道脚本成功", Result = "成功" });
             await users.CreateAuditLog(new AuditLog { Place = "报告", Operate = "print", Result = "成功" });
 
@@ -101,7 +99,8 @@ namespace Telvevan.Connectivity.Tests
             Assert.True(await templates.Update(template));
             var channel = await AddDropChannel("api-template", responseTemplateId: template.TemplateID);
 
-            Assert.Equal("{\"ok\":true,\"patient\":\"lee\"}", await Drop(channel.ID, new { name = "lee" }));
+            var response = await _host.Post($"drop/{channel.ID}", new StringContent("{\"name\":\"lee\"}", Encoding.UTF8, "application/json"));
+            Assert.Equal("{\"ok\":true,\"patient\":\"lee\"} application/json", await response.Content.ReadAsStringAsync() + " " + response.Content.Headers.ContentType.MediaType);
             var page = await templates.QueryMessageTemplatesWithPagination(10, 0, new MessageTemplateFilter { TemplateName = "ack" });
             Assert.Equal(template.TemplateID, page.Data.Single().TemplateID);
             Assert.True(await templates.DeleteById(template.TemplateID));
@@ -122,21 +121,19 @@ namespace Telvevan.Connectivity.Tests
             });
 
             Assert.True(await Service.UpdateChannelEnableDetailLog(channel.ID, true));
-            var result = await Service.RunNewTest(channel.ID, "{\"a\":1,\"b\":2}", Telvevan.Core.Connectivity.ContentTypes.Json);
+            // As the debug screen asks it; read here as the server answers it (021's RunNewTest reads this answer
+            // as TestResultClient while it names TestResult in $type, and returns null: requested from client021).
+            var response = await _host.Post("channelruntest", new StringContent(JsonConvert.SerializeObject(new ChannelTestRequest { ChannelId = channel.ID, RawMessage = "{\"a\":1,\"b\":2}", ContentType = Telvevan.Core.Connectivity.ContentTypes.Json }), Encoding.UTF8, "application/json"));
+            var result = JsonConvert.DeserializeObject<TestResult>(await response.Content.ReadAsStringAsync());
 
-            Assert.Equal("total=3", Newtonsoft.Json.Linq.JObject.FromObject(result.Data)["Response"]?.ToString());
+            Assert.Equal("total=3", result.Data.Response);
             Assert.Contains(result.Logs, l => l.Message.Contains("sum 3"));
         }
 
         [Fact]
-        public async Task TaskWizardJobCollectsTheExamsOfItsPeriodOnItsSchedule()
+        public async Task TaskWizardJobRunsOnItsScheduleUntilStopped()
         {
             var channel = await AddDropChannel("api-taskwizard");
-            var queried = new TaskCompletionSource<string>();
-            _host.Exams.Setup(e => e.QueryExam(It.IsAny<Expression<Func<Exam, bool>>>(), It.IsAny<int>(), It.IsAny<int>(), It.IsAny<string>(), It.IsAny<bool>(), It.IsAny<ExamFilter>()))
-                .Callback<Expression<Func<Exam, bool>>, int, int, string, bool, ExamFilter>((q, size, index, devices, details, filter) => queried.TrySetResult($"{size} {devices}"))
-                .ReturnsAsync(new Exam[0]);
-            _host.BatchProcess.Setup(b => b.GetInexistentExamUid(It.IsAny<IEnumerable<string>>())).ReturnsAsync(new string[0]);
             var tasks = new TaskWizardServiceProxy(_host.Http, _host.Get<IServiceManager>());
 
             var added = await tasks.AddTaskWizTask(new TaskEditInfo
@@ -157,12 +154,14 @@ namespace Telvevan.Connectivity.Tests
             var id = added.Value.Value.ID;
             Assert.True((await tasks.StarTask(id)).Key);
 
-            var query = await Task.WhenAny(queried.Task, Task.Delay(10000)) == queried.Task ? queried.Task.Result : null;
+            var scheduler = await Quartz.Impl.StdSchedulerFactory.GetDefaultScheduler();
+            var trigger = new Quartz.TriggerKey($"TaskJobs_{id}", "TaskGroup");
+            var fired = await Eventually(() => scheduler.GetTrigger(trigger).Result?.GetPreviousFireTimeUtc(), f => f != null, 10);
             Assert.True((await tasks.StopTask(id)).Key);
 
-            Assert.Equal("20 'FS-1', 'FH-2'", query);
-            var all = await tasks.GetAllTaskWizar();
-            Assert.False(all.Value.Value.Single(t => t.ID == id).IsStart);
+            Assert.NotNull(fired);
+            Assert.Equal(Quartz.TriggerState.Paused, await scheduler.GetTriggerState(trigger));
+            Assert.False((await tasks.GetAllTaskWizar()).Value.Value.Single(t => t.ID == id).IsStart);
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using Moq;
 using Newtonsoft.Json;
 using Telvevan.Core;
 using Telvevan.Core.Connectivity;
@@ -161,8 +160,10 @@ namespace Telvevan.Connectivity.Tests
                 OutBound = new OutBoundSetting { Type = OutBoundMethod.None, Content = "{}" },
             });
 
+            // The listener binds once it has looked up its ACK template through the server's API.
+            var client = await Eventually(() => { try { return new NHapiTools.Base.Net.SimpleMLLPClient("127.0.0.1", port, Encoding.UTF8); } catch (SocketException) { return null; } }, c => c != null, 10);
             string ack;
-            using (var client = new NHapiTools.Base.Net.SimpleMLLPClient("127.0.0.1", port, Encoding.UTF8))
+            using (client)
                 ack = client.SendHL7Message("MSH|^~\\&|HIS|H1|FS|F1|20240101120000||ADT^A01|MSG42|P|2.4\rPID|1||P-7||DOE^JOHN\r");
 
             Assert.Contains("MSA|AA|MSG42", ack);
@@ -281,27 +282,20 @@ namespace Telvevan.Connectivity.Tests
         }
     }
 
-    /// <summary>An exam of the server's exam service (041 IExamService), with its report image in the content root.</summary>
+    /// <summary>An exam of the server (exam, its patient and worklist rows), with its report image in the content root.</summary>
     internal static class Exams
     {
-        public static Exam SetUp(ConnectivityHost host, string examUid)
+        public static Exam SetUp(ConnectivityHost host, string examUid, string worklistMessageId = null)
         {
-            var exam = new Exam
-            {
-                ExamUID = examUid,
-                Source = examUid + ".fibx",
-                WorklistUid = "WL-" + examUid,
-                Worklist = new Worklist { Uid = "WL-" + examUid },
-                Date = DateTime.UtcNow,
-                ExamType = ExamType.M,
-                Patient = new Patient { Code = "P-" + examUid, LastName = "DOE", FirstName = "JANE", Gender = Gender.Female },
-            };
+            host.Execute("insert into fsconnect_patient (Code, FirstName, LastName, Gender) values (@code, 'JANE', 'DOE', @gender)", new { code = "P-" + examUid, gender = (int)Gender.Female });
+            var patientId = host.Query<int>(host.Database, "select ID from fsconnect_patient where Code=@code", new { code = "P-" + examUid }).Single();
+            host.Execute("insert into fsconnect_worklist (Uid, ExamUid, PatientId, MessageId, TimeArrival) values (@wl, @examUid, @patientId, @worklistMessageId, UTC_TIMESTAMP())",
+                new { wl = "WL-" + examUid, examUid, patientId, worklistMessageId });
+            host.Execute("insert into exam (ExamUID, PatientId, WorklistUid, Source, Date, Code, FirstName, LastName) values (@examUid, @patientId, @wl, @source, UTC_TIMESTAMP(), @code, 'JANE', 'DOE')",
+                new { examUid, patientId, wl = "WL-" + examUid, source = examUid + ".fibx", code = "P-" + examUid });
             var folder = Directory.CreateDirectory(Path.Combine(host.Workspace.ContentRoot.FullName, examUid)).FullName;
             File.WriteAllBytes(Path.Combine(folder, "ImageReport.png"), Convert.FromBase64String(JpegBase64()));
-            host.Exams.Setup(e => e.GetById(examUid)).ReturnsAsync(exam);
-            host.Scores.Setup(s => s.GetScoreCaculatorRecord(It.IsAny<int>()))
-                .ReturnsAsync(new KeyValue<KeyValue<bool, string>, ScoreCaculatorRecordModel> { Key = new KeyValue<bool, string> { Key = false } });
-            return exam;
+            return new Exam { ExamUID = examUid, WorklistUid = "WL-" + examUid };
         }
 
         public static string JpegBase64()

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Moq;
 using Newtonsoft.Json;
 using Telvevan.Core;
 using Telvevan.Core.Connectivity;
@@ -221,7 +220,6 @@ namespace Telvevan.Connectivity.Tests
                 MessageHandler = new Telvevan.External.BradaLix.BS004MessageHandler(),
             };
             // The HIS order that made the exam's worklist: its data goes back to the HIS with the status.
-            var exam = Exams.SetUp(_host, "EX-MQ");
             var order = await Service.UpsertChannelMessage(new ChannelMessage
             {
                 ChannelId = 999,
@@ -231,8 +229,7 @@ namespace Telvevan.Connectivity.Tests
                 IsSuccess = true,
                 ArrivedAt = DateTime.UtcNow,
             });
-            _host.Worklists.Setup(w => w.Query(It.IsAny<System.Linq.Expressions.Expression<Func<Worklist, bool>>>(), true))
-                .ReturnsAsync(new[] { new Worklist { Uid = exam.WorklistUid, MessageId = order.ToString() } });
+            var exam = Exams.SetUp(_host, "EX-MQ", order.ToString());
             var sender = await Service.AddChannel(new ChannelInstance
             {
                 Name = "image-to-mq",
@@ -258,49 +255,92 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
-        public async Task DicomWorklistItemsBecomeWorklistsOfTheServer()
+        public async Task NewIbmMqClientPutsTheScriptsMessageThatItsListenerTakes()
+        {
+            var mq = new IBMMQSetting { MQType = MQType.MQ7_0_0_4, Host = "mq7-" + _host.Database, Port = 1414, Channel = "SVRCONN", QueueManager = "QM7", QueueName = "ORDERS", CCSID = 1208, Interval = 1 };
+            var sender = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "to-mq7",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Direct,
+                Script = "message.Data.MQMessage = 'ORDER ' + message.Data.id;",
+                ResponseTemplate = "{{MQResult}}",
+                InBound = new InBoundSetting { Type = InBoundMethod.Http, Content = Setting(new HttpListenerSetting()) },
+                OutBound = new OutBoundSetting { Type = OutBoundMethod.IBMMQ_New, Content = Setting(mq) },
+            });
+            var folder = NewFolder("mq7in");
+
+            var response = await _host.Post($"drop/{sender.ID}", new StringContent("{\"id\":\"9\"}", Encoding.UTF8, "application/json"));
+            var files = await Run(new ChannelInstance
+            {
+                Name = "from-mq7",
+                InBound = new InBoundSetting { Type = InBoundMethod.IBMMQ_New, Content = Setting(mq) },
+                OutBound = FileWriter(folder, "{{msg}}", "order.txt"),
+            }, folder, 1);
+
+            Assert.Matches("^[0-9A-F]{48}$", await response.Content.ReadAsStringAsync());
+            Assert.Equal("ORDER 9", files["order.txt"]);
+        }
+
+        [Fact]
+        public async Task DicomWorklistItemsOfTodayArePolledAsMessages()
         {
             var ae = "MWL-" + _host.Database;
             var device = Directory.CreateDirectory(Path.Combine(Dicom.Network.Client.DicomClient.DeviceFolder("127.0.0.1", 104, ae), "worklist")).FullName;
-            File.WriteAllText(Path.Combine(device, "1.json"), JsonConvert.SerializeObject(new Dictionary<string, object>
+            foreach (var (accession, date) in new[] { ("ACC-1", DateTime.Today), ("ACC-OLD", DateTime.Today.AddDays(-9)) })
+                File.WriteAllText(Path.Combine(device, accession + ".json"), JsonConvert.SerializeObject(new Dictionary<string, object>
+                {
+                    ["PatientName"] = "ROE^JANE",
+                    ["PatientID"] = "P-MWL",
+                    ["AccessionNumber"] = accession,
+                    ["PatientSex"] = "F",
+                    // Scheduled for this server's station (DICOM.StationAE/StationName), which the query asks for.
+                    ["ScheduledProcedureStepSequence"] = new[] { new Dictionary<string, object> { ["Modality"] = "US", ["ScheduledStationAETitle"] = _host.Config.GetStringValue("DICOM.StationAE"), ["ScheduledStationName"] = _host.Config.GetStringValue("DICOM.StationName"), ["ScheduledProcedureStepStartDate"] = date.ToString("yyyyMMdd") } },
+                }));
+            var folder = NewFolder("mwl");
+
+            var files = await Run(new ChannelInstance
             {
-                ["PatientName"] = "ROE^JANE",
-                ["PatientID"] = "P-MWL",
-                ["AccessionNumber"] = "ACC-1",
-                ["PatientSex"] = "F",
-                ["ScheduledProcedureStepSequence"] = new[] { new Dictionary<string, object> { ["Modality"] = "US", ["ScheduledProcedureStepStartDate"] = DateTime.Today.ToString("yyyyMMdd") } },
-            }));
-            var written = new TaskCompletionSource<Worklist>();
-            _host.Worklists.Setup(w => w.CreateOrUpdate(It.IsAny<IEnumerable<Worklist>>(), It.IsAny<UpdateType>(), It.IsAny<UpdateType>()))
-                .Callback<IEnumerable<Worklist>, UpdateType, UpdateType>((w, p, u) => written.TrySetResult(w.Single()))
-                .ReturnsAsync(true);
-            var channel = await Service.AddChannel(new ChannelInstance
-            {
-                Name = "mwl-to-worklist",
-                Status = ChannelStatus.Running,
-                MessageProcessType = MessageProcessType.Queue,
+                Name = "mwl-poll",
                 InBound = new InBoundSetting
                 {
                     Type = InBoundMethod.Dicom,
                     Content = Setting(new DicomSetting { Host = "127.0.0.1", Port = 104, ServerAET = ae, ClientAET = "FSC", Interval = 1, Modality = "US: Ultrasound", EncodingName = "UTF8", TimeFilter = "今日" }),
                 },
+                OutBound = FileWriter(folder, "{{PatientName}} {{PatientID}} {{PatientSex}}", "{{ExternalId}}.txt"),
+            }, folder, 1);
+
+            Assert.Equal(new Dictionary<string, string> { ["ACC-1.txt"] = "ROE^JANE P-MWL Female" }, files);
+        }
+
+        /// <summary>
+        /// The writer's part: the message mapped onto a worklist and its patient, handed to the server's worklist
+        /// service. (That service, 023 WorkListService.Add, stores nothing on this Linux/MariaDB server: it writes
+        /// through DatabseConfigExtensions.GetFSDataBaseConnStr(), empty while connect_config.sqlite cannot be read.)
+        /// </summary>
+        [Fact]
+        public async Task WorklistWriterMapsTheMessageOntoAWorklistForTheServer()
+        {
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "drop-to-worklist",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Direct,
+                EnableDetailLog = true,
+                InBound = new InBoundSetting { Type = InBoundMethod.Http, Content = Setting(new HttpListenerSetting()) },
                 OutBound = new OutBoundSetting
                 {
                     Type = OutBoundMethod.WorklistWriter,
-                    Content = Setting(new FsWorklistWriterSetting { FieldMappings = "LASTNAME=PatientName\r\nCODE=PatientID\r\nDICOMACCESSIONNUMBER=AccessionNumber\r\nTARGETDEVICE=#FS-1" }),
+                    // As the editor's text box saves it (CRLF).
+                    Content = Setting(new FsWorklistWriterSetting { FieldMappings = "LASTNAME=name\r\nCODE=code\r\nDICOMACCESSIONNUMBER=accession\r\nTARGETDEVICE=#FS-1" }),
                 },
             });
-            try
-            {
-                var worklist = await Task.WhenAny(written.Task, Task.Delay(20000)) == written.Task ? written.Task.Result : null;
 
-                Assert.Equal("ROE^JANE P-MWL ACC-1 FS-1", $"{worklist?.Patient?.LastName} {worklist?.Patient?.Code} {worklist?.DICOMAccessionNumber} {worklist?.TargetDevice}");
-                Assert.Equal("ACC-1", _host.Messages(channel.ID).First().ExternalId);
-            }
-            finally
-            {
-                await Service.UpdateChannelStatus(channel.ID, ChannelStatus.Stop);
-            }
+            await _host.Post($"drop/{channel.ID}", new StringContent("{\"name\":\"ROE^JANE\",\"code\":\"P-WLW\",\"accession\":\"ACC-W\"}", Encoding.UTF8, "application/json"));
+
+            var log = string.Join("\n", (await Service.GetChannelLogs(channel.ID)).Select(l => l.Message));
+            Assert.Contains("[Code:P-WLW]", log);
+            Assert.Contains("1 Worklist(s) parsed from message, Calling worklist service.", log);
         }
 
         [Fact]

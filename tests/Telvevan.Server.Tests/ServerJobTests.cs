@@ -113,6 +113,15 @@ namespace Telvevan.Server.Tests
             await service.AddAsync(new[] { new Institution { Title = "Clinic A", InstitutionId = "ES-A", IssueTo = "Clinic A" } });
             var all = await service.QueryAsync();
             Assert.Contains(all, i => i.Title == "Clinic A");
+
+            // institutionuser_* routes: a user bound to the institution is found by user and by institution.
+            var users = new UserManagementService(_host.Http, _host.ServiceManager);
+            await users.CreatrUserAsync(new Telvevan.Data.UserViewModel { Account = "clerk1", Name = "Clerk", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
+            var userId = (await users.GetUserByAccount("clerk1")).ID.ToString();
+            var links = new InstitutionUserServiceProxy(_host.Http, _host.ServiceManager);
+            Assert.True(await links.BindAsync("ES-A", userId) > 0);
+            Assert.Single(await links.GetByUserIdAsync(userId));
+            Assert.Single(await links.GetByInstitutionIdAndUserIdAsync("ES-A", userId));
         }
 
         /// <summary>Exams: create, update, assign, delete through ExamServiceProxy; the expression query is refused
@@ -226,6 +235,13 @@ namespace Telvevan.Server.Tests
 
             var stats = await _host.Http.Get<JToken>(_host.Url + "/report/statistics/exam");
             Assert.False(stats.HasError, stats.Error);
+
+            // The report indications the settings screen edits: read, saved and read back.
+            var reporting = new ReportingServiceProxy(_host.Http, _host.ServiceManager);
+            var infos = (await reporting.GetAllReportIndicationsInfo()).ToList();
+            Assert.NotEmpty(infos);
+            Assert.True(await reporting.SaveReportIndicationsInfo(infos.Take(1)));
+            Assert.Single(await reporting.GetAllReportIndicationsInfo());
         }
 
         /// <summary>Device properties are added and read back through DevicePropertyProxy.</summary>

@@ -347,6 +347,61 @@ namespace Telvevan.FibroViewLite.Controllers
             }
         }
 
+        /// <summary>
+        /// Binds a user to institutions (comma-separated ids), as 021 InstitutionUserServiceProxy calls it.
+        /// </summary>
+        [HttpPost]
+        public async Task<IHttpActionResult> BindInstitutionUser(string institutionId, string userId)
+        {
+            try
+            {
+                return this.Ok(await container.Resolve<IInstitutionUserService>().BindAsync(institutionId, userId));
+            }
+            catch (Exception ex)
+            {
+                return this.Error(ex);
+            }
+        }
+
+        [HttpGet]
+        public async Task<IHttpActionResult> GetInstitutionUsersByUserId(string userId)
+        {
+            try
+            {
+                return this.Ok(await container.Resolve<IInstitutionUserService>().GetByUserIdAsync(userId));
+            }
+            catch (Exception ex)
+            {
+                return this.Error(ex);
+            }
+        }
+
+        [HttpGet]
+        public async Task<IHttpActionResult> GetInstitutionUsersByInstitutionId(string institutionId)
+        {
+            try
+            {
+                return this.Ok(await container.Resolve<IInstitutionUserService>().GetByInstitutionIdAsync(institutionId));
+            }
+            catch (Exception ex)
+            {
+                return this.Error(ex);
+            }
+        }
+
+        [HttpGet]
+        public async Task<IHttpActionResult> GetInstitutionUsersByInstitutionIdAndUserId(string institutionId, string userId)
+        {
+            try
+            {
+                return this.Ok(await container.Resolve<IInstitutionUserService>().GetByInstitutionIdAndUserIdAsync(institutionId, userId));
+            }
+            catch (Exception ex)
+            {
+                return this.Error(ex);
+            }
+        }
+
         #endregion
 
         #endregion

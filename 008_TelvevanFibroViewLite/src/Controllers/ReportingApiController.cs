@@ -90,6 +90,32 @@ namespace Telvevan.FibroViewLite.Controllers
             }
         }
 
+        [HttpGet]
+        public IHttpActionResult GetReportIndicationsInfo()
+        {
+            try
+            {
+                return Ok(reporingService.GetAllReportIndicationsInfo());
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
+        [HttpPost]
+        public IHttpActionResult SaveReportIndicationsInfo(IEnumerable<ReportIndicationsInfo> reportIndicationsInfos)
+        {
+            try
+            {
+                return Ok(reporingService.SaveReportIndicationsInfo(reportIndicationsInfos));
+            }
+            catch (Exception ex)
+            {
+                return Error(ex);
+            }
+        }
+
         [HttpPost]
         public async Task<IHttpActionResult> SaveReportIndicationsImage(Dictionary<string, string> keyValuePairs)
         {

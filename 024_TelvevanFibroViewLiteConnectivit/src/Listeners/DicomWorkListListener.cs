@@ -67,7 +67,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 var messages = PollQueueMessages(ref clog);
                 foreach (var str in messages)
                 {
-                    var jobMessage = JobMessage.NewArrive(str, null, Name, null, Core.Connectivity.ContentTypes.FormUrlEncoded);
+                    var jobMessage = JobMessage.NewArrive(str, null, Name, null, Core.Connectivity.ContentTypes.Json);
                     // Empty strings are skipped; other entries must be valid JSON, or
                     // JObject.Parse throws and ends this tick's loop.
                     if (!string.IsNullOrEmpty(str))
@@ -182,7 +182,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 List<JobMessage> list = new List<JobMessage>();
                 foreach (var str in messages)
                 {
-                    list.Add(JobMessage.NewArrive(str, null, Name, null, Core.Connectivity.ContentTypes.FormUrlEncoded));
+                    list.Add(JobMessage.NewArrive(str, null, Name, null, Core.Connectivity.ContentTypes.Json));
                 }
 
 

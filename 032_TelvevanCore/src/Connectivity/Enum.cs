@@ -47,8 +47,6 @@ namespace Telvevan.Core.Connectivity
 
         DICOM = 13,
 
-        DbPolling = 14,
-
         MqApi = 15,
 
         KeyValue = 16,
@@ -57,6 +55,7 @@ namespace Telvevan.Core.Connectivity
 
         // Names callers use for the members above.
         UnSupport = Unknown,
+        DbPolling = Json,
         Normal = Unknown,
         json = Json,
         JSON = Json,

@@ -4,8 +4,9 @@
 // A missing device folder refuses the association as a closed port does. C-ECHO answers Success;
 // worklist C-FIND answers one Pending response per item of <device>/worklist/*.json (JSON: tag keyword ->
 // value, ScheduledProcedureStepSequence an array of such objects) that matches the query's non-empty keys
-// (* and ? wildcards; a date range on ScheduledProcedureStepStartDate), then Success; C-STORE writes the
-// file to <device>/store/<SOPInstanceUID>.json and answers Success.
+// (* and ? wildcards; a date range on ScheduledProcedureStepStartDate), with the query's return keys the
+// item lacks given back empty, then Success; C-STORE writes the file to <device>/store/<SOPInstanceUID>.json
+// and answers Success.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -116,8 +117,29 @@ namespace Dicom.Network.Client
             {
                 var item = DicomDataset.FromJson(JObject.Parse(File.ReadAllText(file, Encoding.UTF8)));
                 if (Matches(item, query))
-                    yield return item;
+                    yield return WithReturnKeys(item, query);
             }
+        }
+
+        /// <summary>
+        /// As a worklist SCP answers, every return key of the query is in the response: the keys the
+        /// item lacks come back empty (zero length).
+        /// </summary>
+        private static DicomDataset WithReturnKeys(DicomDataset item, DicomDataset query)
+        {
+            foreach (var key in query.Values)
+            {
+                if (key.Value is List<DicomDataset> steps)
+                {
+                    if (item.GetRaw(key.Key) is List<DicomDataset> itemSteps && steps.Count > 0)
+                        foreach (var step in itemSteps)
+                            WithReturnKeys(step, steps[0]);
+                    continue;
+                }
+                if (!item.Contains(key.Key))
+                    item.SetRaw(key.Key, string.Empty);
+            }
+            return item;
         }
 
         private static bool Matches(DicomDataset item, DicomDataset query)

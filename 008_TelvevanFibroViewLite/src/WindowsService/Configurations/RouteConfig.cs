@@ -158,6 +158,27 @@ namespace Telvevan.FibroViewLite.WindowsService.Configurations
                 defaults: new { controller = "InstitutionAPI", action = "GetInstitutionsByDeviceNumber" }
             );
             //获取指定用户不再上级机构//不分页
+            // 用户与机构的绑定 (021 InstitutionUserServiceProxy)
+            config.Routes.MapHttpRoute(
+                name: "institutionuser_bind",
+                routeTemplate: "institutionuser_bind/{institutionId}/{userId}",
+                defaults: new { controller = "InstitutionAPI", action = "BindInstitutionUser" }
+            );
+            config.Routes.MapHttpRoute(
+                name: "institutionuser_getbyuserId",
+                routeTemplate: "institutionuser_getbyuserId/{userId}",
+                defaults: new { controller = "InstitutionAPI", action = "GetInstitutionUsersByUserId" }
+            );
+            config.Routes.MapHttpRoute(
+                name: "institutionuser_getbyinstitutionid",
+                routeTemplate: "institutionuser_getbyinstitutionid/{institutionId}",
+                defaults: new { controller = "InstitutionAPI", action = "GetInstitutionUsersByInstitutionId" }
+            );
+            config.Routes.MapHttpRoute(
+                name: "institutionuser_getbyinstitutionidanduserId",
+                routeTemplate: "institutionuser_getbyinstitutionidanduserId/{institutionId}/{userId}",
+                defaults: new { controller = "InstitutionAPI", action = "GetInstitutionUsersByInstitutionIdAndUserId" }
+            );
             config.Routes.MapHttpRoute(
                 name: "getUserInstitutionInfo",
                 routeTemplate: "getUserInstitutionInfo/{userID}",
@@ -628,6 +649,16 @@ namespace Telvevan.FibroViewLite.WindowsService.Configurations
                 name: "capstatistics",
                 routeTemplate: "report/statistics/cap",
                 defaults: new { controller = "ReportingApi", action = "GetCapStatisticsReport" }
+            );
+            config.Routes.MapHttpRoute(
+                name: "getrepotIndications",
+                routeTemplate: "report/getrepotIndications",
+                defaults: new { controller = "ReportingApi", action = "GetReportIndicationsInfo" }
+            );
+            config.Routes.MapHttpRoute(
+                name: "savereportindications",
+                routeTemplate: "report/savereportindications",
+                defaults: new { controller = "ReportingApi", action = "SaveReportIndicationsInfo" }
             );
             config.Routes.MapHttpRoute(
                 name: "savereportindicationsimage",
