@@ -6,21 +6,23 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Telvevan.Core.Data;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.DS.Tests
 {
     /// <summary>The VelmeTec device protocol (restvelmetec/*, XML): sign-in, token check, sign-out, chunked fibx upload.</summary>
-    [Collection("DS")]
+    [Collection("server")]
     public class DeviceTests
     {
         public const string Ns = "http://www.telvevan.com/hr/definition";
-        private readonly DsHost _host;
-        public DeviceTests(DsHost host) => _host = host;
+        private readonly ServerHost _host;
+        private readonly ServerNotices _events;
+        public DeviceTests(ServerHost host) => (_host, _events) = (host, ServerNotices.Of(host));
 
         public static string Value(string xml, string name) => XDocument.Parse(xml).Descendants().First(e => e.Name.LocalName == name).Value;
 
-        public static async Task<string> SignIn(DsHost host, string sn)
+        public static async Task<string> SignIn(ServerHost host, string sn)
         {
             var r = await host.Device(HttpMethod.Post, "restvelmetec/V1/signin",
                 $"<FibxSigninRequest xmlns='{Ns}'><DeviceData><Hardware><Model>FT502</Model><SerialNumber>{sn}</SerialNumber><SoftwareVersion>1.0</SoftwareVersion></Hardware><Culture>fr-FR</Culture></DeviceData></FibxSigninRequest>");
@@ -39,7 +41,8 @@ namespace Telvevan.DS.Tests
             Assert.Equal(token1, (string)row.SigninToken);
             Assert.Equal(("fr-FR", "1.0", $"FT502({sn})"), ((string)row.Culture, (string)row.SoftwareVersion, (string)row.DisplayName));
             Assert.False(Convert.ToBoolean(row.Active)); // no licence: the device is not licensed
-            Assert.Contains(ServerEventType.DeviceChange, _host.Notifications.ServerEvents);
+            ServerNotices.Eventually(() => _events.ServerEvents.ToList().Contains(ServerEventType.DeviceChange));
+            Assert.Contains(ServerEventType.DeviceChange, _events.ServerEvents);
 
             var v2 = await _host.Device(HttpMethod.Post, "restvelmetec/V2/signin",
                 $"<FibxSigninRequest xmlns='{Ns}'><DataVelmetec><HardwareData><Model>FT502</Model><SerialNumber>{sn}</SerialNumber><SoftwareVersion>2.0</SoftwareVersion></HardwareData></DataVelmetec></FibxSigninRequest>");
@@ -75,11 +78,11 @@ namespace Telvevan.DS.Tests
             Assert.Equal(("true", "false"), (Value(second.Body, "IsUploadSuccess"), Value(second.Body, "IsUploadCompleted")));
             var first = await _host.Device(HttpMethod.Post, "restvelmetec/V3/uploadfibxchunck", Part(name, 0, 2, new byte[] { 1, 2 }), token);
             Assert.Equal(("true", "true"), (Value(first.Body, "IsUploadSuccess"), Value(first.Body, "IsUploadCompleted")));
-            Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(_host.Workspace.StagingRoot.FullName, name)));
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(_host.ServerWorkspace.StagingRoot.FullName, name)));
 
             var escape = await _host.Device(HttpMethod.Post, "restvelmetec/V2/uploadfibx", Part("../" + name, 0, 1, new byte[] { 9 }), token);
             Assert.Equal("false", Value(escape.Body, "IsUploadSuccess"));
-            Assert.False(File.Exists(Path.Combine(_host.Workspace.Root.FullName, name)));
+            Assert.False(File.Exists(Path.Combine(_host.ServerWorkspace.Root.FullName, name)));
         }
     }
 }

@@ -9,25 +9,27 @@ using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.DS.Services;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.DS.Tests
 {
     /// <summary>Worklists: the desktop's api/worklist/* through the 021 proxy, the device's worklistsday, the Mirth gateway.</summary>
-    [Collection("DS")]
+    [Collection("server")]
     public class WorklistTests
     {
-        private readonly DsHost _host;
-        public WorklistTests(DsHost host) => _host = host;
+        private readonly ServerHost _host;
+        private readonly ServerNotices _events;
+        public WorklistTests(ServerHost host) => (_host, _events) = (host, ServerNotices.Of(host));
 
         private static string NewId(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>Worklist notifications are sent from a background task after the write.</summary>
         private void Notified(string uid, WorklistChange.WorklistChangedType type)
         {
-            for (var i = 0; i < 50 && !_host.Notifications.Worklists.ToList().Any(c => c.UID == uid && c.Type == type); i++)
+            for (var i = 0; i < 50 && !_events.Worklists.ToList().Any(c => c.UID == uid && c.Type == type); i++)
                 Thread.Sleep(100);
-            Assert.Contains(_host.Notifications.Worklists.ToList(), c => c.UID == uid && c.Type == type);
+            Assert.Contains(_events.Worklists.ToList(), c => c.UID == uid && c.Type == type);
         }
 
         [Fact]
@@ -67,7 +69,7 @@ namespace Telvevan.DS.Tests
             Assert.Equal(new DateTime(2030, 1, 2, 9, 30, 0), _host.Query<DateTime>("select TimeBegin from fsconnect_worklist where Uid = @u", new { u = wl.Uid }).Single());
             Assert.True(await proxy.PatientArrived(wl.Uid, user, DateTimeOffset.UtcNow, true, sn));
             Assert.True(await proxy.Cancel(wl.Uid, user));
-            Assert.Equal(new[] { "Appointment", "Arriving", "Cancel" }, _host.Commands.Where(c => c.Value.Contains(wl.Uid)).Select(c => c.Key));
+            Assert.Equal(new[] { "Appointment", "Arriving", "Cancel" }, _events.Commands.Where(c => c.Value.Contains(wl.Uid)).Select(c => c.Key));
             Assert.Equal((int)WorklistStatus.Canceled, _host.Query<int>("select Status from fsconnect_worklist where Uid = @u", new { u = wl.Uid }).Single());
             Notified(wl.Uid, WorklistChange.WorklistChangedType.Cancelled);
 
@@ -86,7 +88,7 @@ namespace Telvevan.DS.Tests
             string Body(string lastName, string comment) => "{\"emrMessageId\":\"E-" + pid + "\",\"sendingApplication\":\"HIS\",\"patient\":{\"pidPatient\":\"" + pid +
                 "\",\"givenName\":\"Ken\",\"lastName\":" + (lastName == null ? "null" : "\"" + lastName + "\"") + ",\"born\":\"1970-05-06T00:00:00\",\"gender\":\"Male\"}," +
                 "\"visit\":{\"uid\":\"" + uid + "\",\"status\":\"SCHEDULED\",\"arrived\":false,\"comment\":\"" + comment + "\",\"timeBegin\":\"2030-03-04T08:00:00+00:00\"}}";
-            Task<HttpResponseMessage> Post(string json) => _host.Client.PostAsync("apis/mirth/V1/worklists", new StringContent(json, Encoding.UTF8, "application/json"));
+            Task<HttpResponseMessage> Post(string json) => new HttpClient().PostAsync(_host.Url + "/apis/mirth/V1/worklists", new StringContent(json, Encoding.UTF8, "application/json"));
 
             var firstPost = await Post(Body("Sato", "first"));
             Assert.True(firstPost.StatusCode == HttpStatusCode.OK && !(await firstPost.Content.ReadAsStringAsync()).Contains("\"Msg\""), await firstPost.Content.ReadAsStringAsync());

@@ -3,15 +3,17 @@ using System.Linq;
 using System.Threading.Tasks;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Client;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.Modules.Tests
 {
     /// <summary>027: dictionaries and their items through the 021 proxies and the module's routes.</summary>
-    public class DictionaryTests : IClassFixture<ModuleHost>
+    [Collection("server")]
+    public class DictionaryTests
     {
-        private readonly ModuleHost _host;
-        public DictionaryTests(ModuleHost host) => _host = host;
+        private readonly ServerHost _host;
+        public DictionaryTests(ServerHost host) => _host = host;
 
         [Fact]
         public async Task Dictionary_AddReadQueryUpdateAndDelete()

@@ -12,15 +12,17 @@ using Telvevan.Core.Logging;
 using Telvevan.Core.Modularity;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.SendMessage.Inferfaces;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.Modules.Tests
 {
     /// <summary>031 messages, 044 batch process, 025 log download and 038 module info.</summary>
-    public class ServerModuleTests : IClassFixture<ModuleHost>
+    [Collection("server")]
+    public class ServerModuleTests
     {
-        private readonly ModuleHost _host;
-        public ServerModuleTests(ModuleHost host) => _host = host;
+        private readonly ServerHost _host;
+        public ServerModuleTests(ServerHost host) => _host = host;
 
         [Fact]
         public async Task SendMessage_StoresMessagesAndListsTheNewestFirst()
@@ -51,11 +53,11 @@ namespace Telvevan.Modules.Tests
         [Fact]
         public async Task LogDownload_ReturnsTheServerLog()
         {
-            var log = Directory.CreateDirectory(Path.Combine(_host.Workspace.Root.FullName, "log"));
+            var log = Directory.CreateDirectory(Path.Combine(_host.ServerWorkspace.Root.FullName, "log"));
             File.WriteAllText(Path.Combine(log.FullName, "logfile.txt"), "2024-01-01 INFO server started\n");
-            var client = new HttpClient(new HostPath { InnerHandler = _host.HttpServer }, false);
+            var client = new HttpClient();
 
-            var response = await client.PostAsync("http://localhost/api/LogDownload/Download", new StringContent("{\"signature\":1}", Encoding.UTF8, "application/json"));
+            var response = await client.PostAsync(_host.Url + "/api/LogDownload/Download", new StringContent("{\"signature\":1}", Encoding.UTF8, "application/json"));
             var body = JObject.Parse(await response.Content.ReadAsStringAsync());
             Assert.Equal("true", (string)body["ResultMessage"]);
             Assert.Equal("2024-01-01 INFO server started\n", (string)body["Data"]);
@@ -66,7 +68,7 @@ namespace Telvevan.Modules.Tests
         {
             var infos = _host.Get<IModuleInfoService>();
             var assembly = typeof(Telvevan.FibroViewLite.TimingTaskModule.TimingTaskModule).Assembly.Location;
-            File.Copy(assembly, Path.Combine(_host.Workspace.GetFolder("module").FullName, Path.GetFileName(assembly)), true);
+            File.Copy(assembly, Path.Combine(_host.ServerWorkspace.GetFolder("module").FullName, Path.GetFileName(assembly)), true);
 
             await infos.Add(new ModuleInfo { Id = "TimingTaskModule", Version = 1, Location = Path.GetFileName(assembly) });
             await infos.Add(new ModuleInfo { Id = "Missing", Version = 1, Location = "missing.dll" });
@@ -76,7 +78,7 @@ namespace Telvevan.Modules.Tests
             Assert.Equal("Missing", (await infos.Delete(new ModuleInfo { Id = "Missing" })).Id);
             Assert.Equal(new[] { "TimingTaskModule" }, (await infos.GetAll()).Select(m => m.Id));
 
-            var manager = new ModuleManager(new AutofacServiceRegister(new ContainerBuilder()), StartupEnvironment.Server, new ESLogger("modules-tests"), _host.Workspace);
+            var manager = new ModuleManager(new AutofacServiceRegister(new ContainerBuilder()), StartupEnvironment.Server, new ESLogger("modules-tests"), _host.ServerWorkspace);
             await manager.LoadInstalled();
             Assert.Equal(new[] { "TimingTaskModule" }, manager.Modules.Select(m => m.ID));
             Assert.Contains(manager.GetApiRegistration(), a => a.Id == "BatcProcessAPI");

@@ -10,16 +10,18 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Modularity;
 using Telvevan.FibroViewLite.ClinicalResearch;
 using Telvevan.FibroViewLite.Plugin;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.Modules2.Tests
 {
     /// <summary>034: clinical studies and their subjects through the module's proxy and routes, the
     /// server plugin that files exams under subjects, and the study package export.</summary>
-    public class ClinicalResearchTests : IClassFixture<Modules2Host>
+    [Collection("server")]
+    public class ClinicalResearchTests
     {
-        private readonly Modules2Host _host;
-        public ClinicalResearchTests(Modules2Host host) => _host = host;
+        private readonly ServerHost _host;
+        public ClinicalResearchTests(ServerHost host) => _host = host;
 
         [Fact]
         public async Task Studies_CreateReadQueryUpdateAndDelete()
@@ -30,7 +32,7 @@ namespace Telvevan.Modules2.Tests
             Assert.True(study.ID > 0);
             Assert.Contains(await studies.GetAll(false), s => s.ID == study.ID);
             Assert.Equal("Steatosis", (await studies.Query(s => s.Code == "CS01")).Single().Title);
-            Assert.Equal(study.ID, (await _host.Http.Get<IEnumerable<ClinicalStudy>>(_host.Url("studybycode/CS01"))).Value.Single().ID);
+            Assert.Equal(study.ID, (await _host.Http.Get<IEnumerable<ClinicalStudy>>(_host.Url + "/studybycode/CS01")).Value.Single().ID);
 
             study.Title = "Steatosis II";
             Assert.True(await studies.Update(study));
@@ -49,15 +51,15 @@ namespace Telvevan.Modules2.Tests
             Assert.True(await studies.AddExam(subject.ID, "E-1"));
             Assert.Equal(new[] { "E-1" }, _host.Query<string>("select ExamUID from subjectexam where SubjectID = @id", new { id = subject.ID }));
             Assert.Equal("S001", (await studies.GetSubjects(study.ID, false)).Single().Code);
-            Assert.Equal(7, (await _host.Http.Get<Subject>(_host.Url("subject/" + subject.ID))).Value.PatientId);
-            Assert.Equal(subject.ID, (await _host.Http.Get<IEnumerable<Subject>>(_host.Url("subjectbycode/S001"))).Value.Single().ID);
-            Assert.Contains((await _host.Http.Get<IEnumerable<Subject>>(_host.Url("allsubjects"))).Value, s => s.ID == subject.ID);
-            Assert.Equal(subject.ID, (await _host.Http.Query<Subject>(_host.Url("subjectquery"), s => s.StudyID == study.ID)).Single().ID);
+            Assert.Equal(7, (await _host.Http.Get<Subject>(_host.Url + "/subject/" + subject.ID)).Value.PatientId);
+            Assert.Equal(subject.ID, (await _host.Http.Get<IEnumerable<Subject>>(_host.Url + "/subjectbycode/S001")).Value.Single().ID);
+            Assert.Contains((await _host.Http.Get<IEnumerable<Subject>>(_host.Url + "/allsubjects")).Value, s => s.ID == subject.ID);
+            Assert.Equal(subject.ID, (await _host.Http.Query<Subject>(_host.Url + "/subjectquery", s => s.StudyID == study.ID)).Single().ID);
 
             subject.Code = "S002";
-            Assert.True((await _host.Http.Post<bool>(_host.Url("updatesubject"), subject)).Value);
-            Assert.Equal("S002", (await _host.Http.Get<Subject>(_host.Url("subject/" + subject.ID))).Value.Code);
-            Assert.True((await _host.Http.Delete(_host.Url("deletesubject/" + subject.ID))).Value);
+            Assert.True((await _host.Http.Post<bool>(_host.Url + "/updatesubject", subject)).Value);
+            Assert.Equal("S002", (await _host.Http.Get<Subject>(_host.Url + "/subject/" + subject.ID)).Value.Code);
+            Assert.True((await _host.Http.Delete(_host.Url + "/deletesubject/" + subject.ID)).Value);
             Assert.Empty(await studies.GetSubjects(study.ID, false));
             Assert.Empty(_host.Query<string>("select ExamUID from subjectexam where SubjectID = @id", new { id = subject.ID }));
         }

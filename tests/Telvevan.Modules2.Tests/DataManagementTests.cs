@@ -3,16 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Telvevan.FSConnect.DataManagement.Interfaces;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.Modules2.Tests
 {
     /// <summary>040: the exam data queries, the statistics and the report statistics, through the
     /// module's client service and routes. Each class has a database of its own.</summary>
-    public class DataManagementQueryTests : IClassFixture<Modules2Host>
+    [Collection("server")]
+    public class DataManagementQueryTests
     {
-        private readonly Modules2Host _host;
-        public DataManagementQueryTests(Modules2Host host) => _host = host;
+        private readonly ServerHost _host;
+        public DataManagementQueryTests(ServerHost host) => _host = host;
 
         private static readonly DateTime Start = new DateTime(2024, 3, 1), End = new DateTime(2024, 3, 31, 23, 59, 59);
 
@@ -51,10 +53,11 @@ namespace Telvevan.Modules2.Tests
         }
     }
 
-    public class DataStatisticsTests : IClassFixture<Modules2Host>
+    [Collection("server")]
+    public class DataStatisticsTests
     {
-        private readonly Modules2Host _host;
-        public DataStatisticsTests(Modules2Host host) => _host = host;
+        private readonly ServerHost _host;
+        public DataStatisticsTests(ServerHost host) => _host = host;
 
         [Fact]
         public async Task Statistics_CountIndicationsDepartmentsAndCapAndStiffnessBands()
@@ -82,7 +85,9 @@ namespace Telvevan.Modules2.Tests
         public async Task DataStatistics_RunsTheReportTemplatesSql()
         {
             _host.Execute("insert into exam (ExamUID, Code) values ('Q1', 'C-1'), ('Q2', 'C-2')");
-            IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
+            // 032's WebClient, which reads the answer without its $type: the desktop's SessionedWebClient takes
+            // the rows' $type (Dapper's row) and gives no rows (reported).
+            IDataManagementService service = new DataManagementService(new Telvevan.Core.WebClient(), _host.ServiceManager);
 
             var rows = await service.QueryDataStatistics("select ExamUID, Code from exam where ExamUID like 'Q%' order by ExamUID");
 

@@ -6,19 +6,21 @@ using Telvevan.Business.Service;
 using Telvevan.Common.QRCoder;
 using Telvevan.Core.Data.PPEModel;
 using Telvevan.FibroViewLite.Client;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.Modules2.Tests
 {
     /// <summary>037: pay-per-exam keys and the exams recorded on them, through the 021 proxies and the module's routes.</summary>
-    public class PPETests : IClassFixture<Modules2Host>
+    [Collection("server")]
+    public class PPETests
     {
-        private readonly Modules2Host _host;
-        public PPETests(Modules2Host host) => _host = host;
+        private readonly ServerHost _host;
+        public PPETests(ServerHost host) => _host = host;
 
         /// <summary>A device's QR payload: MsgPack, AES, Base32 behind the version mark.</summary>
         private static string Qr<T>(T payload) =>
-            "http://device/FSQR3/" + new Base32Converter().ToString(new AesCryptoProvider(Modules2Host.QrKey, Modules2Host.QrIV).Encrypt(new MsgPackCliSerializer().Serialize(payload)));
+            "http://device/FSQR3/" + new Base32Converter().ToString(new AesCryptoProvider(ServerHost.QrKey, ServerHost.QrIV).Encrypt(new MsgPackCliSerializer().Serialize(payload)));
 
         [Fact]
         public async Task Keys_AddReadQueryUpdateAlertAndRemove()
@@ -46,15 +48,15 @@ namespace Telvevan.Modules2.Tests
             var payload = new PPEKeyPayloadFor4_1_7 { UID = "K-2", IssueTo = "Clinic", InstitutionId = "I-1", VelmeTecDevice = "SN-2", ExamCount = 3, CreatedOn = DateTime.UtcNow, ExpireOn = DateTime.UtcNow.AddDays(10), FileExpireOn = DateTime.UtcNow.AddDays(1) };
 
             Assert.Equal(new List<string> { "K-2" }, await keys.SynchronousPPEAsync(new SynchronizePpeModel { DeviceSN = "SN-2", EncryptPpeKeys = new List<string> { Qr(payload) } }));
-            Assert.True((await _host.Http.Get<DateTime>(_host.Url("syncppe/ServerUtcTime"))).Value > DateTime.UtcNow.AddMinutes(-1));
+            Assert.True((await _host.Http.Get<DateTime>(_host.Url + "/syncppe/ServerUtcTime")).Value > DateTime.UtcNow.AddMinutes(-1));
 
             var imported = new ImportedPpeRecordPayload { DeviceSN = "SN-2", ImportedPpeKeys = new Dictionary<string, DateTime> { ["K-2"] = DateTime.UtcNow } };
-            Assert.True((await _host.Http.Post<bool>(_host.Url("syncppe/ImportedPpeRecord"), Qr(imported))).Value);
+            Assert.True((await _host.Http.Post<bool>(_host.Url + "/syncppe/ImportedPpeRecord", Qr(imported))).Value);
             Assert.True((await keys.GetPPEByUidAsync("K-2")).Imported);
 
             _host.Execute("insert into exam (ExamUID, DeviceSerialNumber) values ('PX-1', 'SN-2')");
             var exam = new PPEExam { ExamUId = "PX-1", PpekeyUId = "K-2", ValidMeasurement = 10, TotalMeasurement = 12, ExamAt = DateTime.UtcNow };
-            Assert.True((await _host.Http.Post<bool>(_host.Url("syncppe/ReportExam"), Qr(exam))).Value);
+            Assert.True((await _host.Http.Post<bool>(_host.Url + "/syncppe/ReportExam", Qr(exam))).Value);
             Assert.Equal(2, (await keys.GetPPEByUidAsync("K-2")).RemainingTimes);
 
             Assert.Equal("K-2", (await exams.GetPPEExamByExamUidAsync("PX-1")).PpekeyUId);

@@ -2,15 +2,17 @@ using System.Linq;
 using System.Threading.Tasks;
 using Telvevan.Core;
 using Telvevan.FSConnect.UserManagement.Services;
+using Telvevan.Server.Tests;
 using Xunit;
 
 namespace Telvevan.Modules2.Tests
 {
     /// <summary>035: the user service the module registers (the screens' other calls go to 008's UserManager routes).</summary>
-    public class UserManagementTests : IClassFixture<Modules2Host>
+    [Collection("server")]
+    public class UserManagementTests
     {
-        private readonly Modules2Host _host;
-        public UserManagementTests(Modules2Host host) => _host = host;
+        private readonly ServerHost _host;
+        public UserManagementTests(ServerHost host) => _host = host;
 
         [Fact]
         public async Task UserService_ReadsAUserAndTheValidAccountsOfAnInstitution()

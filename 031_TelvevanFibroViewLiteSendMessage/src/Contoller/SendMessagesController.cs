@@ -29,11 +29,11 @@ namespace Telvevan.FibroViewLite.SendMessage.Contoller
             try
             {
                 _log.Info($"SendMessageApi Query start");
-                // Newest first, assuming IDs only grow; the result is dynamic rows straight from
-                // the table, not mapped to SendMessages.
+                // Newest first, assuming IDs only grow; rows are mapped to SendMessages, the type the
+                // desktop's SendMessageService reads.
                 string queryStr = "select * from sendMessage order by ID DESC";
 
-                var result = await _dbContext.SendMessageInfoRepo.Connection.QueryAsync(queryStr);
+                var result = await _dbContext.SendMessageInfoRepo.Connection.QueryAsync<SendMessages>(queryStr);
                 _log.Info($"SendMessageApi Query end.");
                 return Ok(result);
             }
