@@ -308,5 +308,68 @@ namespace Telvevan.Server.Tests
             var qr = await PostJson($"api/qr/{exam.ExamUID}?options={options}", new Dictionary<string, string> { { "id", exam.ExamUID } });
             Assert.False(string.IsNullOrEmpty(qr.Value<string>("Content")), qr.ToString());
         }
+
+        /// <summary>The desktop's score calculator: a lab value is stored (createScoreMedicalIndexValue), a FIB-4 run on
+        /// the patient's exam is listed by getPatientScore and read back by getScoreCaculatorRecord with the exam's LSM/CAP,
+        /// which the cap and stiffness statistics also report.</summary>
+        [Fact]
+        public async Task Score_records_and_cap_stiffness_statistics()
+        {
+            var patient = await new PatientServiceProxy(_host.Http, _host.ServiceManager).Create(new Patient { Code = "PS-" + Guid.NewGuid().ToString("N").Substring(0, 8), FirstName = "Di", LastName = "Wu" });
+            var exam = NewExam();
+            exam.PatientId = patient.ID.ToString();
+            exam.StiffnessMedianValue = 123;
+            exam.CAPMedian = 287;
+            await new ExamServiceProxy(_host.Http, _host.ServiceManager).Create(Tuple.Create(exam, (string)null));
+
+            var value = await new ScoreMedicalValueService(_host.Http, _host.ServiceManager).CreateScoreMedicalIndexValue(
+                new ScoreMedicalIndexValueReq { PatientID = patient.ID, MedicalIllustrateID = (int)MedicalIndexIllustrateEnum.AST, Result = 40 });
+            Assert.Equal(40, _host.Query<double>("select Result from score_medicalIndex_value where ID=@id and PatientID=@p", new { id = value.ID, p = patient.ID }).Single());
+
+            var scores = new ScoreMedicalService(_host.Http, _host.ServiceManager);
+            await scores.ScoreCaculatorNewest(new Core.Data.Model.ScoreCaculatorReq
+            {
+                PatientID = patient.ID, ExamUID = exam.ExamUID, DateOfBirth = new DateTime(1970, 1, 1), AST = 40, ALT = 30, PLT = 200,
+                ScoreTypeList = new List<ScoreIllustrateEnum> { ScoreIllustrateEnum.FIB4 },
+            });
+            var record = Assert.Single(await scores.GetPatientScore(patient.ID, exam.ExamUID));
+            var detail = await new ScoreIllustrateService(_host.Http, _host.ServiceManager).GetScoreCaculatorRecord(record.RecordID);
+            Assert.Equal(ScoreIllustrateEnum.FIB4, Assert.Single(detail.ScoreTypeList));
+            Assert.True(detail.FIB4 > 0);
+            Assert.Equal(12.3, detail.LSM.Value, 3);
+            Assert.Equal(287, detail.CAP);
+
+            var reporting = new ReportingServiceProxy(_host.Http, _host.ServiceManager);
+            Assert.Contains(287d, await reporting.GetCapStatistics());
+            Assert.Contains(await reporting.GetStiffnessStatistics(), s => Math.Abs(s - 12.3) < 1e-6);
+        }
+
+        /// <summary>Publish stores the report and marks the exam Published, recall marks both Discarded (ExamServiceProxy).
+        /// With no licence file both still pass: the server gates neither (only the LHM upload after publish reads the
+        /// licence). The backup timer is started and stopped through BackupFileServiceProxy.</summary>
+        [Fact]
+        public async Task Report_publish_recall_and_backup_task()
+        {
+            var exams = new ExamServiceProxy(_host.Http, _host.ServiceManager);
+            var exam = await exams.Create(Tuple.Create(NewExam(), (string)null));
+            var user = new UserInfo { ID = "1", UserName = "doc" };
+            var published = await exams.PublishReport(new ExtendMessageData<Report>
+            {
+                UserInfo = user,
+                MessgaeData = new Report { ExamId = exam.ExamUID, Exam = exam, Format = ".pdf", ReportBinary = Encoding.UTF8.GetBytes("%PDF-1.4") },
+            });
+            Assert.StartsWith("/reportviewer?reportId=", published.Key);
+            Assert.Equal((int)ReportStatus.Published, _host.Query<int>("select ReportStatus from exam where ExamUID=@id", new { id = exam.ExamUID }).Single());
+
+            var recalled = await exams.RecallReport(new ExtendMessageData<Exam> { UserInfo = user, MessgaeData = exam });
+            Assert.True(recalled.Key);
+            Assert.Equal((int)ReportStatus.Discarded, _host.Query<int>("select ReportStatus from exam where ExamUID=@id", new { id = exam.ExamUID }).Single());
+            Assert.Equal((int)ReportStatus.Discarded, _host.Query<int>("select Status from fsconnect_report where ExamId=@id", new { id = exam.ExamUID }).Single());
+
+            var backup = new BackupFileServiceProxy(_host.Http, _host.ServiceManager);
+            await backup.BeginBackUp();
+            await backup.EndBackUp();
+            Assert.Equal("已关闭定时备份", (await _host.Http.Post<object>(_host.Url + "/EndBackupTask", null)).Value?.ToString());
+        }
     }
 }

@@ -292,7 +292,8 @@ namespace Telvevan.FibroViewLite.WindowsService
             builder.RegisterType<ConfigParameterService>().As<IConfigParameterService>();
             builder.RegisterType<ReportTemplateService>().As<IReportTemplateService>();
             builder.RegisterType<ExamSignService>().As<IExamSignService>();
-            builder.RegisterType<BackupFileService>().As<IBackupFileService>();
+            // One instance: BeginBackupTask starts the timer that EndBackupTask stops.
+            builder.RegisterType<BackupFileService>().As<IBackupFileService>().SingleInstance();
             builder.RegisterType<BatchProcessExamService>().As<IBatchProcessService>();
             builder.RegisterType<ReportService>().As<IReportService>();
             builder.RegisterType<FSScoreReportService>().As<IFSScoreReportService>();
