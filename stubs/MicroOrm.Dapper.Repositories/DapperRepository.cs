@@ -203,6 +203,11 @@ namespace MicroOrm.Dapper.Repositories
                 return string.Join("\u0001", keys.Select(k => Convert.ToString(k.PropertyInfo.GetValue(item), System.Globalization.CultureInfo.InvariantCulture)));
             }
 
+            private static bool IsDefault(object value)
+            {
+                return value == null || (value.GetType().IsValueType && value.Equals(Activator.CreateInstance(value.GetType())));
+            }
+
             public TEntity Map(object[] row)
             {
                 var entity = (TEntity)row[0];
@@ -223,6 +228,9 @@ namespace MicroOrm.Dapper.Repositories
                 {
                     var include = _includes[i];
                     var child = row[i + 1];
+                    // An empty LEFT JOIN still gives a child of default values: one without its key is no row.
+                    if (child != null && _childKeys[i].Length > 0 && _childKeys[i].All(k => IsDefault(k.PropertyInfo.GetValue(child))))
+                        child = null;
                     if (!include.IsCollection)
                     {
                         if (child != null)

@@ -345,7 +345,7 @@ namespace Telvevan.FibroViewLite.Service
             {
                 _log.Info("Fibx File Arrived " + e.FullPath);
                 var handler = OnNext;
-                Task.Factory.StartNew(async () =>
+                Task.Run(async () =>
                 {
                     _log.Info("Waiting access to file " + e.FullPath);
 

@@ -1,8 +1,8 @@
 // Stand-in for the MicroOrm.Dapper.Repositories package (not served): SQL for an entity class. The
 // table is [Table]'s name (else the class name); columns are the writable properties of value type,
-// string or byte[] without [NotMapped]; keys are [Key] properties (Dapper.Contrib's [Key] and
-// [ExplicitKey] count too); an [Identity] property is left to the database on insert. Selects take a
-// lambda predicate (see WhereBuilder) and [LeftJoin] includes.
+// string or byte[] without [NotMapped] or Dapper.Contrib's [Computed]; keys are [Key] properties
+// (Dapper.Contrib's [Key] and [ExplicitKey] count too); an [Identity] property is left to the database on
+// insert. Selects take a lambda predicate (see WhereBuilder) and [LeftJoin] includes.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
@@ -65,7 +65,8 @@ namespace MicroOrm.Dapper.Repositories.SqlGenerator
         internal static SqlPropertyMetadata[] GetSqlProperties(Type type)
         {
             return type.FindClassPrimitiveProperties()
-                .Where(p => !p.IsDefined(typeof(NotMappedAttribute), true))
+                .Where(p => !p.IsDefined(typeof(NotMappedAttribute), true)
+                    && !p.GetCustomAttributes(true).Any(a => a.GetType().Name == "ComputedAttribute"))
                 .Select(p => new SqlPropertyMetadata(p))
                 .ToArray();
         }

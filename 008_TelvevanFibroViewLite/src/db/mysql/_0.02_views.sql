@@ -1,5 +1,6 @@
 -- Main database, version 0: the views the services read (BatchProcessDataView for batch score reports,
--- DataManagementview for data management and PPE exams).
+-- DataManagementview and DataBoardView for data management and PPE exams, patient and examview for the
+-- patient routes and the subjects of clinical studies).
 
 -- One row per score calculation record, with the exam's institution and device.
 CREATE OR REPLACE VIEW `BatchProcessDataView` AS
@@ -101,3 +102,31 @@ FROM exam e
 LEFT JOIN fsconnect_patient p ON p.ID = e.PatientId
 LEFT JOIN fsconnect_worklist w ON w.Uid = e.WorklistUid
 LEFT JOIN ppe_exam pe ON pe.ExamUId = e.ExamUID;
+
+-- The data board's rows (DataManagementController.QueryByTime): the same rows as DataManagementview.
+CREATE OR REPLACE VIEW `DataBoardView` AS
+SELECT * FROM DataManagementview;
+
+-- The patients under the name the patient routes (PatientApiController GetByIds, Delete) and Subject.Patient use.
+CREATE OR REPLACE VIEW `patient` AS
+SELECT * FROM fsconnect_patient;
+
+-- One row per exam filed under a subject (subjectexam), with the subject's ID as SubjectID (Subject.Exams).
+-- exam's own SubjectId column (the subject code from the exam file) gives way to it: one name, one column.
+CREATE OR REPLACE VIEW `examview` AS
+SELECT
+  e.ExamUID, e.ESUID, e.FirstName, e.LastName, e.DateOfBirthValue, e.Gender, e.Code, e.Height, e.Weight,
+  e.PatientPositioning, e.OptimalPositionFinding, e.AxillaryLine, e.IntercostaleSpace,
+  e.NarrowIntercostalSpace, e.ThickPanniculus, e.SuboptimalUltrasound, e.MajorVascularStructures,
+  e.AppropriateFastingConditions, e.ReferringPhysician, e.InstitutionId, e.Date, e.ExamType,
+  e.StiffnessMedianValue, e.StiffnessIQRValue, e.CAPMedian, e.CAPIQR, e.ShearWaveSpeedMedian,
+  e.NumberOfMeasureTotal, e.NumberOfMeasureValid, e.DeviceSerialNumber, e.DeviceModel, e.InstitutionName,
+  e.Timestamp, e.Source, e.PatientId, e.Comments, e.ContactNumber, e.Operator, e.ProbeName, e.ProbeModel,
+  e.ProbeSerialNumber, e.ProbeCalibrationStatus, e.ProbeCalibrationDate, e.Indication, e.ReportStatus,
+  e.IsDeleted, e.USImages, e.Ast, e.AstDate, e.Fast, e.FastDate, e.IsEnhancedAlgorithm, e.EnhancedCapProgress,
+  e.EnhancedCapMean, e.EnhancedCapSD, e.WorklistUid, e.OutPatientCode, e.InPatientCode, e.BedCode, e.ApplyDept,
+  e.ExamDept, e.HasBModeCaptured, e.StudyCode, e.Organ, e.OperatingUser, e.CheckDoctor, e.CheckDoctorNo,
+  e.ReportIndication, e.ExamPPEUID, e.ExamDuration, e.IQRMedian,
+  se.SubjectID AS SubjectID
+FROM subjectexam se
+JOIN exam e ON e.ExamUID = se.ExamUID;
