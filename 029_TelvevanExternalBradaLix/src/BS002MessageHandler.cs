@@ -34,7 +34,15 @@ namespace Telvevan.External.BradaLix
 
         public IDictionary<string, string> BuildHeaders(IDictionary<string, object> dic)
         {
-            throw new NotImplementedException();
+            object messageData;
+            dic.TryGetValue("MESSAGEDATA", out messageData);
+            IDictionary<string, object> data = messageData as IDictionary<string, object>;
+            if (data == null)
+            {
+                throw new Exception("MESSAGEDATA not exists or is null in parameter dictionary");
+            }
+            string headerPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "External/Headers/BS002_Headers.header");
+            return MessageHeaderBuilder.Build(data, headerPath);
         }
     }
 }

@@ -827,7 +827,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     try
                     {
                         //删除检查
-                        string updateTimeStr = $"isdeleted=1,Timestamp='{DateTime.UtcNow}',OperatingUser=@operatingUser";
+                        string updateTimeStr = $"isdeleted=1,Timestamp='{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}',OperatingUser=@operatingUser";
                         int response = await translation.Connection.ExecuteAsync($"update exam set {updateTimeStr} where examuid=@id", new { id, operatingUser = userInfo?.UserName }, translation);
                         //删除对应关系
                         string relationCommon = "";

@@ -136,6 +136,7 @@ namespace Telvevan.FibroViewLite.Controllers
                         RoleCode = role?.Code,
                         RoleName = role?.Name,
                         ExtendID = item.ExtendID ?? string.Empty,
+                        IsValid = item.IsValid,
                         CreateTime = item.CreateTime.ToString("yyyy-MM-dd HH:mm:ss"),
                         UpdateTime = item.UpdateTime.ToString("yyyy-MM-dd HH:mm:ss")
                     };
@@ -352,7 +353,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 if (insertResultID > 0)
                 {
                     transation.Commit();
-                    if (await _institutionUserService.BindAsync(viewModel.InstitutionId, insertResultID.ToString()) > 0)
+                    if (await _institutionUserService.BindAsync(viewModel.InstitutionId, insertResultID.ToString()) < 0)
                     {
                         return Success("用户添加成功，机构绑定失败");
                     }

@@ -528,9 +528,10 @@ namespace Telvevan.Business.Service
             return null;
         }
 
-        public Task<IEnumerable<Exam>> GetByIds(IEnumerable<string> ids)
+        public async Task<IEnumerable<Exam>> GetByIds(IEnumerable<string> ids)
         {
-            throw new NotImplementedException();
+            var examUids = ids.ToList();
+            return await _dbContext.ExamRepo.FindAllAsync(exam => examUids.Contains(exam.ExamUID));
         }
 
         public Task<IEnumerable<Exam>> Query(Expression<Func<Exam, bool>> query, bool withDetails = false)

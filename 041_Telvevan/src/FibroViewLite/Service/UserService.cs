@@ -169,8 +169,7 @@ namespace Telvevan.FibroViewLite.Service
 
         public async Task<User> GetUserById(string id)
         {
-            // QueryFirstAsync throws when no row matches, instead of returning null.
-            var user =await _dbContext.UserRepo.Connection.QueryFirstAsync<User>("select *from User where ID = @id", new { id });
+            var user =await _dbContext.UserRepo.Connection.QueryFirstOrDefaultAsync<User>("select *from User where ID = @id", new { id });
             return user;
         }
     }
