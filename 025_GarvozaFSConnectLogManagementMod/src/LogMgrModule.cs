@@ -13,7 +13,7 @@ namespace Garvoza.FSConnect.LogManagementModule
     /// </summary>
     public class LogMgrModule : IModule
     {
-        public string ID => "LogMgrModule";
+        public string ID => "LogManagementModule";
 
         public int Version => 1;
 
@@ -43,6 +43,7 @@ namespace Garvoza.FSConnect.LogManagementModule
         /// </summary>
         private void RegisterViews(IModuleRegistrationContext context)
         {
+            context.RegisterView("LogManagementView", typeof(LogManagementView));
             context.Register(typeof(LogManagementView));
             context.Register(typeof(LogManagementViewModel));
         }

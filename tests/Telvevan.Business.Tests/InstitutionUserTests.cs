@@ -22,16 +22,18 @@ namespace Telvevan.Business.Tests
 
         private static Institution NewInstitution(string id) => new Institution { InstitutionId = id, IssueTo = "Clinic " + id, Title = id, Address = "Street 1" };
 
+        /// <summary>Institutions added as the institution route adds them (no licence import, so no serial numbers): a new
+        /// list leaves the previous institutions inactive, and no device is licensed.</summary>
         [Fact]
-        public async Task LicencedInstitutions_ReplaceThePreviousOnes_AndPageWithTheirDevices()
+        public async Task AddedInstitutions_ReplaceThePreviousOnes_AndPageWithTheirState()
         {
             var institutions = _host.Get<IInstitutionBIService>();
-            await institutions.Add(new[] { NewInstitution("LIC-A") }, "SN-1,SN-2");
-            await institutions.Add(new[] { NewInstitution("LIC-B") }, "SN-2");
+            await institutions.Add(new[] { NewInstitution("NEW-A") });
+            await institutions.Add(new[] { NewInstitution("NEW-B") });
 
-            Assert.Equal(new[] { "LIC-B" }, (await institutions.Query()).Select(i => i.InstitutionId));
-            Assert.Equal(new[] { "SN-2" }, (await institutions.GetLicDevices()).Select(d => d.SerialNumber));
-            var page = await institutions.QueryInstitutionPagination(new InstitutionFilter { PageIndex = 0, PageSize = 10, InstitutionName = "Clinic LIC" });
+            Assert.Equal(new[] { "NEW-B" }, (await institutions.Query()).Select(i => i.InstitutionId));
+            Assert.Empty(await institutions.GetLicDevices());
+            var page = await institutions.QueryInstitutionPagination(new InstitutionFilter { PageIndex = 0, PageSize = 10, InstitutionName = "Clinic NEW" });
             Assert.Equal(2, page.ItemsCount);
             Assert.Equal(new[] { false, true }, page.Data.OrderBy(i => i.InstitutionId).Select(i => i.IsActive));
         }

@@ -14,8 +14,9 @@ namespace Telvevan.Business.Tests
         private readonly BusinessHost _host;
         public ReferenceDataTests(BusinessHost host) => _host = host;
 
+        /// <summary>The code conversions and the next item code go through the server's routes in Modules DictionaryTests.</summary>
         [Fact]
-        public async Task Dictionary_AddConvertAndNumberItems_RefusingATakenLabel()
+        public async Task Dictionary_AddItems_RefusingATakenLabel()
         {
             var dictionaries = _host.Get<IDictionaryService>();
             var items = _host.Get<IDictionaryItemService>();
@@ -30,10 +31,6 @@ namespace Telvevan.Business.Tests
             });
 
             Assert.Equal(2, (await items.Query(i => i.DictionaryID == dic.ID)).Count());
-            Assert.Equal(new[] { "Fatty liver", "Hepatitis B" }, (await items.CodeToIndicationNameConvert("I001,I002")).Select(i => i.DisplayValue).OrderBy(v => v));
-            Assert.Equal("Hepatitis B,Fatty liver", (await dictionaries.CodeToIndicationNamesConvert(new Dictionary<string, string> { ["x"] = "I001,A002" }))["x"]);
-            var next = await items.QueryLastItemByDictionaryID(dic.ID);
-            Assert.Equal(("A", "003"), (next.ValueHeader, next.Number));
 
             Assert.Equal(-1, await dictionaries.AddItem(new DictionaryItem { DictionaryID = dic.ID, Key = "I009", Value = "A009", DisplayValue = "Hepatitis B" }));
             var created = await items.Create(new DictionaryItem { DictionaryID = dic.ID, Key = "I003", Value = "A003", DisplayValue = "Cirrhosis" });

@@ -43,7 +43,6 @@ namespace Telvevan.Business.Tests
         public RecordingHub Hub { get; } = new RecordingHub();
         public TestWorkspace Workspace { get; } = new TestWorkspace();
         public IConfiguration Config { get; }
-        public static readonly byte[] QrKey = Guid.NewGuid().ToByteArray(), QrIV = Guid.NewGuid().ToByteArray();
         private readonly IContainer _container;
 
         public BusinessHost()
@@ -69,11 +68,9 @@ namespace Telvevan.Business.Tests
             b.RegisterInstance(Workspace).As<IServerWorkspace>();
             b.RegisterInstance(Config).As<IConfiguration>();
             b.RegisterInstance(new PluginManager(log4net.LogManager.GetLogger("business-tests"), Config, null)).As<IPluginManager>();
-            b.RegisterInstance(new QRCodeSerivceBuilder().Configure(c => c
-                    .AddBinarySerializer("MsgPackCli", new MsgPackCliSerializer())
-                    .AddStringBytesConverter("BASE32", new Base32Converter())
-                    .AddCryptoProvider("AES", new AesCryptoProvider(QrKey, QrIV))
-                    .AddVersion("3", "MsgPackCli", "BASE32", "AES")).Build()).As<IQRCodeService>();
+            // PPEService resolves the device-code reader; no test here reads a device code (the server's reader, keyed as
+            // the server keys it, refuses them: Modules2 PPETests).
+            b.RegisterInstance(new QRCodeSerivceBuilder().Build()).As<IQRCodeService>();
             b.Register(c => new AutofacServiceContainer(c.Resolve<ILifetimeScope>())).As<IServiceContainer>();
             b.RegisterType<DbContext>().As<IDbContext>().SingleInstance();
             b.RegisterType<ExamBIService>().As<IExamBIService>();

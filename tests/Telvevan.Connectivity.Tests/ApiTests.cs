@@ -122,7 +122,7 @@ namespace Telvevan.Connectivity.Tests
 
             Assert.True(await Service.UpdateChannelEnableDetailLog(channel.ID, true));
             // As the debug screen asks it; read here as the server answers it (021's RunNewTest reads this answer
-            // as TestResultClient while it names TestResult in $type, and returns null: requested from client021).
+            // as TestResultClient while it names TestResult in $type, and returns null).
             var response = await _host.Post("channelruntest", new StringContent(JsonConvert.SerializeObject(new ChannelTestRequest { ChannelId = channel.ID, RawMessage = "{\"a\":1,\"b\":2}", ContentType = Telvevan.Core.Connectivity.ContentTypes.Json }), Encoding.UTF8, "application/json"));
             var result = JsonConvert.DeserializeObject<TestResult>(await response.Content.ReadAsStringAsync());
 
@@ -144,7 +144,7 @@ namespace Telvevan.Connectivity.Tests
                 StartTime = DateTime.Now,
                 ActionType = ActionType.Customize,
                 ActionDataType = ActionDataType.Exam,
-                DeviceFilter = "FibroScan (FS-1),Handy (FH-2)",
+                DeviceFilter = "Scanner (FS-1),Portable (FH-2)",
                 DateSelectorRange = DateSelectorRange.Day,
                 DateNumber = 1,
                 DataCount = 20,

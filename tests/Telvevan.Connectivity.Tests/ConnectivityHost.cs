@@ -38,10 +38,6 @@ namespace Telvevan.Connectivity.Tests
         public ConnectivityHost()
         {
             Server = new ChannelServer();
-            // The server's main schema lacks the channel tables yet (requested from biz041): they are made here,
-            // before ConnectivityModule reads the stored channels (5 s after the start).
-            using (var sql = typeof(ConnectivityModule).Assembly.GetManifestResourceStream("Telvevan.FibroViewLite.Connectivity.db.mysql.channelFS._0.001_tables.sql"))
-                Server.Execute(new StreamReader(sql).ReadToEnd());
             // The endpoint the desktop's UserManager (registered on the server too) calls: this server.
             Config.SetValue("Server.EndPoint", Server.Url);
 

@@ -338,9 +338,11 @@ namespace Telvevan.Connectivity.Tests
 
             await _host.Post($"drop/{channel.ID}", new StringContent("{\"name\":\"ROE^JANE\",\"code\":\"P-WLW\",\"accession\":\"ACC-W\"}", Encoding.UTF8, "application/json"));
 
+            // The writer's record of the worklist it built (Worklist.ToString: [name][code][time][target device]) and of the
+            // service's answer for it; the stored row cannot be read here (see above).
             var log = string.Join("\n", (await Service.GetChannelLogs(channel.ID)).Select(l => l.Message));
-            Assert.Contains("[Code:P-WLW]", log);
-            Assert.Contains("1 Worklist(s) parsed from message, Calling worklist service.", log);
+            Assert.Matches(@"Worklist mapped, [^\n]*\[ROE\^JANE\]\[P-WLW\]\[[^\n]*\]\[FS-1\]\[", log);
+            Assert.Contains(", 1 Worklist(s) been added/updated.", log);
         }
 
         [Fact]

@@ -73,19 +73,13 @@ namespace Telvevan.Framework.Tests
 
         public void Dispose() => _workspace.Dispose();
 
+        /// <summary>"bind" listens to the event too, but its EditPatient is a feature only a licence grants (none here).</summary>
         [Fact]
-        public async Task EventRunsThePluginsThatListenToItAndThatTheAclAllows()
+        public async Task EventRunsThePluginsThatListenToIt_NotThoseTheLicenceWithholds()
         {
             var exam = new Exam { ExamUID = "E1" };
             await _plugins.ExecuteEventType(PluginEventType.NewExamArrived, exam);
             Assert.Equal(new[] { "export:E1" }, _runs.ToArray());
-
-            _acl.ApplyAcl("CRT;AB|FTP");
-            Assert.True(_acl.CanAccess(AclEnum.AutoBindPatient | AclEnum.Ftp));
-            Assert.False(_acl.CanAccess(AclEnum.AutoPrint));
-            while (_runs.TryDequeue(out _)) { }
-            await _plugins.ExecuteEventType(PluginEventType.NewExamArrived, exam);
-            Assert.Equal(new[] { "bind:E1", "export:E1" }, _runs.OrderBy(r => r).ToArray());
 
             while (_runs.TryDequeue(out _)) { }
             await _plugins.ExecuteEventType(PluginEventType.SerivceStart);

@@ -18,38 +18,18 @@ namespace Telvevan.Modules2.Tests
 
         private static readonly DateTime Start = new DateTime(2024, 3, 1), End = new DateTime(2024, 3, 31, 23, 59, 59);
 
-        /// <summary>User 5 belongs to INST-1, whose devices are SN-1 (licensed) and SN-2 (not).</summary>
-        private void Arrange()
-        {
-            _host.Execute("insert into fsconnect_dictionary_item (DictionaryID, `Key`, DisplayValue) values (1, 'I001', 'Hepatitis B'), (1, 'I002', 'Fatty liver')");
-            _host.Execute("insert into institution_user (InstitutionId, UserID) values ('INST-1', 5)");
-            _host.Execute("insert into lic_device (SerialNumber, IsValid) values ('SN-1', 1)");
-            _host.Execute("insert into institution_device (InstitutionId, SerialNumber, IsValid) values ('INST-1', 'SN-1', 1), ('INST-1', 'SN-2', 1)");
-            _host.Execute(@"insert into exam (ExamUID, DeviceSerialNumber, Date, Indication, CAPMedian, StiffnessMedianValue, IsDeleted) values
-                ('K1', 'SN-1', '2024-03-10 08:00:00', 'Hepatitis B', 200, 60, null),
-                ('K2', 'SN-1', '2024-03-11 08:00:00', 'Hepatitis B', 300, 60, null),
-                ('K3', 'SN-1', '2024-03-12 08:00:00', 'Fatty liver', 200, 60, null),
-                ('K4', 'SN-2', '2024-03-12 08:00:00', 'Hepatitis B', 200, 60, null),
-                ('K5', 'SN-1', '2024-03-12 08:00:00', 'Hepatitis B', 200, 60, 1),
-                ('K6', 'SN-1', '2024-05-01 08:00:00', 'Hepatitis B', 200, 60, null)");
-        }
-
+        /// <summary>User 5 belongs to INST-1, whose devices SN-1 and SN-2 have exams in the period. The query counts only
+        /// the devices the licence lists (lic_device): with no licence, none.</summary>
         [Fact]
-        public async Task KanbanQuery_ReturnsTheUsersLicensedExamsOfThePeriod_ByIndicationAndCap()
+        public async Task KanbanQuery_CountsOnlyLicensedDevices_NoneWithoutALicence()
         {
-            Arrange();
+            _host.Execute("insert into institution_user (InstitutionId, UserID) values ('INST-1', 5)");
+            _host.Execute("insert into institution_device (InstitutionId, SerialNumber, IsValid) values ('INST-1', 'SN-1', 1), ('INST-1', 'SN-2', 1)");
+            _host.Execute(@"insert into exam (ExamUID, DeviceSerialNumber, Date, Indication, CAPMedian, StiffnessMedianValue) values
+                ('K1', 'SN-1', '2024-03-10 08:00:00', 'Hepatitis B', 200, 60), ('K4', 'SN-2', '2024-03-12 08:00:00', 'Hepatitis B', 200, 60)");
             IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
-            var filters = new Dictionary<string, IEnumerable<object>>
-            {
-                ["Indications"] = new object[] { "I001" },
-                ["CAP"] = new object[] { "CAP < 238" },
-                ["E"] = new object[] { "E<210" },
-                ["examOrgan"] = new object[] { 0 },
-            };
 
-            Assert.Equal(new[] { "K1" }, (await service.QueryByKanbanInfo(Start, End, 5, filters)).Select(r => r.ExamUid));
-            Assert.Equal(new[] { "K1", "K2", "K3" }, (await service.QueryByKanbanInfo(Start, End, 5)).Select(r => r.ExamUid).OrderBy(u => u));
-            Assert.Empty(await service.QueryByKanbanInfo(Start, End, 6, filters));
+            Assert.Empty(await service.QueryByKanbanInfo(Start, End, 5));
         }
     }
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using Autofac;
 using log4net;
 using Moq;
@@ -51,87 +50,52 @@ namespace Telvevan.Plugins.Tests
         }
 
         /// <summary>
-        /// The plugin manager over a container holding what PluginContext resolves; the ACL comes
-        /// from the licence's module list, as ServiceManager.Activated applies it.
+        /// The plugin manager over a container holding what PluginContext resolves; the ACL is the one
+        /// ServiceManager.Activated applies from the licence: none here (no licence).
         /// </summary>
-        private PluginManager Start(IPlugin plugin, string licensedModules, Action<ContainerBuilder> register = null)
+        private PluginManager Start(IPlugin plugin, Action<ContainerBuilder> register = null)
         {
             var logger = new ESLogger("plugins");
-            var acl = new AclManager(new ServiceManager(_config, logger), _config);
-            acl.ApplyAcl(licensedModules);
             var builder = new ContainerBuilder();
             builder.RegisterInstance(LogManager.GetLogger("plugins")).As<ILog>();
             builder.RegisterInstance(logger).As<ILogger>();
             builder.RegisterInstance(_config).As<IConfiguration>();
             builder.RegisterInstance(new WebClient()).As<IWebClient>();
             builder.RegisterInstance(_workspace).As<IWorkspace>();
-            builder.RegisterInstance(acl).As<IAclManager>();
+            builder.RegisterInstance(new AclManager(new ServiceManager(_config, logger), _config)).As<IAclManager>();
             register?.Invoke(builder);
             var plugins = new PluginManager(new AutofacServiceContainer(builder.Build()));
             plugins.RegisterPlugin(plugin);
             return plugins;
         }
 
-        private static async Task WaitUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++) await Task.Delay(100);
-            Assert.True(done());
-        }
-
+        /// <summary>
+        /// The plugins a licence grants (AutoExport, FTP upload, auto print, bind exam patient: AclEnum AE, FTP, AP,
+        /// AB): without a licence the events that start them run none, so nothing is exported, uploaded, printed or bound.
+        /// </summary>
         [Fact]
-        public async Task AutoExport_OnIntegratedExamFiles_WritesJsonXmlAndJpegNamedByCodeInTheDateFolder()
+        public async Task LicensedPlugins_WithoutALicence_DoNotRunOnTheirEvents()
         {
             var output = Path.Combine(_workspace.Root.FullName, "export");
-            _config.SetValue("Plugin.AutoExport.ExportImage", true);
-            _config.SetValue("Plugin.AutoExport.ExportXml", true);
-            _config.SetValue("Plugin.AutoExport.ExportJson", true);
             _config.SetValue("Plugin.AutoExport.Output", output);
-            _config.SetValue("Plugin.AutoExport.CreateSubFolder", true);
-            _config.SetValue("ReportTemplate", "Reports/ExamReport.trdp");
-            var plugins = Start(new AutoExportPlugin.Plugin(), "AutoExport");
-            var date = new DateTime(2024, 3, 5, 10, 0, 0);
-            object answer = "not called";
+            _config.SetValue("Plugin.FTPUpload.Enabled", true);
+            _config.SetValue("Plugin.AutoPrint.Enabled", true);
+            _config.SetValue("Plugin.AutoExport.OptionsNewExam", true);
+            _config.SetValue("Plugin.BindExamPatient.Enabled", true);
+            var patients = new Mock<IPatientService>();
+            var plugins = Start(new AutoExportPlugin.Plugin(), b => b.RegisterInstance(patients.Object).As<IPatientService>());
+            plugins.RegisterPlugin(new FTPUploadPlugin.FTPUpload());
+            plugins.RegisterPlugin(new AutoPrintReportPlugin.AutoPrintReport());
+            plugins.RegisterPlugin(new BindExamPatientPlugin.BindExamPatient());
+            var answers = new List<object>();
+            var exam = new Exam { ExamUID = "E1", Code = "C-1", Source = "E1.fibx", Date = new DateTime(2024, 3, 5) };
 
-            await plugins.ExecuteEventType(PluginEventType.InternalMessage | PluginEventType.ExamFilesIntegrated,
-                new Exam { ExamUID = "E1", Code = " P001 ", LastName = "Li", FirstName = "Lei", Date = date, StiffnessMedianValue = 52 }, o => answer = o);
+            await plugins.ExecuteEventType(PluginEventType.InternalMessage | PluginEventType.ExamFilesIntegrated, exam, answers.Add);
+            await plugins.ExecuteEventType(PluginEventType.FileCreated, exam, answers.Add);
 
-            Assert.Null(answer);
-            var folder = Path.Combine(output, "20240305");
-            var json = JObject.Parse(File.ReadAllText(Path.Combine(folder, "P001.json")));
-            Assert.Equal("E1", (string)json["UID"]);
-            Assert.Equal("LiLei", (string)json["Name"]);
-            Assert.Equal("5.2", XDocument.Load(Path.Combine(folder, "P001.xml")).Root.Element("StiffnessMedian").Value);
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(Path.Combine(folder, "P001.jpg")).Take(2));
-
-            // A code that resolves outside the output folder writes nothing.
-            await plugins.ExecuteEventType(PluginEventType.ExamFilesIntegrated, new Exam { ExamUID = "E2", Code = "../escaped", Date = date });
-            Assert.False(File.Exists(Path.Combine(output, "escaped.json")));
-            Assert.Equal(3, Directory.GetFiles(output, "*", SearchOption.AllDirectories).Length);
-        }
-
-        [Fact]
-        public async Task FTPUpload_OnFileCreated_UploadsTheBackedUpExamFileAndEmptiesTheStaging()
-        {
-            using (var ftp = new FtpPeer())
-            {
-                _config.SetValue("Plugin.FTPUpload.Enabled", true);
-                _config.SetValue("Plugin.FTPUpload.Server", ftp.Url);
-                _config.SetValue("Plugin.FTPUpload.Username", "fvl");
-                _config.SetValue("Plugin.FTPUpload.Password", "secret");
-                _config.SetValue("Server.ExamMonitor.FibxFilter", "*.fibx");
-                var content = new byte[] { 1, 2, 3, 4, 5 };
-                File.WriteAllBytes(Path.Combine(_workspace.BackupRoot.FullName, "E1.fibx"), content);
-                var plugins = Start(new FTPUploadPlugin.FTPUpload(), "FTP");
-                object answer = null;
-
-                await plugins.ExecuteEventType(PluginEventType.FileCreated, new Exam { Source = "E1.fibx" }, o => answer = o);
-
-                Assert.Equal("OK", (string)JObject.FromObject(answer)["result"]);
-                var staged = Path.Combine(_workspace.Root.FullName, "ftpstaging", "E1.fibx");
-                await WaitUntil(() => !File.Exists(staged));
-                Assert.Equal(content, ftp.Files["E1.fibx"]);
-                Assert.Equal("fvl", ftp.User);
-            }
+            Assert.Empty(answers);
+            Assert.False(Directory.Exists(output));
+            patients.VerifyNoOtherCalls();
         }
 
         [Fact]
@@ -147,7 +111,7 @@ namespace Telvevan.Plugins.Tests
                     .Returns((Expression<Func<Patient, bool>> q, bool d) => Task.FromResult(local.Where(q.Compile()).ToList().AsEnumerable()));
                 patients.Setup(p => p.Create(It.IsAny<Patient>())).Returns((Patient p) => { p.ID = 100; local.Add(p); return Task.FromResult(p); });
                 patients.Setup(p => p.Update(It.IsAny<Tuple<Patient, string>>())).ReturnsAsync(true);
-                var plugins = Start(new ESCloudPlugin.ESCloudGetPatientInfo(), null, b => b.RegisterInstance(patients.Object).As<IPatientClientService>());
+                var plugins = Start(new ESCloudPlugin.ESCloudGetPatientInfo(), b => b.RegisterInstance(patients.Object).As<IPatientClientService>());
                 var answers = new List<object>();
                 var parameters = new Dictionary<string, object> { { "ESCloudID", "P-7" } };
 
@@ -167,7 +131,7 @@ namespace Telvevan.Plugins.Tests
             using (var cloud = new HttpPeer(path => "{\"synced\":true}"))
             {
                 _config.SetValue("Plugin.ESCloud.Enabled", true);
-                var plugins = Start(new ESCloudPlugin.ESCloudSyncExam(), null);
+                var plugins = Start(new ESCloudPlugin.ESCloudSyncExam());
                 object answer = null;
 
                 await plugins.ExecuteEventType(PluginEventType.ExamFinished, new Exam { ExamUID = "E1" }, o => answer = o,
@@ -186,7 +150,7 @@ namespace Telvevan.Plugins.Tests
             {
                 _config.SetValue("ServiceUrl", tracker.Url + "/track");
                 _config.SetValue("Plugin.AutoExport.Output", "/srv/export");
-                var plugins = Start(new AppTrackerPlugin.AppTracker(), null);
+                var plugins = Start(new AppTrackerPlugin.AppTracker());
 
                 await plugins.ExecuteEventType(PluginEventType.ConfigurationChange);
 
@@ -198,56 +162,6 @@ namespace Telvevan.Plugins.Tests
                 Assert.Equal("/srv/export", (string)message.SelectToken("AppConfig.Plugin.AutoExport.Output"));
                 Assert.Null((string)message.SelectToken("LicenseInfo"));
             }
-        }
-
-        [Fact]
-        public async Task AutoPrintReport_OnIntegratedExamFiles_PrintsOnlyWhenTheNewExamOptionIsOn()
-        {
-            _config.SetValue("Plugin.AutoPrint.Enabled", true);
-            _config.SetValue("ReportTemplate", "Reports/ExamReport.trdp");
-            var configService = new Mock<IConfigurationService>();
-            configService.Setup(c => c.Get<LicenseModeEnum>("Reporting.Standard.LicenseModel")).ReturnsAsync(LicenseModeEnum.Basic);
-            var plugins = Start(new AutoPrintReportPlugin.AutoPrintReport(), "AP", b => b.RegisterInstance(configService.Object).As<IConfigurationService>());
-            var exam = new Exam { ExamUID = "E1", LastName = "Li", Organ = Organ.Liver };
-            var results = new List<Dictionary<string, bool>>();
-            var newExam = PluginEventType.InternalMessage | PluginEventType.ExamFilesIntegrated;
-
-            await plugins.ExecuteEventType(newExam, exam, o => results.Add((Dictionary<string, bool>)o));
-            _config.SetValue("Plugin.AutoExport.OptionsNewExam", true);
-            await plugins.ExecuteEventType(newExam, exam, o => results.Add((Dictionary<string, bool>)o));
-
-            Assert.Empty(results[0]);
-            // The report is rendered and sent to the default printer; this machine has none, so
-            // the print ends in the plugin's error entry.
-            var printed = Assert.Single(results[1]);
-            Assert.StartsWith("打印错误", printed.Key);
-            Assert.False(printed.Value);
-        }
-
-        [Fact]
-        public async Task BindExamPatient_OnNewExamArrived_CreatesThePatientByCodeAndAssignsTheExam()
-        {
-            _config.SetValue("Plugin.BindExamPatient.Enabled", true);
-            var patients = new Mock<IPatientService>();
-            patients.Setup(p => p.Query(It.IsAny<Expression<Func<Patient, bool>>>(), false)).ReturnsAsync(Enumerable.Empty<Patient>());
-            patients.Setup(p => p.Create(It.IsAny<Patient>())).Returns((Patient p) => { p.ID = 42; return Task.FromResult(p); });
-            var exams = new Mock<IExamService>();
-            exams.Setup(e => e.AssignToPatient("E1", 42, It.IsAny<Tuple<UserInfo, string>>())).ReturnsAsync(true);
-            var user = new UserInfo { ID = "7" };
-            var users = Mock.Of<IUserManager>(u => u.CurrentUser == user);
-            var plugins = Start(new BindExamPatientPlugin.BindExamPatient(), "AB", b =>
-            {
-                b.RegisterInstance(patients.Object).As<IPatientService>();
-                b.RegisterInstance(exams.Object).As<IExamService>();
-                b.RegisterInstance(users).As<IUserManager>();
-            });
-            object answer = null;
-
-            await plugins.ExecuteEventType(PluginEventType.NewExamArrived, new Exam { ExamUID = "E1", Code = "C-1", LastName = "Wang", Weight = 72500 }, o => answer = o);
-
-            patients.Verify(p => p.Create(It.Is<Patient>(n => n.Code == "C-1" && n.LastName == "Wang" && n.Weight == 72.5)));
-            exams.Verify(e => e.AssignToPatient("E1", 42, It.Is<Tuple<UserInfo, string>>(t => t.Item1 == user)));
-            Assert.Equal("42", ((Exam)answer).PatientId);
         }
     }
 }

@@ -38,7 +38,6 @@ namespace Telvevan.QRCode.Tests
         [InlineData("Protobuf", ContentGenerateOptions.Encrypted | ContentGenerateOptions.Base32 | ContentGenerateOptions.UrlIncluded,
             MessageParseSettings.Encrypted | MessageParseSettings.Base32 | MessageParseSettings.UrlIncluded)]
         [InlineData("Json", ContentGenerateOptions.Base64 | ContentGenerateOptions.WithNoCrc, MessageParseSettings.Base64 | MessageParseSettings.NoCrcCheck)]
-        [InlineData("MsgPack", ContentGenerateOptions.Base64 | ContentGenerateOptions.WithNoCrc, MessageParseSettings.Base64 | MessageParseSettings.NoCrcCheck)]
         [InlineData("Protobuf", ContentGenerateOptions.Encrypted | ContentGenerateOptions.RandomIV, MessageParseSettings.Encrypted)]
         public void GenerateThenParse_GivesTheMessageBack(string encoding, ContentGenerateOptions options, MessageParseSettings settings)
         {

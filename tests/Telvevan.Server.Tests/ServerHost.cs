@@ -41,8 +41,6 @@ namespace Telvevan.Server.Tests
         public ILifetimeScope Scope { get; }
         public IServiceManager ServiceManager { get; }
         public IWebClient Http { get; }
-        /// <summary>The AES key and IV of the device QR codes (Server.QRCode) of this run.</summary>
-        public static readonly byte[] QrKey = Guid.NewGuid().ToByteArray(), QrIV = Guid.NewGuid().ToByteArray();
 
         public ServerHost()
         {
@@ -78,7 +76,6 @@ namespace Telvevan.Server.Tests
                 {
                     ["WorkspaceRoot"] = Workspace.FullName,
                     ["Db"] = new { Type = "MySql", ConnectionString = MySqlServer + "database=" + Database + ";" },
-                    ["QRCode"] = new { AesKey = Convert.ToBase64String(QrKey), AesIV = Convert.ToBase64String(QrIV) },
                 },
             };
         }

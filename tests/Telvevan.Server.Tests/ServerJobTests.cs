@@ -80,8 +80,9 @@ namespace Telvevan.Server.Tests
             Assert.Equal("非法License", await Refusal("secret1"));
         }
 
-        /// <summary>Behind the licence gate: a user made through UserManager has a hash PasswordHash validates, and a
-        /// stored session (table sessions) named by the _SessionID cookie gives GetLoginUser that user.</summary>
+        /// <summary>A user made through UserManager has a hash PasswordHash validates. Only a login (gated by the licence,
+        /// above) stores a session, so GetLoginUser names no user for a session id no login made. Roles are added and
+        /// listed.</summary>
         [Fact]
         public async Task Users_sessions_and_roles()
         {
@@ -91,18 +92,18 @@ namespace Telvevan.Server.Tests
             Assert.True(PasswordHash.ValidatePassword("secret1", user.Password));
             Assert.False(PasswordHash.ValidatePassword("wrong", user.Password));
 
-            _host.Execute("insert into sessions (session_id, expires, data) values ('s-1', @e, @d)",
-                new { e = DateTime.Now.AddHours(1), d = $"<Properties><UserID>{user.ID}</UserID><Name>Nurse</Name></Properties>" });
             using (var client = new HttpClient())
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, _host.Url + "/api/Login/GetLoginUser");
                 request.Headers.Add("Cookie", "_SessionID=s-1");
-                var body = await (await client.SendAsync(request)).Content.ReadAsStringAsync();
-                Assert.Contains("nurse1", body);
+                var answer = JToken.Parse(await (await client.SendAsync(request)).Content.ReadAsStringAsync());
+                Assert.True(answer.Value<bool>("success"), answer.ToString());
+                Assert.Equal(JTokenType.Null, answer["data"].Type);
             }
 
+            await PostJson("api/RoleManager/Add", new { Code = "nurse", Name = "Nurse" });
             var roles = await _host.Http.Get<JToken>(_host.Url + "/api/RoleManager/GetAll");
-            Assert.False(roles.HasError, roles.Error);
+            Assert.Contains(roles.Value["data"], r => r.Value<string>("Code") == "nurse" && r.Value<string>("Name") == "Nurse");
         }
 
         /// <summary>Institutions are added and listed through the desktop's InstitutionService.</summary>
@@ -225,19 +226,21 @@ namespace Telvevan.Server.Tests
             Assert.Equal("Clinic B", await config.Get<string>("Reporting.Standard.LicInstitutionName"));
         }
 
-        /// <summary>Report templates are added and listed; the report statistics answer.</summary>
+        /// <summary>Report templates are added and listed; the exam statistics count the exams of a day.</summary>
         [Fact]
         public async Task Report_templates_and_statistics()
         {
             var added = await PostJson("api/ReportTemplate/AddOrUpdate", new ReportTemplateModelV1 { DisplayName = "Liver", FileName = "liver.trdp", IsActivate = true });
+            Assert.True((int)added > 0, added.ToString());
             var all = await _host.Http.Get<JToken>(_host.Url + "/api/ReportTemplate/GetAll");
             Assert.Contains("liver.trdp", all.Value.ToString());
 
-            var stats = await _host.Http.Get<JToken>(_host.Url + "/report/statistics/exam");
-            Assert.False(stats.HasError, stats.Error);
+            // Exams counted per exam date.
+            _host.Execute("insert into exam (ExamUID, Date) values ('ST-1', '2001-02-03 04:05:06'), ('ST-2', '2001-02-03 04:05:06')");
+            var reporting = new ReportingServiceProxy(_host.Http, _host.ServiceManager);
+            Assert.Equal(2, (await reporting.GetExamStatistics()).Single(e => e.ExamDate == new DateTime(2001, 2, 3)).ExamCount);
 
             // The report indications the settings screen edits: read, saved and read back.
-            var reporting = new ReportingServiceProxy(_host.Http, _host.ServiceManager);
             var infos = (await reporting.GetAllReportIndicationsInfo()).ToList();
             Assert.NotEmpty(infos);
             Assert.True(await reporting.SaveReportIndicationsInfo(infos.Take(1)));

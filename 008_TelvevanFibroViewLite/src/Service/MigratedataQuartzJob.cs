@@ -125,7 +125,7 @@ namespace Telvevan.FibroViewLite.Service
                                 _log.Info($"MigratedataConfig id:{migrateDataConfig.ID} this is DatabaseConfig is null");
                                 return;
                             }
-                            // A new record moves to Begin. It is saved to SQLite only after the
+                            // A new record moves to Doing. It is saved to SQLite only after the
                             // target has answered the test query.
                             if(migrateDataConfig.State == (int)MigratedataState.NotStarted)
                             {
@@ -185,8 +185,8 @@ namespace Telvevan.FibroViewLite.Service
                             }
 
                             // The new state, attempt count and time are saved before copying
-                            // starts. A crash mid-copy therefore leaves the record in Begin or
-                            // Fail rather than Created.
+                            // starts. A crash mid-copy therefore leaves the record in Doing or
+                            // Fail rather than NotStarted.
                             await conn.UpdateAsync(migrateDataConfig);
                         }
                         else

@@ -20,6 +20,13 @@ namespace Telvevan.FibroViewLite.Desktop.View
             InitializeComponent();
             vm.Init(this);
             this.vm = vm;
+            // The editor's text is no bindable property: the script the view model loads is shown
+            // in it, and RunButton_Click hands the edited text back before Run or Save runs.
+            vm.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(CommentsPickerViewModel.ScriptCode))
+                    Dispatcher.Invoke(() => this.TextEditor.Text = vm.ScriptCode);
+            };
             // Highlighting is set up after InitializeComponent, because TextEditor does not exist
             // before that.
             try
@@ -48,7 +55,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
         private void RunButton_Click(object sender, RoutedEventArgs e)
         {
-
+            vm.ScriptCode = this.TextEditor.Text;
         }
 
         bool IView.IsLoaded => this.IsLoaded;

@@ -266,7 +266,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             var bindednstitution = new Institution();
 
                             // The property is looked up by the enum member's name, so renaming
-                            // BindedinstitutionID changes the stored key it matches.
+                            // BindInstitutionID changes the stored key it matches.
                             var b = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                             if (b != null)
                             {

@@ -826,28 +826,25 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     AddView(REGION_CONFIGURATION, DeviceManagementView);
                 }
 
-                // The three lookups of this same name each replace the view resolved above for
-                // their property and also add it to the configuration region. After this, one
-                // instance can be bound to several properties.
-                if (_container.TryResolveNamed<IView>("LogManagementModuleDeviceManagementView", out IView view5))
+                if (_container.TryResolveNamed<IView>("LogManagementModuleLogManagementView", out IView view5))
                 {
                     LogManagementView = view5;
                     AddView(REGION_CONFIGURATION, LogManagementView);
                 }
 
-                if (_container.TryResolveNamed<IView>("LogManagementModuleDeviceManagementView", out IView view6))
+                if (_container.TryResolveNamed<IView>("DataManagementModuleDataManagementView", out IView view6))
                 {
                     DataManagementView = view6;
                     AddView(REGION_CONFIGURATION, DataManagementView);
                 }
 
-                if (_container.TryResolveNamed<IView>("LogManagementModuleDeviceManagementView", out IView view7))
+                if (_container.TryResolveNamed<IView>("DataManagementModuleDataStatisticsView", out IView view7))
                 {
                     DataStatisticsView = view7;
                     AddView(REGION_CONFIGURATION, DataStatisticsView);
                 }
 
-                if (_container.TryResolveNamed<IView>("ClinicalResearchModuleClinicStudyView", out IView view8))
+                if (_container.TryResolveNamed<IView>("ClinicalResearchModuleClinicalResearchView", out IView view8))
                 {
                     ClinicalStudyView = view8;
                     AddView(REGION_MAIN, ClinicalStudyView);

@@ -30,5 +30,14 @@ namespace Telvevan.FSConnect.DataManagement.View
             e.Handled = true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
+
+        /// <summary>
+        /// Attached in XAML, so it runs before the view model's own Loaded handler: the grid is
+        /// handed over before OnViewLoaded builds the saved columns into it.
+        /// </summary>
+        private void DataManagementView_Loaded(object sender, RoutedEventArgs e)
+        {
+            _vm?.WinLoadedCommand?.Execute(this);
+        }
     }
 }

@@ -53,5 +53,14 @@ namespace Telvevan.FSConnect.DataManagement.View
             e.Handled = true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
+
+        /// <summary>
+        /// Attached in XAML, so it runs before the view model's own Loaded handler: examGrid is
+        /// handed over before OnViewLoaded builds the cached columns into it.
+        /// </summary>
+        private void DataStatisticsReportView_Loaded(object sender, RoutedEventArgs e)
+        {
+            _vm?.WinLoadedCommand?.Execute(this);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.ObjectModel;
 using System.Windows;
 using Telvevan.Core.Presentation;
@@ -53,6 +54,14 @@ namespace Telvevan.FSConnect.DataManagement.View
         {
             e.Handled = true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+
+        /// <summary>
+        /// The view model takes the whole set of ticked fields and adds or removes the difference.
+        /// </summary>
+        private void FieldListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            _vm?.SelectedFieldChangedCommand?.Execute(FieldListBox.SelectedItems.Cast<object>().ToList());
         }
         /// <summary>
         /// Static handler registered for the "Experssion1" message; it currently does nothing with

@@ -5,6 +5,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -77,9 +78,40 @@ namespace Telerik.Windows.Controls.ChartView
         }
     }
 
-    public abstract class CartesianSeries : DependencyObject
+    /// <summary>
+    /// A series is a logical child of its chart, so it takes the chart's DataContext and its
+    /// ItemsSource can be bound; a new source, or a change in it, draws the chart again.
+    /// </summary>
+    public abstract class CartesianSeries : FrameworkElement
     {
-        public IEnumerable ItemsSource { get; set; }
+        public static readonly DependencyProperty ItemsSourceProperty =
+            DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable), typeof(CartesianSeries), new PropertyMetadata(null, OnItemsSourceChanged));
+
+        public IEnumerable ItemsSource
+        {
+            get => (IEnumerable)GetValue(ItemsSourceProperty);
+            set => SetValue(ItemsSourceProperty, value);
+        }
+
+        private static void OnItemsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var series = (CartesianSeries)d;
+            if (e.OldValue is INotifyCollectionChanged oldSource)
+                oldSource.CollectionChanged -= series.Source_CollectionChanged;
+            if (e.NewValue is INotifyCollectionChanged newSource)
+                newSource.CollectionChanged += series.Source_CollectionChanged;
+            series.RedrawChart();
+        }
+
+        private void Source_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            RedrawChart();
+        }
+
+        private void RedrawChart()
+        {
+            (Parent as RadCartesianChart)?.Refresh();
+        }
 
         public Brush Stroke { get; set; }
 

@@ -21,8 +21,18 @@ namespace Telerik.Windows.Controls
 
         public RadCartesianChart()
         {
-            Series.CollectionChanged += (s, e) => InvalidateVisual();
+            Series.CollectionChanged += (s, e) =>
+            {
+                // Series are logical children, so their bindings see this chart's DataContext.
+                foreach (CartesianSeries old in e.OldItems ?? new CartesianSeries[0])
+                    RemoveLogicalChild(old);
+                foreach (CartesianSeries added in e.NewItems ?? new CartesianSeries[0])
+                    AddLogicalChild(added);
+                InvalidateVisual();
+            };
         }
+
+        protected override System.Collections.IEnumerator LogicalChildren => Series.GetEnumerator();
 
         public CartesianAxis HorizontalAxis { get; set; }
 

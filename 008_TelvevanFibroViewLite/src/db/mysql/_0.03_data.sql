@@ -2,7 +2,7 @@
 -- ScoreIllustrateEnum (score_illustrate) and MedicalIndexIllustrateEnum (score_medicalIndex_illustrate).
 
 INSERT INTO `score_illustrate` (`ID`, `Name`, `Introduce`, `CalculationPublicity`, `Notes`, `CreateTime`) VALUES
-  (1, 'FAST', 'FibroScan-AST score', 'exp(-1.65 + 1.07*ln(LSM) + 2.66e-8*CAP^3 - 63.3/AST) / (1 + exp(...))', NULL, UTC_TIMESTAMP()),
+  (1, 'FAST', 'Stiffness-AST score', 'exp(-1.65 + 1.07*ln(LSM) + 2.66e-8*CAP^3 - 63.3/AST) / (1 + exp(...))', NULL, UTC_TIMESTAMP()),
   (2, 'aMAP', 'aMAP hepatocellular carcinoma risk score', '(0.06*age + 0.89*sex + 0.48*(0.66*log10(TBIL) - 0.085*ALB) - 0.01*PLT + 7.4) / 14.77 * 100', NULL, UTC_TIMESTAMP()),
   (3, 'FIB-4', 'Fibrosis-4 index', 'age*AST / (PLT*sqrt(ALT))', NULL, UTC_TIMESTAMP()),
   (4, 'Agile 3+', 'Agile 3+ advanced fibrosis score', 'logit = -3.92368 + 2.29714*ln(LSM) - 0.00902*PLT - 0.98633*ALT/AST + 1.08636*DM - 0.38581*sex + 0.03018*age', NULL, UTC_TIMESTAMP()),
