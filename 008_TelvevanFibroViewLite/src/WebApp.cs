@@ -136,6 +136,7 @@ namespace Telvevan.FibroViewLite
             _moduleManager.Startup(container);
 
             notiService.OnExamChanged += ExamNotification_OnExamArrived;
+            notiService.OnWorklistChanged += WorklistNotification_OnWorklistChanged;
 
             var examMonitor = _scope.Resolve<IExamMonitor>();
             examMonitor.OnSaved += ExamMonitor_OnSaved;
@@ -191,9 +192,28 @@ namespace Telvevan.FibroViewLite
                 case ExamChange.ExamChangeType.NewExam:
                 {
                     _pluginManager.ExecuteEventType(PluginEventType.NewExamArrived, e.ExamChange.Exam).Forget(Logger);
+                    // A new exam's code may name a clinical study and its subject (AutoResolveSubjectByCode).
+                    _pluginManager.ExecuteEventType(PluginEventType.ClinicalStudyAssociated, e.ExamChange.Exam).Forget(Logger);
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// A worklist whose exam is done (WorklistChangedType.ExamFinished) ends that exam for the plugins.
+        /// </summary>
+        private void WorklistNotification_OnWorklistChanged(object sender, WorklistEventArgs e)
+        {
+            if (e.Change.Type == WorklistChange.WorklistChangedType.ExamFinished)
+            {
+                ExamFinished(e.Change.ExamUID).Forget(Logger);
+            }
+        }
+
+        private async Task ExamFinished(string examUid)
+        {
+            var exam = string.IsNullOrEmpty(examUid) ? null : await _scope.Resolve<Telvevan.Business.Service.Interface.IExamService>().GetById(examUid);
+            await _pluginManager.ExecuteEventType(PluginEventType.ExamFinished, exam);
         }
 
         /// <summary>

@@ -131,6 +131,10 @@ namespace Telvevan.FibroViewLite.Connectivity
                         var escloudsetting = GetSetting<ESCloudWorklistSettings>(inBound.Content);
                         return new ESCloudWorklistListener(escloudsetting);
                     }
+                case InBoundMethod.ClientSideUI:
+                    {
+                        return new ClientSideUIListener();
+                    }
                 default:
                     {
                         throw new NotImplementedException($"InBound is not implemented: {inBound.Type}");

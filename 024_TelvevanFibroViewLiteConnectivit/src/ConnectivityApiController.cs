@@ -240,11 +240,11 @@ namespace Telvevan.FibroViewLite.Connectivity
                     {
                         // The start bound is inclusive and the end bound exclusive. Both are
                         // converted to UTC because CreateTime is written in UTC.
-                        sbSearch += $"and CreateTime>='{filter.StartTime.Value.ToUniversalTime()}' ";
+                        sbSearch += $"and CreateTime>='{filter.StartTime.Value.ToUniversalTime():yyyy-MM-dd HH:mm:ss}' ";
                     }
                     if (filter.EndTime.HasValue)
                     {
-                        sbSearch += $"and CreateTime<'{filter.EndTime.Value.ToUniversalTime()}' ";
+                        sbSearch += $"and CreateTime<'{filter.EndTime.Value.ToUniversalTime():yyyy-MM-dd HH:mm:ss}' ";
                     }
                     // The Place condition is added only for a non-empty list. Dapper expands
                     // @places into the IN list from the parameter object.
@@ -1532,9 +1532,9 @@ namespace Telvevan.FibroViewLite.Connectivity
 
                 using (var conn = this._dbContext.GetConnection())
                 {
-                    // The query counts matching rows. The result is true only when two or more
-                    // messages in the channel share this external ID.
-                    if ((await conn.QueryFirstOrDefaultAsync<int>(@"select count(externalid) from channel_message where channelId=@channelId and externalid=@externalid limit 1", new { channelId, externalid })) > 1)
+                    // The query counts matching rows. The check runs before the new message is
+                    // stored, so one stored message with this external ID makes it a duplicate.
+                    if ((await conn.QueryFirstOrDefaultAsync<int>(@"select count(externalid) from channel_message where channelId=@channelId and externalid=@externalid limit 1", new { channelId, externalid })) > 0)
                     {
                         this._log.Info($"ConnectivityApi UpdateScript success.");
                         return Json(true);

@@ -401,18 +401,6 @@ namespace Telvevan.FibroViewLite.Connectivity
                     string logDBConnectionString = "Data Source=" + Path.Combine(serverWorkspace.DatabaseRoot.FullName, "connectivity_log.sqlite") +
                                  ";Password=<db-password>;Polling=Ture";
                     var database = DatabseConfigExtensions.GetDatabaseInfo();
-                    var config = container.Resolve<IConfiguration>();
-                    // Without a MySQL row in connect_config (it cannot be read where SQLite has no
-                    // encryption, as on Linux), the stores follow the server's own database when
-                    // Server.Db.Type names MySql: the same server, user and database name.
-                    if ((database == null || DbType.MySql != database.Key) && config != null && DbType.MySql == config.GetEnumValue<DbType>("Server.Db.Type"))
-                    {
-                        var builder = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(config.GetStringValue("Server.Db.ConnectionString"));
-                        database = new KeyValue<DbType, DatabaseConfig> { Key = DbType.MySql, Value = new DatabaseConfig { ServerName = builder.Server, Port = (int)builder.Port, UserName = builder.UserID, PassWord = builder.Password, DataBaseName = builder.Database } };
-                        dbProviders.FsconnectChannelDBProvider = new ConnectivityDBProvider(new MySqlDBProvider(null));
-                        dbProviders.ConnectivityDBProvider = new ConnectivityDBProvider(new MySqlDBProvider(null));
-                        dbProviders.ConnectivityLogDBProvider = new ConnectivityDBProvider(new MySqlDBProvider(null));
-                    }
                     if (database != null && DbType.MySql == database.Key)
                     {
                         var info = database.Value;

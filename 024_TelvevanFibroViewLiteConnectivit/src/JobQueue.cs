@@ -18,7 +18,7 @@ namespace Telvevan.FibroViewLite.Connectivity
     {
         private readonly BlockingCollection<JobMessage> _queue 
             = new BlockingCollection<JobMessage>();
-        private readonly CancellationTokenSource _cancelToken 
+        private CancellationTokenSource _cancelToken 
             = new CancellationTokenSource();
         private IConfiguration _config;
         private IConnectivityService _connectivityService;
@@ -125,6 +125,9 @@ namespace Telvevan.FibroViewLite.Connectivity
             _messageHandlingOptions = _config.GetEnumValue<MessageHandlingOptions>("Connectivity.MessageHandlingOptions");
             _workspace = container.Resolve<IServerWorkspace>();
 
+            // A channel restarted after Stop (settings updated) gets a new token for its new loop.
+            if (_cancelToken.IsCancellationRequested)
+                _cancelToken = new CancellationTokenSource();
             // Not awaited. The loop runs in the background until the token is cancelled.
             Task.Run(LoopProcess, _cancelToken.Token);
         }
@@ -133,14 +136,16 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             _log.Info($"[JobQueue] LoopProcess start [channel#{_channelId}]");
             var takeTimes = 0;
-            while (!_cancelToken.IsCancellationRequested)
+            // This loop's own token: a restart gives the next loop a new one.
+            var token = _cancelToken.Token;
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
                     JobMessage message = null;
                     // Waits up to 100 ms for a message. Cancellation during the wait throws
                     // OperationCanceledException, which ends the loop.
-                    if (_queue.TryTake(out message, 100, _cancelToken.Token) && message != null)
+                    if (_queue.TryTake(out message, 100, token) && message != null)
                     {
                         await Channel.Process(message);
                         continue;

@@ -124,7 +124,6 @@ namespace Telvevan.Core.Data {
 
             Create = New,
             Created = New,
-            NewArrival = New,
             NewExam = New,
             Insert = New,
             Update = Updated,
@@ -143,7 +142,10 @@ namespace Telvevan.Core.Data {
             Validated = 11,
             EMailResultSent = 12,
             IndicationUpdated = 13,
-            CommentUpdated = 14
+            CommentUpdated = 14,
+            // The exam monitor's notice that a .fibx arrived (008 NotificationService); the exam it
+            // holds is announced as New once it is created, so the two are not one change.
+            NewArrival = 15
         }
     }
 

@@ -74,7 +74,7 @@ namespace Telvevan.Connectivity.Tests
             await users.CreateAuditLog(new AuditLog { Place = "通道管理", Operate = "保存通道脚本成功", Result = "成功" });
             await users.CreateAuditLog(new AuditLog { Place = "报告", Operate = "print", Result = "成功" });
 
-            var page = await users.QueryAuditLogPagination(10, 0, new AuditLogFilter { Place = new[] { "通道管理" }, StartTime = DateTime.Now.AddMinutes(-5) });
+            var page = await users.QueryAuditLogPagination(10, 0, new AuditLogFilter { Place = new[] { "通道管理" }, StartTime = DateTime.Now.AddMinutes(-5), EndTime = DateTime.Now.AddMinutes(5) });
             var places = await users.GetAuditLogPlaceNames();
 
             Assert.Equal("保存通道脚本成功", page.Data.Single().Operate);

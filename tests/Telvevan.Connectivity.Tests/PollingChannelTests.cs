@@ -313,11 +313,7 @@ namespace Telvevan.Connectivity.Tests
             Assert.Equal(new Dictionary<string, string> { ["ACC-1.txt"] = "ROE^JANE P-MWL Female" }, files);
         }
 
-        /// <summary>
-        /// The writer's part: the message mapped onto a worklist and its patient, handed to the server's worklist
-        /// service. (That service, 023 WorkListService.Add, stores nothing on this Linux/MariaDB server: it writes
-        /// through DatabseConfigExtensions.GetFSDataBaseConnStr(), empty while connect_config.sqlite cannot be read.)
-        /// </summary>
+        /// <summary>The message mapped onto a worklist and its patient, stored by the server's worklist service.</summary>
         [Fact]
         public async Task WorklistWriterMapsTheMessageOntoAWorklistForTheServer()
         {
@@ -332,17 +328,13 @@ namespace Telvevan.Connectivity.Tests
                 {
                     Type = OutBoundMethod.WorklistWriter,
                     // As the editor's text box saves it (CRLF).
-                    Content = Setting(new FsWorklistWriterSetting { FieldMappings = "LASTNAME=name\r\nCODE=code\r\nDICOMACCESSIONNUMBER=accession\r\nTARGETDEVICE=#FS-1" }),
+                    Content = Setting(new FsWorklistWriterSetting { PatientUpdateType = UpdateType.AddOrUpdate, WorklistUpdateType = UpdateType.AddOrUpdate, FieldMappings = "LASTNAME=name\r\nCODE=code\r\nDICOMACCESSIONNUMBER=accession\r\nTARGETDEVICE=#FS-1" }),
                 },
             });
 
             await _host.Post($"drop/{channel.ID}", new StringContent("{\"name\":\"ROE^JANE\",\"code\":\"P-WLW\",\"accession\":\"ACC-W\"}", Encoding.UTF8, "application/json"));
 
-            // The writer's record of the worklist it built (Worklist.ToString: [name][code][time][target device]) and of the
-            // service's answer for it; the stored row cannot be read here (see above).
-            var log = string.Join("\n", (await Service.GetChannelLogs(channel.ID)).Select(l => l.Message));
-            Assert.Matches(@"Worklist mapped, [^\n]*\[ROE\^JANE\]\[P-WLW\]\[[^\n]*\]\[FS-1\]\[", log);
-            Assert.Contains(", 1 Worklist(s) been added/updated.", log);
+            Assert.Equal(("FS-1", "ROE^JANE"), _host.Server.Query<(string, string)>("select w.TargetDevice, p.LastName from fsconnect_worklist w join fsconnect_patient p on p.ID = w.PatientId where p.Code = 'P-WLW'").Single());
         }
 
         [Fact]

@@ -127,13 +127,68 @@ namespace Telvevan.FibroViewLite.DS.Services
       var dynamicObjects = new List<ExpandoObject>();    // Resultのリストを返す
 
       var VelmetecResults = db.GetTable<VelmetecResult>();
-      var Patients = db.GetTable<Patient>();
+      // Patient and Worklist carry their table names as DataAnnotations, which linq2db does not read
+      var Patients = db.GetTable<Patient>().TableName("fsconnect_patient");
       var Doctors = db.GetTable<Doctor>();
-      var Worklists = db.GetTable<Worklist>();
+      var Worklists = db.GetTable<Worklist>().TableName("fsconnect_worklist");
       var AdditionalFields = db.GetTable<EmrMessageAdditionalField>();
+
+      // 未送信のResultを患者・医師・worklist・追加項目と共に返す
+      foreach (var r in VelmetecResults.Where(x => x.IsSent != true).ToList())
+      {
+        var patient = Patients.Where(x => x.DsPatientUid == r.PatientPidPatient)
+          .Select(x => new { x.DsPatientUid, x.FirstName, x.LastName, x.DateOfBirth, x.Gender, x.Doctor }).FirstOrDefault();
+        var doctor = patient == null ? null : Doctors.FirstOrDefault(x => x.Name == patient.Doctor);
+        var worklist = Worklists.Where(x => x.Uid == r.WorklistUid)
+          .Select(x => new { x.Uid, x.Status, x.ApplyDocName, x.IsArrived, x.Comment, x.TimeBegin, x.TimeEnd, x.TimeArrival }).FirstOrDefault();
+
+        IDictionary<string, object> item = new ExpandoObject();
+        item["uid"] = r.Uid;
+        item["emrMessageId"] = r.EmrMessageId;
+        item["sendingApplication"] = r.PatientSendingApplication;
+        item["examUid"] = r.ExamUID;
+        item["examDate"] = r.ExamDate;
+        item["examFileName"] = r.ExamFileName;
+        item["elasticity"] = r.Elasticity;
+        item["cap"] = r.Cap;
+        item["indication"] = r.Indication;
+        item["referringPhysician"] = r.ReferringPhysician;
+        item["velmetec"] = r.Velmetec;
+        if (patient != null)
+        {
+          item["patient"] = new MirthPatient
+          {
+            pidPatient = patient.DsPatientUid,
+            givenName = patient.FirstName,
+            lastName = patient.LastName,
+            born = patient.DateOfBirth ?? default(DateTime),
+            gender = patient.Gender == Gender.Male ? PatientGender.Male : patient.Gender == Gender.Female ? PatientGender.Female : PatientGender.UNKNOWN,
+            doctor = doctor == null ? null : new MirthDoctor { uid = doctor.Uid, name = doctor.Name }
+          };
+        }
+        if (worklist != null)
+        {
+          item["worklist"] = new MirthVisit
+          {
+            uid = worklist.Uid,
+            status = (Entities.WorklistStatus)(int)(worklist.Status ?? 0),
+            doctorName = worklist.ApplyDocName,
+            arrived = worklist.IsArrived ?? false,
+            comment = worklist.Comment,
+            timeBegin = Utc(worklist.TimeBegin),
+            timeEnd = Utc(worklist.TimeEnd),
+            timeArrival = Utc(worklist.TimeArrival)
+          };
+        }
+        item["additionalFields"] = AdditionalFields.Where(x => x.EmrMessageId == r.EmrMessageId).ToDictionary(x => x.Segment, x => x.Value);
+        dynamicObjects.Add((ExpandoObject)item);
+      }
 
       return dynamicObjects;
     }
+
+    // worklistの時刻はUTCで保存されている(AddWorkList)
+    static DateTimeOffset? Utc(DateTime? time) => time.HasValue ? new DateTimeOffset(DateTime.SpecifyKind(time.Value, DateTimeKind.Utc)) : (DateTimeOffset?)null;
 
     /// <summary>
     ///  結果送信完了時にMirthChannelから呼ばれる。

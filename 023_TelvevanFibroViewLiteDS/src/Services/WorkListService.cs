@@ -783,7 +783,7 @@ namespace Telvevan.FibroViewLite.DS.Services
 
             if (worklist.Status == Telvevan.Core.Data.WorklistStatus.Finished)
             {
-                this.NotifyWorklistChange(WorklistChange.WorklistChangedType.ExamFinished, worklist.Uid);
+                this.NotifyWorklistChange(WorklistChange.WorklistChangedType.ExamFinished, worklist.Uid, worklist.ExamUid);
                 return;
             }
 

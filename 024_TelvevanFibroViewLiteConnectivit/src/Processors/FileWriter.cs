@@ -75,8 +75,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 }
                 else
                 {
-                    // Only logs and records an Error entry here; IsSuccess and Status are not
-                    // changed.
+                    message.IsSuccess = false;
+                    message.Status = JobStatus.Error;
                     context.NewChannelLog(message.ID, Name).Error("Failure to upload file：" + _task.DestinationFolder + _task.RelativeFilePath + Environment.NewLine + (testWrite.ToString()));
                     message.IsExitKeyAdd("Error", "[Error]:Failure to upload file：" + _task.DestinationFolder + _task.RelativeFilePath + Environment.NewLine + (testWrite.ToString()));
                 }

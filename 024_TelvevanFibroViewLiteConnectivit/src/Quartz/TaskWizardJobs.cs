@@ -412,9 +412,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
         private async Task<IEnumerable<BatchProcessDataView>> GetBatchProcessData(TimeRange TimeRange, TaskEditInfo taskEditInfo)
         {
             // A filter such as "Name (A),Other (B)" reduces to "A, B"; a filter with no
-            // parentheses is used as a plain comma list as it stands.
+            // parentheses is used as a plain comma list as it stands. No filter (no device chosen
+            // in the editor) leaves the devices unfiltered.
             var p = taskEditInfo.DeviceFilter;
-            if (p.Contains('(') && p.Contains(')'))
+            if (p?.Contains('(') == true && p.Contains(')'))
             {
                 // 正则表达式匹配括号中的内容
                 var pattern = @"\((.*?)\)";
@@ -423,7 +424,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
                 p = string.Join(", ", matches.Cast<Match>().Select(m => m.Groups[1].Value));
             }
             // 将值用逗号分隔并包裹在单引号中
-            string deviceIds = string.Join(", ", p.Split(',').Select(s => $"'{s.Trim().Replace("'", "''")}'"));
+            string deviceIds = string.IsNullOrEmpty(p) ? null : string.Join(", ", p.Split(',').Select(s => $"'{s.Trim().Replace("'", "''")}'"));
 
             BatchProcessFilter batchProcessFilter = new BatchProcessFilter()
             {
@@ -453,12 +454,12 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
             // 正则表达式匹配括号中的内容
             var pattern = @"\((.*?)\)";
             // Unlike the batch path, only text inside parentheses is used here; a filter with no
-            // parentheses yields the single entry "''".
-            var matches = Regex.Matches(taskEditInfo.DeviceFilter, pattern);
+            // parentheses yields the single entry "''". No filter leaves the devices unfiltered.
+            var matches = Regex.Matches(taskEditInfo.DeviceFilter ?? string.Empty, pattern);
             // 提取匹配的内容
             var p = string.Join(", ", matches.Cast<Match>().Select(m => m.Groups[1].Value));
             // 将值用逗号分隔并包裹在单引号中
-            string deviceIds = string.Join(", ", p.Split(',').Select(s => $"'{s.Trim().Replace("'", "''")}'"));
+            string deviceIds = string.IsNullOrEmpty(taskEditInfo.DeviceFilter) ? null : string.Join(", ", p.Split(',').Select(s => $"'{s.Trim().Replace("'", "''")}'"));
 
             Expression<Func<Telvevan.Core.Data.Exam, bool>> proc = (exam) => exam.Date >= TimeRange.From.GetValueOrDefault().ToUniversalTime();
             var exams = new ExamFilter()

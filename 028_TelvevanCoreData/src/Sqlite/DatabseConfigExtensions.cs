@@ -59,12 +59,34 @@ namespace Telvevan.Core.Data.Sqlite
                     },
                     null,
                  new DateTime?(DateTime.Now.AddMinutes(3)), false);
-                return result;
+                return OrServerDatabase(result);
             }
             catch (Exception)
             {
-                return result;
+                return OrServerDatabase(result);
             }
+        }
+
+        /// <summary>
+        /// Without a MySQL row in connect_config (it cannot be read where SQLite has no encryption,
+        /// as on Linux), a server whose Server.Db.Type names MySql keeps every store on its own
+        /// database: the same server, user and database name.
+        /// </summary>
+        private static KeyValue<DbType, DatabaseConfig> OrServerDatabase(KeyValue<DbType, DatabaseConfig> result)
+        {
+            try
+            {
+                var config = DBSqlLiteConfig.GetDBDir().Key;
+                if (result.Key != DbType.Mysql && config.GetEnumValue<DbType>("Server.Db.Type") == DbType.Mysql)
+                {
+                    var builder = new global::MySql.Data.MySqlClient.MySqlConnectionStringBuilder(config.GetStringValue("Server.Db.ConnectionString"));
+                    return new KeyValue<DbType, DatabaseConfig> { Key = DbType.Mysql, Value = new DatabaseConfig { ServerName = builder.Server, Port = (int)builder.Port, UserName = builder.UserID, PassWord = builder.Password, DataBaseName = builder.Database } };
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return result;
         }
 
         public static KeyValue<DbType, string> GetFSDataBaseConnStr()

@@ -39,8 +39,6 @@ namespace Telvevan.Core.Connectivity
 
         Excel = 9,
 
-        JsonArray = 10,
-
         Auto = 11,
 
         Binary = 12,
@@ -56,6 +54,8 @@ namespace Telvevan.Core.Connectivity
         // Names callers use for the members above.
         UnSupport = Unknown,
         DbPolling = Json,
+        // Excel rows arrive as a JSON array (FileSystemListener), which the channel reads as one.
+        JsonArray = Excel,
         Normal = Unknown,
         json = Json,
         JSON = Json,

@@ -40,7 +40,7 @@ namespace Telvevan.Core.Data
             return $"Data Source={Path.Combine(dataFolder, "connectivity_log.sqlite")};Password=<db-password>;Polling=Ture";
         }
 
-        private static KeyValue<HybridConfiguration, string> GetDBDir()
+        public static KeyValue<HybridConfiguration, string> GetDBDir()
         {
             var cacheKey = "GetDBConfigDir";
             var function = new Func<KeyValue<HybridConfiguration, string>>(()=> {

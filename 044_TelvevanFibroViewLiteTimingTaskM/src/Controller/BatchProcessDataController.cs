@@ -25,10 +25,10 @@ namespace Telvevan.FibroViewLite.TimingTaskModule.Controller
         [HttpPost]
         public async Task<IHttpActionResult> GetBatchProcessExamByRangeAsync([FromBody] BatchProcessFilter filter)
         {
-            // Currently ignores the filter and always returns an empty success response.
             try
             {
-                return Ok();
+                var result = await this._batchProcessService.GetBatchProcessExamByRangeAsync(filter);
+                return Ok(result);
             }
             catch (Exception ex)
             {

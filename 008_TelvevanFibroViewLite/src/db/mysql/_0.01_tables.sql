@@ -570,3 +570,56 @@ CREATE TABLE IF NOT EXISTS `sessions` (
   `data` LONGTEXT NULL,
   PRIMARY KEY (`session_id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- The Mirth gateway's tables (023 Dtos: Doctor, EmrMessage, EmrMessageAdditionalField, VelmetecResult).
+CREATE TABLE IF NOT EXISTS `gateway_velmetec_doctor` (
+  `uid` VARCHAR(255) NOT NULL,
+  `active` TINYINT(1) NULL,
+  `origin` VARCHAR(255) NULL,
+  `update_date` DATETIME(3) NULL,
+  `emr_message_id` VARCHAR(255) NULL,
+  `name` VARCHAR(255) NULL,
+  PRIMARY KEY (`uid`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `gateway_velmetec_emr_message` (
+  `uid` VARCHAR(255) NOT NULL,
+  `active` TINYINT(1) NULL,
+  `origin` VARCHAR(255) NULL,
+  `update_date` DATETIME(3) NULL,
+  `emr_message_id` VARCHAR(255) NULL,
+  `event` VARCHAR(255) NULL,
+  `type` VARCHAR(255) NULL,
+  `raw_message` LONGTEXT NULL,
+  `sending_application` VARCHAR(255) NULL,
+  PRIMARY KEY (`uid`),
+  KEY `IX_gateway_velmetec_emr_message_emr_message_id` (`emr_message_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `gateway_velmetec_emr_message_additional_fields` (
+  `emr_message_id` VARCHAR(255) NOT NULL,
+  `segment` VARCHAR(255) NOT NULL,
+  `value` LONGTEXT NULL,
+  PRIMARY KEY (`emr_message_id`, `segment`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `gateway_velmetec_velmetec_result` (
+  `uid` VARCHAR(255) NOT NULL,
+  `active` TINYINT(1) NULL,
+  `origin` VARCHAR(255) NULL,
+  `update_date` DATETIME(3) NULL,
+  `emr_message_id` VARCHAR(255) NULL,
+  `cap` INT NULL,
+  `elasticity` DECIMAL(19,2) NULL,
+  `ExamUID` VARCHAR(255) NULL,
+  `exam_date` VARCHAR(255) NULL,
+  `exam_file_name` VARCHAR(255) NULL,
+  `indication` LONGTEXT NULL,
+  `is_sent` TINYINT(1) NULL,
+  `referring_physician` VARCHAR(255) NULL,
+  `velmetec` VARCHAR(255) NULL,
+  `patient_pid_patient` VARCHAR(255) NULL,
+  `patient_sending_application` VARCHAR(255) NULL,
+  `worklist_uid` VARCHAR(255) NULL,
+  PRIMARY KEY (`uid`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

@@ -210,9 +210,32 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.IO
                 }
                 return new TaskItem(TaskItemStatus.Error, errMessage + folderPath);
             }
+            catch (NotSupportedException) when (CanCreateFile(folderPath))
+            {
+                return new TaskItem(TaskItemStatus.Success, "LocalFolder can write access, path: " + folderPath);
+            }
             catch (Exception ex)
             {
                 return new TaskItem(TaskItemStatus.Error, errMessage + folderPath, ex);
+            }
+        }
+
+        /// <summary>
+        /// Where folder ACLs cannot be read (Mono: GetAccessControl is not supported), a file
+        /// created and deleted in the folder is the probe.
+        /// </summary>
+        private static bool CanCreateFile(string folderPath)
+        {
+            try
+            {
+                using (File.Create(Path.Combine(folderPath, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose))
+                {
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 

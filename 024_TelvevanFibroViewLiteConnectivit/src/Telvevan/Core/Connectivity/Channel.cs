@@ -184,6 +184,7 @@ namespace Telvevan.Core.Connectivity
                     {
                         context.Info("Post inbound script process starting...");
 
+                        var externalId = msg.ExternalId;
                         Channel.RunScript(msg, context, this._engine, this.Script);
                         context.Info("Post inbound script process completed.");
 
@@ -198,9 +199,10 @@ namespace Telvevan.Core.Connectivity
                         }
 
                         // The duplicate check after the script only runs when a Script is
-                        // configured, because the script may set or change ExternalId. Without a
-                        // Script, messages go straight to outbound from here.
-                        if (await Task.Run(() => this.IsDuplicated(msg), tokenSource.Token))
+                        // configured and has set or changed ExternalId (the message itself is
+                        // already stored under the one it came with). Without a Script, messages
+                        // go straight to outbound from here.
+                        if (msg.ExternalId != externalId && await Task.Run(() => this.IsDuplicated(msg), tokenSource.Token))
                         {
                             msg.Status = JobStatus.Duplicated;
                             var erroResponse = await this.BuildErrorResponse(msg);
@@ -405,9 +407,9 @@ namespace Telvevan.Core.Connectivity
             if (string.IsNullOrEmpty(msg.ExternalId) || msg.IsResend == true)
                 return false;
 
-            // The in-memory list is checked first. Only positive database hits are added to it, so
-            // a reference not seen yet is queried again on each message. The list is cleared on
-            // Stop and rebuilt on Start.
+            // The in-memory list is checked first. It holds the ids of the messages this channel
+            // stored and the positive database hits, so a reference not seen yet is queried again
+            // on each message. The list is cleared on Stop and rebuilt on Start.
             if (this._externalIdList.Contains(msg.ExternalId))
                 return true;
 
@@ -532,6 +534,8 @@ namespace Telvevan.Core.Connectivity
                 ChannelMessage msg = ToChannelMessage(message, channelId);
                 int id = await PersistMessage(msg);
                 message.ID = id;
+                if (!string.IsNullOrEmpty(message.ExternalId) && !this._externalIdList.Contains(message.ExternalId))
+                    this._externalIdList.Add(message.ExternalId);
                 return id;
             }
             catch (Exception)
