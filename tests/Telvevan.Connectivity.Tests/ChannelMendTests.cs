@@ -31,14 +31,6 @@ namespace Telvevan.Connectivity.Tests
 
         private IConnectivityService Service => _host.Get<IConnectivityService>();
 
-        private string NewFolder(string name) => Directory.CreateDirectory(Path.Combine(_host.Workspace.Root.FullName, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6))).FullName;
-
-        private static OutBoundSetting FileWriter(string folder, string content, string path, bool skipWriteAccessCheck = true) => new OutBoundSetting
-        {
-            Type = OutBoundMethod.FileWriter,
-            Content = Setting(new FileWriterSetting { FileType = FileType.Text, Content = content, FileTarget = OutFileTarget.CurrentMachine, DestinationFolder = folder, RelativeFilePath = path, SkipWriteAccessCheck = skipWriteAccessCheck }),
-        };
-
         private static async Task<IDictionary<string, string>> Files(string folder, int count) =>
             await Eventually(() => Directory.GetFiles(folder).ToDictionary(Path.GetFileName, File.ReadAllText), f => f.Count >= count && f.Values.All(v => v.Length > 0));
 
@@ -46,7 +38,7 @@ namespace Telvevan.Connectivity.Tests
         public async Task RunningMllpChannelWritesTheNextMessageThroughItsUpdatedOutbound()
         {
             int port = FreePort();
-            string before = NewFolder("mllp-before"), after = NewFolder("mllp-after");
+            string before = _host.NewFolder("mllp-before"), after = _host.NewFolder("mllp-after");
             var channel = await Service.AddChannel(new ChannelInstance
             {
                 Name = "mllp-update",
@@ -117,7 +109,7 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task FileWriterOnItsDefaultSettingsWritesTheFile_AndAFailedProbeIsAFailure()
         {
-            var folder = NewFolder("probe");
+            var folder = _host.NewFolder("probe");
             var channel = await Service.AddChannel(new ChannelInstance
             {
                 Name = "drop-to-probed-folder",
@@ -137,7 +129,7 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task ExcelPickupHandsTheSheetRowsToTheOutbound()
         {
-            string inbox = NewFolder("xlsx-in"), folder = NewFolder("xlsx-out");
+            string inbox = _host.NewFolder("xlsx-in"), folder = _host.NewFolder("xlsx-out");
             using (var package = new OfficeOpenXml.ExcelPackage(new FileInfo(Path.Combine(inbox, "orders.xlsx"))))
             {
                 var sheet = package.Workbook.Worksheets.Add("orders");

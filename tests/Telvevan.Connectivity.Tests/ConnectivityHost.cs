@@ -12,6 +12,7 @@ using Telvevan.Core.Connectivity;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Connectivity;
+using Telvevan.FibroViewLite.Connectivity.Model;
 using Telvevan.Server.Tests;
 using Xunit;
 
@@ -101,6 +102,15 @@ namespace Telvevan.Connectivity.Tests
             }
             return value;
         }
+
+        public string NewFolder(string name) => Directory.CreateDirectory(Path.Combine(Workspace.Root.FullName, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6))).FullName;
+
+        /// <summary>A file writer outbound of text files (the write-access probe skipped unless asked for).</summary>
+        public static OutBoundSetting FileWriter(string folder, string content, string path, bool skipWriteAccessCheck = true) => new OutBoundSetting
+        {
+            Type = OutBoundMethod.FileWriter,
+            Content = Setting(new FileWriterSetting { FileType = FileType.Text, Content = content, FileTarget = OutFileTarget.CurrentMachine, DestinationFolder = folder, RelativeFilePath = path, SkipWriteAccessCheck = skipWriteAccessCheck }),
+        };
 
         /// <summary>A channel setting as the editors store it (JSON with $type where declared types are abstract).</summary>
         public static string Setting(object setting) =>

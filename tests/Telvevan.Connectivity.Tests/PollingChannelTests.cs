@@ -34,22 +34,6 @@ namespace Telvevan.Connectivity.Tests
 
         private IConnectivityService Service => _host.Get<IConnectivityService>();
 
-        private string NewFolder(string name) => Directory.CreateDirectory(Path.Combine(_host.Workspace.Root.FullName, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6))).FullName;
-
-        private static OutBoundSetting FileWriter(string folder, string content, string path) => new OutBoundSetting
-        {
-            Type = OutBoundMethod.FileWriter,
-            Content = Setting(new FileWriterSetting
-            {
-                FileType = FileType.Text,
-                Content = content,
-                FileTarget = OutFileTarget.CurrentMachine,
-                DestinationFolder = folder,
-                RelativeFilePath = path,
-                SkipWriteAccessCheck = true,
-            }),
-        };
-
         /// <summary>Starts the channel, waits for the files its outbound writes, then stops it.</summary>
         private async Task<IDictionary<string, string>> Run(ChannelInstance channel, string folder, int files, int seconds = 20)
         {
@@ -75,7 +59,7 @@ namespace Telvevan.Connectivity.Tests
                 conn.Open();
                 Dapper.SqlMapper.Execute(conn, "create table orders (ExternalId text, name text); insert into orders values ('O-1', 'ann'), ('O-2', 'bob');");
             }
-            var folder = NewFolder("dbtimer");
+            var folder = _host.NewFolder("dbtimer");
 
             var files = await Run(new ChannelInstance
             {
@@ -95,7 +79,7 @@ namespace Telvevan.Connectivity.Tests
         public async Task DbPollingOnAQuartzScheduleReadsTheRowsOfMariaDb()
         {
             _host.Execute("create table appointments (ExternalId varchar(10), name varchar(20)); insert into appointments values ('A-1', 'cid');");
-            var folder = NewFolder("dbquartz");
+            var folder = _host.NewFolder("dbquartz");
 
             var files = await Run(new ChannelInstance
             {
@@ -116,7 +100,7 @@ namespace Telvevan.Connectivity.Tests
         {
             using (var peer = new LocalHttpServer(r => (200, "application/json", "{\"items\":[{\"id\":\"h1\",\"name\":\"dan\"},{\"id\":\"h2\",\"name\":\"eve\"}]}")))
             {
-                var folder = NewFolder("httppoll");
+                var folder = _host.NewFolder("httppoll");
 
                 var files = await Run(new ChannelInstance
                 {
@@ -146,8 +130,8 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task FolderPickupReadsTheFilesThereAndThoseDroppedLaterAndBacksThemUp()
         {
-            var inbox = NewFolder("inbox");
-            var folder = NewFolder("pickup");
+            var inbox = _host.NewFolder("inbox");
+            var folder = _host.NewFolder("pickup");
             File.WriteAllText(Path.Combine(inbox, "a.json"), "{\"id\":\"f1\",\"name\":\"fay\"}");
             File.WriteAllText(Path.Combine(inbox, "skip.txt"), "not picked");
             var channel = await Service.AddChannel(new ChannelInstance
@@ -180,8 +164,8 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task ExcelPickupHandsTheSheetRowsToTheScript()
         {
-            var inbox = NewFolder("excel");
-            var folder = NewFolder("excelout");
+            var inbox = _host.NewFolder("excel");
+            var folder = _host.NewFolder("excelout");
             using (var package = new OfficeOpenXml.ExcelPackage(new FileInfo(Path.Combine(inbox, "patients.xlsx"))))
             {
                 var sheet = package.Workbook.Worksheets.Add("patients");
@@ -238,7 +222,7 @@ namespace Telvevan.Connectivity.Tests
                 InBound = new InBoundSetting { Type = InBoundMethod.FsConnect, Content = Setting(new FsConnectCommandListenerSetting { MessageType = Telvevan.Core.CommandType.ImagePublish.ToString() }) },
                 OutBound = new OutBoundSetting { Type = OutBoundMethod.IbmMqWriter, Content = Setting(mq) },
             });
-            var folder = NewFolder("mqin");
+            var folder = _host.NewFolder("mqin");
 
             await _host.Post("httpinbound", new StringContent(JsonConvert.SerializeObject(new Telvevan.Core.FsConnectCommand { Type = Telvevan.Core.CommandType.ImagePublish, ExamUid = exam.ExamUID }), Encoding.UTF8, "application/json"));
             var files = await Run(new ChannelInstance
@@ -268,7 +252,7 @@ namespace Telvevan.Connectivity.Tests
                 InBound = new InBoundSetting { Type = InBoundMethod.Http, Content = Setting(new HttpListenerSetting()) },
                 OutBound = new OutBoundSetting { Type = OutBoundMethod.IBMMQ_New, Content = Setting(mq) },
             });
-            var folder = NewFolder("mq7in");
+            var folder = _host.NewFolder("mq7in");
 
             var response = await _host.Post($"drop/{sender.ID}", new StringContent("{\"id\":\"9\"}", Encoding.UTF8, "application/json"));
             var files = await Run(new ChannelInstance
@@ -297,7 +281,7 @@ namespace Telvevan.Connectivity.Tests
                     // Scheduled for this server's station (DICOM.StationAE/StationName), which the query asks for.
                     ["ScheduledProcedureStepSequence"] = new[] { new Dictionary<string, object> { ["Modality"] = "US", ["ScheduledStationAETitle"] = _host.Config.GetStringValue("DICOM.StationAE"), ["ScheduledStationName"] = _host.Config.GetStringValue("DICOM.StationName"), ["ScheduledProcedureStepStartDate"] = date.ToString("yyyyMMdd") } },
                 }));
-            var folder = NewFolder("mwl");
+            var folder = _host.NewFolder("mwl");
 
             var files = await Run(new ChannelInstance
             {
@@ -359,7 +343,7 @@ namespace Telvevan.Connectivity.Tests
                 }
             }))
             {
-                var folder = NewFolder("escloud");
+                var folder = _host.NewFolder("escloud");
                 var files = await Run(new ChannelInstance
                 {
                     Name = "escloud-worklist",
