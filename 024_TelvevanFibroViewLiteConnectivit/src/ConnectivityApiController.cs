@@ -1153,9 +1153,9 @@ namespace Telvevan.FibroViewLite.Connectivity
                 this._log.Debug($"ConnectivityApi GetChannelLogs [{channelId}][{limit}]");
                 // The newest logs come first, limited to the given count.
                 string sql = $"SELECT * FROM channel_log WHERE ChannelId = {channelId} ORDER BY ID DESC LIMIT {limit}";
-                // On SQLite a negative limit drops the LIMIT clause and returns every log of the
-                // channel. For example, limit = -1 returns them all.
-                if (DatabseConfigExtensions.GetDatabaseInfo().Key == DbType.SQLite && limit < 0)
+                // A negative limit drops the LIMIT clause (MySQL refuses LIMIT -1) and returns every
+                // log of the channel. For example, limit = -1 returns them all.
+                if (limit < 0)
                 {
                      sql = $"SELECT * FROM channel_log WHERE ChannelId = {channelId} ORDER BY ID DESC";
                 }

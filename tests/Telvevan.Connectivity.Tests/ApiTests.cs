@@ -54,7 +54,7 @@ namespace Telvevan.Connectivity.Tests
 
             var page = await Service.QueryMessage(10, 0, new ChannelMessageFilter { ChannelId = channel.ID });
             var message = await Service.GetMessageById(page.Data.Single().ID);
-            var logs = await Service.GetChannelLogs(channel.ID);
+            var logs = await Service.GetChannelLogs(channel.ID, -1);
             var statistic = await Service.GetChannelStatistic(channel.ID);
             Assert.True(await Service.Resend(channel.ID, new ChannelMessage { ChannelId = channel.ID, RawMessage = message.RawMessage, Status = JobStatus.New, ArrivedAt = DateTime.UtcNow, IsResend = true }));
 

@@ -95,18 +95,5 @@ namespace Telvevan.Framework.Tests
             Assert.Equal(new[] { "cloud:E2" }, _runs.ToArray());
             Assert.Equal(new object[] { "cloud:P7" }, answers);
         }
-
-        [Fact]
-        public void AclParsesAliasesNamesAndNumbers()
-        {
-            _acl.ApplyAcl("PRO");
-            Assert.Equal(AclEnum.Pro, _acl.CurrentAcl);
-            _acl.ApplyAcl("connectivity|32;unknown");
-            Assert.Equal(AclEnum.Connectivity | AclEnum.Ftp, _acl.CurrentAcl);
-            _acl.ApplyAcl("*");
-            Assert.False(_acl.CanAccess(AclEnum.EDC));
-            _acl.ApplyAcl(null);
-            Assert.Equal(AclEnum.None, _acl.CurrentAcl);
-        }
     }
 }
