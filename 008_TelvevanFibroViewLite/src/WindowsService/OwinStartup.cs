@@ -227,7 +227,7 @@ namespace Telvevan.FibroViewLite.WindowsService
             builder.RegisterType<ExpertInstitution.Client.InstitutionService>().As<ExpertInstitution.Client.IInstitutionService>();
 
             // QR codes: exam messages as the desktop reads them, and the device report codes the
-            // exam loader reads (versions 3 and 4: MsgPack, Base32, AES with the key of the server-side PPE code).
+            // exam loader reads (versions 3 and 4: MsgPack, Base32, AES keyed as 030 PPEExamService keys its own, AES_KEY/AES_IV as written).
             builder.RegisterInstance(QRCodeServiceFactory.Create<Message>(
                     new ExamMessageDataProvider(),
                     "<MESSAGE_QRCODE_KEY>",
@@ -237,7 +237,7 @@ namespace Telvevan.FibroViewLite.WindowsService
             builder.RegisterInstance(new QRCodeSerivceBuilder().Configure(c => c
                     .AddBinarySerializer("MsgPackCli", new MsgPackCliSerializer())
                     .AddStringBytesConverter("BASE32", new Telvevan.Common.QRCoder.Base32Converter())
-                    .AddCryptoProvider("AES", new PpeCryptoProvider())
+                    .AddCryptoProvider("AES", new AesCryptoProvider(new StaticKeyProvider("PLACEHOLDER_AES_KEY", "PLACEHOLDER_AES_IV")))
                     .AddVersion("3", "MsgPackCli", "BASE32", "AES")
                     .AddVersion("4", "MsgPackCli", "BASE32", "AES")).Build())
                 .As<IQRCodeService>();
@@ -402,18 +402,6 @@ namespace Telvevan.FibroViewLite.WindowsService
             };
             options.StaticFileOptions.ContentTypeProvider = contentTypes;
             return options;
-        }
-
-        /// <summary>
-        /// AES keyed as 030 PPEExamService keys its own (its AES_KEY/AES_IV, as written); the key is read on first use.
-        /// </summary>
-        private class PpeCryptoProvider : ICryptoProvider
-        {
-            private readonly AesEncryptService _aes = new AesEncryptService(new StaticKeyProvider("PLACEHOLDER_AES_KEY", "PLACEHOLDER_AES_IV"));
-
-            public byte[] Encrypt(byte[] data) => _aes.Encrypt(data);
-
-            public byte[] Decrypt(byte[] data) => _aes.Decrypt(data);
         }
 
         /// <summary>

@@ -13,15 +13,19 @@ namespace Telvevan.Common.QRCoder
     }
 
     /// <summary>
-    /// AES with a fixed key and IV given as bytes, through the content codec's AesEncryptService.
+    /// AES with a fixed key and IV (as bytes, or from a key provider), through the content codec's AesEncryptService.
     /// </summary>
     public class AesCryptoProvider : ICryptoProvider
     {
         private readonly AesEncryptService _aes;
 
-        public AesCryptoProvider(byte[] key, byte[] iv)
+        public AesCryptoProvider(byte[] key, byte[] iv) : this(new BytesKeyProvider(key, iv))
         {
-            _aes = new AesEncryptService(new BytesKeyProvider(key, iv));
+        }
+
+        public AesCryptoProvider(IKeyProvider keys)
+        {
+            _aes = new AesEncryptService(keys);
         }
 
         public byte[] Encrypt(byte[] data) => _aes.Encrypt(data);
