@@ -91,13 +91,13 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop.ReportModel
         }
 
         /// <summary>
-        /// The config file is the appSettings key Reporting.ClientConfigFile, by default the fixed
+        /// The config file is the appSettings key Desktop.ConfigFile, by default the fixed
         /// desktop path, so the file must exist there on the machine running reports.
         /// </summary>
         private static IConfiguration LoadClientConfigs()
         {
             return new HybridConfiguration(
-                System.Configuration.ConfigurationManager.AppSettings["Reporting.ClientConfigFile"] ?? @"C:\telvevan\velmetecconnect\desktop\conf\config.json");
+                System.Configuration.ConfigurationManager.AppSettings["Desktop.ConfigFile"] ?? @"C:\telvevan\velmetecconnect\desktop\conf\config.json");
         }
         protected BatchProcessService _batchProcessService;
         protected InstitutionImageClientService _institutionImageClientService;

@@ -1324,7 +1324,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
 
         private static IConfiguration LoadClientConfigs()
         {
-            string clientConfig = System.Configuration.ConfigurationManager.AppSettings["Reporting.ClientConfigFile"] ?? @"C:\telvevan\velmetecconnect\desktop\conf\config.json";
+            string clientConfig = System.Configuration.ConfigurationManager.AppSettings["Desktop.ConfigFile"] ?? @"C:\telvevan\velmetecconnect\desktop\conf\config.json";
             return new HybridConfiguration(clientConfig);
         }
         /// <summary>

@@ -318,7 +318,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
 
         static IConfiguration LoadClientConfigs()
         {
-            var clientConfigPath = System.Configuration.ConfigurationManager.AppSettings["Reporting.ClientConfigFile"] ?? "C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json";
+            var clientConfigPath = System.Configuration.ConfigurationManager.AppSettings["Desktop.ConfigFile"] ?? "C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json";
             var clientConfigs = new HybridConfiguration(clientConfigPath);
             return clientConfigs;
         }

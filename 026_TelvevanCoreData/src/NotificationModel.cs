@@ -136,7 +136,7 @@ namespace Telvevan.Core.Data {
             ReportCreated = ReportPublished,
             Report = CanPublshReport,
             ScoreReportCreated = ScoreReportPublish,
-            ExamAnalyzed = 8,
+            ExamAnalyzed = CanPublshReport,
             IntegrateExamFiles = 9,
             Sent = 10,
             Validated = 11,

@@ -191,7 +191,7 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
-        public async Task StartedWizardTaskPublishesTheReportOfAnExamOnItsTick()
+        public async Task StartedWizardTaskPublishesTheReportOfAnExamOnItsTickInTheDesktopsFormat()
         {
             _host.Execute("insert into exam (ExamUID, PatientId, Date, Code, DeviceSerialNumber) values ('EX-WIZ', '1', UTC_TIMESTAMP(), 'P-WIZ', 'SN-WIZ')");
             var channel = await Service.AddChannel(new ChannelInstance
@@ -222,7 +222,7 @@ namespace Telvevan.Connectivity.Tests
             try
             {
                 var reports = await Eventually(() => _host.Query<string>(_host.Database, "select Path from fsconnect_report where ExamId = 'EX-WIZ'").ToList(), r => r.Count > 0, 30);
-                Assert.EndsWith(".pdf", reports.First());
+                Assert.False(reports.First().EndsWith(".pdf"), reports.First());
             }
             finally
             {

@@ -57,6 +57,11 @@ namespace Telvevan.Connectivity.Tests
                 // Clients speak the calling queue (they pull it through api/calling/dequeue).
                 settings["EnableClientCalling"] = true;
                 settings["DICOM"] = new { TransferSyntaxUID = "1.2.840.10008.1.2.1" };
+                // The desktop config the task wizard publishes with (appSettings Desktop.ConfigFile, read at start): JPEG, as the
+                // desktop saves the enum.
+                var desktopConfig = Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["Desktop.ConfigFile"]);
+                Directory.CreateDirectory(Path.GetDirectoryName(desktopConfig));
+                File.WriteAllText(desktopConfig, "{\"ReportPublishFormat\": 1, \"DPI\": 96}");
                 return settings;
             }
         }

@@ -689,8 +689,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
 
         private static IConfiguration LoadClientConfigs()
         {
-            // The desktop's config file: appSettings "Connectivity.ClientConfigFile", by default the Windows path.
-            return new HybridConfiguration(System.Configuration.ConfigurationManager.AppSettings["Connectivity.ClientConfigFile"] ?? "C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json", null);
+            // The desktop's config file: appSettings "Desktop.ConfigFile" (the server sets it), by default the Windows path.
+            return new HybridConfiguration(System.Configuration.ConfigurationManager.AppSettings["Desktop.ConfigFile"] ?? "C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json", null);
         }
 
         /// <summary>
