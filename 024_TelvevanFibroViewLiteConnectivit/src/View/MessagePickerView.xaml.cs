@@ -1,9 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Telvevan.Core.Connectivity;
 using Telvevan.FibroViewLite.Connectivity.ViewModel;
 using Telvevan.Core.Presentation;
 using Telerik.Windows.Controls;
+using Telerik.Windows.Data;
 
 namespace Telvevan.FibroViewLite.Connectivity.View
 {
@@ -28,6 +30,25 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         {
             e.Handled = true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(CheckBox.ClickEvent));
+        }
+
+        /// <summary>
+        /// The status picker lists EnumMemberViewModel items while the view model keeps the
+        /// JobStatus values, so the picked statuses are added to or removed from its list here.
+        /// </summary>
+        private void JobStatus_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            foreach (EnumMemberViewModel item in e.RemovedItems)
+            {
+                _vm.SelectedJobStatus.Remove((JobStatus)item.Value);
+            }
+            foreach (EnumMemberViewModel item in e.AddedItems)
+            {
+                if (!_vm.SelectedJobStatus.Contains((JobStatus)item.Value))
+                {
+                    _vm.SelectedJobStatus.Add((JobStatus)item.Value);
+                }
+            }
         }
     }
 }
