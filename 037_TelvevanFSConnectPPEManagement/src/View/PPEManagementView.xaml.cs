@@ -40,5 +40,29 @@ namespace Telvevan.FSConnect.PPEManagement.View
             e.Handled = true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         }
+
+        /// <summary>
+        /// The view model's device selection is a collection it watches (each change reloads the
+        /// PPE list), so the user's picks are added to or removed from that same collection. A
+        /// device that left the list because the list was reloaded was not unpicked by the user and
+        /// is left as it is.
+        /// </summary>
+        private void lbDevices_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            foreach (string device in e.RemovedItems)
+            {
+                if (lbDevices.Items.Contains(device))
+                {
+                    _vm.SelectedDevices.Remove(device);
+                }
+            }
+            foreach (string device in e.AddedItems)
+            {
+                if (!_vm.SelectedDevices.Contains(device))
+                {
+                    _vm.SelectedDevices.Add(device);
+                }
+            }
+        }
     }
 }
