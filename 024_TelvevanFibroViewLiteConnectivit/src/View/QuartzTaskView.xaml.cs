@@ -13,8 +13,8 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         private readonly QuartzTaskViewModel _vm;
 
         /// <summary>
-        /// Only displays the task grid. The view model receives this view through Init and supplies
-        /// the grid's content.
+        /// Shows the task grid with its create, edit, start, stop and refresh actions. The view model
+        /// receives this view through Init and supplies the grid's content.
         /// </summary>
         public QuartzTaskView(QuartzTaskViewModel vm)
         {
