@@ -27,6 +27,11 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             // The view model holds the setting object itself, so edits go straight into it.
             _vm.Setting = setting;
 
+            // Setting raises no change notice, so the data context is set again to point the
+            // Setting.* bindings at the new object.
+            DataContext = null;
+            DataContext = _vm;
+
             return _vm;
         }
 
