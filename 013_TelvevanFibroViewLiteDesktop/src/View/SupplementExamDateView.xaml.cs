@@ -3,6 +3,8 @@ using Telvevan.Core.Presentation;
 using Telerik.Windows.Controls;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -25,7 +27,27 @@ namespace Telvevan.FibroViewLite.Desktop.View
             InitializeComponent();
             Vm = vm;
             Vm.Init(this);
+            // The indication box has no bindable selection: the indications the view model loads
+            // for the exam are ticked here, and multbox_SelectionChanged hands the ticks back.
+            Vm.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName != nameof(SupplementExamDateViewModel.SelectedExamIndication))
+                    return;
+                _syncingIndications = true;
+                try
+                {
+                    multbox.SelectedItems.Clear();
+                    foreach (var item in Vm.SelectedExamIndication ?? Enumerable.Empty<DictionaryItem>())
+                        multbox.SelectedItems.Add(item);
+                }
+                finally
+                {
+                    _syncingIndications = false;
+                }
+            };
         }
+
+        private bool _syncingIndications;
         public SupplementExamDateViewModel Vm { get; }
         /// <summary>
         /// checkbox touchdown
@@ -39,6 +61,8 @@ namespace Telvevan.FibroViewLite.Desktop.View
         }
         private void multbox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (_syncingIndications)
+                return;
             // With both the new indication values and the indication report enabled, up to two
             // indications may be chosen; otherwise only one.
             if(Vm.IsEnableNewIndicationValue == true && Vm.IsEnableIndicationReport == true)
@@ -62,6 +86,17 @@ namespace Telvevan.FibroViewLite.Desktop.View
                     var dicItem = e.AddedItems[0] as DictionaryItem;
                     multbox.SelectedItems.Remove(dicItem);
                 }
+            }
+            // OK stores the view model's SelectedExamIndication, so it follows the ticked items
+            // (after an undone pick, the nested call for the removal has already handed them back).
+            _syncingIndications = true;
+            try
+            {
+                Vm.SelectedExamIndication = new ObservableCollection<DictionaryItem>(multbox.SelectedItems.OfType<DictionaryItem>());
+            }
+            finally
+            {
+                _syncingIndications = false;
             }
         }
     }
