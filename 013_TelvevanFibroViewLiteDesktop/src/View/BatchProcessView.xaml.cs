@@ -1,3 +1,5 @@
+using System;
+using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -37,6 +39,12 @@ namespace Telvevan.FibroViewLite.Desktop.View
             InitializeComponent();
             this._vm = vm;
             _vm.Init(this);
+            _vm.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(_vm.SelectedDevices))
+                    Dispatcher.BeginInvoke(new Action(ShowSelectedDevices));
+            };
+            Loaded += (s, e) => ShowSelectedDevices();
 
             this.Unloaded += BatchProcessView_Unloaded;
             this.Loaded += BatchProcessView_Loaded;
@@ -188,6 +196,38 @@ namespace Telvevan.FibroViewLite.Desktop.View
         private void RadComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             RadTabControl_SelectionChanged(null, null);
+        }
+
+        bool showingDevices;
+
+        /// <summary>
+        /// The device filter shows the devices the view model searches with.
+        /// </summary>
+        private void ShowSelectedDevices()
+        {
+            showingDevices = true;
+            try
+            {
+                cbDeviceFilters.SelectedItems.Clear();
+                foreach (string device in _vm.SelectedDevices ?? new ObservableCollection<string>())
+                    cbDeviceFilters.SelectedItems.Add(device);
+            }
+            finally
+            {
+                showingDevices = false;
+            }
+        }
+
+        private void cbDeviceFilters_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (showingDevices)
+                return;
+            // The search reads the view model's device list, so the picks are mirrored into it.
+            foreach (string device in e.RemovedItems)
+                _vm.SelectedDevices.Remove(device);
+            foreach (string device in e.AddedItems)
+                if (!_vm.SelectedDevices.Contains(device))
+                    _vm.SelectedDevices.Add(device);
         }
 
 

@@ -38,6 +38,42 @@ namespace Telvevan.FibroViewLite.Desktop.View
             // handlers.
             vm.Init(this);
             this.vm = vm;
+            vm.PropertyChanged += (s, e) => ShowSelections(e.PropertyName);
+            Loaded += (s, e) => ShowSelections(null);
+        }
+
+        bool showingSelections;
+
+        /// <summary>
+        /// The multi-select boxes show what the view model holds (the devices filtered on, the exam's
+        /// indications and position); their SelectionChanged handlers hand the user's picks back.
+        /// </summary>
+        private void ShowSelections(string propertyName)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                showingSelections = true;
+                try
+                {
+                    if (propertyName == null || propertyName == nameof(vm.SelectedDevices))
+                        Show(cbDeviceFilters, vm.SelectedDevices);
+                    if (propertyName == null || propertyName == nameof(vm.SelectedIndications))
+                        Show(multbox, vm.SelectedIndications);
+                    if (propertyName == null || propertyName == nameof(vm.SelectedIntercostaleSpace))
+                        Show(mulPostbox, vm.SelectedIntercostaleSpace == null ? null : new object[] { vm.SelectedIntercostaleSpace.Value });
+                }
+                finally
+                {
+                    showingSelections = false;
+                }
+            }));
+        }
+
+        private static void Show(RadComboBox box, System.Collections.IEnumerable items)
+        {
+            box.SelectedItems.Clear();
+            foreach (object item in items ?? new object[0])
+                box.SelectedItems.Add(item);
         }
 
         private void MessageReceived(MessageEventModel model)
@@ -355,6 +391,15 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
         private void multbox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (showingSelections)
+                return;
+            // The picks reach the view model's list, which the save writes to the exam. A pick
+            // undone below comes back here as a removal.
+            foreach (DictionaryItem item in e.RemovedItems)
+                vm.SelectedIndications.Remove(item);
+            foreach (DictionaryItem item in e.AddedItems)
+                if (!vm.SelectedIndications.Contains(item))
+                    vm.SelectedIndications.Add(item);
             if (vm.IsEnableNewIndicationValue && vm.IsEnableIndicationReport)
             {
                 //报告是否忽略适应症和新适应症共存状态,可编辑情况下选择两种适应症
@@ -382,6 +427,12 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
         private void mulPostbox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (showingSelections)
+                return;
+            // The position kept is the box's first pick, so a second pick undone below leaves it
+            // in place.
+            if (vm.SelectedExam != null)
+                vm.SelectedIntercostaleSpace = mulPostbox.SelectedItems.Count > 0 ? (IntercostaleSpace?)mulPostbox.SelectedItems[0] : null;
             if (mulPostbox != null && mulPostbox.SelectedItems.Count > 1)
             {
                 // Position allows a single selection, and the newest pick is the one removed.
@@ -389,6 +440,30 @@ namespace Telvevan.FibroViewLite.Desktop.View
                 mulPostbox.SelectedItems.Remove(ss);
                 vm.ViewShowMessage("只可选择一种位置");
             }
+        }
+
+        private void cbDeviceFilters_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (showingSelections)
+                return;
+            // The view model's device list filters the exams, saves the user setting and reloads.
+            foreach (string device in e.RemovedItems)
+                vm.SelectedDevices.Remove(device);
+            foreach (string device in e.AddedItems)
+                if (!vm.SelectedDevices.Contains(device))
+                    vm.SelectedDevices.Add(device);
+        }
+
+        private void ScoreIllustrateCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            CheckBox checkBox = sender as CheckBox;
+            (checkBox.IsChecked == true ? vm.SelectedScoreIllustrateCommand : vm.UnSelectedScoreIllustrateCommand).Execute(checkBox.DataContext);
+        }
+
+        private void ScoreValueCheckBox_Click(object sender, RoutedEventArgs e)
+        {
+            CheckBox checkBox = sender as CheckBox;
+            (checkBox.IsChecked == true ? vm.SelectScoreCommand : vm.UnSelectedScoreCommand).Execute(checkBox.DataContext);
         }
 
         /// <summary>

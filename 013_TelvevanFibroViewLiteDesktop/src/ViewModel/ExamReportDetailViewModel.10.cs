@@ -864,6 +864,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         public RelayCommand OpenRevokeDeleteViewCommand { get; set; }
 
         /// <summary>
+        /// 添加指标或值的Command
+        /// </summary>
+        public RelayCommand OpenAddScoreViewCommand { get; set; }
+
+        /// <summary>
         /// 补充检查日期
         /// </summary>
         private void OpenSupplementDateView()

@@ -341,6 +341,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         #region Public Properties
 
         /// <summary>
+        /// Gets the container.
+        /// </summary>
+        public IServiceContainer Container { get; }
+
+        /// <summary>
         /// 增加病人指令
         /// </summary>
         public RelayCommand AssignPatientCommand { get; }
@@ -384,6 +389,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // The scope is kept for later resolves. The base class also exposes _container, and
             // both are used below.
             container = scope;
+            this.Container = scope;
             _messageEvent = _container.Resolve<IMessageManager>();
             // A snapshot of the configuration taken at construction. Configuration_Saved replaces
             // it after every save.
@@ -441,6 +447,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             SelectedSelectedPatientScoreCommand  = new RelayCommand<PatientScoreTempViewModel>(SelectedPatientScore, false);//FS
             OpenScoreFormulaViewCommand = new RelayCommand(OpenScoreFormulaView, false);//打开公式弹窗
             OpenRevokeDeleteViewCommand = new RelayCommand(OpenRevokeDeleteView, false);//打开撤销删除弹窗
+            OpenAddScoreViewCommand = new RelayCommand(() => OpenAddScoreView(AddScoreResult), false);//打开添加指标或值弹窗
             NextPageCommand = new RelayCommand<object>(r => NextPage(r), false);
             PreviousPageCommand = new RelayCommand<object>(r => PreviousPage(r), false);
             ScoreDeleteCommand = new RelayCommand(ScoreDelete, OnCanScoreDelete);
