@@ -37,5 +37,19 @@ namespace Telvevan.FSConnect.UserManagement.View
             e.Handled = true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
+
+        /// <summary>
+        /// A ticked institution joins the ones the new user is created in; an unticked one leaves them.
+        /// </summary>
+        private void Institution_Click(object sender, RoutedEventArgs e)
+        {
+            CheckBox checkBox = sender as CheckBox;
+            Telvevan.Core.Institution institution = checkBox.DataContext as Telvevan.Core.Institution;
+            _vm.SelectedInstitution.Remove(institution);
+            if (checkBox.IsChecked == true)
+            {
+                _vm.SelectedInstitution.Add(institution);
+            }
+        }
     }
 }

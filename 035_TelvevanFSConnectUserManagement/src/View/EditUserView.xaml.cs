@@ -34,5 +34,28 @@ namespace Telvevan.FSConnect.UserManagement.View
             e.Handled = true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
+
+        /// <summary>
+        /// An institution shows ticked when the user belongs to it.
+        /// </summary>
+        private void Institution_Loaded(object sender, RoutedEventArgs e)
+        {
+            CheckBox checkBox = sender as CheckBox;
+            checkBox.IsChecked = vm.SelectedInstitution?.Contains(checkBox.DataContext as Telvevan.Core.Institution) == true;
+        }
+
+        /// <summary>
+        /// A ticked institution joins the user's institutions; an unticked one leaves them.
+        /// </summary>
+        private void Institution_Click(object sender, RoutedEventArgs e)
+        {
+            CheckBox checkBox = sender as CheckBox;
+            Telvevan.Core.Institution institution = checkBox.DataContext as Telvevan.Core.Institution;
+            vm.SelectedInstitution.Remove(institution);
+            if (checkBox.IsChecked == true)
+            {
+                vm.SelectedInstitution.Add(institution);
+            }
+        }
     }
 }
