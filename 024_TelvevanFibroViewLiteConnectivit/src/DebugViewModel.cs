@@ -534,8 +534,8 @@ namespace Telvevan.FibroViewLite.Connectivity
             IsBusy = true;
             try
             {
-                // With override on, null is sent and the service picks the message. Otherwise the
-                // per-channel TestMessage text is sent.
+                // With override on, the TestMessage text is sent. Otherwise null is sent and the
+                // service picks the message.
                 string msg = OverrideRawMessage ? TestMessage : null;
                 var result = await _connectivityService.RunNewTest(ChannelId, msg, ContentType);
                 // A null result or an empty log list leaves the previous DebugData and log

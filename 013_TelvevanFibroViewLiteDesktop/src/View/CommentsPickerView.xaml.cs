@@ -1,6 +1,7 @@
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using System.Xml;
 using ICSharpCode.AvalonEdit.Highlighting;
+using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
 using System.Linq;
@@ -56,6 +57,17 @@ namespace Telvevan.FibroViewLite.Desktop.View
         private void RunButton_Click(object sender, RoutedEventArgs e)
         {
             vm.ScriptCode = this.TextEditor.Text;
+        }
+
+        /// <summary>
+        /// The picked comments are the view model's selection, from which it writes the comments text.
+        /// </summary>
+        private void Comments_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            foreach (DictionaryItem item in e.RemovedItems)
+                vm.SelectedComments.Remove(item);
+            foreach (DictionaryItem item in e.AddedItems)
+                vm.SelectedComments.Add(item);
         }
 
         bool IView.IsLoaded => this.IsLoaded;
