@@ -223,11 +223,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             if (showingDevices)
                 return;
             // The search reads the view model's device list, so the picks are mirrored into it.
-            foreach (string device in e.RemovedItems)
-                _vm.SelectedDevices.Remove(device);
-            foreach (string device in e.AddedItems)
-                if (!_vm.SelectedDevices.Contains(device))
-                    _vm.SelectedDevices.Add(device);
+            ExamReportDetailView.HandOn(_vm.SelectedDevices, e);
         }
 
 

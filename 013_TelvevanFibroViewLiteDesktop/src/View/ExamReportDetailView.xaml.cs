@@ -395,11 +395,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
                 return;
             // The picks reach the view model's list, which the save writes to the exam. A pick
             // undone below comes back here as a removal.
-            foreach (DictionaryItem item in e.RemovedItems)
-                vm.SelectedIndications.Remove(item);
-            foreach (DictionaryItem item in e.AddedItems)
-                if (!vm.SelectedIndications.Contains(item))
-                    vm.SelectedIndications.Add(item);
+            HandOn(vm.SelectedIndications, e);
             if (vm.IsEnableNewIndicationValue && vm.IsEnableIndicationReport)
             {
                 //报告是否忽略适应症和新适应症共存状态,可编辑情况下选择两种适应症
@@ -447,11 +443,19 @@ namespace Telvevan.FibroViewLite.Desktop.View
             if (showingSelections)
                 return;
             // The view model's device list filters the exams, saves the user setting and reloads.
-            foreach (string device in e.RemovedItems)
-                vm.SelectedDevices.Remove(device);
-            foreach (string device in e.AddedItems)
-                if (!vm.SelectedDevices.Contains(device))
-                    vm.SelectedDevices.Add(device);
+            HandOn(vm.SelectedDevices, e);
+        }
+
+        /// <summary>
+        /// A multi-select box's picks and unpicks go into the view model's collection.
+        /// </summary>
+        internal static void HandOn<T>(ICollection<T> target, SelectionChangedEventArgs e)
+        {
+            foreach (T item in e.RemovedItems)
+                target.Remove(item);
+            foreach (T item in e.AddedItems)
+                if (!target.Contains(item))
+                    target.Add(item);
         }
 
         private void ScoreIllustrateCheckBox_Click(object sender, RoutedEventArgs e)

@@ -42,18 +42,27 @@ namespace Telvevan.FibroViewLite.Connectivity.View
                 {
                     return;
                 }
-                foreach (object item in e.RemovedItems)
-                {
-                    target.Remove(item);
-                }
-                foreach (object item in e.AddedItems)
-                {
-                    if (!target.Contains(item))
-                    {
-                        target.Add(item);
-                    }
-                }
+                HandOn(target, e, item => item);
             };
+        }
+
+        /// <summary>
+        /// The picks and unpicks of a selection change go into the view model's collection, each as
+        /// valueOf gives what the collection holds for a list item.
+        /// </summary>
+        public static void HandOn(IList target, System.Windows.Controls.SelectionChangedEventArgs e, Func<object, object> valueOf)
+        {
+            foreach (object item in e.RemovedItems)
+            {
+                target.Remove(valueOf(item));
+            }
+            foreach (object item in e.AddedItems)
+            {
+                if (!target.Contains(valueOf(item)))
+                {
+                    target.Add(valueOf(item));
+                }
+            }
         }
     }
 }

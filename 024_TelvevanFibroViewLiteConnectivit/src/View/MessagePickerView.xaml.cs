@@ -38,17 +38,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         /// </summary>
         private void JobStatus_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            foreach (EnumMemberViewModel item in e.RemovedItems)
-            {
-                _vm.SelectedJobStatus.Remove((JobStatus)item.Value);
-            }
-            foreach (EnumMemberViewModel item in e.AddedItems)
-            {
-                if (!_vm.SelectedJobStatus.Contains((JobStatus)item.Value))
-                {
-                    _vm.SelectedJobStatus.Add((JobStatus)item.Value);
-                }
-            }
+            ComboBoxSelectedItems.HandOn(_vm.SelectedJobStatus, e, item => (JobStatus)((EnumMemberViewModel)item).Value);
         }
     }
 }

@@ -43,13 +43,7 @@ namespace Telvevan.FSConnect.UserManagement.View
         /// </summary>
         private void Institution_Click(object sender, RoutedEventArgs e)
         {
-            CheckBox checkBox = sender as CheckBox;
-            Telvevan.Core.Institution institution = checkBox.DataContext as Telvevan.Core.Institution;
-            _vm.SelectedInstitution.Remove(institution);
-            if (checkBox.IsChecked == true)
-            {
-                _vm.SelectedInstitution.Add(institution);
-            }
+            EditUserView.HandOn(_vm.SelectedInstitution, sender as CheckBox);
         }
     }
 }

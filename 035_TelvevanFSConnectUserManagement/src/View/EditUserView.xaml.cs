@@ -44,17 +44,21 @@ namespace Telvevan.FSConnect.UserManagement.View
             checkBox.IsChecked = vm.SelectedInstitution?.Contains(checkBox.DataContext as Telvevan.Core.Institution) == true;
         }
 
+        private void Institution_Click(object sender, RoutedEventArgs e)
+        {
+            HandOn(vm.SelectedInstitution, sender as CheckBox);
+        }
+
         /// <summary>
         /// A ticked institution joins the user's institutions; an unticked one leaves them.
         /// </summary>
-        private void Institution_Click(object sender, RoutedEventArgs e)
+        internal static void HandOn(System.Collections.Generic.ICollection<Telvevan.Core.Institution> institutions, CheckBox checkBox)
         {
-            CheckBox checkBox = sender as CheckBox;
             Telvevan.Core.Institution institution = checkBox.DataContext as Telvevan.Core.Institution;
-            vm.SelectedInstitution.Remove(institution);
+            institutions.Remove(institution);
             if (checkBox.IsChecked == true)
             {
-                vm.SelectedInstitution.Add(institution);
+                institutions.Add(institution);
             }
         }
     }
