@@ -111,7 +111,9 @@ namespace System.Speech.Synthesis
                 Arguments = $"-v {_voice ?? EspeakVoice(CultureInfo.CurrentCulture)} -a {Math.Max(0, Math.Min(200, Volume * 2))} -s {175 + Rate * 15} --stdin",
             };
             var process = Process.Start(info);
-            process.StandardInput.Write(text ?? string.Empty);
+            // UTF-8 without a byte-order mark, whatever the process locale (under LC_ALL=C the writer's encoding loses CJK text).
+            var bytes = new System.Text.UTF8Encoding(false).GetBytes(text ?? string.Empty);
+            process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
             process.StandardInput.Close();
             return process;
         }

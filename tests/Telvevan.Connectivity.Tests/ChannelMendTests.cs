@@ -126,6 +126,32 @@ namespace Telvevan.Connectivity.Tests
             Assert.Equal(new bool?[] { true, false }, _host.Messages(channel.ID).Select(m => m.IsSuccess));
         }
 
+        /// <summary>An FTP writer's folder is a URL: a path inside it goes on to the access probe (here a port where nothing listens), one leaving it is refused.</summary>
+        [Fact]
+        public async Task FtpFileWriterProbesTheServer_AndRefusesAPathLeavingItsFolder()
+        {
+            string folder = $"ftp://127.0.0.1:{FreePort()}/out/";
+            var logs = new List<string>();
+            foreach (var path in new[] { "{{orderNo}}.txt", "../{{orderNo}}.txt" })
+            {
+                var channel = await Service.AddChannel(new ChannelInstance
+                {
+                    Name = "drop-to-ftp",
+                    Status = ChannelStatus.Running,
+                    MessageProcessType = MessageProcessType.Direct,
+                    InBound = new InBoundSetting { Type = InBoundMethod.Http, Content = Setting(new HttpListenerSetting()) },
+                    OutBound = new OutBoundSetting { Type = OutBoundMethod.FileWriter, Content = Setting(new FileWriterSetting { FileType = FileType.Text, Content = "{{orderNo}}", FileTarget = OutFileTarget.FtpUpload, DestinationFolder = folder, RelativeFilePath = path, LoginUser = "u", LoginPass = "p" }) },
+                });
+                await _host.Post($"drop/{channel.ID}", new StringContent(JsonConvert.SerializeObject(new { orderNo = "F-1" }), Encoding.UTF8, "application/json"));
+                Assert.Equal(new bool?[] { false }, _host.Messages(channel.ID).Select(m => m.IsSuccess));
+                logs.Add(string.Join("\n", await Eventually(() => Service.GetChannelLogs(channel.ID).Result.Select(l => l.Message).ToList(), l => l.Any())));
+            }
+
+            Assert.Contains("FtpWrite ERROR can NOT write access, path:" + folder, logs[0]);
+            Assert.DoesNotContain("Invalid file path", logs[0]);
+            Assert.Contains("Invalid file path", logs[1]);
+        }
+
         [Fact]
         public async Task ExcelPickupHandsTheSheetRowsToTheOutbound()
         {

@@ -42,8 +42,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 // applies to the rendered values.
                 SettingTask(context, message);
                 // Rejects paths that leave the destination folder, e.g. folder C:\out with
-                // "..\x.txt" resolves to C:\x.txt and fails.
-                if (!IsInsideFolder(_task.DestinationFolder, _task.RelativeFilePath))
+                // "..\x.txt" resolves to C:\x.txt and fails. An FTP or SFTP folder is a URL, not a
+                // local path: its relative path alone is judged, against a folder of its own.
+                bool remote = Setting.FileTarget == OutFileTarget.FtpUpload || Setting.FileTarget == OutFileTarget.SFTP;
+                if (!IsInsideFolder(remote ? null : _task.DestinationFolder, _task.RelativeFilePath))
                 {
                     message.IsSuccess = false;
                     message.Status = JobStatus.Error;
@@ -52,7 +54,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                     return;
                 }
                 // SkipWriteAccessCheck bypasses the CanExecute probe entirely.
-                bool testWrite = Setting.SkipWriteAccessCheck || _task.CanExecute().IsSuccess;
+                ITaskResult probe = Setting.SkipWriteAccessCheck ? null : _task.CanExecute();
+                bool testWrite = Setting.SkipWriteAccessCheck || probe.IsSuccess;
                 if (testWrite)
                 {
                     context.NewChannelLog(message.ID, Name).Info("Start to upload file：" + _task.DestinationFolder + _task.RelativeFilePath);
@@ -77,8 +80,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 {
                     message.IsSuccess = false;
                     message.Status = JobStatus.Error;
-                    context.NewChannelLog(message.ID, Name).Error("Failure to upload file：" + _task.DestinationFolder + _task.RelativeFilePath + Environment.NewLine + (testWrite.ToString()));
-                    message.IsExitKeyAdd("Error", "[Error]:Failure to upload file：" + _task.DestinationFolder + _task.RelativeFilePath + Environment.NewLine + (testWrite.ToString()));
+                    context.NewChannelLog(message.ID, Name).Error("Failure to upload file：" + _task.DestinationFolder + _task.RelativeFilePath + Environment.NewLine + (probe.ToString()));
+                    message.IsExitKeyAdd("Error", "[Error]:Failure to upload file：" + _task.DestinationFolder + _task.RelativeFilePath + Environment.NewLine + (probe.ToString()));
                 }
             });
         }
