@@ -107,6 +107,21 @@ namespace Telvevan.Core.Presentation
             RaisePropertyChanged("Stiffness");
             RaisePropertyChanged("CAP");
             RaisePropertyChanged("ExamTime");
+            RaisePropertyChanged("CAPIQR");
+            RaisePropertyChanged("StiffnessIQR");
+            RaisePropertyChanged("StiffnessIQRToMedian");
+            RaisePropertyChanged("ValidMeasurements");
+            RaisePropertyChanged("TotalMeasurements");
+            RaisePropertyChanged("Operator");
+            RaisePropertyChanged("Institution");
+            RaisePropertyChanged("Physician");
+            RaisePropertyChanged("InstitutionInfoFull");
+            RaisePropertyChanged("ExamType");
+            RaisePropertyChanged("IsSpleenExam");
+            RaisePropertyChanged("UID");
+            RaisePropertyChanged("Comments");
+            RaisePropertyChanged("DeviceModel");
+            RaisePropertyChanged("Source");
             UpdatePatient(p);
         }
 
@@ -188,9 +203,10 @@ namespace Telvevan.Core.Presentation
                 {
                     _isSelected = value;
                     OnPropertyChanged("IsSelected");
-                    // Selecting a row always checks it. Deselecting leaves it checked, and the
-                    // checkbox can only be cleared through IsChecked.
-                    IsChecked = true;
+                    // Selecting a row always checks it. Deselecting leaves the checkbox as it is; it
+                    // can only be cleared through IsChecked.
+                    if (value)
+                        IsChecked = true;
                 }
             }
         }
