@@ -9,6 +9,7 @@ using Telerik.Reporting;
 using Telerik.Reporting.Processing;
 using System.IO;
 using System.Collections;
+using System.Globalization;
 
 namespace AutoExportPlugin
 {
@@ -252,7 +253,15 @@ namespace AutoExportPlugin
         public string Gender { get; set; }
         public string Code { get; set; } // 导出文件名应该使用这个
         public string ReferringPhysician { get; set; }
+        [System.Xml.Serialization.XmlIgnore]
         public DateTimeOffset? Date { get; set; }
+        [JsonIgnore]
+        [System.Xml.Serialization.XmlElement("Date", IsNullable = true)]
+        public string DateXml
+        {
+            get => Date?.ToString("o", CultureInfo.InvariantCulture);
+            set => Date = string.IsNullOrEmpty(value) ? (DateTimeOffset?)null : DateTimeOffset.Parse(value, CultureInfo.InvariantCulture);
+        }
         public double? StiffnessMedian { get; set; }
         public double? StiffnessIQR { get; set; }
         public double? CAPMedian { get; set; }
