@@ -6,6 +6,7 @@ using System.Net.Http.Formatting;
 using System.Runtime.CompilerServices;
 using System.Web.Http;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using Serialize.Linq.Nodes;
 
 namespace Telvevan.Core.ApiService
@@ -19,8 +20,22 @@ namespace Telvevan.Core.ApiService
         protected JsonSerializerSettings JsonSerializerSettings { get; set; } = new JsonSerializerSettings()
         {
             DateParseHandling = DateParseHandling.DateTimeOffset,
-            TypeNameHandling = TypeNameHandling.Objects
+            TypeNameHandling = TypeNameHandling.Objects,
+            Binder = new ExpressionNodeBinder()
         };
+
+        protected sealed class ExpressionNodeBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = base.BindToType(assemblyName, typeName);
+                if (type == null || type.Assembly != typeof(ExpressionNode).Assembly)
+                {
+                    throw new JsonSerializationException($"Type {typeName} is not allowed.");
+                }
+                return type;
+            }
+        }
 
         public ApiControllerBase(ILogger log, IConfiguration config)
         {

@@ -36,7 +36,8 @@ namespace Telvevan.FibroViewLite.ClinicalResearch.ApiController
         protected JsonSerializerSettings JsonSerializerSettings { get; set; } = new JsonSerializerSettings
         {
             DateParseHandling = DateParseHandling.DateTimeOffset,
-            TypeNameHandling = TypeNameHandling.Objects
+            TypeNameHandling = TypeNameHandling.Objects,
+            Binder = new ExpressionNodeBinder()
         };
 
         public ClinicalStudySubjectApiController(IServiceContainer container, ILogger log, IConfiguration config)
