@@ -76,7 +76,9 @@ namespace Telvevan.FibroViewLite.Controllers
                 // Any failure arriving as a WebException (bad login, unreachable host) reports
                 // "NotOK"; other exceptions, such as a malformed URL, escape to Check's catch and
                 // return an error instead.
-                var response = (FtpWebResponse)request.GetResponse();
+                using (var response = (FtpWebResponse)request.GetResponse())
+                {
+                }
             }
             catch (WebException e)
             {
