@@ -480,7 +480,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     }
                     ISqlCriteria fussyKeys = new AndCriteria(new ISqlCriteria[] { criteria, nameCriteria });
 
-                    string fussyCommand = $"SELECT * FROM EXAM {fussyKeys.GetFullSql()}";
+                    string fussyCommand = $"SELECT * FROM (SELECT * FROM EXAM {fussyKeys.GetFullSql()}) fe WHERE (fe.isdeleted IS NULL OR fe.isdeleted = 0)";
 
 
                     IEnumerable<Exam> exams = await _dbContext.ExamRepo.Connection.QueryAsync<Exam>(fussyCommand);
@@ -488,7 +488,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     if (exams == null || exams.Count()<=0)
                     {
                         string patientCommand = $"SELECT id FROM fsconnect_patient {fussyKeys.GetFullSql()}";
-                        string examCommand = $"SELECT * FROM EXAM where PatientId in ({patientCommand})";
+                        string examCommand = $"SELECT * FROM EXAM where PatientId in ({patientCommand}) and (isdeleted IS NULL OR isdeleted = 0)";
                         exams = await _dbContext.ExamRepo.Connection.QueryAsync<Exam>(examCommand);
                     }
 
@@ -1197,17 +1197,20 @@ namespace Telvevan.FibroViewLite.Controllers
                     exam.WorklistUid = boxExam.WorklistUid;
 
                     var worklist = await _worklistService.GetById(boxExam.WorklistUid);
-                    worklist.Status = WorklistStatus.Completed;
-                    await _worklistService.Update(worklist);
+                    if (worklist != null)
+                    {
+                        worklist.Status = WorklistStatus.Completed;
+                        await _worklistService.Update(worklist);
 
-                    exam.Worklist = worklist;
-                    exam.OutPatientCode = worklist.OutPatientNo;
-                    exam.InPatientCode = worklist.InPatientNo;
-                    exam.BedCode = worklist.BedNo;
-                    exam.ApplyDept = worklist.ApplyDeptName;
-                    exam.ExamDept = worklist.ApplyDeptName;
-                    exam.Indication = worklist.Indication;
-                    exam.ReferringPhysician = worklist.ApplyDeptName;
+                        exam.Worklist = worklist;
+                        exam.OutPatientCode = worklist.OutPatientNo;
+                        exam.InPatientCode = worklist.InPatientNo;
+                        exam.BedCode = worklist.BedNo;
+                        exam.ApplyDept = worklist.ApplyDeptName;
+                        exam.ExamDept = worklist.ApplyDeptName;
+                        exam.Indication = worklist.Indication;
+                        exam.ReferringPhysician = worklist.ApplyDeptName;
+                    }
 
                     _log.Info("[BOX]: box exam 绑定worklist成功.");
                 }
