@@ -457,7 +457,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 }
 
                 bool isValid = PasswordHash.ValidatePassword(viewModel.OldPassword, exist.Password);
-                bool isRecoveryCode = string.Equals(viewModel.OldPassword, recoveryCode);
+                bool isRecoveryCode = !string.IsNullOrEmpty(recoveryCode) && string.Equals(viewModel.OldPassword, recoveryCode);
 
                 if (!isValid && !isRecoveryCode)
                 {
