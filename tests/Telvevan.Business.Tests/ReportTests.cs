@@ -56,7 +56,7 @@ namespace Telvevan.Business.Tests
             Assert.Equal(rendered.Value, File.ReadAllBytes(ReportFile(row.Path)));
             Assert.Equal((int)WorklistStatus.REPORTED, _host.Query<int>("select Status from fsconnect_worklist where Uid = 'W-PUB'").Single());
             Assert.Equal(ReportStatus.Published, (await _host.Get<IExamService>().GetById(exam.ExamUID)).ReportStatus);
-            Assert.Contains(_host.Channel.Messages, m => m.Key == CommandType.PublishExamReport.ToString() && m.Value.Contains(".pdf:" + Convert.ToBase64String(rendered.Value)));
+            Assert.Contains(_host.Channel.Messages, m => m.Key == CommandType.PublishExamReport.ToString() && m.Value.Contains("\"pdf:" + Convert.ToBase64String(rendered.Value)));
             Assert.Contains(_host.Notifications.Worklists, w => w.UID == "W-PUB");
         }
 

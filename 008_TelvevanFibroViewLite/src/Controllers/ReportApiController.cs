@@ -142,11 +142,10 @@ namespace Telvevan.FibroViewLite.Controllers
                 {
 
                     var conn = trans.Connection;
-                    // A new hash id and creation time are set on every call, so repeating a
-                    // request inserts another row.
-                    report.NewHashId();
-                    report.CreatedAt = DateTime.UtcNow;
-                    var dbCount = await conn.InsertAsync(report, trans).ConfigureAwait(false);
+                    // The published score reports of this exam record are marked with the given
+                    // status; rows already in another status are left as they are.
+                    var sql = $"UPDATE fsconnect_reportscore SET Status = {(int)reportStatus} WHERE ExamId = @ExamId AND RecordId = @RecordId AND Status = {(int)ReportStatus.Published}";
+                    var dbCount = await conn.ExecuteAsync(sql, new { ExamId = report.ExamId, RecordId = report.RecordId }, trans).ConfigureAwait(false);
                     string reportUrl = report.ExamId;
                     string worklistUid = string.Empty;
 
@@ -522,9 +521,9 @@ namespace Telvevan.FibroViewLite.Controllers
                                 // extract institutions image string.
                                 var imageStr = await _institutionImageService.GetImageStrByInstitutionId(exam?.InstitutionId);
                                 // The exam is read after the commit that set ReportStatus to
-                                // Published, so this branch runs only if the stored status differs
-                                // at read time.
-                                if (exam.ReportStatus != ReportStatus.Published)
+                                // Published, so this branch runs when the stored status is
+                                // Published at read time.
+                                if (exam.ReportStatus == ReportStatus.Published)
                                 {
                                     var examSign = await _examSignService.GetExamSignByExamUid(examId);
                                     if (examSign != null)
@@ -1011,7 +1010,7 @@ namespace Telvevan.FibroViewLite.Controllers
                             Type = Core.CommandType.PublishScoreReport,
                             CommandName = "PublishScoreReport",
                             ExamUid = examid,
-                            Parameter = reportFormat.TrimEnd('.') + ":" + reportBase64,
+                            Parameter = reportFormat.TrimStart('.') + ":" + reportBase64,
                             RecordId = recordId,
                         };
                         await _processor.Process(publishCommand.Type.ToString(), JsonConvert.SerializeObject(publishCommand));
@@ -1030,7 +1029,7 @@ namespace Telvevan.FibroViewLite.Controllers
                             Type = Core.CommandType.RecallScoreReport,
                             CommandName = "RecallScoreReport",
                             ExamUid = examid,
-                            Parameter = reportFormat?.TrimEnd('.') + ":" + reportBase64,
+                            Parameter = reportFormat?.TrimStart('.') + ":" + reportBase64,
                             RecordId = recordId,
 
                         };
@@ -1076,7 +1075,7 @@ namespace Telvevan.FibroViewLite.Controllers
                         Type = PublishExamReport,
                         CommandName = "PublishExamReport",
                         ExamUid = examid,
-                        Parameter = reportFormat.TrimEnd('.') + ":" + reportBase64
+                        Parameter = reportFormat.TrimStart('.') + ":" + reportBase64
                     };
                     await _processor.Process(publishCommand.Type.ToString(), JsonConvert.SerializeObject(publishCommand));
 

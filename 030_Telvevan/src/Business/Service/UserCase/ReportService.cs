@@ -201,9 +201,8 @@ namespace Telvevan.Business.Service.UserCase
             {
                 case ReportStatus.Completed:
                     {
-                        // TrimEnd removes only trailing dots, so ".pdf" stays ".pdf" and the
-                        // parameter reads ".pdf:<base64>".
-                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.PublishExamReport, CommandName = nameof(CommandType.PublishExamReport), ExamUid = examid, Parameter = reportFormat.TrimEnd('.') + ":" + reportBase64, IsQuartz = true };
+                        // The leading dot is dropped, so ".pdf" gives the parameter "pdf:<base64>".
+                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.PublishExamReport, CommandName = nameof(CommandType.PublishExamReport), ExamUid = examid, Parameter = reportFormat.TrimStart('.') + ":" + reportBase64, IsQuartz = true };
                         await _processor.Process(command.Type.ToString(), JsonConvert.SerializeObject(command));
                         _notifyService.Notify(new ExamChange
                         {
@@ -245,7 +244,7 @@ namespace Telvevan.Business.Service.UserCase
             {
                 case ReportStatus.Completed:
                     {
-                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.PublishScoreReport, CommandName = nameof(CommandType.PublishScoreReport), ExamUid = examid, Parameter = reportFormat.TrimEnd('.') + ":" + reportBase64, RecordId = recordId };
+                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.PublishScoreReport, CommandName = nameof(CommandType.PublishScoreReport), ExamUid = examid, Parameter = reportFormat.TrimStart('.') + ":" + reportBase64, RecordId = recordId };
                         await _processor.Process(command.Type.ToString(), JsonConvert.SerializeObject(command));
                         _notifyService.Notify(new ExamChange
                         {
@@ -257,7 +256,7 @@ namespace Telvevan.Business.Service.UserCase
                     }
                 case ReportStatus.Recalling:
                     {
-                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.RecallScoreReport, CommandName = nameof(CommandType.RecallScoreReport), ExamUid = examid, Parameter = (reportFormat?.TrimEnd('.')) + ":" + reportBase64, RecordId = recordId };
+                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.RecallScoreReport, CommandName = nameof(CommandType.RecallScoreReport), ExamUid = examid, Parameter = (reportFormat?.TrimStart('.')) + ":" + reportBase64, RecordId = recordId };
                         await _processor.Process(command.Type.ToString(), JsonConvert.SerializeObject(command));
                         _notifyService.Notify(new ExamChange
                         {
@@ -281,7 +280,7 @@ namespace Telvevan.Business.Service.UserCase
             {
                 case ReportStatus.Completed:
                     {
-                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.PublishFSScoreReport, CommandName = nameof(CommandType.PublishFSScoreReport), ExamUid = examuid, Parameter = reportFormat.TrimEnd('.') + ":" + reportBase64, RecordId = recordId, WorklistId = worklistUid, IsQuartz = true };
+                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.PublishFSScoreReport, CommandName = nameof(CommandType.PublishFSScoreReport), ExamUid = examuid, Parameter = reportFormat.TrimStart('.') + ":" + reportBase64, RecordId = recordId, WorklistId = worklistUid, IsQuartz = true };
                         // When no exam is found, the status update is skipped, and the
                         // notification carries a null Exam.
                         var exam = (await _examService.QueryByExamUid(examuid))?.FirstOrDefault();
@@ -313,7 +312,7 @@ namespace Telvevan.Business.Service.UserCase
                     {
                         // A recall command identifies the report by worklist and record. ExamUid
                         // is not set.
-                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.RecallScoreReport, CommandName = nameof(CommandType.RecallScoreReport), WorklistId = worklistUid, Parameter = (reportFormat?.TrimEnd('.')) + ":" + reportBase64, RecordId = recordId };
+                        var command = new FsConnectCommand(extendAdditional) { Type = CommandType.RecallScoreReport, CommandName = nameof(CommandType.RecallScoreReport), WorklistId = worklistUid, Parameter = (reportFormat?.TrimStart('.')) + ":" + reportBase64, RecordId = recordId };
                         await _processor.Process(command.Type.ToString(), JsonConvert.SerializeObject(command));
                         break;
                     }
