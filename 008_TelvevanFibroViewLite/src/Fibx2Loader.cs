@@ -158,7 +158,7 @@ namespace Telvevan.FibroViewLite
                 }
                 exam.Source = Path.GetFileName(fibxFile);
                 // 测量图片
-                if (assets?.BModeCapture != null || assets?.BModeCaptures != null)
+                if (assets?.BModeCapture != null || assets?.BModeCaptures?.Count > 0)
                 {
                     exam.HasBModeCaptured = true;
                 }
@@ -556,7 +556,7 @@ namespace Telvevan.FibroViewLite
                 DateOfBirthValue = TryParseDaysSince2000(esQRCode.BirthDate),
                 ExamUID = uid,
                 ESUID = esuid,
-                Date = examDate.DateTime.ToUniversalTime(),
+                Date = examDate.UtcDateTime,
                 ExamType = examType,
                 DeviceSerialNumber = deviceSerialNumber,
                 DeviceModel = esQRCode.DeviceModel.ToString(),
@@ -849,8 +849,15 @@ namespace Telvevan.FibroViewLite
         private string ReadQRCodeContent(Stream input, string @file)
         {
             // ZXing is tried first and Spire only when ZXing returns null. Both construct a Bitmap
-            // from the same stream, and the stream is not rewound between the two attempts.
-            return ReadQRCodeWithZXing(input, file) ?? ReadQRCodeWithSpire(input, file);
+            // from the same buffered copy of the entry, which is rewound before each attempt.
+            using (var buffer = new MemoryStream())
+            {
+                input.CopyTo(buffer);
+                buffer.Position = 0;
+                var content = ReadQRCodeWithZXing(buffer, file);
+                buffer.Position = 0;
+                return content ?? ReadQRCodeWithSpire(buffer, file);
+            }
         }
 
         private string ReadQRCodeWithZXing(Stream input, string @file)
@@ -942,9 +949,9 @@ namespace Telvevan.FibroViewLite
                 }
                 var zipFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs);
                 // The anonymous QR and PDF entries are used only when the archive carries the
-                // anonymization marker entry. FindEntry returns an index, so "> 0" does not count
-                // a marker at index 0.
-                var anonymized = zipFile.FindEntry(Fibx2Assets.File_AnonymousForm, true) > 0;
+                // anonymization marker entry. FindEntry returns an index, or -1 when the entry is
+                // missing.
+                var anonymized = zipFile.FindEntry(Fibx2Assets.File_AnonymousForm, true) >= 0;
                 assets.Elastos = assets.Elastos ?? new List<byte[]>();
                 assets.BModeCaptures = assets.BModeCaptures ?? new List<byte[]>();
                 foreach (ZipEntry zipEntry in zipFile)
@@ -1007,10 +1014,12 @@ namespace Telvevan.FibroViewLite
                                 assets.Mesures = CropImageAsReport(input);
                                 break;
                             case Fibx2Assets.File_ReportPdf:
-                                // Unlike the PNG report, both crops reuse one Pdf2Png output
-                                // without reopening it, and the errors are not caught here.
+                                // Unlike the PNG report, both crops read one Pdf2Png output,
+                                // rewound before each, and the errors are not caught here.
                                 var output = FibxManager.GhostScript.Pdf2Png(input);
+                                output.Position = 0;
                                 assets.ImageReport = CropImageAsReport(output);
+                                output.Position = 0;
                                 assets.LegalMention = CropImageAsLegalMention(output);
                                 break;
                             case Fibx2Assets.File_AnonymousReportPdf:
@@ -1019,7 +1028,9 @@ namespace Telvevan.FibroViewLite
                                     break;
                                 }
                                 var anonymousOutput = FibxManager.GhostScript.Pdf2Png(input);
+                                anonymousOutput.Position = 0;
                                 assets.ImageReport = CropImageAsReport(anonymousOutput);
+                                anonymousOutput.Position = 0;
                                 assets.LegalMention = CropImageAsLegalMention(anonymousOutput);
                                 break;
                             case Fibx2Assets.File_BOX_Exam:
