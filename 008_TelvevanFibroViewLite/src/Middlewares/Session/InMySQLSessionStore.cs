@@ -130,7 +130,7 @@ namespace Telvevan.FibroViewLite.Middlewares.Session
             {
                 return "<?xml version=\"1.0\" encoding=\"utf-8\"?><Settings />";
             }
-            var dataXml = new XElement("Properties", from kvp in data select new XElement(kvp.Key, kvp.Value.ToString()));
+            var dataXml = new XElement("Properties", from kvp in data where kvp.Value != null select new XElement(kvp.Key, kvp.Value.ToString()));
             using (var sw = new StringWriter())
             {
                 dataXml.Save(sw, SaveOptions.DisableFormatting);
