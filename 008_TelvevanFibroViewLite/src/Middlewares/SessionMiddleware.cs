@@ -154,6 +154,7 @@ namespace Telvevan.FibroViewLite.Middlewares
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -197,7 +198,7 @@ namespace Telvevan.FibroViewLite.Middlewares
             // value.
             var sessionId = Guid.NewGuid().ToString();
 
-            var cookieOptions = new CookieOptions { Expires = DateTime.UtcNow.AddDays(1) };
+            var cookieOptions = new CookieOptions { Expires = DateTime.UtcNow.AddDays(1), HttpOnly = true, Secure = context.Request.IsSecure };
             context.Response.Cookies.Append(_cookieName, sessionId, cookieOptions);
 
             lock (_sessions)
