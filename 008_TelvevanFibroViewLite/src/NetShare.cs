@@ -139,6 +139,8 @@ namespace Telvevan.FibroViewLite
                     {
                         IntPtr nextAcePointer;
                         err = NetShareWinApi.GetAce(daclPtr, i, out nextAcePointer);
+                        // Only access-allowed entries (AceType 0, first byte of the header) grant permissions.
+                        if (Marshal.ReadByte(nextAcePointer) != 0) continue;
                         var nextAce = (NetShareWinApi.ACCESS_ALLOWED_ACE)Marshal.PtrToStructure(nextAcePointer, typeof(NetShareWinApi.ACCESS_ALLOWED_ACE));
 
                         // The SID is stored inline in the ACE, starting at the SidStart field.
@@ -163,6 +165,14 @@ namespace Telvevan.FibroViewLite
                         // A null system name resolves the SID on the local machine, not on
                         // serverName.
                         var retapi = NetShareWinApi.LookupAccountSid(null, sidbyte, strName, ref cchName, strDomain, ref cchDomain, out peUse);
+                        if (cchName > (uint)strName.Capacity || cchDomain > (uint)strDomain.Capacity)
+                        {
+                            strName.EnsureCapacity((int)cchName);
+                            strDomain.EnsureCapacity((int)cchDomain);
+                            cchName = (uint)strName.Capacity;
+                            cchDomain = (uint)strDomain.Capacity;
+                            retapi = NetShareWinApi.LookupAccountSid(null, sidbyte, strName, ref cchName, strDomain, ref cchDomain, out peUse);
+                        }
                         
                         var shareTrustee = new ShareTrustee
                         {
