@@ -78,11 +78,11 @@ namespace Telvevan.FibroViewLite
 
                 if (i == components.Length - 1)
                 {
-                    builder.AppendLine("<li class='breadcrumb-item active'>" + item + "</li>");
+                    builder.AppendLine("<li class='breadcrumb-item active'>" + HtmlEncode(item) + "</li>");
                 }
                 else
                 {
-                    builder.AppendLine("<li class='breadcrumb-item'><a href='/" + item + "'>" + item + "</a></li>");
+                    builder.AppendLine("<li class='breadcrumb-item'><a href='/" + HtmlEncode(item) + "'>" + HtmlEncode(item) + "</a></li>");
                 }
             }
             return builder.ToString();
