@@ -184,10 +184,10 @@ namespace Telvevan.FibroViewLite.Service
 
         private static Nullable<double> TryParseDouble(XElement element)
         {
-            // double.TryParse uses the current culture, so a decimal separator that differs from
-            // the machine's culture gives null or a wrong value.
+            // double.TryParse uses the invariant culture, so a dot is read as the decimal separator
+            // whatever the machine's culture.
             if (element != null && !element.IsEmpty
-                && double.TryParse(element.Value, out double result))
+                && double.TryParse(element.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double result))
             {
                 return result;
             }
