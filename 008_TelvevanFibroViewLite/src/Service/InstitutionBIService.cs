@@ -100,7 +100,7 @@ namespace Telvevan.FibroViewLite.Service
                     institutionEntity.UpdateTime = DateTime.UtcNow;
                     // Written times are kept in UTC. The query methods convert them to local time
                     // only for display.
-                    institutionEntity.CreateTime = institutionEntity.CreateTime.ToUniversalTime();
+                    institutionEntity.CreateTime = institutionEntity.CreateTime.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(institutionEntity.CreateTime, DateTimeKind.Utc) : institutionEntity.CreateTime.ToUniversalTime();
                     await trans.Connection.UpdateAsync(institutionEntity, trans);
 
                     var institutionDeviceList = await trans.Connection.QueryAsync<InstitutionDevice>("SELECT *FROM institution_device WHERE InstitutionId=@InstitutionId", new { institutionEntity.InstitutionId }, trans);
@@ -109,7 +109,7 @@ namespace Telvevan.FibroViewLite.Service
                         institutionDeviceList.ToList().ForEach(c =>
                         {
                             c.IsValid = false;
-                            c.CreateTime = c.CreateTime.ToUniversalTime();
+                            c.CreateTime = c.CreateTime.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(c.CreateTime, DateTimeKind.Utc) : c.CreateTime.ToUniversalTime();
                             c.UpdateTime = DateTime.UtcNow;
                         });
                         await trans.Connection.UpdateAsync(institutionDeviceList, trans);

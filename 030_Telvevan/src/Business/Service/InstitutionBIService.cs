@@ -202,7 +202,7 @@ namespace Telvevan.Business.Service
                     // The stored flag is 1 or 0, while the edit model uses a bool.
                     institutionEntity.IsActive = institutionEditModel.IsActive ? 1 : 0;
                     institutionEntity.UpdateTime = DateTime.UtcNow;
-                    institutionEntity.CreateTime = institutionEntity.CreateTime.ToUniversalTime();
+                    institutionEntity.CreateTime = institutionEntity.CreateTime.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(institutionEntity.CreateTime, DateTimeKind.Utc) : institutionEntity.CreateTime.ToUniversalTime();
 
                     institutionEntity.Logo = institutionEditModel.Logo;
                     // ImagePath is kept only when a logo is sent. An empty logo clears both, so
@@ -221,7 +221,7 @@ namespace Telvevan.Business.Service
                         institutionDeviceList.ToList().ForEach(c =>
                         {
                             c.IsValid = false;
-                            c.CreateTime = c.CreateTime.ToUniversalTime();
+                            c.CreateTime = c.CreateTime.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(c.CreateTime, DateTimeKind.Utc) : c.CreateTime.ToUniversalTime();
                             c.UpdateTime = DateTime.UtcNow;
                         });
                         await transaction.Connection.UpdateAsync(institutionDeviceList, transaction);
