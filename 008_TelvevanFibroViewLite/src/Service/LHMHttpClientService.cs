@@ -488,9 +488,9 @@ namespace Telvevan.FibroViewLite.Service
         private async Task ProcessCache()
         {
 
-            // Batches are sent until the cache is empty or the service stops answering, with 500
-            // ms between rounds. A batch the platform keeps rejecting stays in the cache and is
-            // tried again on every round.
+            // Batches are sent until the cache is empty, the service stops answering, or a round
+            // removes nothing, with 500 ms between rounds. A batch the platform keeps rejecting
+            // stays in the cache and is tried again after the next probe.
             while (await CheckServiceAvailability())
             {
                 // The count covers both report types, so the loop keeps going while either kind of
@@ -502,6 +502,10 @@ namespace Telvevan.FibroViewLite.Service
                 }
                 await this.ReuploadNormalAsync();
                 await this.ReuploadAttachmentAsync();
+                if (await _cacheService.QueryCountAsync() >= totalCount)
+                {
+                    break;
+                }
                 await Task.Delay(500);
             }
         }
@@ -631,7 +635,7 @@ namespace Telvevan.FibroViewLite.Service
                             }
 
                             // 创建请求消息
-                            var request = new HttpRequestMessage(HttpMethod.Post, reportAttachUrl);
+                            using var request = new HttpRequestMessage(HttpMethod.Post, reportAttachUrl);
                             request.Headers.Add(tokenKey, tokenSecret);
                             request.Content = multipartFormContent;
                             using (var cts = CreateTimeoutTokenSource())
@@ -813,8 +817,8 @@ namespace Telvevan.FibroViewLite.Service
                 //组合报告路径
 
                 string endpath = Path.Combine(_workspaceRoot, "report", report.FileName);
-                // When online and the file is missing, the method returns silently. Nothing is
-                // logged and nothing is cached.
+                // When online and the file is missing, the report is logged and cached so the
+                // resend loop can try it again.
                 if (File.Exists(endpath))
                 {
                     var stream = File.OpenRead(endpath);
@@ -822,11 +826,28 @@ namespace Telvevan.FibroViewLite.Service
                 }
                 else
                 {
+                    _log.Warning("Method(PostReportWithAttachAsync) Report file does not exist, report cached:ExamUid=" + report.ExamUid);
+                    ReportCache reportCache = new ReportCache
+                    {
+                        ExamUid = report.ExamUid,
+                        ContentStr = serializeString,
+                        CreationTime = DateTime.UtcNow,
+                        ReportStatus = report.XExamsStatus,
+                        ReportType = "Attachment",
+                    };
+                    if (await _cacheService.GetReportCacheAsync(reportCache.ExamUid, reportCache.ReportStatus, reportCache.ReportType) is null)
+                    {
+                        await _cacheService.InsertAsync(reportCache);
+                    }
+                    else
+                    {
+                        await _cacheService.UpdateAsync(reportCache);
+                    }
                     return;
                 }
 
                 // 创建请求消息
-                var request = new HttpRequestMessage(HttpMethod.Post, reportAttachUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Post, reportAttachUrl);
                 request.Headers.Add(tokenKey, tokenSecret);
                 request.Content = multipartFormContent;
                 using (var cts = CreateTimeoutTokenSource())
