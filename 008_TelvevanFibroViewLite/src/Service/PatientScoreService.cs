@@ -71,7 +71,7 @@ namespace Telvevan.FibroViewLite.Service
                 {
                     // InsertAsync returns the new row id. The saved row is read back afterwards so
                     // the caller gets the stored values.
-                    newID = await transation.Connection.InsertAsync(newMedicalIndexValue);
+                    newID = await transation.Connection.InsertAsync(newMedicalIndexValue, transation);
                     transation.Commit();
                 }
                 catch (Exception e)
@@ -228,11 +228,16 @@ namespace Telvevan.FibroViewLite.Service
             }
             if (req.DateOfBirth != null)
             {
-                // Age counts calendar years only and ignores whether the birthday has passed. A
-                // birth in December 1980, checked in January 2024, gives 44 rather than 43. A
-                // birth date in a future year would make the difference negative, and the uint
-                // cast would wrap it.
-                age = (uint)(DateTime.Now.Year - req.DateOfBirth.Value.Year);
+                // Age counts full years, one less than the calendar-year difference when the
+                // birthday has not yet come this year. A birth date in a future year would make
+                // the difference negative, and the uint cast would wrap it.
+                var today = DateTime.Now.Date;
+                var years = today.Year - req.DateOfBirth.Value.Year;
+                if (req.DateOfBirth.Value.Date > today.AddYears(-years))
+                {
+                    years--;
+                }
+                age = (uint)years;
             }
 
             if (req.DM != null)

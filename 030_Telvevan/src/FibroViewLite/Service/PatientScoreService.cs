@@ -305,10 +305,8 @@ namespace Telvevan.FibroViewLite.Service
 
             if (req.DateOfBirth != null)
             {
-                // Age here is the difference in calendar years only, with no adjustment for
-                // whether the birthday has passed. For a birth date of 2000-12-31, this gives 24
-                // on 2024-01-01.
-                age = (uint)(DateTime.Now.Year - req.DateOfBirth.Value.Year);
+                // Age counts full years (CalculateAge).
+                age = (uint)CalculateAge(req.DateOfBirth);
             }
 
             if (req.DM != null)
@@ -595,11 +593,8 @@ namespace Telvevan.FibroViewLite.Service
 
             if(req.DateOfBirth != null)
             {
-                // Age here is the difference in calendar years only. For someone born in December
-                // 2000, a request in January 2024 gives 24. The stored record Age comes from
-                // CalculateAge, which gives 23 in that case, so the age fed to a score can be one
-                // higher than the age saved with it.
-                age = (uint)(DateTime.Now.Year - req.DateOfBirth.Value.Year);
+                // Age counts full years, as the stored record Age (CalculateAge).
+                age = (uint)CalculateAge(req.DateOfBirth);
             }
 
             if (req.DM != null)
@@ -665,8 +660,8 @@ namespace Telvevan.FibroViewLite.Service
                             // GetPatientScore returns the stored value without conversion.
                             result.DateTime = scoreCalculationRecordModel.CreateTime.ToLocalTime();
                             result.ScoreResult = scoreResult;
-                            // The age returned and saved comes from CalculateAge, not from the
-                            // year-difference age given to the formulas.
+                            // The age returned and saved comes from CalculateAge, as the age given
+                            // to the formulas.
                             result.Age = CalculateAge(req.DateOfBirth);
                             result.Gender = req.Gender;
                             result.DM = req.DM;
