@@ -80,12 +80,14 @@ namespace Telvevan.FibroViewLite.Service
         }
 
         /// <summary>
-        /// An existing Ts is converted to UTC, for example a local 08:00 at UTC+8 becomes 00:00
-        /// UTC. A missing Ts is set to the current UTC time.
+        /// An existing Ts of unspecified kind is taken as UTC; any other is converted to UTC, for
+        /// example a local 08:00 at UTC+8 becomes 00:00 UTC. A missing Ts is set to the current UTC time.
         /// </summary>
         public async Task<bool> Update(Core.Data.Patient patient)
         {
-            patient.Ts = patient.Ts.HasValue ? patient.Ts.Value.ToUniversalTime() : DateTime.UtcNow;
+            patient.Ts = patient.Ts.HasValue
+                ? (patient.Ts.Value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(patient.Ts.Value, DateTimeKind.Utc) : patient.Ts.Value.ToUniversalTime())
+                : DateTime.UtcNow;
             var result = await _dbContext.PatientRepo.UpdateAsync(patient);
             _log.Debug($"PatientApi Updated [{result}]");
             return result;
