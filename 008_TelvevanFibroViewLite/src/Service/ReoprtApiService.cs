@@ -301,8 +301,8 @@ namespace Telvevan.FibroViewLite.Service
                         RangeValue3 = "274",
                         RangeDescription1 = "S0",
                         RangeDescription2 = "S1",
-                        RangeDescription3 = "S3",
-                        RangeDescription4 = "S4",
+                        RangeDescription3 = "S2",
+                        RangeDescription4 = "S3",
                         Unit = "CAP[db/m]"
                     }
                 });
