@@ -79,7 +79,7 @@ namespace Telvevan.FibroViewLite.Validation
         {
             // Only the first Set-Cookie header is parsed; a missing or unparsable expires leaves
             // the session untouched.
-            if (actionExecutedContext.Response.Headers.TryGetValues("Set-Cookie", out IEnumerable<string> cookies))
+            if (actionExecutedContext.Response != null && actionExecutedContext.Response.Headers.TryGetValues("Set-Cookie", out IEnumerable<string> cookies))
             {
                 DateTimeOffset expires;
                 if (DateTimeOffset.TryParse(Regex.Match(cookies.First(), CookieRegex).Groups["expires"].Value, out expires))
