@@ -991,7 +991,7 @@ namespace Telvevan.FibroViewLite.WindowsService.Configurations
                 DateTimeZoneHandling = DateTimeZoneHandling.RoundtripKind,
                 DateFormatHandling = DateFormatHandling.IsoDateFormat,
                 DateParseHandling = DateParseHandling.DateTime,
-                TypeNameHandling = TypeNameHandling.Objects
+                TypeNameHandling = TypeNameHandling.None
             };
 
             config.Formatters.Add(new JsonMediaTypeFormatter { SerializerSettings = jsonserializersetting });
