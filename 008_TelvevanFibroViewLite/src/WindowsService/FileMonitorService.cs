@@ -99,10 +99,17 @@ namespace Telvevan.FibroViewLite.WindowsService
             while (true)
             {
                 string fibx;
-                // TryTake with -1 blocks indefinitely and ignores the token, so after Cancel the
-                // loop ends only once one more item arrives and is taken without being moved.
-                if (!_queue.TryTake(out fibx, -1) || token.IsCancellationRequested)
+                // TryTake with -1 blocks until an item arrives or the token is cancelled; on Cancel
+                // the loop ends without taking another item.
+                try
+                {
+                    if (!_queue.TryTake(out fibx, -1, token))
+                        break;
+                }
+                catch (OperationCanceledException)
+                {
                     break;
+                }
                 await MoveToStaging(new FileInfo(fibx));
                 // Short pause between files so consecutive moves do not run back to back.
                 await Task.Delay(300);
