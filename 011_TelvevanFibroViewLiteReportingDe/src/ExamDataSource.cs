@@ -1156,7 +1156,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
                         msg.IndicationExternalId = changeExamIndication;
                         // IndicationKey is the items' Values joined with commas. When there are no
                         // items, it is the unchanged Indication.
-                        msg.IndicationKey = string.Join(",", indications.Select(i => i.Value));
+                        msg.IndicationKey = string.Join(",", indications.Select(i => i?.Value));
                     }
                     else
                     {
