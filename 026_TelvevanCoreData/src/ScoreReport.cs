@@ -159,7 +159,7 @@ namespace Telvevan.Core.Data
         {
             get
             {
-                if (!string.IsNullOrEmpty(CAP))
+                if (!string.IsNullOrEmpty(CAP) && CAP != _dash)
                 {
                     if (CAP.ToDouble() <= 238)
                     {
@@ -189,7 +189,7 @@ namespace Telvevan.Core.Data
         {
             get
             {
-                if (!string.IsNullOrEmpty(E))
+                if (!string.IsNullOrEmpty(E) && E != _dash)
                 {
                     if (E.ToDouble() < 8)
                     {

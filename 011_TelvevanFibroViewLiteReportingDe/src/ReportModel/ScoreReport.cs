@@ -47,7 +47,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop.ReportModel
             }
 
             // Dashes go in last so that missing values print as "-". CAPCompare and ECompare then
-            // parse the dash and not a number.
+            // return an empty string for the dash.
             if (!isCapExist)
             {
                 CAP = _dash;
@@ -187,7 +187,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop.ReportModel
         {
             get
             {
-                if (!string.IsNullOrEmpty(CAP))
+                if (!string.IsNullOrEmpty(CAP) && CAP != _dash)
                 {
                     // The CAP bands are ≤238 low, 239–259 medium, 260–292 medium-high, and above
                     // 292 high. Each band includes its upper bound.
@@ -222,7 +222,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop.ReportModel
         {
             get
             {
-                if (!string.IsNullOrEmpty(E))
+                if (!string.IsNullOrEmpty(E) && E != _dash)
                 {
                     // The E bands are below 8 low, 8 up to but not including 12 medium, and 12 or
                     // more high. Each band includes its lower bound.
