@@ -140,7 +140,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop.ReportModel
         {
             get
             {
-                if (!string.IsNullOrEmpty(CAP))
+                if (!string.IsNullOrEmpty(CAP) && CAP != _dash)
                 {
                     if (CAP.ToDouble() <= 238)
                     { return "低风险"; }
@@ -161,7 +161,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop.ReportModel
         {
             get
             {
-                if (!string.IsNullOrEmpty(E))
+                if (!string.IsNullOrEmpty(E) && E != _dash)
                 {
                     if (E.ToDouble() < 8)
                     { return "低风险"; }
