@@ -157,7 +157,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
                         institutionLogoPath = _serverUrl + "/webcontent/img/telvevan.png" + "?token=" + apiToken;
                     }
                 }
-                if (qrcodeVersion == ScoreQRCOdeCreationOptions.Version8)
+                if ((qrcodeVersion & ScoreQRCOdeCreationOptions.Version8) == ScoreQRCOdeCreationOptions.Version8)
                 {
                     msg = await GetMessageV8(exam);
                 }
@@ -367,7 +367,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
         string GetQRCodeContent(ScoreQRCOdeCreationOptions qrcodeVersion, string qrcodeUrl, Message msg)
         {
             Telvevan.Core.Data.QRCode qrcode = null;
-            if (qrcodeVersion == ScoreQRCOdeCreationOptions.Version8)
+            if ((qrcodeVersion & ScoreQRCOdeCreationOptions.Version8) == ScoreQRCOdeCreationOptions.Version8)
             {
                 // The Version8 bit is cleared before the options are passed on, so the service
                 // gets only the remaining flags. The V8 content is then appended after a "/8" path
