@@ -116,14 +116,16 @@ namespace Telvevan.FibroViewLite.Desktop
         /// <summary>
         /// async void: this runs without being awaited from the constructor. The indication lists
         /// start empty and are replaced once the query returns. A worklist loaded before that
-        /// finishes maps its indication against the empty lists and shows nothing.
+        /// finishes has its indication mapped again once the lists are filled.
         /// </summary>
         private async void GetDictionaryItem(string DicItemName)
         {
+            try
+            {
 
             ObservableCollection<DictionaryItem> olist = new ObservableCollection<DictionaryItem>();
-            // SingleOrDefault throws if more than one dictionary has this name. The exception
-            // escapes an async void method, so no caller can catch it.
+            // SingleOrDefault throws if more than one dictionary has this name. No caller can
+            // catch an exception from an async void method, so it is reported here.
             var dic = (await _dictionaryService.Query(d => d.Name == DicItemName, false))
                 .SingleOrDefault();
             if (dic != null)
@@ -149,9 +151,16 @@ namespace Telvevan.FibroViewLite.Desktop
                         // getSelectIndicationKey and getSelectIndicationByKey depend on this.
                         Indication = new ObservableCollection<string?>(olist.Select(o => o.DisplayValue));
                         IndicationKey = new ObservableCollection<string>(olist.Select(o => o.Key));
+                        if (_worklist != null && string.IsNullOrEmpty(SelectIndication))
+                            SelectIndication = getSelectIndicationByKey(_worklist.Indication);
                     }
                 }
 
+            }
+            }
+            catch (Exception ex)
+            {
+                ShowErrorNotification(ex);
             }
         }
 
@@ -187,6 +196,35 @@ namespace Telvevan.FibroViewLite.Desktop
                 _worklistViewModel = (payload as Tuple<WorklistItemViewModel, int>)?.Item1;
                 _worklist = _worklistViewModel.Worklist;
                 this.SelectedPatient = _worklistViewModel.Patient;
+                if (_worklist != null)
+                {
+                    InPatientNo = _worklist.InPatientNo;
+                    OutPatientNo = _worklist.OutPatientNo;
+                    BedNo = _worklist.BedNo;
+                    CheckupPatientNo = _worklist.CheckupPatientNo;
+                    DataField1 = _worklist.DataField1;
+                    DataField2 = _worklist.DataField2;
+                    OpDeptCode = _worklist.OpDeptCode;
+                    OpDeptName = _worklist.OpDeptName;
+                    ApplyDeptCode = _worklist.ApplyDeptCode;
+                    ApplyDeptName = _worklist.ApplyDeptName;
+                    ApplyDocNo = _worklist.ApplyDocNo;
+                    ApplyDocName = _worklist.ApplyDocName;
+                    ExamTypeName = _worklist.ExamTypeName;
+                    SelectIndication = getSelectIndicationByKey(_worklist.Indication);
+                    OperatorNo = _worklist.OperatorNo;
+                    OperatorName = _worklist.OperatorName;
+                    ExamUid = _worklist.ExamUid;
+                    MessageId = _worklist.MessageId;
+                    if (_worklist.ExamTypeCode != null && Enum.TryParse(_worklist.ExamTypeCode, out ExamType wet))
+                    {
+                        ExamTypeCode = wet;
+                    }
+                    if (_worklist.PatientType.HasValue)
+                    {
+                        PatientType = (PatientType?)_worklist.PatientType.Value;
+                    }
+                }
 
                 SelectedDateTime = _worklistViewModel.AppointmentTime;
 
@@ -298,8 +336,8 @@ namespace Telvevan.FibroViewLite.Desktop
                     ApplyDocNo = _worklist.ApplyDocNo;
                     ApplyDocName = _worklist.ApplyDocName;
                     ExamTypeName = _worklist.ExamTypeName;
-                    // This maps stored keys to display values. The result is correct only if the
-                    // indication dictionary has already loaded.
+                    // This maps stored keys to display values. If the indication dictionary has
+                    // not loaded yet, the mapping is done again once it loads.
                     SelectIndication = getSelectIndicationByKey(_worklist.Indication);
                 RaisePropertyChanged(nameof(SelectIndication));
                     OperatorNo = _worklist.OperatorNo;
@@ -1185,8 +1223,8 @@ namespace Telvevan.FibroViewLite.Desktop
                     itercostalsite = new EnumHelper().GetEnumDescription((Enum)exam.IntercostaleSpace);
                 string capmedian = exam.CAPMedian.ToString();
                 // Exams made with the enhanced algorithm report the enhanced CAP mean instead of
-                // the CAP median. The cast throws if IsEnhancedAlgorithm is null.
-                if ((bool)exam.IsEnhancedAlgorithm)
+                // the CAP median. An unset IsEnhancedAlgorithm counts as false.
+                if (exam.IsEnhancedAlgorithm == true)
                     capmedian = exam.EnhancedCapMean.ToString();
                 paramlist.Add(new string[] {
                     exam.Date.ToString(),
