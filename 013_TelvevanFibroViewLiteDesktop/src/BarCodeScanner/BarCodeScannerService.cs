@@ -94,6 +94,7 @@ namespace Telvevan.FibroViewLite.Desktop.BarCodeScanner
 
         public void Open(string portName = null)
         {
+            lock (_locker)
             try
             {
                 portName = portName
@@ -136,7 +137,14 @@ namespace Telvevan.FibroViewLite.Desktop.BarCodeScanner
             _logger.Info(e);
             System.Threading.Tasks.Task.Run(() =>
             {
-                Open();
+                try
+                {
+                    Open();
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex);
+                }
             });
         }
     }
