@@ -651,12 +651,15 @@ namespace Telvevan.FibroViewLite.Desktop
 
           
 
-            // Subscriptions to activation and exam changes are only made when the notification
-            // start completes without an exception; if Start faults, no plugin ever runs for this
-            // session and nothing reports it beyond the faulted task.
+            // Subscriptions to activation and exam changes are made once the notification start
+            // completes; if Start faults, the exception is logged and the handlers are still
+            // attached for this session.
             examNotification.Start().ContinueWith(async t =>
             {
-                if (t.Exception == null)
+                if (t.Exception != null)
+                {
+                    Log.Error(t.Exception);
+                }
                 {
                     var serviceManager = _container.Resolve<IServiceManager>();
 
