@@ -29,7 +29,7 @@ namespace Telvevan.FibroViewLite.Desktop.Converter
                 string val = convertedValue.ToString();
                 if (val.Length > 10)
                 {
-                    return val.Substring(0, 10).ToDouble();
+                    return double.Parse(convertedValue.ToString("G10"));
                 }
                 else
                 {
