@@ -3,6 +3,7 @@ using Telvevan.Core.Modularity;
 using Telvevan.FibroViewLite.Desktop.BarCodeScanner;
 using Telvevan.FibroViewLite.Desktop.View;
 using Telvevan.FibroViewLite.Desktop.ViewModel;
+using System;
 using System.Threading.Tasks;
 
 namespace Telvevan.FibroViewLite.Desktop
@@ -57,7 +58,17 @@ namespace Telvevan.FibroViewLite.Desktop
         public async Task OnStartup(IServiceContainer container, StartupEnvironment environment)
         {
             // Opened once per start; OnShutdown does nothing, so nothing here closes it.
-            container.Resolve<BarCodeScannerService>().Open();
+            if (environment.HasFlag(StartupEnvironment.Desktop))
+            {
+                try
+                {
+                    container.Resolve<BarCodeScannerService>().Open();
+                }
+                catch (Exception e)
+                {
+                    container.Resolve<ILogger>().Error(e);
+                }
+            }
         }
 
         #endregion Module
