@@ -326,6 +326,7 @@ namespace Telvevan.FibroViewLite.Desktop
                     e.Cancel = true;
                 }
             }
+            base.OnClosing(e);
             Task.Run(async () =>
             {
                 await this._vm._userManager.CreateAuditLog(new AuditLog()
