@@ -110,9 +110,10 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
         private void CheckBox_TouchDown(object sender, TouchEventArgs e)
         {
-            // Touch is marked handled and turned into a Click so the check box toggles once on
-            // touch screens.
+            // Touch is marked handled; the check box is toggled and a Click raised so it toggles
+            // once on touch screens.
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(CheckBox.ClickEvent));
 
         }

@@ -33,6 +33,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             // Marking the touch handled stops it from also being promoted to mouse input, so the
             // checkbox gets one click per touch rather than two.
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(CheckBox.ClickEvent));
         }
 

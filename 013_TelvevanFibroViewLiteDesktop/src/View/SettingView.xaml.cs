@@ -58,6 +58,7 @@ namespace  Telvevan.FibroViewLite.Desktop.View
         private void CheckBox_TouchDown(object sender, TouchEventArgs e)
         {
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
 

@@ -57,6 +57,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             // Marking the touch handled and raising Click makes one tap toggle the checkbox the
             // same way a mouse click does.
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
         private void multbox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -80,6 +80,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
         {
             //防止触模屏幕时 连续触发
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
 

@@ -41,6 +41,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         private void CheckBox_TouchDown(object sender, TouchEventArgs e)
         {
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(CheckBox.ClickEvent));
         }
 

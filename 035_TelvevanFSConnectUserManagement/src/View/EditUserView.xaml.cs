@@ -32,6 +32,7 @@ namespace Telvevan.FSConnect.UserManagement.View
         private void CheckBox_TouchDown(object sender, TouchEventArgs e)
         {
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 

@@ -38,6 +38,7 @@ namespace Telvevan.FSConnect.PPEManagement.View
             // Marking the touch handled stops it from also reaching the grid, which would
             // otherwise act on it a second time.
             e.Handled = true;
+            (sender as CheckBox).IsChecked = (sender as CheckBox).IsChecked != true;
             (sender as CheckBox).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         }
 
