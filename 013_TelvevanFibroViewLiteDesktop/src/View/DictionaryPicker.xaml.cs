@@ -234,7 +234,8 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
                 tbHint.Text = string.Empty;
 
-                // Resolves the service again if a trigger fires before Loaded has run.
+                // Resolves the logger and service again if a trigger fires before Loaded has run.
+                _log = _log ?? ServiceContainer.Resolve<ILogger>();
                 _dictService = _dictService ?? ServiceContainer.Resolve<IDictionaryService>();
                 // The name must match exactly one dictionary. Zero matches shows the not-found
                 // hint, and several matches throw from SingleOrDefault.
@@ -314,8 +315,8 @@ namespace Telvevan.FibroViewLite.Desktop.View
             }
             catch (Exception e)
             {
-                // If the error happens before Loaded has resolved the logger, _log is still null
-                // here.
+                // If a trigger fires before Loaded has run, the logger is resolved at the start of
+                // the load above.
                 _log.Error($"[DictionaryPicker] error loading dictionary item Name={DictionaryName}", e);
             }
             finally
