@@ -98,7 +98,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
             if (!string.IsNullOrEmpty(oldNames) && !string.IsNullOrEmpty(tbComments.Text) && tbComments.Text.EndsWith(oldNames))
             {
-                tbComments.Text = tbComments.Text.Replace(oldNames, newNames);
+                tbComments.Text = tbComments.Text.Substring(0, tbComments.Text.Length - oldNames.Length) + newNames;
                 return;
             }
 
@@ -112,6 +112,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             // inside a multi-select combo item.
             e.Handled = true;
             CheckBox checkBox = sender as CheckBox;
+            checkBox.IsChecked = checkBox.IsChecked != true;
             checkBox.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
 
