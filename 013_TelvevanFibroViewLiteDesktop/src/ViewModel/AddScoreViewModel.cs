@@ -61,14 +61,18 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     result = await _scoreMedicalValueService.CreateScoreMedicalIndexValue(req);
                     if (result != null)
                     {
-                        // On success, the matching score's list is replaced by one holding only
+                        // On success, the queued value in the matching score's list is replaced by
                         // the value the server returned, with its server-assigned ID and
                         // CreateTime.
                         foreach (ScoreMedicalModel s in ScoreMedicals.Where(s => s.ID == result.MedicalIllustrateID))
                         {
-                            List<ScoreMedicalValueModel> models = new List<ScoreMedicalValueModel>();                         
-                            models.Add(new ScoreMedicalValueModel { ID = result.ID, CreateTime = result.CreateTime, MedicalIllustrateID = result.MedicalIllustrateID, Notes = result.Notes, PatientID = result.PatientID, Result = result.Result });
-                            s.ScoreMedicalValueModels = new List<ScoreMedicalValueModel>(models);
+                            lock (s)
+                            {
+                                List<ScoreMedicalValueModel> models = new List<ScoreMedicalValueModel>(s.ScoreMedicalValueModels ?? new List<ScoreMedicalValueModel>());
+                                models.Remove(item);
+                                models.Add(new ScoreMedicalValueModel { ID = result.ID, CreateTime = result.CreateTime, MedicalIllustrateID = result.MedicalIllustrateID, Notes = result.Notes, PatientID = result.PatientID, Result = result.Result });
+                                s.ScoreMedicalValueModels = new List<ScoreMedicalValueModel>(models);
+                            }
                         }
                         ShowMessage("添加成功");
                     }
@@ -138,9 +142,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         {
                             foreach (ScoreMedicalModel model in ScoreMedicals)
                             {
-                                if (model.ID == SelectedScoreMedicalModel.ID)
+                                if (model.ID == item.MedicalIllustrateID)
                                 {
-                                    model.ScoreMedicalValueModels = new List<ScoreMedicalValueModel>(ScoreMedicalValues);
+                                    lock (model)
+                                    {
+                                        model.ScoreMedicalValueModels = new List<ScoreMedicalValueModel>((model.ScoreMedicalValueModels ?? new List<ScoreMedicalValueModel>()).Where(v => v.ID != item.ID));
+                                    }
                                 }
                             }
                             ShowMessage("删除成功");
@@ -358,6 +365,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // value with ID 0 is queued but never sent.
                 dict.PatientID = SelectedScoreMedicalModel.PatientID;
                 dict.MedicalIllustrateID = SelectedScoreMedicalModel.ID;
+                if (newValueModels.Remove(dict))
+                {
+                    SelectedScoreMedicalModel.ScoreMedicalValueModels?.Remove(dict);
+                }
                 deleteValueModels.Add(dict);
                 return true;
             }
