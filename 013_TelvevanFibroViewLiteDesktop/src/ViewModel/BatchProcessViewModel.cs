@@ -1553,13 +1553,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             var ins = await this._dictionaryItemService.CodeToIndicationNameConvert(item.Indication);
                             indications = ins == null ? string.Empty : string.Join("/", ins.Select(x => x.DisplayValue));
                         }
-                        // This replaces line breaks in the live view model's comment, not in a
-                        // copy. Fields are joined with plain commas and no quoting, so a comma
-                        // inside a field shifts the columns that follow.
-                        item.Comments = item.Comments?.Replace("\r\n", " ");
+                        // Line breaks are replaced in a copy of the comment. Fields are joined with
+                        // commas, and the name and comment are quoted when they contain one.
+                        var comments = item.Comments?.Replace("\r\n", " ");
                         sb.AppendFormat("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13},{14},{15},{16},{17},{18},{19},{20},{21},{22},{23},{24},{25},{26}",
                             item.UID,
-                            IsAnonymous ? item.Name.HideMiddleString() : item.Name,
+                            CsvField(IsAnonymous ? item.Name.HideMiddleString() : item.Name),
                             item.PatientCode,
                             item.DisplayGender,
                             item.Height,
@@ -1583,7 +1582,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             item.TotalMeasurements,
                             item.Operator,
                             item.Physician,
-                            item.Comments,
+                            CsvField(comments),
                             item.Source);
                         sb.AppendLine();
                     }
@@ -1641,6 +1640,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 IsBusy = false;
             }
+        }
+        private static string CsvField(string value)
+        {
+            if (string.IsNullOrEmpty(value) || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+            {
+                return value;
+            }
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
         #endregion
 
@@ -1725,6 +1732,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         };
                         KeyValue<string, string> result = await this._examService.PublishReport(extendMessageData);
                         string resultMsg = result.Key;
+                        if (string.IsNullOrEmpty(resultMsg))
+                        {
+                            return false;
+                        }
                         // result.Value is treated as the publish time and is converted and shifted
                         // before it updates the list.
                         this.updateSelectExamTS(examViewModel, result.Value.ToDateTime(), exam.ExamUID);
@@ -1737,8 +1748,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         }
 
                         // The item counts as a success when the service returned a non-empty
-                        // message key. The local status is set to Published before this check,
-                        // whatever the result.
+                        // message key. The local status is set to Published only in that case.
                         return !string.IsNullOrEmpty(resultMsg);
                     }
                     else
@@ -1885,8 +1895,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private async Task<bool> CreateComments(ExamViewModel examViewModel)
         {
             // The generated text is assigned to the view model before it is saved. A failed save
-            // still leaves the new text shown on screen.
-            examViewModel.Comments = this.OnCreateComments(examViewModel); //34371
+            // still leaves the new text shown on screen; a failed script leaves the comment as it is.
+            var comments = this.OnCreateComments(examViewModel); //34371
+            if (comments == null)
+                return false;
+            examViewModel.Comments = comments;
             if (!string.IsNullOrEmpty(examViewModel.Comments))
             {
                 var success = await this._examService.UpdateComment(new System.Tuple<Core.Data.Exam, string>(examViewModel.GetExam(), examViewModel.Comments));
