@@ -91,28 +91,48 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             try
             {
+                if (SelectedReportTemplate == null)
+                {
+                    return;
+                }
                 if (SelectedReportTemplate?.Description?.Equals("default template", StringComparison.OrdinalIgnoreCase)==true)
                 {
                     message.ShowMessage("默认模板,禁止删除！", 2000, 80);
                     return;
                 }
+                var template = SelectedReportTemplate;
+                var confirmed = false;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
 
-                    if (CustomMessageBox.Show($"是否确定要删除报告模板 \r\n《{SelectedReportTemplate.DisplayName}》 ?", "提示",
+                    if (CustomMessageBox.Show($"是否确定要删除报告模板 \r\n《{template.DisplayName}》 ?", "提示",
                         MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                     {
-                        // The delete and the refresh run on a worker task that is not awaited, so
-                        // the success message below appears before the server has answered, and a
-                        // failed delete does not reach the catch here.
-                        Task.Run(async () =>
-                        {
-                            await _reportTemplateService.DeleteAsync(SelectedReportTemplate.Id);
-                            await OnRefreshf();
-                        });
-                        message.ShowMessage($"删除报告模板《{SelectedReportTemplate.DisplayName}》成功！", 2000, 80);
+                        confirmed = true;
                     }
                 });
+                if (confirmed)
+                {
+                    // The success message is shown only when the server answers true; the list
+                    // is refreshed either way.
+                    try
+                    {
+                        var deleted = await _reportTemplateService.DeleteAsync(template.Id);
+                        if (bool.TryParse(deleted, out var ok) && ok)
+                        {
+                            message.ShowMessage($"删除报告模板《{template.DisplayName}》成功！", 2000, 80);
+                        }
+                        else
+                        {
+                            message.ShowMessage($"删除报告模板《{template.DisplayName}》失败！", 2000, 80);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ShowErrorNotification(ex);
+                    }
+                    await OnRefreshf();
+                }
             }
             catch (Exception)
             {
@@ -454,9 +474,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         IsActivate = true
                     };
 
-                    // The refresh runs after the add whether it succeeded or failed, and the
-                    // returned task is not awaited, so errors from either step are not observed.
+                    // The refresh runs after the add whether it succeeded or failed; a failed add
+                    // is reported to the user, and the returned task is not awaited.
                     var task = AddReportTemplateAsync(model, rtm.File).ContinueWith(async t => {
+                        if (t.IsFaulted)
+                        {
+                            Application.Current.Dispatcher.Invoke(() => ShowErrorNotification(t.Exception.GetBaseException()));
+                        }
                         await OnRefreshf();
                     });
                 }
