@@ -64,9 +64,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     this.Remark = this._payloadPatient.Remark;
                     if (this._payloadPatient.DateOfBirth != null)
                     {
-                        // Stored dates of birth are shown in local time; on save only the date
-                        // part is kept, with the time of day dropped.
-                        this.BirthDate = this._payloadPatient.DateOfBirth.Value.ToLocalTime();
+                        // Stored dates of birth are shown as stored, without time zone
+                        // conversion; on save only the date part is kept.
+                        this.BirthDate = this._payloadPatient.DateOfBirth.Value;
                     }
 
                     if (this._payloadPatient.Gender != null)
@@ -271,9 +271,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 // 查询数据库中是否已有相同姓名，code，性别的患者
                 this._log.Info("开查询患者是否存在");
-                // The match uses name, gender and code exactly as typed, so a null code only
-                // matches a stored null code and not an empty string.
-                var patient = (await this._patientService?.Query(p => p.FirstName == this.FirstName && p.Gender == this.Gender && p.LastName == this.LastName && p.Code == this.Code)).FirstOrDefault();
+                // The match uses name, gender and code with missing values taken as empty strings,
+                // as they are stored on create; when editing, the patient itself is left out.
+                var firstName = this.FirstName ?? string.Empty;
+                var lastName = this.LastName ?? string.Empty;
+                var code = this.Code ?? string.Empty;
+                var gender = this.Gender;
+                var editingId = this._payloadPatient?.ID ?? 0;
+                var patient = (await this._patientService?.Query(p => p.FirstName == firstName && p.Gender == gender && p.LastName == lastName && p.Code == code && p.ID != editingId)).FirstOrDefault();
                 if (patient != null)
                 {
                     this._log.Info("患者存在");
@@ -292,8 +297,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     }
                 }
 
-                // This log line records every entered field, personal details included.
-                this._log.Info($"FirstName:{this.FirstName}- LastName：{this.LastName} - Gender：{this.Gender} - Code：{this.Code} - Weight：{this.Weight} - Height：{this.Height} - Contact：{this.Contact} - BirthDate：{this.BirthDate} - Remark：{this.Remark} - DM:{this.DM_New}  ");
+                // This log line records that a save is starting, without the entered fields.
+                this._log.Info("保存患者信息");
 
 
                 //使用FVL标准服务创建
@@ -327,10 +332,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     this._payloadPatient.Contact = this.Contact;
                     this._payloadPatient.Remark = this.Remark;
                     this._payloadPatient.DM_New = this.DM_New;
-                    // The update call is sent the freshly built patient, which has no ID set,
-                    // together with the session ID; the edited clone is used only as the result
-                    // handed back.
-                    var tuple = new Tuple<Patient, string>(createPatient, Telvevan.Core.UserInfo.SessionID);
+                    // The update call is sent the edited clone, which keeps its ID, together with
+                    // the session ID.
+                    var tuple = new Tuple<Patient, string>(this._payloadPatient, Telvevan.Core.UserInfo.SessionID);
                     bool isSucceed = await this._patientService.Update(tuple);
 
                     // The audit entry is written whatever the outcome, with Result showing success
