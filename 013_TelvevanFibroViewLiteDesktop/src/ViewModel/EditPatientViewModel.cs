@@ -45,9 +45,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 Contact = _payloadPatient.Contact;
                 if (_payloadPatient.DateOfBirth != null)
                 {
-                    // The stored birth date is converted to local time for display; on save only
-                    // the date part is written back.
-                    BirthDate = _payloadPatient.DateOfBirth.Value.ToLocalTime();
+                    // A birth date stored as a plain date (midnight) is shown as stored; one stored
+                    // as UTC, with a time of day, is converted to local time. On save only the date
+                    // part is written back.
+                    var dateOfBirth = _payloadPatient.DateOfBirth.Value;
+                    BirthDate = dateOfBirth.TimeOfDay == TimeSpan.Zero ? dateOfBirth : dateOfBirth.ToLocalTime();
                 }
                 if (_payloadPatient.Gender != null)
                 {
