@@ -91,18 +91,18 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             ? item.DateOfBirth?.ToString("yyyy")
                             : item.DateOfBirthString;
                         // The 27 placeholders must match the columns named in the header resource,
-                        // in the same order. Values are written without quoting, so a comma inside
-                        // a field shifts the later columns.
+                        // in the same order. Text fields holding a comma, quote or line break are
+                        // quoted.
                         sb.AppendFormat(
                             "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13},{14},{15},{16},{17},{18},{19},{20},{21},{22},{23},{24},{25},{26}",
                             item.UID,
-                            IsAnonymous ? item.Name.HideMiddleString() : item.Name,
-                            item.PatientCode,
-                            item.DisplayGender,
+                            CsvField(IsAnonymous ? item.Name.HideMiddleString() : item.Name),
+                            CsvField(item.PatientCode),
+                            CsvField(item.DisplayGender),
                             item.Height,
                             item.Weight,
-                            indication,
-                            item.ReferringPhysician,
+                            CsvField(indication),
+                            CsvField(item.ReferringPhysician),
                             dateOfBirth,
                             item.ExamType,
                             item.ExamTime,
@@ -118,10 +118,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             item.FASTScore,
                             item.ValidMeasurements,
                             item.TotalMeasurements,
-                            item.Operator,
-                            item.Physician,
-                            item.Comments,
-                            item.Source
+                            CsvField(item.Operator),
+                            CsvField(item.Physician),
+                            CsvField(item.Comments),
+                            CsvField(item.Source)
                         );
                         sb.AppendLine();
                     }
@@ -212,6 +212,16 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     ExportExamCommand.RaiseCanExecuteChanged();
                 }, DispatcherPriority.ApplicationIdle);
             }
+        }
+
+        /// <summary>
+        /// Quotes a CSV field when it holds a comma, a quote or a line break.
+        /// </summary>
+        private static string CsvField(object value)
+        {
+            var text = value?.ToString() ?? string.Empty;
+            if (text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return text;
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
@@ -973,12 +983,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         #endregion
 
         #region 选择导出格式
+        private object _choseExportExamvm;
+
         /// <summary>
-        /// The callback captures the examvm passed on the first call, because the command is
-        /// cached. Later calls export that same first selection again.
+        /// The callback reads the selection stored on the latest call, so the cached command always
+        /// exports the current selection.
         /// </summary>
         private void OpenChoseExportFormartView(object examvm)
         {
+            _choseExportExamvm = examvm;
             if (_choseExportFormartCommand == null)
             {
                 _choseExportFormartCommand = _container.Resolve<ChildWindowCommand>(
@@ -995,7 +1008,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             if (r.Result == true && r.Payload is Core.Enums.ReportPublishFormat)
                             {
                                 choseExportFormart = (ReportPublishFormat)(r.Payload);
-                                ExportPDF(examvm);
+                                ExportPDF(_choseExportExamvm);
                             }
                         }
                     }));
