@@ -416,10 +416,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
 
                 // The stored path is the part of the image URL from the exam source's file name up
-                // to "?token". If either piece is missing, IndexOf returns -1 and Substring
-                // throws. This async void method does not catch that exception.
+                // to "?token". If either piece is missing, the selection is logged and skipped.
                 var index = i.Path.IndexOf(Path.GetFileNameWithoutExtension(SelectedExam.Source));
                 var tIndex = i.Path.IndexOf("?token");
+                if (index < 0 || tIndex < index)
+                {
+                    _log.Warning($"报告单弹性图像路径无法解析 ExamId:{SelectedExam.UID} ; ImagePath:{i.Path}");
+                    return;
+                }
                 var path = i.Path.Substring(index, tIndex - index);
                 var result =
                     await _reportElasticImageService.SetReportElasticImageAsync(SelectedExam.UID, path);
@@ -662,7 +666,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             "\t\r\n" +
             "\tend\r\n" +
             "\t\r\n" +
-            "\tif exam.CAP and exam.CAP~=nil and exam.Stiffness and exam.Stiffness~='-' and e<7.3 and cap<239 then\r\n" +
+            "\tif exam.CAP and exam.CAP~='-' and exam.Stiffness and exam.Stiffness~='-' and e<7.3 and cap<239 then\r\n" +
             "\t\tresult =Comments[7];\r\n" +
             "\tend\r\n" +
             "\treturn result;\r\n" +
