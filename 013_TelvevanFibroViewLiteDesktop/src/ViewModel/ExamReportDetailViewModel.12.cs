@@ -13,12 +13,17 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {
     public partial class ExamReportDetailViewModel : ViewModelBase
     {
+        private int _scoreRequestVersion;
+
         /// <summary>
         /// Fills the clinical score fields for one record; async void, so a failure here is not
         /// seen by the caller.
         /// </summary>
         private async void SetScoreMedicalValue(PatientScoreTempViewModel model)
         {
+            try
+            {
+            int requestVersion = ++_scoreRequestVersion;
             // Old values are cleared first, so a missing or incomplete calculator record leaves
             // every score field empty rather than showing values from a previous exam.
             ResetMedica();
@@ -26,6 +31,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // The record only gates the update; the displayed scores come from model.ScoreResult,
             // not from the record itself.
             ScoreCaculatorRecordModel result = await _scoreIllustrateService.GetScoreCaculatorRecord(model.RecordID);
+            if (requestVersion != _scoreRequestVersion)
+            {
+                return;
+            }
             if (result != null && result.ScoreTypeList != null && result.ScoreDetail != null)
             {
                 CAPValue = SelectedExam?.CAP;
@@ -42,6 +51,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 AGILE3Value = keyValue4?.Value.ToString();
                 KeyValue<ScoreIllustrateEnum, double> keyValue5 = model.ScoreResult.Where((KeyValue<ScoreIllustrateEnum, double> m) => m.Key == ScoreIllustrateEnum.AGILE4).FirstOrDefault();
                 AGILE4Value = keyValue5?.Value.ToString();
+            }
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex);
             }
         }
 
