@@ -192,11 +192,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         ditem = await _dictionaryItemService.QueryLastItemByDictionaryID(dictionaryID);
                         if (ditem == null)
                         {
-                            newDictionaryItem.ExternalID = ditem.ExternalID;
+                            newDictionaryItem.ExternalID = ditem?.ExternalID;
                             newDictionaryItem.DictionaryID = dictionaryID;
-                            newDictionaryItem.Key = ditem.Key;
-                            newDictionaryItem.Ts = ditem.Ts.HasValue ? (DateTime?)ditem.Ts.GetValueOrDefault().DateTime : null;
-                            newDictionaryItem.Value = ditem.Key;
+                            newDictionaryItem.Key = ditem?.Key;
+                            newDictionaryItem.Ts = ditem != null && ditem.Ts.HasValue ? (DateTime?)ditem.Ts.GetValueOrDefault().DateTime : null;
+                            newDictionaryItem.Value = ditem?.Key;
                             newDictionaryItem.ValueType = ValueTypeEnum.Other;
                             await _dictionaryItemService.Create(newDictionaryItem);
                         }
@@ -209,9 +209,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         exam.Indication = string.Join(",", SelectedIndications.Select(s => s.Key));
                         if (!string.IsNullOrEmpty(exam.Indication) && AllIndicationItems != null && AllIndicationItems.Any())
                         {
-                            // An item is kept when its Value appears anywhere inside the joined
-                            // string. This is a substring match, not a match on whole keys.
-                            dictionaryItemsTemp = new List<DictionaryItem>(AllIndicationItems.Where(l => exam.Indication.Contains(l.Value)));
+                            // An item is kept when its Value equals one of the joined keys.
+                            // This is a match on whole keys, not a substring match.
+                            dictionaryItemsTemp = new List<DictionaryItem>(AllIndicationItems.Where(l => exam.Indication.Split(',').Contains(l.Value)));
                         }
                         else
                         {
@@ -299,7 +299,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
 
                     // flag2 is the success flag for the exam update. The patient and booking steps
-                    // overwrite it, so the final message reflects the last step that ran.
+                    // clear it on failure, so the final message reflects every step that ran.
                     bool flag2 = result != null && !string.IsNullOrEmpty(result.ExamUID);
 
 
@@ -353,8 +353,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
 
                         bool flag3 = patientresult != null && patientresult.ID > 0;
-                        flag2 = flag3;
-                        if (flag2)
+                        flag2 = flag2 && flag3;
+                        if (flag3)
                         {
                             DateTime? ts = patientresult.Ts;
                             // The returned timestamp is shifted forward 8 hours for the view
@@ -376,16 +376,17 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             Operate = $"更新保存患者信息,报告ID:{exam.ExamUID}," +
                                 $"患者ID:{viewModel.Patient.ID}," +
                                 $"患者姓名:{viewModel.Patient.FullName}",
-                            Result = flag2 ? "成功" : "失败",
+                            Result = flag3 ? "成功" : "失败",
                         });
                     }
 
                     // Update worklist if exist
                     if (viewModel.IsWorklistLinked && !string.IsNullOrEmpty(exam.WorklistUid))
                     {
-                        // The booking result replaces flag2, so a booking failure reports the
+                        // The booking result is combined into flag2, so a booking failure reports the
                         // whole save as failed even after the exam and patient succeeded.
-                        flag2 = await UpdateWorklist(exam);
+                        bool flag4 = await UpdateWorklist(exam);
+                        flag2 = flag2 && flag4;
 
 
                         // 添加存储审计日志
@@ -395,7 +396,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             Operate = $"更新保存预约信息,报告ID:{exam.ExamUID}," +
                                 $"预约ID:{exam.WorklistUid}," +
                                 $"患者姓名:{exam.Patient?.FullName}",
-                            Result = flag2 ? "成功" : "失败",
+                            Result = flag4 ? "成功" : "失败",
                         });
                     }
 
@@ -449,9 +450,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     _log.Info("保存数据 - 完毕");
 
 
-                    // Once all steps have run, this returns true even when a service reported
-                    // failure. False comes only from validation or exceptions.
-                    return true;
+                    // Once all steps have run, this returns false when a service reported
+                    // failure, as well as on validation failures or exceptions.
+                    return flag2;
                 }
                 catch (Exception sm)
                 {
