@@ -272,8 +272,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 xqValue = SelectedExam._exam.EnhancedCapProgress.Value;
             }
-            // Throws when the exam or its valid measurement count is null.
-            int valid = SelectedExam._exam.NumberOfMeasureValid.Value;
+            // A missing exam or valid measurement count is passed on as 0.
+            int valid = SelectedExam._exam?.NumberOfMeasureValid ?? 0;
             var iqr = SelectedExam.StiffnessIQR;
             var eValue = SelectedExam.Stiffness;
             var realValidValue = 0;
