@@ -94,11 +94,19 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // ExecuteOnUIThread.
                 Task.Run(async () =>
                 {
-                    // The report source is set from the current selection before the recall, so
-                    // the preview matches the score being recalled.
-                    this.SetScoreReportSource(SelectedPatientScorce);
-                    await RecallScoreExecut();
-                    await RaiseShowPublishedReportScore();
+                    try
+                    {
+                        // The report source is set from the current selection before the recall, so
+                        // the preview matches the score being recalled.
+                        this.SetScoreReportSource(SelectedPatientScorce);
+                        await RecallScoreExecut();
+                        await RaiseShowPublishedReportScore();
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Error(ex);
+                        ShowMessage(ex.Message);
+                    }
                 });
             }
             catch (Exception ex)
@@ -710,7 +718,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         var existedItem = q.FirstOrDefault();
 
-                        if (existedItem.DisplayValue != value.DisplayValue && !dictionaryItemsTemp.Contains(existedItem))
+                        if (existedItem == null)
+                        {
+                            isChangedIndication = this.dictionaryItemsTemp.Count != 0;
+                        }
+                        else if (existedItem.DisplayValue != value.DisplayValue && !dictionaryItemsTemp.Contains(existedItem))
                         {
                             isChangedIndication = true;
                         }
