@@ -50,8 +50,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             strSplit.Any(s => a.Key == s || a.DisplayValue == s || a.Value.Equals(s)));
                         // When nothing in the loaded dictionary matches, the exam's stored
                         // Indication is cleared. If AllIndicationItems is still null, selected is
-                        // null, this check is skipped, and selected.Distinct() below throws inside
-                        // the UI-thread action rather than inside this try block.
+                        // null, this check is skipped, and an empty list is shown.
                         if (selected != null && !selected.Any())
                         {
                             selectedExam.Indication = string.Empty;
@@ -59,7 +58,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         ExecuteOnUIThread(() =>
                         {
                             var indicationsList =
-                                new List<DictionaryItem>(selected.Distinct());
+                                new List<DictionaryItem>(selected?.Distinct() ?? Enumerable.Empty<DictionaryItem>());
                             SelectedIndications = new ObservableCollection<DictionaryItem>(indicationsList);
                             // Removing the handler before adding it keeps it attached exactly once
                             // to the new collection, whatever the previous state was.
