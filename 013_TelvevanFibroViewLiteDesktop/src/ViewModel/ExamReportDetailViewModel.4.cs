@@ -300,12 +300,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         #region ExamReport  批量发布
         ////启动串行队列
+        private int _processingStarted;
+
         public void StartProcessing()
         {
-            // Each call starts another consumer on the same queue. The async lambda returns to the
+            // A call starts a consumer only when none is running. The async lambda returns to the
             // thread at its first await, and the loop continues on whatever thread the awaits
             // resume on.
-            Thread processingThread = new Thread(async () => { await ProcessQueue(); });
+            if (Interlocked.CompareExchange(ref _processingStarted, 1, 0) != 0) return;
+            Thread processingThread = new Thread(async () => { try { await ProcessQueue(); } finally { _processingStarted = 0; } });
             // A background thread does not keep the process alive. Items still queued at exit are
             // not published.
             processingThread.IsBackground = true; // 允许程序在队列处理完成前退出
@@ -431,7 +434,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             // Marks the exam as no longer new before its comments are regenerated.
             this.isNewExam = false;
-            examViewModel.Comments = this.OnCreateComments(examViewModel);
+            var comments = this.OnCreateComments(examViewModel);
+            if (comments != null)
+            {
+                examViewModel.Comments = comments;
+            }
             // Comments were set on the exam, so the notification is raised for SelectedExam to
             // refresh bound views.
             this.RaisePropertyChanged(nameof(SelectedExam));
@@ -491,7 +498,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             catch (Exception ex)
             {
                 // Script errors are shown as a notification and the comments are left unchanged by
-                // the caller... no, the caller assigns null here.
+                // the caller.
                 base.ShowErrorNotification(ex);
                 return null;
             }
