@@ -181,6 +181,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         var evm = await LoadExamWithPage(30, 0);
                         var enableLazyLoad = await _configurationService.Get<bool>("ServerOtherSetting.EnableExamLazyLoad");
                         if (evm != null)
+                        ExecuteOnUIThread(() =>
                         {
                             Exams = new ObservableCollection<ExamViewModel>(evm);
                             if (Exams.Count >= 30)
@@ -198,7 +199,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 ShowMessage($"加载{Exams.Count}个报告");
                             }
-                        }
+                        }, DispatcherPriority.ApplicationIdle);
                     });
                 }
 
@@ -393,6 +394,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     IsBusy = true;
                     if (SelectedExam == null || string.IsNullOrEmpty(SelectedExam?.PatientId))
                     {
+                        IsBusy = false;
                         return;
                     }
 
@@ -403,6 +405,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                     if (scoreCalculation == null)
                     {
+                        IsBusy = false;
                         return;
                     }
 
@@ -488,6 +491,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
                 catch (Exception e)
                 {
+                    IsBusy = false;
                     _log.Error(e);
                 }
             });
@@ -635,8 +639,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                             if (flags != ExamFlags.None)
                             {
-                                var isGuardianConsentRequired = _copy.GetValue<bool>(KeyPaths.RequireConsentOfParentsOrGuardians) && currentFlags.HasFlag(ExamFlags.UnknownParentGuardianConsent);
-                                var isFollowUpConsentRequired = _copy.GetValue<bool>(KeyPaths.RequireConsentForPatientsAged65andOver) && currentFlags.HasFlag(ExamFlags.UnknownConsentForFollowUp);
+                                var isGuardianConsentRequired = _copy.GetValue<bool>(KeyPaths.RequireConsentOfParentsOrGuardians) && flags.HasFlag(ExamFlags.UnknownParentGuardianConsent);
+                                var isFollowUpConsentRequired = _copy.GetValue<bool>(KeyPaths.RequireConsentForPatientsAged65andOver) && flags.HasFlag(ExamFlags.UnknownConsentForFollowUp);
                                 var equals = (isGuardianConsentRequired && currentFlags.HasFlag(ExamFlags.UnknownParentGuardianConsent))
                                              || (isFollowUpConsentRequired && currentFlags.HasFlag(ExamFlags.UnknownConsentForFollowUp));
                                 var hintMessage = new StringBuilder(string.Empty).AppendLine(""); 
