@@ -38,16 +38,18 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 _isTransferring = true;
                 bool canEnableUSApp = _configuration.GetValue<bool>("CanEnableUSView");
 
-                // When the ultrasound view is disabled the method returns with _isTransferring
-                // still true; it is reset only inside the UI-thread block further down.
+                // When the ultrasound view is disabled the method clears _isTransferring and
+                // returns; otherwise it is reset inside the UI-thread block further down.
                 if (!canEnableUSApp)
                 {
+                    _isTransferring = false;
                     return;
                 }
 
                 Patient patient = SelectedExam?.Patient;
                 if (patient == null)
                 {
+                    _isTransferring = false;
                     return;
                 }
 
@@ -56,10 +58,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // The ".fibx2" extension is stripped so the source name doubles as the server key
                 // and the local folder name.
                 var usImageList = await LoadServerUsImage(SelectedExam.Source.Replace(".fibx2", "").Trim());
-                // Count is never negative, so any non-null list, including an empty one, takes
-                // this branch; the local "us/<patient ID>" folder is used only when the server
-                // returns null.
-                if (usImageList != null && usImageList.Count >= 0)
+                // Only a non-empty list takes this branch; the local "us/<patient ID>" folder is
+                // used when the server returns null or an empty list.
+                if (usImageList != null && usImageList.Count > 0)
                 {
                     var t = SelectedExam.ExamTime;
                     string workD = t.ToString();
@@ -160,9 +161,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         SelectedUSImages = selectedUSImages;
                     }, DispatcherPriority.ApplicationIdle);
                 }
+                else
+                {
+                    _isTransferring = false;
+                }
             }
             catch (Exception ex)
             {
+                _isTransferring = false;
                 ShowErrorMessage(ex);
             }
         }
@@ -211,9 +217,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private async Task CreateComments(ExamViewModel examViewModel)
         {
-            // Overwrites any existing comment on the passed view model; an empty result skips
-            // saving and refreshing entirely.
-            examViewModel.Comments = OnCreateComments(examViewModel);
+            // Overwrites any existing comment on the passed view model; a failed script leaves it
+            // as it is, and an empty result skips saving and refreshing entirely.
+            var comments = OnCreateComments(examViewModel);
+            if (comments == null)
+            {
+                return;
+            }
+            examViewModel.Comments = comments;
             if (!string.IsNullOrEmpty(examViewModel.Comments))
             {
                 bool updateCommentsResult = await _examService.UpdateComment(new Tuple<Exam, string>(examViewModel.GetExam(), examViewModel.Comments));
