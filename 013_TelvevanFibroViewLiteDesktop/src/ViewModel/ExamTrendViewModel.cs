@@ -68,9 +68,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             try
             {
                 var chartViewModel = new HistoricalExamChartViewModel(this._container);
-                if (this.SelectedExam != null)
+                var selectedExam = this.SelectedExam;
+                if (selectedExam != null)
                 {
-                    var exam = this._selectedExam.GetExam();
+                    var exam = selectedExam.GetExam();
                     if (exam.PatientId != null)
                     {
                         var examlst =
@@ -117,15 +118,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         }
                     }
 
-                    chartViewModel.SelectedExam = this.SelectedExam;
+                    chartViewModel.SelectedExam = selectedExam;
                     // The chart is shown only when there are at least two exams to compare.
                     chartViewModel.IsHistoricalExamChartVisable = chartViewModel?.HistoricalExams.Count > 1;
 
                     // An existing chart on the exam is kept; the chart just built is attached only
                     // when none is set.
-                    if (this.SelectedExam?.ChartViewModel == null)
+                    if (selectedExam.ChartViewModel == null)
                     {
-                        this.SelectedExam.ChartViewModel = chartViewModel;
+                        selectedExam.ChartViewModel = chartViewModel;
                     }
                 }
 
