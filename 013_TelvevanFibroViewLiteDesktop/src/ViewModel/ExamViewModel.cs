@@ -1072,7 +1072,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             set
             {
-                IsAssigned = value;
+                // The value comes from the exam's patient id, so an assignment only raises the notification.
                 OnPropertyChanged("IsAssigned");
             }
         }
@@ -1085,7 +1085,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             set
             {
-                IsWorklistLinked = value;
+                // The value comes from the exam's worklist UID, so an assignment only raises the notification.
                 OnPropertyChanged("IsWorklistLinked");
             }
         }
@@ -1305,8 +1305,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         public ObservableCollection<PatientScoreViewModel> ScoreResults
         {
             // Each read builds a new collection, so additions to the returned collection are not
-            // kept. A null scoreResults makes this constructor throw.
-            get { return new ObservableCollection<PatientScoreViewModel>(scoreResults); }
+            // kept. A null scoreResults, while the load is still running, gives an empty collection.
+            get { return new ObservableCollection<PatientScoreViewModel>(scoreResults ?? Enumerable.Empty<PatientScoreViewModel>()); }
         }
 
         private async Task InitScoreResults()
@@ -1326,13 +1326,24 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     // PatientId is converted with ToInt before the call, so the exam needs an
                     // assigned patient id here.
-                    scoreResults = await _scoreMedicalService.GetPatientScore(_exam.PatientId.ToInt(), _exam.ExamUID);
-                    FSCache.Set(cacheKey, scoreResults, TimeSpan.FromMinutes(60));
+                    try
+                    {
+                        scoreResults = await _scoreMedicalService.GetPatientScore(_exam.PatientId.ToInt(), _exam.ExamUID);
+                        FSCache.Set(cacheKey, scoreResults, TimeSpan.FromMinutes(60));
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed load is logged and leaves no scores; the line below supplies an
+                        // empty list.
+                        _log?.Error(ex.Message, ex);
+                        scoreResults = null;
+                    }
                 }
             }
             // After loading, or when scores are disabled, the field is never null, so the
             // ScoreResults getter can wrap it.
             scoreResults = scoreResults ?? new List<PatientScoreViewModel>();
+            OnPropertyChanged("ScoreResults");
 
         }
 
