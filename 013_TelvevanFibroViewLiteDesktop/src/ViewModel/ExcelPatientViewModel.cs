@@ -231,10 +231,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                     }
                                     // A service error replaces the progress text. The same text is
                                     // copied into this row's Message further down.
-                                    if (!string.IsNullOrEmpty(result.ErrorMessage))
+                                    if (!string.IsNullOrEmpty(result?.ErrorMessage))
                                     {
                                         Message = result.ErrorMessage.Replace("\r\n", "").Replace("\n", "");
                                     }
+                                    if (scoreResult != null && scoreResult.ScoreResult.Count > 0)
+                                    {
                                     // These flags decide in CreateScoreReport whether a report
                                     // file is written. If neither score came back, no file is
                                     // produced for the row.
@@ -257,6 +259,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                     // an existing patient and a bound exam ever reach this queue.
                                     scroceReportCQ.Enqueue(ExcelDataItem);
                                     PatientScoreTempViewModel patientScoreTempViewModel = new PatientScoreTempViewModel(scoreViewModel);
+                                    }
                                 }
                                 else
                                 {
