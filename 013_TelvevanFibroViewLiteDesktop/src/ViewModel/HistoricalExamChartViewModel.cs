@@ -234,11 +234,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         }
 
         /// <summary>
-        /// SelectedExam must not be null here. If the exam is not in HistoricalExams, index is -1.
+        /// If SelectedExam is null or the exam is not in HistoricalExams, index is -1.
         /// </summary>
         private void CalcuateSelection()
         {
-            var temp = HistoricalExams.FirstOrDefault(x => x.ExamUID == SelectedExam.UID);
+            var temp = SelectedExam == null ? null : HistoricalExams.FirstOrDefault(x => x.ExamUID == SelectedExam.UID);
             var index = HistoricalExams.IndexOf(temp);
             var width = Width;
             // When every exam fits on one screen, panning is turned off and the whole range from 0
