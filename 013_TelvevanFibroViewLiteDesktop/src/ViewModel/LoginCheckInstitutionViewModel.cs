@@ -77,6 +77,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 Task.Run(async () =>
                 {
+                    try
+                    {
                     //update
                     var userData = await _userService.GetUserById(Userid);
                     if (userData != null)
@@ -156,6 +158,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 ViewContainer.Close(true);
                             }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        ShowErrorMessage(ex);
                     }
                 });
             }
