@@ -602,6 +602,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         fileReady = true; // 文件大小不再变化
                     }
                 }
+                catch (FileNotFoundException)
+                {
+                    throw;
+                }
                 catch (IOException)
                 {
                     // 文件还在写入中
