@@ -79,6 +79,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 _isLiver = value;
                 OnPropertyChanged("IsLiver");
+                OK?.RaiseCanExecuteChanged();
             }
         }
         private bool isNewIndicationValue;
@@ -97,6 +98,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 _isSpleen = value;
                 OnPropertyChanged("IsSpleen");
+                OK?.RaiseCanExecuteChanged();
             }
         }
 
@@ -109,6 +111,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 _isClinical = value;
                 OnPropertyChanged("IsClinical");
+                OK?.RaiseCanExecuteChanged();
             }
         }
 
@@ -117,7 +120,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         public bool IsScore
         {
             get { return isScore; }
-            set => SetProperty(ref isScore, value);
+            set
+            {
+                SetProperty(ref isScore, value);
+                OK?.RaiseCanExecuteChanged();
+            }
         }
 
 
