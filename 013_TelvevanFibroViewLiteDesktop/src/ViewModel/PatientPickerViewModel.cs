@@ -157,7 +157,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     // Only the current page gets the new patient at the top; counts are not
                     // updated until the next query. Patients is null while a search is loading,
-                    // and an insert then throws.
+                    // so an empty list is started then.
+                    if (Patients == null)
+                    {
+                        Patients = new ObservableCollection<Patient>();
+                    }
                     Patients.Insert(0, newPatient);
                     SelectedPatient = newPatient;
                     ShowNotification(NotificationType.Information, Telvevan.FSConnect.Localization.Resources.Patient_Message_HadCreatedPatient + ": " + newPatient.FullName);
