@@ -309,10 +309,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     DateTime dt;
                     if (DateTime.TryParse(Age.ToString(), out dt))
                     {
-                        // BirthDate is replaced only when the year differs. Assigning it rewrites
+                        // BirthDate is replaced only when the date differs. Assigning it rewrites
                         // Age as "yyyy/MM/dd".
-                        int? year = BirthDate?.Year;
-                        if (year != dt.Year)
+                        if (BirthDate?.Date != dt.Date)
                         {
                             BirthDate = dt.Date;
                         }
@@ -498,9 +497,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 try
                 {
                     this._birthDate = value;
-                    // A null value throws on .Value. The field is already null by then, and the
-                    // error is shown instead of Age being updated.
-                    this.Age = this.BirthDate.Value.ToString("yyyy/MM/dd");
+                    // A null value clears Age.
+                    this.Age = value?.ToString("yyyy/MM/dd");
                     OnPropertyChanged(nameof(Age));
                     OnPropertyChanged(nameof(BirthDate));
                 }
