@@ -701,6 +701,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 else
                 {
                     reportIndicationsInfos.Add(this.ReportIndicationsInfo);
+                    ReportInfos = new List<ReportIndicationsInfo>(reportIndicationsInfos);
                 }
                 // The audit entry is written whether or not the uploads succeed.
                 Task.Run(async () =>
@@ -904,6 +905,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             set
             {
                 SetProperty(ref eMaxValue, value);
+                SetValue("OtherSetting.EMaxValue", value);
             }
         }
         private ReportIndicationsInfo reportIndicationsInfo;
@@ -2404,11 +2406,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private async void OnCheckFTP()
         {
-            var request = (System.Net.FtpWebRequest)System.Net.WebRequest.Create("ftp://" + FTPServer);
-            request.Credentials = new System.Net.NetworkCredential(FTPDomain + "\\" + FTPUsername, FTPPassword);
-
             try
             {
+                var request = (System.Net.FtpWebRequest)System.Net.WebRequest.Create("ftp://" + FTPServer);
+                request.Credentials = new System.Net.NetworkCredential(FTPDomain + "\\" + FTPUsername, FTPPassword);
+
                 await request.GetResponseAsync();
                 this.ShowMessage(Telvevan.FSConnect.Localization.Resources.Message_Test_Succeed);
             }
@@ -2664,11 +2666,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// Does nothing unless the language actually changed. Otherwise it saves and then restarts
         /// the application.
         /// </summary>
-        private void RestartOnLanguageChanged()
+        private async void RestartOnLanguageChanged()
         {
             if (DisplayLanguageChanged)
             {
-                SaveChanges();
+                await SaveChangesCore();
                 System.Windows.Forms.Application.Restart();
                 Application.Current.Shutdown();
             }
@@ -3084,6 +3086,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// </summary>
         private async void SaveChanges()
         {
+            await SaveChangesCore();
+        }
+
+        private async Task SaveChangesCore()
+        {
             // Saving is refused when any auto-export format is on but no output folder is set.
             // Nothing is written in that case, locally or to the server.
             if (string.IsNullOrEmpty(AutoExportOutput)
@@ -3136,6 +3143,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // the object that is sent. The dotted names act as literal member names.
                 IDictionary<string, object> changes = new ExpandoObject();
                 bool dirty = false;
+                bool restartRequired = false;
 
                 // A missing backup path stops the save here, before backup is started or stopped
                 // and before anything is sent.
@@ -3553,13 +3561,22 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     changes["ScoreReportTitleFontSize"] = ScoreReportTitleFontSize;
                     dirty = true;
                 }
-                // Switching client calling asks for a restart on the UI thread. If the user
-                // agrees, the application restarts before the remaining steps and the server write
-                // below run.
+                // Switching client calling asks for a restart on the UI thread, once the server
+                // write below has run.
                 if (IsDirty(nameof(EnableClientCalling)))
                 {
                     changes["EnableClientCalling"] = EnableClientCalling;
                     dirty = true;
+                    restartRequired = true;
+                }
+                // Nothing is sent when only audit-only properties changed, even though their audit
+                // entries were already written above.
+                if (dirty)
+                {
+                    await _configService.Set(nameof(Desktop), changes);
+                }
+                if (restartRequired)
+                {
                     this.ExecuteOnUIThread(() =>
                     {
                         if (CustomMessageBox.Show("此操作需要重启客户端程序。确认是否重启？", FSConnect.Localization.Resources.UserConfirm, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
@@ -3568,12 +3585,6 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             Application.Current.Shutdown();
                         }
                     });
-                }
-                // Nothing is sent when only audit-only properties changed, even though their audit
-                // entries were already written above.
-                if (dirty)
-                {
-                    await _configService.Set(nameof(Desktop), changes);
                 }
 
                 return Tuple.Create(true, (string)null);
