@@ -155,8 +155,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         }
 
         /// <summary>
-        /// async void command handler: a rethrown exception is not observed by a caller and
-        /// surfaces as an unhandled exception.
+        /// async void command handler: an error is shown to the user and not rethrown.
         /// </summary>
         private async  void CheckOutExam()
         {
@@ -193,7 +192,6 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             catch (Exception e)
             {
                 this.ShowErrorMessage(e);
-                throw;
             }
             finally
             {
@@ -746,7 +744,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             base.OnViewLoaded();
             this.BuildFilters();
             Task.Run(async () => { await this.LoadIsNotLicDevice(); });
-            Task.Run(async () => { await this.LoadDevices(); });
+            this.getDevices = Task.Run(async () => { await this.LoadDevices(); return FSCache.Get<IEnumerable<Device>>("CurrentUserActivatesDevice"); });
         }
 
         /// <summary>
@@ -1168,7 +1166,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
                 else
                 {
-                    this.Worklists?.Clear();
+                    this.ExecuteOnUIThread(() => { this.Worklists?.Clear(); }, DispatcherPriority.ApplicationIdle);
                 }
             }
             catch (Exception e)
@@ -1250,9 +1248,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             }
                             else
                             {
-                                // This Clear runs on a thread pool thread, not through
+                                // This Clear is marshalled to the UI thread through
                                 // ExecuteOnUIThread.
-                                this.Worklists?.Clear();
+                                this.ExecuteOnUIThread(() => { this.Worklists?.Clear(); }, DispatcherPriority.ApplicationIdle);
                             }
                         });
                         return worklists;
@@ -1771,9 +1769,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     sp = new EnumHelper().GetEnumDescription(exam.IntercostaleSpace);
                 }
                 string cap = exam.CAPMedian.ToString();
-                // IsEnhancedAlgorithm.Value throws when the flag is null; when true, the enhanced
-                // CAP mean replaces the CAP median.
-                if (exam.IsEnhancedAlgorithm.Value)
+                // When IsEnhancedAlgorithm is true, the enhanced CAP mean replaces the CAP median.
+                if (exam.IsEnhancedAlgorithm == true)
                 {
                     cap = exam.EnhancedCapMean.ToString();
                 }
@@ -1937,6 +1934,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // faulted.
                 Task.Run(CreateWorklist).ContinueWith(t =>
                 {
+                    if (t.IsFaulted)
+                    {
+                        this.ShowErrorNotification(t.Exception);
+                    }
                     this.RefreshWorkLists();
                 });
             }
@@ -2088,14 +2089,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // The range is stored before any early return so later refreshes (after cancel,
             // arrival or a push change) reuse the last visible calendar range.
             _range = parameter as DateSpan;
-            // getDevices is only read here; while it is null the calendar is never filled, and
-            // when set, Wait() blocks the calling thread until devices are loaded.
+            // getDevices is set when the view loads; while it is null the calendar is not filled,
+            // and when set, the query waits until devices are loaded.
             if (this.getDevices == null)
             {
                 return;
             }
 
-            this.getDevices?.Wait();
+            await this.getDevices;
 
             if (_range == null || !IsConnected)
             {
@@ -2280,9 +2281,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 InpatientNo = string.Empty;
                 WorklistUid = string.Empty;
                 CardID = string.Empty;
-                // TargetDevices is set to empty in the working copy, so the HIS queries here are
-                // sent with no device.
-                TargetDevices = string.Empty;
+                // The HIS queries here are sent with no device; the TargetDevices setting is left
+                // as it is.
                 GreenCard = string.Empty;
                 IsBusy = true;
                 if (SelectedHisValues == HisValuesEnums.HisValues1)
@@ -2310,12 +2310,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // the combined query.
                 if (SelectedHisValues != HisValuesEnums.HisValues6)
                 {
-                    worklists = await _worklistService.QueryHISNew(PatientUid, InpatientNo, WorklistUid, CardID, TargetDevices, GreenCard);
+                    worklists = await _worklistService.QueryHISNew(PatientUid, InpatientNo, WorklistUid, CardID, string.Empty, GreenCard);
                 }
                 else
                 {
                     PatientUid = InputHisTxt;
-                    worklists = await _worklistService.QueryHIS(PatientUid, TargetDevices);
+                    worklists = await _worklistService.QueryHIS(PatientUid, string.Empty);
                 }
                 if (worklists != null)
                 {
