@@ -70,9 +70,10 @@ namespace Telvevan.FibroViewLite.IBMMQ7_0_0_4
 
         public void Disconnect()
         {
-            if (this.mQQueueManager != null && this.mQQueueManager.IsConnected)
+            if (this.mQQueueManager != null)
             {
-                this.mQQueueManager.Disconnect();
+                if (this.mQQueueManager.IsConnected)
+                    this.mQQueueManager.Disconnect();
                 this.logger.Info($"mQQueueManager Disconnect IsConnected:{this.mQQueueManager.IsConnected}");
                 // Clearing the reference makes IsConnected false and lets Connect build a new
                 // manager.
