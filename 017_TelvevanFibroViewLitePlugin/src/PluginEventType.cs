@@ -22,10 +22,7 @@ namespace Telvevan.FibroViewLite.Plugin
         ServiceStarted = 1 << 10,
         LicenseChanged = 1 << 11,
         ConfigChanged = 1 << 12,
-        /// <summary>
-        /// Shares bit 6 with BindPaitent, so the two values are indistinguishable when matched.
-        /// </summary>
-        ExamAssigned = 1 << 6,
+        ExamAssigned = 1 << 23,
 
         ReportPublished = 1 << 14,
 
