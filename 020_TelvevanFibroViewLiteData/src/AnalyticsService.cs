@@ -28,24 +28,24 @@ namespace Telvevan.FibroViewLite.Data
                 var firstWeekDay = DayOfWeek.Monday;
                 var calendar = Thread.CurrentThread.CurrentCulture.Calendar;
 
-                // This query is deferred, so each selected grouping below re-enumerates it and
-                // calls Date.Value again, which throws for an exam without a date. The queries are
+                // This query is deferred, so each selected grouping below re-enumerates it. An
+                // exam without a date gets null date texts and never matches a recent period. The queries are
                 // stored unevaluated, so they run when the caller enumerates the result.
                 var samples = exams.Select(e => new { 
                     e = e, 
-                    dateString = e.Date.Value.ToString(request.FormatOptions.DateFormat) 
+                    dateString = e.Date?.ToString(request.FormatOptions.DateFormat) 
                 }).Select(a => new {
                     a = a,
-                    year = a.e.Date.Value.ToString(request.FormatOptions.YearFormat)
+                    year = a.e.Date?.ToString(request.FormatOptions.YearFormat)
                 }).Select(a => new {
                     a = a,
-                    week = string.Format(request.FormatOptions.WeekFormat, a.year, calendar.GetWeekOfYear(a.a.e.Date.Value, weekRule, firstWeekDay))
+                    week = a.a.e.Date.HasValue ? string.Format(request.FormatOptions.WeekFormat, a.year, calendar.GetWeekOfYear(a.a.e.Date.Value, weekRule, firstWeekDay)) : null
                 }).Select(a => new {
                     a = a,
-                    month = a.a.a.e.Date.Value.ToString(request.FormatOptions.MonthFormat)
+                    month = a.a.a.e.Date?.ToString(request.FormatOptions.MonthFormat)
                 }).Select(a => new {
                     a = a,
-                    date = a.a.a.a.e.Date.Value.Date
+                    date = a.a.a.a.e.Date.GetValueOrDefault().Date
                 }).Select(a => new
                 {
                     dateString = a.a.a.a.a.dateString,
