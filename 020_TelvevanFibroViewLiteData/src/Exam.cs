@@ -70,7 +70,7 @@ namespace Telvevan.FibroViewLite.Data
             {
                 var eid = ExamUID;
                 var sn = DeviceModel + DeviceSerialNumber;
-                if (eid.StartsWith(sn))
+                if (sn.Length > 0 && eid.StartsWith(sn))
                 {
                     eid = eid.Replace(sn, string.Empty).TrimStart(new char[] { '-', '_' });
                 }
