@@ -107,8 +107,8 @@ namespace Telvevan.FibroViewLite.Data
             {
                 using (IDbConnection conn = GetConnection(_database))
                 {
-                    await Task.WhenAll(conn.InsertAsync(exams),
-                        AddExamsToCache(exams));                
+                    await conn.InsertAsync(exams);
+                    await AddExamsToCache(exams);
                 }
                 return exams;
             }
@@ -208,7 +208,12 @@ namespace Telvevan.FibroViewLite.Data
         {
             using (IDbConnection conn = GetConnection(_database))
             {
-                return await conn.UpdateAsync(exam);
+                var updated = await conn.UpdateAsync(exam);
+                if (updated)
+                {
+                    await _cache.Set(exam.ExamUID, exam);
+                }
+                return updated;
             }
         }
 
