@@ -5,6 +5,7 @@ namespace Telvevan.FibroViewLite.Data
     public class IdGenerator : IIdGenerator
     {
         private static object _lock = new object();
+        private static long _last;
         public IdGenerator()
         {
 
@@ -14,7 +15,9 @@ namespace Telvevan.FibroViewLite.Data
         {
             lock (_lock)
             {
-                return DateTime.Now.Ticks;
+                long ticks = DateTime.Now.Ticks;
+                _last = ticks > _last ? ticks : _last + 1;
+                return _last;
             }
         }
     }
