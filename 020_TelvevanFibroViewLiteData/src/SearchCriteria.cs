@@ -14,7 +14,7 @@ namespace Telvevan.FibroViewLite.Data
         /// <summary>
         /// 得到sql命令条件参数（不包括带有‘@’ 符号）
         /// </summary>
-        /// <returns>e.g. (propertyName,matchValue)</returns>
+        /// <returns>e.g. (parameterName,matchValue)</returns>
         IEnumerable<Tuple<string, object>> GetParameters();
         /// <summary>
         /// 得到sql条件
@@ -99,9 +99,13 @@ namespace Telvevan.FibroViewLite.Data
 
     public class MatchCriteria : ISqlCriteria
     {
+        private static int _sequence;
+        private readonly string _parameterName;
+
         public MatchCriteria(string property, object value, MatchType type)
         {
             this.Property = property;
+            _parameterName = property.ToLower() + "_" + System.Threading.Interlocked.Increment(ref _sequence);
 
             this.MatchType = type;
             if (type == MatchType.StringContains)
@@ -121,7 +125,7 @@ namespace Telvevan.FibroViewLite.Data
 
         public IEnumerable<Tuple<string, object>> GetParameters()
         {
-            return new Tuple<string, object>[] { new Tuple<string, object>(Property, Value) };
+            return new Tuple<string, object>[] { new Tuple<string, object>(_parameterName, Value) };
         }
 
         public string GetSql()
@@ -129,9 +133,9 @@ namespace Telvevan.FibroViewLite.Data
             switch (this.MatchType)
             {
                 case MatchType.Equals:
-                    return string.Format("{0}=@{1}", this.Property, this.Property.ToLower());                
+                    return string.Format("{0}=@{1}", this.Property, _parameterName);                
                 case MatchType.StringContains:
-                    return string.Format("{0} like @{1}", this.Property, this.Property.ToLower());
+                    return string.Format("{0} like @{1}", this.Property, _parameterName);
                 default:
                     throw new NotSupportedException(string.Format("MatchType {0} is not support", this.MatchType));
             }
