@@ -66,9 +66,9 @@ namespace Telvevan.FibroViewLite.Client
             {
                 var url = Url + "//api/config/setstring/" + key;
 
-                // The value is wrapped in quotes to make a JSON string body; quotes or backslashes
-                // inside value are not escaped.
-                var res = await lc.Post<string>(url, new StringContent("" + '"' + value + '"', Encoding.UTF8, "application/json"));
+                // The value is wrapped in quotes to make a JSON string body; quotes, backslashes
+                // and control characters inside value are escaped.
+                var res = await lc.Post<string>(url, new StringContent("" + '"' + EscapeJsonString(value) + '"', Encoding.UTF8, "application/json"));
 
                 if (res.HasError)
                 {
@@ -168,6 +168,32 @@ namespace Telvevan.FibroViewLite.Client
             {
                 throw;
             }
+        }
+
+        private static string EscapeJsonString(string s)
+        {
+            if (s == null)
+            {
+                return s;
+            }
+
+            var sb = new StringBuilder(s.Length);
+            foreach (var c in s)
+            {
+                if (c == '"' || c == '\\')
+                {
+                    sb.Append('\\').Append(c);
+                }
+                else if (c < ' ')
+                {
+                    sb.Append("\\u").Append(((int)c).ToString("x4"));
+                }
+                else
+                {
+                    sb.Append(c);
+                }
+            }
+            return sb.ToString();
         }
     }
 }
