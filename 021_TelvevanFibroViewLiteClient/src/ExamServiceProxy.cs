@@ -214,10 +214,11 @@ namespace Telvevan.FibroViewLite.Client
 
         public async Task<IEnumerable<Exam>> GetExamByPage(ExamFilter filter, int pageSize, int pageIndex, bool withDetails = false, string devices = null)
         {
-            // pageSize, pageIndex and withDetails are not sent; only the filter body reaches the
-            // server.
+            // Paging values travel inside the filter body; withDetails is not sent.
             string url = this.Url + "/examquerygetExamByPage";
             filter.Devices = devices;
+            filter.PageIndex = pageIndex;
+            filter.PageSize = pageSize;
             return await this.PostInternal<IEnumerable<Exam>, ExamFilter>(url, filter);
         }
 
@@ -257,9 +258,8 @@ namespace Telvevan.FibroViewLite.Client
 
         public async Task<IEnumerable<Exam>> LoadDeletedData()
         {
-            // There is no separator between the endpoint and the route, so the endpoint must end
-            // with a slash for this URL to be valid.
-            Response<IEnumerable<Exam>> response = await http.Get<IEnumerable<Exam>>(this.Url + "loaddeleteddata");
+            // A slash separates the endpoint from the route, as in the other routes here.
+            Response<IEnumerable<Exam>> response = await http.Get<IEnumerable<Exam>>(this.Url + "/loaddeleteddata");
 
             if (response.HasError)
                 throw new Exception(response.Error);
@@ -274,8 +274,8 @@ namespace Telvevan.FibroViewLite.Client
             if (response.HasError)
                 throw new Exception(response.Error);
 
-            // Returns true whenever there is no error, ignoring the server's boolean value.
-            return true;
+            // Returns the server's boolean value when there is no error.
+            return response.Value;
         }
 
         public async Task<KeyValue<string, string>> PublishScoreReport(ExtendMessageData<ReportScore> userMessageData)
