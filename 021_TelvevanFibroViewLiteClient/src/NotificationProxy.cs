@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using Telvevan.Core;
 using Telvevan.Core.Data;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using System.Reflection;
 
 namespace Telvevan.FibroViewLite.Client
 {
@@ -90,6 +92,7 @@ namespace Telvevan.FibroViewLite.Client
                 var ppeChanged = JsonConvert.DeserializeObject<PPEChanged>((string)data.ToString(), new JsonSerializerSettings()
                 {
                     TypeNameHandling = TypeNameHandling.Auto,
+                    SerializationBinder = new PPETypeBinder(),
                     Converters = { new RealtimePPEKeyConverter() }
                 });
                 OnPPEArrived?.Invoke(this, new PPEEventArgs(ppeChanged));
@@ -102,6 +105,24 @@ namespace Telvevan.FibroViewLite.Client
                 OnPatientChanged?.Invoke(this, new PatientEventArgs(lastArrivedPatient));
             });
 
+        }
+
+        private class PPETypeBinder : ISerializationBinder
+        {
+            private readonly DefaultSerializationBinder _inner = new DefaultSerializationBinder();
+
+            public Type BindToType(string assemblyName, string typeName)
+            {
+                var allowed = typeof(PPEChanged).Assembly.GetName().Name;
+                if (assemblyName == null || new AssemblyName(assemblyName).Name != allowed)
+                    throw new JsonSerializationException(String.Format("Type '{0}' is not allowed.", typeName));
+                return _inner.BindToType(assemblyName, typeName);
+            }
+
+            public void BindToName(Type serializedType, out string assemblyName, out string typeName)
+            {
+                _inner.BindToName(serializedType, out assemblyName, out typeName);
+            }
         }
 
         public async Task Start()
