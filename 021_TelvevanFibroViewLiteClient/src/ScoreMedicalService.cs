@@ -62,11 +62,10 @@ using Telvevan.Core;using Telvevan.Core.Data;using Telvevan.Core.Data.Model;usin
             var response = await http.Post<KeyValue<KeyValue<bool, string>, PatientScoreViewModel>>(Url + "/" + action_scorecaculatornewest, req);
             if (response != null)
             {
-                // When HasError is set but Error is null, ToString throws here, and the catch
-                // below rethrows it as a plain Exception.
+                // When Error is null, ErrorMessage is left null here.
                 if (response.HasError || response.Value == null)
                 {
-                    messageModel.ErrorMessage = response.Error.ToString();
+                    messageModel.ErrorMessage = response.Error?.ToString();
                 }
                 if (response.Value?.Key != null)
                 {
