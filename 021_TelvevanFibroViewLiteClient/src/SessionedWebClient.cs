@@ -146,7 +146,7 @@ namespace Telvevan.FibroViewLite.Client
 					{
 						if (response.StatusCode == HttpStatusCode.Unauthorized)
 						{
-							return new Response<TResponse>(default!, "UnauthorizedAccess");
+							return new Response<TResponse>(default!, "401 UnauthorizedAccess");
 						}
 
 						if (response.StatusCode == HttpStatusCode.NotFound)
