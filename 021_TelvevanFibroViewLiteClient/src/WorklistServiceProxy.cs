@@ -154,9 +154,7 @@ namespace Telvevan.FibroViewLite.Client
 		}
         public async Task<IEnumerable<Worklist>> QueryHISNew(string patientuid,string inPatientID,string workListID,string cardID, string targetDevices,string other)
 		{
-			// There is no "//" separator here, unlike the other routes, so this URL depends on Url
-			// or the action path supplying its own slash.
-			var url = Url + action_query_his_new + "?patientuid=" + patientuid + "&inPatientID=" + inPatientID+ "&workListID=" + workListID + "&cardID=" + cardID + "&targetDevices=" + targetDevices + "&other=" + other;
+			var url = Url + "//" + action_query_his_new + "?patientuid=" + patientuid + "&inPatientID=" + inPatientID+ "&workListID=" + workListID + "&cardID=" + cardID + "&targetDevices=" + targetDevices + "&other=" + other;
 			return await PostInternal<IEnumerable<Worklist>, object>(url, null);
 		}
 
