@@ -157,23 +157,19 @@ namespace Telvevan.Core.Modularity
                 if (_loadAssembyDic.ContainsKey(assname))
                     return;
 
-                // Compares a file name against assembly full names, which contain version and
-                // culture parts.
-                var loadedAss = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == assname);
+                // Compares the file name without its extension against the simple names of the
+                // assemblies already in the domain.
+                var loadedAss = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == Path.GetFileNameWithoutExtension(assname));
                 // Checked again under the lock because the first check ran without it.
                 lock (_loadAssembyDic)
                 {
                     if (_loadAssembyDic.ContainsKey(assname))
                         return;
 
-                    if (loadedAss != null)
-                    {
-                        _loadAssembyDic.Add(assname, loadedAss);
-                        return;
-                    }
                     // A relative path is combined with the module folder; a rooted path replaces
                     // it, as Path.Combine does.
-                    loadedAss = Assembly.LoadFile(Path.GetFullPath(Path.Combine(_workspace.GetFolder("module").FullName, assembly)));
+                    if (loadedAss == null)
+                        loadedAss = Assembly.LoadFile(Path.GetFullPath(Path.Combine(_workspace.GetFolder("module").FullName, assembly)));
                     _loadAssembyDic.Add(assname, loadedAss);
                 }
                 // When checkModule is false the assembly is only loaded and its modules are not
@@ -188,7 +184,7 @@ namespace Telvevan.Core.Modularity
                 {
                     // Each concrete type implementing IModule is created through its parameterless
                     // constructor; one that fails throws and stops the scan.
-                    if (moduletype.IsAssignableFrom(t) && moduletype != t)
+                    if (moduletype.IsAssignableFrom(t) && moduletype != t && !t.IsAbstract)
                     {
                         var module = Activator.CreateInstance(t) as IModule;
                         if (module != null)
