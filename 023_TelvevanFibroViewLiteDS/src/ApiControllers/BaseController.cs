@@ -6,6 +6,7 @@ using Telvevan.FibroViewLite.DS.Repository;
 using Telvevan.FibroViewLite.DS.Services;
 using LinqToDB;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using Serialize.Linq.Interfaces;
 using Serialize.Linq.Nodes;
 using System;
@@ -32,8 +33,20 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
         protected JsonSerializerSettings JsonSerializerSettings { get; set; } = new JsonSerializerSettings()
         {
             DateParseHandling = DateParseHandling.DateTimeOffset,
-            TypeNameHandling = TypeNameHandling.Objects
+            TypeNameHandling = TypeNameHandling.Objects,
+            SerializationBinder = new ExpressionNodeBinder()
         };
+
+        private class ExpressionNodeBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (type.Assembly != typeof(ExpressionNode).Assembly || type.Namespace != typeof(ExpressionNode).Namespace)
+                    throw new JsonSerializationException($"Type '{typeName}' is not allowed.");
+                return type;
+            }
+        }
 
 
         public BaseController(IServiceContainer serviceContainer)
