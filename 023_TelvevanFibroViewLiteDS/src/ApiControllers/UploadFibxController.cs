@@ -86,6 +86,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
         }
        
         [HttpGet]
+        [SigninCheck]
         public IHttpActionResult GetOnogingUploadRequest()
         {
             try
