@@ -63,6 +63,10 @@ namespace Telvevan.FibroViewLite.DS.Services
                     if (p == null)
                     {
                         pid = await AddPatient(req.Patient.ToPatient());
+                        if (pid == -1)
+                        {
+                            return new FibxUploadResponseInteral { IsUploadCompleted = false, IsUploadSuccess = "false", PatientId = null };
+                        }
                     }
                     else
                     {
@@ -77,7 +81,10 @@ namespace Telvevan.FibroViewLite.DS.Services
                 var fibuid = req.FibxUid;
                 if (pid != -1)
                 {
-                    await AssignPatient(fibuid, pid);
+                    if (!await AssignPatient(fibuid, pid))
+                    {
+                        return new FibxUploadResponseInteral { IsUploadCompleted = false, IsUploadSuccess = "false", PatientId = pid };
+                    }
                 }
                 return new FibxUploadResponseInteral { IsUploadCompleted = true, IsUploadSuccess = "true", PatientId = pid };
             }
@@ -121,13 +128,16 @@ namespace Telvevan.FibroViewLite.DS.Services
 
         public async Task<bool> CanPublisReport(Telvevan.Core.Data.Exam exam)
         {
-            await _userManager.CreateAuditLog(
-                new AuditLog()
-                {
-                    Place = "检查报告管理",
-                    Operate = "自动绑定检查报告到患者档案,报告ID:" + exam?.ExamUID + ",患者ID:" + exam?.PatientId,
-                    Result = "成功",
-                });
+            if (_userManager != null)
+            {
+                await _userManager.CreateAuditLog(
+                    new AuditLog()
+                    {
+                        Place = "检查报告管理",
+                        Operate = "自动绑定检查报告到患者档案,报告ID:" + exam?.ExamUID + ",患者ID:" + exam?.PatientId,
+                        Result = "成功",
+                    });
+            }
 
             var tuple = Tuple.Create(exam, UserInfo.SessionID);
             return await _examService.CanPublishReport(tuple);
@@ -138,6 +148,9 @@ namespace Telvevan.FibroViewLite.DS.Services
             _examServiceRef = examService;
             _configurationRef = configuration;
             _notificationServiceRef = notificationService;
+            _examService = examService;
+            _configuration = configuration;
+            _examNotificationService = notificationService;
         }
         private async Task<bool> UpdatePatient(Patient patient)
         {
