@@ -86,18 +86,28 @@ namespace Telvevan.FibroViewLite.DS.Services
                     }
                 }
 
-                if (!lst.ContainsKey(req.Order))
+                int count = 0;
+                SortedList<int, FibxUploadRequest> parts = null;
+                lock (lst)
                 {
-                    lst.Add(req.Order, req);
+                    if (!lst.ContainsKey(req.Order))
+                    {
+                        lst.Add(req.Order, req);
+                        count = lst.Keys.Count;
+                        if (count == req.Total)
+                        {
+                            parts = new SortedList<int, FibxUploadRequest>(lst);
+                        }
+                    }
                 }
 
-                if (lst.Keys.Count < req.Total)
+                if (count < req.Total)
                 {
                     res.IsUploadCompleted = false;
                 }
-                else if (lst.Keys.Count == req.Total)
+                else if (parts != null)
                 {
-                    if (await WriteFibxToFile(req.FileName, lst))
+                    if (await WriteFibxToFile(req.FileName, parts))
                     {
                         res.IsUploadSuccess = "true";
                         res.IsUploadCompleted = true;
