@@ -359,7 +359,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                        new
                        {
                            id = id,
-                           dateTime = dateTime.DateTime.ToUniversalTime(),
+                           dateTime = dateTime.UtcDateTime,
                            ts = ts,
                            device = targetDevice,
                            checkinNo = checkinNo ?? "001"
@@ -372,7 +372,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                    new
                    {
                        id = id,
-                       dateTime = dateTime.DateTime.ToUniversalTime(),
+                       dateTime = dateTime.UtcDateTime,
                        ts = ts,
                        device = targetDevice
                    }, transaction: transaction);
@@ -426,6 +426,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                         using (var transaction = conn.BeginTransaction(IsolationLevel.ReadCommitted))
                         {
                             bool hasException = false;
+                            string createdUid = null;
 
                             try
                             {
@@ -436,7 +437,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                                 Worklist commitedWorklist = null;
                                 if (!string.IsNullOrEmpty(worklist.Uid))
                                 {
-                                    commitedWorklist = await transaction.Connection.QueryFirstOrDefaultAsync<Worklist>("SELECT w1.Uid,w1.Active ,w1.Comment ,w1.EsCloudWorklistId ,w1.EmrMessageId ,w1.IsArrived ,w1.SendingApplication ,w1.Status ,w1.TargetDevice ,w1.TimeArrival ,w1.TimeBegin ,w1.TimeEnd ,w1.MessageId ,w1.IsDeleted ,w1.PatientId ,w1.DataField1 ,w1.DataField2 ,w1.LongDataField ,w1.DICOMAccessionNumber ,w1.DICOMPatientID ,w1.DICOMStudyInstanceID ,w1.InPatientNo ,w1.OutPatientNo ,w1.CheckupPatientNo ,w1.BedNo ,w1.PatientType ,w1.ApplyDeptCode ,w1.ApplyDeptName ,w1.ApplyDocNo ,w1.ApplyDocName ,w1.OpDeptCode ,w1.OpDeptName ,w1.ExamTypeCode ,w1.ExamTypeName FROM fsconnect_worklist as w1 WHERE w1.uid=@uid ",
+                                    commitedWorklist = await transaction.Connection.QueryFirstOrDefaultAsync<Worklist>("SELECT w1.Uid,w1.Active ,w1.Comment ,w1.EsCloudWorklistId ,w1.EmrMessageId ,w1.IsArrived ,w1.SendingApplication ,w1.Status ,w1.TargetDevice ,w1.TimeArrival ,w1.TimeBegin ,w1.TimeEnd ,w1.MessageId ,w1.IsDeleted ,w1.PatientId ,w1.DataField1 ,w1.DataField2 ,w1.LongDataField ,w1.DICOMAccessionNumber ,w1.DICOMPatientID ,w1.DICOMStudyInstanceID ,w1.InPatientNo ,w1.OutPatientNo ,w1.CheckupPatientNo ,w1.BedNo ,w1.PatientType ,w1.ApplyDeptCode ,w1.ApplyDeptName ,w1.ApplyDocNo ,w1.ApplyDocName ,w1.OpDeptCode ,w1.OpDeptName ,w1.ExamTypeCode ,w1.ExamTypeName ,w1.ExamUid ,w1.CheckinNo ,w1.InstitutionId ,w1.Chargestate FROM fsconnect_worklist as w1 WHERE w1.uid=@uid ",
                                         new { uid = worklist.Uid });
                                 }
 
@@ -451,6 +452,21 @@ namespace Telvevan.FibroViewLite.DS.Services
                                         if (!worklist.PatientId.HasValue)
                                         {
                                             worklist.PatientId = commitedWorklist.PatientId;
+                                        }
+
+                                        if (worklist.ExamUid == null)
+                                        {
+                                            worklist.ExamUid = commitedWorklist.ExamUid;
+                                        }
+
+                                        if (worklist.CheckinNo == null)
+                                        {
+                                            worklist.CheckinNo = commitedWorklist.CheckinNo;
+                                        }
+
+                                        if (!worklist.InstitutionId.HasValue)
+                                        {
+                                            worklist.InstitutionId = commitedWorklist.InstitutionId;
                                         }
 
                                         // A row that is already soft-deleted stays deleted even if
@@ -538,7 +554,7 @@ namespace Telvevan.FibroViewLite.DS.Services
 
                                     if (r > 0)
                                     {
-                                        NotifyWorklistChange(WorklistChange.WorklistChangedType.Created, worklist.Uid);
+                                        createdUid = worklist.Uid;
                                     }
                                 }
                             }
@@ -558,6 +574,10 @@ namespace Telvevan.FibroViewLite.DS.Services
                                     else
                                     {
                                         transaction.Commit();
+                                        if (createdUid != null)
+                                        {
+                                            NotifyWorklistChange(WorklistChange.WorklistChangedType.Created, createdUid);
+                                        }
                                     }
                                 }
                             }
