@@ -39,7 +39,10 @@ namespace Telvevan.FibroViewLite.Connectivity
 
                 var test = new ChannelTest(_factory.CreateChannel(channel , true), request.RawMessage, this._clogger, request.ContentType);
                 await test.Start();
-                _runningTests.Add(test.Id, test);
+                lock (_runningTests)
+                {
+                    _runningTests.Add(test.Id, test);
+                }
                 return test.Id;
             }
             catch (Exception e)
@@ -73,7 +76,13 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             try
             {
-                if (_runningTests.TryGetValue(id , out var test))
+                ChannelTest test;
+                bool found;
+                lock (_runningTests)
+                {
+                    found = _runningTests.TryGetValue(id , out test);
+                }
+                if (found)
                 {
                     var result = await test.GetLogs();
                     return result;
@@ -92,7 +101,10 @@ namespace Telvevan.FibroViewLite.Connectivity
 
         public void Clear()
         {
-            _runningTests.Clear();
+            lock (_runningTests)
+            {
+                _runningTests.Clear();
+            }
         }
     }
 }

@@ -22,17 +22,20 @@ namespace Telvevan.FibroViewLite.Connectivity
 
     public async Task<IEnumerable<ChannelLog>> GetAllLogs(int channelId)
     {
-      if (_logs.TryGetValue(channelId, out List<Connectivity.Clog> logList))
+      lock (_logs)
       {
-        // Logs whose Count is zero are skipped; start and end times are returned in UTC.
-        return logList.Where(c => c.Count > 0).Select(c => new ChannelLog
+        if (_logs.TryGetValue(channelId, out List<Connectivity.Clog> logList))
         {
-          ChannelId = channelId,
-          EndTime = c.EndTime?.DateTime.ToUniversalTime(),
-          Message = c.ToString(),
-          StartTime = c.StartTime?.DateTime.ToUniversalTime(),
-          Tag = c.Tag
-        }).ToList();
+          // Logs whose Count is zero are skipped; start and end times are returned in UTC.
+          return logList.Where(c => c.Count > 0).Select(c => new ChannelLog
+          {
+            ChannelId = channelId,
+            EndTime = c.EndTime?.DateTime.ToUniversalTime(),
+            Message = c.ToString(),
+            StartTime = c.StartTime?.DateTime.ToUniversalTime(),
+            Tag = c.Tag
+          }).ToList();
+        }
       }
       return await Task.FromResult(Enumerable.Empty<ChannelLog>());
     }
@@ -53,13 +56,16 @@ namespace Telvevan.FibroViewLite.Connectivity
         EnableDetailedLog = enableDetailedLog
       };
 
-      if (_logs.TryGetValue(channelId, out List<Connectivity.Clog> logList))
+      lock (_logs)
       {
-        logList.Add(clog);
-      }
-      else
-      {
-        _logs.Add(channelId, new List<Connectivity.Clog>() { clog });
+        if (_logs.TryGetValue(channelId, out List<Connectivity.Clog> logList))
+        {
+          logList.Add(clog);
+        }
+        else
+        {
+          _logs.Add(channelId, new List<Connectivity.Clog>() { clog });
+        }
       }
 
       return clog;
