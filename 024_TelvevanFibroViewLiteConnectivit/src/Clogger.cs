@@ -39,13 +39,13 @@ namespace Telvevan.FibroViewLite.Connectivity
 
         public async Task Commit(string clogId)
         {
-            Func<IClog, bool> f = (IClog clog) => clog.ClogId == clogId && clog.Count > 0;
+            Func<IClog, bool> f = (IClog clog) => clog.ClogId == clogId;
             await this.CommitLogs(f);
         }
 
         public async Task Commit(int messageId)
         {
-            Func<IClog, bool> f = (IClog clog) => clog.MessageId == messageId && clog.Count > 0;
+            Func<IClog, bool> f = (IClog clog) => clog.MessageId == messageId;
             await this.CommitLogs(f);
         }
 
@@ -54,7 +54,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             IEnumerable<ChannelLog> logs = Enumerable.Empty<ChannelLog>();
             lock(_locker)
             {
-                logs = _clogs.Where(filter).Select(clog =>
+                logs = _clogs.Where(filter).Where(clog => clog.Count > 0).Select(clog =>
                 new ChannelLog
                 {
                     ChannelId = clog.ChannelId,
