@@ -175,14 +175,16 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             try
             {
-                // Channels stay in the dictionary after being stopped, and a throw from one
+                // Each channel is removed from the dictionary once stopped, and a throw from one
                 // channel leaves later ones running and the timer alive.
                 foreach (var ch in _runningChannels?.Values)
                 {
                     await ch.Stop(ch.ID);
+                    _runningChannels.TryRemove(ch.ID, out _);
                 }
                 _timer?.Dispose();
                 _timer = null;
+                IsStarted = false;
                 Stopped?.Invoke(this, new EventArgs());
             }
             catch (Exception ex)
@@ -274,12 +276,26 @@ namespace Telvevan.FibroViewLite.Connectivity
                 if (channelInstance.Status == ChannelStatus.Running)
                 {
                     var channel = _channelFactory.CreateChannel(channelInstance);
-                    // Here the channel is tracked before it starts, and Start's result is not
-                    // checked, so a channel that fails to start stays in the running set.
+                    // Here the channel is tracked before it starts, and is removed again if Start
+                    // returns false or throws.
                     if (_runningChannels.TryAdd(channelId, channel))
                     {
-                        await channel.Start();
-                        this._log.Info($"ConnectivityManager: a new channel#{channelId} is Added and Started.");
+                        bool started = false;
+                        try
+                        {
+                            started = await channel.Start();
+                        }
+                        finally
+                        {
+                            if (!started)
+                            {
+                                _runningChannels.TryRemove(channelId, out _);
+                            }
+                        }
+                        if (started)
+                        {
+                            this._log.Info($"ConnectivityManager: a new channel#{channelId} is Added and Started.");
+                        }
                     }
                 }
                 this._log.Info($"ConnectivityManager: a new channel#{channelId} is Added. status={channelInstance.Status}");
