@@ -534,9 +534,9 @@ namespace Telvevan.FibroViewLite.Connectivity
             IsBusy = true;
             try
             {
-                // With override on, the TestMessage text is sent. Otherwise null is sent and the
+                // With override off, the TestMessage text is sent. Otherwise null is sent and the
                 // service picks the message.
-                string msg = OverrideRawMessage ? TestMessage : null;
+                string msg = OverrideRawMessage ? null : TestMessage;
                 var result = await _connectivityService.RunNewTest(ChannelId, msg, ContentType);
                 // A null result or an empty log list leaves the previous DebugData and log
                 // untouched.
