@@ -201,7 +201,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 data.ReportImage = LoadImageReport(exam.Source);
                 // The exam's worklist is made to point back at this exam before the exam is put
                 // into the payload, so the receiver sees the two linked consistently.
-                if (exam?.Worklist?.ExamUid != exam?.ExamUID)
+                if (exam?.Worklist != null && exam.Worklist.ExamUid != exam.ExamUID)
                     exam.Worklist.ExamUid = exam.ExamUID;
                 data.EXAM = exam;
                 if (exam != null && (command.Type == Core.CommandType.ReportPublish || command.Type == Core.CommandType.ImagePublish || command.Type == Core.CommandType.ScorePublish))
@@ -308,7 +308,8 @@ namespace Telvevan.FibroViewLite.Connectivity
                 var workListService = context.Container.Resolve<Business.Interface.UserCase.Interface.IWorklistService>();
                 var wl = await workListService.GetById(command.WorklistId);
                 data.WORKLIST = wl;
-                await LoadMessageData(context, data, wl);
+                if (wl != null)
+                    await LoadMessageData(context, data, wl);
             }
         }
 
