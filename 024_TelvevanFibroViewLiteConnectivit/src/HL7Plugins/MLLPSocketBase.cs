@@ -73,7 +73,7 @@ namespace HL7Plugins
 
                                 bytesBuffer.AddRange(HL7V2ByteHelper.CopyBytes(bytes, 0, count));
 
-                                if (HL7V2MessageHelper.FindHL7Message(bytesBuffer, out byte[] messageBuffer, out byte[] remainBuffer))
+                                while (HL7V2MessageHelper.FindHL7Message(bytesBuffer, out byte[] messageBuffer, out byte[] remainBuffer))
                                 {
                                     // remained buffer
                                     bytesBuffer = new List<byte>(DefaultBufferLength);
@@ -88,6 +88,7 @@ namespace HL7Plugins
                         }
                         else
                         {
+                            ReleaseSocket(receiveSocket);
                             break;
                         }
                     }
