@@ -115,7 +115,10 @@ namespace HL7Plugins
                     catch (Exception ex)
                     {
                         System.Console.WriteLine(ex);
-                        break;
+                        if (cancelToken.IsCancellationRequested || ex is ObjectDisposedException)
+                        {
+                            break;
+                        }
                     }
                 }
             }).ConfigureAwait(false);
