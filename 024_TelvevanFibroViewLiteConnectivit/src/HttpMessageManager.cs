@@ -57,11 +57,19 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             try
             {
-                if (_listenerDic.TryGetValue(messageType, out var list))
+                List<Listener> list;
+                lock (_lockObj)
                 {
-                    // Purges disposed listeners before delivery, so a disposed listener receives
-                    // nothing further.
-                    list.RemoveAll(l => l.IsDisposed);
+                    if (_listenerDic.TryGetValue(messageType, out list))
+                    {
+                        // Purges disposed listeners before delivery, so a disposed listener receives
+                        // nothing further.
+                        list.RemoveAll(l => l.IsDisposed);
+                        list = new List<Listener>(list);
+                    }
+                }
+                if (list != null)
+                {
                     foreach (var ls in list)
                     {
                         try
