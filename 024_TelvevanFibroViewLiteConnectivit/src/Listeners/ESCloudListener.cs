@@ -262,7 +262,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
                         if (_tokenResponse?.IsError ?? false)
                         {
-                            throw _tokenResponse.Exception;
+                            throw _tokenResponse.Exception ?? new InvalidOperationException($"{_tokenResponse.Error}: {_tokenResponse.ErrorDescription}");
                         }
 
                         // Refresh the token 600 seconds before the server says it expires. With

@@ -204,7 +204,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                     _tokenResponse = await client.RequestClientCredentialsTokenAsync(request);
 
                     if (_tokenResponse?.IsError ?? false) {
-                        throw _tokenResponse.Exception;
+                        throw _tokenResponse.Exception ?? new InvalidOperationException($"{_tokenResponse.Error}: {_tokenResponse.ErrorDescription}");
                     }
 
                     // Example: with ExpiresIn = 3600, _tokenExpired is now + 3000 s. TokenExpired

@@ -145,7 +145,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
                                 Scope = Scope
                             });
                             if (_tokenResponse?.IsError ?? false)
-                                throw _tokenResponse.Exception;
+                                throw _tokenResponse.Exception ?? new InvalidOperationException($"{_tokenResponse.Error}: {_tokenResponse.ErrorDescription}");
                             // Expiry is stored 600 seconds early, e.g. ExpiresIn 3600 gives UtcNow
                             // plus 3000 seconds; an ExpiresIn under 600 gives an expiry already in
                             // the past.
