@@ -195,7 +195,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
                     MoveToBackup(new FileInfo(e.FullPath), e.Name);
                     return;
-                }).Forget(_log);
+                }).Unwrap().Forget(_log);
             }
         }
 
