@@ -161,6 +161,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 if (val.Key != null)
                 {
                     clog.Info($"got {vals.Count()} queue messages from polling, take the first one to run.");
+                    if (message == null)
+                    {
+                        message = JobMessage.NewArrive(JsonConvert.SerializeObject(val), new MessageData(), Name, null, ContentTypes.KeyValue);
+                    }
                     message.RawMessage = JsonConvert.SerializeObject(val);
                     if (message.Data == null)
                     {
