@@ -111,7 +111,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             var clog = context.NewChannelLog(message?.ID, Name);
 
 
-            // message is allowed to be null here, but then it is written to below and would throw.
+            // message is allowed to be null here; a new job message is then created for the polled item.
             if (string.IsNullOrWhiteSpace(message?.RawMessage))
             {
                 //当未传入指定的识别码时
@@ -123,6 +123,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 if (firstItem != null)
                 {
                     clog.Info($"got {messages.Count()} queue messages from polling, take the first one to run.");
+                    message = message ?? JobMessage.NewArrive(firstItem, tag: Name, contentType: Core.Connectivity.ContentTypes.MqApi);
                     message.RawMessage = firstItem;
                     message.Tag = Name;
                 }
