@@ -75,7 +75,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             catch (Exception e)
             {
                 context.Error(e.ToString());
-                throw;
+                Stop();
             }
         }
 
