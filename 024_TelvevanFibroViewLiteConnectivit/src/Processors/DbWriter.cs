@@ -37,7 +37,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 context.Info(String.Format("start to process message#{0}", message.ID));
                 //根据通道Job过程的输入参数，设置Task，进而生成sql语句
                 var messageData = message.Data;
-                // Starts as true, so empty data or a failed CanExecute still reports success.
+                // Starts as true, so empty data still reports success.
                 bool success = true;
                 // A null Data gives null here, which compares false and takes the skip branch.
                 if (messageData?.Count > 0)
@@ -46,6 +46,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                     //数据库 sql语句，
                     var rst = _task.CanExecute();
                     context.Log(rst);
+                    success = rst.IsSuccess;
                     if (rst.IsSuccess)
                     {
                         _task.SqlParameters = messageData;

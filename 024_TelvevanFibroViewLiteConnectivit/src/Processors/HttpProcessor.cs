@@ -38,8 +38,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
             context.Info(string.Format("{0}: channel#{1} message#{2} start to process.", Name, context.ChannelId, message.ID));
             var canExecute = _httpTask.CanExecute();
             context.Log(canExecute);
-            // When CanExecute fails, only the log records it; IsSuccess and the message data are
-            // left as they were.
+            // When CanExecute fails, nothing is sent and the message is marked unsuccessful.
             if (canExecute.IsSuccess)
             {
                 _httpTask.BindData(message.Data);
@@ -60,6 +59,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 {
                     message.IsExitKeyAdd("HttpResponse", (rst.Data as HttpResponse));
                 }
+            }
+            else
+            {
+                message.IsSuccess = false;
             }
             context.Info(string.Format("{0}: message#{1} end of process.", Name, message.ID));
             await context.CommitLog();
