@@ -52,10 +52,12 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                     context.Info($"{Name}: start to process message#{message.ID}");
 
                     var data = message.Data;
+                    var succeeded = true;
                     if (data != null)
                     {
                         var canl = _task.CanExecute();
                         context.Log(canl);
+                        succeeded = canl.IsSuccess;
                         if (canl.IsSuccess)
                         {
 
@@ -69,6 +71,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                                 var rs = _task.SendReport((IDictionary<string,object>)data, exam, worklist);
 
                                 context.Log(rs);
+                                succeeded = rs.IsSuccess;
                             }
 
                         }
@@ -79,11 +82,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                         context.Info("message data size is null, skip to execute");
                     }
 
-                    // The message is marked successful and processed even when data was null,
-                    // CanExecute failed or no exam was found; only an exception sets IsSuccess to
-                    // false.
-                    message.IsSuccess = true;
-                    message.Status = JobStatus.Processed;
+                    // The message is marked successful and processed even when data was null or
+                    // no exam was found; an exception, a failed CanExecute or a failed report send
+                    // sets IsSuccess to false.
+                    message.IsSuccess = succeeded;
+                    if (succeeded)
+                    {
+                        message.Status = JobStatus.Processed;
+                    }
                 }
                 catch (Exception e)
                 {
