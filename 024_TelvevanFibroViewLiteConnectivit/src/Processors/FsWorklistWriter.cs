@@ -131,7 +131,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
 
         /// <summary>
         /// An empty Data dictionary is treated as a duplicate and completed as a success without
-        /// calling any service. Every other path also ends Completed and successful; mapping
+        /// calling any service. A failed worklist save leaves the message unsuccessful and not
+        /// Completed. Every other path also ends Completed and successful; mapping
         /// failures are reported only through cxt.Abort inside MapWorklist.
         /// </summary>
         public async System.Threading.Tasks.Task Process(ChannelContext context, JobMessage message)
@@ -158,6 +159,12 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 context.Info($"{worklists.Count()} Worklist(s) parsed from message, Calling worklist service.");
                 var done = await wlsvc.CreateOrUpdate(worklists, patientUpdateType, worklistUpdateType);
                 context.Info($"IsSuccess:{done}, {worklists?.Count()} Worklist(s) been added/updated.");
+                if (!done)
+                {
+                    context.Error($"Worklist service failed to save message[{message.ID}].");
+                    message.IsSuccess = false;
+                    return;
+                }
             }
             else
             {
@@ -413,7 +420,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
 
             if (TryGetValue(KEY_DELETE, item, out delete))
             {
-                wl.IsDeleted = Convert.ToBoolean(delete);
+                try
+                {
+                    wl.IsDeleted = Convert.ToBoolean(delete);
+                }
+                catch (Exception ex)
+                {
+                    cxt.Abort("DELETE Map Error", ex);
+                }
             }
 
             // The non-short-circuit & evaluates TryGetValue whether or not isNew is set. These IDs
