@@ -75,8 +75,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
         }
 
         /// <summary>
-        /// Does not call InitTask, so _task stays null unless Process has run earlier on this
-        /// instance.
+        /// Does not call InitTask itself; ProcessInternal initialises the service once the logger
+        /// is resolved.
         /// </summary>
         public Task RunOnce(ChannelContext context, JobMessage message)
         {
@@ -88,6 +88,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
             _context = context ?? throw new ArgumentNullException(nameof(context));
             // Keeps a logger that is already set and resolves one only when none is present.
             _log = _log??context.Container.Resolve<Telvevan.Core.ILogger>();
+            InitTask();
             return Task.Run(() =>
             {
                 try
@@ -120,6 +121,11 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                                 res2.Info("返回消息通过$.Data.MQResult 进行返回.");
                             }
                             context.Log(res2);
+                        }
+                        else
+                        {
+                            message.IsSuccess = false;
+                            return;
                         }
                     }
                     else
