@@ -63,8 +63,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                         _task.Message = _messageHandler.Build(data);
                         _task.Headers= _messageHandler.BuildHeaders(data);
 
-                        // When CanExecute fails, nothing is sent, yet the message is still marked
-                        // successful and completed below.
+                        // When CanExecute fails, nothing is sent and the message is marked unsuccessful.
                         var res = _task.CanExecute();
                         context.Log(res);
 
@@ -73,13 +72,18 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                             var res2 = _task.Execute();
                             context.Log(res2);
                         }
+                        else
+                        {
+                            message.IsSuccess = false;
+                            return;
+                        }
                     }
                     else
                     {
                         context.Info("message data size is null, skip to execute");
                     }
 
-                    // Also reached when the data is null or the put was skipped.
+                    // Also reached when the data is null.
                     message.IsSuccess = true;
                     message.Status = JobStatus.Completed;
                 }
