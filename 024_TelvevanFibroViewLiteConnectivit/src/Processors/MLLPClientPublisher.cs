@@ -143,8 +143,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
               })
               .ExecuteAndCapture(() =>
               {
-                  // Send errors are logged and turned into an empty ack, so only the timeout ends
-                  // up in FinalException.
+                  // Send errors are logged and rethrown, so they end up in FinalException along
+                  // with the timeout.
                   try
                   {
                       return client.SendHL7Message(hl7message);
@@ -152,8 +152,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                   catch (Exception ex)
                   {
                       context.Error(ex.ToString());
+                      throw;
                   }
-                  return string.Empty;
               });
 
             // Disposed after the send completes or after the timeout fires.
