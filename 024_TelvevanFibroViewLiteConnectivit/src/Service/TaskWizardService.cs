@@ -239,8 +239,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
                                     };
                                 }
 
-                                // StartQuartzJob logs and swallows its own exceptions, so the code
-                                // below still marks the task started even if scheduling threw.
+                                // StartQuartzJob throws when the job was not scheduled, so the
+                                // code below only marks the task started when scheduling succeeded.
                                 StartQuartzJob(channel, taskEditInfo, script);
 
                                 taskEditInfo.IsStart = true;
@@ -629,10 +629,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
                     $"TaskGroup",
                     jobDataMap,
                     _log);
+                // QuartzBase logs and swallows its own failures, so the job is looked up here.
+                if (!StdSchedulerFactory.GetDefaultScheduler().Result.CheckExists(new JobKey($"TaskJobs_{taskEditInfo.ID}", "TaskGroup")).Result)
+                    throw new InvalidOperationException($"定时任务ID：{taskEditInfo.ID}调度失败");
             }
             catch (Exception ex)
             {
                 _log.Error(ex);
+                throw;
             }
         }
 
