@@ -334,8 +334,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DICOM
 
                 // A wrong extension is only recorded in the result. Building and sending still go
                 // on.
-                if (!string.Equals(".jpeg", reportUrlExtension, StringComparison.OrdinalIgnoreCase) &&
-                    !string.Equals(".tif", reportUrlExtension, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals("jpeg", reportUrlExtension, StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals("tif", reportUrlExtension, StringComparison.OrdinalIgnoreCase))
                     result.Error($"Incorrect report file format,only JPG/JPEG file format supported.", new NotSupportedException($"extension not supported."));
 
                 var patientBirthDate = (DateTimeOffset?)exam.Patient?.DateOfBirth;
@@ -379,7 +379,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DICOM
                 // worklist.
                 if (wl != null && string.IsNullOrEmpty(wl.DICOMAccessionNumber))
                 {
-                    wl.DICOMAccessionNumber = exam?.Worklist.DICOMAccessionNumber;
+                    wl.DICOMAccessionNumber = exam?.Worklist?.DICOMAccessionNumber;
                 }
 
                 //Accession Number 必需要有,否则RIS无法获取CT工作列表
