@@ -184,7 +184,15 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
             // neither sent nor read back.
             if (Setting.IsESCloud)
             {
-                httpClient = await GetESCloudHttpClient();
+                try
+                {
+                    httpClient = await GetESCloudHttpClient();
+                }
+                catch (Exception ex)
+                {
+                    result.Error("failed to do http request", ex);
+                    return result;
+                }
             }
             else
             {
@@ -287,9 +295,11 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
                     else if (Setting.ContentType == Model.ContentTypes.URL_ENCODED || Setting.ContentType == Model.ContentTypes.FORM_URLENCODED)
                     {
                         contentMediaType = contentMediaType ?? "application/x-www-form-urlencoded";
-                        // This body is built from ContentForms and not from ContentText; the block
-                        // at line 265 may replace it.
-                        var content = new FormUrlEncodedContent(Setting.ContentForms);
+                        // This body is built from ContentForms, or from ContentText when there are
+                        // no forms; the block at line 265 may replace it.
+                        var content = Setting.ContentForms?.Count > 0
+                            ? (HttpContent)new FormUrlEncodedContent(Setting.ContentForms)
+                            : new StringContent(Setting.ContentText, Encoding.UTF8, contentMediaType);
                         request.Content = content;
                     }
                 }
