@@ -92,11 +92,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.IO
         }
         private void MoveFile(byte[] fileData, string destinationFolderPath)
         {
-            // Leading slashes are stripped because Path.Combine would otherwise treat "\a.txt" as
-            // rooted and discard the temp folder. A null RelativeFilePath makes Path.Combine
-            // throw.
-            string trimedValue = RelativeFilePath?.Trim().TrimStart(new[] { '\\', '/' });
-            string tempFilePath = Path.Combine(Path.GetTempPath(), trimedValue);
+            // The file is staged under a random name directly in the temp folder, so subfolders
+            // in RelativeFilePath and a blank RelativeFilePath do not affect staging.
+            string tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             File.WriteAllBytes(tempFilePath, fileData);
             string pathDest = destinationFolderPath;
 
@@ -347,6 +345,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.IO
 
                     requestStream = ftp.GetRequestStream();
                     requestStream.Write(sourceFileBytes, 0, sourceFileBytes.Length);
+                    Stream uploadStream = requestStream;
+                    requestStream = null;
+                    uploadStream.Close();
 
                     result.Info("FtpWrite write access, path:" + destFile + ", user=" + credential.UserName);
                     retryTimes = 0;
@@ -362,8 +363,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.IO
                 }
                 finally
                 {
-                    // Closing the request stream is what completes the FTP upload. It runs in
-                    // finally so a failed attempt does not leak the stream before the next retry.
+                    // Closing the request stream is what completes the FTP upload, so it is done
+                    // inside try. This only releases the stream of a failed attempt before the next retry.
                     if (requestStream != null)
                     {
                         requestStream.Close();
