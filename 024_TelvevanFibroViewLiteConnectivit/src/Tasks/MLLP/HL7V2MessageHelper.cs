@@ -132,7 +132,6 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
         public static string GetAckMessage(HL7V2MessageHeader hl7MessageHeader)
         {
             string sendingApplication = hl7MessageHeader.ReceivingApplication;
-            string sendingFacility = hl7MessageHeader.ReceivingFacility;
 
             // Local time with no zone offset.
             string dateTimeOfMessage = DateTime.Now.ToString("yyyyMMddHHmmss");
@@ -143,11 +142,12 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
             string versionID = hl7MessageHeader.VersionID;
 
             string receivingApplication = hl7MessageHeader.SendingApplication;
+            string receivingFacility = hl7MessageHeader.SendingFacility;
 
             StringBuilder sb = new StringBuilder();
             // AppendLine ends each segment with Environment.NewLine. GetHL7MessageBytes splits on
             // both CR and LF, so framing converts these to LineBytes.
-            sb.AppendLine($"MSH|^~\\&|{sendingApplication}|VelmeTec|{receivingApplication}|{sendingFacility}|{dateTimeOfMessage}||ACK|{messageControlID}|{processingID}|{versionID}");
+            sb.AppendLine($"MSH|^~\\&|{sendingApplication}|VelmeTec|{receivingApplication}|{receivingFacility}|{dateTimeOfMessage}||ACK|{messageControlID}|{processingID}|{versionID}");
             sb.AppendLine($"MSA|AA|{ hl7MessageHeader.MessageControlID}");
             return sb.ToString();
         }
