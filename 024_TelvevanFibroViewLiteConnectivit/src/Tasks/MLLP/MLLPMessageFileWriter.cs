@@ -64,7 +64,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
 
         private void WriteToFile(string contents, string targetDir)
         {
-            var fileName = string.Format("{0:yyyyMMdd_HHmmss_ffff}", DateTime.Now);
+            var fileName = string.Format("{0:yyyyMMdd_HHmmss_ffff}_{1:N}", DateTime.Now, Guid.NewGuid());
 
             File.WriteAllText(Path.Combine(targetDir, fileName + ".hl7"), contents);
         }
