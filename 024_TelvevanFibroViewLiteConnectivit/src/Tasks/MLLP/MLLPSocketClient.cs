@@ -24,7 +24,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
 
         protected static readonly int DefaultBufferLength = 8192;
         protected static readonly int MessageQueueTimerPeriod = 1000;
-        protected static readonly ConcurrentDictionary<string, TimedMessage> MessageQueue = new ConcurrentDictionary<string, TimedMessage>();
+        protected readonly ConcurrentDictionary<string, TimedMessage> MessageQueue = new ConcurrentDictionary<string, TimedMessage>();
         protected static readonly TimeSpan TimedMessageDiscardTimeSpan = new TimeSpan(1, 0, 0);
 
         public event Action<HL7V2Message> MessageArrived;
@@ -113,7 +113,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
                                 total += received;
                                 buffer.AddRange(HL7V2ByteHelper.CopyBytes(buf, 0, received));
 
-                                if (HL7V2MessageHelper.FindHL7Message(buffer, out var messageBytes, out var remainBytes))
+                                while (HL7V2MessageHelper.FindHL7Message(buffer, out var messageBytes, out var remainBytes))
                                 {
                                     buffer = new List<byte>(DefaultBufferLength);
                                     buffer.AddRange(remainBytes);
