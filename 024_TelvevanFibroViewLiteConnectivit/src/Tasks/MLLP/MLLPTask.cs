@@ -189,6 +189,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
                             MessageArrived?.Invoke(message);
                         }
                     }
+                    else
+                    {
+                        MessageArrived?.Invoke(message);
+                    }
 
                     await SendACKMessage(message);
                 }
