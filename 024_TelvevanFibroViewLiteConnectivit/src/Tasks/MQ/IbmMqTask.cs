@@ -98,7 +98,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MQ
 
                     // Default get options mean no wait, so a queue emptied by another reader
                     // throws an MQException here.
-                    destination.Get(message, gmo);
+                    try
+                    {
+                        destination.Get(message, gmo);
+                    }
+                    catch (MQException) when (result.Count > 0)
+                    {
+                        break;
+                    }
 
                     // Empty messages are consumed but neither returned nor written to disk.
                     if (message.DataLength > 0)
