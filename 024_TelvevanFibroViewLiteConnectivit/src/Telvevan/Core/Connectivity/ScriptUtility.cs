@@ -79,7 +79,7 @@ namespace Telvevan.Core.Connectivity
             {
                 return false; // 如果是 ExpandoObject，则不是数组Json
             }
-            return obj is IEnumerable;
+            return obj is IEnumerable && !(obj is string);
         }
 
         public string Trim(string content, char trim)
