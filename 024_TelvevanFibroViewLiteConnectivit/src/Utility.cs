@@ -18,7 +18,7 @@ namespace Telvevan.FibroViewLite.Connectivity
     /// </summary>
     public static async Task<string> ToCsvString<T>(IEnumerable<T> items) where T : class
     {
-      Func<object, string> quote = a => string.Format("\"{0}\"", a);
+      Func<object, string> quote = a => string.Format("\"{0}\"", a?.ToString().Replace("\"", "\"\""));
       Func<string, string, string> join = (a, b) => a + "," + b;
 
       var type = typeof(T);
