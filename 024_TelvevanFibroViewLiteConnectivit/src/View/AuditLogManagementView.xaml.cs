@@ -36,7 +36,9 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             // The touch is marked handled and a Click is raised directly, so one tap toggles the
             // box without waiting for the promoted mouse events.
             e.Handled = true;
-            (sender as CheckBox).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            CheckBox checkBox = sender as CheckBox;
+            checkBox.IsChecked = checkBox.IsChecked != true;
+            checkBox.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
     }
