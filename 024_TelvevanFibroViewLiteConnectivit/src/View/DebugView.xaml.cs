@@ -89,7 +89,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
                 if (_complitionData.ContainsKey("Index"))
                 {
                     var data = _complitionData["Index"];
-                    if (data.Any(i => i.Text.StartsWith(text)))
+                    if (completionWindow == null && data.Any(i => i.Text.StartsWith(text)))
                     {
                         completionWindow = new CompletionWindow(ta);
 
@@ -169,7 +169,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             {
                 string line = textArea.Document.Text.Substring(0, completionSegment.Offset);
                 string lastWord = line.Split(_charToSplit, StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
-                lastWord = Text.Replace(lastWord, string.Empty);
+                lastWord = Text.StartsWith(lastWord) ? Text.Substring(lastWord.Length) : Text;
                 textArea.Document.Replace(completionSegment, lastWord);
             }
         }
