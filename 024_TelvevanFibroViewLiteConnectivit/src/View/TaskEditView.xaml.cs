@@ -152,10 +152,12 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         /// <param name="e"></param>
         private void CheckBox_TouchDown(object sender, TouchEventArgs e)
         {
-            // Marks the touch as handled and raises Click by hand so one tap toggles the check
-            // box.
+            // Marks the touch as handled, toggles IsChecked and raises Click by hand so one tap
+            // toggles the check box.
             e.Handled = true;
-            (sender as CheckBox).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            var checkBox = sender as CheckBox;
+            checkBox.IsChecked = checkBox.IsChecked != true;
+            checkBox.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
 
         /// <summary>
