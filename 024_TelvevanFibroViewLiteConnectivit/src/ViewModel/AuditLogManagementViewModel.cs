@@ -65,6 +65,11 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                         {
                             string tempPath = saveFileDialog.FileName;
                             FileInfo newFile = new FileInfo(tempPath);
+                            if (newFile.Exists)
+                            {
+                                newFile.Delete();
+                                newFile = new FileInfo(tempPath);
+                            }
                             using (ExcelPackage package = new ExcelPackage(newFile))
                             {
                                 package.Workbook.Worksheets.Add("AuditLog");
