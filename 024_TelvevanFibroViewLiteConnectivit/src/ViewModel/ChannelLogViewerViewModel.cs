@@ -186,10 +186,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 
                         // The save dialog is modal and has to run on the UI thread. The lambda is
                         // async and is not awaited, so IsBusy is reset in finally before the file
-                        // is written. Errors from inside the lambda also do not reach the catch
-                        // below.
+                        // is written. Errors from inside the lambda do not reach the catch below,
+                        // so the lambda catches its own.
                         ExecuteOnUIThread(async () =>
                       {
+                        try
+                        {
                           var dialog = new System.Windows.Forms.SaveFileDialog()
                           {
                               Title = Resources.Connectivity_DownloadLog,
@@ -231,6 +233,19 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                               }
                               await _userManager.CreateAuditLog(log);
                           }
+                        }
+                        catch (Exception ex)
+                        {
+                            LeadingMessage = string.Format(Resources.Connectivity_Format_Error_Retry, ex.Message);
+
+                            ShowErrorMessage(ex);
+                            await _userManager.CreateAuditLog(new AuditLog
+                            {
+                                Place = "通道管理",
+                                Operate = $"导出通道日志记录失败,通道ID:{ChannelId},出错信息:{ex.Message}",
+                                Result = "失败"
+                            });
+                        }
                       }, DispatcherPriority.ApplicationIdle);
                     }
                     catch (Exception ex)
