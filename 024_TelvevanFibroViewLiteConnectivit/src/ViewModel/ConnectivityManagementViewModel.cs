@@ -272,9 +272,9 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     this.ShowNotification(NotificationType.Warning, Resources.Connectivity_MsgType_Warning, Resources.Connectivity_NoChannelSelected);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw;
+                this.ShowErrorNotification(ex);
             }
             finally
             {
@@ -367,6 +367,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                 if (this.CanDeployChannel())
                 {
                     this.IsBusy = true;
+                    try
+                    {
                     ChannelStatus targetStatus = ChannelStatus.Activated;
                     var result = await _connectivityService.UpdateChannelStatus(this.SelectedChannel.ID, targetStatus);
                     if (result)
@@ -396,7 +398,15 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                       {
                           await DeployChannelExportChannel();
                       });
-                    this.IsBusy = false;
+                    }
+                    catch (Exception ex)
+                    {
+                        this.ShowErrorNotification(ex);
+                    }
+                    finally
+                    {
+                        this.IsBusy = false;
+                    }
                 }
             }
             else
@@ -737,7 +747,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     // The file must hold a JSON array of channels. A parse error lands in the
                     // catch block, which writes a failure audit entry.
                     var channels = JsonConvert.DeserializeObject<IEnumerable<ChannelInstance>>(json);
-                    if (await this._connectivityService.Import(channels))
+                    bool imported = await this._connectivityService.Import(channels);
+                    if (imported)
                     {
                         // This is the number of channels read from the file, not a count returned
                         // by the service.
@@ -751,7 +762,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     {
                         this.ShowNotification(NotificationType.Error, Resources.ImportChannelFailed, null);
                     }
-                    await this._userManager.CreateAuditLog(new AuditLog { Place = "通道管理", Operate = string.Format("导入通道,成功导入{0}条通道记录", channels.Count()), Result = "成功" });
+                    await this._userManager.CreateAuditLog(new AuditLog { Place = "通道管理", Operate = string.Format("导入通道,成功导入{0}条通道记录", imported ? channels.Count() : 0), Result = imported ? "成功" : "失败" });
                 }
                 catch (Exception ex)
                 {
