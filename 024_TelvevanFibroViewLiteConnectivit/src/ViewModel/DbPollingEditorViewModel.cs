@@ -113,6 +113,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             this.IsBusy = true;
             Task.Run(() =>
             {
+                try
+                {
                 // Built from the current unsaved field values, so the test reflects what is on
                 // screen and not what is stored.
                 var runsqlTask = new RunSqlTask(ConnectionString, DbProvider);
@@ -126,9 +128,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                 }
 
                 ShowMessage($"Connection is connected: {connected}");
-                // Set outside any finally block, so an exception in the test leaves IsBusy set to
-                // true.
-                IsBusy = false;
+                }
+                finally
+                {
+                    // Set in a finally block, so an exception in the test still clears IsBusy.
+                    IsBusy = false;
+                }
             }).Forget(_log);
         }
 
