@@ -248,11 +248,11 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 		}
 
 		/// <summary>
-		/// Title is checked here but never stored in the snapshot, so it never counts as changed.
+		/// Title and the signature image are compared against the snapshot like the other fields.
 		/// SelectedDevice is compared by reference, so adding to or removing from the same
 		/// collection does not count as a change.
 		/// </summary>
-		public bool IsDirty => IsObservableFieldChanged("Title", Title) || IsObservableFieldChanged("Address", Address) || IsObservableFieldChanged("IsActive", IsActive) || IsObservableFieldChanged("ImageSouce", ImageSouce) || IsObservableFieldChanged("ExternalCode", ExternalCode) || IsObservableFieldChanged("SelectedDevice", SelectedDevice);
+		public bool IsDirty => IsObservableFieldChanged("Title", Title) || IsObservableFieldChanged("Address", Address) || IsObservableFieldChanged("IsActive", IsActive) || IsObservableFieldChanged("ImageSouce", ImageSouce) || IsObservableFieldChanged("SignImageSouce", SignImageSouce) || IsObservableFieldChanged("ExternalCode", ExternalCode) || IsObservableFieldChanged("SelectedDevice", SelectedDevice);
 
 		public EditInstitutionViewModel(IServiceContainer container)
 			: base(container)
@@ -380,7 +380,19 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 				RaisePropertyChanged("SelectedDevice");
 				if (!string.IsNullOrEmpty(InstitutionId))
 				{
-					SignImageSouce = await LoadInstitutionSignImage(InstitutionId);
+					try
+					{
+						SignImageSouce = await LoadInstitutionSignImage(InstitutionId);
+					}
+					catch (Exception ex)
+					{
+						// Closed unsaved, so a save cannot overwrite the stored signature with an
+						// empty one.
+						ShowMessage("加载机构签名图片失败：" + ex.Message);
+						_log.Error(ex);
+						Close(false);
+						return;
+					}
 				}
 				// Takes the snapshot last, after the awaited loads, so the loaded values are not
 				// counted as edits.
@@ -453,6 +465,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 			_observedFields.Add("ExternalCode", ExternalCode);
 			_observedFields.Add("SelectedDevice", SelectedDevice);
 			_observedFields.Add("ImageSouce", ImageSouce);
+			_observedFields.Add("Title", Title);
+			_observedFields.Add("SignImageSouce", SignImageSouce);
 		}
 
 		public bool OnEditCanExecute()
