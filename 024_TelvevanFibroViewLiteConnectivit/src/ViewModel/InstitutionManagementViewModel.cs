@@ -257,7 +257,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             {
                 // Only a positive dialog result reloads; a cancelled or closed dialog leaves the
                 // list and page untouched.
-                if (result.Result.Value)
+                if (result.Result == true)
                 {
                     // Queued at ApplicationIdle so the reload runs after the closing dialog has
                     // finished its own work on the UI thread.
