@@ -1,3 +1,4 @@
+using System;
 using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.Core.Presentation;
@@ -95,34 +96,42 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         public RelayCommand CancelCommand { get; set; }
 
         /// <summary>
-        /// async void: exceptions from the lookup or from JSON parsing are not seen by the caller.
+        /// async void: errors from the lookup or from JSON parsing are shown in Error.
         /// </summary>
         protected override async void OnSetpayload(object payload)
         {
-            // A ChannelMessage payload is shown as editable; an int id is loaded from the service
-            // and shown read-only.
-            if (payload != null && payload is ChannelMessage)
+            try
             {
-                _message = payload as ChannelMessage;
-                RawMessage = _message.RawMessage;
-                // A missing StructMessage becomes an empty string, which deserializes to null.
-                StructMessage = JsonConvert.DeserializeObject<object>(_message.StructMessage ?? string.Empty);
-                Error = _message.Error;
-                // A null IsSuccess counts as success, so no error state shows for messages without
-                // a result.
-                IsSuccess = _message.IsSuccess ?? true;
-            }
-            else if (payload != null)
-            {
-                if (payload is int id)
+                // A ChannelMessage payload is shown as editable; an int id is loaded from the service
+                // and shown read-only.
+                if (payload != null && payload is ChannelMessage)
                 {
-                    _message = await _connectivityService.GetMessageById(id);
+                    _message = payload as ChannelMessage;
                     RawMessage = _message.RawMessage;
+                    // A missing StructMessage becomes an empty string, which deserializes to null.
                     StructMessage = JsonConvert.DeserializeObject<object>(_message.StructMessage ?? string.Empty);
                     Error = _message.Error;
+                    // A null IsSuccess counts as success, so no error state shows for messages without
+                    // a result.
                     IsSuccess = _message.IsSuccess ?? true;
-                    IsReadOnly = true;
                 }
+                else if (payload != null)
+                {
+                    if (payload is int id)
+                    {
+                        IsReadOnly = true;
+                        _message = await _connectivityService.GetMessageById(id);
+                        RawMessage = _message.RawMessage;
+                        StructMessage = JsonConvert.DeserializeObject<object>(_message.StructMessage ?? string.Empty);
+                        Error = _message.Error;
+                        IsSuccess = _message.IsSuccess ?? true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Error = ex.Message;
+                IsSuccess = false;
             }
         }
 
