@@ -289,6 +289,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     Operate = $"创建消息模板,消息模板名称:{template.TemplateName},消息模板引擎:{template.TemplateEngine}",
                     Place = "消息模板管理"
                 };
+                bool succeeded;
                 // An empty TemplateID means create. After a successful create, _messageTemplate
                 // holds the result, so saving again from the same popup becomes an update.
                 if (string.IsNullOrEmpty(TemplateID))
@@ -299,7 +300,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     _messageTemplate = result;
                     // Creation counts as successful only when the service returns a template with
                     // a non-empty ID.
-                    log.Result = result != null && !string.IsNullOrEmpty(result.TemplateID) ? "成功" : "失败";
+                    succeeded = result != null && !string.IsNullOrEmpty(result.TemplateID);
+                    log.Result = succeeded ? "成功" : "失败";
                 }
                 else
                 {
@@ -310,12 +312,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     template.CreatedAt = _messageTemplate.CreatedAt;
                     var flag = await _messageTemplatesService.Update(template);
                     log.Operate = $"编辑消息模板,消息模板名称:{template.TemplateName},消息模板引擎:{template.TemplateEngine}";
+                    succeeded = flag;
                     log.Result = flag ? "成功" : "失败";
                 }
                 await _userManager.CreateAuditLog(log);
-                // This returns true even when the service reported failure. Only the audit log's
-                // Result reflects the outcome.
-                return true;
+                // The return value reflects the outcome, as does the audit log's Result.
+                return succeeded;
             }
             catch (Exception ex)
             {
