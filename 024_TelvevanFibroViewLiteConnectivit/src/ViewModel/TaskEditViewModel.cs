@@ -139,6 +139,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                 if (resultQuery.Key)//修改计划任务
                 {
                     TaskEditInfo.ChannelID = SelectedChannel?.ID;
+                    TaskEditInfo.ActionDataType = SelectedActionDataType;
+                    TaskEditInfo.PublishStatus = SelectPublishStatus;
                     TaskEditInfo.DeviceFilter = SelectedDevices == null ? null : string.Join(",", SelectedDevices);
                     TaskEditInfo.ReportTemplate = CopyReportTemplate(SelectedTemplateModel?.File);
                     // Start time is kept in UTC by the service and turned back to local time when
@@ -345,8 +347,9 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// </summary>
         private void FiltTemplates()
         {
-            // _templates must be loaded first; setting SelectedActionDataType before GetTemplates
-            // has run throws here.
+            // _templates must be loaded first; until GetTemplates has filled them, nothing is
+            // filtered.
+            if (_templates == null || ReportTemplateModels == null) return;
             ReportTemplateModels.Clear();
             // Data types other than Report and AiReport keep the zero value, so only templates
             // whose usage is zero or All are listed.
