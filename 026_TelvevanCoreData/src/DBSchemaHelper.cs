@@ -57,13 +57,17 @@ namespace Telvevan.Core.Data
                 if (oldVersion != DBVersion)
                 {
                     // Steps run in order, for example 0→1, 1→2, 2→3 for DBVersion 3. A step that
-                    // returns false does not record its version, but the loop still goes on to the
-                    // next step.
+                    // returns false does not record its version, and the loop stops there so later
+                    // steps do not run.
                     for (int v = oldVersion; v < DBVersion; v++)
                     {
                         if (OnUpgrade(v, v + 1))
                         {
                             SetDbVersion(v + 1);
+                        }
+                        else
+                        {
+                            break;
                         }
                     }
                 }
