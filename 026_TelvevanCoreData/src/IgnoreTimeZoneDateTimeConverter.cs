@@ -14,16 +14,24 @@ namespace Telvevan.Core.Data
         // 保留的读取方法（处理字符串时间）
         public override DateTime? ReadJson(JsonReader reader, Type objectType, DateTime? existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            // Any token that is not a string, including JSON null, yields null.
+            // A date token is returned as read; any other token that is not a string, including JSON null, yields null.
+            if (reader.TokenType == JsonToken.Date)
+            {
+                if (reader.Value is DateTimeOffset readOffset)
+                {
+                    return readOffset.DateTime;
+                }
+                return (DateTime)reader.Value;
+            }
             if (reader.TokenType == JsonToken.String)
             {
                 var dateTimeString = reader.Value.ToString();
 
                 // 处理标准格式
-                if (DateTime.TryParse(dateTimeString, out DateTime dateTime))
+                if (DateTimeOffset.TryParse(dateTimeString, out DateTimeOffset dateTime))
                 {
-                    // DateTime.TryParse is tried first; it accepts ISO and culture formats.
-                    return dateTime; // 不调整时区
+                    // DateTimeOffset.TryParse is tried first; it accepts ISO and culture formats.
+                    return dateTime.DateTime; // 不调整时区
                 }
 
                 // 处理自定义格式
