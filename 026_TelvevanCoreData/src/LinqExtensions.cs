@@ -23,8 +23,8 @@ namespace Telvevan.Core.Data
             // Counts the full query before paging, which costs one extra query.
             totalCount = query.Count();
             totalPage = Convert.ToInt32(Math.Ceiling((decimal)totalCount/ (decimal)pageSize));
-            // With no rows totalPage is 0, so pageIndex becomes 0 and the skip is -pageSize.
-            if (pageIndex > totalPage)
+            // With no rows totalPage is 0, so pageIndex is left as given and the page is empty.
+            if (pageIndex > totalPage && totalPage > 0)
             {
                 pageIndex = totalPage;
             }
