@@ -48,7 +48,7 @@ namespace Telvevan.Core.Data.PPEModel
         /// <summary>
         /// Joined on PpekeyUId to the key row's UID; not written.
         /// </summary>
-        [LeftJoin("realtime_ppe_key_payload", "UID", "PpekeyUId")]
+        [LeftJoin("realtime_ppe_key_payload", "PpekeyUId", "UID")]
         [NotMapped]
         [Computed]
         public RealtimePPEKeyPayload RealtimePPEKeyPayload { get; set; }
