@@ -26,7 +26,7 @@ namespace Telvevan.Core
                     case DateTime _:
                         return ((DateTime)value).ToUniversalTime();
                     case string _:
-                        return DateTime.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+                        return DateTime.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                     default:
                         throw new InvalidOperationException("Must be DateTime or string.");
                 }
