@@ -267,9 +267,8 @@ namespace Telvevan.FibroViewLite
 
         private void DoBackup()
         {
-            // Reads only the global Enabled flag, so the global setting can still block a backup
-            // that the per-database flag allowed.
-            this._enableBackup = _configuration.GetValue<bool>($"{DB_BACKUP_KEY}.Enabled");
+            // The per-database Enabled flag overrides the global one, as in CheckBackupCondition.
+            this._enableBackup = _configuration.GetValue<bool?>($"{DB_BACKUP_KEY}.{_db.Name}.Enabled") ?? _configuration.GetValue<bool>($"{DB_BACKUP_KEY}.Enabled");
             if (_enableBackup)
             {
                 _log.Info("db backup process is started. dbname:" + _db.Name);
