@@ -257,17 +257,19 @@ namespace Telvevan.FSConnect.DictionaryManagement.Controller
                 var Dictionarys = (await _svc.Query(d => d.ID == dictionaryID)).SingleOrDefault();
 
                 List<int> valueNumberArray = new List<int>();
+                List<DictionaryItem> numberedItems = new List<DictionaryItem>();
                 foreach (DictionaryItem items in Dictionarys.Items)
                 {
                     if (Int32.TryParse(Regex.Replace(items.Value, @"[a-z]", "", RegexOptions.IgnoreCase), out int number))
                     {
                         valueNumberArray.Add(number);
+                        numberedItems.Add(items);
                     }
                 }
-                var maxnumber = valueNumberArray.Where(v => v == valueNumberArray.Max()).SingleOrDefault();
+                var maxnumber = valueNumberArray.Max();
                 int maxvalueNumberIndex = valueNumberArray.IndexOf(maxnumber);
 
-                var itemlastvalue = Dictionarys.Items[maxvalueNumberIndex];
+                var itemlastvalue = numberedItems[maxvalueNumberIndex];
                 var valueHeader = Regex.Replace(itemlastvalue.Value, @"[0-9]", "", RegexOptions.IgnoreCase);
 
                 maxnumber = maxnumber + 1;
