@@ -89,14 +89,20 @@ namespace Telvevan.FSConnect.DictionaryManagement
             var result = false;
             // Only the first selected item is sent for deletion. If it is not a Dictionary, result
             // stays false and the delete is cancelled.
+            // Cancelled before the await, while the grid still reads it; the row is removed
+            // below once the view model reports success.
+            e.Cancel = true;
             switch (e.Items.FirstOrDefault())
             {
                 case Dictionary dictionary:
                     result = await _vm.DeleteDictionary(dictionary);
+                    if (result)
+                    {
+                        ((sender as RadGridView)?.Items as System.ComponentModel.IEditableCollectionView)?.Remove(dictionary);
+                    }
                     break;
             }
             // The row is kept when the view model reports failure.
-            e.Cancel = !result;
         }
 
         /// <summary>
@@ -163,13 +169,17 @@ namespace Telvevan.FSConnect.DictionaryManagement
             var result = false;
             // Same rule as for dictionaries: only the first selected item is deleted, and the
             // delete is cancelled unless the view model reports success.
+            e.Cancel = true;
             switch (e.Items.FirstOrDefault())
             {
                 case DictionaryItem dictionaryItem:
                     result = await _vm.DeleteDictionaryItem(dictionaryItem);
+                    if (result)
+                    {
+                        ((sender as RadGridView)?.Items as System.ComponentModel.IEditableCollectionView)?.Remove(dictionaryItem);
+                    }
                     break;
             }
-            e.Cancel = !result;
         }
 
         private void BtnSwitchView_Click(object sender, RoutedEventArgs e)
