@@ -115,7 +115,8 @@ namespace Telvevan.FSConnect.DictionaryManagement
                             var query = "select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";
                             lstitem = await conn.QueryAsync<DictionaryItem>(query, new { item.DisplayValue });
                         }
-                        if (lstitem != null && lstitem.Count() > 0)
+                        // Only a label taken in the item's own dictionary refuses the insert.
+                        if (lstitem != null && lstitem.Count(i => i.DictionaryID == item.DictionaryID) > 0)
                         {
                             return -1;
                         }

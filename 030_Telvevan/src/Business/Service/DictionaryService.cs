@@ -93,8 +93,8 @@ namespace Telvevan.Business.Service
                     IEnumerable<DictionaryItem> strI = null;
                     // Only when the first item's DictionaryID is 1, 2, 3 or 4 are the existing
                     // labels checked; for any other list the batch is inserted without a duplicate
-                    // check. Only the first item's DisplayValue is looked up, across the whole
-                    // item table and not within that list.
+                    // check. Only the first item's DisplayValue is looked up, among the items of
+                    // its own dictionary and not within that list.
                     if (first.DictionaryID == 4)
                     {
                         
@@ -120,7 +120,7 @@ namespace Telvevan.Business.Service
                     // A match means the label is already taken: -1 is returned before anything is
                     // inserted. That is the only way a caller can tell a duplicate apart from a
                     // count of inserted rows.
-                    if (strI!=null&&strI.Count() > 0)
+                    if (strI!=null&&strI.Count(i => i.DictionaryID == first.DictionaryID) > 0)
                     {
                         return -1;
                     }
