@@ -108,7 +108,7 @@ namespace Telvevan.Core.Data.Sqlite
             var backupFileInfo = new System.IO.FileInfo(System.IO.Path.Combine(fileBasedOptions.Destination, backupFile));
             // A missing file or an empty one is not renamed, so only a backup with content gets
             // the final name.
-            if (backupFileInfo.Exists && backupFileInfo.Length > 1)
+            if (backupFileInfo.Exists && backupFileInfo.Length > 1 && !(token?.IsCancellationRequested ?? false))
             {
                 backupFileInfo.MoveTo(System.IO.Path.Combine(fileBasedOptions.Destination, backupFile.Replace("Temp", string.Empty)));
             }
