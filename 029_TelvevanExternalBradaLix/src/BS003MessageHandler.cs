@@ -106,9 +106,13 @@ namespace Telvevan.External.BradaLix
                 result.医嘱号 = executionElement.FindAttribute("referencedOrder/actOrder/id[root=1.2.156.112658.1.2.1.22]", "extension");
             }
             // Built after both optional blocks, so if the appointment or patient element is
-            // missing and the fields were never set, reading them from the ExpandoObject throws at
-            // run time rather than yielding null.
-            result.ExternalId = string.Format("{0}-{1}", result.患者ID, result.医嘱号);
+            // missing and the fields were never set, they are looked up through the dictionary
+            // view of the ExpandoObject and yield null.
+            var fields = (IDictionary<string, object>)result;
+            object patientId, orderId;
+            fields.TryGetValue("患者ID", out patientId);
+            fields.TryGetValue("医嘱号", out orderId);
+            result.ExternalId = string.Format("{0}-{1}", patientId, orderId);
 
             return result;
         }
