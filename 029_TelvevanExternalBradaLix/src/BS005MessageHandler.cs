@@ -86,7 +86,7 @@ namespace Telvevan.External.BradaLix
             // 　获取控制行为元素
             var controlActProcess = POOR_IN200901UV.FindChild("controlActProcess/subject/placerGroup");
             // When the placerGroup is absent, no patient, order or visit fields are set at all,
-            // which leaves the ExternalId step without the fields it reads.
+            // so the ExternalId below is built with empty parts.
             if (controlActProcess != null)
             {
                 var patient = controlActProcess.FindChild("subject/patient");
@@ -216,7 +216,14 @@ namespace Telvevan.External.BradaLix
 
             #region ExternalId
             // PatientId和OrderId确定一条医嘱，用ExternalId标识
-            expObject.ExternalId = $"{expObject.患者ID}-{expObject.医嘱[0].医嘱号}";
+            IDictionary<string, object> fields = expObject;
+            fields.TryGetValue("患者ID", out object patientId);
+            object orderId = null;
+            if (fields.TryGetValue("医嘱", out object orders) && orders is List<System.Dynamic.ExpandoObject> orderList && orderList.Count > 0)
+            {
+                ((IDictionary<string, object>)orderList[0]).TryGetValue("医嘱号", out orderId);
+            }
+            expObject.ExternalId = $"{patientId}-{orderId}";
             #endregion
 
 
