@@ -169,10 +169,35 @@ namespace Telvevan.External.BradaLix
         /// <returns></returns>
         public static XElement FindChild(this XContainer element, string xmlPath)
         {
-            // Each "/" starts a new step, so a "/" inside an attribute filter is also treated as a
-            // step separator.
-            var path = xmlPath.Split('/');
+            // Each "/" outside square brackets starts a new step; a "/" inside an attribute filter
+            // stays part of the filter value.
+            var path = SplitPath(xmlPath);
             return FindChild(element, path, 0);
+        }
+
+        private static string[] SplitPath(string xmlPath)
+        {
+            var parts = new System.Collections.Generic.List<string>();
+            int depth = 0, start = 0;
+            for (int i = 0; i < xmlPath.Length; i++)
+            {
+                char c = xmlPath[i];
+                if (c == '[')
+                {
+                    depth++;
+                }
+                else if (c == ']' && depth > 0)
+                {
+                    depth--;
+                }
+                else if (c == '/' && depth == 0)
+                {
+                    parts.Add(xmlPath.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            parts.Add(xmlPath.Substring(start));
+            return parts.ToArray();
         }
 
         /// <summary>
