@@ -90,6 +90,11 @@ namespace Telvevan.External.BradaLix
                         {
                             value= array.ElementAt(index);
                         }
+                        else
+                        {
+                            value = null;
+                            break;
+                        }
                     }
                     else
                     {
