@@ -58,7 +58,7 @@ namespace Telvevan.Business.Service
 
                 // The original path is captured before the move so the sibling ".json" file can
                 // still be found next to where the exam file was.
-                MoveAdditionFileToBackup(backupFilePath, newName);
+                MoveAdditionFileToBackup(backupFilePath, fileInfo.FullName);
             }
             catch (Exception ex)
             {
@@ -234,7 +234,7 @@ namespace Telvevan.Business.Service
 
         private void MoveAdditionFileToBackup(string sourcePath, string newName)
         {
-            var backupPath = _workspace.BackupRoot.FullName;
+            var backupPath = !string.IsNullOrEmpty(newName) && Path.IsPathRooted(newName) ? Path.GetDirectoryName(newName) : _workspace.BackupRoot.FullName;
             var newCsvFileName = !string.IsNullOrEmpty(newName)?  Path.GetFileNameWithoutExtension(newName) :  Path.GetFileNameWithoutExtension(sourcePath);
             var addtionFilePath  = Path.Combine(Path.GetDirectoryName(sourcePath), Path.GetFileNameWithoutExtension(sourcePath)+ ".json");
             // The side file keeps the exam file's new base name so both stay paired, e.g. a.dcm
