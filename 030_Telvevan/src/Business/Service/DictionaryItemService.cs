@@ -91,6 +91,8 @@ namespace Telvevan.Business.Service
             DictionaryItemHelper dictionaryItemHelper = new DictionaryItemHelper();
             var dictionaryHelper = (await _svc.Query(d => d.ID == dictionaryID)).SingleOrDefault();
             List<int> valueNumberArray = new List<int>();
+            List<int> itemIndexArray = new List<int>();
+            int itemIndex = 0;
             foreach (var item in dictionaryHelper.Items)
             {
                 // Letters are stripped before parsing, so "ab12" gives 12; values that still do
@@ -98,15 +100,16 @@ namespace Telvevan.Business.Service
                 if (int.TryParse(Regex.Replace(item.Value, @"[a-z]", "", RegexOptions.IgnoreCase), out int isInt))
                 {
                     valueNumberArray.Add(isInt);
+                    itemIndexArray.Add(itemIndex);
                 }
+                itemIndex++;
             }
-            // SingleOrDefault throws if the highest number occurs twice, and Max throws if no
-            // value parsed.
-            var maxValue = valueNumberArray.SingleOrDefault(v => v == valueNumberArray.Max());
-            // This index counts only parsed items, so it matches Items only when every earlier
-            // item parsed.
+            // Max throws if no value parsed.
+            var maxValue = valueNumberArray.Max();
+            // This index counts only parsed items, so it is mapped back to its position in
+            // Items.
             var maxValueIndex = valueNumberArray.IndexOf(maxValue);
-           var maxValueIndexItem= dictionaryHelper.Items[maxValueIndex];
+           var maxValueIndexItem= dictionaryHelper.Items[itemIndexArray[maxValueIndex]];
             var newValueHeader = Regex.Replace(maxValueIndexItem.Value, @"[0-9]", "", RegexOptions.IgnoreCase);
             // The next number is padded to three digits, so 7 becomes "008" and 99 becomes "100";
             // four or more digits stay as they are.
