@@ -31,7 +31,7 @@ namespace Telvevan.Business.Service
                     {
                         // Dapper.Contrib's InsertAsync returns the new identity value, so a zero
                         // result leaves the transaction uncommitted and disposal discards the row.
-                        int reslut = await tran.Connection.InsertAsync(examSign);
+                        int reslut = await tran.Connection.InsertAsync(examSign, tran);
                         if (reslut > 0)
                         {
                             tran.Commit();
@@ -105,7 +105,7 @@ namespace Telvevan.Business.Service
                     {
                         // UpdateAsync matches on the entity key and returns false when no row
                         // changed, in which case nothing is committed.
-                        bool reslut =  await tran.Connection.UpdateAsync(examSign);
+                        bool reslut =  await tran.Connection.UpdateAsync(examSign, tran);
                         if (reslut)
                         {
                             tran.Commit();

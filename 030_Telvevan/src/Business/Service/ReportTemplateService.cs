@@ -42,7 +42,7 @@ namespace Telvevan.Business.Service
                     // A positive Id with no matching row is inserted, not updated.
                     if (existingObj != null)
                     {
-                        if (await tran.Connection.UpdateAsync(reportTemplate).ConfigureAwait(false))
+                        if (await tran.Connection.UpdateAsync(reportTemplate, tran).ConfigureAwait(false))
                         {
                             result = reportTemplate.Id;
                         }
@@ -57,7 +57,7 @@ namespace Telvevan.Business.Service
                     {
                         // InsertAsync returns the new key, so the result is the row Id on both the
                         // insert and the update paths.
-                        result = await tran.Connection.InsertAsync(reportTemplate).ConfigureAwait(false);
+                        result = await tran.Connection.InsertAsync(reportTemplate, tran).ConfigureAwait(false);
                     }
 
                     tran.Commit();
@@ -80,7 +80,7 @@ namespace Telvevan.Business.Service
                 {
                     // Only the Id is set on the stub, because DeleteAsync matches the row by its
                     // key. A missing row returns false and is still committed.
-                    bool isSucc = await tran.Connection.DeleteAsync(new ReportTemplateModelV1 { Id = id }).ConfigureAwait(false);
+                    bool isSucc = await tran.Connection.DeleteAsync(new ReportTemplateModelV1 { Id = id }, tran).ConfigureAwait(false);
                     tran.Commit();
                     return isSucc;
                 }
@@ -180,7 +180,7 @@ namespace Telvevan.Business.Service
                 {
                     // All items are updated in one transaction, so a throw on any item rolls back
                     // the whole collection.
-                    var isSucc = await tran.Connection.UpdateAsync(collection).ConfigureAwait(false);
+                    var isSucc = await tran.Connection.UpdateAsync(collection, tran).ConfigureAwait(false);
                     tran.Commit();
                     return isSucc;
                 }
