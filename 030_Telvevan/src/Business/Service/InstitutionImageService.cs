@@ -61,7 +61,7 @@ namespace Telvevan.Business.Service
                             }
                             // Dapper.Contrib returns the generated identity here, so only a
                             // positive id is treated as a real insert and committed.
-                            var id = await tran.Connection.InsertAsync(institutionImage);
+                            var id = await tran.Connection.InsertAsync(institutionImage, tran);
                             if (id > 0)
                             {
                                 tran.Commit();
@@ -128,7 +128,7 @@ namespace Telvevan.Business.Service
                                 // Only ImageStr is copied, so the stored row keeps its own Id and
                                 // InstitutionId whatever the incoming object carries.
                                 current.ImageStr = institutionImage.ImageStr;
-                                var b = await tran.Connection.UpdateAsync(current);
+                                var b = await tran.Connection.UpdateAsync(current, tran);
                                 if (b)
                                 {
                                     tran.Commit();
