@@ -121,6 +121,7 @@ namespace Telvevan.Business.Service
                                    Operator = @Operator,
                                    PpekeyUId = @PpekeyUId,
                                    ExamAt = @ExamAt,
+                                   ExamEnd = @ExamEnd,
                                    ValidMeasurement = @ValidMeasurement,
                                    TotalMeasurement = @TotalMeasurement,
                                    Organ = @Organ,
