@@ -84,7 +84,8 @@ namespace Telvevan.Client.Tests
                 Assert.Equal("boom", (await client.Get<object>(url + "custom")).Error);
                 Assert.Equal("bad id", (await client.Post<object>(url + "webapi", new { id = 1 })).Error);
                 Assert.Null(await client.Delete(url + "deleteexam/1"));
-                Assert.Equal(1, unauthorized);
+                Assert.Null(await client.Get<object>(url + "licenseinfo"));
+                Assert.Equal(2, unauthorized);
             }
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Xml.Linq;
 using Telvevan.External.BradaLix;
 using Xunit;
 
@@ -28,6 +29,14 @@ namespace Telvevan.Connectivity.Tests
             Assert.Equal("V-3", (string)parsed.就诊号);
             Assert.Equal("O-9", (string)parsed.医嘱[0].医嘱号);
             Assert.Equal("73", (string)parsed.医嘱[0].医嘱执行状态编码);
+        }
+
+        [Fact]
+        public void FindAttribute_KeepsASlashInsideAnAttributeFilter()
+        {
+            var doc = XDocument.Parse("<root xmlns=\"urn:hl7-org:v3\"><referenceritem origmediatype=\"application/xml\"><reference value=\"R-1\"/></referenceritem></root>");
+
+            Assert.Equal("R-1", doc.Root.FindAttribute("referenceritem[origmediatype=application/xml]/reference", "value"));
         }
     }
 }

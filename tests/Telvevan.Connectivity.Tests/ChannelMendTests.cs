@@ -126,6 +126,26 @@ namespace Telvevan.Connectivity.Tests
             Assert.Equal(new bool?[] { true, false }, _host.Messages(channel.ID).Select(m => m.IsSuccess));
         }
 
+        /// <summary>A local writer whose file path has a subfolder: the subfolder is made and the file written there.</summary>
+        [Fact]
+        public async Task FileWriterWritesIntoASubfolderOfItsPath()
+        {
+            var folder = _host.NewFolder("subfolder");
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "drop-to-subfolder",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Direct,
+                InBound = new InBoundSetting { Type = InBoundMethod.Http, Content = Setting(new HttpListenerSetting()) },
+                OutBound = FileWriter(folder, "patient {{name}}", "{{name}}/report.txt"),
+            });
+
+            await _host.Post($"drop/{channel.ID}", new StringContent(JsonConvert.SerializeObject(new { name = "bob" }), Encoding.UTF8, "application/json"));
+
+            Assert.Equal("patient bob", File.ReadAllText(Path.Combine(folder, "bob", "report.txt")));
+            Assert.True(_host.Messages(channel.ID).Single().IsSuccess);
+        }
+
         /// <summary>An FTP writer's folder is a URL: a path inside it goes on to the access probe (here a port where nothing listens), one leaving it is refused.</summary>
         [Fact]
         public async Task FtpFileWriterProbesTheServer_AndRefusesAPathLeavingItsFolder()

@@ -167,6 +167,7 @@ namespace Telvevan.Connectivity.Tests
                 ack = client.SendHL7Message("MSH|^~\\&|HIS|H1|FS|F1|20240101120000||ADT^A01|MSG42|P|2.4\rPID|1||P-7||DOE^JOHN\r");
 
             Assert.Contains("MSA|AA|MSG42", ack);
+            Assert.Contains("|FS|VelmeTec|HIS|H1|", ack);
             var stored = (await Eventually(() => _host.Messages(channel.ID), m => m.FirstOrDefault()?.IsSuccess == true)).FirstOrDefault();
             Assert.True(stored?.IsSuccess);
             Assert.Contains("MSG42", stored.RawMessage);
@@ -220,6 +221,46 @@ namespace Telvevan.Connectivity.Tests
 
                 Assert.Equal("MSH|^~\\&|FS|F1|HIS|H1|||ADT^A08|M-5|P|2.4\rPID|1||P-5||DOE^ANN", await received);
                 Assert.True(_host.Messages(channel.ID).Single().IsSuccess);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task MllpSenderWhosePeerClosesWithoutAnAckMarksTheMessageFailed()
+        {
+            var server = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            server.Start();
+            var closed = Task.Run(() =>
+            {
+                using (var socket = server.AcceptTcpClient())
+                {
+                    var stream = socket.GetStream();
+                    int b;
+                    while ((b = stream.ReadByte()) >= 0 && b != 0x1C) { }
+                }
+            });
+            try
+            {
+                var channel = await Service.AddChannel(new ChannelInstance
+                {
+                    Name = "drop-to-mllp-no-ack",
+                    Status = ChannelStatus.Running,
+                    MessageProcessType = MessageProcessType.Direct,
+                    InBound = HttpDrop(),
+                    OutBound = new OutBoundSetting
+                    {
+                        Type = OutBoundMethod.MLLPSender,
+                        Content = Setting(new MLLPConnectionSetting { Host = "127.0.0.1", Port = ((System.Net.IPEndPoint)server.LocalEndpoint).Port, ClientReceiveEncoding = "UTF-8" }),
+                    },
+                });
+
+                await Drop(channel.ID, new { HL7Message = "MSH|^~\\&|FS|F1|HIS|H1|||ADT^A08|M-6|P|2.4" });
+                await closed;
+
+                Assert.False(_host.Messages(channel.ID).Single().IsSuccess);
             }
             finally
             {

@@ -63,5 +63,15 @@ namespace Telvevan.Framework.Tests
             Assert.Equal(new[] { "230:2", "0:1" }, series[1].Select(p => p.Label + ":" + p.YValue));
             Assert.Equal(new[] { "13:1", "7.3:1", "1:1" }, series[2].Select(p => p.Label + ":" + p.YValue));
         }
+
+        [Fact]
+        public void IdsFollowingEachOtherAreUniqueAndRising()
+        {
+            var generator = new IdGenerator();
+            var ids = Enumerable.Range(0, 1000).Select(i => generator.Get()).ToList();
+
+            Assert.Equal(ids.OrderBy(i => i), ids);
+            Assert.Equal(ids.Count, ids.Distinct().Count());
+        }
     }
 }

@@ -74,6 +74,7 @@ namespace Telvevan.Framework.Tests
                 manager.Startup(new AutofacServiceContainer(container));
 
                 Assert.Equal(new[] { "Framework.TestModule" }, manager.Modules.Select(m => m.ID));
+                Assert.IsType<TestModule>(manager.Modules.Single());
                 var infos = container.Resolve<IModuleInfoService>();
                 Assert.Same(infos, container.Resolve<IModuleInfoService>());
                 Assert.Equal("Framework.TestModule", (await infos.GetAll()).Single().Id);

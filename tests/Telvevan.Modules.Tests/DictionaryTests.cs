@@ -76,5 +76,24 @@ namespace Telvevan.Modules.Tests
             Assert.True(await items.Delete(cirrhosis.ID.ToString()));
             Assert.Null(await items.GetById(cirrhosis.ID.ToString()));
         }
+
+        [Fact]
+        public async Task NextCode_FollowsTheHighestNumber_WhenTwoItemsShareIt()
+        {
+            var dictionaries = new DictionaryServiceProxy(_host.Http, _host.ServiceManager);
+            var items = new DictionaryItemServiceProxy(_host.Http, _host.ServiceManager);
+            var dic = await dictionaries.Create(new Dictionary
+            {
+                Name = "Modality", DisplayName = "Modality",
+                Items = new List<DictionaryItem>
+                {
+                    new DictionaryItem { Key = "M1", Value = "CT001", DisplayValue = "CT" },
+                    new DictionaryItem { Key = "M2", Value = "MR001", DisplayValue = "MR" },
+                },
+            });
+
+            var next = await items.QueryLastItemByDictionaryID(dic.ID);
+            Assert.Equal("002", next.Number);
+        }
     }
 }

@@ -54,7 +54,9 @@ namespace Telvevan.Modules2.Tests
             Assert.Equal(new[] { "PX-3" }, (await exams.GetPPEExamByPPEkeyAsync("K-3")).Select(e => e.ExamUId));
             Assert.Equal(new[] { "PX-3" }, (await exams.GetExamsByPPEKeyAsync("K-3")).Select(e => e.ExamUid));
             Assert.Contains(await exams.GetAllAsync(), e => e.ExamUId == "PX-3");
-            Assert.Equal(1, await exams.UpdatePPEExamAsync(new PPEExam { ExamUId = "PX-3", PpekeyUId = "K-3", ValidMeasurement = 9, TotalMeasurement = 10 }));
+            var end = new DateTime(2024, 1, 2, 3, 4, 5);
+            Assert.Equal(1, await exams.UpdatePPEExamAsync(new PPEExam { ExamUId = "PX-3", PpekeyUId = "K-3", ValidMeasurement = 9, TotalMeasurement = 10, ExamEnd = end }));
+            Assert.Equal(end, (await exams.GetPPEExamByExamUidAsync("PX-3")).ExamEnd);
             Assert.Equal(1, await exams.RemoveAsync(new PPEExam { ExamUId = "PX-3" }));
             Assert.Null(await exams.GetPPEExamByExamUidAsync("PX-3"));
         }

@@ -363,6 +363,7 @@ namespace Telvevan.Server.Tests
             });
             Assert.StartsWith("/reportviewer?reportId=", published.Key);
             Assert.Equal((int)ReportStatus.Published, _host.Query<int>("select ReportStatus from exam where ExamUID=@id", new { id = exam.ExamUID }).Single());
+            Assert.Single(_host.Query<string>("select ExamUid from exam_sign where ExamUid=@id", new { id = exam.ExamUID }));
 
             var recalled = await exams.RecallReport(new ExtendMessageData<Exam> { UserInfo = user, MessgaeData = exam });
             Assert.True(recalled.Key);
@@ -373,6 +374,28 @@ namespace Telvevan.Server.Tests
             await backup.BeginBackUp();
             await backup.EndBackUp();
             Assert.Equal("已关闭定时备份", (await _host.Http.Post<object>(_host.Url + "/EndBackupTask", null)).Value?.ToString());
+        }
+
+        /// <summary>A score report recall (sent as the desktop sends it, without status or file) marks the published
+        /// score report of that exam record Discarded.</summary>
+        [Fact]
+        public async Task Score_report_publish_and_recall()
+        {
+            var exams = new ExamServiceProxy(_host.Http, _host.ServiceManager);
+            var exam = await exams.Create(Tuple.Create(NewExam(), (string)null));
+            var user = new UserInfo { ID = "1", UserName = "doc" };
+            await exams.PublishScoreReport(new ExtendMessageData<ReportScore>
+            {
+                UserInfo = user,
+                MessgaeData = new ReportScore { ExamId = exam.ExamUID, Exam = exam, RecordId = 7, Format = ".pdf", ReportBinary = Encoding.UTF8.GetBytes("%PDF-1.4") },
+            });
+
+            await exams.RecallScoreReport(new ExtendMessageData<ReportScore>
+            {
+                UserInfo = user,
+                MessgaeData = new ReportScore { ExamId = exam.ExamUID, Exam = exam, RecordId = 7 },
+            });
+            Assert.Equal((int)ReportStatus.Discarded, _host.Query<int>("select Status from fsconnect_reportScore where ExamId=@id", new { id = exam.ExamUID }).Single());
         }
     }
 }
