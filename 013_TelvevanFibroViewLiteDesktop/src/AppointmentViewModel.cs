@@ -113,6 +113,46 @@ namespace Telvevan.FibroViewLite.Desktop
         public bool IsEnableNewIndicationValue { get { return GetValue<bool>("OtherSetting.IsEnableNewIndicationValue"); } }
 
         public bool IsEnableIndicationReport { get { return GetValue<bool>("Plugin.IsEnableIndicationReport"); } }
+
+        /// <summary>
+        /// Fills the form fields from the stored worklist.
+        /// </summary>
+        private void LoadWorklistFields()
+        {
+            InPatientNo = _worklist.InPatientNo;
+            OutPatientNo = _worklist.OutPatientNo;
+            BedNo = _worklist.BedNo;
+            CheckupPatientNo = _worklist.CheckupPatientNo;
+            DataField1 = _worklist.DataField1;
+            DataField2 = _worklist.DataField2;
+            OpDeptCode = _worklist.OpDeptCode;
+            OpDeptName = _worklist.OpDeptName;
+            ApplyDeptCode = _worklist.ApplyDeptCode;
+            ApplyDeptName = _worklist.ApplyDeptName;
+            ApplyDocNo = _worklist.ApplyDocNo;
+            ApplyDocName = _worklist.ApplyDocName;
+            ExamTypeName = _worklist.ExamTypeName;
+            // This maps stored keys to display values. If the indication dictionary has
+            // not loaded yet, the mapping is done again once it loads.
+            SelectIndication = getSelectIndicationByKey(_worklist.Indication);
+            RaisePropertyChanged(nameof(SelectIndication));
+            OperatorNo = _worklist.OperatorNo;
+            OperatorName = _worklist.OperatorName;
+            ExamUid = _worklist.ExamUid;
+            MessageId = _worklist.MessageId;
+            // The stored code is the number of the enum value as text, the same form
+            // written on save. Enum.TryParse accepts both numeric and named text, and a
+            // code it cannot parse leaves ExamTypeCode unchanged.
+            if (_worklist.ExamTypeCode != null && Enum.TryParse(_worklist.ExamTypeCode, out ExamType et))
+            {
+                ExamTypeCode = et;
+            }
+            if (_worklist.PatientType.HasValue)
+            {
+                PatientType = (PatientType?)_worklist.PatientType.Value;
+            }
+        }
+
         /// <summary>
         /// async void: this runs without being awaited from the constructor. The indication lists
         /// start empty and are replaced once the query returns. A worklist loaded before that
@@ -198,32 +238,7 @@ namespace Telvevan.FibroViewLite.Desktop
                 this.SelectedPatient = _worklistViewModel.Patient;
                 if (_worklist != null)
                 {
-                    InPatientNo = _worklist.InPatientNo;
-                    OutPatientNo = _worklist.OutPatientNo;
-                    BedNo = _worklist.BedNo;
-                    CheckupPatientNo = _worklist.CheckupPatientNo;
-                    DataField1 = _worklist.DataField1;
-                    DataField2 = _worklist.DataField2;
-                    OpDeptCode = _worklist.OpDeptCode;
-                    OpDeptName = _worklist.OpDeptName;
-                    ApplyDeptCode = _worklist.ApplyDeptCode;
-                    ApplyDeptName = _worklist.ApplyDeptName;
-                    ApplyDocNo = _worklist.ApplyDocNo;
-                    ApplyDocName = _worklist.ApplyDocName;
-                    ExamTypeName = _worklist.ExamTypeName;
-                    SelectIndication = getSelectIndicationByKey(_worklist.Indication);
-                    OperatorNo = _worklist.OperatorNo;
-                    OperatorName = _worklist.OperatorName;
-                    ExamUid = _worklist.ExamUid;
-                    MessageId = _worklist.MessageId;
-                    if (_worklist.ExamTypeCode != null && Enum.TryParse(_worklist.ExamTypeCode, out ExamType wet))
-                    {
-                        ExamTypeCode = wet;
-                    }
-                    if (_worklist.PatientType.HasValue)
-                    {
-                        PatientType = (PatientType?)_worklist.PatientType.Value;
-                    }
+                    LoadWorklistFields();
                 }
 
                 SelectedDateTime = _worklistViewModel.AppointmentTime;
@@ -323,38 +338,7 @@ namespace Telvevan.FibroViewLite.Desktop
                 if (_worklist != null)
                 {
                     SelectedPatient = _worklist.Patient;
-                    InPatientNo = _worklist.InPatientNo;
-                    OutPatientNo = _worklist.OutPatientNo;
-                    BedNo = _worklist.BedNo;
-                    CheckupPatientNo = _worklist.CheckupPatientNo;
-                    DataField1 = _worklist.DataField1;
-                    DataField2 = _worklist.DataField2;
-                    OpDeptCode = _worklist.OpDeptCode;
-                    OpDeptName = _worklist.OpDeptName;
-                    ApplyDeptCode = _worklist.ApplyDeptCode;
-                    ApplyDeptName = _worklist.ApplyDeptName;
-                    ApplyDocNo = _worklist.ApplyDocNo;
-                    ApplyDocName = _worklist.ApplyDocName;
-                    ExamTypeName = _worklist.ExamTypeName;
-                    // This maps stored keys to display values. If the indication dictionary has
-                    // not loaded yet, the mapping is done again once it loads.
-                    SelectIndication = getSelectIndicationByKey(_worklist.Indication);
-                RaisePropertyChanged(nameof(SelectIndication));
-                    OperatorNo = _worklist.OperatorNo;
-                    OperatorName = _worklist.OperatorName;
-                    ExamUid = _worklist.ExamUid;
-                    MessageId = _worklist.MessageId;
-                    // The stored code is the number of the enum value as text, the same form
-                    // written on save. Enum.TryParse accepts both numeric and named text, and a
-                    // code it cannot parse leaves ExamTypeCode unchanged.
-                    if (_worklist.ExamTypeCode != null && Enum.TryParse(_worklist.ExamTypeCode, out ExamType et))
-                    {
-                        ExamTypeCode = et;
-                    }
-                    if (_worklist.PatientType.HasValue)
-                    {
-                        PatientType = (PatientType?)_worklist.PatientType.Value;
-                    }
+                    LoadWorklistFields();
                 }
 
                 Task.Factory.StartNew(LoadDevicesNew);
