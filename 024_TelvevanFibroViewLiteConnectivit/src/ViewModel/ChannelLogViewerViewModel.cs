@@ -236,29 +236,13 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                         }
                         catch (Exception ex)
                         {
-                            LeadingMessage = string.Format(Resources.Connectivity_Format_Error_Retry, ex.Message);
-
-                            ShowErrorMessage(ex);
-                            await _userManager.CreateAuditLog(new AuditLog
-                            {
-                                Place = "通道管理",
-                                Operate = $"导出通道日志记录失败,通道ID:{ChannelId},出错信息:{ex.Message}",
-                                Result = "失败"
-                            });
+                            await ReportExportFailure(ex);
                         }
                       }, DispatcherPriority.ApplicationIdle);
                     }
                     catch (Exception ex)
                     {
-                        LeadingMessage = string.Format(Resources.Connectivity_Format_Error_Retry, ex.Message);
-
-                        ShowErrorMessage(ex);
-                        await _userManager.CreateAuditLog(new AuditLog
-                        {
-                            Place = "通道管理",
-                            Operate = $"导出通道日志记录失败,通道ID:{ChannelId},出错信息:{ex.Message}",
-                            Result = "失败"
-                        });
+                        await ReportExportFailure(ex);
                     }
                 }
                 finally
@@ -266,6 +250,22 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     IsBusy = false;
                 }
             }
+        }
+
+        /// <summary>
+        /// Shows a failed export and records it in the audit log.
+        /// </summary>
+        private async Task ReportExportFailure(Exception ex)
+        {
+            LeadingMessage = string.Format(Resources.Connectivity_Format_Error_Retry, ex.Message);
+
+            ShowErrorMessage(ex);
+            await _userManager.CreateAuditLog(new AuditLog
+            {
+                Place = "通道管理",
+                Operate = $"导出通道日志记录失败,通道ID:{ChannelId},出错信息:{ex.Message}",
+                Result = "失败"
+            });
         }
 
         private bool CanRefresh()
