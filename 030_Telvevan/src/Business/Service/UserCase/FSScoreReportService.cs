@@ -241,9 +241,22 @@ namespace Telvevan.Business.Service.UserCase
         /// </summary>
         private byte[] GetReportFormart(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
         {
-            bool ret = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStream, out docName);
+            _fileImagesPath.Clear();
+            bool ret = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStreamImages, out docName);
 
             CloseStreams();
+
+            // A multi-page image gives its first page, as the JPEG publish takes page 0; the other
+            // page files are deleted.
+            _filePath = _fileImagesPath.Count > 0 ? _fileImagesPath[0] : _filePath;
+            foreach (var pagePath in _fileImagesPath)
+            {
+                if (pagePath != _filePath && File.Exists(pagePath))
+                {
+                    File.Delete(pagePath);
+                }
+            }
+            _fileImagesPath.Clear();
 
             if (ret && File.Exists(_filePath))
             {
