@@ -194,6 +194,7 @@ namespace Telvevan.Business.Service
             }
             using (var transaction = dbCxt.BeginTransaction(System.Data.IsolationLevel.ReadCommitted))
             {
+                bool committed = false;
                 try
                 {
 
@@ -288,6 +289,7 @@ namespace Telvevan.Business.Service
                     }
 
                     transaction.Commit();
+                    committed = true;
                     // Fires only after commit, so listeners never see uncommitted changes.
                     _notification?.NotifyServerEvent(ServerEventType.UserChange);
 
@@ -318,7 +320,10 @@ namespace Telvevan.Business.Service
                 }
                 catch (Exception e)
                 {
-                    transaction.Rollback();
+                    if (!committed)
+                    {
+                        transaction.Rollback();
+                    }
                     _logger.Error("InstitutionBIService.UpdateInstitutionInfo error", e);
                     return new KeyValue<bool, string>() { Key = false, Value = "更新机构信息发生错误,错误消息:" + e.Message };
                 }

@@ -121,6 +121,7 @@ namespace Telvevan.FibroViewLite.Service
 
             using (var transaction = dbCxt.BeginTransaction(IsolationLevel.ReadCommitted))
             {
+                bool committed = false;
                 try
                 {
                     institutionEntity.Address = institutionEditModel.Address;
@@ -129,7 +130,7 @@ namespace Telvevan.FibroViewLite.Service
                     institutionEntity.UpdateTime = DateTime.UtcNow;
                     // CreateTime is turned back to UTC before writing because it is written in
                     // UTC, while read paths in this class convert times to local.
-                    institutionEntity.CreateTime = institutionEntity.CreateTime.ToUniversalTime();
+                    institutionEntity.CreateTime = institutionEntity.CreateTime.Kind == DateTimeKind.Local ? institutionEntity.CreateTime.ToUniversalTime() : institutionEntity.CreateTime;
                     institutionEntity.Logo = institutionEditModel.Logo;
                     // Without a logo the stored ImagePath is cleared, so no path points to a file
                     // that was never written.
@@ -147,7 +148,7 @@ namespace Telvevan.FibroViewLite.Service
                         institutionDeviceList.ToList().ForEach(c =>
                         {
                             c.IsValid = false;
-                            c.CreateTime = c.CreateTime.ToUniversalTime();
+                            c.CreateTime = c.CreateTime.Kind == DateTimeKind.Local ? c.CreateTime.ToUniversalTime() : c.CreateTime;
                             c.UpdateTime = DateTime.UtcNow;
                         });
                         await transaction.Connection.UpdateAsync(institutionDeviceList, transaction);
@@ -187,6 +188,7 @@ namespace Telvevan.FibroViewLite.Service
                     // saving the Base64 logo throws later, the database already holds the new
                     // ImagePath.
                     transaction.Commit();
+                    committed = true;
                     // Clients are told that device assignments changed only after the commit.
                     _notification?.NotifyServerEvent(ServerEventType.LicenseUpdated);
                     //更新图片文件
@@ -218,7 +220,10 @@ namespace Telvevan.FibroViewLite.Service
                 }
                 catch (Exception ex)
                 {
-                    transaction.Rollback();
+                    if (!committed)
+                    {
+                        transaction.Rollback();
+                    }
                     _logger.Error("InstitutionBIService.UpdateInstitutionInfo error", ex);
                     return new KeyValue<bool, string>() { Key = false, Value = $"更新机构信息发生错误,错误消息:{ex.Message}" };
                 }
