@@ -99,9 +99,9 @@ namespace Telvevan.Core
 
         public virtual T GetSync(string id)
         {
-            // ConfigureAwait(false) lets the wait continue off the caller's context, which makes a
-            // blocking wait from a UI thread less likely to deadlock.
-            return Get(id).ConfigureAwait(false).GetAwaiter().GetResult();
+            // Task.Run starts the lookup on the thread pool, away from the caller's context, so a
+            // blocking wait from a UI thread does not deadlock on its continuations.
+            return Task.Run(() => Get(id)).GetAwaiter().GetResult();
         }
         public virtual async Task Set(string id, T exam)
         {
