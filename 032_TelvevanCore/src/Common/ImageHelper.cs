@@ -10,13 +10,13 @@ namespace Telvevan.Core.Common
     public class ImageHelper
     {
         /// <summary>
-        /// The stream is disposed as soon as the Bitmap is made, so decoding that needs the stream
-        /// later can fail.
+        /// The stream is left open for the Bitmap's lifetime, because GDI+ may read from it
+        /// after the Bitmap is made.
         /// </summary>
         public static Bitmap ConvertBase64ToBitmap(string base64String)
         {
             byte[] imageBytes = Convert.FromBase64String(base64String);
-            using (MemoryStream ms = new MemoryStream(imageBytes))
+            MemoryStream ms = new MemoryStream(imageBytes);
             {
                 return new Bitmap(ms);
             }
