@@ -29,8 +29,8 @@ namespace Telvevan.Core
         {
             _file = file;
 
-            // A bad or missing file yields an empty dictionary, never an exception; a null file
-            // gives an instance that has no path to save to.
+            // A missing file yields an empty dictionary; a file that cannot be read or parsed
+            // throws; a null file gives an instance that has no path to save to.
             Value = Load(file) ?? new Dictionary<string, object>();
             Timestamp = DateTime.Now;
         }
@@ -70,9 +70,9 @@ namespace Telvevan.Core
             }
             catch (Exception)
             {
-                // Parse or IO errors are swallowed, so a corrupt file silently starts an empty
-                // configuration, and the next Save overwrites it.
-                return new Dictionary<string, object>();
+                // Parse or IO errors are passed on, so a corrupt file is never replaced by an
+                // empty configuration on the next Save.
+                throw;
             }
         }
 
@@ -83,7 +83,8 @@ namespace Telvevan.Core
                 if (IsDirty)
                 {
                     string json = JsonConvert.SerializeObject(Value, Formatting.Indented, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.None, TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple });
-                    Directory.CreateDirectory(Path.GetDirectoryName(_file));
+                    string dir = Path.GetDirectoryName(_file);
+                    if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                     // The backup is copied after the write, so the .bak always mirrors the last
                     // successful save; a failed write leaves the previous backup as it was.
                     File.WriteAllText(_file, json, Encoding.UTF8);
