@@ -47,9 +47,9 @@ namespace Telvevan.Core.Connectivity
 
         public async Task<JobMessage> RunOnce(string rawMsg, IClogger clogger = null)
         {
-            // This replaces the field for good, so a later Start or Stop on this instance uses the
-            // test context and its logger, not the one built in the constructor.
-            _context = new TestChannelContext(_container, this, clogger);
+            // This local shadows the field, so a later Start or Stop on this instance still uses the
+            // context built in the constructor, not the test context and its logger.
+            var _context = new TestChannelContext(_container, this, clogger);
             var msg = JobMessage.NewArrive(rawMsg, new MessageData(), Name, null);
             try
             {
