@@ -116,13 +116,13 @@ namespace Telvevan.Core.Connectivity
                 if(channel != null && msg != null)
                 {
                     var message = JobMessage.NewArrive(msg.RawMessage, msg.Data, null,null, msg.RawContentType);
-                    channel.Queue.Enqueue(message);
+                    channel.Queue.Enqueue(message).GetAwaiter().GetResult();
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                _log.Error(ex, null);
+                ChannelLog.Error(ex, null);
                 return false;
             }
         }
@@ -141,13 +141,13 @@ namespace Telvevan.Core.Connectivity
                     { type = ContentTypes.Xml; }
                   
                     var message = JobMessage.NewArrive(rawMessage, data,null,null, type);
-                    channel.Queue.Enqueue(message);
+                    channel.Queue.Enqueue(message).GetAwaiter().GetResult();
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                _log.Error(ex, null);
+                ChannelLog.Error(ex, null);
                 return false;
             }
         }
@@ -168,14 +168,14 @@ namespace Telvevan.Core.Connectivity
                         { type = ContentTypes.Xml; }
 
                         var message = JobMessage.NewArrive(rawMessage, data, null,null, type);
-                        task.Queue.Enqueue(message);
+                        task.Queue.Enqueue(message).GetAwaiter().GetResult();
                     }                   
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                _log.Error(ex, null);
+                ChannelLog.Error(ex, null);
                 return false;
             }
         }
