@@ -154,8 +154,8 @@ namespace Telvevan.Core
         /// <returns>true|false</returns>
         public static bool IsInt(this string expression)
         {
-            // Throws on a null string because Trim is called before the empty check.
-            return !string.IsNullOrEmpty(expression.Trim()) && int.TryParse(expression.Trim(), out var result);
+            // A null, empty or blank string gives false; otherwise the trimmed text must parse as int.
+            return !string.IsNullOrEmpty(expression) && int.TryParse(expression.Trim(), out var result);
         }
 
         /// <summary>
@@ -479,11 +479,10 @@ namespace Telvevan.Core
                         return JsonHelper.DeserializeObject<T>(str);
                     }
                 }
-                // Only InvalidCastException is caught; a FormatException, for example from "abc"
-                // to int, reaches the caller.
+                // Cast, format and overflow failures, for example from "abc" to int, return def.
                 return (T)Convert.ChangeType(obj, typeof(T));
             }
-            catch (InvalidCastException)
+            catch (Exception ex) when (ex is InvalidCastException || ex is FormatException || ex is OverflowException)
             {
                 return def;
             }
