@@ -27,6 +27,8 @@ namespace Telvevan.Core.Data
                 builder.Append(" OR ");
                 lastIndex = builder.Length - 4;
             }
+            if (lastIndex == 0)
+                return string.Empty;
             builder.Remove(lastIndex, 4);
             return builder.ToString();
         }
@@ -47,6 +49,8 @@ namespace Telvevan.Core.Data
                 builder.Append(" OR ");
                 lastIndex = builder.Length - 4;
             }
+            if (lastIndex == 0)
+                return string.Empty;
             builder.Remove(lastIndex, 4);
             return builder.ToString();
         }
