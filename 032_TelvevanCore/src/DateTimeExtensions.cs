@@ -99,9 +99,10 @@ namespace Telvevan.Core
         public static bool IsDate(this string value)
         {
 
-            // The pattern is unanchored and checks no ranges. Any string containing a shape like
-            // 2024-99-99 matches, and so does "x2024-1-1y".
-            return Regex.IsMatch(value, @"(\d{4})-(\d{1,2})-(\d{1,2})");
+            // The pattern is anchored, and the calendar check rejects impossible months or days
+            // such as 2024-99-99.
+            return Regex.IsMatch(value, @"^(\d{4})-(\d{1,2})-(\d{1,2})$")
+                && DateTime.TryParseExact(value, "yyyy-M-d", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
 
         }
 
@@ -204,8 +205,8 @@ namespace Telvevan.Core
 
         public static DateTime? ToDateTimeee(this object value, DateTime? defValue = null)
         {
-            // A null value throws here, because ToString is called before any check.
-            return value.ToString().ToDateTimeee(defValue);
+            // A null value becomes a null string, which the string overload maps to defValue.
+            return (value?.ToString()).ToDateTimeee(defValue);
         }
 
 
