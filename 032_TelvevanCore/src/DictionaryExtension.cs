@@ -403,9 +403,8 @@ namespace Telvevan.Core
                 for (int index = 0; index < array.Length; ++index)
                 {
                     var item = array[index];
-                    // Each list item is itself converted to a dictionary, so scalar items become
-                    // property dictionaries, not values.
-                    dic[index.ToString()] = ObjectToDictionary(item);
+                    // Each list item is stored as is. Nested items are converted when traversed.
+                    dic[index.ToString()] = item;
                 }
                 result = dic;
             }
