@@ -39,7 +39,7 @@ namespace Telvevan.Core.Embed
                 else
                     result = string.Compare(ptna, ptnb, comparison);
             }
-            while (result == 0 && ai < first.Length && bi < second.Length);
+            while (result == 0 && (ai < first.Length || bi < second.Length));
 
             return result;
         }
