@@ -109,6 +109,7 @@ namespace Telvevan.Core
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
