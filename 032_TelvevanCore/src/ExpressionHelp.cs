@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq.Expressions;
 
 namespace Telvevan.Core
@@ -30,7 +31,7 @@ namespace Telvevan.Core
             // lambda would refer to parameters that are not in scope. Expression.And and
             // Expression.Or on bool operands evaluate both sides and do not short-circuit.
             var rightVar = Expression.Parameter(typeof(T), "c");
-            // The visitor replaces every parameter it meets, including parameters of lambdas
+            // The visitor replaces every parameter it meets, except parameters of lambdas
             // nested inside the bodies.
             var newExprVisitor = new NewExpressionVisitor(rightVar);
             var left = newExprVisitor.Replace(expr1.Body);
@@ -90,11 +91,14 @@ namespace Telvevan.Core
     }
 
     /// <summary>
-    /// Swaps every parameter reference for the given one, whatever its name or type.
+    /// Swaps every parameter reference for the given one, whatever its name or type,
+    /// except parameters declared by lambdas nested inside the visited expression.
     /// </summary>
     internal class NewExpressionVisitor : ExpressionVisitor
     {
         public ParameterExpression _NewParameter { get; private set; }
+
+        private readonly HashSet<ParameterExpression> _innerParameters = new HashSet<ParameterExpression>();
 
         public NewExpressionVisitor(ParameterExpression param)
         {
@@ -106,9 +110,18 @@ namespace Telvevan.Core
             return this.Visit(exp);
         }
 
+        protected override Expression VisitLambda<TDelegate>(Expression<TDelegate> node)
+        {
+            foreach (var p in node.Parameters)
+            {
+                _innerParameters.Add(p);
+            }
+            return base.VisitLambda(node);
+        }
+
         protected override Expression VisitParameter(ParameterExpression node)
         {
-            return _NewParameter;
+            return _innerParameters.Contains(node) ? node : _NewParameter;
         }
     }
 }
