@@ -228,8 +228,7 @@ namespace Telvevan.Core
             // The first read is done without a lock. On a miss, a semaphore per key makes
             // concurrent misses on the same key run getData once, while misses on other keys are
             // not blocked.
-            var result = Get<T>(cacheKey, out bool hasNoDataFlag);
-            if (result != null || hasNoDataFlag)
+            if (TryGetCached(cacheKey, out T result, out bool hasNoDataFlag))
             {
                 return result;
             }
@@ -243,10 +242,9 @@ namespace Telvevan.Core
             try
             {
                 // 双重检查：获取锁后再次检查缓存
-                result = Get<T>(cacheKey, out hasNoDataFlag);
                 // Another waiter may have filled the entry while this one waited, so the cache is
                 // checked again under the lock.
-                if (result != null || hasNoDataFlag)
+                if (TryGetCached(cacheKey, out result, out hasNoDataFlag))
                 {
                     return result;
                 }
@@ -336,6 +334,23 @@ namespace Telvevan.Core
         {
             // The count can include expired entries that have not been swept yet.
             return _cache.Count;
+        }
+
+        private static bool TryGetCached<T>(string cacheKey, out T value, out bool hasNoDataFlag)
+        {
+            value = default;
+            hasNoDataFlag = false;
+            if (!_cache.TryGetValue(cacheKey, out object raw) || raw == null)
+            {
+                return false;
+            }
+            if (raw.ToString() == NoData)
+            {
+                hasNoDataFlag = true;
+                return true;
+            }
+            value = raw is T t ? t : raw.ToT(default(T));
+            return true;
         }
 
         /// <summary>
