@@ -55,7 +55,7 @@ namespace  Telvevan.Core
             var entry = new MemoryCacheEntryOptions()
             {
                 Priority = isHigh ? CacheItemPriority.High : CacheItemPriority.Normal,
-                SlidingExpiration = slidingTime,
+                SlidingExpiration = slidingTime == NoSlidingExpiration ? null : slidingTime,
                 AbsoluteExpiration = absoluteTime
             };
             return Cache.Set(cacheKey, cacheValue, entry);
@@ -157,7 +157,7 @@ namespace  Telvevan.Core
             T t = Get<T>(cacheKey, out bool hasNoDataFlag, getCopy);
             // The loader runs only when nothing is cached and the sentinel is absent; a cached
             // value equal to default(T) for a value type still triggers a reload.
-            if (t == null && !hasNoDataFlag)
+            if ((t == null || EqualityComparer<T>.Default.Equals(t, default(T))) && !hasNoDataFlag)
             {
                 t = getData();
                 if (t != null) Set(cacheKey, t, slidingTime, absoluteTime, isHigh);
