@@ -81,9 +81,9 @@ namespace Telvevan.Core
 
                 using (_ftpStream = _ftpResponse.GetResponseStream())
                 {
-                    // OpenWrite does not truncate an existing file, so a shorter download leaves
+                    // Create truncates an existing file, so a shorter download leaves no
                     // old trailing bytes in place.
-                    using (_fs = File.OpenWrite(filePath))
+                    using (_fs = File.Create(filePath))
                     {
                         await _ftpStream.CopyToAsync(_fs, _bufferSize);
                     }
