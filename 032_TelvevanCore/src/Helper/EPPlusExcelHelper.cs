@@ -53,9 +53,10 @@ namespace Telvevan.Core.Helper
                 var tbl = new DataTable();
                 // Header cells with empty text get no column. Without a header, columns are named
                 // from the sheet column, e.g. "Column 3".
-                foreach (var firstRowCell in worksheet.Cells[1, 1, 1, worksheet.Dimension.End.Column])
+                for (int firstCol = 1; firstCol <= worksheet.Dimension.End.Column; firstCol++)
                 {
-                    if (string.IsNullOrEmpty(firstRowCell.Text))
+                    var firstRowCell = worksheet.Cells[1, firstCol];
+                    if (hasHeader && string.IsNullOrEmpty(firstRowCell.Text))
                     {
                         continue;
                     }
