@@ -57,7 +57,7 @@ namespace Telvevan.Core.MessageEvent
             {
                 // Handlers run synchronously on the caller's thread, in HashSet order rather than
                 // registration order.
-                foreach (var callback in subscribers)
+                foreach (var callback in new List<Action<object>>(subscribers))
                 {
                     callback(message);
                 }
