@@ -20,7 +20,7 @@ namespace Telvevan.Core
 
             // Reads epoch milliseconds from JSON numbers or numeric strings; 86400000 gives
             // 1970-01-02 UTC.
-            if (reader.ValueType == typeof(long))
+            if (reader.ValueType == typeof(long) || reader.ValueType == typeof(double) || reader.ValueType == typeof(decimal))
             {
                 timestamp = Convert.ToDouble(reader.Value);
             }
@@ -31,8 +31,13 @@ namespace Telvevan.Core
                 timestamp = double.Parse((string)reader.Value);
             }
 
-            // Null or any other token type leaves the timestamp at 0, so it reads as 1970-01-01
-            // UTC rather than null.
+            // Null reads as null for DateTime?; otherwise null or any other token type leaves
+            // the timestamp at 0, so it reads as 1970-01-01 UTC.
+            if (reader.TokenType == JsonToken.Null && objectType == typeof(DateTime?))
+            {
+                return null;
+            }
+
             DateTime time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(timestamp);
 
             return time;
