@@ -219,7 +219,7 @@ namespace Telvevan.FibroViewLite.Client
 			}
 			else if (data is string)
 			{
-				content = new StringContent($"={data}", Encoding.UTF8, "application/x-www-form-urlencoded");
+				content = new StringContent($"={WebUtility.UrlEncode((string)data)}", Encoding.UTF8, "application/x-www-form-urlencoded");
 			}
 			else
 			{

@@ -128,7 +128,7 @@ namespace Telvevan.Core
                 {
                     // A string body is sent form-encoded as "=value", the shape that a form
                     // binding with an empty key reads as a single simple value.
-                    request.Content = new StringContent($"={data}", System.Text.Encoding.UTF8,
+                    request.Content = new StringContent($"={WebUtility.UrlEncode((string)data)}", System.Text.Encoding.UTF8,
                "application/x-www-form-urlencoded");
                 }
                 else
@@ -355,7 +355,7 @@ namespace Telvevan.Core
                 {
                     using (StreamContent httpContent = new StreamContent(fs))
                     {
-                        var request = new HttpRequestMessage(HttpMethod.Delete, url);
+                        var request = new HttpRequestMessage(HttpMethod.Post, url);
                         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                         request.Content = httpContent;
 
