@@ -46,23 +46,25 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                     // code candidate.
                     string subjectcode = code.Remove(0, study.Code.Length);
                     // An existing subject is matched when its code is a prefix of the remainder,
-                    // so the first such match in service order wins.
-                    Subject subject = (await cliniclStudyService.GetSubjects(study.ID, false))?.FirstOrDefault(s => subjectcode.StartsWith(s.Code));
+                    // and the longest such match wins.
+                    Subject subject = (await cliniclStudyService.GetSubjects(study.ID, false))?.OrderByDescending(s => s.Code?.Length ?? 0).FirstOrDefault(s => subjectcode.StartsWith(s.Code));
                     if (subject == null)
                     {
-                        // A fixed length takes precedence over the delimiter. Substring throws if
-                        // the remainder is shorter than that length.
+                        // A fixed length takes precedence over the delimiter. A remainder shorter
+                        // than that length is kept whole.
                         if (subjectCodeFixedLength > 0)
                         {
-                            subjectcode = subjectcode.Substring(0, subjectCodeFixedLength);
+                            subjectcode = subjectcode.Substring(0, Math.Min(subjectCodeFixedLength, subjectcode.Length));
                         }
                         else if (!string.IsNullOrEmpty(subjectCodeDilimiter))
                         {
                             // Each character of the delimiter setting is a separator on its own.
-                            // If nothing is left after the split, indexing [0] throws.
+                            // If nothing is left after the split, no subject code remains.
                             var codedel = subjectcode.Split(subjectCodeDilimiter.ToArray(), StringSplitOptions.RemoveEmptyEntries);
-                            subjectcode = codedel[0];
+                            subjectcode = codedel.Length > 0 ? codedel[0] : string.Empty;
                         }
+                        // An exam code that names no subject after the study code is not linked.
+                        if (subjectcode.Length == 0) continue;
                         // A patient id that is not numeric is stored as null rather than failing
                         // the subject creation.
                         bool converted = int.TryParse(exam.PatientId, out var patientId);
