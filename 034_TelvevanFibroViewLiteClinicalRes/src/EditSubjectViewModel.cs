@@ -165,7 +165,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                 // Cleared only once the idle-priority dispatch runs, so the user stays blocked
                 // until the list is swapped in.
                 IsBusy = false;
-                Exams = new ObservableCollection<ExamViewModel>(e);
+                Exams = new ObservableCollection<ExamViewModel>(e ?? new ExamViewModel[0]);
             });
         }
 
