@@ -18,6 +18,10 @@ namespace Telvevan.FSConnect.UserManagement.Converters
                 foreach (var item in values)
                 {
                     // Values that are not "True" or "False" parse as false and do not block.
+                    if (item == null)
+                    {
+                        continue;
+                    }
                     bool.TryParse(item.ToString(), out bool flag);
                     if (flag)
                     {
