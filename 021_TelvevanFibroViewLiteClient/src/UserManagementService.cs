@@ -68,7 +68,6 @@ namespace Telvevan.FibroViewLite.Client
                 FSCache.GetOrAdd(GetAll_Route, () => httpResult.Value, randonMInutes);
             }
             var data = new ObservableCollection<UserViewModel>();
-            // UpdateTime is filled from CreateTime, so both fields show the same value.
             users?.ToList().ForEach(t =>
             {
                 data.Add(new UserViewModel
@@ -80,7 +79,7 @@ namespace Telvevan.FibroViewLite.Client
                     Password = t.Password,
                     RoleCode = t.RoleCode?.ToLower(),
                     CreateTime = t.CreateTime.ToString(),
-                    UpdateTime = t.CreateTime.ToString(),
+                    UpdateTime = t.UpdateTime.ToString(),
                     ImageString = t.ImageString,
                     ImagePath = t.ImagePath,
                     InstitutionId = t.InstitutionId,

@@ -64,7 +64,7 @@ namespace Telvevan.FSConnect.UserManagement.Services
                     Password = t.Password,
                     RoleCode = t.RoleCode,
                     CreateTime = t.CreateTime.ToString(),
-                    UpdateTime = t.CreateTime.ToString(),
+                    UpdateTime = t.UpdateTime.ToString(),
                     ImageString = t.ImageString,
                     ImagePath = t.ImagePath,
                     InstitutionId = t.InstitutionId,
