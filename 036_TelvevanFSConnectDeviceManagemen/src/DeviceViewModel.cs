@@ -53,15 +53,15 @@ namespace Telvevan.FSConnect.DeviceManagementModule
         }
 
         /// <summary>
-        /// Only institutions whose id appears in InstitutionIds are loaded. This is a substring
-        /// check on the comma-joined string, so one id contained in another also matches.
+        /// Only institutions whose id appears in InstitutionIds are loaded. The comma-joined
+        /// string is split and each id is compared whole.
         /// </summary>
         public async Task LoadInstitutions()
         {
             if (_device == null) return;
 
             // A null InstitutionIds makes the predicate false, so nothing is added.
-            var ins = (await _institutionService.QueryAsync())?.Where(i => true == this.InstitutionIds?.Contains(i.InstitutionId));
+            var ins = (await _institutionService.QueryAsync())?.Where(i => true == this.InstitutionIds?.Split(',').Contains(i.InstitutionId));
 
             if (ins?.Any() == true)
             {

@@ -200,9 +200,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             var userInstitutionId = _userManager?.CurrentUser?.InstitutionId;
             if (!string.IsNullOrWhiteSpace(userInstitutionId))
             {
-                // Contains is a substring test on the user's institution string, so that string
-                // can hold several ids; an id that is part of a longer id also matches.
-                var userSite = institutions?.Where(i => i.IsActive == 1 && userInstitutionId.Contains(i.InstitutionId));
+                // The user's institution string can hold several comma-separated ids; each is
+                // compared whole.
+                var userSite = institutions?.Where(i => i.IsActive == 1 && userInstitutionId.Split(',').Contains(i.InstitutionId));
                 if (userSite != null)
                 {
                     // At most the first eight matches are shown; with no institution id on the

@@ -31,9 +31,9 @@ namespace Telvevan.FSConnect.UserManagement.Services
             List<string> a = new List<string>();
             foreach (var item in result)
             {
-                // Contains matches substrings in the comma-separated id list, so an id "1" also
-                // matches "12". Accounts with no InstitutionId are skipped.
-                if (item.InstitutionId != null && item.InstitutionId.Contains(institution.InstitutionId))
+                // The comma-separated id list is split and each id is compared whole.
+                // Accounts with no InstitutionId are skipped.
+                if (item.InstitutionId != null && item.InstitutionId.Split(',').Select(x => x.Trim()).Contains(institution.InstitutionId))
                 {
                     a.Add(item.Account);
                 }
