@@ -78,7 +78,14 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                 {
                     // The image is loaded from the chosen file's Uri. Create later reads the same
                     // file again through UriSource.LocalPath.
-                    ImageSouce = new BitmapImage(new Uri(dialog.FileName));
+                    try
+                    {
+                        ImageSouce = new BitmapImage(new Uri(dialog.FileName));
+                    }
+                    catch (Exception ex)
+                    {
+                        ShowErrorMessage(ex);
+                    }
                 }
             }
         }

@@ -573,7 +573,16 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                         // The selected image is compressed and stored as Base64 in ImageSouce; the
                         // file path is written to the field directly, so no ImagePath change
                         // notification fires.
-                        byte[] bytes = Telvevan.FSConnect.UserManagement.Common.ImageHelper.CompressionImage(fs, 10);
+                        byte[] bytes;
+                        try
+                        {
+                            bytes = Telvevan.FSConnect.UserManagement.Common.ImageHelper.CompressionImage(fs, 10);
+                        }
+                        catch (Exception ex)
+                        {
+                            ShowErrorMessage(ex);
+                            return;
+                        }
                         fs.Close();
                         ImageSouce = Convert.ToBase64String(bytes);
                         imagePath = openFileDialog.FileName;
