@@ -465,13 +465,9 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     if (result)
                     {
                         ShowMessage("修改成功");
-                        // The device list is rebuilt on another thread while the fields below are
-                        // cleared, so SelectedInstitution can become null before
-                        // SetInstitutionUser reads it.
-                        Task.Run(async () =>
-                        {
-                            await SetInstitutionUser();
-                        });
+                        // SetInstitutionUser is started here so it reads SelectedInstitution
+                        // before the fields below are cleared.
+                        Task setInstitutionTask = SetInstitutionUser();
 
                         this.Account = null;
                         this.ExtendID = null;
