@@ -273,7 +273,7 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     // below.
                     var a = await _userManagementService.DeleteAsync(userViewModel.ID.ToString());
                     //记录日志
-                    await _userManager.CreateAuditLog(new Core.Data.AuditLog { Place = Resources.ManagementOfUsers, Operate = Resources.AuditLog_DeleteUser_Operate + ":" + userViewModel.Account + "," + Resources.DisplayName + ":" + userViewModel.Name, Result = a != null ? Resources.AuditLog_DeleteUser_SuccessResult : Resources.AuditLog_Faile });
+                    await _userManager.CreateAuditLog(new Core.Data.AuditLog { Place = Resources.ManagementOfUsers, Operate = Resources.AuditLog_DeleteUser_Operate + ":" + userViewModel.Account + "," + Resources.DisplayName + ":" + userViewModel.Name, Result = a != null && (bool)(dynamic)a ? Resources.AuditLog_DeleteUser_SuccessResult : Resources.AuditLog_Faile });
                     if (a != null)
                     {
                         // The service result is read dynamically as a bool. Only true shows the
@@ -305,7 +305,7 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
 
         /// <summary>
         /// Loads all users off the UI thread and publishes them on the dispatcher. The try/catch
-        /// only covers starting the task, not exceptions inside it.
+        /// only covers starting the task; the continuation shows exceptions inside it.
         /// </summary>
         private void GetAllUser()
         {
@@ -321,6 +321,10 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     if (s == null)
                     {
                         // When the service returns null, the current list stays as it is.
+                        ExecuteOnUIThread(() =>
+                        {
+                            IsBusy = false;
+                        }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
                         return;
                     }
                     else
@@ -362,6 +366,16 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     }
 
 
+                }).ContinueWith(t =>
+                {
+                    if (t.IsFaulted)
+                    {
+                        ExecuteOnUIThread(() =>
+                        {
+                            IsBusy = false;
+                            ShowMessage(t.Exception.GetBaseException().Message);
+                        }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                    }
                 });
             }
             catch (Exception ex)
