@@ -85,6 +85,7 @@ namespace Telvevan.FSConnect.DeviceManagementModule
                     if (d?.Value != ins?.FirstOrDefault()?.InstitutionId && _device?.Active == true)
                     {
                         this.Save();
+                        return;
                     }
                 }
                 else
