@@ -163,8 +163,8 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
             if (SearchValueDictionary != null)
             {
                 if (!new[] { "Indications", "CAP", "E", "examOrgan" }.Any(hasKey))
-                    return null;
-            var SYZNames = SearchValueDictionary["Indications"];
+                    return sql.ToString();
+            var SYZNames = hasKey("Indications") ? SearchValueDictionary["Indications"] : null;
             if (SYZNames != null)
             {
                 var dictionrayItem = await _dictionaryItemService.Query(d => d.DictionaryID == 1, false);
@@ -205,7 +205,7 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
                     sql = new StringBuilder($"{sql} and ({sqlitemIndications})");
                 }
             }
-            var CAPS = SearchValueDictionary["CAP"];
+            var CAPS = hasKey("CAP") ? SearchValueDictionary["CAP"] : null;
             if (CAPS != null)
             {
                 foreach (var item in CAPS)
@@ -234,7 +234,7 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
                     sql = new StringBuilder($"{sql} and ({sqlitemCAP})");
                 }
             }
-            var Es = SearchValueDictionary["E"];
+            var Es = hasKey("E") ? SearchValueDictionary["E"] : null;
             if (Es != null)
             {
                 foreach (var item in Es)
@@ -262,7 +262,7 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
                     sql = new StringBuilder($"{sql} and ({sqlitemE})");
                 }
             }
-            var examOrgan = SearchValueDictionary["examOrgan"].FirstOrDefault();
+            var examOrgan = (hasKey("examOrgan") ? SearchValueDictionary["examOrgan"] : null)?.FirstOrDefault();
             if (examOrgan != null)
             {
                 sql.Append(" and examOrgan=" + examOrgan);
