@@ -52,7 +52,7 @@ namespace Telvevan.FSConnect.DataManagement.Contoller
             {
                 _log.Debug("DataMenagementApi QueryLastMonth");
                 string Sql =
-                     "select * from DataManagementview where Date>=datetime('now','start of month','-1 month','-0 day') AND Date <datetime('now','start of month','+0 month','-1 day');";
+                     "select * from DataManagementview where Date>=datetime('now','start of month','-1 month','-0 day') AND Date <datetime('now','start of month','+0 month','-0 day');";
                 var QueryResult = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(Sql);
                 return Ok(QueryResult);
             }
