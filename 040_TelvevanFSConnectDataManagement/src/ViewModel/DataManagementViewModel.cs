@@ -213,6 +213,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 return;
             }
             CAPSearchDictionary.Clear();
+            CAPSelectedItems.Clear();
 
             if (!SwitchModel)
             {
@@ -245,6 +246,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             }
 
             ESearchDictionary.Clear();
+            ESelectedItems.Clear();
 
             if (!SwitchModel)
             {
