@@ -287,13 +287,23 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             // any longer token beginning with these names.
             string sql = SearchSql.Replace("@DateTimeStart", DateTimeStart.ToString("yyyy-MM-dd HH:mm:ss"))
                 .Replace("@DateTimeEnd", DateTimeEnd.ToString("yyyy-MM-dd HH:mm:ss"));
-            var sqldata = await _dataManagementService.QueryDataStatistics(sql);
-            // The lookup spreadsheets are reloaded on every export; LoadExcelData never returns
-            // false, so a load failure arrives here as an exception instead of the message below.
-            if (!await LoadExcelData(excelFields))
+            IEnumerable<Dictionary<string, string>> sqldata;
+            try
+            {
+                sqldata = await _dataManagementService.QueryDataStatistics(sql);
+                // The lookup spreadsheets are reloaded on every export; LoadExcelData never returns
+                // false, so a load failure arrives as an exception and is reported by the catch below.
+                if (!await LoadExcelData(excelFields))
+                {
+                    IsBusy = false;
+                    ShowMessage("配置信息错误！");
+                    return;
+                }
+            }
+            catch (Exception ex)
             {
                 IsBusy = false;
-                ShowMessage("配置信息错误！");
+                ShowMessage(ex.Message);
                 return;
             }
             if (sqldata == null)
