@@ -162,10 +162,17 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             {
                 case ExamChange.ExamChangeType.Insert:
                     //获取指定检查数据
-                    DataManagementview newExam = await dataManagementService.GetNewData(exam.ESUID);
-                    // A null result from the service makes UpUdate return without touching any
-                    // chart.
-                    await UpUdate(newExam);
+                    try
+                    {
+                        DataManagementview newExam = await dataManagementService.GetNewData(exam.ESUID);
+                        // A null result from the service makes UpUdate return without touching any
+                        // chart.
+                        await UpUdate(newExam);
+                    }
+                    catch (Exception ex)
+                    {
+                        ShowErrorNotification(ex);
+                    }
                     break;
                 case ExamChange.ExamChangeType.Modify:
                     break;
@@ -342,7 +349,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 if (PatientNumModeSeries == null || PatientNumModeSeries?.Axes?.Count() < 2 || PatientNumModeSeries?.Series?.Count() < 1)
                     return;
                 LinearBarSeries barLineSeries = PatientNumModeSeries.Series.FirstOrDefault() as LinearBarSeries;
-                var lineSourses = barLineSeries.ItemsSource as Collection<DateValue>;
+                var lineSourses = barLineSeries.ItemsSource as IEnumerable<DateValue>;
                 var copyListData = lineSourses?.ToList();
                 if (copyListData == null)
                 {
@@ -392,7 +399,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 if (Nearly15MonthModelSeries == null || Nearly15MonthModelSeries?.Axes?.Count() < 2 || Nearly15MonthModelSeries.Series.Count() < 1)
                     return;
                 LinearBarSeries barLineSeries = Nearly15MonthModelSeries.Series.FirstOrDefault() as LinearBarSeries;
-                var lineSourses = barLineSeries.ItemsSource as Collection<DateValue>;
+                var lineSourses = barLineSeries.ItemsSource as IEnumerable<DateValue>;
                 var copyListData = lineSourses?.ToList();
                 if (copyListData == null)
                 {
@@ -562,9 +569,9 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     int indexToUpdate = IndicationsPieChartItemSource.IndexOf(oldPie);
                     if (indexToUpdate != -1)
                     {
-                        // An exam whose IsDeleted is exactly "0" removes the whole matching slice
+                        // An exam flagged deleted as "True" or "1" removes the whole matching slice
                         // instead of raising its count.
-                        if (!string.IsNullOrEmpty(newData.IsDeleted) && newData.IsDeleted == "0")
+                        if (!string.IsNullOrEmpty(newData.IsDeleted) && (newData.IsDeleted == "True" || newData.IsDeleted == "1"))
                         {
                             IndicationsPieChartItemSource.Remove(oldPie);
                             RaisePropertyChanged("IndicationsPieChartItemSource");
@@ -637,7 +644,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     int indexToUpdate = DeptPieChartItemSource.IndexOf(oldPie);
                     if (indexToUpdate != -1)
                     {
-                        if (!string.IsNullOrEmpty(newData.IsDeleted) && newData.IsDeleted == "0")
+                        if (!string.IsNullOrEmpty(newData.IsDeleted) && (newData.IsDeleted == "True" || newData.IsDeleted == "1"))
                         {
                             DeptPieChartItemSource.Remove(oldPie);
                             RaisePropertyChanged("DeptPieChartItemSource");
@@ -756,7 +763,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                         // This recovers yesterday's count from today's count and the stored ratio.
                         // For example, with today 6 and "50.00 %", v = 6 / 1.5 = 4. With 7 exams
                         // the new ratio is (7 - 4) / 4 = 75 %.
-                        v = dataNum / (1 + double.Parse(taskBarLists[0].Percentage.TrimEnd('%')) / 100);
+                        v = dataNum == 0 ? taskBarLists[0].YesterdayNum : dataNum / (1 + double.Parse(taskBarLists[0].Percentage.TrimEnd('%')) / 100);
                         taskBarLists[0].Data += 1;
                         dataNum = taskBarLists[0].Data;
                         taskBarLists[0].Percentage = (((dataNum - v) * 1) / v).ToString("P");
@@ -1193,6 +1200,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 BarWidth = 13
             };
             List<DataValue> dataViews = new List<DataValue>();
+            try
+            {
             await Task.Run(() =>
             {
                 var sqlFromValue = data?.Where(d => !string.IsNullOrEmpty(d.StiffnessMedianValue));
@@ -1216,6 +1225,12 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     dataViews.Add(new DataValue() { Data = item.Key / 10, Value = value });
                 }
             });
+            }
+            catch (Exception e)
+            {
+                ShowErrorNotification(e);
+                return;
+            }
             if (dataViews.Any())
             {
                 axisY.Maximum = dataViews.Max(d => d.Value) * 1.3;
