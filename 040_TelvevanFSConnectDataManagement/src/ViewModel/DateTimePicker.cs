@@ -290,6 +290,11 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                         else
                         {
                             var item = _dicParetItems[source];
+                            foreach (var oldChild in item.Children)
+                            {
+                                oldChild.PropertyChanged -= OnChildPropertyChanged;
+                                RemoveSelectItem(oldChild);
+                            }
                             item.Children.Clear();
                             var q = column.Split('*');
                             var fs = fieldname.Split('*');
@@ -327,6 +332,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             catch (Exception ex)
             {
                 Console.WriteLine("更新UI时出错：" + ex.Message);
+                ShowErrorMessage(ex);
             }
         }
 
