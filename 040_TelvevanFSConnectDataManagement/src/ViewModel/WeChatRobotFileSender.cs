@@ -57,8 +57,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
         public async Task SendFileAsync(string filePath)
         {
             // 1. 上传文件到临时媒体接口获取 media_id
-            string url =
-                "https://qyapi.weixin.qq.com/cgi-bin/webhook/send?key=YOUR_WEBHOOK_KEY";
+            string url = _webhookUrl;
 
             // This URL is used only to pull out its key query parameter; the file message itself
             // goes to the webhook given to the constructor.
