@@ -100,14 +100,16 @@ namespace Telvevan.FibroViewLite.Service
 
         public async Task<bool> ExistUser(string account)
         {
-            var users = await _dbContext.UserRepo.Connection.QueryAsync<User>("select * from user where account = @account;", new { account });
-            return users.FirstOrDefault() != null;
+            using (var connection = _dbContext.UserRepo.Connection)
+            {
+                var users = await connection.QueryAsync<User>("select * from user where account = @account;", new { account });
+                return users.FirstOrDefault() != null;
+            }
         }
 
         /// <summary>
-        /// Returns accounts of valid users whose InstitutionId string contains the given ID. This
-        /// is a substring test on the whole field, not a split list, so one ID can match inside a
-        /// longer one.
+        /// Returns accounts of valid users whose comma-separated InstitutionId list holds the
+        /// given ID; each ID in the list is compared whole.
         /// </summary>
         public async Task<IEnumerable<string>> GetAllAccount(Institution institution)
         {
@@ -115,7 +117,7 @@ namespace Telvevan.FibroViewLite.Service
             List<string> aCCountList = new List<string>();
             foreach (var item in TmpUser)
             {
-                if (item.InstitutionId!=null && item.InstitutionId.Contains(institution.InstitutionId))
+                if (item.InstitutionId!=null && item.InstitutionId.Split(',').Select(x => x.Trim()).Contains(institution.InstitutionId))
                 {
                     aCCountList.Add(item.Account);
                 }
