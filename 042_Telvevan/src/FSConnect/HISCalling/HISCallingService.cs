@@ -78,7 +78,7 @@ namespace Telvevan.FSConnect.HISCalling
 
             if (!_isStarted)
             {
-                throw new Exception("calling service not started.");
+                return;
             }
 
             // Timer callbacks can overlap while a slow pass is still speaking; this unlocked check
@@ -100,7 +100,11 @@ namespace Telvevan.FSConnect.HISCalling
 
                 // Only the items present now are processed, so items enqueued during this pass
                 // wait for the next tick.
-                int count = _queue.Count;
+                int count;
+                lock (_queueLock)
+                {
+                    count = _queue.Count;
+                }
 
                 if (count == 0)
                 {
@@ -109,7 +113,11 @@ namespace Telvevan.FSConnect.HISCalling
 
                 for (int i = 0; i < count; i++)
                 {
-                    var item = _queue.Dequeue();
+                    CallingItem item;
+                    lock (_queueLock)
+                    {
+                        item = _queue.Count > 0 ? _queue.Dequeue() : null;
+                    }
 
                     if (item == null)
                     {
@@ -177,13 +185,17 @@ namespace Telvevan.FSConnect.HISCalling
         /// Static, so every instance shares one queue, whichever service type resolved it.
         /// </summary>
         protected static Queue<CallingItem> _queue = new Queue<CallingItem>();
+        private static readonly object _queueLock = new object();
         protected object _locker = new object();
 
         public void QueueCallingItem(CallingItem item)
         {
             try
             {
-                _queue.Enqueue(item);
+                lock (_queueLock)
+                {
+                    _queue.Enqueue(item);
+                }
             }
             catch (Exception ex)
             {
@@ -205,7 +217,7 @@ namespace Telvevan.FSConnect.HISCalling
         /// </summary>
         public async Task<IEnumerable<CallingItem>> Dequeue()
         {
-            lock (_locker)
+            lock (_queueLock)
             {
                 var items = _queue.ToList();
                 _queue.Clear();

@@ -105,7 +105,7 @@ namespace Telvevan.FSConnect.HISCalling
                     {
                         // Pulled items are added to the shared static queue, where the base timer
                         // speaks them if they are still within 10 seconds.
-                        _queue.Enqueue(item);
+                        QueueCallingItem(item);
                     }
                 }
 
