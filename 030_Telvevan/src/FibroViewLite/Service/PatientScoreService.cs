@@ -75,7 +75,7 @@ namespace Telvevan.FibroViewLite.Service
                 {
                     // Dapper.Contrib returns the generated key of the new row. That key is kept so
                     // the stored row can be read back.
-                    var id = await transation.Connection.InsertAsync<Core.Data.ScoreMedicalIndexValue>(model);
+                    var id = await transation.Connection.InsertAsync<Core.Data.ScoreMedicalIndexValue>(model, transation);
                     newID = id;
                     transation.Commit();
 
