@@ -61,6 +61,18 @@ namespace Telvevan.Business.Tests
             Assert.Equal(new[] { "SN-E" }, (await institutions.GetByInstitutionId("EDIT-1")).Where(d => d.IsValid).Select(d => d.SerialNumber));
         }
 
+        /// <summary>The logo is read after the commit: a logo that is no image gives the error result.</summary>
+        [Fact]
+        public async Task UpdateInstitutionInfo_LogoThatIsNoImage_ReturnsTheError()
+        {
+            _host.Execute("insert into institutions (IssueTo, Title, InstitutionId, IsActive, CreateTime) values ('Clinic F', 'F', 'EDIT-2', 1, UTC_TIMESTAMP())");
+            var id = _host.Query<int>("select ID from institutions where InstitutionId = 'EDIT-2'").Single();
+
+            var result = await _host.Get<IInstitutionBIService>().UpdateInstitutionInfo(new InstitutionEditModel { ID = id, Title = "F", IsActive = true, Logo = Convert.ToBase64String(new byte[] { 1, 2, 3 }) });
+
+            Assert.False(result.Key);
+        }
+
         [Fact]
         public async Task InstitutionImage_OnePerInstitution_EditedInPlace()
         {

@@ -88,5 +88,22 @@ namespace Telvevan.Client.Tests
                 Assert.Equal(2, unauthorized);
             }
         }
+
+        [Fact]
+        public async Task StringBodiesArriveUnchanged_AndFileUploadsArePosts()
+        {
+            var seen = new List<string>();
+            var file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(file, "fibx");
+            using (Serve(ctx => { seen.Add(ctx.Request.HttpMethod + " " + WebUtility.UrlDecode(new System.IO.StreamReader(ctx.Request.InputStream).ReadToEnd())); Write(ctx, 200, "true"); }, out var url))
+            {
+                IWebClient core = new Telvevan.Core.WebClient();
+                await core.UploadFile<bool>(url + "uploadexamfile/a.fibx", file);
+                await core.Post<bool>(url + "value", "a+b&c%");
+                await ((IWebClient)new SessionedWebClient(url)).Post<bool>(url + "value", "a+b&c%");
+            }
+            System.IO.File.Delete(file);
+            Assert.Equal(new[] { "POST fibx", "POST =a+b&c%", "POST =a+b&c%" }, seen);
+        }
     }
 }

@@ -41,6 +41,18 @@ namespace Telvevan.Core.Tests
         }
 
         [Fact]
+        public void HybridConfiguration_UnreadableInstanceFile_IsNotOverwrittenWithDefaults()
+        {
+            var defaults = Path.Combine(_dir, "defaults.json");
+            var instance = Path.Combine(_dir, "config.json");
+            File.WriteAllText(defaults, "{\"DPI\":96}");
+            File.WriteAllText(instance, "{\"Server\":{\"WorkspaceRoot\":\"/custom\"");
+
+            Assert.ThrowsAny<Exception>(() => new HybridConfiguration(instance, defaults));
+            Assert.Equal("{\"Server\":{\"WorkspaceRoot\":\"/custom\"", File.ReadAllText(instance));
+        }
+
+        [Fact]
         public void Configuration_CloneApplySave_ThenLoadsFromBackupWhenTheFileIsGone()
         {
             var file = Path.Combine(_dir, "config.json");

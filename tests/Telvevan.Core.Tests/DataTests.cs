@@ -17,6 +17,8 @@ namespace Telvevan.Core.Tests
 
             Assert.Equal("SQLite", dic.GetStringValue("Server.Db.Type"));
             Assert.Equal("B2", dic.GetStringValue("Devices[1].SN"));
+            dic.SetValue("Names", new List<object> { "A", "B" });
+            Assert.Equal("B", dic.GetStringValue("Names[1]"));
             Assert.Null(dic.GetStringValue("Server.Db.Missing"));
             Assert.Throws<Exception>(() => dic.GetStringValue("Missing.Key"));
             // A key path cannot go through a value that is not a dictionary.

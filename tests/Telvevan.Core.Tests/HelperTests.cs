@@ -42,6 +42,8 @@ namespace Telvevan.Core.Tests
             Assert.Equal("first", FSCache.GetOrAdd(key, () => { calls++; return "first"; }));
             Assert.Equal("first", FSCache.GetOrAdd(key, () => { calls++; return "second"; }));
             Assert.Equal(1, calls);
+            Assert.Equal(7, FSCache.GetOrAdd(key + "-int", () => 7));
+            Assert.Equal(7, FSCache.GetOrAdd(key + "-int", () => 8));
 
             var empty = key + "-empty";
             Assert.Null(FSCache.GetOrAdd<string>(empty, () => { calls++; return null; }));
@@ -123,6 +125,7 @@ namespace Telvevan.Core.Tests
             await service.Export(new[] { "a" }, new ExportOptions { Renderer = "pdf", Stream = unused });
             Assert.Empty(unused.ToArray());
             Assert.False(unused.CanWrite);
+            await Assert.ThrowsAsync<InvalidCastException>(() => service.Export(new[] { 1 }, new ExportOptions { Renderer = "csv", Stream = new MemoryStream() }));
         }
 
         private class CsvRenderer : IReportRenderer

@@ -87,6 +87,21 @@ namespace Telvevan.Modules2.Tests
             Assert.Equal(new[] { "X-2" }, _host.Query<string>("select ExamUID from subjectexam where SubjectID = @id", new { id = created.ID }));
         }
 
+        /// <summary>Of two subjects whose codes both begin the rest of the exam code, the longer one is meant.</summary>
+        [Fact]
+        public async Task AutoResolveSubjectByCode_FilesUnderTheLongestMatchingSubjectCode()
+        {
+            var studies = new ClinicalResearchServiceProxy(_host.Http, _host.ServiceManager);
+            var study = await studies.Create(new ClinicalStudy { Code = "LIV", Title = "LIV" });
+            await studies.AddSubject(new Subject { StudyID = study.ID, Code = "01" });
+            var longer = await studies.AddSubject(new Subject { StudyID = study.ID, Code = "012" });
+            _host.Config.SetValue(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.Enabled"), true);
+
+            await _host.Get<IPluginManager>().ExecuteEventType(PluginEventType.ClinicalStudyAssociated, new Exam { ExamUID = "Y-1", Code = "LIV012" });
+
+            Assert.Equal(new[] { "Y-1" }, _host.Query<string>("select ExamUID from subjectexam where SubjectID = @id", new { id = longer.ID }));
+        }
+
         /// <summary>The desktop's study export: the package renderer the module registers on the
         /// client side writes one report image per exam, in a folder per subject.</summary>
         [Fact]

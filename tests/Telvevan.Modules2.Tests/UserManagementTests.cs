@@ -18,7 +18,7 @@ namespace Telvevan.Modules2.Tests
         public async Task UserService_ReadsAUserAndTheValidAccountsOfAnInstitution()
         {
             _host.Execute(@"insert into user (Account, Name, InstitutionId, IsValid) values
-                ('alice', 'Alice', 'INST-1,INST-2', 1), ('bob', 'Bob', 'INST-2', 1), ('carol', 'Carol', 'INST-1', 0)");
+                ('alice', 'Alice', 'INST-1,INST-2', 1), ('bob', 'Bob', 'INST-2', 1), ('carol', 'Carol', 'INST-1', 0), ('dave', 'Dave', 'INST-12', 1)");
             var users = _host.Get<IUserService>();
             var alice = _host.Query<int>("select ID from user where Account = 'alice'").Single();
 
