@@ -23,11 +23,11 @@ namespace Telvevan.Connectivity.Tests
     /// server's API with hand-made input, on the server's shipped settings.
     /// </summary>
     [Collection("connectivity")]
-    public class ChannelMendTests
+    public class ChannelJobTests
     {
         private readonly ConnectivityHost _host;
 
-        public ChannelMendTests(ConnectivityHost host) => _host = host;
+        public ChannelJobTests(ConnectivityHost host) => _host = host;
 
         private IConnectivityService Service => _host.Get<IConnectivityService>();
 
@@ -69,14 +69,14 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task ARowPolledFourTimesIsWrittenOnce()
         {
-            _host.Execute("create table mend_orders (ExternalId varchar(10), name varchar(20)); insert into mend_orders values ('R-1', 'ned'); create table mend_written (name varchar(20));");
+            _host.Execute("create table polled_orders (ExternalId varchar(10), name varchar(20)); insert into polled_orders values ('R-1', 'ned'); create table polled_written (name varchar(20));");
             var channel = await Service.AddChannel(new ChannelInstance
             {
                 Name = "poll-once",
                 Status = ChannelStatus.Running,
                 MessageProcessType = MessageProcessType.Queue,
                 EnableDetailLog = true,
-                InBound = new InBoundSetting { Type = InBoundMethod.DbPolling, Content = Setting(new DbConnectionSetting { ConnectionString = _host.ConnectionString(_host.Database), DbProvider = DbType.MySQL, SqlScript = "select ExternalId, name from mend_orders", PollingType = PollingType.Quartz, QuartzExpression = "0/1 * * * * ?" }) },
+                InBound = new InBoundSetting { Type = InBoundMethod.DbPolling, Content = Setting(new DbConnectionSetting { ConnectionString = _host.ConnectionString(_host.Database), DbProvider = DbType.MySQL, SqlScript = "select ExternalId, name from polled_orders", PollingType = PollingType.Quartz, QuartzExpression = "0/1 * * * * ?" }) },
                 OutBound = new OutBoundSetting
                 {
                     Type = OutBoundMethod.DbWriter,
@@ -84,7 +84,7 @@ namespace Telvevan.Connectivity.Tests
                     {
                         ConnectionString = _host.ConnectionString(_host.Database),
                         DbProvider = DbType.MySQL,
-                        SqlScript = "insert into mend_written(name) values(@name)",
+                        SqlScript = "insert into polled_written(name) values(@name)",
                         StoredProcedureArguments = new Telerik.Windows.Data.ObservableItemCollection<StoredProcedureArgument>
                         {
                             new StoredProcedureArgument { ArgumentName = "@name", ArgumentType = System.Data.DbType.String, ParameterDirection = System.Data.ParameterDirection.Input, ArgumentMapping = "{{name}}" },
@@ -101,7 +101,7 @@ namespace Telvevan.Connectivity.Tests
                 await Service.UpdateChannelStatus(channel.ID, ChannelStatus.Stop);
             }
 
-            Assert.Equal(new[] { "ned" }, _host.Query<string>(_host.Database, "select name from mend_written"));
+            Assert.Equal(new[] { "ned" }, _host.Query<string>(_host.Database, "select name from polled_written"));
             Assert.Single(_host.Messages(channel.ID));
         }
 
