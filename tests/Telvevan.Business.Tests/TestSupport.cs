@@ -69,7 +69,7 @@ namespace Telvevan.Business.Tests
             b.RegisterInstance(Config).As<IConfiguration>();
             b.RegisterInstance(new PluginManager(log4net.LogManager.GetLogger("business-tests"), Config, null)).As<IPluginManager>();
             // PPEService resolves the device-code reader; no test here reads a device code (the server's reader, keyed as
-            // the server keys it, refuses them: Modules2 PPETests).
+            // the server keys it, refuses them: ManagementModules PPETests).
             b.RegisterInstance(new QRCodeSerivceBuilder().Build()).As<IQRCodeService>();
             b.Register(c => new AutofacServiceContainer(c.Resolve<ILifetimeScope>())).As<IServiceContainer>();
             b.RegisterType<DbContext>().As<IDbContext>().SingleInstance();

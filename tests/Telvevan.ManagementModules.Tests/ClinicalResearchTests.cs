@@ -13,7 +13,7 @@ using Telvevan.FibroViewLite.Plugin;
 using Telvevan.Server.Tests;
 using Xunit;
 
-namespace Telvevan.Modules2.Tests
+namespace Telvevan.ManagementModules.Tests
 {
     /// <summary>034: clinical studies and their subjects through the module's proxy and routes, the
     /// server plugin that files exams under subjects, and the study package export.</summary>

@@ -6,7 +6,7 @@ using Telvevan.FSConnect.DataManagement.Interfaces;
 using Telvevan.Server.Tests;
 using Xunit;
 
-namespace Telvevan.Modules2.Tests
+namespace Telvevan.ManagementModules.Tests
 {
     /// <summary>040: the exam data queries, the statistics and the report statistics, through the
     /// module's client service and routes. Each class has a database of its own.</summary>

@@ -9,7 +9,7 @@ using Telvevan.FibroViewLite.Client;
 using Telvevan.Server.Tests;
 using Xunit;
 
-namespace Telvevan.Modules2.Tests
+namespace Telvevan.ManagementModules.Tests
 {
     /// <summary>037: pay-per-exam keys and the exams recorded on them, through the 021 proxies and the module's routes.</summary>
     [Collection("server")]

@@ -5,7 +5,7 @@ using Telvevan.FSConnect.UserManagement.Services;
 using Telvevan.Server.Tests;
 using Xunit;
 
-namespace Telvevan.Modules2.Tests
+namespace Telvevan.ManagementModules.Tests
 {
     /// <summary>035: the user service the module registers (the screens' other calls go to 008's UserManager routes).</summary>
     [Collection("server")]
