@@ -24,11 +24,11 @@ namespace Telvevan.Core
         /// The clean interval is in milliseconds and is used both as the first delay and as the
         /// period, so the default 1000 * 60 * 10 scans every ten minutes.
         /// </summary>
-        public Cache(ExpirePolicyFactory expirePolicyFac = null, CacheItemMissingCallback itemMissingCallback = null, TimeSpan? callbackTimeout = null, int cleanTaksInterval = 1000 * 60 * 10)
+        public Cache(ExpirePolicyFactory expirePolicyFac = null, CacheItemMissingCallback itemMissingCallback = null, TimeSpan? callbackTimeout = null, int cleanTaskInterval = 1000 * 60 * 10)
         {
             _callbackTimeout = callbackTimeout ?? _callbackTimeout;
             _expirePolicyFac = expirePolicyFac;
-            _timer = new Timer(CleanExpired, null, cleanTaksInterval, cleanTaksInterval);
+            _timer = new Timer(CleanExpired, null, cleanTaskInterval, cleanTaskInterval);
             _itemMissingCallback = itemMissingCallback;
         }
         private void CleanExpired(Object state)

@@ -65,7 +65,7 @@ namespace Telvevan.Core
         /// <typeparam name="T"></typeparam>
         /// <param name="t"></param>
         /// <returns></returns>
-        public static T JsonDeppCopy<T>(T t)
+        public static T JsonDeepCopy<T>(T t)
         {
             // Copies only what the JSON helper serializes, so members that are not serialized come
             // back with their default values.

@@ -299,12 +299,12 @@ namespace Telvevan.Core
         /// <summary>
         /// Positive when value lies in the past, because value is subtracted from Now.
         /// </summary>
-        public static int DiffSenconds(this DateTime value)
+        public static int DiffSeconds(this DateTime value)
         {
-            return DiffSenconds(DateTime.Now, value);
+            return DiffSeconds(DateTime.Now, value);
         }
 
-        public static int DiffSenconds(DateTime value1, DateTime value2)
+        public static int DiffSeconds(DateTime value1, DateTime value2)
         {
             TimeSpan timepass = value1 - value2;
             // Clamps to the int range before the cast, which truncates toward zero, e.g. 59.9
@@ -329,7 +329,7 @@ namespace Telvevan.Core
         }
 
         /// <summary>
-        /// Same clamping and truncation as DiffSenconds, applied to minutes.
+        /// Same clamping and truncation as DiffSeconds, applied to minutes.
         /// </summary>
         public static int DiffMinutes(DateTime value1, DateTime value2)
         {
@@ -456,7 +456,7 @@ namespace Telvevan.Core
         /// Same conversion as StampToDateTime, except a non-positive stamp yields null instead of
         /// the epoch.
         /// </summary>
-        public static DateTime? StampToDateTimee(this long timeStamp)
+        public static DateTime? StampToDateTimeOrNull(this long timeStamp)
         {
             if (timeStamp <= 0)
             {

@@ -56,13 +56,13 @@ namespace Telvevan.Core
         /// </summary>
         /// <param name="cacheKey">缓存key</param>
         /// <param name="cacheValue">缓存值</param>
-        /// <param name="slidngTime">滑动时间</param>
+        /// <param name="slidingTime">滑动时间</param>
         /// <param name="absoluteTime">绝对时间</param>
         /// <param name="isHigh">优先级：true:高优先级，false：普通优先级</param>
         /// <returns>缓存值</returns>
         /// <exception cref="ArgumentNullException">参数为空</exception>
         /// <exception cref="ArgumentException">缓存键长度超过限制</exception>
-        public static object Set(string cacheKey, object cacheValue, TimeSpan? slidngTime = default, DateTime? absoluteTime = default, bool isHigh = false)
+        public static object Set(string cacheKey, object cacheValue, TimeSpan? slidingTime = default, DateTime? absoluteTime = default, bool isHigh = false)
         {
             ValidateCacheKey(cacheKey);
 
@@ -79,11 +79,11 @@ namespace Telvevan.Core
                 Priority = isHigh ? CacheItemPriority.High : CacheItemPriority.Normal
             };
             // 设置滑动过期时间（如果设置了绝对过期时间，则滑动过期时间失效）
-            if (slidngTime.HasValue && slidngTime.Value > TimeSpan.Zero)
+            if (slidingTime.HasValue && slidingTime.Value > TimeSpan.Zero)
             {
                 // A zero or negative sliding time is ignored, not rejected. When both sliding and
                 // absolute times are set, MemoryCache expires the entry at whichever comes first.
-                entryOptions.SetSlidingExpiration(slidngTime.Value);
+                entryOptions.SetSlidingExpiration(slidingTime.Value);
             }
 
             // 设置绝对过期时间

@@ -110,7 +110,7 @@ namespace Telvevan.Core
                 foreach (var child in jsonObject.Children()) {
                     if (child.HasValues && child.Type == JTokenType.Property) {
                         var key = ((JProperty)child).Name;
-                        var value = GetJokenValue(((JProperty)child).Value);
+                        var value = GetJTokenValue(((JProperty)child).Value);
                         result.Add(key, value);
                     }
                 }
@@ -130,7 +130,7 @@ namespace Telvevan.Core
                             break;
 
                         default:
-                            result.Add(GetJokenValue(jToken));
+                            result.Add(GetJTokenValue(jToken));
                             break;
                     }
                 }
@@ -138,7 +138,7 @@ namespace Telvevan.Core
                 return result;
             }
 
-            public static object GetJokenValue(JToken jToken) {
+            public static object GetJTokenValue(JToken jToken) {
                 if (jToken == null) return null;
 
                 switch (jToken.Type) {

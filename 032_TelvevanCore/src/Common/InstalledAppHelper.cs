@@ -39,12 +39,12 @@ namespace Telvevan.Core.Common
         {
             // Both paths are read in every view, so the same entry can be met more than once; the
             // name check below drops the repeats.
-            string[] uninstallKages = {
+            string[] uninstallKeys = {
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall",
                 @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall"
             };
 
-            foreach (var path in uninstallKages)
+            foreach (var path in uninstallKeys)
             {
                 // A Default view is widened to the 64-bit view, so the current-user scan reads the
                 // same view on 32- and 64-bit processes.

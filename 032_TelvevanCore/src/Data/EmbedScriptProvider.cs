@@ -11,7 +11,7 @@ namespace Telvevan.Core.Data
         private string _rootFolder;
         private IEmbedBuilder _embedBuilder;
 
-        public EmbedScriptProvider(Assembly assembly, string rootFolder, string @namespace = null, params string[] extentions)
+        public EmbedScriptProvider(Assembly assembly, string rootFolder, string @namespace = null, params string[] extensions)
         {
             _rootFolder = rootFolder ?? throw new ArgumentNullException("rootFolder");
             _embedBuilder = EmbedBuilder.FromAssembly(assembly).InFolder(rootFolder);
@@ -20,16 +20,16 @@ namespace Telvevan.Core.Data
                 _embedBuilder.WithNamespace(@namespace);
             }
 
-            if (extentions != null && extentions.Any())
-                _embedBuilder.WithExtensions(extentions);
+            if (extensions != null && extensions.Any())
+                _embedBuilder.WithExtensions(extensions);
         }
 
         public IEnumerable<string> GetScripts(int dbVersion)
         {
-            var proccessScripts = _embedBuilder.RetrieveAsHierarchy()
+            var processScripts = _embedBuilder.RetrieveAsHierarchy()
                 .Navigate($"{_rootFolder}/_{dbVersion}")?.Children?
                 .Where(r=>r.IsFile)?.Select(r=>r.AsString())?.ToList();
-            return proccessScripts?? Enumerable.Empty<string>();
+            return processScripts?? Enumerable.Empty<string>();
         }
     } 
 }

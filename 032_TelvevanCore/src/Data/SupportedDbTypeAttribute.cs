@@ -8,11 +8,11 @@ namespace Telvevan.Core.Data
     {
         public IEnumerable<object> GetSupportedDbTypes()
         {
-            var publiceMembers = typeof(DbType).GetFields();
-            foreach (var dbType in publiceMembers)
+            var publicMembers = typeof(DbType).GetFields();
+            foreach (var dbType in publicMembers)
             {
-                var customeAttribute = dbType.GetCustomAttribute<SupportedDbTypeAttribute>();
-                if (customeAttribute != null)
+                var customAttribute = dbType.GetCustomAttribute<SupportedDbTypeAttribute>();
+                if (customAttribute != null)
                 {
                     yield return dbType.Name;
                 }

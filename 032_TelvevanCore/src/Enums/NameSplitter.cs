@@ -1,10 +1,10 @@
 namespace Telvevan.Core.Enums
 {
-    public class NameSpliter
+    public class NameSplitter
     {
         /// <summary>
         /// Each character is a separator: ASCII comma, full-width comma and space.
         /// </summary>
-        public const string Spliter = ",， ";
+        public const string Splitter = ",， ";
     }
 }
