@@ -329,9 +329,9 @@ namespace Telvevan.FibroViewLite.Client
             string reportId = string.Empty;
             string recordId = string.Empty;
             string ppePatientId = string.Empty;
-            string paientCode = string.Empty;
+            string patientCode = string.Empty;
             string patientUid = string.Empty;
-            string str = this.Url + "/api/report?reportId=" + reportId + "&examId=" + examId + "&patientId=" + ppePatientId + "&patientCode=" + paientCode + "&dsPatientUid=" + patientUid;
+            string str = this.Url + "/api/report?reportId=" + reportId + "&examId=" + examId + "&patientId=" + ppePatientId + "&patientCode=" + patientCode + "&dsPatientUid=" + patientUid;
             Response<IEnumerable<Report>> result = await http.Get<IEnumerable<Report>>(str, null);
             if (result.HasError)
             {

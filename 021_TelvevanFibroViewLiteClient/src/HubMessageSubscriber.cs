@@ -13,7 +13,7 @@ namespace Telvevan.FibroViewLite.Client
     {
         private IList<HubMessageSubscription> _subscriptions = new List<HubMessageSubscription>();
 
-        private string _instituionid;
+        private string _institutionId;
         private HubConnection _hub;
         private string _hubName;
         private IHubProxy _hubProxy;
@@ -161,9 +161,9 @@ namespace Telvevan.FibroViewLite.Client
             {
                 // LeaveGroup is sent only when an institution id is set; the call is not awaited,
                 // so its failure is not observed here.
-                if (!string.IsNullOrEmpty(_instituionid))
+                if (!string.IsNullOrEmpty(_institutionId))
                 {
-                    _hubProxy.Invoke("LeaveGroup", _instituionid);
+                    _hubProxy.Invoke("LeaveGroup", _institutionId);
                 }
 
                 _hubProxy = null;

@@ -30,8 +30,8 @@ namespace Telvevan.FibroViewLite.Client
             {
                 // The worklist is serialized here by hand into a UTF-8 JSON body, not passed as an
                 // object for the client to serialize.
-                var contenct = new StringContent(JsonConvert.SerializeObject(worklist), Encoding.UTF8, "application/json");
-                var response = await lc.Post<object>(Url+"//" + action_create, contenct);
+                var content = new StringContent(JsonConvert.SerializeObject(worklist), Encoding.UTF8, "application/json");
+                var response = await lc.Post<object>(Url+"//" + action_create, content);
                 return !response.HasError;
             }
             catch (Exception)

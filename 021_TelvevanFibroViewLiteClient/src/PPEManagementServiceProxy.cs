@@ -79,12 +79,12 @@ namespace Telvevan.FibroViewLite.Client
 
         #endregion
 
-        public async Task<IEnumerable<RealtimePPEKeyPayload>> QueryByDevicesAsync(IEnumerable<string> devies)
+        public async Task<IEnumerable<RealtimePPEKeyPayload>> QueryByDevicesAsync(IEnumerable<string> devices)
         {
             string url = this.Url + "//" + action_querbydevices;
             // The device list is sent as the POST body, which avoids length limits on the query
             // string.
-            return await PostInternal<IEnumerable<RealtimePPEKeyPayload>, IEnumerable<string>>(url, devies);
+            return await PostInternal<IEnumerable<RealtimePPEKeyPayload>, IEnumerable<string>>(url, devices);
         }
 
         public async Task<int> RemovePPEAsync(RealtimePPEKeyPayload model)

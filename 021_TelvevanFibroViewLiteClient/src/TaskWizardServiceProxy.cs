@@ -25,7 +25,7 @@ namespace Telvevan.FibroViewLite.Client
         private string action_startTask;
         private string action_getTaskById;
         private string action_getAll;
-        private string action_stoptTask;
+        private string action_stopTask;
         private string UpdateDicItem;
 
 
@@ -86,14 +86,14 @@ namespace Telvevan.FibroViewLite.Client
         }
 
         /// <summary>
-        /// Uses action_stoptTask, which InitQueryUrl sets to "StopTask".
+        /// Uses action_stopTask, which InitQueryUrl sets to "StopTask".
         /// </summary>
         public async Task<KeyValue<bool,string>> StopTask(int taskInfoID)
         {
             try
             {
 
-                var result = await _http.Post<KeyValue<bool, string>>($"{Url}/{action_stoptTask}", taskInfoID);
+                var result = await _http.Post<KeyValue<bool, string>>($"{Url}/{action_stopTask}", taskInfoID);
                 return result.Value;
             }
             catch (Exception e)
@@ -127,7 +127,7 @@ namespace Telvevan.FibroViewLite.Client
         {
             action_Add = "AddTaskWizTask";
             action_startTask = "StarTask";
-            action_stoptTask = "StopTask";
+            action_stopTask = "StopTask";
             action_getTaskById = "GetTaskByID";
             action_getAll = "GetAllTask";
             UpdateDicItem = "UpdateTask";

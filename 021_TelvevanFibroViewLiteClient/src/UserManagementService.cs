@@ -63,9 +63,9 @@ namespace Telvevan.FibroViewLite.Client
                 users = httpResult?.Value;
                 // Cache lifetime is a random 10 to 19 minutes, since the upper bound of Next is
                 // exclusive. For example, 14 gives a 14 minute expiry.
-                var randonMInutes = TimeSpan.FromMinutes(new Random().Next(10, 20));
+                var randomMinutes = TimeSpan.FromMinutes(new Random().Next(10, 20));
                 //加缓存
-                FSCache.GetOrAdd(GetAll_Route, () => httpResult.Value, randonMInutes);
+                FSCache.GetOrAdd(GetAll_Route, () => httpResult.Value, randomMinutes);
             }
             var data = new ObservableCollection<UserViewModel>();
             users?.ToList().ForEach(t =>
