@@ -15,7 +15,7 @@ namespace Telvevan.Core.Modularity
     /// </summary>
     public class ModuleManager : IModuleManager
     {
-        private readonly IDictionary<string, Assembly> _loadAssembyDic = new Dictionary<string, Assembly>();
+        private readonly IDictionary<string, Assembly> _loadAssemblyDic = new Dictionary<string, Assembly>();
         private readonly IDictionary<string, ApiRegistration> _apiDic = new Dictionary<string, ApiRegistration>();
         private readonly IDictionary<string, IModule> _repo = new Dictionary<string, IModule>();
         private ILogger _logger;
@@ -154,23 +154,23 @@ namespace Telvevan.Core.Modularity
                 // Assemblies are keyed by file name only, so two paths with the same file name
                 // load once.
                 var assname = Path.GetFileName(assembly);
-                if (_loadAssembyDic.ContainsKey(assname))
+                if (_loadAssemblyDic.ContainsKey(assname))
                     return;
 
                 // Compares the file name without its extension against the simple names of the
                 // assemblies already in the domain.
                 var loadedAss = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == Path.GetFileNameWithoutExtension(assname));
                 // Checked again under the lock because the first check ran without it.
-                lock (_loadAssembyDic)
+                lock (_loadAssemblyDic)
                 {
-                    if (_loadAssembyDic.ContainsKey(assname))
+                    if (_loadAssemblyDic.ContainsKey(assname))
                         return;
 
                     // A relative path is combined with the module folder; a rooted path replaces
                     // it, as Path.Combine does.
                     if (loadedAss == null)
                         loadedAss = Assembly.LoadFile(Path.GetFullPath(Path.Combine(_workspace.GetFolder("module").FullName, assembly)));
-                    _loadAssembyDic.Add(assname, loadedAss);
+                    _loadAssemblyDic.Add(assname, loadedAss);
                 }
                 // When checkModule is false the assembly is only loaded and its modules are not
                 // created.
@@ -212,8 +212,8 @@ namespace Telvevan.Core.Modularity
             if (loadedAss != null)
                 return loadedAss;
             //it has was loded once
-            if (_loadAssembyDic.ContainsKey(args.Name))
-                return _loadAssembyDic[args.Name];
+            if (_loadAssemblyDic.ContainsKey(args.Name))
+                return _loadAssemblyDic[args.Name];
             string name = args.Name.Split(',')[0] + ".dll".ToLower();
            
             // Searches every subfolder and takes the first match when names collide.
@@ -228,7 +228,7 @@ namespace Telvevan.Core.Modularity
                 var ass = Assembly.LoadFile(file.FullName);
                 // Stored under the file name, while the check above looks up the full assembly
                 // name.
-                _loadAssembyDic.Add(name, ass);
+                _loadAssemblyDic.Add(name, ass);
                 return ass;
             }
             catch (Exception e)
