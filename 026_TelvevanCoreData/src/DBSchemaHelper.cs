@@ -83,7 +83,7 @@ namespace Telvevan.Core.Data
         /// exception it rolls back, logs and returns false. A null operation just commits an empty
         /// transaction.
         /// </summary>
-        protected bool ExecuteInTranscation(Action<IDbConnection> operation)
+        protected bool ExecuteInTransaction(Action<IDbConnection> operation)
         {
             try
             {
@@ -122,7 +122,7 @@ namespace Telvevan.Core.Data
         /// Same as above, but also passes the transaction to the operation, so commands can be
         /// enlisted in it explicitly.
         /// </summary>
-        protected bool ExecuteInTranscation(Action<IDbConnection, IDbTransaction> operation)
+        protected bool ExecuteInTransaction(Action<IDbConnection, IDbTransaction> operation)
         {
             try
             {

@@ -27,7 +27,7 @@ namespace Telvevan.Core.Data.Schema
             // cannot change the journal mode inside an open transaction.
             EnableWalMode();
 
-            return ExecuteInTranscation(conn =>
+            return ExecuteInTransaction(conn =>
             {
                 // Version 0 selects the full creation script set, so a new database gets the whole
                 // schema in one transaction.
@@ -40,7 +40,7 @@ namespace Telvevan.Core.Data.Schema
 
         protected override bool OnUpgrade(int oldVersion, int newVersion)
         {
-            return ExecuteInTranscation(conn =>
+            return ExecuteInTransaction(conn =>
             {
                 // Only the scripts for newVersion are run. Any stepping through the versions
                 // between oldVersion and newVersion is left to the caller.

@@ -83,12 +83,12 @@ namespace Telvevan.Data
         {
             get
             {
-                string instituionName = string.Empty;
+                string institutionNames = string.Empty;
                 if (Institution != null && Institution.Count > 0)
                 {
-                    instituionName = string.Join(",", Institution.Select(p => p.IssueTo));
+                    institutionNames = string.Join(",", Institution.Select(p => p.IssueTo));
                 }
-                return instituionName;
+                return institutionNames;
             }
 
         }

@@ -23,7 +23,7 @@ namespace Telvevan.Core.Data.MySql.Schema
         {
             // MySQL commits DDL statements implicitly, so a failing creation script can leave the
             // tables created before it in place.
-            return ExecuteInTranscation(conn =>
+            return ExecuteInTransaction(conn =>
             {
                 foreach (var sql in scriptProvider.GetScripts(0))
                     conn.Execute(sql);
@@ -32,7 +32,7 @@ namespace Telvevan.Core.Data.MySql.Schema
 
         protected override bool OnUpgrade(int oldVersion, int newVersion)
         {
-            return ExecuteInTranscation(conn =>
+            return ExecuteInTransaction(conn =>
             {
                 foreach (var sql in scriptProvider.GetScripts(newVersion))
                     conn.Execute(sql);
