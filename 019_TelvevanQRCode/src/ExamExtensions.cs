@@ -8,8 +8,7 @@ namespace Telvevan.QRCode
     {
         public static Message ToMessage(this Exam exam)
         {
-            Message msg = ToMessageInternal<Message>(new Message(), exam);
-            return msg;
+            return ToMessageInternal<Message>(new Message(), exam);
         }
 
         public static MessageV7 ToMessageV7(this Exam exam)

@@ -530,8 +530,7 @@ namespace Telvevan.Core
         public static int QuarterOfYear(this DateTime t)/*获取日期所在的季度*/
         {
             // Months 1-3 give 1 and months 10-12 give 4.
-            int quarter = (int)Math.Ceiling(t.Month / 3.0);
-            return quarter;
+            return (int)Math.Ceiling(t.Month / 3.0);
         }
     }
 }

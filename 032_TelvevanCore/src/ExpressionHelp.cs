@@ -39,9 +39,7 @@ namespace Telvevan.Core
             // Merge the parts of the two lambda expressions together.
             var body = Expression.And(left, right);
             // Rebuild the lambda expression.
-            var exprLambda = Expression.Lambda<Func<T, bool>>(body, rightVar);
-
-            return exprLambda;
+            return Expression.Lambda<Func<T, bool>>(body, rightVar);
         }
 
         /// <summary>
@@ -67,9 +65,7 @@ namespace Telvevan.Core
             // Merge the parts of the two lambda expressions together.
             var body = Expression.Or(left, right);
             // Rebuild the lambda expression.
-            var exprLambda = Expression.Lambda<Func<T, bool>>(body, rightVar);
-
-            return exprLambda;
+            return Expression.Lambda<Func<T, bool>>(body, rightVar);
         }
 
         /// <summary>

@@ -52,8 +52,7 @@ namespace Telvevan.Core
                             var rightVisitor = new ConditionRemoverVisitor(_propertyName);
                             var rightattempt = rightVisitor.Visit(right);
                             var rightcatch = new AndRemoverVisitor();
-                            var test = rightcatch.Visit(rightattempt);
-                            return test;
+                            return rightcatch.Visit(rightattempt);
                         }
 
                         if (right is BinaryExpression && (right as BinaryExpression).NodeType == ExpressionType.AndAlso)
@@ -80,8 +79,7 @@ namespace Telvevan.Core
                             var rightVisitor = new ConditionRemoverVisitor(_propertyName);
                             var rightattempt = rightVisitor.Visit(left);
                             var rightcatch = new AndRemoverVisitor();
-                            var test = rightcatch.Visit(rightattempt);
-                            return test;
+                            return rightcatch.Visit(rightattempt);
                         }
 
                         if (left is BinaryExpression && (left as BinaryExpression).NodeType == ExpressionType.AndAlso)

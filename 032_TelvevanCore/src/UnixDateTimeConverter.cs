@@ -38,9 +38,7 @@ namespace Telvevan.Core
                 return null;
             }
 
-            DateTime time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(timestamp);
-
-            return time;
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(timestamp);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
