@@ -500,7 +500,7 @@ namespace Telvevan.Core
         {
             DateTime onejan = new DateTime(t.Year, 1, 1);
             // Sunday is mapped to 7, so weeks are counted Monday to Sunday regardless of culture.
-            int firstDay = (int)(onejan.DayOfWeek == 0 ? 7 : (int)onejan.DayOfWeek);
+            int firstDay = onejan.DayOfWeek == 0 ? 7 : (int)onejan.DayOfWeek;
             // Days in the first, partial week, e.g. a year starting on Thursday (4) gives 7-4+1 =
             // 4 days.
             int diff = 7 - firstDay + 1;/*首周较整周的天数*/
