@@ -76,10 +76,10 @@ namespace Telvevan.Core
                         if (left is BinaryExpression &&
                             ((left as BinaryExpression).NodeType == ExpressionType.OrElse || (left as BinaryExpression).NodeType == ExpressionType.AndAlso))
                         {
-                            var rightVisitor = new ConditionRemoverVisitor(_propertyName);
-                            var rightattempt = rightVisitor.Visit(left);
-                            var rightcatch = new AndRemoverVisitor();
-                            return rightcatch.Visit(rightattempt);
+                            var leftVisitor = new ConditionRemoverVisitor(_propertyName);
+                            var leftattempt = leftVisitor.Visit(left);
+                            var leftcatch = new AndRemoverVisitor();
+                            return leftcatch.Visit(leftattempt);
                         }
 
                         if (left is BinaryExpression && (left as BinaryExpression).NodeType == ExpressionType.AndAlso)
