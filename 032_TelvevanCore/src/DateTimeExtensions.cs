@@ -188,7 +188,7 @@ namespace Telvevan.Core
         /// Nullable variant: an empty or unparsable string returns defValue, which defaults to
         /// null.
         /// </summary>
-        public static DateTime? ToDateTimeee(this string value, DateTime? defValue = null)
+        public static DateTime? ToDateTimeOrNull(this string value, DateTime? defValue = null)
         {
 
             if (string.IsNullOrEmpty(value))
@@ -203,10 +203,10 @@ namespace Telvevan.Core
             return defValue;
         }
 
-        public static DateTime? ToDateTimeee(this object value, DateTime? defValue = null)
+        public static DateTime? ToDateTimeOrNull(this object value, DateTime? defValue = null)
         {
             // A null value becomes a null string, which the string overload maps to defValue.
-            return (value?.ToString()).ToDateTimeee(defValue);
+            return (value?.ToString()).ToDateTimeOrNull(defValue);
         }
 
 
