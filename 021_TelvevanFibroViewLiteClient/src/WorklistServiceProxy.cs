@@ -56,8 +56,8 @@ namespace Telvevan.FibroViewLite.Client
 		{
 			// The enum values are formatted by name into the query string, for example
 			// PatientUpdateType=Merge if that member exists.
-			string url1 = string.Format("{0}//{1}?PatientUpdateType={2}&WorklistUpdateType={3}", Url, action_createorupdate, patientUpdateType, worklistUpdateType);
-            return await PostInternal<bool, IEnumerable<Worklist>>(url1, worklists);
+			string url = string.Format("{0}//{1}?PatientUpdateType={2}&WorklistUpdateType={3}", Url, action_createorupdate, patientUpdateType, worklistUpdateType);
+            return await PostInternal<bool, IEnumerable<Worklist>>(url, worklists);
         }
 
 		public async Task<IEnumerable<Worklist>> GetByRange(DateTime? from, DateTime? to, int[] workListStatusArray, string fuzzySearch, string devices = null, string label = null)

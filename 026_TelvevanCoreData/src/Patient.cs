@@ -128,16 +128,16 @@ namespace Telvevan.Core.Data
                     // shown as "22.9".
                     if (Weight > 1000)
                     {
-                        var bh = (Weight * 0.001) / ((Height * 0.01) * (Height * 0.01));
-                        bmi = Math.Round((double)bh * 10 / 10, 1); ;
+                        var rawBmi = (Weight * 0.001) / ((Height * 0.01) * (Height * 0.01));
+                        bmi = Math.Round((double)rawBmi * 10 / 10, 1); ;
                         return bmi.ToString();
                     }
                     else
                     {
                         // Here the weight is already in kilograms. For example, 70 and 175 give
                         // "22.9".
-                        var bh = (Weight * 1) / ((Height * 0.01) * (Height * 0.01));
-                        bmi = Math.Round((double)bh * 10 / 10, 1); ;
+                        var rawBmi = (Weight * 1) / ((Height * 0.01) * (Height * 0.01));
+                        bmi = Math.Round((double)rawBmi * 10 / 10, 1); ;
                         return bmi.ToString();
                     }
                 }

@@ -30,14 +30,14 @@ namespace Telvevan.Core.Embed
 
             do
             {
-                bool aisn, bisn;
+                bool firstIsNumber, secondIsNumber;
 
-                var ptna = GetNext(first, ref ai, out aisn);
-                var ptnb = GetNext(second, ref bi, out bisn);
-                if (aisn && bisn)
-                    result = long.Parse(ptna).CompareTo(long.Parse(ptnb));
+                var firstPart = GetNext(first, ref ai, out firstIsNumber);
+                var secondPart = GetNext(second, ref bi, out secondIsNumber);
+                if (firstIsNumber && secondIsNumber)
+                    result = long.Parse(firstPart).CompareTo(long.Parse(secondPart));
                 else
-                    result = string.Compare(ptna, ptnb, comparison);
+                    result = string.Compare(firstPart, secondPart, comparison);
             }
             while (result == 0 && (ai < first.Length || bi < second.Length));
 
