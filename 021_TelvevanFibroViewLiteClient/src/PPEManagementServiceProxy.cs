@@ -23,7 +23,7 @@ namespace Telvevan.FibroViewLite.Client
         private string action_getbyuid;
         private string action_getall;
         private string action_synchronous;
-        private string action_querbydevices;
+        private string action_querybydevices;
 
 
         public PPEManagementServiceProxy(IWebClient http, IServiceManager serviceManager) : base(http, serviceManager)
@@ -74,14 +74,14 @@ namespace Telvevan.FibroViewLite.Client
             this.action_getbyuid = "ppe_getbyuid";
             this.action_getall = "ppe_getall";
             this.action_synchronous = "syncppe";
-            this.action_querbydevices = "ppe_querybydevices";            
+            this.action_querybydevices = "ppe_querybydevices";            
         }
 
         #endregion
 
         public async Task<IEnumerable<RealtimePPEKeyPayload>> QueryByDevicesAsync(IEnumerable<string> devices)
         {
-            string url = this.Url + "//" + action_querbydevices;
+            string url = this.Url + "//" + action_querybydevices;
             // The device list is sent as the POST body, which avoids length limits on the query
             // string.
             return await PostInternal<IEnumerable<RealtimePPEKeyPayload>, IEnumerable<string>>(url, devices);
