@@ -19,19 +19,19 @@ namespace Telvevan.Core
             //判断密钥是否能够最低AES要求
             //使用RijndaelManaged.Key的时候，我们设置的密钥长度决定了采用的加密算法
             //长度为16，使用128位算法进行加密，长度为24，使用192位，长度为32使用256位
-            byte[] arrRaijndaelKey = new byte[16];
-            for (int n = 0; n < arrRaijndaelKey.Length; n++)
+            byte[] arrRijndaelKey = new byte[16];
+            for (int n = 0; n < arrRijndaelKey.Length; n++)
             {
                 if (n < keyArray.Length)
                 {
-                    arrRaijndaelKey[n] = keyArray[n];
+                    arrRijndaelKey[n] = keyArray[n];
                 }
                 else
                 {
-                    arrRaijndaelKey[n] = 0;
+                    arrRijndaelKey[n] = 0;
                 }
             }
-            return arrRaijndaelKey;
+            return arrRijndaelKey;
         }
 
         /// <summary>
