@@ -168,12 +168,12 @@ namespace Telvevan.FibroViewLite.Client
         }
 
 
-        public async Task<UploadResult> UploadFibxChunk(FibxChunck chunck)
+        public async Task<UploadResult> UploadFibxChunk(FibxChunck chunk)
         {
             try
             {
                 string str = Url + "//" + action_uploadfibxchunk;
-                return await PostInternal<UploadResult, FibxChunck>(str, chunck);
+                return await PostInternal<UploadResult, FibxChunck>(str, chunk);
             }
             catch (Exception)
             {

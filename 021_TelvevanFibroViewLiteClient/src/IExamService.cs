@@ -85,7 +85,7 @@ namespace Telvevan.FibroViewLite.Client
         /// Uploads one chunk of a file; the caller drives the sequence of chunks and reads each
         /// UploadResult.
         /// </summary>
-        Task<UploadResult> UploadFibxChunk(FibxChunck chunck);
+        Task<UploadResult> UploadFibxChunk(FibxChunck chunk);
 
         Task<IEnumerable<Exam>> Search(ExamFilter examFilter);
 

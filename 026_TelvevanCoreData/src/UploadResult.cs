@@ -15,54 +15,54 @@ namespace Telvevan.Core.Data
         public int Order { get; set; }
         public string Error { get; set; }
         /// <summary>
-        /// chunck must not be null, since its fields are read for the echo.
+        /// chunk must not be null, since its fields are read for the echo.
         /// </summary>
-        public static UploadResult FromError(string error, FibxChunck chunck)
+        public static UploadResult FromError(string error, FibxChunck chunk)
         {
             return new UploadResult
             {
                 IsUploadSuccess = false,
                 IsUploadCompleted = false,
                 Error = error,
-                FileName = chunck.FileName,
-                SerialNumber = chunck.SerialNumber,
-                MacAddress = chunck.MacAddress,
-                Total = chunck.Total,
-                Order = chunck.Order
+                FileName = chunk.FileName,
+                SerialNumber = chunk.SerialNumber,
+                MacAddress = chunk.MacAddress,
+                Total = chunk.Total,
+                Order = chunk.Order
             };
         }
 
         /// <summary>
         /// Chunk accepted, but the file is not yet complete.
         /// </summary>
-        public static UploadResult Success(FibxChunck chunck)
+        public static UploadResult Success(FibxChunck chunk)
         {
             return new UploadResult
             {
                 IsUploadSuccess = true,
                 IsUploadCompleted = false,
-                FileName = chunck.FileName,
-                SerialNumber = chunck.SerialNumber,
-                MacAddress = chunck.MacAddress,
-                Total = chunck.Total,
-                Order = chunck.Order
+                FileName = chunk.FileName,
+                SerialNumber = chunk.SerialNumber,
+                MacAddress = chunk.MacAddress,
+                Total = chunk.Total,
+                Order = chunk.Order
             };
         }
 
         /// <summary>
         /// Last chunk accepted and the whole file is complete.
         /// </summary>
-        public static UploadResult Complete(FibxChunck chunck)
+        public static UploadResult Complete(FibxChunck chunk)
         {
             return new UploadResult
             {
                 IsUploadSuccess = true,
                 IsUploadCompleted = true,
-                FileName = chunck.FileName,
-                SerialNumber = chunck.SerialNumber,
-                MacAddress = chunck.MacAddress,
-                Total = chunck.Total,
-                Order = chunck.Order
+                FileName = chunk.FileName,
+                SerialNumber = chunk.SerialNumber,
+                MacAddress = chunk.MacAddress,
+                Total = chunk.Total,
+                Order = chunk.Order
             };
         }
     }
