@@ -17,19 +17,19 @@ namespace Telvevan.Core.Data
             Exam = exam;
             // True only when the median stiffness is positive, so both null and zero count as
             // missing.
-            bool stiffnessIs0 = exam.StiffnessMedian > 0;
+            bool isStiffnessValueValid = exam.StiffnessMedian > 0;
             // With the enhanced algorithm, CAP shows the mean and SD instead of the median and
             // IQR.
             CAP = !IsEnhancedCapEnabled ? exam.CAPMedian?.ToString() : exam.EnhancedCapMean?.ToString();
             CAPIQR = !IsEnhancedCapEnabled ? exam.CAPIQR?.ToString() : exam.EnhancedCapSD?.ToString();
             // CAP counts as present only when it is non-empty and not "0".
-            var capIs0 = !string.IsNullOrEmpty(CAP) && CAP != "0";
+            var isCapValueValid = !string.IsNullOrEmpty(CAP) && CAP != "0";
             E = exam.StiffnessMedian?.ToString("F1");
             StiffnessIQR = exam.StiffnessIQR?.ToString("F1");
             StiffnessIQRToMedian = "0%";
             this.ScoreCaculatorRecordModel = scoreCaculatorRecordModel;
             AMAP = ScoreCaculatorRecordModel?.AMAP?.ToString();
-            if (stiffnessIs0 && exam.StiffnessIQR > 0)
+            if (isStiffnessValueValid && exam.StiffnessIQR > 0)
             {
                 // IQR divided by the median, rounded to two decimals and shown as a whole
                 // percentage. For example, 1.2 / 6.0 = 0.20 gives "20%". A positive IQRMedian from
@@ -42,7 +42,7 @@ namespace Telvevan.Core.Data
             }
 
             // When CAP is missing, every CAP field, including the enhanced ones, is set to a dash.
-            if (!capIs0)
+            if (!isCapValueValid)
             {
                 //CAP置为"-"
                 CAP = _dash;
@@ -53,7 +53,7 @@ namespace Telvevan.Core.Data
             }
 
             // When stiffness is missing, E and both of its IQR fields are set to a dash.
-            if (!stiffnessIs0)
+            if (!isStiffnessValueValid)
             {
                 //E值置为"-"
                 E = _dash;
