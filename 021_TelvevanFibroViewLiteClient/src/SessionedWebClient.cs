@@ -61,16 +61,16 @@ namespace Telvevan.FibroViewLite.Client
 
 						if (hasError)
 						{
-							var xs = (txt ?? string.Empty).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-							if (xs.Length == 0)
+							var lines = (txt ?? string.Empty).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+							if (lines.Length == 0)
 							{
 								throw new Exception("Error is empty!");
 							}
 
-							var l1 = xs[0];
+							var firstLine = lines[0];
 							// 未授权访问尝试：
-							if ((l1.IndexOf("HttpRequestException", StringComparison.OrdinalIgnoreCase) > -1 && l1.IndexOf("401", StringComparison.OrdinalIgnoreCase) > -1)
-								|| (l1.IndexOf("401", StringComparison.OrdinalIgnoreCase) > -1)
+							if ((firstLine.IndexOf("HttpRequestException", StringComparison.OrdinalIgnoreCase) > -1 && firstLine.IndexOf("401", StringComparison.OrdinalIgnoreCase) > -1)
+								|| (firstLine.IndexOf("401", StringComparison.OrdinalIgnoreCase) > -1)
 								)
 							{
 								throw new UnauthorizedAccessException("UnauthorizedUrlAccess");

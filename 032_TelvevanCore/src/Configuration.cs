@@ -171,9 +171,9 @@ namespace Telvevan.Core
                 string filename = fi.FullName + ".bak";
                 // The timestamp has one-second resolution; two saves within the same second
                 // overwrite the same timestamped file. These files are never cleaned up.
-                string filename2 = fi.FullName + "." + DateTime.Now.ToString("yyMMddHHmmss") + ".bak";
+                string timestampedFilename = fi.FullName + "." + DateTime.Now.ToString("yyMMddHHmmss") + ".bak";
                 File.Copy(file, filename, true);
-                File.Copy(file, filename2, true);
+                File.Copy(file, timestampedFilename, true);
             }
         }
 
