@@ -91,8 +91,8 @@ namespace Telvevan.QRCode
             msg.NarrowIntercostalSpace = exam.NarrowIntercostalSpace;
             msg.NumberOfMeasureTotal = exam.NumberOfMeasureTotal;
             msg.NumberOfMeasureValid = exam.NumberOfMeasureValid;
-            msg.OptimalPositionFinding = (OptimalPositionFinding?)exam.OptimalPositionFinding;
-            msg.PatientPositioning = (PatientPositioning?)exam.PatientPositioning;
+            msg.OptimalPositionFinding = exam.OptimalPositionFinding;
+            msg.PatientPositioning = exam.PatientPositioning;
             msg.ReferringPhysician = exam.ReferringPhysician;
             msg.ShearWaveSpeedMedian = exam.ShearWaveSpeedMedian;
             msg.StiffnessIQRValue = exam.StiffnessIQRValue;
