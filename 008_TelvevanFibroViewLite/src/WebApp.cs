@@ -66,7 +66,7 @@ namespace Telvevan.FibroViewLite
 
         private IDbBackupManager _dbbackupMgr;
         private IModuleManager _moduleManager;
-        private IReoprtApiService _reoprtApiService;
+        private IReportApiService _reportApiService;
         /// <summary>
         /// Create/Start the webserver.
         /// </summary>
@@ -159,8 +159,8 @@ namespace Telvevan.FibroViewLite
             int[] time = _scope.Resolve<IConfiguration>().GetValue<int[]>((KeyPath)"Server.DbBackup.Check");
             _dbbackupMgr.Start(time[0], time[1]);
 
-            _reoprtApiService = _scope.Resolve<IReoprtApiService>();
-            _reoprtApiService.Init();
+            _reportApiService = _scope.Resolve<IReportApiService>();
+            _reportApiService.Init();
 
             LogCleanupUtility.CleanOldLogs(Path.Combine(_scope.Resolve<IServerWorkspace>().Root.FullName, "log"), 15, "*.log", "yyyyMMdd", this.Logger);
 

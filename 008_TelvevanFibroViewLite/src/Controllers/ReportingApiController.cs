@@ -19,11 +19,11 @@ namespace Telvevan.FibroViewLite.Controllers
     public class ReportingApiController : ApiControllerBase
     {
         private IDbContext _dbContext;
-        private readonly IReoprtApiService reporingService;
+        private readonly IReportApiService reportingService;
         public ReportingApiController(IServiceContainer serviceContainer, IDbContext dbCxt) : base(serviceContainer)
         {
             _dbContext = dbCxt;
-            reporingService = serviceContainer.Resolve<IReoprtApiService>();
+            reportingService = serviceContainer.Resolve<IReportApiService>();
         }
 
         [HttpGet]
@@ -95,7 +95,7 @@ namespace Telvevan.FibroViewLite.Controllers
         {
             try
             {
-                return Ok(reporingService.GetAllReportIndicationsInfo());
+                return Ok(reportingService.GetAllReportIndicationsInfo());
             }
             catch (Exception ex)
             {
@@ -108,7 +108,7 @@ namespace Telvevan.FibroViewLite.Controllers
         {
             try
             {
-                return Ok(reporingService.SaveReportIndicationsInfo(reportIndicationsInfos));
+                return Ok(reportingService.SaveReportIndicationsInfo(reportIndicationsInfos));
             }
             catch (Exception ex)
             {
@@ -139,7 +139,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 await Task.Delay(10);
                 // The call to the service is synchronous, and its boolean result is returned as
                 // is.
-                bool ret = reporingService.SaveReportIndicationsImage(imageBase64, fullName, imageName);
+                bool ret = reportingService.SaveReportIndicationsImage(imageBase64, fullName, imageName);
                 return Ok(ret);
             }
             catch (Exception ex)

@@ -260,7 +260,7 @@ namespace Telvevan.FibroViewLite.WindowsService
             builder.Register(c => new FibxFileHandler(c.Resolve<IServiceContainer>())).As<IFibxFileHandler>();
             builder.RegisterType<AuthenticationService>().As<IAuthenticationService>();
             builder.RegisterType<MessageHub>().AsSelf().ExternallyOwned();
-            builder.RegisterType<ReoprtApiService>().As<IReoprtApiService>().SingleInstance();
+            builder.RegisterType<ReportApiService>().As<IReportApiService>().SingleInstance();
             builder.RegisterType<Service.ReportTemplateManager>().As<IReportTemplateManager>().SingleInstance();
             builder.RegisterType<LHMHttpClientService>().AsSelf().SingleInstance();
             builder.RegisterType<SystemConfigService>().As<ISystemConfigService>();

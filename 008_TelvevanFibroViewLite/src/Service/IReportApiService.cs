@@ -7,7 +7,7 @@ namespace Telvevan.FibroViewLite.Service
     /// Reference values per report indication (configuration key "ReportInfos") and their chart
     /// images under content/resources/riImage.
     /// </summary>
-    public interface IReoprtApiService
+    public interface IReportApiService
     {
         void Init();
 

@@ -15,7 +15,7 @@ namespace Telvevan.FibroViewLite.Service
     /// Stores reference ranges per indication as JSON under the "ReportInfos" configuration key.
     /// Also keeps the reference chart images under resources/riImage in the content root.
     /// </summary>
-    public class ReoprtApiService : IReoprtApiService
+    public class ReportApiService : IReportApiService
     {
         #region Members and constructor
 
@@ -26,7 +26,7 @@ namespace Telvevan.FibroViewLite.Service
         private readonly object _lock = new object();
 
 
-        public ReoprtApiService(IConfiguration configuration, IServiceContainer serviceContainer, ILogger logger)
+        public ReportApiService(IConfiguration configuration, IServiceContainer serviceContainer, ILogger logger)
         {
             this.configuration = configuration;
             this.logger = logger;
@@ -42,7 +42,7 @@ namespace Telvevan.FibroViewLite.Service
         public void Init()
         {
 
-            logger.Info("ReoprtApiService begin init");
+            logger.Info("ReportApiService begin init");
 
             var imageEReport = Resources.EReport;
             var imageCAPReport = Resources.CAPReport;
