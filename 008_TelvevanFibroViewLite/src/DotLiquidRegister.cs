@@ -20,7 +20,7 @@ namespace Telvevan.FibroViewLite
             RegisterEnumAsIntSafeType(typeof(Core.Data.ExamType));
         }
 
-        public static void RegisterFitlers()
+        public static void RegisterFilters()
         {
             Template.RegisterFilter(typeof(DotLiquidExtendedFilters));
         }

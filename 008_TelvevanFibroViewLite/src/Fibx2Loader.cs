@@ -62,9 +62,9 @@ namespace Telvevan.FibroViewLite
             return ai?.IsDeviceLicensed(sn) ?? false;
         }
 
-        private async Task SiginBoxDevice(FibxManager.Data.Device d)
+        private async Task SignInBoxDevice(FibxManager.Data.Device d)
         {
-            this._log.Info("[Box]: SiginBoxDevice");
+            this._log.Info("[Box]: SignInBoxDevice");
             var ai = await _serviceManager.GetActivationInfoAsync();
             var device = new Telvevan.FibroViewLite.DS.Dtos.Device();
             device.Uid = d?.Uid;
@@ -79,7 +79,7 @@ namespace Telvevan.FibroViewLite
             var res = await deviceService.AddBoxDevice(device);
             if (res > 0)
             {
-                this._log.Info("[Box]:SiginBoxDevice Successfully");
+                this._log.Info("[Box]:SignInBoxDevice Successfully");
             }
         }
 
@@ -281,11 +281,11 @@ namespace Telvevan.FibroViewLite
                         _log.Info(" [Box]:box patient  existed.");
                         // Box patients are matched by their device-side UID. The first stored
                         // patient wins, and its demographics replace the box values on the exam.
-                        var patiens = await _patientService.QueryByDsPatientUid(assets.BOXExam.Patient.UID);
-                        if (patiens != null && patiens.Any())
+                        var patients = await _patientService.QueryByDsPatientUid(assets.BOXExam.Patient.UID);
+                        if (patients != null && patients.Any())
                         {
                             _log.Info("[BOX]Patient table already exist in the database");
-                            var p = patiens.FirstOrDefault();
+                            var p = patients.FirstOrDefault();
                             exam.Patient = p;
                             exam.LastName = p.LastName;
                             exam.FirstName = p.FirstName;
@@ -939,7 +939,7 @@ namespace Telvevan.FibroViewLite
             {
                 throw new FileNotFoundException("fibx file not found: " + fibx2File);
             }
-            var saveMesurementElasto = _config.GetValue<bool>("Server.FibxLoader.SaveMesurementElasto");
+            var saveMeasurementElasto = _config.GetValue<bool>("Server.FibxLoader.SaveMesurementElasto");
             var assets = new Fibx2Assets();
             using (var fs = new FileStream(fibx2File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
@@ -979,7 +979,7 @@ namespace Telvevan.FibroViewLite
                                 {
                                     assets.Elastos.Add(elasto);
                                 }
-                                if (saveMesurementElasto && assets.Elasto == null)
+                                if (saveMeasurementElasto && assets.Elasto == null)
                                 {
                                     assets.Elasto = elasto;
                                 }
@@ -1325,11 +1325,11 @@ namespace Telvevan.FibroViewLite
                                 if (Fibx2Loader.BOX_DeviceName.Any(key => key == model.Device.Name.ToLower().Replace(" ", "")) || model.Device.SerialNumber.Contains("F8"))
                                 {
                                     // Device sign-in runs fire-and-forget so the import does not
-                                    // wait for it. A failure inside SiginBoxDevice is never
+                                    // wait for it. A failure inside SignInBoxDevice is never
                                     // observed by this method.
                                     _ = Task.Run(async () =>
                                       {
-                                          await this.SiginBoxDevice(model.Device);
+                                          await this.SignInBoxDevice(model.Device);
                                       });
                                 }
                                 exam = ModelToExam(model);

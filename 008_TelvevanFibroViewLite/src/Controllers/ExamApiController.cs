@@ -753,19 +753,19 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 _log.Debug("ExamApi Delete [" + id + "]");
 
-                using (var translation = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
+                using (var transaction = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
                 {
                     try
                     {
                         //删除检查
-                        int response = await translation.Connection.ExecuteAsync("update exam set isdeleted=1 where examuid=@id", new { id }, translation);
+                        int response = await transaction.Connection.ExecuteAsync("update exam set isdeleted=1 where examuid=@id", new { id }, transaction);
                         //删除对应关系
                         string relationCommon = "";
                         //报表关系 
                         relationCommon += "update fsconnect_report set isdeleted=1 where ExamId=@id;";
-                        await translation.Connection.ExecuteAsync(relationCommon, new { id }, translation);
+                        await transaction.Connection.ExecuteAsync(relationCommon, new { id }, transaction);
 
-                        translation.Commit();
+                        transaction.Commit();
 
                         if (response > 0)
                         {
@@ -788,7 +788,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     catch (Exception)
                     {
 
-                        translation.Rollback();
+                        transaction.Rollback();
                         throw;
                     }
                 }
@@ -822,20 +822,20 @@ namespace Telvevan.FibroViewLite.Controllers
                 if (checkResult.Key == false)
                     return Error(checkResult.Value);
 
-                using (var translation = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
+                using (var transaction = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
                 {
                     try
                     {
                         //删除检查
                         string updateTimeStr = $"isdeleted=1,Timestamp='{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss}',OperatingUser=@operatingUser";
-                        int response = await translation.Connection.ExecuteAsync($"update exam set {updateTimeStr} where examuid=@id", new { id, operatingUser = userInfo?.UserName }, translation);
+                        int response = await transaction.Connection.ExecuteAsync($"update exam set {updateTimeStr} where examuid=@id", new { id, operatingUser = userInfo?.UserName }, transaction);
                         //删除对应关系
                         string relationCommon = "";
                         //报表关系 
                         relationCommon += "update fsconnect_report set isdeleted=1 where ExamId=@id;";
-                        await translation.Connection.ExecuteAsync(relationCommon, new { id }, translation);
+                        await transaction.Connection.ExecuteAsync(relationCommon, new { id }, transaction);
 
-                        translation.Commit();
+                        transaction.Commit();
 
                         if (response > 0)
                         {
@@ -856,7 +856,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     catch (Exception)
                     {
 
-                        translation.Rollback();
+                        transaction.Rollback();
                         throw;
                     }
                 }
@@ -1253,7 +1253,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     {
                         _log.Info($"[BOX]数据库中不存在Patient， 开始创建patient");
                         var boxPatient = boxExam.Patient;
-                        Patient patentNew = new Patient
+                        Patient newPatient = new Patient
                         {
                             Active = boxPatient.Active == 1 ? true : false,
                             DsPatientUid = boxPatient.UID,
@@ -1268,7 +1268,7 @@ namespace Telvevan.FibroViewLite.Controllers
 
                         };
                         //Create Patient
-                        var patientData = await _patientService.Create(patentNew);
+                        var patientData = await _patientService.Create(newPatient);
                         if (patientData != null)
                         {
                             exam.Patient = patientData;

@@ -118,7 +118,7 @@ namespace Telvevan.FibroViewLite.Controllers
             try
             {
                 _log.Debug($"PatientApi DeleteById [{id}]");
-                using (var translation = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
+                using (var transaction = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
                 {
                     try
                     {
@@ -127,16 +127,16 @@ namespace Telvevan.FibroViewLite.Controllers
                         sqlcmdp += $"update exam set isdeleted=1 where PatientId={id};";
                         sqlcmdp += $"update fsconnect_worklist set isdeleted=1 where PatientId={id};";
                         sqlcmdp += $"update fsconnect_report set isdeleted=1 where PatientId={id};";
-                        await translation.Connection.ExecuteAsync(sqlcmdp, null, translation);
+                        await transaction.Connection.ExecuteAsync(sqlcmdp, null, transaction);
                         _log.Debug($"PatientApi DeleteById [{id}] success]");
 
 
-                        translation.Commit();
+                        transaction.Commit();
                         return Json(true);
                     }
                     catch (Exception)
                     {
-                        translation.Rollback();
+                        transaction.Rollback();
                         throw;
                     }
                 }
@@ -598,8 +598,8 @@ namespace Telvevan.FibroViewLite.Controllers
                 var result = await this.patientScoreService.DeleteScoreRecordData(recordId);
                 if (result.Key)
                 {
-                    var sucess = query.Key.Key ? query.Value : null;
-                    if (sucess != null)
+                    var scoreData = query.Key.Key ? query.Value : null;
+                    if (scoreData != null)
                     {
                         return Json(new KeyValue<bool, string>() { Value = "删除成功。", Key = true });
                     };

@@ -34,7 +34,7 @@ namespace Telvevan.FibroViewLite.Controllers
         private readonly INotificationService _notifyService;
         private readonly ICommandService _commandService;
         private IChannelMessageProcessor _processor;
-        private readonly IConfiguration _confiService;
+        private readonly IConfiguration _configuration;
         private readonly IExamBIService examBIService;
         private readonly IReportService _reportService;
         private readonly IFSScoreReportService _fsScoreReportService;
@@ -63,7 +63,7 @@ namespace Telvevan.FibroViewLite.Controllers
             _notifyService = container.Resolve<INotificationService>();
             _commandService = container.Resolve<ICommandService>();
             _processor = _container.Resolve<IChannelMessageProcessor>();
-            _confiService = container.Resolve<IConfiguration>();
+            _configuration = container.Resolve<IConfiguration>();
 
             this.examBIService = examBIService;
             _reportService = reportService;
@@ -189,10 +189,10 @@ namespace Telvevan.FibroViewLite.Controllers
                 {
                     if (taskRes.Value?.Value != null)
                     {
-                        string reportTempate = taskRes.Value.Value.FirstOrDefault().ReportTemplate;
+                        string reportTemplate = taskRes.Value.Value.FirstOrDefault().ReportTemplate;
                         var publishFormat = ((IDynamicObject)_clientConfiguration).GetValue<ReportPublishFormat>((KeyPath)"ReportPublishFormat");
                         var dpi = ((IDynamicObject)_clientConfiguration).GetIntValue((KeyPath)"DPI");
-                        if (string.IsNullOrEmpty(reportTempate))
+                        if (string.IsNullOrEmpty(reportTemplate))
                         {
                             return Ok(false);
                         }
@@ -202,7 +202,7 @@ namespace Telvevan.FibroViewLite.Controllers
                         {
                             //如果是jpeg格式报告，则需要同时生成pdf格式和jpeg格式的图片格式，pdf用于中心存储，图片格式用于存储到后台PACS服务器
                             var jpegBytesObj = await _fsScoreReportService.GetFSScoreReportImages(userMessageData.MessgaeData.WorklistUid, userMessageData.MessgaeData.RecordId.ToString(),
-                            reportTempate, dpi, publishFormat);
+                            reportTemplate, dpi, publishFormat);
                             jpegBytes = jpegBytesObj.Value;
                         
                             if (null != jpegBytes)
@@ -210,7 +210,7 @@ namespace Telvevan.FibroViewLite.Controllers
                                 if (publishFormat != ReportPublishFormat.PDF)
                                 {
                                     var dataBytes = await _fsScoreReportService.GetFSScoreReport(userMessageData.MessgaeData.WorklistUid, userMessageData.MessgaeData.RecordId.ToString(),
-                                      reportTempate, dpi, ReportPublishFormat.PDF);
+                                      reportTemplate, dpi, ReportPublishFormat.PDF);
                                     userMessageData.MessgaeData.ReportPDFBinary = dataBytes.Value;
                                 }
 
@@ -225,13 +225,13 @@ namespace Telvevan.FibroViewLite.Controllers
                         else
                         {
                             var dataBytes = await _fsScoreReportService.GetFSScoreReport(userMessageData.MessgaeData.WorklistUid, userMessageData.MessgaeData.RecordId.ToString(),
-                            reportTempate, dpi, publishFormat);
+                            reportTemplate, dpi, publishFormat);
                             if (null != dataBytes.Value)
                             {
                                 if (publishFormat != ReportPublishFormat.PDF)
                                 {
                                     var _dataBytes = await _fsScoreReportService.GetFSScoreReport(userMessageData.MessgaeData.WorklistUid, userMessageData.MessgaeData.RecordId.ToString(),
-                                      reportTempate, dpi, ReportPublishFormat.PDF);
+                                      reportTemplate, dpi, ReportPublishFormat.PDF);
                                     userMessageData.MessgaeData.ReportPDFBinary = _dataBytes.Value;
                                 }
 
@@ -781,7 +781,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     .Append(" LEFT JOIN exam_elasticimage  H ON H.ExamId = R.ExamUID ")
                     .Append(" LEFT JOIN user  I ON I.Account = R.OperatingUser ");
 
-            ReportRenderDataRespone reportRenderDataRespone = new ReportRenderDataRespone();
+            ReportRenderDataRespone reportRenderData = new ReportRenderDataRespone();
             // The filter on E.property is in the WHERE clause, so exams without device properties
             // yield no row. When no row comes back, exam stays null.
             sb.Append("  WHERE R.ExamUID=@ExamUid AND E.property !='ExternalId';");
@@ -791,7 +791,7 @@ namespace Telvevan.FibroViewLite.Controllers
             try
             {
                 await connection.QueryAsync<Core.Data.Exam, Core.Data.Patient, DeviceProperty, Institution, InstitutionImage, ExamElasticimage, UserInfo, Core.Data.Exam>(
-                sql: sb.ToString(), map: (r, a, b, c, d, e, f) => { r.Patient = a; reportRenderDataRespone.exam = r; reportRenderDataRespone.elasticImage = e?.ElasticImage; reportRenderDataRespone.institutionimage = d?.ImageStr; reportRenderDataRespone.operatingUserImagePath = f?.ImagePath; ; reportRenderDataRespone.deviceProperty = b; reportRenderDataRespone.institution = c; ; return r; },
+                sql: sb.ToString(), map: (r, a, b, c, d, e, f) => { r.Patient = a; reportRenderData.exam = r; reportRenderData.elasticImage = e?.ElasticImage; reportRenderData.institutionimage = d?.ImageStr; reportRenderData.operatingUserImagePath = f?.ImagePath; ; reportRenderData.deviceProperty = b; reportRenderData.institution = c; ; return r; },
                 param: new { ExamUid = examUid },
                 splitOn: "ExamUID,ID,Id,ID,ID,ExamId,ID");
             }
@@ -800,21 +800,21 @@ namespace Telvevan.FibroViewLite.Controllers
                 throw e;
             }
             //填入inifle的信息
-            reportRenderDataRespone.apiToken = _confiService.GetStringValue("DefaultAPIToken");
-            reportRenderDataRespone.newIndicationBroundaries = _confiService.GetValue<List<NewIndicationBroundary>>("NewIndicationBroundary");
+            reportRenderData.apiToken = _configuration.GetStringValue("DefaultAPIToken");
+            reportRenderData.newIndicationBroundaries = _configuration.GetValue<List<NewIndicationBroundary>>("NewIndicationBroundary");
 
             var items = await _svc.QueryItem(d => d.DictionaryID == 1);
-            reportRenderDataRespone.dictionaryItems = items;
+            reportRenderData.dictionaryItems = items;
 
             // 配置文件
-            reportRenderDataRespone.keyValuePairs = _confiService.GetValue<IDictionary<string, object>>(
+            reportRenderData.keyValuePairs = _configuration.GetValue<IDictionary<string, object>>(
                   (KeyPath)"Reporting.Standard");
 
             // 查询是否有胸透图片，存在胸透图片时需要将图片拼接起来
-            var targetFolder = Path.Combine(_confiService.GetValue<string>("Server.WorkspaceRoot"), "content", reportRenderDataRespone.exam?.ExamUID, "CaptureImages");
-            reportRenderDataRespone.HasUsImages = ConcatImages(targetFolder);
+            var targetFolder = Path.Combine(_configuration.GetValue<string>("Server.WorkspaceRoot"), "content", reportRenderData.exam?.ExamUID, "CaptureImages");
+            reportRenderData.HasUsImages = ConcatImages(targetFolder);
          
-            return Ok(reportRenderDataRespone);
+            return Ok(reportRenderData);
         }
 
         /// <summary>
@@ -948,7 +948,7 @@ namespace Telvevan.FibroViewLite.Controllers
         private async Task<IEnumerable<Report>> QueryInternal(string sql, object param = null)
         {
             // This sets the public DefaultAPIToken property as a side effect before every query.
-            DefaultAPIToken = _confiService.GetStringValue("DefaultAPIToken");
+            DefaultAPIToken = _configuration.GetStringValue("DefaultAPIToken");
             return await _dbContext.ReportRepo.Connection.QueryAsync<Report, Exam, Patient, Report>(
                 sql: sql,
                 map: (r, e, p) =>
@@ -1158,7 +1158,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     sb.Append($" AND R.RecordId = {record} ");
                 }
                 sb.Append("ORDER BY R.CreatedAt DESC");
-                var defaultAPIToken = _confiService.GetStringValue("DefaultAPIToken");
+                var defaultAPIToken = _configuration.GetStringValue("DefaultAPIToken");
                 var data = await _dbContext.ReportRepo.Connection.QueryAsync<ReportScore, Patient,Exam, ReportScore>(
                     sql: sb.ToString(),
                     map: (r,p,e) =>
@@ -1198,7 +1198,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 // Only the newest active collection report is returned, or null when there is
                 // none.
                 sb.Append(" ORDER BY CreatedAt DESC LIMIT 1;");
-                var defaultAPIToken = _confiService.GetStringValue("DefaultAPIToken");
+                var defaultAPIToken = _configuration.GetStringValue("DefaultAPIToken");
                 var data = await _dbContext.ReportRepo.Connection.QueryFirstOrDefaultAsync<ReportCollection>(
                    sql: sb.ToString(),
                    param: new { ExamId = examId });

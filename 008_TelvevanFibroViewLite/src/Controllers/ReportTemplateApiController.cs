@@ -20,12 +20,12 @@ namespace Telvevan.FibroViewLite.Controllers
     {
         private readonly IReportTemplateManager _service;
         private readonly IServerWorkspace _serverWorkspace;
-        private readonly IConfiguration _confiService;
+        private readonly IConfiguration _configuration;
         public ReportTemplateApiController(IServiceContainer container) : base(container)
         {
             _service = container.Resolve<IReportTemplateManager>();
             _serverWorkspace =container.Resolve<IServerWorkspace>();
-            _confiService = container.Resolve<IConfiguration>();
+            _configuration = container.Resolve<IConfiguration>();
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace Telvevan.FibroViewLite.Controllers
         {
             try
             {
-                if (!(_confiService.GetStringValue((KeyPath)"APIToken").Equals(token)))
+                if (!(_configuration.GetStringValue((KeyPath)"APIToken").Equals(token)))
                 {
                     return Unauthorized();
                 }
@@ -271,7 +271,7 @@ namespace Telvevan.FibroViewLite.Controllers
         {
             try
             {
-                if (!(_confiService.GetStringValue((KeyPath)"APIToken").Equals(token)))
+                if (!(_configuration.GetStringValue((KeyPath)"APIToken").Equals(token)))
                 {
                     return Unauthorized();
                 }

@@ -70,15 +70,15 @@ namespace Telvevan.FibroViewLite.Service
         {
             string dir = Path.GetDirectoryName(file);
             string fileName = Path.Combine(dir, Path.GetFileNameWithoutExtension(file));
-            var patentFile = fileName + ".json";
-            if (!File.Exists(patentFile))
+            var patientFile = fileName + ".json";
+            if (!File.Exists(patientFile))
             {
                 return;
             }
 
             try
             {
-                var patient = Newtonsoft.Json.JsonConvert.DeserializeObject<Exam>(File.ReadAllText(patentFile, Encoding.UTF8));
+                var patient = Newtonsoft.Json.JsonConvert.DeserializeObject<Exam>(File.ReadAllText(patientFile, Encoding.UTF8));
                 exam.Code = patient.Code;
                 exam.ESUID = patient.ESUID;
                 exam.FirstName = patient.FirstName;

@@ -14,7 +14,7 @@ namespace Telvevan.FibroViewLite.WindowsService
     /// </summary>
     public class FileMonitorService
     {
-        private const string FileWather_Filter = "*.fib*";
+        private const string FileWatcher_Filter = "*.fib*";
 
         public bool IsMonitoring { get; private set; }
         private IServerWorkspace _workspace;
@@ -71,7 +71,7 @@ namespace Telvevan.FibroViewLite.WindowsService
                 _log.Info("FileMonitor , start FileSystemWatcher on " + path);
                 fsw = new FileSystemWatcher();
                 fsw.Path = path;
-                fsw.Filter = FileWather_Filter;
+                fsw.Filter = FileWatcher_Filter;
                 fsw.Created += OnFibxCreatedOrRenamed;
                 fsw.Renamed += OnFibxCreatedOrRenamed;
                 fsw.Error += OnWatcherError;

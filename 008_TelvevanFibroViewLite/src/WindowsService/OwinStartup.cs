@@ -171,7 +171,7 @@ namespace Telvevan.FibroViewLite.WindowsService
             });
 
             DotLiquidRegister.RegisterSafeTypes();
-            DotLiquidRegister.RegisterFitlers();
+            DotLiquidRegister.RegisterFilters();
 
             // The SQLite to MySQL migration the set-up wizard records runs as a Quartz job, every minute until
             // the server has switched (the job then unschedules itself).
@@ -253,7 +253,7 @@ namespace Telvevan.FibroViewLite.WindowsService
             builder.RegisterType<CompositeFibxLoader>().As<IExamLoader>();
             builder.RegisterType<FibxLoader>().AsSelf();
             builder.RegisterType<Fibx2Loader>().AsSelf();
-            builder.RegisterType<BaiscInfoHandler>().As<IZipExamHandler>();
+            builder.RegisterType<BasicInfoHandler>().As<IZipExamHandler>();
             builder.RegisterType<ReportImageHandler>().As<IZipExamHandler>();
             builder.RegisterType<ExamPersistHandler>().As<IZipExamHandler>();
             builder.RegisterType<AutoAssignPatientHandler>().As<IZipExamHandler>();

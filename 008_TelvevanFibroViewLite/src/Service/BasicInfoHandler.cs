@@ -11,7 +11,7 @@ using System.Xml.Linq;
 namespace Telvevan.FibroViewLite.Service
 {
     //头部基础数据读取
-    public class BaiscInfoHandler : ZipExamHandler
+    public class BasicInfoHandler : ZipExamHandler
     {
         public const string ExamReport = nameof(ExamReport) + ".xml";
         public override HandlerType Type => HandlerType.ZipEntryLoader;
