@@ -236,17 +236,17 @@ namespace Telvevan.Business.Service
         {
             var backupPath = !string.IsNullOrEmpty(newName) && Path.IsPathRooted(newName) ? Path.GetDirectoryName(newName) : _workspace.BackupRoot.FullName;
             var newCsvFileName = !string.IsNullOrEmpty(newName)?  Path.GetFileNameWithoutExtension(newName) :  Path.GetFileNameWithoutExtension(sourcePath);
-            var addtionFilePath  = Path.Combine(Path.GetDirectoryName(sourcePath), Path.GetFileNameWithoutExtension(sourcePath)+ ".json");
+            var additionFilePath  = Path.Combine(Path.GetDirectoryName(sourcePath), Path.GetFileNameWithoutExtension(sourcePath)+ ".json");
             // The side file keeps the exam file's new base name so both stay paired, e.g. a.dcm
             // renamed to b.dcm carries a.json to b.json.
             var saveAdditionFilePath = Path.Combine(backupPath, newCsvFileName + ".json");
-            if(!File.Exists(addtionFilePath))
+            if(!File.Exists(additionFilePath))
             {
                 return;
             }
             try
             {
-                var backupFileInfo = new FileInfo(addtionFilePath);
+                var backupFileInfo = new FileInfo(additionFilePath);
                 var fileInfo = new FileInfo(saveAdditionFilePath);
                 if (fileInfo.Exists)
                     backupFileInfo.Replace(fileInfo.FullName, fileInfo.FullName + ".bak");

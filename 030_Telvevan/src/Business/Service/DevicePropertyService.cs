@@ -48,19 +48,19 @@ namespace Telvevan.Business.Service
 
         public async Task<int> Add(DeviceProperty deviceProperty)
         {
-            using (var transation = dbContext.BeginTransaction())
+            using (var transaction = dbContext.BeginTransaction())
             {
                 try
                 {
                     // The insert is committed inside the transaction; on failure it is rolled back
                     // and rethrown as a new exception carrying only the message.
-                    var result = await transation.Connection.InsertAsync<DeviceProperty>(deviceProperty, transation);
-                    transation.Commit();
+                    var result = await transaction.Connection.InsertAsync<DeviceProperty>(deviceProperty, transaction);
+                    transaction.Commit();
                     return result;
                 }
                 catch (Exception e)
                 {
-                    transation.Rollback();
+                    transaction.Rollback();
                     throw new Exception(e.Message);
                 }
             }

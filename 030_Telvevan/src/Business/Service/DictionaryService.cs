@@ -98,24 +98,24 @@ namespace Telvevan.Business.Service
                     if (first.DictionaryID == 4)
                     {
                         
-                        var aa = @"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";                     
-                        strI = await conn.QueryAsync<DictionaryItem>(aa, new { first.DisplayValue });
+                        var sql = @"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";                     
+                        strI = await conn.QueryAsync<DictionaryItem>(sql, new { first.DisplayValue });
                         
                     }
                     else if (first.DictionaryID == 1)
                     {
-                        var aa =@"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";
-                        strI = await conn.QueryAsync<DictionaryItem>(aa, new { first.DisplayValue });
+                        var sql =@"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";
+                        strI = await conn.QueryAsync<DictionaryItem>(sql, new { first.DisplayValue });
                     }
                     else if (first.DictionaryID == 2)
                     {
-                        var aa =@"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";
-                        strI = await conn.QueryAsync<DictionaryItem>(aa, new { first.DisplayValue });
+                        var sql =@"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";
+                        strI = await conn.QueryAsync<DictionaryItem>(sql, new { first.DisplayValue });
                     }
                     else if (first.DictionaryID == 3)
                     {
-                        var aa =@"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";
-                        strI = await conn.QueryAsync<DictionaryItem>(aa, new { first.DisplayValue });
+                        var sql =@"select *from fsconnect_dictionary_item where DisplayValue =@DisplayValue";
+                        strI = await conn.QueryAsync<DictionaryItem>(sql, new { first.DisplayValue });
                     }
                     // A match means the label is already taken: -1 is returned before anything is
                     // inserted. That is the only way a caller can tell a duplicate apart from a
@@ -254,24 +254,24 @@ namespace Telvevan.Business.Service
             }
         }
 
-        public async Task<IEnumerable<DictionaryItem>> CodeToIndicationNameConvert(string indicationNams)
+        public async Task<IEnumerable<DictionaryItem>> CodeToIndicationNameConvert(string indicationKeys)
         {
             try
             {
-                if (string.IsNullOrEmpty(indicationNams))
+                if (string.IsNullOrEmpty(indicationKeys))
                 {
                     return Enumerable.Empty<DictionaryItem>();
                 }
                 // Every comma-separated piece is matched exactly against Key, with no trimming, so
                 // "a, b" looks up " b". Codes with no match are simply absent from the result,
                 // which keeps the database's order and not the input order.
-                var indicatonNames = indicationNams.Split(',');
-                if (indicatonNames.Length > 0)
+                var keys = indicationKeys.Split(',');
+                if (keys.Length > 0)
                 {
                     using (var tran = _db.BeginTransaction())
                     {
                         var query = "select * from fsconnect_dictionary_item fdi where fdi.`Key` in @keys";
-                        var items = await tran.Connection.QueryAsync<DictionaryItem>(query, new { keys = indicatonNames });
+                        var items = await tran.Connection.QueryAsync<DictionaryItem>(query, new { keys });
                         if (items != null && items.Any())
                         {
                             return items;

@@ -31,12 +31,12 @@ namespace Telvevan.Business.Service
                     {
                         // Dapper.Contrib's InsertAsync returns the new identity value, so a zero
                         // result leaves the transaction uncommitted and disposal discards the row.
-                        int reslut = await tran.Connection.InsertAsync(examSign, tran);
-                        if (reslut > 0)
+                        int result = await tran.Connection.InsertAsync(examSign, tran);
+                        if (result > 0)
                         {
                             tran.Commit();
                         }
-                        return reslut;
+                        return result;
                     }
                     catch (Exception)
                     {
@@ -105,12 +105,12 @@ namespace Telvevan.Business.Service
                     {
                         // UpdateAsync matches on the entity key and returns false when no row
                         // changed, in which case nothing is committed.
-                        bool reslut =  await tran.Connection.UpdateAsync(examSign, tran);
-                        if (reslut)
+                        bool result =  await tran.Connection.UpdateAsync(examSign, tran);
+                        if (result)
                         {
                             tran.Commit();
                         }
-                        return reslut;
+                        return result;
                     }
                     catch (Exception)
                     {

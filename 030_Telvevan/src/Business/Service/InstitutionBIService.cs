@@ -338,7 +338,7 @@ namespace Telvevan.Business.Service
         /// </summary>
         public async Task<PaginationResponse<InstitutionViewModel>> QueryInstitutionPagination(InstitutionFilter filter)
         {
-            string columsSql = "select * ";
+            string columnsSql = "select * ";
             string countSql = "select count(1) ";
             string whereCondition = "from institutions where 1=1 ";
             var parameters = new DynamicParameters();
@@ -381,7 +381,7 @@ namespace Telvevan.Business.Service
                 var count = Convert.ToInt32(conn.ExecuteScalar(countSql + cmd, parameters));
                 // The total is counted before paging so the response can report the page count.
                 // filter is dereferenced here even though it is null-checked above.
-                var response = (columsSql + cmd + " order by CreateTime desc,ID DESC").GetPagedSql<InstitutionViewModel>(count, filter.PageSize, filter.PageIndex, out string sqlWithPagin, null, true);
+                var response = (columnsSql + cmd + " order by CreateTime desc,ID DESC").GetPagedSql<InstitutionViewModel>(count, filter.PageSize, filter.PageIndex, out string sqlWithPagin, null, true);
 
                 var sqlData = await conn.QueryAsync<Institution>(sqlWithPagin, parameters);
 

@@ -69,22 +69,22 @@ namespace Telvevan.FibroViewLite.Service
             };
             int newID = 0;
             //添加一条医疗数据
-            using (IDbTransaction transation = _dbContext.BeginTransaction())
+            using (IDbTransaction transaction = _dbContext.BeginTransaction())
             {
                 try
                 {
                     // Dapper.Contrib returns the generated key of the new row. That key is kept so
                     // the stored row can be read back.
-                    var id = await transation.Connection.InsertAsync<Core.Data.ScoreMedicalIndexValue>(model, transation);
+                    var id = await transaction.Connection.InsertAsync<Core.Data.ScoreMedicalIndexValue>(model, transaction);
                     newID = id;
-                    transation.Commit();
+                    transaction.Commit();
 
                 }
                 catch (Exception ex)
                 {
                     // The database error message goes to the caller as is, and the exception is
                     // not logged.
-                    transation.Rollback();
+                    transaction.Rollback();
                     return new KeyValue<KeyValue<bool, string>, Core.Data.ScoreMedicalIndexValue>
                     {
                         Key = new KeyValue<bool, string>
@@ -314,7 +314,7 @@ namespace Telvevan.FibroViewLite.Service
                 // Diabetes status becomes 1 or 0 for the formulas. It stays null when not given.
                 DM = req.DM.Value ? 1 : 0;
             }
-            using (var transation = _dbContext.BeginTransaction())
+            using (var transaction = _dbContext.BeginTransaction())
             {
                 try
                 {
@@ -408,11 +408,11 @@ namespace Telvevan.FibroViewLite.Service
                     {
                         // The whole list goes in a single call. Dapper.Contrib inserts each
                         // element, and the transaction keeps them all-or-nothing.
-                        await transation.Connection.InsertAsync(medicalIndexValueList, transation);
+                        await transaction.Connection.InsertAsync(medicalIndexValueList, transaction);
                     }
                     // This commits even when no value qualified. The result then carries only the
                     // input messages.
-                    transation.Commit();
+                    transaction.Commit();
                     return new KeyValue<KeyValue<bool, string>, PatientScoreViewModel>
                     {
                         Key = new KeyValue<bool, string>
@@ -425,7 +425,7 @@ namespace Telvevan.FibroViewLite.Service
                 }
                 catch (Exception ex)
                 {
-                    transation.Rollback();
+                    transaction.Rollback();
                     _log.Error("ScoreCaculatorNewest error", ex);
                     return new KeyValue<KeyValue<bool, string>, PatientScoreViewModel>
                     {
@@ -603,7 +603,7 @@ namespace Telvevan.FibroViewLite.Service
                 // and Agile 3+ and Agile 4 are then skipped.
                 DM = req.DM.Value ? 1 : 0;
             }
-            using (var transation = _dbContext.BeginTransaction())
+            using (var transaction = _dbContext.BeginTransaction())
             {
                 try
                 {
@@ -631,7 +631,7 @@ namespace Telvevan.FibroViewLite.Service
                         // the order of req.ScoreTypeList.
                         foreach (var item in calculationList)
                         {
-                            var id = await transation.Connection.InsertAsync(item, transation);
+                            var id = await transaction.Connection.InsertAsync(item, transaction);
                             scoreCalculationIds.Add(id);
                         }
 
@@ -652,7 +652,7 @@ namespace Telvevan.FibroViewLite.Service
                             // The record is inserted after its score rows because it stores their
                             // ids. Its own id is then written into each lab value below as
                             // ScoreCalRecordID.
-                            var id = await transation.Connection.InsertAsync(scoreCalculationRecordModel, transation);
+                            var id = await transaction.Connection.InsertAsync(scoreCalculationRecordModel, transaction);
                             scoreCalculationRecordModel.ID = id;
 
                             result.RecordID = id;
@@ -751,14 +751,14 @@ namespace Telvevan.FibroViewLite.Service
 
                             if(medicalIndexValueList != null && medicalIndexValueList.Count > 0)
                             {
-                                await transation.Connection.InsertAsync(medicalIndexValueList, transation);
+                                await transaction.Connection.InsertAsync(medicalIndexValueList, transaction);
                             }
                         }
                     }
 
                     // Everything inserted above (score rows, the record and the lab values)
                     // commits together. An exception at any insert rolls all of them back.
-                    transation.Commit();
+                    transaction.Commit();
                     return new KeyValue<KeyValue<bool, string>, PatientScoreViewModel>
                     {
                         Key = new KeyValue<bool, string>
@@ -773,7 +773,7 @@ namespace Telvevan.FibroViewLite.Service
                 {
                     // Rollback discards every insert made in this request. The caller gets a
                     // generic message, and the exception goes only to the log.
-                    transation.Rollback();
+                    transaction.Rollback();
                     _log.Error("ScoreCaculatorNewest error", ex);
                     return new KeyValue<KeyValue<bool, string>, PatientScoreViewModel>
                     {                       
@@ -1175,12 +1175,12 @@ namespace Telvevan.FibroViewLite.Service
             }
 
             //根据患者ID查询相关的评分记录表数据
-            using (var transation = _dbContext.BeginTransaction())
+            using (var transaction = _dbContext.BeginTransaction())
             {
                 // Soft-deleted records (IsDelete = 1) are left out. Their score rows are still in
                 // score_calculation.
                 var sql = "SELECT *FROM score_calculation_record WHERE PatientID=@PatientID AND ExamUID=@ExamUID and IsDelete = 0;";
-                IEnumerable<Core.Data.ScoreCalculationRecord> scoreCalculationRecordList = await transation.Connection.QueryAsync<Core.Data.ScoreCalculationRecord>(sql, new { PatientID = patientID, ExamUID = examUID });
+                IEnumerable<Core.Data.ScoreCalculationRecord> scoreCalculationRecordList = await transaction.Connection.QueryAsync<Core.Data.ScoreCalculationRecord>(sql, new { PatientID = patientID, ExamUID = examUID });
                 if (scoreCalculationRecordList != null && scoreCalculationRecordList.Any())
                 {
                     foreach (var item in scoreCalculationRecordList)
@@ -1196,7 +1196,7 @@ namespace Telvevan.FibroViewLite.Service
                             var calculationIds = item.CalculationIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s)).ToList();
                             // Dapper expands the Ids list into the IN clause. Rows come back in
                             // database order, not in CalculationIds order.
-                            var scoreCaluationRecordList = await transation.Connection.QueryAsync<ScoreCalculation>(sql, new { Ids = calculationIds });
+                            var scoreCaluationRecordList = await transaction.Connection.QueryAsync<ScoreCalculation>(sql, new { Ids = calculationIds });
                             // A record whose listed score rows are all missing is dropped from the
                             // result, not returned empty.
                             if (scoreCaluationRecordList != null && scoreCaluationRecordList.Any())
@@ -1284,12 +1284,12 @@ namespace Telvevan.FibroViewLite.Service
             ScoreCaculatorRecordModel result = new ScoreCaculatorRecordModel();
             // The transaction is opened only to reach its connection. The method only reads and
             // never commits.
-            using (var transation = _dbContext.BeginTransaction())
+            using (var transaction = _dbContext.BeginTransaction())
             {
                 // A missing or soft-deleted record still returns success with an empty model.
                 // Callers must check the model's fields, not only Key.
                 string sql = "SELECT *FROM score_calculation_record WHERE ID=@ID and IsDelete = false;";
-                var recordModel = await transation.Connection.QueryFirstOrDefaultAsync<Core.Data.ScoreCalculationRecord>(sql, new { ID = recordID });
+                var recordModel = await transaction.Connection.QueryFirstOrDefaultAsync<Core.Data.ScoreCalculationRecord>(sql, new { ID = recordID });
                 if (recordModel != null)
                 {
                     result.ScoreTime = recordModel.CreateTime;
@@ -1308,10 +1308,10 @@ namespace Telvevan.FibroViewLite.Service
                     sql = "SELECT *FROM score_calculation WHERE ID IN @Ids;";
                     // A null CalculationIds becomes an empty id list.
                     var calculationIds = (recordModel.CalculationIds ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s)).ToList();
-                    var scoreCaculationList = await transation.Connection.QueryAsync<ScoreCalculation>(sql, new { Ids = calculationIds });
-                    if (scoreCaculationList != null && scoreCaculationList.Count() > 0)
+                    var scoreCalculationList = await transaction.Connection.QueryAsync<ScoreCalculation>(sql, new { Ids = calculationIds });
+                    if (scoreCalculationList != null && scoreCalculationList.Count() > 0)
                     {
-                        foreach (var item in scoreCaculationList)
+                        foreach (var item in scoreCalculationList)
                         {
                             switch ((ScoreIllustrateEnum)item.IllustrateID)
                             {
@@ -1343,7 +1343,7 @@ namespace Telvevan.FibroViewLite.Service
                     // CreatScoreMedicalIndexValueData have none, so they never appear here. This
                     // query applies no IsDelete filter.
                     sql = "SELECT *FROM score_medicalIndex_value where ScoreCalRecordID=@RecordID";
-                    var scoreMedicalIndexValueList = await transation.Connection.QueryAsync<Core.Data.ScoreMedicalIndexValue>(sql, new { RecordID = recordID });
+                    var scoreMedicalIndexValueList = await transaction.Connection.QueryAsync<Core.Data.ScoreMedicalIndexValue>(sql, new { RecordID = recordID });
                     if (scoreMedicalIndexValueList != null && scoreMedicalIndexValueList.Count() > 0)
                     {
                         // MedicalIllustrateID is cast straight to MedicalIndexIllustrateEnum

@@ -41,17 +41,17 @@ namespace Telvevan.FibroViewLite.Service
                     patient.DsPatientUid = Guid.NewGuid().ToString();
                 }
                 var result = 0;
-                using (var transation = _dbContext.BeginTransaction())
+                using (var transaction = _dbContext.BeginTransaction())
                 {
                     try
                     {
-                        result = await transation.Connection.InsertAsync(patient, transation);
-                        transation.Commit();
+                        result = await transaction.Connection.InsertAsync(patient, transaction);
+                        transaction.Commit();
 
                     }
                     catch (Exception e)
                     {
-                        transation.Rollback();
+                        transaction.Rollback();
                         _log.Error(e);
                         // The rollback happens before returning, so a failed insert leaves no
                         // partial row. The caller gets null rather than an exception.

@@ -44,7 +44,7 @@ namespace Telvevan.Business.Service.UserCase
                         string imageFile_jpeg = string.Empty;
                         // The out name from the renderer is discarded; only the bytes are
                         // returned.
-                        return this.GetReportFormart(reportProcessor, source, deviceInfo, out imageFile_jpeg);
+                        return this.GetReportFormat(reportProcessor, source, deviceInfo, out imageFile_jpeg);
 
                     case ReportPublishFormat.TIF:
                         format = ".TIF";
@@ -52,7 +52,7 @@ namespace Telvevan.Business.Service.UserCase
                         deviceInfo["DpiY"] = DPI;
                         deviceInfo["OutputFormat"] = "TIF";
                         string imageFile_TIF = string.Empty;
-                        return this.GetReportFormart(reportProcessor, source, deviceInfo, out imageFile_TIF);
+                        return this.GetReportFormat(reportProcessor, source, deviceInfo, out imageFile_TIF);
 
                     case ReportPublishFormat.PDF:
                     default:
@@ -91,7 +91,7 @@ namespace Telvevan.Business.Service.UserCase
         /// <summary>
         /// 转换报告字节
         /// </summary>
-        private byte[] GetReportFormart(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
+        private byte[] GetReportFormat(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
         {
             lock (_lockObj)
             {

@@ -138,7 +138,7 @@ namespace Telvevan.Business.Service.UserCase
                         deviceInfo["DpiX"] = DPI;
                         deviceInfo["DpiY"] = DPI;
                         string imageFile_jpeg = string.Empty;
-                        var lstBytes = GetReportFormartImages(reportProcessor, source, deviceInfo, out imageFile_jpeg);
+                        var lstBytes = GetReportFormatImages(reportProcessor, source, deviceInfo, out imageFile_jpeg);
 
                         return lstBytes;
                 }
@@ -151,7 +151,7 @@ namespace Telvevan.Business.Service.UserCase
             return null;
         }
 
-        private List<byte[]> GetReportFormartImages(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
+        private List<byte[]> GetReportFormatImages(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
         {
             lock (_lockObj)
             {
@@ -207,7 +207,7 @@ namespace Telvevan.Business.Service.UserCase
                         deviceInfo["DpiX"] = DPI;
                         deviceInfo["DpiY"] = DPI;
                         string imageFile_jpeg = string.Empty;
-                        return this.GetReportFormart(reportProcessor, source, deviceInfo, out imageFile_jpeg);
+                        return this.GetReportFormat(reportProcessor, source, deviceInfo, out imageFile_jpeg);
 
                     case ReportPublishFormat.TIF:
                         format = ".TIF";
@@ -215,7 +215,7 @@ namespace Telvevan.Business.Service.UserCase
                         deviceInfo["DpiY"] = DPI;
                         deviceInfo["OutputFormat"] = "TIF";
                         string imageFile_TIF = string.Empty;
-                        return this.GetReportFormart(reportProcessor, source, deviceInfo, out imageFile_TIF);
+                        return this.GetReportFormat(reportProcessor, source, deviceInfo, out imageFile_TIF);
 
                     case ReportPublishFormat.PDF:
                     default:
@@ -239,7 +239,7 @@ namespace Telvevan.Business.Service.UserCase
         /// This version takes no lock of its own; it relies on the caller, GetReportByteCore,
         /// already holding _lockObj.
         /// </summary>
-        private byte[] GetReportFormart(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
+        private byte[] GetReportFormat(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
         {
             _fileImagesPath.Clear();
             bool ret = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStreamImages, out docName);

@@ -28,7 +28,7 @@ namespace Telvevan.Business.Interface.UserCase.Interface
 
         Task<bool> DeleteItem(int id);
 
-        Task<IEnumerable<DictionaryItem>> CodeToIndicationNameConvert(string indicationNams);
+        Task<IEnumerable<DictionaryItem>> CodeToIndicationNameConvert(string indicationKeys);
 
         /// <summary>
         /// Takes key/value pairs and returns them with the codes converted to names; Dictionary
