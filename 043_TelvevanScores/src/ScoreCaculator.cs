@@ -73,8 +73,7 @@ namespace Telvevan.Scores
             double r = Math.Exp(b0 + b1 * Math.Log(lsm) + b2 * Math.Pow(cap, 3) + b3 * Math.Pow(ast, -1));
             // Double math never throws here: lsm <= 0 or ast = 0 give NaN or infinity, not an
             // exception, so the batch catch does not flag such rows.
-            double score = Math.Round((r / (1 + r)), 2);
-            return score;
+            return Math.Round((r / (1 + r)), 2);
         }
 
         // ESERAF C3	C1 Missed	0.38581	-3.92368	2.29714	0.00902	0.98633	1.08636	0.03018
@@ -90,8 +89,7 @@ namespace Telvevan.Scores
             // Platelets, ALT/AST ratio and gender lower the score; LSM, DM and age raise it.
             // Gender is multiplied as a number, so its coding changes the result.
             double r = Math.Exp(beta0 + beta1 * Math.Log(E) - beta2 * plt - beta3 * (alt / ast) + beta4 * dm - beta5 * gender + beta6 * age);
-            double score = Math.Round((r / (1 + r)), 2);
-            return score;
+            return Math.Round((r / (1 + r)), 2);
         }
 
         // ESERAF C4 	C1 and C2	0.41741	7.50139	15.42498	0.01378	1.41149	0.53281	
@@ -106,8 +104,7 @@ namespace Telvevan.Scores
             // LSM enters as 1/sqrt(E), so E = 0 gives infinity and E < 0 gives NaN, with no
             // exception raised.
             double r = Math.Exp(beta0 - beta1 * (1 / Math.Sqrt(E)) - beta2 * plt - beta3 * (alt / ast) - beta4 * gender + beta5 * dm);
-            double score = Math.Round((r / (1 + r)), 2);
-            return score;
+            return Math.Round((r / (1 + r)), 2);
         }
 
         // FIB4 Standard	C1 and C2

@@ -174,8 +174,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     return NotFound();
                 }
 
-                var response = Ok(configParam.ConfigValue);
-                return response;
+                return Ok(configParam.ConfigValue);
                 
             }
             catch (Exception ex)

@@ -84,8 +84,7 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 if (userMessageData == null) return Error("[RecallScoreReport]- error -:接收数据为空");
                 
-                var data = await ScoreReportExecut(userMessageData, ReportStatus.Discarded);
-                return data;
+                return await ScoreReportExecut(userMessageData, ReportStatus.Discarded);
 
             }
             catch (Exception)

@@ -168,8 +168,7 @@ namespace Telvevan.Business.Service
                     using (var tran = _dbCxt.BeginTransaction())
                     {
                         var sql = "select distinct examuid from BatchProcessDataView where examuid  in @examUids";
-                        var resultList = await tran.Connection.QueryAsync<string>(sql, new { examUids });
-                        return resultList;
+                        return await tran.Connection.QueryAsync<string>(sql, new { examUids });
                     }
                 }
                 return null;

@@ -355,8 +355,7 @@ namespace Telvevan.Business.Service
             try
             {
                 // The list rows are fetched together with their Items in one query.
-                var devices = await _db.DictionaryRepo.FindAllAsync<DictionaryItem>(query, (d) => d.Items);
-                return devices;
+                return await _db.DictionaryRepo.FindAllAsync<DictionaryItem>(query, (d) => d.Items);
             }
             catch (Exception ex)
             {
@@ -373,8 +372,7 @@ namespace Telvevan.Business.Service
             }
             try
             {
-                var det = await _db.DictionaryItemRepo.FindAllAsync(query);
-                return det;
+                return await _db.DictionaryItemRepo.FindAllAsync(query);
               
             }
             catch (Exception ex)

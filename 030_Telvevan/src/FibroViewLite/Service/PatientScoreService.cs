@@ -132,8 +132,7 @@ namespace Telvevan.FibroViewLite.Service
         /// <returns></returns>
         public async Task<IEnumerable<Core.Data.ScoreMedicalIndexIllustrate>> GetIndexIllustrateList()
         {
-            var result = await _dbContext.ScoreMedicalIndexIllustrateRepo.FindAllAsync();
-            return result;
+            return await _dbContext.ScoreMedicalIndexIllustrateRepo.FindAllAsync();
         }
 
         /// <summary>
@@ -142,8 +141,7 @@ namespace Telvevan.FibroViewLite.Service
         /// <returns></returns>
         public async Task<IEnumerable<Core.Data.ScoreIllustrate>> GetScoreIllustrateList()
         {
-            var result = await _dbContext.ScoreIllustrateRepo.FindAllAsync();
-            return result;
+            return await _dbContext.ScoreIllustrateRepo.FindAllAsync();
         }
 
         /// <summary>

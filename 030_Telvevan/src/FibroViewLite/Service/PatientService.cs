@@ -99,8 +99,7 @@ namespace Telvevan.FibroViewLite.Service
         public async Task<IEnumerable<Patient>> QueryByDsPatientUid(string dsPatientUid)
         {
             var sql = "select * from fsconnect_patient where dspatientuid = @DsPatientUid";
-            var result = await _dbContext.PatientRepo.Connection.QueryAsync<Core.Data.Patient>(sql, new { DsPatientUid = dsPatientUid });
-            return result;
+            return await _dbContext.PatientRepo.Connection.QueryAsync<Core.Data.Patient>(sql, new { DsPatientUid = dsPatientUid });
         }
 
         /// <summary>

@@ -171,8 +171,7 @@ namespace Telvevan.FibroViewLite.Service
 
         public async Task<User> GetUserById(string id)
         {
-            var user =await _dbContext.UserRepo.Connection.QueryFirstOrDefaultAsync<User>("select *from User where ID = @id", new { id });
-            return user;
+            return await _dbContext.UserRepo.Connection.QueryFirstOrDefaultAsync<User>("select *from User where ID = @id", new { id });
         }
     }
 }

@@ -91,9 +91,7 @@ namespace Telvevan.Business.Service.UserCase
             {
                 UriReportSource source = this.GetScoreReportSource(recordID, reportTemplate);
 
-                byte[] bytes = GetReportByte(source, DPI, out format, reportPublishFormat);
-
-                return bytes;
+                return GetReportByte(source, DPI, out format, reportPublishFormat);
             }
             catch(Exception ex)
             {
@@ -138,9 +136,7 @@ namespace Telvevan.Business.Service.UserCase
                         deviceInfo["DpiX"] = DPI;
                         deviceInfo["DpiY"] = DPI;
                         string imageFile_jpeg = string.Empty;
-                        var lstBytes = GetReportFormatImages(reportProcessor, source, deviceInfo, out imageFile_jpeg);
-
-                        return lstBytes;
+                        return GetReportFormatImages(reportProcessor, source, deviceInfo, out imageFile_jpeg);
                 }
             }
             catch (Exception ex)
