@@ -97,7 +97,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 var appProduct = GetAssemblyAttribute<AssemblyProductAttribute>(assembly)?.Product;
                 var appCopyright = GetAssemblyAttribute<AssemblyCopyrightAttribute>(assembly)?.Copyright;
                 var appTrademark = GetAssemblyAttribute<AssemblyTrademarkAttribute>(assembly)?.Trademark;
-                var appVeresion = assembly.GetName().Version.ToString();
+                var appVersion = assembly.GetName().Version.ToString();
                 var FileVersion = GetAssemblyAttribute<AssemblyFileVersionAttribute>(assembly)?.Version;
                 var Language = GetAssemblyAttribute<NeutralResourcesLanguageAttribute>(assembly)?.CultureName;
                 var Udids = new string[0];
@@ -109,7 +109,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     AppProduct = appProduct,
                     AppCopyright = appCopyright,
                     AppTrademark = appTrademark,
-                    AppVeresion = appVeresion,
+                    AppVeresion = appVersion,
                     FileVersion = FileVersion,
                     Language = Language,
                     Udids = Udids

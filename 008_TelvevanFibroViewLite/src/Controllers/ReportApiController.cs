@@ -84,7 +84,7 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 if (userMessageData == null) return Error("[RecallScoreReport]- error -:接收数据为空");
                 
-                return await ScoreReportExecut(userMessageData, ReportStatus.Discarded);
+                return await ScoreReportExecute(userMessageData, ReportStatus.Discarded);
 
             }
             catch (Exception)
@@ -99,7 +99,7 @@ namespace Telvevan.FibroViewLite.Controllers
         /// <param name="userMessageData"></param>
         /// <param name="reportStatus"></param>
         /// <returns></returns>
-        private async Task<IHttpActionResult> ScoreReportExecut(ExtendMessageData<ReportScore> userMessageData, ReportStatus reportStatus)
+        private async Task<IHttpActionResult> ScoreReportExecute(ExtendMessageData<ReportScore> userMessageData, ReportStatus reportStatus)
         {
             var report = userMessageData.MessgaeData;
             var userInfo = userMessageData.UserInfo;
@@ -1063,7 +1063,7 @@ namespace Telvevan.FibroViewLite.Controllers
         /// Finished on publish and Restated on recall. Notify is fire-and-forget, and errors are
         /// logged.
         /// </summary>
-        private async Task ReportPostActions(string examid, ReportStatus reportStatus, string reportBase64, string reportUrl, string reportFormat, ExtendProperty extendAdditional, IEnumerable<string> worklisUids)
+        private async Task ReportPostActions(string examid, ReportStatus reportStatus, string reportBase64, string reportUrl, string reportFormat, ExtendProperty extendAdditional, IEnumerable<string> worklistUids)
         {
             var userInfo = extendAdditional?.User;
             switch (reportStatus)
@@ -1085,9 +1085,9 @@ namespace Telvevan.FibroViewLite.Controllers
                         Type = ExamChange.ExamChangeType.ReportPublish,
                         InstitutionId = userInfo?.InstitutionId ?? extendAdditional?.InstitutionId
                     }).Forget(_log);
-                    if (worklisUids != null)
+                    if (worklistUids != null)
                     {
-                        foreach (var wid in worklisUids)
+                        foreach (var wid in worklistUids)
                         {
                             _notifyService.NotifyWorklistChanged(new WorklistChange
                             {
@@ -1108,9 +1108,9 @@ namespace Telvevan.FibroViewLite.Controllers
                     };
                     await _processor.Process(recallCommand.Type.ToString(), JsonConvert.SerializeObject(recallCommand));
 
-                    if (worklisUids != null)
+                    if (worklistUids != null)
                     {
-                        foreach (var wid in worklisUids)
+                        foreach (var wid in worklistUids)
                         {
                             _notifyService.NotifyWorklistChanged(new WorklistChange
                             {

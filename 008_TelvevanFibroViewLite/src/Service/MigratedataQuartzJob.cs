@@ -81,7 +81,7 @@ namespace Telvevan.FibroViewLite.Service
             MigratedataConfig migrateDataConfig = null;
             // This is declared outside the try so the catch block can tell whether a migration
             // record could have been loaded. Records are only read when the version is above 1.
-            var sqlliteDBVersion = 0;
+            var sqliteDBVersion = 0;
             try
             {
                 // These stay empty unless a migration record is found and parsed. An empty string
@@ -93,8 +93,8 @@ namespace Telvevan.FibroViewLite.Service
                 DataSourceRequesViewModel sqlConnModel = null;
                 using (SQLiteConnection conn = new SQLiteConnection(connectConfigSqlLite))
                 {
-                    sqlliteDBVersion = conn.ExecuteScalar<int>("PRAGMA user_version;");
-                    if (sqlliteDBVersion > 1)
+                    sqliteDBVersion = conn.ExecuteScalar<int>("PRAGMA user_version;");
+                    if (sqliteDBVersion > 1)
                     {
                         //是否已未SQLite库
                         var connDB = Core.Data.Sqlite.DatabseConfigExtensions.GetDatabaseInfo();
@@ -197,7 +197,7 @@ namespace Telvevan.FibroViewLite.Service
                     }
                     else
                     {
-                        _log.Info($"sqllite DB Version {sqlliteDBVersion},is not greater than 2");
+                        _log.Info($"sqllite DB Version {sqliteDBVersion},is not greater than 2");
                         return;
                     }
                 }
@@ -314,7 +314,7 @@ namespace Telvevan.FibroViewLite.Service
             catch (Exception ex)
             {
                 //表示创建了数据迁移记录
-                if (migrateDataConfig != null && sqlliteDBVersion > 1)
+                if (migrateDataConfig != null && sqliteDBVersion > 1)
                 {
                     // A fresh connection is opened because the earlier one was disposed at the end
                     // of its using block.

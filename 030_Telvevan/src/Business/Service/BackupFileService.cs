@@ -230,7 +230,7 @@ namespace Telvevan.Business.Service
 
         }
 
-        #region privated functions
+        #region private functions
 
         private void MoveAdditionFileToBackup(string sourcePath, string newName)
         {

@@ -78,13 +78,13 @@ namespace Telvevan.Business.Service.UserCase
                     var ExamUid = report.ExamId;
                     //update related queries
                     string strSqlw = string.Empty;
-                    var worklisUids = await conn.QueryAsync<string>("select uid from fsconnect_worklist " +
+                    var worklistUids = await conn.QueryAsync<string>("select uid from fsconnect_worklist " +
                         "WHERE ExamUid=@ExamUid", new { ExamUid }, trans);
                     #region >>update worklist
                     // Exams with no worklist entries skip this update, and sqlSuccess stays true.
                     // When entries exist, the commit depends on at least one of them being
                     // updated.
-                    if (worklisUids != null && worklisUids.Count() > 0)
+                    if (worklistUids != null && worklistUids.Count() > 0)
                     {
                         strSqlw = "update fsconnect_worklist set Status=@Status,Ts=@Ts WHERE ExamUid = @ExamUid";
                         var w = await conn.ExecuteAsync(strSqlw, new { Status = (int)WorklistStatus.ReportCompleted, Ts = timestampEx, ExamUid }, trans);
@@ -103,7 +103,7 @@ namespace Telvevan.Business.Service.UserCase
                     if (sqlSuccess)
                     {
                         trans.Commit();
-                        await ReportPostActions(ExamUid, ReportStatus.Completed, reportBase64, reportUrl, report.Format, userMessageData.ExtendAdditional, worklisUids);
+                        await ReportPostActions(ExamUid, ReportStatus.Completed, reportBase64, reportUrl, report.Format, userMessageData.ExtendAdditional, worklistUids);
                     }
                     else
                     {
@@ -195,7 +195,7 @@ namespace Telvevan.Business.Service.UserCase
             return sqlSuccess;
         }
 
-        private async Task ReportPostActions(string examid, ReportStatus reportStatus, string reportBase64, string reportUrl, string reportFormat, ExtendProperty extendAdditional, IEnumerable<string> worklisUids)
+        private async Task ReportPostActions(string examid, ReportStatus reportStatus, string reportBase64, string reportUrl, string reportFormat, ExtendProperty extendAdditional, IEnumerable<string> worklistUids)
         {
             switch (reportStatus)
             {
@@ -213,9 +213,9 @@ namespace Telvevan.Business.Service.UserCase
                         }).Forget(_log);
                         // Worklist notifications reuse the uids read inside the transaction. A
                         // null sequence sends none.
-                        if (worklisUids != null)
+                        if (worklistUids != null)
                         {
-                            foreach (var uid in worklisUids)
+                            foreach (var uid in worklistUids)
                                 _notifyService.NotifyWorklistChanged(new WorklistChange { Type = WorklistChange.WorklistChangedType.WorkListReportCompleted, UID = uid, InstitutionId = extendAdditional?.InstitutionId });
                         }
                         break;
@@ -224,9 +224,9 @@ namespace Telvevan.Business.Service.UserCase
                     {
                         var command = new FsConnectCommand(extendAdditional) { Type = CommandType.ReportRecalled, CommandName = nameof(CommandType.ReportRecalled), ExamUid = examid, Parameter = string.Empty, IsQuartz = true };
                         await _processor.Process(command.Type.ToString(), JsonConvert.SerializeObject(command));
-                        if (worklisUids != null)
+                        if (worklistUids != null)
                         {
-                            foreach (var uid in worklisUids)
+                            foreach (var uid in worklistUids)
                                 _notifyService.NotifyWorklistChanged(new WorklistChange { Type = WorklistChange.WorklistChangedType.WorkListReportCompletedToAnalyzeCompleted, UID = uid, InstitutionId = extendAdditional?.InstitutionId });
                         }
                         break;
