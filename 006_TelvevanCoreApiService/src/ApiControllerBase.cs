@@ -88,9 +88,9 @@ namespace Telvevan.Core.ApiService
 
 
         [Conditional("DEBUG")]
-        protected void LogApiCallStartWithPrefix(string prifex, string msg = "", [CallerMemberName] string memberName = "")
+        protected void LogApiCallStartWithPrefix(string prefix, string msg = "", [CallerMemberName] string memberName = "")
         {
-            _log.Debug($"Start calling {prifex} {memberName}");
+            _log.Debug($"Start calling {prefix} {memberName}");
             if (!string.IsNullOrEmpty(msg))
             {
                 _log.Debug($"Start calling {msg}");

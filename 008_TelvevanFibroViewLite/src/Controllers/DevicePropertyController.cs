@@ -38,12 +38,12 @@ namespace Telvevan.FibroViewLite.Controllers
                 if (!deviceProperty.AllowMutiple)
                 {
                     //check exist and return id
-                    var deviceProperty1 = await _devicePropertyService.IsExist(deviceProperty);
-                    if (deviceProperty1 != null)
+                    var existing = await _devicePropertyService.IsExist(deviceProperty);
+                    if (existing != null)
                     {
-                        deviceProperty.Id = deviceProperty1.Id;
-                        var success1 = await _devicePropertyService.Update(deviceProperty);
-                        return Ok(success1);
+                        deviceProperty.Id = existing.Id;
+                        var updated = await _devicePropertyService.Update(deviceProperty);
+                        return Ok(updated);
                     }
                 }
                 //add

@@ -310,8 +310,8 @@ namespace Telvevan.FibroViewLite.Controllers
                 // pdf version of report.
                 if (report.ReportPDFBinary != null)
                 {
-                    var filename1 = hashId + ".pdf";
-                    if (!TryPersistReportFile(report.ReportPDFBinary, filename1))
+                    var pdfFileName = hashId + ".pdf";
+                    if (!TryPersistReportFile(report.ReportPDFBinary, pdfFileName))
                     {
                         return Error("save pdf report file error, please try again.");
                     }
@@ -451,8 +451,8 @@ namespace Telvevan.FibroViewLite.Controllers
                 // pdf version of report.
                 if (report.ReportPDFBinary != null)
                 {
-                    var filename1 = hashId + ".pdf";
-                    if (!TryPersistReportFile(report.ReportPDFBinary, filename1))
+                    var pdfFileName = hashId + ".pdf";
+                    if (!TryPersistReportFile(report.ReportPDFBinary, pdfFileName))
                     {
                         return Error("save pdf report file error, please try again.");
                     }

@@ -104,13 +104,13 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 return Error("请求数据错误");
             }
-            System.Data.IDbTransaction transation = null;
+            System.Data.IDbTransaction transaction = null;
             System.Data.IDbConnection connection = null;
             try
             {
-                transation = _dbContext.BeginTransaction();
-                connection = transation.Connection;
-                var roleList = await connection.GetAllAsync<Role>(transation);
+                transaction = _dbContext.BeginTransaction();
+                connection = transaction.Connection;
+                var roleList = await connection.GetAllAsync<Role>(transaction);
                 var roleAll = roleList.AsQueryable();
                 // The code check compares exact strings, so "Admin" and "admin" count as different
                 // codes. It only reads inside the transaction, so it does not by itself stop two
@@ -130,26 +130,26 @@ namespace Telvevan.FibroViewLite.Controllers
                 };
                 // InsertAsync returns the new key, so a positive value is treated as a successful
                 // insert.
-                bool result = await transation.Connection.InsertAsync(role, transation) > 0;
+                bool result = await transaction.Connection.InsertAsync(role, transaction) > 0;
                 if (result)
                 {
-                    transation.Commit();
+                    transaction.Commit();
                     return Success("添加成功");
                 }
-                transation.Rollback();
+                transaction.Rollback();
                 return Error("添加失败");
             }
             catch (Exception ex)
             {
-                // If BeginTransaction itself threw, transation is still null at this point.
-                transation.Rollback();
+                // If BeginTransaction itself threw, transaction is still null at this point.
+                transaction.Rollback();
                 return Error(ex.Message, ex);
             }
             finally
             {
                 // The transaction is disposed before its connection, and the connection is
                 // disposed even when returning early without a commit.
-                if (transation != null) transation.Dispose();
+                if (transaction != null) transaction.Dispose();
                 if (connection != null) connection.Dispose();
             }
         }
@@ -160,13 +160,13 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 return Error("请求数据错误");
             }
-            System.Data.IDbTransaction transation = null;
+            System.Data.IDbTransaction transaction = null;
             System.Data.IDbConnection connection = null;
             try
             {
 
-                transation = _dbContext.BeginTransaction();
-                connection = transation.Connection;
+                transaction = _dbContext.BeginTransaction();
+                connection = transaction.Connection;
                 // This user list is loaded but never read by the rest of Edit.
                 var userList = await _dbContext.UserRepo.Connection.GetAllAsync<User>();
                 var userAll = userList.AsQueryable();
@@ -182,23 +182,23 @@ namespace Telvevan.FibroViewLite.Controllers
                 user.Name = viewModel.Name;
                 user.UpdateTime = DateTime.Now;
 
-                bool result = await connection.UpdateAsync(user, transation);
+                bool result = await connection.UpdateAsync(user, transaction);
                 if (result)
                 {
-                    transation.Commit();
+                    transaction.Commit();
                     return Success("修改成功");
                 }
-                transation.Rollback();
+                transaction.Rollback();
                 return Error("修改失败");
             }
             catch (Exception ex)
             {
-                transation.Rollback();
+                transaction.Rollback();
                 return Error(ex.Message, ex);
             }
             finally
             {
-                if (transation != null) transation.Dispose();
+                if (transaction != null) transaction.Dispose();
                 if (connection != null) connection.Dispose();
             }
         }
@@ -211,13 +211,13 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 return Error("请求数据错误");
             }
-            System.Data.IDbTransaction transation = null;
+            System.Data.IDbTransaction transaction = null;
             System.Data.IDbConnection connection = null;
             try
             {
 
-                transation = _dbContext.BeginTransaction();
-                connection = transation.Connection;
+                transaction = _dbContext.BeginTransaction();
+                connection = transaction.Connection;
                 var role = (await _dbContext.RoleRepo.FindAllAsync(x => x.ID == roleID)).FirstOrDefault();
                 if (role == null)
                 {
@@ -235,23 +235,23 @@ namespace Telvevan.FibroViewLite.Controllers
                 }
                 // DeleteAsync returns false when no row was removed, and that rolls the
                 // transaction back.
-                bool result = await connection.DeleteAsync(role, transation);
+                bool result = await connection.DeleteAsync(role, transaction);
                 if (result)
                 {
-                    transation.Commit();
+                    transaction.Commit();
                     return Success("删除成功");
                 }
-                transation.Rollback();
+                transaction.Rollback();
                 return Error("删除失败");
             }
             catch (Exception ex)
             {
-                transation.Rollback();
+                transaction.Rollback();
                 return Error(ex.Message, ex);
             }
             finally
             {
-                if (transation != null) transation.Dispose();
+                if (transaction != null) transaction.Dispose();
                 if (connection != null) connection.Dispose();
             }
         }

@@ -280,26 +280,26 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 return Error("密码填写错误");
             }
-            IDbTransaction transation = null;
+            IDbTransaction transaction = null;
             IDbConnection connection = null;
             try
             {
-                transation = _dbContext.BeginTransaction();
-                connection = transation.Connection;
+                transaction = _dbContext.BeginTransaction();
+                connection = transaction.Connection;
                 //唯一性验证
-                var result = await connection.GetAllAsync<User>(transation);
+                var result = await connection.GetAllAsync<User>(transaction);
                 IQueryable<User> tempData = result.AsQueryable();
                 if (tempData.Any(x => x.Account == viewModel.Account))
                 {
                     return Error("此用户名已存在");
                 }
                 var regex = new System.Text.RegularExpressions.Regex(@"^[a-zA-Z]\w{1,15}$");
-                var regex1 = new System.Text.RegularExpressions.Regex(@"\w{4,16}$");
+                var passwordRegex = new System.Text.RegularExpressions.Regex(@"\w{4,16}$");
                 if (!regex.IsMatch(viewModel.Account))
                 {
                     return Error("账号只能包含字母、数字、下划线, 以字母开头, 长度2~16。");
                 }
-                if (!regex1.IsMatch(viewModel.Password))
+                if (!passwordRegex.IsMatch(viewModel.Password))
                 {
                     return Error("密码只能包含字母、数字、下划线, 长度4~16。");
                 }
@@ -349,10 +349,10 @@ namespace Telvevan.FibroViewLite.Controllers
                 };
                 int insertResultID = 0;
 
-                insertResultID = await connection.InsertAsync(user, transation);
+                insertResultID = await connection.InsertAsync(user, transaction);
                 if (insertResultID > 0)
                 {
-                    transation.Commit();
+                    transaction.Commit();
                     if (await _institutionUserService.BindAsync(viewModel.InstitutionId, insertResultID.ToString()) < 0)
                     {
                         return Success("用户添加成功，机构绑定失败");
@@ -361,18 +361,18 @@ namespace Telvevan.FibroViewLite.Controllers
                 }
                 else
                 {
-                    transation.Rollback();
+                    transaction.Rollback();
                     return Error("添加失败");
                 }
             }
             catch (Exception ex)
             {
-                transation.Rollback();
+                transaction.Rollback();
                 return Error(ex.Message, ex);
             }
             finally
             {
-                if (transation != null) transation.Dispose();
+                if (transaction != null) transaction.Dispose();
                 if (connection != null) connection.Dispose();
             }
         }
@@ -386,15 +386,15 @@ namespace Telvevan.FibroViewLite.Controllers
                 return Error("请求数据错误");
             }
            
-            IDbTransaction transation = null;
+            IDbTransaction transaction = null;
             IDbConnection connection = null;
             try
             {
-                transation = _dbContext.BeginTransaction();
-                connection = transation.Connection;
+                transaction = _dbContext.BeginTransaction();
+                connection = transaction.Connection;
 
                 //唯一性验证
-                var result = await connection.GetAllAsync<User>(transation);
+                var result = await connection.GetAllAsync<User>(transaction);
                 IQueryable<User> tempData = result.AsQueryable();
                 if (tempData.Any(x => x.Account == viewModel.Account && x.ID != viewModel.ID))
                 {
@@ -448,25 +448,25 @@ namespace Telvevan.FibroViewLite.Controllers
                 userInfo.CreateTime = userInfo.CreateTime.ToUniversalTime();
                 
 
-                if (await connection.UpdateAsync(userInfo, transation))
+                if (await connection.UpdateAsync(userInfo, transaction))
                 {
-                    transation.Commit();
+                    transaction.Commit();
                     return Success("修改成功");
                 }
                 else
                 {
-                    transation.Rollback();
+                    transaction.Rollback();
                     return Error("修改失败");
                 }
             }
             catch (Exception ex)
             {
-                transation.Rollback();
+                transaction.Rollback();
                 return Error(ex.Message, ex);
             }
             finally
             {
-                if (transation != null) transation.Dispose();
+                if (transaction != null) transaction.Dispose();
                 if (connection != null) connection.Dispose();
             }
         }
@@ -480,13 +480,13 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 return Error("请求数据错误");
             }
-            IDbTransaction transation = null;
+            IDbTransaction transaction = null;
             IDbConnection connection = null;
             try
             {
                 //验证
-                transation = _dbContext.BeginTransaction();
-                connection = transation.Connection;
+                transaction = _dbContext.BeginTransaction();
+                connection = transaction.Connection;
                 IEnumerable<User> result = await _dbContext.UserRepo.FindAllAsync(x => x.ID == userID);
                 User exist = result.FirstOrDefault();
                 if (exist == null)
@@ -504,9 +504,9 @@ namespace Telvevan.FibroViewLite.Controllers
                 }
                 exist.IsValid = false;
 
-                if (await connection.UpdateAsync(exist, transation))
+                if (await connection.UpdateAsync(exist, transaction))
                 {
-                    transation.Commit();
+                    transaction.Commit();
                     if (!string.IsNullOrEmpty(exist.InstitutionId))
                     {
                         await _institutionUserService.DeleteAsync(exist.ID.ToString());
@@ -515,18 +515,18 @@ namespace Telvevan.FibroViewLite.Controllers
                 }
                 else
                 {
-                    transation.Rollback();
+                    transaction.Rollback();
                     return Error("删除失败");
                 }
             }
             catch (Exception ex)
             {
-                transation.Rollback();
+                transaction.Rollback();
                 return Error(ex.Message, ex);
             }
             finally
             {
-                if (transation != null) transation.Dispose();
+                if (transaction != null) transaction.Dispose();
                 if (connection != null) connection.Dispose();
             }
         }
@@ -544,14 +544,14 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 return Error("密码填写错误");
             }
-            IDbTransaction transation = null;
+            IDbTransaction transaction = null;
             IDbConnection connection = null;
             try
             {
-                transation = _dbContext.BeginTransaction();
-                connection = transation.Connection;
+                transaction = _dbContext.BeginTransaction();
+                connection = transaction.Connection;
                 //唯一性验证
-                var result = await connection.GetAllAsync<User>(transation);
+                var result = await connection.GetAllAsync<User>(transaction);
                 IQueryable<User> tempData = result.AsQueryable();
                 if (tempData.Any(x => x.Account == viewModel.Account && x.ID != viewModel.ID))
                 {
@@ -571,25 +571,25 @@ namespace Telvevan.FibroViewLite.Controllers
                 userInfo.Password = PasswordHash.CreateHash(viewModel.ComfirmPassword);
                 userInfo.UpdateTime = DateTime.Now;
 
-                if (await connection.UpdateAsync(userInfo, transation))
+                if (await connection.UpdateAsync(userInfo, transaction))
                 {
-                    transation.Commit();
+                    transaction.Commit();
                     return Success("修改成功");
                 }
                 else
                 {
-                    transation.Rollback();
+                    transaction.Rollback();
                     return Error("修改失败");
                 }
             }
             catch (Exception ex)
             {
-                transation.Rollback();
+                transaction.Rollback();
                 return Error(ex.Message, ex);
             }
             finally
             {
-                if (transation != null) transation.Dispose();
+                if (transaction != null) transaction.Dispose();
                 if (connection != null) connection.Dispose();
             }
 
