@@ -113,16 +113,16 @@ namespace Telvevan.FibroViewLite.Service
         /// </summary>
         public async Task<IEnumerable<string>> GetAllAccount(Institution institution)
         {
-            var TmpUser = (await _dbContext.UserRepo.Connection.GetAllAsync<User>(null, null)).Where(i => i.IsValid);
-            List<string> aCCountList = new List<string>();
-            foreach (var item in TmpUser)
+            var validUsers = (await _dbContext.UserRepo.Connection.GetAllAsync<User>(null, null)).Where(i => i.IsValid);
+            List<string> accountList = new List<string>();
+            foreach (var item in validUsers)
             {
                 if (item.InstitutionId!=null && item.InstitutionId.Split(',').Select(x => x.Trim()).Contains(institution.InstitutionId))
                 {
-                    aCCountList.Add(item.Account);
+                    accountList.Add(item.Account);
                 }
             }
-            return aCCountList;
+            return accountList;
         }
 
         public async Task<IEnumerable<UserInfo>> GetCheckUser()
