@@ -1,6 +1,6 @@
 // Two members of ExamReportDetailViewModel from another version of the program, moved here from
-// ExamReportDetailViewModel.14.cs (PublishExecuteInternal) and .13.cs (HaveReliabilityValue) so that they can
-// stay out of the build: nothing calls them, PublishInternal (.15) is the publish routine the screen uses, and
+// ExamReportDetailViewModel.Saving.cs (PublishExecuteInternal) and .ReportTemplateAndExamLoading.cs (HaveReliabilityValue) so that they can
+// stay out of the build: nothing calls them, PublishInternal (.Publishing.cs) is the publish routine the screen uses, and
 // both need services of that other version that exist nowhere (fvrecord record service, plugin custom actions,
 // PDF font converter, exam/dictionary managers, reliability dictionaries).
 using System;

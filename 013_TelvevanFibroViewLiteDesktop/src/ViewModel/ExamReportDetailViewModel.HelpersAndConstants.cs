@@ -31,7 +31,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             Physicians = UserDicId,
         }
 
-        /// <summary>The server templates the licence-mode template list offers (LoadReportTemplate in .6).</summary>
+        /// <summary>The server templates the licence-mode template list offers (LoadReportTemplate in ExamEventsAndNavigation).</summary>
         public ObservableCollection<string> Templates { get; } = new ObservableCollection<string>();
 
         /// <summary>The selected exam's number, as the audit messages name it.</summary>
