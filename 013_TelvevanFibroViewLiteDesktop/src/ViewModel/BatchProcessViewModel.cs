@@ -37,7 +37,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private readonly IServiceContainer _container;
         #region ==导出 ChoseExportFormart 页面 命令==
         private ChildWindowCommand _choseExportFormartCommand;
-        private ReportPublishFormat choseExportFormart;
+        private ReportPublishFormat chosenExportFormat;
         #endregion
         #region ==导出格式==
         private string _reportTemplateName;
@@ -1019,7 +1019,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             {
                                 if (r.Payload is ReportPublishFormat)  //筛选出导出的类型
                                 {
-                                    choseExportFormart = (ReportPublishFormat)r.Payload;
+                                    chosenExportFormat = (ReportPublishFormat)r.Payload;
                                     await ExportPDF(examvmlistTemp);
                                 }
                             }
@@ -1081,7 +1081,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 cancellationTokenSource = new System.Threading.CancellationTokenSource();
                 // JPEG, TIFF, PDF and any unknown value all go through PrintReport. Only CSV takes
                 // the table-export path.
-                switch (choseExportFormart)
+                switch (chosenExportFormat)
                 {
                     case ReportPublishFormat.JPEG:
                     case ReportPublishFormat.TIFF:
@@ -1122,10 +1122,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // date cannot create subfolders or a drive prefix. Example: "2020/01/02" becomes
             // "2020-01-02".
             namePath = rg.Replace(namePath, replacement);// 替换掉文件名名特殊字符
-            if (this.choseExportFormart == ReportPublishFormat.JPEG)
+            if (this.chosenExportFormat == ReportPublishFormat.JPEG)
             {
                 string format = string.Empty;
-                var jpegFormatList = GetScoreReportImages(examViewModel, out format, examViewModel.IsSpleenExam, this.choseExportFormart);
+                var jpegFormatList = GetScoreReportImages(examViewModel, out format, examViewModel.IsSpleenExam, this.chosenExportFormat);
                 int count = 0;
                 // GetScoreReportImages returns null when rendering fails, and iterating over that
                 // null throws. The batch processor's error callback receives the exception.
@@ -1150,11 +1150,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         if (reportBytes == null)
                         {
                             ShowMessage($"{examViewModel.Name}:失败,reportBytes is null");
-                            await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.choseExportFormart.ToString() + ",失败原因:reportBytes is null", Result = "失败" });
+                            await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.chosenExportFormat.ToString() + ",失败原因:reportBytes is null", Result = "失败" });
                         }
                         else
                         {
-                            await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.choseExportFormart.ToString(), Result = "成功" });
+                            await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.chosenExportFormat.ToString(), Result = "成功" });
                         }
                         lock (_lockObj)
                         {
@@ -1168,7 +1168,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             else
             {
                 string format = string.Empty;
-                var reportBytes = GetReport(examViewModel, out format, examViewModel.IsSpleenExam, this.choseExportFormart);
+                var reportBytes = GetReport(examViewModel, out format, examViewModel.IsSpleenExam, this.chosenExportFormat);
                 string illegalPatternInPath = "[<>&\"'?]";
                 var filePath = System.IO.Path.Combine(selectedPath, namePath + format);
                 Regex rg2 = new Regex(illegalPatternInPath);
@@ -1178,11 +1178,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     if (reportBytes == null)
                     {
                         ShowMessage($"{examViewModel.Name}:失败,reportBytes is null");
-                        await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.choseExportFormart.ToString() + ",失败原因:reportBytes is null", Result = "失败" });
+                        await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.chosenExportFormat.ToString() + ",失败原因:reportBytes is null", Result = "失败" });
                     }
                     else
                     {
-                        await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.choseExportFormart.ToString(), Result = "成功" });
+                        await this._userManager.CreateAuditLog(new Core.Data.AuditLog() { Place = "检查报告管理", Operate = "导出一份报告,报告ID:" + examViewModel.UID + ",报告名称:" + examViewModel.Name + ",报告格式:" + this.chosenExportFormat.ToString(), Result = "成功" });
                     }
                     lock (_lockObj)
                     {
@@ -1257,13 +1257,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiX"] = DPI;
                         deviceInfo["DpiY"] = DPI;
                         var docName = string.Empty;
-                        return GetReportFormartImages(reportProcessor, source, deviceInfo, out docName);
+                        return GetReportFormatImages(reportProcessor, source, deviceInfo, out docName);
                 }
             }
             catch (Exception ex) { _log.Error(ex); return null; }
             return null;
         }
-        private List<byte[]> GetReportFormartImages(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
+        private List<byte[]> GetReportFormatImages(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
         {
             // _lockObj serialises every render that shares _streams, _filePath and
             // _fileImagesPath. Without the lock, the concurrent batch workers (batchSize 3) would
@@ -1317,14 +1317,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiX"] = DPI;
                         deviceInfo["DpiY"] = DPI;
                         var docName = string.Empty;
-                        return GetReportFormart(reportProcessor, source, deviceInfo, out docName);
+                        return GetReportFormat(reportProcessor, source, deviceInfo, out docName);
                     case ReportPublishFormat.TIFF:
                         format = ".TIF";
                         deviceInfo["DpiX"] = DPI;
                         deviceInfo["DpiY"] = DPI;
                         deviceInfo["OutputFormat"] = "TIF";
                         var docName1 = string.Empty;
-                        return GetReportFormart(reportProcessor, source, deviceInfo, out docName1);
+                        return GetReportFormat(reportProcessor, source, deviceInfo, out docName1);
                     case ReportPublishFormat.PDF:
                     default:
                         // Every report render goes through the same lock, so renders run one at a
@@ -1464,7 +1464,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 throw;
             }
         }
-        private byte[] GetReportFormart(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
+        private byte[] GetReportFormat(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
         {
             lock (_lockObj)
             {
@@ -1488,7 +1488,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
         /// <summary>
-        /// This field holds the path of the most recently created render stream. GetReportFormart
+        /// This field holds the path of the most recently created render stream. GetReportFormat
         /// reads it only after RenderReport returns, so it reflects the last stream opened during
         /// that render.
         /// </summary>

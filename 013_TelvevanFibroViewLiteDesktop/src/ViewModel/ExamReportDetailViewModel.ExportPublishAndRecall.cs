@@ -513,7 +513,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// lock keeps concurrent renders from overwriting the shared _filePath and _streams. The
         /// method returns null when rendering fails or no file exists.
         /// </summary>
-        private byte[] GetReportFormart(ReportProcessor reportProcessor, UriReportSource source,
+        private byte[] GetReportFormat(ReportProcessor reportProcessor, UriReportSource source,
             Hashtable deviceInfo, out string docName)
         {
             lock (_lockObj)
@@ -547,7 +547,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// they were created. If any page fails, it deletes that page's file and returns null, and
         /// the files of the later pages stay on disk.
         /// </summary>
-        private List<byte[]> GetReportFormartImages(ReportProcessor reportProcessor, UriReportSource source,
+        private List<byte[]> GetReportFormatImages(ReportProcessor reportProcessor, UriReportSource source,
             Hashtable deviceInfo, out string docName)
         {
             lock (_lockObj)
@@ -601,7 +601,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     deviceInfo["DpiX"] = DPI;
                     deviceInfo["DpiY"] = DPI;
                     string docName = string.Empty;
-                    return GetReportFormartImages(reportProcessor, source, deviceInfo, out docName);
+                    return GetReportFormatImages(reportProcessor, source, deviceInfo, out docName);
                 }
             }
             catch (Exception ex)
@@ -638,7 +638,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiX"] = DPI;
                         deviceInfo["DpiY"] = DPI;
                         string docName = string.Empty;
-                        return GetReportFormart(reportProcessor, source, deviceInfo, out docName);
+                        return GetReportFormat(reportProcessor, source, deviceInfo, out docName);
 
                     case ReportPublishFormat.TIF:
                         format = ".TIF";
@@ -647,7 +647,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiY"] = DPI;
                         deviceInfo["OutputFormat"] = "TIF";
                         docName = string.Empty;
-                        return GetReportFormart(reportProcessor, source, deviceInfo, out docName);
+                        return GetReportFormat(reportProcessor, source, deviceInfo, out docName);
 
                     case ReportPublishFormat.PDF:
                     default:
@@ -1007,7 +1007,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         {
                             if (r.Result == true && r.Payload is Core.Enums.ReportPublishFormat)
                             {
-                                choseExportFormart = (ReportPublishFormat)(r.Payload);
+                                chosenExportFormat = (ReportPublishFormat)(r.Payload);
                                 ExportPDF(_choseExportExamvm);
                             }
                         }

@@ -401,7 +401,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     deviceInfo["DpiY"] = this.DPI;
 
                     string c = string.Empty;
-                    return this.GetReportFormartImages(proc, reportSource, deviceInfo, out c);
+                    return this.GetReportFormatImages(proc, reportSource, deviceInfo, out c);
 
                 }
             }
@@ -438,7 +438,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiY"] = this.DPI;
 
                         string c = string.Empty;
-                        return this.GetReportFormart(proc, reportSource, deviceInfo, out c);
+                        return this.GetReportFormat(proc, reportSource, deviceInfo, out c);
 
                     case ReportPublishFormat.TIFF:
                         format = ".TIF";
@@ -446,7 +446,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiY"] = this.DPI;
                         deviceInfo["OutputFormat"] = "TIF";
                         string d = string.Empty;
-                        return this.GetReportFormart(proc, reportSource, deviceInfo, out d);
+                        return this.GetReportFormat(proc, reportSource, deviceInfo, out d);
 
                     case ReportPublishFormat.PDF:
                     // Any unlisted format falls back to PDF.

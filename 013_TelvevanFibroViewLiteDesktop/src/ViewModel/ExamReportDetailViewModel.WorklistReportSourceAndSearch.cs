@@ -732,9 +732,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
                 ExamViewModel[] data = exams?.ToArray();
 
-                // The format is read once here, but PrintReport reads choseExportFormart again for
+                // The format is read once here, but PrintReport reads chosenExportFormat again for
                 // each report, so a format change during a batch affects the reports that follow.
-                var choseFormat = choseExportFormart;
+                var choseFormat = chosenExportFormat;
                 switch (choseFormat)
                 {
 
@@ -812,7 +812,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         Regex reg = new Regex(invalidChar);
                         fileName = reg.Replace(fileName, "-");
 
-                        var reportBytes = GetReport(item, out string reportExtension, item.IsSpleenExam, this.choseExportFormart, out string outDataFormart);
+                        var reportBytes = GetReport(item, out string reportExtension, item.IsSpleenExam, this.chosenExportFormat, out string outDataFormart);
 
                         // After the extension is added, '<', '>', '&', double quote, single quote,
                         // '?' and space are removed, not replaced. For example "Zhang San?.pdf"
@@ -835,7 +835,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                     await _userManager.CreateAuditLog(new AuditLog()
                                     {
                                         Place = "检查报告管理",
-                                        Operate = "导出一份报告,报告ID:" + item.UID + ",报告名称:" + item.Name + ",报告格式:" + choseExportFormart.ToString() + ",失败原因:reportBytes is null",
+                                        Operate = "导出一份报告,报告ID:" + item.UID + ",报告名称:" + item.Name + ",报告格式:" + chosenExportFormat.ToString() + ",失败原因:reportBytes is null",
                                         Result = "失败"
                                     });
                                 });
@@ -852,7 +852,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                   await _userManager.CreateAuditLog(new AuditLog()
                                   {
                                       Place = "检查报告管理",
-                                      Operate = "导出一份报告,报告ID:" + item.UID + ",报告名称:" + item.Name + ",报告格式:" + choseExportFormart.ToString(),
+                                      Operate = "导出一份报告,报告ID:" + item.UID + ",报告名称:" + item.Name + ",报告格式:" + chosenExportFormat.ToString(),
                                       Result = "成功"
                                   });
                               });

@@ -287,7 +287,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private ChildWindowCommand _scoreFormulaViewCommand;
         private ChildWindowCommand _revokeDeleteViewCommand;
         private ChildWindowCommand _supplementDateCommand;
-        private ReportPublishFormat choseExportFormart;
+        private ReportPublishFormat chosenExportFormat;
         private ChildWindowCommand _batchProcessCommand;
         private readonly ITaskWizardServiceProxy _taskWizardService;
         private readonly IBatchProcessServiceProxy _batchProcessService;

@@ -42,7 +42,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private IWorkspace _workspaceService;
         private List<Stream> _streams = new List<Stream>();
         private ConcurrentQueue<PatientScoresViewModel> scroceReportCQ;
-        private ReportPublishFormat choseExportFormart;//图片类型
+        private ReportPublishFormat chosenExportFormat;//图片类型
         private string _filePath;
         private static object _lockObj = new object();
         private string scoreReportTemple;
@@ -353,7 +353,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // rendered against this row's public properties. For example, a template of
                     // "{{Name}}_{{Code}}" with Name "A" and Code "7" gives "A_7".
                     string fileName = Template.Parse(BatchExamFileName).Render(Hash.FromAnonymousObject(resultData), null);
-                    byte[] pdfBuffer = GetReport(patientScoreTempViewModel, out string format, false, choseExportFormart);
+                    byte[] pdfBuffer = GetReport(patientScoreTempViewModel, out string format, false, chosenExportFormat);
                     // Strips < > & " ' and ? from the whole path. A file name that becomes empty
                     // after this still gets the extension, e.g. "/ScoreReport/.pdf".
                     string Regnametemlpate = "[<>&\"'?]";
@@ -507,7 +507,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// delete must run under the lock, because _filePath and _streams are shared instance
         /// state.
         /// </summary>
-        private byte[] GetReportFormart(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
+        private byte[] GetReportFormat(ReportProcessor reportProcessor, UriReportSource source, Hashtable deviceInfo, out string docName)
         {
             lock (_lockObj)
             {
@@ -582,14 +582,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiX"] = 96;
                         deviceInfo["DpiY"] = 96;
                         var docName = string.Empty;
-                        return GetReportFormart(reportProcessor, source, deviceInfo, out docName);
+                        return GetReportFormat(reportProcessor, source, deviceInfo, out docName);
                     case ReportPublishFormat.TIFF:
                         format = ".TIF";
                         deviceInfo["DpiX"] = 96;
                         deviceInfo["DpiY"] = 96;
                         deviceInfo["OutputFormat"] = "TIF";
                         var docNameTIf = string.Empty;
-                        return GetReportFormart(reportProcessor, source, deviceInfo, out docNameTIf);
+                        return GetReportFormat(reportProcessor, source, deviceInfo, out docNameTIf);
                     // PDF is also used for any unrecognised format value. It is rendered in
                     // memory, with no temp file.
                     case ReportPublishFormat.PDF:
