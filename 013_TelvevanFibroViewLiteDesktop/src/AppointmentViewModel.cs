@@ -75,7 +75,7 @@ namespace Telvevan.FibroViewLite.Desktop
         private IEnumerable<EnumMemberViewModel> _examTypesCollection;
         private IEnumerable<EnumMemberViewModel> _worklistStatusCollection;
         private IEnumerable<EnumMemberViewModel> _patientTypeCollection;
-        private ChildWindowCommand? _alertMessgaeCommand;
+        private ChildWindowCommand? _alertMessageCommand;
         private string? _selectIndication;
         private string? _messageId;
         private IInstitutionService _institutionService;
@@ -1188,7 +1188,7 @@ namespace Telvevan.FibroViewLite.Desktop
         {
             ExecuteOnUIThread(new Action(() =>
             {
-                _alertMessgaeCommand = _container.Resolve<ChildWindowCommand>(new NamedParameter("options", new OpenWindowOptions
+                _alertMessageCommand = _container.Resolve<ChildWindowCommand>(new NamedParameter("options", new OpenWindowOptions
                 {
                     View = "EValueAlarmView",
                     Size = EValueViewSize,
@@ -1216,7 +1216,7 @@ namespace Telvevan.FibroViewLite.Desktop
                     exam.StiffnessMedian.ToString() + "kPa",
                     itercostalsite
                 });
-                _alertMessgaeCommand?.Execute(paramlist);
+                _alertMessageCommand?.Execute(paramlist);
             }), DispatcherPriority.ApplicationIdle);
         }
 

@@ -19,7 +19,7 @@ namespace Telvevan.FibroViewLite.Desktop.Command
 
         public static Bitmap GenerateQrCode(string content, int? height = null, int? width = null)
         {
-            Bitmap qrCodeImagen = null;
+            Bitmap qrCodeImage = null;
             try
             {
                 var barcodeWriter = new BarcodeWriter
@@ -33,13 +33,13 @@ namespace Telvevan.FibroViewLite.Desktop.Command
                         CharacterSet = "UTF-8",
                     }
                 };
-                qrCodeImagen = barcodeWriter.Write(content);
+                qrCodeImage = barcodeWriter.Write(content);
             }
             catch (System.Exception)
             {
             }
 
-            return qrCodeImagen;
+            return qrCodeImage;
         }
 
         public static Bitmap GenerateQrCode<T>(T model, string url, int height, int width, bool encrpytContent = true, bool useFixedIv = true, string qrcodeid = null, string qrCodeVersion = null)

@@ -94,7 +94,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
 
             contentContainer.Items.Add(window);
 
-            UpdateBackgroudMask();
+            UpdateBackgroundMask();
 
             return window;
         }
@@ -107,7 +107,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             if (contentContainer.Items.Contains(window))
             {
                 contentContainer.Items.Remove(window);
-                UpdateBackgroudMask();
+                UpdateBackgroundMask();
             }
         }
 
@@ -125,7 +125,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
         /// The 75 percent black mask dims everything behind while at least one child window is open
         /// and is cleared when the last one closes.
         /// </summary>
-        private void UpdateBackgroudMask()
+        private void UpdateBackgroundMask()
         {
             int count = contentContainer.Items.Count;
 

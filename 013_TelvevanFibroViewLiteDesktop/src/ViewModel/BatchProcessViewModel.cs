@@ -64,7 +64,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _dictionaryItemService = _container.Resolve<IDictionaryItemService>();//批量创建字典
             _workSpace = container.Resolve<IWorkspace>();//路径
             _dictService = _container.Resolve<IDictionaryService>();
-            _deviceProperyService = _container.Resolve<IDevicePropertyProxy>();//本院设置
+            _devicePropertyService = _container.Resolve<IDevicePropertyProxy>();//本院设置
             this._institutionService = _container.Resolve<FibroViewLite.ExpertInstitution.Client.IInstitutionService>();//当前院区
             _pluginManager = _container.Resolve<IPluginManager>();
             _batchProcessService = _container.Resolve<IBatchProcessServiceProxy>(); //批处理
@@ -977,7 +977,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private readonly IDictionaryItemService _dictionaryItemService;
         private readonly IWorkspace _workSpace;
         private readonly IDictionaryService _dictService;
-        private readonly IDevicePropertyProxy _deviceProperyService;
+        private readonly IDevicePropertyProxy _devicePropertyService;
         private readonly FibroViewLite.ExpertInstitution.Client.IInstitutionService _institutionService;
         private readonly FibroViewLite.Plugin.IPluginManager _pluginManager;
         private readonly IBatchProcessServiceProxy _batchProcessService;
@@ -1361,20 +1361,20 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             source.Parameters.Add(new Telerik.Reporting.Parameter("ExamUid", exam.GetExam()?.ExamUID));
             if (!string.IsNullOrEmpty(exam.USImages))
             {
-                string[] imags = exam.USImages.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                if (imags != null)
+                string[] usImages = exam.USImages.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                if (usImages != null)
                 {
                     // Report parameters are named USImage1 to USImageN from the
                     // semicolon-separated list. Slots up to 6 are padded with "blank.png".
                     // Example: two images fill USImage1 and USImage2, and USImage3 to USImage6 get
                     // "blank.png". More than 6 images produce parameters beyond USImage6.
-                    for (int i = 1; i <= imags.Length; i++)
+                    for (int i = 1; i <= usImages.Length; i++)
                     {
-                        source.Parameters.Add(new Telerik.Reporting.Parameter($"USImage{i}", imags[i - 1]));
+                        source.Parameters.Add(new Telerik.Reporting.Parameter($"USImage{i}", usImages[i - 1]));
                     }
-                    if (imags.Length < 6)
+                    if (usImages.Length < 6)
                     {
-                        for (int i = imags.Length + 1; i <= 6; i++)
+                        for (int i = usImages.Length + 1; i <= 6; i++)
                         {
                             source.Parameters.Add(new Telerik.Reporting.Parameter($"USImage{i}", "blank.png"));
                         }
@@ -1715,7 +1715,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         var currentInstitution = new Core.Institution();
                         // The institution comes from the device's institution property. When the
                         // device has none, an empty Institution object is sent.
-                        var device = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
+                        var device = await this._devicePropertyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                         if (device != null)
                         {
                             currentInstitution = await this._institutionService.QueryByInstitutionIdAsync(device.Value, null);

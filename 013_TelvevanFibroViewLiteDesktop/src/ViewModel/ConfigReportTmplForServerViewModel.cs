@@ -66,7 +66,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
             RefreshfCommand = new RelayCommand(async () =>
             {              
-                await OnRefreshf();
+                await OnRefresh();
             }, false);
 
             AddCommand = new OpenFileCommand(NewReportTemplate, "Report Template(*.trdp)|*.trdp");
@@ -131,7 +131,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         ShowErrorNotification(ex);
                     }
-                    await OnRefreshf();
+                    await OnRefresh();
                 }
             }
             catch (Exception)
@@ -155,7 +155,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// Config is loaded first because it sets IsNewIndicationValue, and the filter raised
         /// afterwards reads that value to pick Old or New templates.
         /// </summary>
-        private async Task OnRefreshf()
+        private async Task OnRefresh()
         {
             await LoadReportTemplateConfig(); // 配置模板内容
             await LoadReportTemplates();  // 报告模板列表
@@ -182,7 +182,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             base.OnViewLoaded();
             // Not awaited, so load errors thrown by the refresh are not observed here.
-            OnRefreshf();
+            OnRefresh();
         }
         #endregion
 
@@ -481,7 +481,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         {
                             Application.Current.Dispatcher.Invoke(() => ShowErrorNotification(t.Exception.GetBaseException()));
                         }
-                        await OnRefreshf();
+                        await OnRefresh();
                     });
                 }
             }

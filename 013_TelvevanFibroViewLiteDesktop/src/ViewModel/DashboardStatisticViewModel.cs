@@ -29,9 +29,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private IEnumerable<double> _stiffnessStatisticsSource;
         private IEnumerable<ExamStatistic> _examStatisticsSource;
         private IEnumerable<double> _capStatisticsSource;
-        private bool _isLoadingCapStatstics;
-        private bool _isLoadingExamStastics;
-        private bool _isLoadingStiffnessStatstics;
+        private bool _isLoadingCapStatistics;
+        private bool _isLoadingExamStatistics;
+        private bool _isLoadingStiffnessStatistics;
         private DashboardStatisticView _dashboardView;
 
         /// <summary>
@@ -193,12 +193,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// The _isLoading flag skips any call that overlaps a load already in progress. The three
         /// loads run one after another, and each chart is set only if its own load succeeded.
         /// </summary>
-        private async Task LoadStatsticsAndSetReportsAsync()
+        private async Task LoadStatisticsAndSetReportsAsync()
         {
             if (!_isLoading)
             {
                 _isLoading = true;
-                if (await LoadExamStatsticsAsync())
+                if (await LoadExamStatisticsAsync())
                 {
                     // A full reload always resets the exam chart to the daily interval, regardless
                     // of the interval currently selected.
@@ -209,10 +209,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 if (await LoadStiffnessAsync())
                 {
-                    SetStifnessReport();
+                    SetStiffnessReport();
                 }
 
-                if (await LoadCapStatsticsAsync())
+                if (await LoadCapStatisticsAsync())
                 {
                     SetCapReport();
                 }
@@ -223,15 +223,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// <summary>
         /// 获取CAP统计
         /// </summary>
-        private async Task<bool> LoadCapStatsticsAsync()
+        private async Task<bool> LoadCapStatisticsAsync()
         {
             // Each loader returns false both when a load is already running and when the service
             // call throws. The exception is swallowed, and the previous data is kept.
-            if (!_isLoadingCapStatstics)
+            if (!_isLoadingCapStatistics)
             {
                 try
                 {
-                    _isLoadingCapStatstics = true;
+                    _isLoadingCapStatistics = true;
                     _capStatisticsSource = await _reportingService.GetCapStatistics();
                     return true;
                 }
@@ -242,7 +242,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 finally
                 {
                     // The flag is cleared in finally, so a failed load does not block later loads.
-                    _isLoadingCapStatstics = false;
+                    _isLoadingCapStatistics = false;
                 }
             }
             return false;
@@ -253,11 +253,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// </summary>
         private async Task<bool> LoadStiffnessAsync()
         {
-            if (!_isLoadingStiffnessStatstics)
+            if (!_isLoadingStiffnessStatistics)
             {
                 try
                 {
-                    _isLoadingStiffnessStatstics = true;
+                    _isLoadingStiffnessStatistics = true;
                     _stiffnessStatisticsSource = await _reportingService.GetStiffnessStatistics();
                     return true;
                 }
@@ -267,7 +267,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
                 finally
                 {
-                    _isLoadingStiffnessStatstics = false;
+                    _isLoadingStiffnessStatistics = false;
                 }
             }
             return false;
@@ -275,13 +275,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// <summary>
         /// 获取检查统计
         /// </summary>
-        private async Task<bool> LoadExamStatsticsAsync()
+        private async Task<bool> LoadExamStatisticsAsync()
         {
-            if (!_isLoadingExamStastics)
+            if (!_isLoadingExamStatistics)
             {
                 try
                 {
-                    _isLoadingExamStastics = true;
+                    _isLoadingExamStatistics = true;
                     _examStatisticsSource = await _reportingService.GetExamStatistics();
                     return true;
                 }
@@ -291,7 +291,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
                 finally
                 {
-                    _isLoadingExamStastics = false;
+                    _isLoadingExamStatistics = false;
                 }
             }
             return false;
@@ -373,7 +373,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// <summary>
         /// 设置 Stiffness 统计图的 DataPoints
         /// </summary>
-        private void SetStifnessReport()
+        private void SetStiffnessReport()
         {
             if (_stiffnessStatisticsSource != null)
             {
@@ -409,7 +409,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 if (_serviceManager.IsConnected)
                 {
-                    await LoadStatsticsAndSetReportsAsync();
+                    await LoadStatisticsAndSetReportsAsync();
                 }
             }
             catch (Exception ex)

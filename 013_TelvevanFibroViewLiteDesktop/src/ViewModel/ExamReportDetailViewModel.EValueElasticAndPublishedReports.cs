@@ -30,7 +30,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 Institution device = new Institution();
                 // The institution comes from the device's BindInstitutionID property. When the
                 // property is absent, an empty Institution is sent with the delete.
-                var key = await _deviceProperyService.GetByDeviceAndProperty(SelectedExam?.Device,
+                var key = await _devicePropertyService.GetByDeviceAndProperty(SelectedExam?.Device,
                     Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                 if (key != null)
                 {
@@ -173,7 +173,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 return;
             }
 
-            _alertMessgaeCommand = _container.Resolve<ChildWindowCommand>(new NamedParameter("options",
+            _alertMessageCommand = _container.Resolve<ChildWindowCommand>(new NamedParameter("options",
                 new OpenWindowOptions()
                 {
                     View = "EValueAlarmView",
@@ -184,7 +184,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     CanExecute = () => true,
                     Callback = SetEValueWarnEnable
                 }));
-            _alertMessgaeCommand?.Execute(EValueReminder_Text);
+            _alertMessageCommand?.Execute(EValueReminder_Text);
         }
 
 
@@ -288,7 +288,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             else
             {
                 var serialNumberList =
-                    await _deviceProperyService.GetDevicesByValue("BindInstitutionID", currentUser.InstitutionId);
+                    await _devicePropertyService.GetDevicesByValue("BindInstitutionID", currentUser.InstitutionId);
                 if (serialNumberList != null && serialNumberList.Any())
                 {
                     targetDevices = string.Join(",", serialNumberList);
@@ -378,21 +378,21 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         ElasticImages = new ObservableCollection<ElasticImage>(images);
                         var imagePath = await _reportElasticImageService.GetReportElasticImageAsync(exam.UID);
-                        var seletedIndex = 0;
+                        var selectedIndex = 0;
                         if (!string.IsNullOrEmpty(imagePath))
                         {
                             // SingleOrDefault throws when more than one image path contains the
                             // stored path. The catch below then logs it and leaves the list loaded
                             // but unselected. When nothing matches, the index falls back to 0, the
                             // first image.
-                            seletedIndex = ElasticImages.Select((e, index) => new { e.Path, Index = index })
+                            selectedIndex = ElasticImages.Select((e, index) => new { e.Path, Index = index })
                                 .Where(x => x.Path.Contains(imagePath)).Select(x => x.Index).SingleOrDefault();
                         }
 
                         // The selection is set after a 500 ms delay on a continuation, which does
                         // not run on the UI thread. It is not awaited, so this method returns
                         // before the selection is made.
-                        Task.Delay(500).ContinueWith(t => SelectedElastic = ElasticImages[seletedIndex]);
+                        Task.Delay(500).ContinueWith(t => SelectedElastic = ElasticImages[selectedIndex]);
                     }
                 }
                 catch (Exception ex)
@@ -704,7 +704,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private void UpdateSelectedWorklist()
         {
-            UpdateOrCeateWorklist(SelectedExam._exam);
+            UpdateOrCreateWorklist(SelectedExam._exam);
         }
 
         /// <summary>

@@ -648,7 +648,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // The cached device list is reused unless a reload is requested.
                 if (!FSCache.Contains("CurrentUserActivatesDevice") || isReload)
                 {
-                    var devices = await _deviceProperyService.GetDevicesByValue("BindInstitutionID", _userManager.CurrentUser.InstitutionId);
+                    var devices = await _devicePropertyService.GetDevicesByValue("BindInstitutionID", _userManager.CurrentUser.InstitutionId);
                     var ds = await _deviceService.GetActivated();
                     var licensedDevices = _activationInfo?.License?.VelmeTecDevices;
                     // The cache is written only when bound devices, activated devices and the

@@ -398,7 +398,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         return;
                     }
 
-                    await ShowValidationScoreMessgaeTip();
+                    await ShowValidationScoreMessageTip();
                     var scoreCalculation =
                         await _scoreMedicalService.GetPatientScore(Convert.ToInt32(SelectedExam?.PatientId),
                             SelectedExam?.UID);
@@ -565,8 +565,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     Task.Run(async () =>
                     {
                         var examIndication = await GetExamIndication();
-                        var defalutAnalysisComment = await LoadDefaultAnalysisComment();
-                        var defalutAnalysisComments = await GetDefaultExamComments();
+                        var defaultAnalysisComment = await LoadDefaultAnalysisComment();
+                        var defaultAnalysisComments = await GetDefaultExamComments();
                     });
 
                     //如果医师意见为空并且检查新加 并且设置自动创建医师意见并且 没有开启自动发布
@@ -584,7 +584,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     SetScoreMedic();
                     Task.Run(() => GetSelfAnnotationRequest(value));
                     ResetObservableFields();
-                    SetReportStatusReleated();
+                    SetReportStatusRelated();
 
                     #region Notify property change
 
@@ -688,7 +688,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     {
                         Task.Run(async () =>
                         {
-                            await ShowValidationMessgaeTipOnLoaded(SelectedExam);
+                            await ShowValidationMessageTipOnLoaded(SelectedExam);
                         });
                     }
                 }

@@ -771,7 +771,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 SetBusy(true, Telvevan.FSConnect.Localization.Resources.Message_Recall_Report_InProgress);
                 Institution bindednstitution = new Institution();
-                var deviceProper = await _deviceProperyService.GetByDeviceAndProperty(SelectedExam.Device,
+                var deviceProper = await _devicePropertyService.GetByDeviceAndProperty(SelectedExam.Device,
                 Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                 if (deviceProper != null)
                 {

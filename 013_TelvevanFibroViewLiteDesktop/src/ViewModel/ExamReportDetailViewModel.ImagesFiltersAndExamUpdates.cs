@@ -312,7 +312,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 ExecuteOnUIThread(() =>
                 {
-                    OpenBindPatient(BindPaitentResult);
+                    OpenBindPatient(BindPatientResult);
                 }, DispatcherPriority.ApplicationIdle);
             }
             else
@@ -329,7 +329,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private void SetReportStatusReleated()
+        private void SetReportStatusRelated()
         {
             if (SelectedExam == null)
             {
@@ -430,13 +430,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private void BindPaitentResult(ChildWindowResult r)
+        private void BindPatientResult(ChildWindowResult r)
         {
             // A cancelled or failed binding still shows the report for the exam as it is.
             if (r.Result == true && r.Payload is Patient)
             {
                 var patient = (Patient)r.Payload;
-                UpdatePaitentInfo(patient);
+                UpdatePatientInfo(patient);
             }
             else
             {
@@ -445,7 +445,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             SupplementData();
         }
 
-        private void UpdatePaitentInfo(Patient patient)
+        private void UpdatePatientInfo(Patient patient)
         {
             ExecuteOnUIThread(() =>
             {

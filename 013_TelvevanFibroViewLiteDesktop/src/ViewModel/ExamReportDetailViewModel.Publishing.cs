@@ -35,7 +35,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // its exceptions are not caught or audited here.
             if (this.EnableSametimePublishScoreReport)
             {
-                await this.ScorePublishExecut(this.SelectedPatientScorce, examViewModel);
+                await this.ScorePublishExecute(this.SelectedPatientScorce, examViewModel);
             }
             this.ExecuteOnUIThread(() =>
             {
@@ -115,7 +115,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         Institution institution = new Institution();
                         // When the device has no institution property, an empty Institution is
                         // sent instead of null.
-                        var deviceProperty = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
+                        var deviceProperty = await this._devicePropertyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                         if (deviceProperty != null)
                         {
                             institution = await this._institutionService.QueryByInstitutionIdAsync(deviceProperty.Value, null);
@@ -248,7 +248,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     reviewState = "QCSecond";
                 }
             }
-            _alertMessgaeCommand = _container.Resolve<ChildWindowCommand>(new NamedParameter("options", new OpenWindowOptions()
+            _alertMessageCommand = _container.Resolve<ChildWindowCommand>(new NamedParameter("options", new OpenWindowOptions()
             {
                 View = "EValueAlarmView",
                 Size = EValueViewSize,
@@ -301,7 +301,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             commandParms.Add(continueCall);
             Action cancelCall = () =>
             {
-                UpdateOrCeateWorklist(SelectedExam._exam);
+                UpdateOrCreateWorklist(SelectedExam._exam);
             };
             commandParms.Add(cancelCall);
 
@@ -321,7 +321,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // valid count, IQR ratio, CAP, stiffness times ten, result flag, exam count.
             commandParms.Add(new int[] { xqValue, valid, ceValue, realValidValue, (int)(eValueVal * 10), hasResult, count });
 
-            _alertMessgaeCommand?.Execute(commandParms);
+            _alertMessageCommand?.Execute(commandParms);
         }
 
         private async Task RaiseShowPublishedReport()

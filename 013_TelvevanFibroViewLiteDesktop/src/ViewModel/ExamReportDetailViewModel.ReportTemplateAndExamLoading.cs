@@ -129,7 +129,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             if (!CanShowPublishedReport) SetSelectedExam(SelectedExam);
         }
 
-        private async Task ShowValidationMessgaeTipOnLoaded(ExamViewModel value)
+        private async Task ShowValidationMessageTipOnLoaded(ExamViewModel value)
         {
             // The short delay and ApplicationIdle priority let pending UI work finish before the
             // alarm appears.

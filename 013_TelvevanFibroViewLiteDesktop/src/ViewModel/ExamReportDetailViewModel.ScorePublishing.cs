@@ -99,7 +99,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         // The report source is set from the current selection before the recall, so
                         // the preview matches the score being recalled.
                         this.SetScoreReportSource(SelectedPatientScorce);
-                        await RecallScoreExecut();
+                        await RecallScoreExecute();
                         await RaiseShowPublishedReportScore();
                     }
                     catch (Exception ex)
@@ -116,7 +116,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private async Task RecallScoreExecut()
+        private async Task RecallScoreExecute()
         {
             if (this.SelectedPatientScorce == null)
             {
@@ -202,7 +202,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // and the command states are refreshed.
                 Task.Run(async () =>
                 {
-                    await ScorePublishExecut(SelectedPatientScorce, SelectedExam);
+                    await ScorePublishExecute(SelectedPatientScorce, SelectedExam);
                     await Task.Delay(1000);
                     await RaiseShowPublishedReportScore();
                     this.Refresh();
@@ -215,7 +215,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private async Task ScorePublishExecut(PatientScoreTempViewModel patientScore, ExamViewModel examViewModel)
+        private async Task ScorePublishExecute(PatientScoreTempViewModel patientScore, ExamViewModel examViewModel)
         {
             try
             {
@@ -275,7 +275,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                             // The property is looked up by the enum member's name, so renaming
                             // BindInstitutionID changes the stored key it matches.
-                            var b = await this._deviceProperyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
+                            var b = await this._devicePropertyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
                             if (b != null)
                             {
                                 bindednstitution = await this._institutionService.QueryByInstitutionIdAsync(b.Value);
@@ -359,7 +359,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         var scoreViewModel = await this.ExecuteAddScore();
                         if (this.PublishScoreReportCount <= 1)
                         {
-                            await this.ScorePublishExecut(scoreViewModel, this.SelectedExam);
+                            await this.ScorePublishExecute(scoreViewModel, this.SelectedExam);
                         }
                         this.PublishScoreReportCount++;
                     }
@@ -488,7 +488,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// </summary>
         private void Refresh()
         {
-            this.SetReportStatusReleated();
+            this.SetReportStatusRelated();
             this.ScorePublishCommand.RaiseCanExecuteChanged();
             this.RecallScoreCommand.RaiseCanExecuteChanged();
             this.FSScorePublishCommand.RaiseCanExecuteChanged();

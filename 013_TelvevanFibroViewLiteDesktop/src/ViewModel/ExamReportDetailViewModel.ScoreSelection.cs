@@ -155,7 +155,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             OnRefresh();
         }
 
-        public async Task ShowValidationScoreMessgaeTip()
+        public async Task ShowValidationScoreMessageTip()
         {
             try
             {
@@ -503,10 +503,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private async Task LoadScoreIllustrate()
         {
-            var scoreIllusrateLists = await _scoreIllustrateService.GetAllScoreIllustrates();
-            if (scoreIllusrateLists != null && scoreIllusrateLists.Count() > 0)
+            var scoreIllustrateLists = await _scoreIllustrateService.GetAllScoreIllustrates();
+            if (scoreIllustrateLists != null && scoreIllustrateLists.Count() > 0)
             {
-                var scores = scoreIllusrateLists.Select(s =>
+                var scores = scoreIllustrateLists.Select(s =>
                     {
                         return new ScoreIllustrateViewModel(s);
                     }

@@ -629,17 +629,17 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             if (!String.IsNullOrEmpty(currentUser.InstitutionId))
             {
-                var allDevices = await _deviceProperyService.GetDevicesByValue("BindInstitutionID", currentUser.InstitutionId);
+                var allDevices = await _devicePropertyService.GetDevicesByValue("BindInstitutionID", currentUser.InstitutionId);
                 if (allDevices != null && allDevices.Any())
                 {
                     // Keeps only the institution's devices that appear in the TargetDevices
                     // string. The check is a substring match, so "D1" also matches inside "D10".
                     // If nothing matches, every device is kept.
                     string targetDevices = _copy.GetStringValue("TargetDevices");
-                    var filterDeives = allDevices.Where(p => targetDevices.Contains(p));
-                    if (filterDeives != null && filterDeives.Any())
+                    var filteredDevices = allDevices.Where(p => targetDevices.Contains(p));
+                    if (filteredDevices != null && filteredDevices.Any())
                     {
-                        Devices = new ObservableCollection<string>(filterDeives);
+                        Devices = new ObservableCollection<string>(filteredDevices);
                     }
                     else
                     {

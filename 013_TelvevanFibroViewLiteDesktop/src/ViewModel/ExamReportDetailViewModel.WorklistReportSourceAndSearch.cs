@@ -108,7 +108,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// This is async void, so callers cannot await it. Every failure is caught here and shown
         /// as a notification.
         /// </summary>
-        private async void UpdateOrCeateWorklist(Exam exam)
+        private async void UpdateOrCreateWorklist(Exam exam)
         {
             try
             {
@@ -179,7 +179,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private void OnAssignPatient()
         {
-            OpenBindPatient(BindPaitentResult);
+            OpenBindPatient(BindPatientResult);
         }
 
         private bool OnCanAssignPatient()
@@ -285,27 +285,27 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private UriReportSource GetScoreMedicalReportSource(PatientScoreTempViewModel sorce)
+        private UriReportSource GetScoreMedicalReportSource(PatientScoreTempViewModel score)
         {
             _log.Info("开始生成医疗指标模板");
             UriReportSource reportSource = new UriReportSource()
             {
                 Uri = ScoreReportTemple
             };
-            reportSource.Parameters.Add(new Telerik.Reporting.Parameter("RecordID", sorce.RecordID));
+            reportSource.Parameters.Add(new Telerik.Reporting.Parameter("RecordID", score.RecordID));
             reportSource.Parameters.Add(new Telerik.Reporting.Parameter("worklistUid", SelectedExam?.WorklistUid));
             return reportSource;
         }
 
 
-        private UriReportSource GetFSScoreMedicalReportSource(PatientScoreTempViewModel sorce)
+        private UriReportSource GetFSScoreMedicalReportSource(PatientScoreTempViewModel score)
         {
             _log.Info("开始生成医疗指标模板");
             UriReportSource reportSource = new UriReportSource()
             {
                 Uri = ScoreReportTemple
             };
-            reportSource.Parameters.Add(new Telerik.Reporting.Parameter("RecordID", sorce.RecordID));
+            reportSource.Parameters.Add(new Telerik.Reporting.Parameter("RecordID", score.RecordID));
             return reportSource;
         }
 
@@ -817,8 +817,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         // After the extension is added, '<', '>', '&', double quote, single quote,
                         // '?' and space are removed, not replaced. For example "Zhang San?.pdf"
                         // becomes "ZhangSan.pdf".
-                        string invali = @"[<>&""'? ]";
-                        Regex r = new Regex(invali);
+                        string invalidChars = @"[<>&""'? ]";
+                        Regex r = new Regex(invalidChars);
                         // FileMode.Create overwrites an existing file of the same name, so two
                         // exams whose templates render to the same name leave only the last report
                         // on disk.

@@ -148,7 +148,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// </summary>
         private IReportTemplateManager _reportTemplateManager;
         #endregion
-        private IDevicePropertyProxy _deviceProperyService;
+        private IDevicePropertyProxy _devicePropertyService;
         #region property string
         /// <summary>
         ///  status message
@@ -292,7 +292,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private readonly ITaskWizardServiceProxy _taskWizardService;
         private readonly IBatchProcessServiceProxy _batchProcessService;
         private readonly IWorkspace _workSpace;
-        private ChildWindowCommand _alertMessgaeCommand;
+        private ChildWindowCommand _alertMessageCommand;
         private ReportTemplateModel selectedReportTemplate;
         private bool isElasticExpanded;
         private Telvevan.Core.Data.ElasticImage selectedElastic;
@@ -479,7 +479,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _reportTemplateManager = scope.Resolve<IReportTemplateManager>(new Telvevan.Core.NamedParameter("conf", _configuration));
             _reportTemplateManager.Changed += ReportTemplateManager_Changed;
             _dictionaryItemService = scope.Resolve<IDictionaryItemService>();
-            _deviceProperyService = scope.Resolve<IDevicePropertyProxy>();
+            _devicePropertyService = scope.Resolve<IDevicePropertyProxy>();
             _taskWizardService = scope.Resolve<ITaskWizardServiceProxy>();
             _batchProcessService = scope.Resolve<IBatchProcessServiceProxy>();
             _workSpace = container.Resolve<IWorkspace>();

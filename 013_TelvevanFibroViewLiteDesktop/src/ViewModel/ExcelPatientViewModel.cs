@@ -41,12 +41,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private IDictionary<string, bool> _dirtyCheck = new Dictionary<string, bool>();
         private IWorkspace _workspaceService;
         private List<Stream> _streams = new List<Stream>();
-        private ConcurrentQueue<PatientScoresViewModel> scroceReportCQ;
+        private ConcurrentQueue<PatientScoresViewModel> scoreReportCQ;
         private ReportPublishFormat chosenExportFormat;//图片类型
         private string _filePath;
         private static object _lockObj = new object();
         private string scoreReportTemple;
-        private int patientExamIdex;
+        private int patientExamIndex;
         private int patientExamCount;
         private string message;
         private ObservableCollection<PatientScoresViewModel> patientScoreViewModels;
@@ -62,15 +62,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _scoreIllustrateService = _container.Resolve<IScoreIllustrateService>();
             _reportTemplateManager = _container.Resolve<IReportTemplateManager>(new NamedParameter("conf", _copy));
             _workspaceService = _container.Resolve<IWorkspace>();
-            scroceReportCQ = new ConcurrentQueue<PatientScoresViewModel>();
+            scoreReportCQ = new ConcurrentQueue<PatientScoresViewModel>();
             PatientScoreViewModels = new ObservableCollection<PatientScoresViewModel>();
-            DisposeScroceReportCQ();
+            DisposeScoreReportCQ();
         }
 
         /// <summary>
         /// 处理Excel队列任务
         /// </summary>
-        private void DisposeScroceReportCQ()
+        private void DisposeScoreReportCQ()
         {
             try
             {
@@ -84,7 +84,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         await Task.Delay(100);
                         // Dequeues at most one row per pass. Rows are rendered in the order
                         // CheckExcelData enqueued them.
-                        if (scroceReportCQ.TryDequeue(out PatientScoresViewModel resultData))
+                        if (scoreReportCQ.TryDequeue(out PatientScoresViewModel resultData))
                         {
                             // Awaited, so only one report is produced at a time. CreateScoreReport
                             // catches its own exceptions, which keeps a failing row from ending
@@ -257,7 +257,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                     };
                                     // Hands the row to the background report loop. Only rows with
                                     // an existing patient and a bound exam ever reach this queue.
-                                    scroceReportCQ.Enqueue(ExcelDataItem);
+                                    scoreReportCQ.Enqueue(ExcelDataItem);
                                     PatientScoreTempViewModel patientScoreTempViewModel = new PatientScoreTempViewModel(scoreViewModel);
                                     }
                                 }
@@ -738,11 +738,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             get
             {
-                return patientExamIdex;
+                return patientExamIndex;
             }
             set
             {
-                SetProperty(ref patientExamIdex, value);
+                SetProperty(ref patientExamIndex, value);
             }
         }
 

@@ -19,8 +19,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
     /// </summary>
     public class HistoricalExamChartViewModel : ViewModelBase
     {
-        private const double LabelCalcuateWidth = 80;
-        private const double YAxisCalcuateWidth = 60;
+        private const double LabelCalculateWidth = 80;
+        private const double YAxisCalculateWidth = 60;
         private const int MinSize = 3;
         /// <summary>
         /// Static, so the width and the derived MaxSize are shared by every instance of this view
@@ -47,7 +47,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 if (value > 0)
                 {
                     _availableWidth = value;
-                    CalcuateMaxSize();
+                    CalculateMaxSize();
                 }
                 OnPropertyChanged(nameof(AvailableWidth));
             }
@@ -181,7 +181,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     i = 3;
                 }
-                // CalcuateSelection reads Width first just so that Size is up to date before it is
+                // CalculateSelection reads Width first just so that Size is up to date before it is
                 // compared with the exam count.
                 this.Size = i;
                 return AvailableWidth;
@@ -197,7 +197,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     _selectedExam = value;
                     // The selection is recalculated before the change is announced, so the zoom
                     // and range are already set when bindings react to the new exam.
-                    CalcuateSelection();
+                    CalculateSelection();
                     OnPropertyChanged(nameof(SelectedExam));
                 }
             }
@@ -215,10 +215,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// <summary>
         /// 每次 AvailableWidth 有改动时计算每屏能显示的图表组数，存入 MaxSize 属性
         /// </summary>
-        private void CalcuateMaxSize()
+        private void CalculateMaxSize()
         {
             //取整数部分并最小值为3
-            var num = Convert.ToInt32(Math.Floor((AvailableWidth - YAxisCalcuateWidth) / LabelCalcuateWidth));
+            var num = Convert.ToInt32(Math.Floor((AvailableWidth - YAxisCalculateWidth) / LabelCalculateWidth));
             if (num < MinSize)
             {
                 MaxSize = MinSize;
@@ -229,14 +229,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             // A new width changes MaxSize and so Size, which means the zoom and selection window
             // have to be recalculated.
-            CalcuateSelection();
+            CalculateSelection();
             OnPropertyChanged(nameof(Width));
         }
 
         /// <summary>
         /// If SelectedExam is null or the exam is not in HistoricalExams, index is -1.
         /// </summary>
-        private void CalcuateSelection()
+        private void CalculateSelection()
         {
             var temp = SelectedExam == null ? null : HistoricalExams.FirstOrDefault(x => x.ExamUID == SelectedExam.UID);
             var index = HistoricalExams.IndexOf(temp);

@@ -97,8 +97,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             // failure, nothing new is added.
                             if (await _devicePropertyService.GetByDeviceAndProperty(TargetDevices, "BindInstitutionID") != null)
                             {
-                                var resultb = await _devicePropertyService.DeleteByDeviceAndProperty(TargetDevices, "BindInstitutionID");
-                                if (resultb)
+                                var unbound = await _devicePropertyService.DeleteByDeviceAndProperty(TargetDevices, "BindInstitutionID");
+                                if (unbound)
                                 {
                                     var re = await _devicePropertyService.Add(new Core.Data.DeviceProperty()
                                     {

@@ -145,7 +145,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             // The true flag is passed on to the ReadFromExcel helper, which fills
                             // one PatientScore per data row.
                             PatientScores = new ObservableCollection<PatientScore>(filePath.ReadFromExcel<IEnumerable<PatientScore>>(true));
-                            OpenImportlPatienExcet();
+                            OpenImportPatientExcel();
                         }
                         catch (Exception ex)
                         {
@@ -158,7 +158,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private void OpenImportlPatienExcet()
+        private void OpenImportPatientExcel()
         {
             if (PatientScores != null)
             {

@@ -323,10 +323,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         // neither a date nor a number throws here, and the catch below logs the
                         // failure.
                         int year = DateTime.Now.Year - Convert.ToInt32(_age);
-                        var brith = year + "-01-01";
-                        if (_birthDate?.Year != Convert.ToDateTime(brith).Year)
+                        var birthDateText = year + "-01-01";
+                        if (_birthDate?.Year != Convert.ToDateTime(birthDateText).Year)
                         {
-                            BirthDate = DateTime.ParseExact(brith, "yyyy-MM-dd", System.Globalization.CultureInfo.CurrentCulture);
+                            BirthDate = DateTime.ParseExact(birthDateText, "yyyy-MM-dd", System.Globalization.CultureInfo.CurrentCulture);
                             this.OnPropertyChanged("BirthDate");
                         }
                     }

@@ -265,7 +265,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 // A non-string payload gives a null string here, so it goes to QueryHis, which
                 // ignores anything that is not a string.
-                if (IsApointmentESQrcode(payload as string, out var worklistPayload))
+                if (IsAppointmentESQrcode(payload as string, out var worklistPayload))
                 {
                     Task.Run(async() =>
                     {
@@ -323,7 +323,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// Only links starting with this host over http or https are parsed as appointment codes;
         /// any other text is treated as a registration number.
         /// </summary>
-        private bool IsApointmentESQrcode(string payload, out ParticipationPayload worklist)
+        private bool IsAppointmentESQrcode(string payload, out ParticipationPayload worklist)
         {
             if (string.IsNullOrEmpty(payload))
             {

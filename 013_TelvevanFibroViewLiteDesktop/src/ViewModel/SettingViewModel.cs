@@ -68,7 +68,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private IInstitutionUserServiceProxy _institutionUserService;
         private IInstitutionService _institutionService;
         private IDictionaryService _dictionaryService;
-        private IDevicePropertyProxy _deviceProperyService;
+        private IDevicePropertyProxy _devicePropertyService;
         private const string savePrompt = "新设置已保存!\r\n为了确保所有功能（如权限、环境变量更新）正常应用，建议您重新登录一次,或重启应用程序。";
         private bool enabledExamLazyLoad;
         private IEnumerable<EnumMemberViewModel> _qrcodeVersions;
@@ -108,7 +108,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _institutionService = _container.Resolve<IInstitutionService>();
             _dictionaryService = _container.Resolve<IDictionaryService>();
             _backupFileService = _container.Resolve<IBackupFileServiceProxy>();
-            _deviceProperyService = scope.Resolve<IDevicePropertyProxy>();
+            _devicePropertyService = scope.Resolve<IDevicePropertyProxy>();
             _messageService = messageService;
             // Commands
             SaveCommand = new RelayCommand(SaveChanges, OnSaveCanExecute, false);
@@ -344,7 +344,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 return;
             if (string.IsNullOrWhiteSpace(user?.InstitutionId))
                 return;
-            var devices = await _deviceProperyService.GetDevicesByValue("BindInstitutionID", user.InstitutionId);
+            var devices = await _devicePropertyService.GetDevicesByValue("BindInstitutionID", user.InstitutionId);
             var activateDevices = await _deviceService.GetActivated();
 
             var licensedDevices = this.ActivationInfo?.License?.VelmeTecDevices;
@@ -676,7 +676,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     }
                     var capImageGrid = (Grid)userControl.FindName("CAPReportGrid");
                     var EImageDefaultGrid = (Grid)userControl.FindName("E_DefaultImageGrid");
-                    var EImageGird = (Grid)userControl.FindName("E_ImageGrid");
+                    var eImageGrid = (Grid)userControl.FindName("E_ImageGrid");
                     string eBase64=string.Empty;
                     // Whichever E grid is visible is the one captured, so the default-range image
                     // and the custom-range image are mutually exclusive in the upload.
@@ -686,7 +686,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     }
                     else
                     {
-                        eBase64 = SaveGridToImage(EImageGird);
+                        eBase64 = SaveGridToImage(eImageGrid);
                     }
                     string capBase64 = SaveGridToImage(capImageGrid);
                     // Both uploads run on a background task that nobody waits for, E first and CAP

@@ -57,12 +57,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             // A null or empty TargetDevice string yields no matches, which clears both targets
             // below.
-            var filterdDevices = _devices.Where(d => devices?.Contains(d.SerialNumber) == true);
-            if (filterdDevices != null && filterdDevices.Any())
+            var filteredDevices = _devices.Where(d => devices?.Contains(d.SerialNumber) == true);
+            if (filteredDevices != null && filteredDevices.Any())
             {
-                TargetDevice = filterdDevices.First();
+                TargetDevice = filteredDevices.First();
                 StringBuilder sb = new StringBuilder();
-                foreach (var device in filterdDevices)
+                foreach (var device in filteredDevices)
                 {
                     sb.Append($"{device.DisplayName ?? device.SerialNumber} ");
                 }
@@ -324,12 +324,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// Joins the display names with a trailing space each. With a null or empty array it
         /// returns the target passed in, unchanged.
         /// </summary>
-        private static string GetTargetResource(ref string target, Device[] targeDevices)
+        private static string GetTargetResource(ref string target, Device[] targetDevices)
         {
-            if (targeDevices != null && targeDevices.Length > 0)
+            if (targetDevices != null && targetDevices.Length > 0)
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (var device in targeDevices)
+                foreach (var device in targetDevices)
                 {
                     sb.Append(device.DisplayName + " ");
                 }

@@ -119,8 +119,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 var filter = "Excel Files (*.xlsx)|*.xlsx";
                 var fileName = "预约登记表模板.xlsx";
-                var ExcellPath = "TemplateContent/Worklist.xlsx";
-                var result = Command.ExportFileDialogHelpet.ExportFile(filter, fileName, ExcellPath, "C:\\");
+                var excelPath = "TemplateContent/Worklist.xlsx";
+                var result = Command.ExportFileDialogHelpet.ExportFile(filter, fileName, excelPath, "C:\\");
                 base.ShowMessage(result);
             }
             catch (Exception e)
@@ -484,13 +484,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // Suppresses a repeat notification when the same code receives the same change
                 // type twice in a row, e.g. duplicate pushes; the early return also skips the
                 // calendar refresh below.
-                if (LastExamCode == refWorklist.Code && LastExamSrtate == e.Change.Type.ToString())
+                if (LastExamCode == refWorklist.Code && LastExamState == e.Change.Type.ToString())
                 {
                     return;
                 }
                 base.ShowNotification(NotificationType.Information, refWorklist.Code??"", this.GetMessage(refWorklist.FullName, e.Change.Type));
                 LastExamCode = refWorklist.Code;
-                LastExamSrtate = e.Change.Type.ToString();
+                LastExamState = e.Change.Type.ToString();
                 base.ExecuteOnUIThread(() =>
                 {
                     this.PatientArriveCommand.RaiseCanExecuteChanged();
@@ -505,7 +505,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             RefreshScheduleViewRange(_range);
         }
         string LastExamCode = string.Empty;
-        string LastExamSrtate = string.Empty;
+        string LastExamState = string.Empty;
         private string GetMessage(string name,WorklistChange.WorklistChangedType type)
         {
             switch (type)
@@ -1736,7 +1736,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         }
 
         private Size EValueViewSize { get; set; } = new Size(560d, 340d);
-        private ChildWindowCommand _alertMessgaeCommand;
+        private ChildWindowCommand _alertMessageCommand;
 
         /// <summary>
         /// Shows the last exam values (date, CAP in dB/m, stiffness in kPa, intercostal space) and
@@ -1746,7 +1746,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             this.ExecuteOnUIThread(() => {
 
-                this._alertMessgaeCommand =
+                this._alertMessageCommand =
                   this._container.Resolve<ChildWindowCommand>(
                       new NamedParameter("options",
                           new OpenWindowOptions()
@@ -1780,7 +1780,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     $"{exam.StiffnessMedian.ToString()}kPa",
                     sp
                 });
-                _alertMessgaeCommand?.Execute(list);
+                _alertMessageCommand?.Execute(list);
 
             }, DispatcherPriority.ApplicationIdle);
         }
