@@ -405,8 +405,8 @@ namespace Telvevan.FibroViewLite.Desktop.View
                 {
                     // The item just added is removed, so the earlier selection is kept and the
                     // newest pick is undone.
-                    var ss = e.AddedItems[0] as DictionaryItem;
-                    multbox.SelectedItems.Remove(ss);
+                    var addedItem = e.AddedItems[0] as DictionaryItem;
+                    multbox.SelectedItems.Remove(addedItem);
                     vm.ViewShowMessage("只可选择两种适应症");
                 }
             }
@@ -415,8 +415,8 @@ namespace Telvevan.FibroViewLite.Desktop.View
                 //多选框不为空且大于一个情况下
                 if (multbox != null && multbox.SelectedItems.Count > 1)
                 {
-                    var ss = e.AddedItems[0] as DictionaryItem;
-                    multbox.SelectedItems.Remove(ss);
+                    var addedItem = e.AddedItems[0] as DictionaryItem;
+                    multbox.SelectedItems.Remove(addedItem);
                     vm.ViewShowMessage("只可选择一种适应症");
                 }
             }
@@ -433,8 +433,8 @@ namespace Telvevan.FibroViewLite.Desktop.View
             if (mulPostbox != null && mulPostbox.SelectedItems.Count > 1)
             {
                 // Position allows a single selection, and the newest pick is the one removed.
-                var ss = e.AddedItems[0];
-                mulPostbox.SelectedItems.Remove(ss);
+                var addedItem = e.AddedItems[0];
+                mulPostbox.SelectedItems.Remove(addedItem);
                 vm.ViewShowMessage("只可选择一种位置");
             }
         }

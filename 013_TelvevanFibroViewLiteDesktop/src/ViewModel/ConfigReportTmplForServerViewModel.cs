@@ -168,10 +168,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private async Task LoadReportTemplates()
         {
-            var t = await _reportTemplateService.GetAllAsync();
+            var templates = await _reportTemplateService.GetAllAsync();
             // Replaces the whole collection, so the view is notified by name; the setter of
             // ReportTemplates raises nothing on its own.
-            ReportTemplates = new ObservableCollection<ReportTemplateModelV1>(t);
+            ReportTemplates = new ObservableCollection<ReportTemplateModelV1>(templates);
             OnPropertyChanged("ReportTemplates");
         }
         #endregion

@@ -467,16 +467,16 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     return null;
                 }
-                var str = string.Empty;
+                var luaScript = string.Empty;
                 // The script chosen depends on both indication flags being on, and it is resolved
                 // under the workspace config root.
                 var luaScriptPath = LuaScriptsHelper.GetScriptPath(IsEnableIndicationReport && IsEnableNewIndicationValue,_workSpace.ConfigRoot.FullName);
                 _log.Info("OnViewLoad load luaScript path is :" + luaScriptPath + " ");
-                // A missing script file leaves str empty. The chunk then runs with no code and
+                // A missing script file leaves luaScript empty. The chunk then runs with no code and
                 // produces no result, so null is returned.
                 if (File.Exists(luaScriptPath))
                 {
-                    str = File.ReadAllText(luaScriptPath);
+                    luaScript = File.ReadAllText(luaScriptPath);
                 }
                 // The Lua engine is disposed when the method exits, so the script's objects must
                 // not be kept beyond this call.
@@ -487,7 +487,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 g["exam"] = examViewModel;
                 g["Comments"] = this.Comments;
                 // The chunk name only labels script errors. It is not a file that is read.
-                var result = g.DoChunk(str, "test.lua").FirstOrDefault();
+                var result = g.DoChunk(luaScript, "test.lua").FirstOrDefault();
                 // Leading carriage returns are stripped, then leading line feeds. "\r\n\r\nText"
                 // becomes "\r\nText", so only the first line break is removed.
                 if (result != null)
@@ -553,13 +553,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // Changes made while _isTransferring is set are not written back to the exam.
             if (_selectedUSImages != null && !_isTransferring)
             {
-                var s = new StringBuilder();
+                var imagePaths = new StringBuilder();
                 foreach (var image in _selectedUSImages)
                 {
-                    s.Append(image.FullName);
-                    s.Append(';');
+                    imagePaths.Append(image.FullName);
+                    imagePaths.Append(';');
                 }
-                var val = s.ToString().TrimEnd(';');
+                var val = imagePaths.ToString().TrimEnd(';');
                 this.SelectedExam.USImages = val;
             }
         }

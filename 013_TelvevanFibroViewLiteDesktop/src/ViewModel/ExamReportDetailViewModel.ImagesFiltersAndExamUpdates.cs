@@ -371,7 +371,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         // Ordered by date so the chart series run oldest to newest.
                         foreach (var he in historicalExams.OrderBy(x => x.Date))
                         {
-                            var exxx = new HistoricalExamViewModel(_container, this)
+                            var historicalExam = new HistoricalExamViewModel(_container, this)
                             {
                                 ExamUID = he.ExamUID,
                                 Date = he.Date.HasValue ? he.Date.Value.ToLocalTime() : new DateTimeOffset(),
@@ -380,31 +380,30 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 StiffnessMedian = he.StiffnessMedian == null ? 0.0 : he.StiffnessMedian.Value
                             };
 
-                            var temp = exxx;
                             // For spleen exams the measured stiffness belongs on the spleen
                             // series, so it is moved there and the liver and CAP values are
                             // zeroed.
                             if (he.ExamType == ExamType.Spleen)
                             {
-                                temp.CAPMedian = 0;
-                                temp.SpleenStiffnessMedian = temp.StiffnessMedian;
-                                temp.StiffnessMedian = 0;
+                                historicalExam.CAPMedian = 0;
+                                historicalExam.SpleenStiffnessMedian = historicalExam.StiffnessMedian;
+                                historicalExam.StiffnessMedian = 0;
                             }
 
-                            chartViewModel.HistoricalExams.Add(exxx);
+                            chartViewModel.HistoricalExams.Add(historicalExam);
                             // A value of zero means "not measured" here, so zero readings are left
                             // off each series.
-                            if (temp.CAPMedian != 0)
+                            if (historicalExam.CAPMedian != 0)
                             {
-                                chartViewModel.Y1AxisData.Add(temp);
+                                chartViewModel.Y1AxisData.Add(historicalExam);
                             }
-                            if (temp.StiffnessMedian != 0.0)
+                            if (historicalExam.StiffnessMedian != 0.0)
                             {
-                                chartViewModel.Y2AxisData.Add(temp);
+                                chartViewModel.Y2AxisData.Add(historicalExam);
                             }
-                            if (temp.SpleenStiffnessMedian != 0)
+                            if (historicalExam.SpleenStiffnessMedian != 0)
                             {
-                                chartViewModel.Y3AxisData.Add(temp);
+                                chartViewModel.Y3AxisData.Add(historicalExam);
                             }
                         }
                     }

@@ -238,12 +238,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // The second-review title applies only when the patient has two or more exams and the
             // selected one is not the earliest by exam time.
             var reviewState = "QCFirst";
-            var mix = Exams.Where(e => e.PatientId == SelectedExam.PatientId);
-            var count = mix.Count();
+            var patientExams = Exams.Where(e => e.PatientId == SelectedExam.PatientId);
+            var count = patientExams.Count();
             if (count >= 2)
             {
-                var m = mix.OrderBy(e => e.ExamTime).First();
-                if (SelectedExam.ExamTime != m.ExamTime)
+                var earliestExam = patientExams.OrderBy(e => e.ExamTime).First();
+                if (SelectedExam.ExamTime != earliestExam.ExamTime)
                 {
                     reviewState = "QCSecond";
                 }

@@ -57,15 +57,15 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     return false;
                 }
 
-                if (DateTime.TryParse(Age, out DateTime sum))
+                if (DateTime.TryParse(Age, out DateTime parsedBirthDate))
                 {
-                    if (sum < new DateTime(1900, 1, 1))
+                    if (parsedBirthDate < new DateTime(1900, 1, 1))
                     {
                         ShowMessage("出生日期必须大于等于1900年1月1日");
                         return false;
                     }
 
-                    if (sum > DateTime.Now)
+                    if (parsedBirthDate > DateTime.Now)
                     {
                         ShowMessage("出生日期必须小于等于当前日期");
                         return false;
@@ -230,13 +230,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     //Calculate DOBVALUE
                     if (!string.IsNullOrEmpty(Age))
                     {
-                        DateTime sum2;
+                        DateTime birthDate;
                         // Age can hold a full date, which becomes the birth date. Otherwise _age
                         // is read as a number of years.
-                        bool flag = DateTime.TryParse(Age.ToString(), out sum2);
-                        if (flag)
+                        bool isFullDate = DateTime.TryParse(Age.ToString(), out birthDate);
+                        if (isFullDate)
                         {
-                            DateOfBirth = sum2;
+                            DateOfBirth = birthDate;
                         }
                         else
                         {
@@ -298,9 +298,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     var result = await _examService.UpdateQuery(Tuple.Create(exam, UserInfo.SessionID));
 
 
-                    // flag2 is the success flag for the exam update. The patient and booking steps
+                    // saved is the success flag for the exam update. The patient and booking steps
                     // clear it on failure, so the final message reflects every step that ran.
-                    bool flag2 = result != null && !string.IsNullOrEmpty(result.ExamUID);
+                    bool saved = result != null && !string.IsNullOrEmpty(result.ExamUID);
 
 
 
@@ -311,7 +311,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         Operate = $"保存报告信息,报告ID:{exam.ExamUID}," +
                             $"患者ID:{exam.PatientId}," +
                             $"患者姓名:{exam.Patient?.FullName}",
-                        Result = flag2 ? "成功" : "失败",
+                        Result = saved ? "成功" : "失败",
                     });
 
 
@@ -327,34 +327,34 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                         // The stored patient timestamp is shifted back 8 hours before it is
                         // compared with PatientTsDatetime.
-                        DateTime? dateTime1 = viewModel.Patient.Ts.HasValue ? viewModel.Patient.Ts.GetValueOrDefault().AddHours(-8.0) : (DateTime?)null;
+                        DateTime? storedPatientTs = viewModel.Patient.Ts.HasValue ? viewModel.Patient.Ts.GetValueOrDefault().AddHours(-8.0) : (DateTime?)null;
                         DateTime? patientTsDatetime = viewModel.PatientTsDatetime;
                         // This is true when exactly one of the two timestamps has a value, or when
                         // both have values and they differ.
-                        if (patientTsDatetime.HasValue == dateTime1.HasValue ? (patientTsDatetime.HasValue ? patientTsDatetime.GetValueOrDefault() != dateTime1.GetValueOrDefault() : false) : true)
+                        if (patientTsDatetime.HasValue == storedPatientTs.HasValue ? (patientTsDatetime.HasValue ? patientTsDatetime.GetValueOrDefault() != storedPatientTs.GetValueOrDefault() : false) : true)
                         {
                             Patient patient = viewModel.Patient;
                             patientTsDatetime = viewModel.PatientTsDatetime;
-                            DateTime? nullable;
+                            DateTime? laterTs;
                             // The later of the two timestamps is kept. A null timestamp compares
                             // as DateTime.MinValue, so the one with a value wins.
-                            if (DateTime.Compare(patientTsDatetime.GetValueOrDefault(), dateTime1.GetValueOrDefault()) <= 0)
+                            if (DateTime.Compare(patientTsDatetime.GetValueOrDefault(), storedPatientTs.GetValueOrDefault()) <= 0)
                             {
-                                nullable = viewModel.Patient.Ts;
+                                laterTs = viewModel.Patient.Ts;
                             }
                             else
                             {
-                                nullable = viewModel.PatientTsDatetime;
+                                laterTs = viewModel.PatientTsDatetime;
                             }
-                            patient.Ts = nullable;
+                            patient.Ts = laterTs;
                         }
 
                         var patientresult = await _patientService.UpdatePatientQuery(Tuple.Create(viewModel.Patient, UserInfo.SessionID));
 
 
-                        bool flag3 = patientresult != null && patientresult.ID > 0;
-                        flag2 = flag2 && flag3;
-                        if (flag3)
+                        bool patientUpdated = patientresult != null && patientresult.ID > 0;
+                        saved = saved && patientUpdated;
+                        if (patientUpdated)
                         {
                             DateTime? ts = patientresult.Ts;
                             // The returned timestamp is shifted forward 8 hours for the view
@@ -376,17 +376,17 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             Operate = $"更新保存患者信息,报告ID:{exam.ExamUID}," +
                                 $"患者ID:{viewModel.Patient.ID}," +
                                 $"患者姓名:{viewModel.Patient.FullName}",
-                            Result = flag3 ? "成功" : "失败",
+                            Result = patientUpdated ? "成功" : "失败",
                         });
                     }
 
                     // Update worklist if exist
                     if (viewModel.IsWorklistLinked && !string.IsNullOrEmpty(exam.WorklistUid))
                     {
-                        // The booking result is combined into flag2, so a booking failure reports the
+                        // The booking result is combined into saved, so a booking failure reports the
                         // whole save as failed even after the exam and patient succeeded.
-                        bool flag4 = await UpdateWorklist(exam);
-                        flag2 = flag2 && flag4;
+                        bool worklistUpdated = await UpdateWorklist(exam);
+                        saved = saved && worklistUpdated;
 
 
                         // 添加存储审计日志
@@ -396,7 +396,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             Operate = $"更新保存预约信息,报告ID:{exam.ExamUID}," +
                                 $"预约ID:{exam.WorklistUid}," +
                                 $"患者姓名:{exam.Patient?.FullName}",
-                            Result = flag4 ? "成功" : "失败",
+                            Result = worklistUpdated ? "成功" : "失败",
                         });
                     }
 
@@ -417,7 +417,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                     // On success, the timestamp, report preview and command states are refreshed
                     // before the dirty fields are reset.
-                    if (flag2)
+                    if (saved)
                     {
                         updateSelectExamTS(result.Timestamp.Value, "");
                         RaisePropertyChanged("SelectedExam");
@@ -452,7 +452,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                     // Once all steps have run, this returns false when a service reported
                     // failure, as well as on validation failures or exceptions.
-                    return flag2;
+                    return saved;
                 }
                 catch (Exception sm)
                 {

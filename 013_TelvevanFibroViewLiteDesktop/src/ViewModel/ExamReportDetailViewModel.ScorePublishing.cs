@@ -271,14 +271,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                             // When the device has no bound institution property, an empty
                             // Institution is sent rather than null.
-                            var bindednstitution = new Institution();
+                            var boundInstitution = new Institution();
 
                             // The property is looked up by the enum member's name, so renaming
                             // BindInstitutionID changes the stored key it matches.
-                            var b = await this._devicePropertyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
-                            if (b != null)
+                            var institutionProperty = await this._devicePropertyService.GetByDeviceAndProperty(examViewModel.Device, Enum.GetName(typeof(DevicePropertyTypeEnum), DevicePropertyTypeEnum.BindInstitutionID));
+                            if (institutionProperty != null)
                             {
-                                bindednstitution = await this._institutionService.QueryByInstitutionIdAsync(b.Value);
+                                boundInstitution = await this._institutionService.QueryByInstitutionIdAsync(institutionProperty.Value);
                             }
                             var messageData = new ExtendMessageData<ReportScore>()
                             {
@@ -287,7 +287,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 ExtendAdditional = new ExtendProperty()
                                 {
                                     User = _userManager?.CurrentUser,
-                                    Institution = bindednstitution
+                                    Institution = boundInstitution
                                 }
                             };
 
@@ -318,13 +318,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             // localized publish message.
                             ExecuteOnUIThread((u) =>
                             {
-                                var m = $"{Telvevan.FSConnect.Localization.Resources.Message_Publish_Report}{System.Environment.NewLine}{u}";
+                                var publishMessage = $"{Telvevan.FSConnect.Localization.Resources.Message_Publish_Report}{System.Environment.NewLine}{u}";
                                 if (updateScoreResult != null && updateScoreResult.Key)
                                 {
                                     this.SelectedPatientScorce.ReportStatus = ReportStatus.Published;
                                     RaisePropertyChanged("SelectedPatientScorce");
                                     RaisePropertyChanged("CanRecallScoreReport");
-                                    _messageService.ShowMessage(string.Format("报告发布成功- RecordId;{0} /r/n{1}", SelectedPatientScorce.RecordID, m), 2000, 80);
+                                    _messageService.ShowMessage(string.Format("报告发布成功- RecordId;{0} /r/n{1}", SelectedPatientScorce.RecordID, publishMessage), 2000, 80);
                                 }
                                 else
                                 {
@@ -508,12 +508,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     Task.Run(async () =>
                     {
-                        var r = await this._scoreIllustrateService.DeleteScoreRecordData(this.SelectedPatientScorce.RecordID.ToInt());
+                        var deleteResult = await this._scoreIllustrateService.DeleteScoreRecordData(this.SelectedPatientScorce.RecordID.ToInt());
 
                         // The service's message is shown whether the deletion succeeded or failed.
-                        this.ShowMessage(r.Value);
+                        this.ShowMessage(deleteResult.Value);
 
-                        if (r.Key)
+                        if (deleteResult.Key)
                         {
                             ExecuteOnUIThread(() =>
                             {
@@ -603,22 +603,22 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             if (m is IEnumerable)
             {
-                List<ExamViewModel> s = ((IEnumerable)m).Cast<ExamViewModel>().ToList();
+                List<ExamViewModel> printExams = ((IEnumerable)m).Cast<ExamViewModel>().ToList();
                 // An empty selection means every exam in the current list is printed.
-                if (!s.Any())
+                if (!printExams.Any())
                 {
-                    s = new List<ExamViewModel>(this.Exams);
+                    printExams = new List<ExamViewModel>(this.Exams);
                 }
 
-                if (CustomMessageBox.Show($"当前有{s.Count}个报告即将打印，是否确认？", "批量打印确认", MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
+                if (CustomMessageBox.Show($"当前有{printExams.Count}个报告即将打印，是否确认？", "批量打印确认", MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
                 {
                     return;
                 }
                 // The progress bar maximum is the number of exams, and each exam adds one after
                 // its print plugin call returns.
-                BarMaximun = s.Count;
+                BarMaximun = printExams.Count;
                 ShowMessage("报告开始打印");
-                foreach (var item in s)
+                foreach (var item in printExams)
                 {
                     // Exams are printed one after another. Each Print plugin call is awaited
                     // before the next exam starts.
@@ -630,10 +630,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                          {
                              // Only the first entry of the plugin's result dictionary is reported
                              // to the user.
-                             var r = o as Dictionary<string, bool>;
-                             if (r != null && r.Any())
+                             var printResults = o as Dictionary<string, bool>;
+                             if (printResults != null && printResults.Any())
                              {
-                                 ShowNotification(NotificationType.Info, $"患者：{item.Name}报告-{r.First().Key}");
+                                 ShowNotification(NotificationType.Info, $"患者：{item.Name}报告-{printResults.First().Key}");
                              }
                          }
 
@@ -671,7 +671,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             // Only the first added or removed item of each change is examined. The whole current
             // list is compared only when an existing item is added again.
-            var q = sender as IEnumerable<DictionaryItem>;
+            var currentItems = sender as IEnumerable<DictionaryItem>;
             if (e.NewItems != null)
             {
                 var value = e.NewItems[0] as DictionaryItem;
@@ -685,7 +685,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // Both lists are ordered by ID so that the same set in a different order does
                     // not count as a change.
                     var originalOrderedList = dictionaryItemsTemp.OrderBy(o => o.ID);
-                    var addedItemOrderedList = q.OrderBy(o => o.ID);
+                    var addedItemOrderedList = currentItems.OrderBy(o => o.ID);
 
                     if (!originalOrderedList.SequenceEqual(addedItemOrderedList))
                     {
@@ -714,9 +714,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // This branch applies only when at most one item remains. For example,
                     // removing an unsaved item while one saved item remains leaves
                     // isChangedIndication false.
-                    if (false == q?.Skip(1).Any())
+                    if (false == currentItems?.Skip(1).Any())
                     {
-                        var existedItem = q.FirstOrDefault();
+                        var existedItem = currentItems.FirstOrDefault();
 
                         if (existedItem == null)
                         {
@@ -741,13 +741,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // changed unless the saved list was empty too.
             if (e.OldItems == null)
             {
-                if (0 == q?.Count() && 0 == this.dictionaryItemsTemp.Count)
+                if (0 == currentItems?.Count() && 0 == this.dictionaryItemsTemp.Count)
                 {
                     isChangedIndication = false;
 
                     return;
                 }
-                else if (0 == q?.Count())
+                else if (0 == currentItems?.Count())
                 {
                     isChangedIndication = true;
                 }

@@ -78,7 +78,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             await this._examService.GetHistoricalExamsByPatient(exam.PatientId);
                         foreach (var item in examlst.OrderBy(x => x.Date))
                         {
-                            var tmp = new HistoricalExamViewModel(this._container, new ExamReportDetailViewModel(this.Container))
+                            var historicalExam = new HistoricalExamViewModel(this._container, new ExamReportDetailViewModel(this.Container))
                                           {
                                               ExamUID = item.ExamUID,
                                               Date = item.Date != null ? item.Date.Value.ToLocalTime() : new DateTimeOffset(),
@@ -92,28 +92,28 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             // liver series.
                             if (item.ExamType == ExamType.WaistSpleenExam)
                             {
-                                tmp.CAPMedian = 0;
-                                tmp.SpleenStiffnessMedian = tmp.StiffnessMedian;
-                                tmp.StiffnessMedian = 0;
+                                historicalExam.CAPMedian = 0;
+                                historicalExam.SpleenStiffnessMedian = historicalExam.StiffnessMedian;
+                                historicalExam.StiffnessMedian = 0;
                             }
 
-                            chartViewModel.HistoricalExams.Add(tmp);
+                            chartViewModel.HistoricalExams.Add(historicalExam);
 
                             // Zero means no reading, so a genuine value of exactly 0 is also left
                             // out of the series.
-                            if (tmp.CAPMedian != 0)
+                            if (historicalExam.CAPMedian != 0)
                             {
-                                chartViewModel.Y1AxisData.Add(tmp);
+                                chartViewModel.Y1AxisData.Add(historicalExam);
                             }
 
-                            if (tmp.StiffnessMedian != 0)
+                            if (historicalExam.StiffnessMedian != 0)
                             {
-                                chartViewModel.Y2AxisData.Add(tmp);
+                                chartViewModel.Y2AxisData.Add(historicalExam);
                             }
 
-                            if (tmp.SpleenStiffnessMedian != 0)
+                            if (historicalExam.SpleenStiffnessMedian != 0)
                             {
-                                chartViewModel.Y3AxisData.Add(tmp);
+                                chartViewModel.Y3AxisData.Add(historicalExam);
                             }
                         }
                     }

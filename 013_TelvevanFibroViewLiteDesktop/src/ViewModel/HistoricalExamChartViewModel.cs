@@ -218,14 +218,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private void CalculateMaxSize()
         {
             //取整数部分并最小值为3
-            var num = Convert.ToInt32(Math.Floor((AvailableWidth - YAxisCalculateWidth) / LabelCalculateWidth));
-            if (num < MinSize)
+            var labelCount = Convert.ToInt32(Math.Floor((AvailableWidth - YAxisCalculateWidth) / LabelCalculateWidth));
+            if (labelCount < MinSize)
             {
                 MaxSize = MinSize;
             }
             else
             {
-                MaxSize = num;
+                MaxSize = labelCount;
             }
             // A new width changes MaxSize and so Size, which means the zoom and selection window
             // have to be recalculated.
@@ -238,8 +238,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// </summary>
         private void CalculateSelection()
         {
-            var temp = SelectedExam == null ? null : HistoricalExams.FirstOrDefault(x => x.ExamUID == SelectedExam.UID);
-            var index = HistoricalExams.IndexOf(temp);
+            var selectedHistoricalExam = SelectedExam == null ? null : HistoricalExams.FirstOrDefault(x => x.ExamUID == SelectedExam.UID);
+            var index = HistoricalExams.IndexOf(selectedHistoricalExam);
             var width = Width;
             // When every exam fits on one screen, panning is turned off and the whole range from 0
             // to 1 is shown.

@@ -203,18 +203,18 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             try
             {
-                var temp = new List<string>();
+                var doctorNames = new List<string>();
                 var allUser = await _userManager.GetCheckUser();
                 if (allUser != null)
                 {
                     foreach (var user in allUser)
                     {
-                        temp.Add(user.Name);
+                        doctorNames.Add(user.Name);
                     }
                 }
                 this.ExecuteOnUIThread(() =>
                 {
-                    ApplyDoctors = new ObservableCollection<string>(temp);
+                    ApplyDoctors = new ObservableCollection<string>(doctorNames);
                 });
             }
             catch (Exception e)

@@ -571,16 +571,16 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 }
                 else
                 {
-                    var tmp = await _worklistService.GetById(uID);
-                    var timeStamp = tmp?.Ts?.ToLocalTime();
+                    var pushedWorklist = await _worklistService.GetById(uID);
+                    var timeStamp = pushedWorklist?.Ts?.ToLocalTime();
                     // Lifted comparison: when either the timestamp or the filter's From is null
                     // the result is false, so under the "All" filter a new row is never inserted
                     // here.
                     if (timeStamp >= this.SelectedFilter?.TimeRange?.From)
                     {
-                        WorklistItemViewModel vm = this.ToWorklistViewModel(tmp);
+                        WorklistItemViewModel vm = this.ToWorklistViewModel(pushedWorklist);
 
-                        if (tmp.Status.HasValue && SelectedWorkListStatus.Contains((WorklistStatus)tmp.Status))
+                        if (pushedWorklist.Status.HasValue && SelectedWorkListStatus.Contains((WorklistStatus)pushedWorklist.Status))
                         {
                             vm.HasExamCount = await _worklistService.GetExamCount(vm.Uid);
                             base.ExecuteOnUIThread(
@@ -1396,23 +1396,23 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private IEnumerable<ExamAppointment> ToAppointment(IEnumerable<Worklist> worklists)
         {
-            foreach (var b in worklists)
+            foreach (var worklist in worklists)
             {
                 // TimeBegin.Value throws when TimeBegin is null; callers pass only worklists
                 // already filtered on TimeBegin.HasValue.
-                var d = b.TimeBegin.Value.ToLocalTime();
+                var begin = worklist.TimeBegin.Value.ToLocalTime();
                 var appointment = new ExamAppointment
                 {
-                    Subject = $"{b.Patient?.FullName}({b.Patient?.DisplayGender})",
-                    Start = d,
-                    End = d.AddMinutes(15),
-                    Worklist = b
+                    Subject = $"{worklist.Patient?.FullName}({worklist.Patient?.DisplayGender})",
+                    Start = begin,
+                    End = begin.AddMinutes(15),
+                    Worklist = worklist
                 };
-                if (Devices != null && !string.IsNullOrEmpty(b.TargetDevice))
+                if (Devices != null && !string.IsNullOrEmpty(worklist.TargetDevice))
                 {
                     // Target devices may be separated by ',', '|' or ';'; serials not found in
                     // Devices are skipped, so an appointment can end up with no resource.
-                    var deviceSns = b.TargetDevice.Split(new char[] { ',', '|', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    var deviceSns = worklist.TargetDevice.Split(new char[] { ',', '|', ';' }, StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < deviceSns.Length; i++)
                     {
                         var deviceSN = deviceSns[i];
