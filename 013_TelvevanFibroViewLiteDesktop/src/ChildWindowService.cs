@@ -37,8 +37,7 @@ namespace Telvevan.FibroViewLite.Desktop
         {
             if (_childWindowContainer != null)
             {
-                var res = _childWindowContainer.Add(content);
-                return res;
+                return _childWindowContainer.Add(content);
             }
             // Callers should check IsReady or wait for Ready first.
             throw new Exception("Child Window Container is unavailable");

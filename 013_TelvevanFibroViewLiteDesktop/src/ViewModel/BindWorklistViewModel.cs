@@ -452,8 +452,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         exam.Weight = worklist.Patient.Weight;
                     }
                     var examTuple = Tuple.Create(exam, UserInfo.SessionID);
-                    var rr = await _examService.Update(examTuple);
-                    return rr;
+                    return await _examService.Update(examTuple);
                 }
             }
             return true;

@@ -559,8 +559,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     imagePaths.Append(image.FullName);
                     imagePaths.Append(';');
                 }
-                var val = imagePaths.ToString().TrimEnd(';');
-                this.SelectedExam.USImages = val;
+                this.SelectedExam.USImages = imagePaths.ToString().TrimEnd(';');
             }
         }
 

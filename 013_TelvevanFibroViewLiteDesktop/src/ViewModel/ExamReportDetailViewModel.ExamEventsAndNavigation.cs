@@ -852,8 +852,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // A result with zero items is returned as null, not as an empty sequence.
                     if (result?.ItemsCount > 0)
                     {
-                        var ret = result.Data.Select(e => new ExamViewModel(_container, e, e.Patient));
-                        return ret;
+                        return result.Data.Select(e => new ExamViewModel(_container, e, e.Patient));
                     }
                 }
                 return null;

@@ -290,8 +290,6 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // then reused for the patient record and written back to the view model.
                     double? height = SelectedExam?.Height;
                     double? weight = SelectedExam?.Weight;
-                    string indication = exam.Indication;
-                    exam.Indication = indication;
 
 
                     // Update exam

@@ -270,8 +270,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 return null;
             }
 
-            var device = GetValue<string>("TargetDevices");
-            return device;
+            return GetValue<string>("TargetDevices");
 
         }
 

@@ -2499,8 +2499,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // Template variables come from the CallingItem properties, e.g. {{Name}} or
             // {{Location}}.
             var hash = DotLiquid.Hash.FromAnonymousObject(data);
-            string result = template.Render(hash);
-            return result;
+            return template.Render(hash);
 
         }
 
