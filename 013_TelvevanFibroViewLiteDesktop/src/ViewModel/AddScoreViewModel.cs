@@ -185,7 +185,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             catch (Exception ex)
             {
-                this._log.Error((object)ex);
+                this._log.Error(ex);
                 this.ShowMessage(ex.Message);
             }
         }

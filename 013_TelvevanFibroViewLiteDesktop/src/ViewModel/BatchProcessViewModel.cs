@@ -1970,7 +1970,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 // This expects at most one dictionary with this name. SingleOrDefault throws when
                 // there are duplicates, and the catch shows that error.
-                var dictionary = (await ((IDataService<Core.Data.Dictionary>)this._dictService).Query(d => d.Name == DictionaryName, false)).SingleOrDefault();
+                var dictionary = (await this._dictService.Query(d => d.Name == DictionaryName, false)).SingleOrDefault();
                 if (dictionary != null)
                 {
                     var items = dictionary.Items;

@@ -291,7 +291,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             try
             {
 
-                var templatesJson = ((IDynamicObject)Configuration).GetStringValue("ReportTemplates.Json");
+                var templatesJson = Configuration.GetStringValue("ReportTemplates.Json");
                 //If not exist in configuration file, we need set default value.
                 if (!string.IsNullOrWhiteSpace(templatesJson))
                 {

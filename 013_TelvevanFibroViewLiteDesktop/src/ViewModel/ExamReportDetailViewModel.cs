@@ -503,7 +503,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
             // The anonymous display flag is read once here. Later configuration changes reach it
             // only through the handlers.
-            IsAnonymous = ((IDynamicObject)_configuration).GetValue<bool>("IsAnonymous");
+            IsAnonymous = _configuration.GetValue<bool>("IsAnonymous");
             isCheckedExams = new List<IsCheckedExam>();
             ScoreIllustrates=new ObservableCollection<ScoreIllustrateViewModel>();
             PatientScores = new ObservableCollection<PatientScoreTempViewModel>();

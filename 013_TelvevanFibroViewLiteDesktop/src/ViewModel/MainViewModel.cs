@@ -2364,7 +2364,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                 // True when the saved language differs from the one loaded, which means a restart
                 // is still pending.
-                return !(origenalValue == (Language)_langManager.CurrentLanguage);
+                return !(origenalValue == _langManager.CurrentLanguage);
             }
         }
 
@@ -2716,7 +2716,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             else
                             {
                                 // 创建患者信息
-                                var result = await ((IDataService<Patient>)_patientService).Create(patient);
+                                var result = await _patientService.Create(patient);
                                 if (result == null)
                                 {
                                     await _userManager.CreateAuditLog(new AuditLog() { Place = "扫码创建预约", Operate = "扫码创建预约失败", Result = "失败" });
@@ -2799,7 +2799,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 return;
                             }
 
-                            var createdWorklistResult = await ((IDataService<Worklist>)_worklistSvc).Create(worklist);
+                            var createdWorklistResult = await _worklistSvc.Create(worklist);
                             if (createdWorklistResult != null)
                             {
                                 ShowMessage($"扫码创建预约成功-患者Code:{matchedPatient.Code}");

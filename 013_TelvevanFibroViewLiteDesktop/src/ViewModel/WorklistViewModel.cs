@@ -1681,7 +1681,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 CanExecute = ()=> {
                                     return _configuration.GetValue<bool>("EnableWorklistFastCreation");
                                 }
-                            })) as ChildWindowCommand;
+                            }));
                 }
                 return this._newPatient;
             }
@@ -2041,7 +2041,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                     return _configuration.GetValue<bool>("EnableNewAppointment");
                                 },
                                 Callback = (obj) => this.PatientCreated(obj, true)
-                            })) as ChildWindowCommand;
+                            }));
                 }
                 return this._newAppointment;
             }
@@ -2065,7 +2065,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                 OpenModal = true,
                                 CanClose = true,
                                 Callback = (result) => this.ProcessWorklist(result),
-                            })) as ChildWindowCommand;
+                            }));
                 }
                 return this._editAppointment;
             }

@@ -13,7 +13,7 @@ namespace Telvevan.FibroViewLite.Desktop.Rules.Proxy
 
         public object OtherData
         {
-            get { return (object)GetValue(OtherDataProperty); }
+            get { return GetValue(OtherDataProperty); }
             set { SetValue(OtherDataProperty, value); }
         }
     }
