@@ -1579,9 +1579,9 @@ namespace Telvevan.FibroViewLite.Desktop
                     }
 
                     // The update is sent together with the current session id.
-                    var setdTO = new Tuple<Exam, string>(exam, Telvevan.Core.UserInfo.SessionID);
+                    var examTuple = new Tuple<Exam, string>(exam, Telvevan.Core.UserInfo.SessionID);
 
-                    return await _examService.Update(setdTO);
+                    return await _examService.Update(examTuple);
                 }
 
             }

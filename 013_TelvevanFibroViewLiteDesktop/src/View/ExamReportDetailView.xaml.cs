@@ -130,7 +130,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             {
                 var innerListBox = sender as ListBox;
                 var scrollViewer = FindSimpleVisualChild<ScrollViewer>(innerListBox);
-                if (scrollViewer != null && isBootomScrollView(scrollViewer))
+                if (scrollViewer != null && isBottomScrollView(scrollViewer))
                 {
                     var oldExams = vm.Exams;
                     int count = oldExams.Count;
@@ -163,7 +163,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
         /// 搜索滚动条是否在最库底部
         /// </summary>
         /// <returns></returns>
-        private bool isBootomScrollView(ScrollViewer view)
+        private bool isBottomScrollView(ScrollViewer view)
         {
             bool result = false;
             double verticalOffset = view.VerticalOffset;

@@ -379,7 +379,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 // Stiffness values are rounded to one decimal place before counting. For example,
                 // 7.14 and 7.08 both fall into 7.1.
-                var dataPoints = _stiffnessStatisticsSource.GroupBy(stfns => Math.Round(stfns,1)).Select(g => new ScatterDataPoint()
+                var dataPoints = _stiffnessStatisticsSource.GroupBy(stiffness => Math.Round(stiffness,1)).Select(g => new ScatterDataPoint()
                 {
                     Label = g.Key,
                     XValue = g.Key,

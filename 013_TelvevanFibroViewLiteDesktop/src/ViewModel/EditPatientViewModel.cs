@@ -440,8 +440,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     #endregion
 
                     // The update takes the patient together with the current session ID.
-                    var paramters = Tuple.Create(_payloadPatient, UserInfo.SessionID);
-                    var updateResult = await this._patientService.Update(paramters);
+                    var parameters = Tuple.Create(_payloadPatient, UserInfo.SessionID);
+                    var updateResult = await this._patientService.Update(parameters);
                     // A failed update keeps the window open so the user can retry or cancel.
                     if (!updateResult)
                     {

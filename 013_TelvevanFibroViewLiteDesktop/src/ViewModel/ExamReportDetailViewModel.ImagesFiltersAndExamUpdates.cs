@@ -65,11 +65,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     var t = SelectedExam.ExamTime;
                     string workD = t.ToString();
                     string sourName = SelectedExam.Source.Replace(".fibx2", "").Trim(); 
-                    var workdire = $"{workspace.Root.FullName}/usExam/{sourName}";
+                    var workDir = $"{workspace.Root.FullName}/usExam/{sourName}";
                     // Images are downloaded only when the exam folder does not exist yet; an
                     // existing folder, even a partial one, is reused as is and nothing is fetched
                     // again.
-                    if (!Directory.Exists(workdire))
+                    if (!Directory.Exists(workDir))
                     {
                         var workfile = workspace.GetFolder("usExam/" + sourName);                        
                         foreach (var item in usImageList)

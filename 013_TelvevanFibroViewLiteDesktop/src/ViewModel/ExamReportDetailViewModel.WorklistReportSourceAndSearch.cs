@@ -212,7 +212,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             if (model != null)
             {
-                var exsample = GetScoreMedicalReportSource(model);
+                var scoreReportSource = GetScoreMedicalReportSource(model);
                 ExecuteOnUIThread((sm) =>
                 {
                     // Setting the source to null first forces the viewer to reload even when the
@@ -220,7 +220,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     ScoreMedicalReportSource = null;
                     ScoreMedicalReportSource = sm;
                     callback?.Invoke();
-                }, exsample);
+                }, scoreReportSource);
             }
             else
             {

@@ -74,9 +74,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     var exam = selectedExam.GetExam();
                     if (exam.PatientId != null)
                     {
-                        var examlst =
+                        var historicalExams =
                             await this._examService.GetHistoricalExamsByPatient(exam.PatientId);
-                        foreach (var item in examlst.OrderBy(x => x.Date))
+                        foreach (var item in historicalExams.OrderBy(x => x.Date))
                         {
                             var historicalExam = new HistoricalExamViewModel(this._container, new ExamReportDetailViewModel(this.Container))
                                           {

@@ -356,9 +356,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     byte[] pdfBuffer = GetReport(patientScoreTempViewModel, out string format, false, chosenExportFormat);
                     // Strips < > & " ' and ? from the whole path. A file name that becomes empty
                     // after this still gets the extension, e.g. "/ScoreReport/.pdf".
-                    string Regnametemlpate = "[<>&\"'?]";
+                    string invalidNameChars = "[<>&\"'?]";
                     string txtsavepath = string.Format("{0}/ScoreReport/{1}{2}", _workspaceService?.Root, fileName, format);
-                    Regex rg = new Regex(Regnametemlpate);
+                    Regex rg = new Regex(invalidNameChars);
                     var newtxtsavepath = rg.Replace(txtsavepath, "");
                     string reportDirectory = Path.GetFullPath(string.Format("{0}/ScoreReport/", _workspaceService?.Root));
                     // Rejects any rendered name that resolves outside the workspace's ScoreReport

@@ -956,28 +956,28 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 await semaphore.WaitAsync();
                 if (dictItem != null && Equals(4, dictItem.DictionaryID))
                 {
-                    var usetData = new UserViewModel();
+                    var userData = new UserViewModel();
                     var institution = await _institutionService.QueryAsync();
                     if (institution != null && institution.Any())
                     {
-                        usetData.Institution = new List<Institution>(institution);
+                        userData.Institution = new List<Institution>(institution);
                         // One institution gives its own id. Several are joined with commas, for
                         // example "A,B,C". This matches the comma-separated InstitutionId read
                         // elsewhere with Split(',').
-                        usetData.InstitutionId = institution.Count().Equals(1) ?
+                        userData.InstitutionId = institution.Count().Equals(1) ?
                             institution.First().InstitutionId :
                             string.Join(",", institution.Select(i => i.InstitutionId));
-                        usetData.Account = dictItem.Key;
-                        usetData.Name = dictItem.DisplayValue;
-                        usetData.Password = dictItem.Value;
-                        usetData.Password2 = dictItem.Value;
-                        usetData.ComfirmPassword = dictItem.Value;
-                        usetData.RoleCode = "operator";
-                        usetData.ExtendID = dictItem.ExternalID;
-                        usetData.CreateTime = DateTime.UtcNow.ToLongDateString();
-                        usetData.UpdateTime = DateTime.UtcNow.ToLongDateString();
-                        usetData.IsValid = true;
-                        var result = await _userManagementService.CreatrUserAsync(usetData);
+                        userData.Account = dictItem.Key;
+                        userData.Name = dictItem.DisplayValue;
+                        userData.Password = dictItem.Value;
+                        userData.Password2 = dictItem.Value;
+                        userData.ComfirmPassword = dictItem.Value;
+                        userData.RoleCode = "operator";
+                        userData.ExtendID = dictItem.ExternalID;
+                        userData.CreateTime = DateTime.UtcNow.ToLongDateString();
+                        userData.UpdateTime = DateTime.UtcNow.ToLongDateString();
+                        userData.IsValid = true;
+                        var result = await _userManagementService.CreatrUserAsync(userData);
                         if (result is bool isSucceed && isSucceed)
                             _log.Info($"Create user by user dictionary items successfully.");
                     }
@@ -2360,11 +2360,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             get
             {
                 var key = "DisplayLanguage";
-                var origenalValue = _configuration?.GetEnumValue<Language>(key);
+                var originalValue = _configuration?.GetEnumValue<Language>(key);
 
                 // True when the saved language differs from the one loaded, which means a restart
                 // is still pending.
-                return !(origenalValue == _langManager.CurrentLanguage);
+                return !(originalValue == _langManager.CurrentLanguage);
             }
         }
 

@@ -51,7 +51,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private IConfiguration _copy;
         private IPatientClientService _patientService;
         private IWorklistService _worklistService;
-        private IDeviceService _devide;
+        private IDeviceService _deviceService;
         private IEnumerable<EnumMemberViewModel> _availablePageSizes;
         private PageSizeEnums _selectedPageSize;
         private ObservableCollection<Patient> _patients;
@@ -83,7 +83,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             _patientService = container.Resolve<IPatientClientService>();
             _worklistService = container.Resolve<IWorklistService>();
-            _devide = container.Resolve<IDeviceService>();
+            _deviceService = container.Resolve<IDeviceService>();
             _userManager = container.Resolve<IUserManager>();
             _examService = container.Resolve<IExamService>();
 
@@ -265,7 +265,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private string GetDevice()
         {
             // With no device service resolved, the worklist is created with a null target device.
-            if (_devide == null)
+            if (_deviceService == null)
             {
                 return null;
             }

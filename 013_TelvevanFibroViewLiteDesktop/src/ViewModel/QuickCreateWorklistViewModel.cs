@@ -28,7 +28,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         private IDictionaryService _dictionaryService;
 
-        private IDeviceService _devide;
+        private IDeviceService _deviceService;
         private readonly IServiceContainer _container;
 
         private IConfiguration configuration;
@@ -54,7 +54,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _patientService = container.Resolve<IPatientClientService>();
             _worklistService = container.Resolve<IWorklistService>();
             _dictionaryService = container.Resolve<IDictionaryService>();
-            _devide = container.Resolve<IDeviceService>();
+            _deviceService = container.Resolve<IDeviceService>();
             _userManager = container.Resolve<IUserManager>();
             _institutionUserService = container.Resolve<IInstitutionUserServiceProxy>();
             _institutionService = container.Resolve<IInstitutionService>();
@@ -114,11 +114,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// </summary>
         private async void GetDevice()
         {
-            if (_devide == null)
+            if (_deviceService == null)
             {
                 return;
             }
-            var targetDevice = await _devide.GetAll();
+            var targetDevice = await _deviceService.GetAll();
             if (targetDevice != null)
             {
 

@@ -25,7 +25,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private IDeviceService _deviceService;
         private ObservableCollection<Device> _devices;
         private IExamService _examService;
-        private readonly IUserManager _UserMagemer;
+        private readonly IUserManager _userManager;
         private readonly IQRCodeClientService<ParticipationPayload> _qrcodeService;
         private ExamViewModel _exam;
 
@@ -46,7 +46,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _worklistService = container.Resolve<IWorklistService>();
             _deviceService = container.Resolve<IDeviceService>();
             _examService = container.Resolve<IExamService>();
-            _UserMagemer = container.Resolve<IUserManager>();
+            _userManager = container.Resolve<IUserManager>();
             _qrcodeService = container.Resolve<IQRCodeClientService<ParticipationPayload>>();
             PatientArriveCommand = new RelayCommand(PatientArrive);
             _configuration = container.Resolve<IConfiguration>();
@@ -423,7 +423,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // The device list sent is every loaded device serial joined by commas, or empty
                 // when Devices is null.
                 if (await _worklistService.PatientArrived(_worklist.Uid, 
-                    _UserMagemer?.CurrentUser, DateTimeOffset.Now, true,
+                    _userManager?.CurrentUser, DateTimeOffset.Now, true,
                     String.Join(",", Devices?.Select(d=>d.SerialNumber) ?? Enumerable.Empty<string>())))
                 {
       

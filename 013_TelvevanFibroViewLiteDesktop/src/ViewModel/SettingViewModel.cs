@@ -752,12 +752,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             render.Render(grid);
             PngBitmapEncoder pngEncoder = new PngBitmapEncoder();
             pngEncoder.Frames.Add(BitmapFrame.Create(render));
-            using (var memrey = new MemoryStream())
+            using (var memoryStream = new MemoryStream())
             {
-                pngEncoder.Save(memrey);
+                pngEncoder.Save(memoryStream);
                 // The PNG is returned as a Base64 string, which is the form the indication image
                 // upload takes.
-                return Convert.ToBase64String(memrey.ToArray());
+                return Convert.ToBase64String(memoryStream.ToArray());
             }
         }
 

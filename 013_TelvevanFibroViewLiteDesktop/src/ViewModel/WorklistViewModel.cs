@@ -1282,12 +1282,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// </summary>
         private async Task LoadDevices()
         {
-            var resDevides = FSCache.Get<IEnumerable<Device>>("CurrentUserActivatesDevice");
-            if (resDevides?.Any() ==true)
+            var activatedDevices = FSCache.Get<IEnumerable<Device>>("CurrentUserActivatesDevice");
+            if (activatedDevices?.Any() ==true)
             {
                 ExecuteOnUIThread(() =>
                 {
-                    Devices = new ObservableCollection<Device>(resDevides);
+                    Devices = new ObservableCollection<Device>(activatedDevices);
                     RefreshSelectedDevices();
                 }, DispatcherPriority.ApplicationIdle);
             }
@@ -1511,12 +1511,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     deviceSN = FilterDevices;
                 }
-                bool suceess = await _worklistService.PatientArrived(
+                bool success = await _worklistService.PatientArrived(
                     SelectedWorklist.Uid,
                     _UserManager?.CurrentUser,
                     DateTimeOffset.Now, true, deviceSN);
 
-                if (suceess)
+                if (success)
                 {
                     RefreshWorkList(SelectedWorklist);
 
@@ -1543,7 +1543,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     Place = "检查预约管理",
                     Operate = $"激活到诊预约,预约ID:{SelectedWorklist?.Uid},患者ID:{SelectedWorklist?.Patient?.ID},患者姓名:{SelectedWorklist?.Patient?.FullName}",
-                    Result = suceess ? "成功" : "失败"
+                    Result = success ? "成功" : "失败"
                 });
                 this.ExecuteOnUIThread(() =>
                 {
@@ -2380,12 +2380,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             return;
                         }
                         IsBusy = true;
-                        bool suceess = await _worklistService.PatientArrived(
+                        bool success = await _worklistService.PatientArrived(
                             worklist.Uid,
                             _UserManager?.CurrentUser,
                             DateTimeOffset.Now, true, devChoose?.SerialNumber);
 
-                        if (!suceess)
+                        if (!success)
                         {
                             this.ShowNotification(NotificationType.Information, worklist?.Patient?.Code ?? "", $"[{worklist?.Patient?.FullName}]激活到诊失败。");
                         }
