@@ -117,7 +117,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             try
             {
-                string message = ExportFileDialogHelpet.ExportFile("Excel Files (*.xlsx)|*.xlsx", "患者评分参数表模板.xlsx", "TemplateContent/PatientScore.xlsx");
+                string message = ExportFileDialogHelper.ExportFile("Excel Files (*.xlsx)|*.xlsx", "患者评分参数表模板.xlsx", "TemplateContent/PatientScore.xlsx");
                 ShowMessage(message);
             }
             catch (Exception ex)

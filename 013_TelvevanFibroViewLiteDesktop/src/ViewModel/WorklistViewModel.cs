@@ -120,7 +120,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 var filter = "Excel Files (*.xlsx)|*.xlsx";
                 var fileName = "预约登记表模板.xlsx";
                 var excelPath = "TemplateContent/Worklist.xlsx";
-                var result = Command.ExportFileDialogHelpet.ExportFile(filter, fileName, excelPath, "C:\\");
+                var result = Command.ExportFileDialogHelper.ExportFile(filter, fileName, excelPath, "C:\\");
                 base.ShowMessage(result);
             }
             catch (Exception e)

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Telvevan.FibroViewLite.Desktop.Command
 {
-    public static class ExportFileDialogHelpet
+    public static class ExportFileDialogHelper
     {
         public static string ExportFile(string fileFilter, string fileName, string fullPath, string InitialDirectory = "C:\\")
         {
