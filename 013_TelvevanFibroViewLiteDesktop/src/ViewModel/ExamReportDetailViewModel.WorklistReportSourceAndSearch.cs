@@ -65,7 +65,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 // Dictionary 2 holds department names and dictionary 4 holds person names. Both
                 // departments share dictionary 2, and both the operator and the referring
                 // physician share dictionary 4.
-                var applyDeptCode = await TryGetExternalIDFromDisplayValue(2, exam.ApplyDept);
+                var applyDeptCode = await TryGetExternalIDFromDisplayValue(DeptDicId, exam.ApplyDept);
                 if (!string.IsNullOrEmpty(applyDeptCode))
                 {
                     worklist.ApplyDeptCode = applyDeptCode;
@@ -74,7 +74,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             if (worklist.OpDeptName != exam.ExamDept)
             {
                 worklist.OpDeptName = exam.ExamDept;
-                var opDeptCode = await TryGetExternalIDFromDisplayValue(2, exam.ExamDept);
+                var opDeptCode = await TryGetExternalIDFromDisplayValue(DeptDicId, exam.ExamDept);
                 if (!string.IsNullOrEmpty(opDeptCode))
                 {
                     worklist.OpDeptCode = opDeptCode;
@@ -84,7 +84,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             if (worklist.OperatorName != exam.Operator)
             {
                 worklist.OperatorName = exam.Operator;
-                var operatorCode = await TryGetExternalIDFromDisplayValue(4, exam.Operator);
+                var operatorCode = await TryGetExternalIDFromDisplayValue(UserDicId, exam.Operator);
                 if (!string.IsNullOrEmpty(operatorCode))
                 {
                     worklist.OperatorNo = operatorCode;
@@ -93,7 +93,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             if (worklist.ApplyDocName != exam.ReferringPhysician)
             {
                 worklist.ApplyDocName = exam.ReferringPhysician;
-                var applyDocCode = await TryGetExternalIDFromDisplayValue(4, exam.ReferringPhysician);
+                var applyDocCode = await TryGetExternalIDFromDisplayValue(UserDicId, exam.ReferringPhysician);
                 if (!string.IsNullOrEmpty(applyDocCode))
                 {
                     worklist.ApplyDocNo = applyDocCode;
