@@ -12,7 +12,7 @@ using Telvevan.FibroViewLite.Desktop.View;
 namespace Telvevan.FibroViewLite.Desktop.ViewModel
 {
     /// <summary>
-    /// Members the other pieces of ExamReportDetailViewModel call and that no piece held.
+    /// Helper members, nested enums and constants that the rest of ExamReportDetailViewModel uses.
     /// </summary>
     public partial class ExamReportDetailViewModel : ViewModelBase
     {
