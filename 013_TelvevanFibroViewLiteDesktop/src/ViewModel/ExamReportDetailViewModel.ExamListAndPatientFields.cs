@@ -411,8 +411,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
                     if (!scoreCalculation.Any())
                     {
-                        var retParam = await _scoreMedicalService.GetScoreParameter(int.Parse(SelectedExam.PatientId));
-                        var scoreParameter = retParam;
+                        var scoreParameter = await _scoreMedicalService.GetScoreParameter(int.Parse(SelectedExam.PatientId));
                         if (scoreParameter != null && scoreParameter.Any())
                         {
                             RaisePropertyChanged(nameof(ScoreIllustrates));

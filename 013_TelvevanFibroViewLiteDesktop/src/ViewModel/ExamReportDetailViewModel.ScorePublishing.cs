@@ -239,12 +239,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         List<byte[]> scoreImagesBytes = null;
                         if (this.ReportPublishFormat != ReportPublishFormat.PDF)
                         {
-                            scorePdfReportBytes = GetScoreReport(patientScore, out string c, ReportPublishFormat.PDF);
+                            scorePdfReportBytes = GetScoreReport(patientScore, out _, ReportPublishFormat.PDF);
                         }
 
                         if (this.ReportPublishFormat == ReportPublishFormat.Images)
                         {
-                            scoreImagesBytes = GetScoreReportImages(patientScore, out string c, ReportPublishFormat.Images);
+                            scoreImagesBytes = GetScoreReportImages(patientScore, out _, ReportPublishFormat.Images);
                         }
 
                         // A failed render returns null, and then nothing is sent, no status
@@ -400,8 +400,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     deviceInfo["DpiX"] = this.DPI;
                     deviceInfo["DpiY"] = this.DPI;
 
-                    string c = string.Empty;
-                    return this.GetReportFormatImages(proc, reportSource, deviceInfo, out c);
+                    return this.GetReportFormatImages(proc, reportSource, deviceInfo, out _);
 
                 }
             }
@@ -437,16 +436,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         deviceInfo["DpiX"] = this.DPI;
                         deviceInfo["DpiY"] = this.DPI;
 
-                        string c = string.Empty;
-                        return this.GetReportFormat(proc, reportSource, deviceInfo, out c);
+                        return this.GetReportFormat(proc, reportSource, deviceInfo, out _);
 
                     case ReportPublishFormat.TIFF:
                         format = ".TIF";
                         deviceInfo["DpiX"] = this.DPI;
                         deviceInfo["DpiY"] = this.DPI;
                         deviceInfo["OutputFormat"] = "TIF";
-                        string d = string.Empty;
-                        return this.GetReportFormat(proc, reportSource, deviceInfo, out d);
+                        return this.GetReportFormat(proc, reportSource, deviceInfo, out _);
 
                     case ReportPublishFormat.PDF:
                     // Any unlisted format falls back to PDF.
