@@ -751,7 +751,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private async Task LoadCheckDate()
+        private async Task LoadCheckDoctors()
         {
             var users = await _userManager.GetCheckUser();
             if (users != null)

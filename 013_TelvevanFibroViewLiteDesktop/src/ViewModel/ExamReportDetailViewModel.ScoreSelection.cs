@@ -451,7 +451,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private void OnUnOnSelectedScoreIllustrate(ScoreIllustrateViewModel model)
+        private void OnUnSelectedScoreIllustrate(ScoreIllustrateViewModel model)
         {
             if (model == null)
             {

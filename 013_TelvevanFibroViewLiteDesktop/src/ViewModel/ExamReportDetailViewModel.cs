@@ -443,7 +443,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             UnSelectedScoreCommand = new RelayCommand<ScoreMedicalValueModel>((s) => UnSelectedScore((s)), false);
             AddScoreCommand = new RelayCommand(AddScore, CanAddScore);
             SelectedScoreIllustrateCommand = new RelayCommand<ScoreIllustrateViewModel>(OnSelectedScoreIllustrate, false);//检验指南的选择命令
-            UnSelectedScoreIllustrateCommand = new RelayCommand<ScoreIllustrateViewModel>(OnUnOnSelectedScoreIllustrate, false);//检验指南的取消选择命令
+            UnSelectedScoreIllustrateCommand = new RelayCommand<ScoreIllustrateViewModel>(OnUnSelectedScoreIllustrate, false);//检验指南的取消选择命令
             SelectedSelectedPatientScoreCommand  = new RelayCommand<PatientScoreTempViewModel>(SelectedPatientScore, false);//FS
             OpenScoreFormulaViewCommand = new RelayCommand(OpenScoreFormulaView, false);//打开公式弹窗
             OpenRevokeDeleteViewCommand = new RelayCommand(OpenRevokeDeleteView, false);//打开撤销删除弹窗

@@ -285,7 +285,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             base.OnViewLoaded();
 
             // Doctor and department values are copied in before the check-doctor list loads, so
-            // LoadCheckDate can match them by name.
+            // LoadCheckDoctors can match them by name.
             if (ViewContainer.Payload != null)
             {
                 SelectedSupplementExam = ViewContainer.Payload as ExamViewModel;
@@ -305,17 +305,17 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
 
 
-            // Check doctors load on a worker thread; the collection is assigned in LoadCheckDate
+            // Check doctors load on a worker thread; the collection is assigned in LoadCheckDoctors
             // through the UI thread.
             Task.Run(async () => { 
-            await LoadCheckDate(); });
+            await LoadCheckDoctors(); });
         }
 
         /// <summary>
         /// int.Parse throws if a user ID is not numeric. The list is created only once, so items
         /// are added again each time the view loads.
         /// </summary>
-        private async Task LoadCheckDate()
+        private async Task LoadCheckDoctors()
         {
             var checkDoctors = await _userManager.GetCheckUser();
             if (checkDoctors != null)
