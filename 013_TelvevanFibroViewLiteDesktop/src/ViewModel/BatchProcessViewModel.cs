@@ -1205,9 +1205,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     return;
                 }
-                System.Windows.Forms.FolderBrowserDialog saveFileDialog1 = new System.Windows.Forms.FolderBrowserDialog();
+                System.Windows.Forms.FolderBrowserDialog folderDialog = new System.Windows.Forms.FolderBrowserDialog();
 
-                if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                if (folderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     // Each item is written to the folder chosen in the dialog. Three items run per
                     // batch, with a 20 second per-item interval and no pause between batches.
@@ -1224,11 +1224,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     IsBusy = true;
                     // cancellationTokenSource is created in ExportPDF before this method is
                     // called. Close() cancels that token, which stops the remaining items.
-                    await batch.RunAsync(data, saveFileDialog1.SelectedPath, cancellationTokenSource.Token);
+                    await batch.RunAsync(data, folderDialog.SelectedPath, cancellationTokenSource.Token);
                 }
                 // The dialog is disposed only on the normal path. An exception thrown before this
                 // line skips the Dispose call.
-                saveFileDialog1.Dispose();
+                folderDialog.Dispose();
             }
             catch (Exception ex)
             {

@@ -593,11 +593,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             get
             {
-                return selectedIndications1;
+                return selectedIndications;
             }
             set
             {
-                selectedIndications1 = value;
+                selectedIndications = value;
                 this.RaisePropertyChanged(nameof(SelectedIndications));
                 this.RaisePropertyChanged(nameof(DisplayIndication));
 

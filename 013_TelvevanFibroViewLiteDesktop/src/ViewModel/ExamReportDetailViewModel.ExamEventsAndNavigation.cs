@@ -276,10 +276,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 var index = hisExams.IndexOf(hExam);
                 if (index > 0)
                 {
-                    var hExam2 = hisExams.ElementAt(index - 1);
+                    var prevExam = hisExams.ElementAt(index - 1);
                     // The date is converted to local time for display. A null date leaves the time
                     // null.
-                    PrevExamTime = hExam2.Date?.ToLocalTime();
+                    PrevExamTime = prevExam.Date?.ToLocalTime();
                 }
                 else
                 {
@@ -310,8 +310,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 var index = hisExams.IndexOf(hExam);
                 if (index < hisExams.Count - 1)
                 {
-                    var hExam2 = hisExams.ElementAt(index + 1);
-                    NextExamTime = hExam2.Date?.ToLocalTime();
+                    var nextExam = hisExams.ElementAt(index + 1);
+                    NextExamTime = nextExam.Date?.ToLocalTime();
                 }
                 else
                 {
@@ -393,11 +393,11 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
             if (index > 0)
             {
-                var hExam2 = hisExams.ElementAt(index - 1);
+                var prevExam = hisExams.ElementAt(index - 1);
 
                 // The neighbouring exam is reloaded from the services, not taken from the
                 // historical list, so the selection gets a full view model.
-                SetSelectedExam(await GetExamById(hExam2.ExamUID, hExam2.PatientID));
+                SetSelectedExam(await GetExamById(prevExam.ExamUID, prevExam.PatientID));
                 // The backing field is cleared directly and the change is raised by hand, which
                 // avoids whatever logic the HandledExam setter runs.
                 _handledExam = null;
@@ -421,8 +421,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
             if (index < hisExams.Count - 1)
             {
-                var hExam2 = hisExams.ElementAt(index + 1);
-                SetSelectedExam(await GetExamById(hExam2.ExamUID, hExam2.PatientID));
+                var nextExam = hisExams.ElementAt(index + 1);
+                SetSelectedExam(await GetExamById(nextExam.ExamUID, nextExam.PatientID));
                 _handledExam = null;
                 this.OnPropertyChanged("HandledExam");
             }

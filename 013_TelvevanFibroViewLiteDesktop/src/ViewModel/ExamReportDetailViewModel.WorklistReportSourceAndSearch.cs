@@ -780,8 +780,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 return;
             }
             //FolderBrowserDialog
-            System.Windows.Forms.FolderBrowserDialog saveFileDialog1 = new System.Windows.Forms.FolderBrowserDialog();
-            if (saveFileDialog1.ShowDialog() == DialogResult.OK)
+            System.Windows.Forms.FolderBrowserDialog folderDialog = new System.Windows.Forms.FolderBrowserDialog();
+            if (folderDialog.ShowDialog() == DialogResult.OK)
             {
                 _ = Task.Run(() =>
                 {
@@ -822,7 +822,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         // FileMode.Create overwrites an existing file of the same name, so two
                         // exams whose templates render to the same name leave only the last report
                         // on disk.
-                        string path = Path.Combine(saveFileDialog1.SelectedPath, r.Replace(fileName + reportExtension, ""));
+                        string path = Path.Combine(folderDialog.SelectedPath, r.Replace(fileName + reportExtension, ""));
                         // The file is created before reportBytes is checked, so a failed report
                         // still leaves an empty file at this path.
                         using (FileStream fileStream = new FileStream(path, FileMode.Create))
@@ -880,7 +880,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
             // The dialog is disposed right after the background task starts. SelectedPath is still
             // read inside that task, after Dispose has run.
-            saveFileDialog1.Dispose();
+            folderDialog.Dispose();
         }
     }
 }

@@ -211,7 +211,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private bool _isTemplateSync;
         private string displayIndication;
         private int selectedExamIndex;
-        private ObservableCollection<DictionaryItem> selectedIndications1;
+        private ObservableCollection<DictionaryItem> selectedIndications;
         private ObservableCollection<DictionaryItem> allIndicationItems;
         private IntercostaleSpace? _selectedIntercostaleSpace;
         private bool autoCreateCommentsBool;

@@ -1289,8 +1289,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                                     // The last id in the comma-separated list is used.
                                     // GetLoginInfo uses the first.
                                     string institutionIDStr = _userManager?.CurrentUser?.InstitutionId?.Split(',').LastOrDefault();
-                                    var institution1 = await _institutionService.QueryByInstitutionIdAsync(institutionIDStr);
-                                    worklist.InstitutionId = institution1?.ID;
+                                    var institution = await _institutionService.QueryByInstitutionIdAsync(institutionIDStr);
+                                    worklist.InstitutionId = institution?.ID;
                                 }
 
                                 // The worklist is looked up by EDCSubjectId. It is revived only
@@ -1847,10 +1847,10 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 var a = Task.Run(async () =>
                 {
                     string institutionIDStr = _userManager?.CurrentUser?.InstitutionId?.Split(',').FirstOrDefault();
-                    var institution1 = await _institutionService.QueryByInstitutionIdAsync(institutionIDStr);
-                    if(institution1 != null)
+                    var institution = await _institutionService.QueryByInstitutionIdAsync(institutionIDStr);
+                    if(institution != null)
                     {
-                        Institution = institution1.IssueTo;
+                        Institution = institution.IssueTo;
                     }
                     else
                     {
@@ -2756,8 +2756,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                             if (!string.IsNullOrEmpty(_userManager?.CurrentUser?.InstitutionId))
                             {
                                 string institutionIDStr = _userManager?.CurrentUser?.InstitutionId?.Split(',').LastOrDefault();
-                                var institution1 = await _institutionService.QueryByInstitutionIdAsync(institutionIDStr);
-                                worklist.InstitutionId = institution1?.ID;
+                                var institution = await _institutionService.QueryByInstitutionIdAsync(institutionIDStr);
+                                worklist.InstitutionId = institution?.ID;
                             }
 
                             // Only the patient's latest worklist by arrival time counts, and only
