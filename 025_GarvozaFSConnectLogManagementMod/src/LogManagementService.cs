@@ -1,4 +1,4 @@
-using Garvoza.FSConnect.LogManagementModule.Intrtface;
+using Garvoza.FSConnect.LogManagementModule.Interface;
 using System;
 using System.Threading.Tasks;
 using Telvevan.Core;

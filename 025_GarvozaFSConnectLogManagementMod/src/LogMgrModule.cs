@@ -1,5 +1,5 @@
 using Garvoza.FSConnect.LogManagementModule.http;
-using Garvoza.FSConnect.LogManagementModule.Intrtface;
+using Garvoza.FSConnect.LogManagementModule.Interface;
 using System.Threading.Tasks;
 using Telvevan.Core;
 using Telvevan.Core.Modularity;

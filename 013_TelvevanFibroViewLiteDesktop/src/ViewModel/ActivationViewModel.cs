@@ -9,7 +9,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using static Telvevan.FSConnect.Localization.Resources;
-using Garvoza.FSConnect.LogManagementModule.Intrtface;
+using Garvoza.FSConnect.LogManagementModule.Interface;
 using System.Windows;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel

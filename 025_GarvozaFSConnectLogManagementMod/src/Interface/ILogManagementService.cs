@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace Garvoza.FSConnect.LogManagementModule.Intrtface
+namespace Garvoza.FSConnect.LogManagementModule.Interface
 {
     /// <summary>
     /// Log management calls the desktop makes on the server.
