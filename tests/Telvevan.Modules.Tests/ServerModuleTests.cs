@@ -11,7 +11,7 @@ using Telvevan.Core.Data;
 using Telvevan.Core.Logging;
 using Telvevan.Core.Modularity;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FibroViewLite.SendMessage.Inferfaces;
+using Telvevan.FibroViewLite.SendMessage.Interfaces;
 using Telvevan.Server.Tests;
 using Xunit;
 

@@ -23,7 +23,7 @@ using Telvevan.FibroViewLite.Client;
 using Telvevan.FibroViewLite.Desktop.BarCodeScanner;
 using Telvevan.FibroViewLite.Desktop.View;
 using Telvevan.FibroViewLite.ExpertInstitution.Client;
-using Telvevan.FibroViewLite.SendMessage.Inferfaces;
+using Telvevan.FibroViewLite.SendMessage.Interfaces;
 using Telvevan.FSConnect.DataManagement.View;
 using Telvevan.FSConnect.DictionaryManagement;
 using Telvevan.FSConnect.Localization;

@@ -4,7 +4,7 @@ using Telvevan.Core;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Telvevan.FibroViewLite.SendMessage.Inferfaces;
+using Telvevan.FibroViewLite.SendMessage.Interfaces;
 using System.Windows;
 
 namespace Telvevan.FibroViewLite.Desktop.ViewModel

@@ -2,7 +2,7 @@ using Telvevan.Core;
 using Telvevan.Core.ApiService;
 using Telvevan.Core.Data;
 using Telvevan.Core.Data.Sqlite;
-using Telvevan.FibroViewLite.SendMessage.Inferfaces;
+using Telvevan.FibroViewLite.SendMessage.Interfaces;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using System;
@@ -10,7 +10,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 
-namespace Telvevan.FibroViewLite.SendMessage.Contoller
+namespace Telvevan.FibroViewLite.SendMessage.Controller
 {
     public class SendMessagesController : ApiControllerBase
     {

@@ -2,7 +2,7 @@ using MicroOrm.Dapper.Repositories;
 using MicroOrm.Dapper.Repositories.SqlGenerator;
 using Telvevan.Core.Data;
 
-namespace Telvevan.FibroViewLite.SendMessage.Inferfaces
+namespace Telvevan.FibroViewLite.SendMessage.Interfaces
 {
     public interface ISendMessageDBContext
     {

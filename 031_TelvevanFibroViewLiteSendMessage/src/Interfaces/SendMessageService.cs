@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System;
 
-namespace Telvevan.FibroViewLite.SendMessage.Inferfaces
+namespace Telvevan.FibroViewLite.SendMessage.Interfaces
 {
     public interface ISendMessageService
     {
