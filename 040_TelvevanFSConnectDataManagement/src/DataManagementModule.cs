@@ -4,7 +4,7 @@ using Telvevan.Core;
 using Telvevan.Core.Logging;
 using Telvevan.Core.Modularity;
 using Telvevan.FSConnect.DataManagement.Interfaces;
-using Telvevan.FSConnect.DataManagement.Contoller;
+using Telvevan.FSConnect.DataManagement.Controller;
 using Telvevan.FSConnect.Localization;
 namespace Telvevan.FSConnect.DataManagement
 {

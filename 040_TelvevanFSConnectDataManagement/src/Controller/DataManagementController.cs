@@ -17,7 +17,7 @@ using System.Web.Http.Results;
 using System.Text;
 using Newtonsoft.Json;
 
-namespace Telvevan.FSConnect.DataManagement.Contoller
+namespace Telvevan.FSConnect.DataManagement.Controller
 {
     public class DataManagementController : ApiControllerBase
     {

@@ -3,7 +3,7 @@ using Telvevan.Core.Data;
 using MicroOrm.Dapper.Repositories.SqlGenerator;
 using MicroOrm.Dapper.Repositories;
 
-namespace Telvevan.FSConnect.DataManagement.Contoller
+namespace Telvevan.FSConnect.DataManagement.Controller
 {
     public class DataManagementDBContext : IDataManagementDBContext
     {

@@ -15,7 +15,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 
-namespace Telvevan.FSConnect.DataManagement.Contoller
+namespace Telvevan.FSConnect.DataManagement.Controller
 {
    public class DataStatisticsController:ApiControllerBase
     {

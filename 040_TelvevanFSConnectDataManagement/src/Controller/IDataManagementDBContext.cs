@@ -1,7 +1,7 @@
 using Telvevan.Core.Data;
 using MicroOrm.Dapper.Repositories;
 
-namespace Telvevan.FSConnect.DataManagement.Contoller
+namespace Telvevan.FSConnect.DataManagement.Controller
 {
     public interface IDataManagementDBContext
     {

@@ -6,7 +6,7 @@ using Telvevan.Core.ApiService;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Service;
 
-namespace Telvevan.FSConnect.DataManagement.Contoller
+namespace Telvevan.FSConnect.DataManagement.Controller
 {
     public class ReportStatisticsController : ApiControllerBase
     {

@@ -6,11 +6,11 @@ using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Telvevan.FSConnect.DataManagement.Gird.Data;
+using Telvevan.FSConnect.DataManagement.Grid.Data;
 using Telvevan.FSConnect.DataManagement.Interfaces;
 using OfficeOpenXml;
 
-namespace Telvevan.FSConnect.DataManagement.Gird
+namespace Telvevan.FSConnect.DataManagement.Grid
 {
 	public class EPPlusExcelService : IEPPlusExcelService
 	{

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
-using Telvevan.FSConnect.DataManagement.Gird.Data;
+using Telvevan.FSConnect.DataManagement.Grid.Data;
 
 namespace Telvevan.FSConnect.DataManagement.Interfaces
 {

@@ -1,8 +1,8 @@
 using Telvevan.Core;
 using Telvevan.Core.Presentation;
 using Telvevan.FibroViewLite.Client;
-using Telvevan.FSConnect.DataManagement.Gird;
-using Telvevan.FSConnect.DataManagement.Gird.Data;
+using Telvevan.FSConnect.DataManagement.Grid;
+using Telvevan.FSConnect.DataManagement.Grid.Data;
 using Telvevan.FSConnect.DataManagement.Interfaces;
 using Telvevan.FSConnect.DataManagement.View;
 using Telvevan.FSConnect.Localization;

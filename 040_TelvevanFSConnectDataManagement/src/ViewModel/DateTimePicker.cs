@@ -1,8 +1,8 @@
 using Telvevan.Core;
 using Telvevan.Core.Presentation;
 using Telvevan.FSConnect.DataManagement.Common;
-using Telvevan.FSConnect.DataManagement.Gird;
-using Telvevan.FSConnect.DataManagement.Gird.Data;
+using Telvevan.FSConnect.DataManagement.Grid;
+using Telvevan.FSConnect.DataManagement.Grid.Data;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using ChildItem = Telvevan.FSConnect.DataManagement.Gird.Data.ChildItem;
+using ChildItem = Telvevan.FSConnect.DataManagement.Grid.Data.ChildItem;
 
 namespace Telvevan.FSConnect.DataManagement.ViewModel
 {

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;  // 重要：引用Json.NET库
 
-namespace Telvevan.FSConnect.DataManagement.Gird.Data
+namespace Telvevan.FSConnect.DataManagement.Grid.Data
 {
     /// <summary>
     /// Field-list entry of an export config, bound to the UI; every setter raises PropertyChanged

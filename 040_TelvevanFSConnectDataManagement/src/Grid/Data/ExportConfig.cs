@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;  // 重要：引用Json.NET库
 
-namespace Telvevan.FSConnect.DataManagement.Gird.Data
+namespace Telvevan.FSConnect.DataManagement.Grid.Data
 {
     /// <summary>
     /// Root of an export config as saved to JSON: main table, condition, extra SQL text and the

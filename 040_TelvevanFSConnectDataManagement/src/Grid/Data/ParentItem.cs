@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
-namespace Telvevan.FSConnect.DataManagement.Gird.Data
+namespace Telvevan.FSConnect.DataManagement.Grid.Data
 {
     // 主菜单类
     public class ParentItem : INotifyPropertyChanged

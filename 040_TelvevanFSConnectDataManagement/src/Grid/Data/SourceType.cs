@@ -1,4 +1,4 @@
-namespace Telvevan.FSConnect.DataManagement.Gird.Data
+namespace Telvevan.FSConnect.DataManagement.Grid.Data
 {
     public enum SourceType
     {
