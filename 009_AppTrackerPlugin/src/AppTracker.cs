@@ -45,7 +45,7 @@ namespace AppTrackerPlugin
                 string _trackUrl = context.Configuration.GetStringValue("ServiceUrl");
                 TrackData data = await this.BuildTrackData(context);
 
-                string msg = this.PackMesssage(data);
+                string msg = this.PackMessage(data);
                 bool success = await this.TryHttpPost(_trackUrl, msg);
                 context.Log.Info($"[AppTracker] post data to {_trackUrl}, success = {success}");
                 /*
@@ -64,7 +64,7 @@ namespace AppTrackerPlugin
                     string dir = context.Workspace.Root.CreateSubdirectory("service/e").FullName;
                     foreach (ExamData exam in data.Exams)
                     {
-                        string examMsg = this.PackMesssage(exam);
+                        string examMsg = this.PackMessage(exam);
                         this.AppendExamLog(examMsg, dir);
                     }
                     context.Log.Info($"[AppTracker] append {data.Exams?.Count()} exam anonymous data to file in {dir}");
@@ -126,7 +126,7 @@ namespace AppTrackerPlugin
             return data;
         }
 
-        private string PackMesssage(object data)
+        private string PackMessage(object data)
         {
             var service = new ContentService<object>(
                 new AesEncryptService(
