@@ -193,9 +193,9 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
             }, TimeSpan.FromHours(3));
             apiToken = token;
 
-            var instituion = await Telvevan.FibroViewLite.Reporting.Desktop.ReportModel.BaseReport._DicSvc
+            var indications = await Telvevan.FibroViewLite.Reporting.Desktop.ReportModel.BaseReport._DicSvc
                 .Query((i) => i.DictionaryID == 1, false);
-            AllIndications = instituion;
+            AllIndications = indications;
             //获取报告机构名称
             var title = CoalesceString(clientConfigs.GetStringValue("ReportTitle"), serverConfigs.GetStringValue("Title"));
             var institutionName = CoalesceString(clientConfigs.GetStringValue("Institution"), serverConfigs.GetStringValue("InstitutionName"));

@@ -88,7 +88,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
                 string institutionName =
                    CoalesceString(clientConfigs.GetStringValue((KeyPath)"Institution"), serverConfigs.GetStringValue((KeyPath)"InstitutionName"));
                 bool includeComments = clientConfigs.GetValue<bool>("IncludePhysicianCommentInQRCode");
-                var instituionId = serverConfigs.GetStringValue("InstitutionId");
+                var institutionId = serverConfigs.GetStringValue("InstitutionId");
                 ScoreCalculationRecord score;
                 try
                 {
@@ -178,9 +178,9 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
                     msg.Comments = null;
                 }
                 // A server InstitutionId replaces the message value only when it is non-empty.
-                if (!string.IsNullOrEmpty(instituionId))
+                if (!string.IsNullOrEmpty(institutionId))
                 {
-                    msg.InstitutionId = instituionId;
+                    msg.InstitutionId = institutionId;
                 }
                 var qrcodeContent = GetQRCodeContent(qrcodeVersion, qrcodeUrl, msg);
                 var model = new ScoreReport(exam, scoreMedial)
