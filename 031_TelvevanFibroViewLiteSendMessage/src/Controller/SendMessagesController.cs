@@ -58,7 +58,7 @@ namespace Telvevan.FibroViewLite.SendMessage.Controller
                     // A repository's connection comes closed; a transaction needs it open.
                     var connection = _dbContext.SendMessageInfoRepo.Connection;
                     connection.Open();
-                    using (var transation = connection.BeginTransaction())
+                    using (var transaction = connection.BeginTransaction())
                     {
                         try
                         {
@@ -68,13 +68,13 @@ namespace Telvevan.FibroViewLite.SendMessage.Controller
 
                             // Passing the transaction is required because a command on a
                             // connection with an open transaction must be enlisted in it.
-                            var maxId = await transation.Connection.QueryFirstOrDefaultAsync<int>(sqlIDStr, transaction: transation);
+                            var maxId = await transaction.Connection.QueryFirstOrDefaultAsync<int>(sqlIDStr, transaction: transaction);
                             sendMessages.ID = maxId + 1;
 
                             // The ID must be set before the insert so the row is stored with the
                             // computed value.
-                            await transation.Connection.InsertAsync(sendMessages);
-                            transation.Commit();
+                            await transaction.Connection.InsertAsync(sendMessages);
+                            transaction.Commit();
                             // Read only after Commit, so a failed insert never reports an ID.
                             ID = sendMessages.ID;
                         }
@@ -82,7 +82,7 @@ namespace Telvevan.FibroViewLite.SendMessage.Controller
                         {
                             // Rolling back here and returning keeps the outer catch from seeing
                             // the same failure.
-                            transation.Rollback();
+                            transaction.Rollback();
                             return Error(e);
                         }
                     }
