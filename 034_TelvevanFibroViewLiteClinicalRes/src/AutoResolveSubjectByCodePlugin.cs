@@ -26,7 +26,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             bool isEnabled = context.Configuration.GetValue<bool>(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.Enabled"));
             context.Log.Info($"Start execute AutoResolveSubjectByCode IsEnabled:{isEnabled}");
             int subjectCodeFixedLength = context.Configuration.GetValue<int>(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.SubjectCodeFixedLength"));
-            string subjectCodeDilimiter = context.Configuration.GetValue<string>(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.SubjectCodeDilimiter"));
+            string subjectCodeDelimiter = context.Configuration.GetValue<string>(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.SubjectCodeDilimiter"));
             var exam = context.Exam;
             // Spaces, underscores and hyphens are removed so that the code can be compared by
             // prefix with study and subject codes stored without separators.
@@ -34,11 +34,11 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             if (isEnabled && !string.IsNullOrEmpty(code))
             {
                 var container = context.Container;
-                var cliniclStudyService = container.Resolve<IClinicalResearchService>();
+                var clinicalStudyService = container.Resolve<IClinicalResearchService>();
 
                 // Every study whose code is a prefix of the exam code is handled, so one exam can
                 // be linked to subjects in several studies.
-                var clinicalStudies = (await cliniclStudyService.GetAll(false)).Where(s => code.StartsWith(s.Code));
+                var clinicalStudies = (await clinicalStudyService.GetAll(false)).Where(s => code.StartsWith(s.Code));
                
                 foreach (var study in clinicalStudies)
                 {
@@ -47,7 +47,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                     string subjectcode = code.Remove(0, study.Code.Length);
                     // An existing subject is matched when its code is a prefix of the remainder,
                     // and the longest such match wins.
-                    Subject subject = (await cliniclStudyService.GetSubjects(study.ID, false))?.OrderByDescending(s => s.Code?.Length ?? 0).FirstOrDefault(s => subjectcode.StartsWith(s.Code));
+                    Subject subject = (await clinicalStudyService.GetSubjects(study.ID, false))?.OrderByDescending(s => s.Code?.Length ?? 0).FirstOrDefault(s => subjectcode.StartsWith(s.Code));
                     if (subject == null)
                     {
                         // A fixed length takes precedence over the delimiter. A remainder shorter
@@ -56,11 +56,11 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                         {
                             subjectcode = subjectcode.Substring(0, Math.Min(subjectCodeFixedLength, subjectcode.Length));
                         }
-                        else if (!string.IsNullOrEmpty(subjectCodeDilimiter))
+                        else if (!string.IsNullOrEmpty(subjectCodeDelimiter))
                         {
                             // Each character of the delimiter setting is a separator on its own.
                             // If nothing is left after the split, no subject code remains.
-                            var codedel = subjectcode.Split(subjectCodeDilimiter.ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                            var codedel = subjectcode.Split(subjectCodeDelimiter.ToArray(), StringSplitOptions.RemoveEmptyEntries);
                             subjectcode = codedel.Length > 0 ? codedel[0] : string.Empty;
                         }
                         // An exam code that names no subject after the study code is not linked.
@@ -68,14 +68,14 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                         // A patient id that is not numeric is stored as null rather than failing
                         // the subject creation.
                         bool converted = int.TryParse(exam.PatientId, out var patientId);
-                        subject = await cliniclStudyService.AddSubject(new Subject()
+                        subject = await clinicalStudyService.AddSubject(new Subject()
                         {
                             Code = subjectcode,
                             StudyID = study.ID,
                             PatientId = converted ? (int?)(patientId) : null
                         });
                     }
-                    var result = await cliniclStudyService.AddExam(subject.ID, exam.ExamUID);
+                    var result = await clinicalStudyService.AddExam(subject.ID, exam.ExamUID);
                     // The callback runs once per study matched, with that study's link result.
                     callback?.Invoke(result);
                 }

@@ -89,10 +89,10 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             }
         }
 
-        public ClinicalStudyViewModel(ClinicalStudy cinlincalStudy, IServiceContainer container)
+        public ClinicalStudyViewModel(ClinicalStudy clinicalStudy, IServiceContainer container)
             : base(container)
         {
-            _study = cinlincalStudy;         
+            _study = clinicalStudy;         
             _clinicalService = _container.Resolve<IClinicalResearchService>();            
         }
        
