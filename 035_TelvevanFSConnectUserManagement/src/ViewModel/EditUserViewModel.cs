@@ -416,10 +416,10 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
             // ExecuteOnUIThread.
             Task.Run(async () =>
             {
-                string strid = string.Empty;
+                string institutionIds = string.Empty;
                 if (SelectedInstitution.Any())
                 {
-                    strid = string.Join(",", SelectedInstitution.Select(s => s.InstitutionId));
+                    institutionIds = string.Join(",", SelectedInstitution.Select(s => s.InstitutionId));
                 }
                 var result = (bool)await _userManagementService.EditAsync(new UserViewModel
                 {
@@ -430,19 +430,19 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     RoleCode = SelectedRole.ToString().ToLower(),
                     ImageString = ImageSouce,
                     ImagePath = imagePath,
-                    InstitutionId = strid,
+                    InstitutionId = institutionIds,
                     IsValid = IsValid
                 });
                 // An empty selection is sent to BindAsync as "none" after EditAsync has already
                 // received an empty string.
-                if (string.IsNullOrEmpty(strid))
+                if (string.IsNullOrEmpty(institutionIds))
                 {
-                    strid = "none";
+                    institutionIds = "none";
                 }
 
                 // A negative status from the bind call marks the whole edit as failed, even if
                 // EditAsync succeeded, and the audit log records that failure.
-                int status = await _institutionUserService.BindAsync(strid, ID.ToString());
+                int status = await _institutionUserService.BindAsync(institutionIds, ID.ToString());
                 if (status >= 0)
                 {
                     _log.Info("用户机构绑定成功");
