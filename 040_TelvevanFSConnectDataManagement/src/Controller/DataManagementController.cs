@@ -65,8 +65,8 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                 var query = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(sql.ToString());
                 query = query.GroupBy(x => x.ExamUid).Select(g=>g.First()).Where(x => x.IsDeleted == null).ToArray();
                 List<DataManagementview> retResult = new List<DataManagementview>(query);
-                var dictionray = await _dicService.QueryItem((i) => i.DictionaryID == 1);
-                if (dictionray!=null)
+                var indicationItems = await _dicService.QueryItem((i) => i.DictionaryID == 1);
+                if (indicationItems!=null)
 
                 {
 
@@ -75,7 +75,7 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                         if (!string.IsNullOrEmpty(retResult[i].Indication))
                         {
                             var indicationValues = retResult[i].Indication.Replace("OTHER", "DI008new").Split(',');
-                            var indications = dictionray?.Where(allI => indicationValues.Any(li => li == allI.Key)).Select(ai => ai.DisplayValue);
+                            var indications = indicationItems?.Where(allI => indicationValues.Any(li => li == allI.Key)).Select(ai => ai.DisplayValue);
                             if (indications != null && indications.Any())
                             {
                                 retResult[i].Indication = string.Join(",", indications);
@@ -167,7 +167,7 @@ namespace Telvevan.FSConnect.DataManagement.Controller
             var SYZNames = hasKey("Indications") ? SearchValueDictionary["Indications"] : null;
             if (SYZNames != null)
             {
-                var dictionrayItem = await _dictionaryItemService.Query(d => d.DictionaryID == 1, false);
+                var indicationItems = await _dictionaryItemService.Query(d => d.DictionaryID == 1, false);
                 foreach (var item in SYZNames)
                 {
                     if (!string.IsNullOrEmpty(item))
@@ -177,7 +177,7 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                             sqlitemIndications = "";
                             break;
                         }
-                        returnStr = dictionrayItem.Where(d => d.Key == item)?.FirstOrDefault()?.DisplayValue;
+                        returnStr = indicationItems.Where(d => d.Key == item)?.FirstOrDefault()?.DisplayValue;
                         if (!string.IsNullOrEmpty(returnStr))
                         {
                             var escapedValue = returnStr.Replace("'", "''");
@@ -282,10 +282,10 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                        var patientScore =patientScores.OrderByDescending(ps=>ps.DateTime).FirstOrDefault();
                         if (patientScore!=null)
                         {
-                          var scorrcaculatereult = await patientScoreService.GetScoreCaculatorRecord(patientScore.RecordID);
-                        if (scorrcaculatereult != null && Equals(true, scorrcaculatereult.Key.Key))
+                          var scoreCalculatorRecord = await patientScoreService.GetScoreCaculatorRecord(patientScore.RecordID);
+                        if (scoreCalculatorRecord != null && Equals(true, scoreCalculatorRecord.Key.Key))
                         {
-                            var scoreDetails = scorrcaculatereult.Value.ScoreDetail;
+                            var scoreDetails = scoreCalculatorRecord.Value.ScoreDetail;
 
                             var ast = scoreDetails?.Where(p => p.MedicalType == MedicalIndexIllustrateEnum.AST).FirstOrDefault();
                             manage.AST = ast?.Result.ToString();

@@ -220,10 +220,10 @@ namespace Telvevan.FSConnect.DataManagement.Module
 		{
 			get
 			{
-				var capMdeian= _dataexportview.IsEnhancedAlgorithm? _dataexportview.EnhancedCapMean : _dataexportview.CAPMedian;
-					if (capMdeian != null && capMdeian != "" && capMdeian != "0")
+				var capMedian= _dataexportview.IsEnhancedAlgorithm? _dataexportview.EnhancedCapMean : _dataexportview.CAPMedian;
+					if (capMedian != null && capMedian != "" && capMedian != "0")
 					{
-						return capMdeian;
+						return capMedian;
 					}
 					else
 						return "-";
@@ -325,7 +325,7 @@ namespace Telvevan.FSConnect.DataManagement.Module
 			get { return this._dataexportview.Operator; }
 			set
 			{
-				_opeartor = value;
+				_operator = value;
 				this.RaisePropertyChanged("Operator");
 			}
 		}
@@ -622,7 +622,7 @@ namespace Telvevan.FSConnect.DataManagement.Module
 		private string _CAPIQR;
 		private string _stiffnissIQR;
 		private string _deviceType;
-		private string _opeartor;
+		private string _operator;
 		private DateTime? _appointmentTime;
 		private DateTime? _arrivalTime;
 		private DateTime? _beginTime;

@@ -325,7 +325,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 foreach (ChildItem af in excelFields)
                 {
                     string fieldName = af.FieldName;
-                    string jClomn = af.JoinColumn;
+                    string jColumn = af.JoinColumn;
                     string sJColumn = af.SelfJoinColumn;
                     string jColumnValue = string.Empty;
                     string excelFile = af.Source;
@@ -334,7 +334,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     // Enrichment runs only when the field, target column, both join columns are
                     // set and the row has a value under JoinColumn; otherwise the row keeps
                     // whatever the query returned for this field.
-                    if (!string.IsNullOrEmpty(fieldName) && !string.IsNullOrEmpty(column) && !string.IsNullOrEmpty(sJColumn) && !string.IsNullOrEmpty(jClomn) && dItem.TryGetValue(jClomn, out jColumnValue))
+                    if (!string.IsNullOrEmpty(fieldName) && !string.IsNullOrEmpty(column) && !string.IsNullOrEmpty(sJColumn) && !string.IsNullOrEmpty(jColumn) && dItem.TryGetValue(jColumn, out jColumnValue))
                     {
                         DataTable dataTable;
                         _dicDataTable.TryGetValue(excelFile, out dataTable);
@@ -753,13 +753,13 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 foreach (ChildItem af in excelFields)
                 {
                     string fieldName = af.FieldName;
-                    string jClomn = af.JoinColumn;
+                    string jColumn = af.JoinColumn;
                     string sJColumn = af.SelfJoinColumn;
                     string jColumnValue = string.Empty;
                     string excelFile = af.Source;
                     string column = af.Column;
                     string enumcolumnstate = af.Enumcolumnstate;
-                    if (!string.IsNullOrEmpty(fieldName) && !string.IsNullOrEmpty(column) && !string.IsNullOrEmpty(sJColumn) && !string.IsNullOrEmpty(jClomn) && dItem.TryGetValue(jClomn, out jColumnValue))
+                    if (!string.IsNullOrEmpty(fieldName) && !string.IsNullOrEmpty(column) && !string.IsNullOrEmpty(sJColumn) && !string.IsNullOrEmpty(jColumn) && dItem.TryGetValue(jColumn, out jColumnValue))
                     {
                         DataTable dataTable;
                         _dicDataTable.TryGetValue(excelFile, out dataTable);

@@ -165,9 +165,9 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     try
                     {
                         DataManagementview newExam = await dataManagementService.GetNewData(exam.ESUID);
-                        // A null result from the service makes UpUdate return without touching any
+                        // A null result from the service makes UpdateCharts return without touching any
                         // chart.
-                        await UpUdate(newExam);
+                        await UpdateCharts(newExam);
                     }
                     catch (Exception ex)
                     {
@@ -187,7 +187,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             }
         }
 
-        private async Task UpUdate(DataManagementview newData)
+        private async Task UpdateCharts(DataManagementview newData)
         {
             if (newData == null)
             {
@@ -349,8 +349,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 if (PatientNumModeSeries == null || PatientNumModeSeries?.Axes?.Count() < 2 || PatientNumModeSeries?.Series?.Count() < 1)
                     return;
                 LinearBarSeries barLineSeries = PatientNumModeSeries.Series.FirstOrDefault() as LinearBarSeries;
-                var lineSourses = barLineSeries.ItemsSource as IEnumerable<DateValue>;
-                var copyListData = lineSourses?.ToList();
+                var lineSources = barLineSeries.ItemsSource as IEnumerable<DateValue>;
+                var copyListData = lineSources?.ToList();
                 if (copyListData == null)
                 {
                     return;
@@ -399,8 +399,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 if (Nearly15MonthModelSeries == null || Nearly15MonthModelSeries?.Axes?.Count() < 2 || Nearly15MonthModelSeries.Series.Count() < 1)
                     return;
                 LinearBarSeries barLineSeries = Nearly15MonthModelSeries.Series.FirstOrDefault() as LinearBarSeries;
-                var lineSourses = barLineSeries.ItemsSource as IEnumerable<DateValue>;
-                var copyListData = lineSourses?.ToList();
+                var lineSources = barLineSeries.ItemsSource as IEnumerable<DateValue>;
+                var copyListData = lineSources?.ToList();
                 if (copyListData == null)
                 {
                     return;
@@ -451,8 +451,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 if (newData == null)
                     return;
                 LinearBarSeries barLineSeries = CAPBarPlotModelSeries.Series.FirstOrDefault() as LinearBarSeries;
-                var lineSourses = barLineSeries.ItemsSource as IEnumerable<DataValue>;
-                var copyListData = lineSourses?.ToList();
+                var lineSources = barLineSeries.ItemsSource as IEnumerable<DataValue>;
+                var copyListData = lineSources?.ToList();
                 if (copyListData == null)
                 {
                     return;
@@ -490,8 +490,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                         }
                         // The bins are re-sorted by key so that a bucket appended at the end still
                         // draws in axis order.
-                        IOrderedEnumerable<DataValue> sourse = (from c in copySource orderby c.Data select c);
-                        barLineSeries.ItemsSource = sourse;
+                        IOrderedEnumerable<DataValue> sortedSource = (from c in copySource orderby c.Data select c);
+                        barLineSeries.ItemsSource = sortedSource;
                     }
                 }
                 CAPBarPlotModelSeries.InvalidatePlot(true);
@@ -510,8 +510,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 if (newData == null)
                     return;
                 LinearBarSeries barLineSeries = EBarPlotModelSeries.Series.First() as LinearBarSeries;
-                var lineSourses = barLineSeries.ItemsSource as IEnumerable<DataValue>;
-                var copyListData = lineSourses?.ToList();
+                var lineSources = barLineSeries.ItemsSource as IEnumerable<DataValue>;
+                var copyListData = lineSources?.ToList();
                 if (copyListData == null)
                 {
                     return;
@@ -542,8 +542,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
 
                         }
                     }
-                    IOrderedEnumerable<DataValue> sourse = (from c in copySource orderby c.Data select c);
-                    barLineSeries.ItemsSource = sourse;
+                    IOrderedEnumerable<DataValue> sortedSource = (from c in copySource orderby c.Data select c);
+                    barLineSeries.ItemsSource = sortedSource;
                 }
                 EBarPlotModelSeries.InvalidatePlot(true);
             }
