@@ -140,12 +140,12 @@ namespace FTPUploadPlugin
                     {
                         // Each file goes to the server root under its own name, so files with
                         // equal names from different exams would land on the same remote path.
-                        var t = context.WebClient.UploadFileFtp($"{server}/{fibx.Name}", fibx.FullName, username, pwd, domain);
+                        var uploadTask = context.WebClient.UploadFileFtp($"{server}/{fibx.Name}", fibx.FullName, username, pwd, domain);
 
                         // Deletion happens in this callback after the upload task completes, not
                         // in this loop; OnExecute can therefore return before any file has been
                         // sent or removed.
-                        _ftpQueue.Enqueue(fibx.FullName, t, (state) =>
+                        _ftpQueue.Enqueue(fibx.FullName, uploadTask, (state) =>
                         {
                             //state is name
                             if (state == fibx.FullName)
@@ -153,7 +153,7 @@ namespace FTPUploadPlugin
                                 // The callback only runs its body when the state matches this
                                 // file's key; a failed upload keeps the file in staging so a later
                                 // save or print retries it.
-                                var result = t.Result;
+                                var result = uploadTask.Result;
                                 if (!result.HasError)
                                 {
                                     context.Log.Info($"FTPUpload Success, fibx file=" + fibx.FullName);
