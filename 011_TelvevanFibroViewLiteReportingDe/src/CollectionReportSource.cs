@@ -49,12 +49,12 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
                             // Exam and score reports are loaded one after the other, never in
                             // parallel.
                             var examSource = await _examDataSource.GetReportModelAsync(data.ExamUid);
-                            var s = await _scoreDataSource.GetScoreReportAsync(data.RecordID);
+                            var scoreSource = await _scoreDataSource.GetScoreReportAsync(data.RecordID);
 
                             return new CollectionReport()
                             {
                                 ExamReport = examSource,
-                                ScoreReport = s
+                                ScoreReport = scoreSource
                             };
                         }
                     }
