@@ -25,20 +25,20 @@ namespace Telvevan.FSConnect.UserManagement.Services
 
         public async Task<IEnumerable<string>> GetAllAccount(Core.Institution institution)
         {
-            var s = await _dbContext.UserInfoRepo.Connection.GetAllAsync<User>();
+            var users = await _dbContext.UserInfoRepo.Connection.GetAllAsync<User>();
             // Only accounts marked valid are returned.
-            var result = s.Where(i => i.IsValid == true);
-            List<string> a = new List<string>();
+            var result = users.Where(i => i.IsValid == true);
+            List<string> accounts = new List<string>();
             foreach (var item in result)
             {
                 // The comma-separated id list is split and each id is compared whole.
                 // Accounts with no InstitutionId are skipped.
                 if (item.InstitutionId != null && item.InstitutionId.Split(',').Select(x => x.Trim()).Contains(institution.InstitutionId))
                 {
-                    a.Add(item.Account);
+                    accounts.Add(item.Account);
                 }
             }
-            return a;
+            return accounts;
         }
 
         /// <summary>

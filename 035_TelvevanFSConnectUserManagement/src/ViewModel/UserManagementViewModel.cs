@@ -271,14 +271,14 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                 {
                     // Runs on a worker thread. A null result counts as failure in the audit entry
                     // below.
-                    var a = await _userManagementService.DeleteAsync(userViewModel.ID.ToString());
+                    var deleteResult = await _userManagementService.DeleteAsync(userViewModel.ID.ToString());
                     //记录日志
-                    await _userManager.CreateAuditLog(new Core.Data.AuditLog { Place = Resources.ManagementOfUsers, Operate = Resources.AuditLog_DeleteUser_Operate + ":" + userViewModel.Account + "," + Resources.DisplayName + ":" + userViewModel.Name, Result = a != null && (bool)(dynamic)a ? Resources.AuditLog_DeleteUser_SuccessResult : Resources.AuditLog_Faile });
-                    if (a != null)
+                    await _userManager.CreateAuditLog(new Core.Data.AuditLog { Place = Resources.ManagementOfUsers, Operate = Resources.AuditLog_DeleteUser_Operate + ":" + userViewModel.Account + "," + Resources.DisplayName + ":" + userViewModel.Name, Result = deleteResult != null && (bool)(dynamic)deleteResult ? Resources.AuditLog_DeleteUser_SuccessResult : Resources.AuditLog_Faile });
+                    if (deleteResult != null)
                     {
                         // The service result is read dynamically as a bool. Only true shows the
                         // success message and reloads the list.
-                        if ((dynamic)a)
+                        if ((dynamic)deleteResult)
                         {
                             ExecuteOnUIThread(() =>
                             {
@@ -317,8 +317,8 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     {
                         IsBusy = true;
                     }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-                    var s = await _userManagementService.GetAllUsersAsync();
-                    if (s == null)
+                    var users = await _userManagementService.GetAllUsersAsync();
+                    if (users == null)
                     {
                         // When the service returns null, the current list stays as it is.
                         ExecuteOnUIThread(() =>
@@ -331,7 +331,7 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     {
                         ExecuteOnUIThread(() =>
                         {
-                            UserInfos = new ObservableCollection<UserViewModel>(s);
+                            UserInfos = new ObservableCollection<UserViewModel>(users);
                             // These accounts can never be deleted: "admin", "user" and the
                             // signed-in user's own account.
                             List<string> names = new List<string> { "admin", "user", _userManager.CurrentUser.UserName };
