@@ -591,14 +591,14 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     else
                     {
                         var i = IndicationsPieChartItemSource.Count() - 1;
-                        int s;
+                        int colorIndex;
                         do
                         {
                             // Random.Next(0, 9) yields 0 to 8, one index into the nine colors from
                             // SetColor. The loop retries while the pick matches the last or the
                             // first slice.
-                            s = new System.Random().Next(0, 9);
-                        } while (IndicationsPieChartItemSource.Count > 0 && (new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[s])) == IndicationsPieChartItemSource[i].PieColor || new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[s])) == IndicationsPieChartItemSource[0].PieColor));
+                            colorIndex = new System.Random().Next(0, 9);
+                        } while (IndicationsPieChartItemSource.Count > 0 && (new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[colorIndex])) == IndicationsPieChartItemSource[i].PieColor || new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[colorIndex])) == IndicationsPieChartItemSource[0].PieColor));
                         // An exam with no indication only raises an existing "其他" slice. If there
                         // is none, it is not shown at all.
                         if (string.IsNullOrEmpty(newData.Indication))
@@ -616,7 +616,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                         }
                         else
                         {
-                            IndicationsPieChartItemSource.Add(new PieSerise { Percentage = 1, PieColor = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[s])), Title = newData.Indication == null ? "" : newData.Indication });
+                            IndicationsPieChartItemSource.Add(new PieSerise { Percentage = 1, PieColor = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[colorIndex])), Title = newData.Indication == null ? "" : newData.Indication });
                         }
                     }
                     RaisePropertyChanged("IndicationsPieChartItemSource");
@@ -663,11 +663,11 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     {
                         var i = DeptPieChartItemSource.Count() - 1;
                         int oldInt = 0;
-                        int s;
+                        int colorIndex;
                         do
                         {
-                            s = new System.Random().Next(0, 9);
-                        } while (DeptPieChartItemSource.Count > 0 && (new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[s])) == DeptPieChartItemSource[i].PieColor || new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[s])) == DeptPieChartItemSource[oldInt].PieColor));
+                            colorIndex = new System.Random().Next(0, 9);
+                        } while (DeptPieChartItemSource.Count > 0 && (new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[colorIndex])) == DeptPieChartItemSource[i].PieColor || new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[colorIndex])) == DeptPieChartItemSource[oldInt].PieColor));
                         // An empty department is folded into an existing "其他" slice, the same way
                         // as empty indications.
                         if (string.IsNullOrEmpty(newData.ApplyDeptName))
@@ -685,7 +685,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                         }
                         else
                         {
-                            DeptPieChartItemSource.Add(new PieSerise { Percentage = 1, PieColor = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[s])), Title = newData.ApplyDeptName == null ? "" : newData.ApplyDeptName });
+                            DeptPieChartItemSource.Add(new PieSerise { Percentage = 1, PieColor = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[colorIndex])), Title = newData.ApplyDeptName == null ? "" : newData.ApplyDeptName });
                         }
                     }
                     RaisePropertyChanged("DeptPieChartItemSource");
@@ -1444,10 +1444,9 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
         /// <summary>
         /// Number of days in the month of dt. For example, February 2024 gives 29.
         /// </summary>
-        public int GetDay1(DateTime dt)
+        public int GetDaysInMonth(DateTime dt)
         {
-            int daysInMonth = DateTime.DaysInMonth(dt.Year, dt.Month);
-            return daysInMonth;
+            return DateTime.DaysInMonth(dt.Year, dt.Month);
         }
 
         private DataManagementview ExamtoDataMV(Exam exam)
