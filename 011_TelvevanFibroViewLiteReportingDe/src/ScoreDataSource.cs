@@ -319,8 +319,7 @@ namespace Telvevan.FibroViewLite.Reporting.Desktop
         static IConfiguration LoadClientConfigs()
         {
             var clientConfigPath = System.Configuration.ConfigurationManager.AppSettings["Desktop.ConfigFile"] ?? "C:\\telvevan\\fibroscanconnect\\desktop\\conf\\config.json";
-            var clientConfigs = new HybridConfiguration(clientConfigPath);
-            return clientConfigs;
+            return new HybridConfiguration(clientConfigPath);
         }
 
         private string CoalesceString(string strA, string strB)
