@@ -277,8 +277,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
             }
             try
             {
-                var dic = await _db.DictionaryRepo.FindAllAsync<DictionaryItem>(query, d => d.Items);
-                return dic;
+                return await _db.DictionaryRepo.FindAllAsync<DictionaryItem>(query, d => d.Items);
             }
             catch (Exception ex)
             {
@@ -295,8 +294,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
             }
             try
             {
-                var dic = await _db.DictionaryItemRepo.FindAllAsync(query);
-                return dic;
+                return await _db.DictionaryItemRepo.FindAllAsync(query);
             }
             catch (Exception ex)
             {
