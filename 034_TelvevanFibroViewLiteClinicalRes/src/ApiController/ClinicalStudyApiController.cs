@@ -190,7 +190,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch.ApiController
 
                 study.Timestamp = DateTime.UtcNow;
 
-                int result = (int)await _repo.Connection.InsertAsync(study);
+                int result = await _repo.Connection.InsertAsync(study);
 
                 _log.Debug(string.Format("ClinicalStudyApi Created [{0}]", result));
 

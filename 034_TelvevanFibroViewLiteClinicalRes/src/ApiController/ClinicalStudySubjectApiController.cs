@@ -214,7 +214,7 @@ namespace Telvevan.FibroViewLite.ClinicalResearch.ApiController
             {
                 _log.Debug(string.Format("ClinicalStudySubjectApi Create [{0}]", subject));
 
-                int result = (int)await _subjectRepo.Connection.InsertAsync(subject);
+                int result = await _subjectRepo.Connection.InsertAsync(subject);
 
                 _log.Debug(string.Format("ClinicalStudySubjectApi Created [{0}]", result));
 
