@@ -37,8 +37,7 @@ namespace Telvevan.FSConnect.UserManagement.Converters
                 var two = nameRule.Validate(values[1], null).IsValid;
                 var three = passwordRule.Validate(values[2], null).IsValid;
                 var four = passwordRule.Validate(values[3], null).IsValid;
-                var result = one && two && three && four;
-                return result;
+                return one && two && three && four;
             }
             return false;
 
