@@ -652,8 +652,7 @@ namespace Telvevan.FSConnect.DataManagement.Module
 				return null;
 			else if (DateTime.TryParse(birth, out var birthDate))
 			{
-				var dt = birthDate;
-				DateTime birthdayThisYear = dt.Date;
+				DateTime birthdayThisYear = birthDate.Date;
 				DateTime now = (DateTime) examDate;
 				int age = now.Year - birthdayThisYear.Year;
 				if (now.Month < birthdayThisYear.Month || (now.Month == birthdayThisYear.Month && now.Day < birthdayThisYear.Day))

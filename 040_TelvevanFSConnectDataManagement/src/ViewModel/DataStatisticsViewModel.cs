@@ -219,8 +219,8 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 SetColor();
                 // The configured thresholds are strings. They are converted here once per load and
                 // used as share cut-offs by the pie builders.
-                DeptPiePercentageDouble = ((string)DeptPiePercentage).ToDouble();
-                IndicationsPiePercentageDouble = ((string)IndicationsPiePercentage).ToDouble();
+                DeptPiePercentageDouble = DeptPiePercentage.ToDouble();
+                IndicationsPiePercentageDouble = IndicationsPiePercentage.ToDouble();
                 UserInfo user = _userManager.CurrentUser;
                 // With no signed-in user, nothing is queried and the charts keep whatever they
                 // last showed.

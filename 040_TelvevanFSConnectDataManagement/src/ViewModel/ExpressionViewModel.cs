@@ -171,8 +171,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
 			{
 				var desc4Prop = pi.GetCustomAttribute<DescriptionAttribute>();
 				var fieldN = desc4Prop.Description;
-				var property = new KeyValue<string, string>() { Key = fieldN, Value = pi.Name };
-				return property;
+				return new KeyValue<string, string>() { Key = fieldN, Value = pi.Name };
 			});
 		}
 
