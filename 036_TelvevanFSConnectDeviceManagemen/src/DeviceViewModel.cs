@@ -78,11 +78,11 @@ namespace Telvevan.FSConnect.DeviceManagementModule
 
                     //Determine whether the binding organization of the device has changed, 
                     //and if the binding has changed, update the binding information of the device.
-                    var d = await _devicePropertyService.GetByDeviceAndProperty(_device?.SerialNumber, nameof(DevicePropertyTypeEnum.BindInstitutionID));
+                    var bindingProperty = await _devicePropertyService.GetByDeviceAndProperty(_device?.SerialNumber, nameof(DevicePropertyTypeEnum.BindInstitutionID));
 
                     // With a single institution, an active device whose stored binding differs
                     // from it is re-saved at once.
-                    if (d?.Value != ins?.FirstOrDefault()?.InstitutionId && _device?.Active == true)
+                    if (bindingProperty?.Value != ins?.FirstOrDefault()?.InstitutionId && _device?.Active == true)
                     {
                         this.Save();
                         return;
