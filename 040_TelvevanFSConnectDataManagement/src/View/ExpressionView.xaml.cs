@@ -39,7 +39,7 @@ namespace Telvevan.FSConnect.DataManagement.View
             expressionViewModel.Init(this);
             //消息监听
 
-            SubscriberManager<MessageModel>.Register("Experssion1",SetGridViewBingding);
+            SubscriberManager<MessageModel>.Register("Experssion1",SetGridViewBinding);
             // Enables reordering LBoxSort items by drag; items must be ListViewSelectedItem for
             // the manager's type to match.
             ListViewDragDropManager<Module.ListViewSelectedItem> dragMgr = new ListViewDragDropManager<Module.ListViewSelectedItem>(LBoxSort);
@@ -68,7 +68,7 @@ namespace Telvevan.FSConnect.DataManagement.View
         /// Static handler registered for the "Experssion1" message; it currently does nothing with
         /// the message.
         /// </summary>
-        public static void SetGridViewBingding(MessageModel messageModel)
+        public static void SetGridViewBinding(MessageModel messageModel)
         {
 
         }
