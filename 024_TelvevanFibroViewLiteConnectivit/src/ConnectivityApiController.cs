@@ -475,9 +475,9 @@ namespace Telvevan.FibroViewLite.Connectivity
                             // Notify channel change and stop the channel first, then commit the transaction.
                             await this._connectivityManager.NotifyChanged(ChannelChangeAction.Delete, id, null);
                             trans.Commit();
-                            using (var ctivityConn = this._dbContext.GetConnection())
+                            using (var connectivityConn = this._dbContext.GetConnection())
                             {
-                                await ctivityConn.ExecuteAsync($"DELETE FROM channel_message WHERE ChannelId={channel.ID}");
+                                await connectivityConn.ExecuteAsync($"DELETE FROM channel_message WHERE ChannelId={channel.ID}");
                             }
                         }
                         else
@@ -1491,7 +1491,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 var postOutBoundScript = instance.PostOutBoundScript;
                 var preInBoundScript = instance.PreInBoundScript;
                 var responseTemplate = instance.ResponseTemplate;
-                var errroResponseTemplate = instance.ErrorResponseTemplate;
+                var errorResponseTemplate = instance.ErrorResponseTemplate;
                 var respID = instance.ResponseTemplateID;
                 var errorResponseRespID = instance.ErrorResponseTemplateID;
                 using (var conn = this._dbContext.GetFSChannelConnection())
@@ -1499,7 +1499,7 @@ namespace Telvevan.FibroViewLite.Connectivity
 
                     // Every script and template column is overwritten from the body. A null value
                     // clears that column.
-                    if ((await conn.ExecuteAsync("update channel set Script=@script,PostOutBoundScript=@postscript,PreInBoundScript=@prescript,ResponseTemplate=@reponse,ErrorResponseTemplate=@errorreponse,ResponseTemplateID=@reponseID,ErrorResponseTemplateID=@errorreponseID where ID=@id", new { script, id = channelid, prescript = preInBoundScript, reponse = responseTemplate, postscript = postOutBoundScript, errorreponse = errroResponseTemplate, reponseID = respID, errorreponseID = errorResponseRespID })) > 0)
+                    if ((await conn.ExecuteAsync("update channel set Script=@script,PostOutBoundScript=@postscript,PreInBoundScript=@prescript,ResponseTemplate=@reponse,ErrorResponseTemplate=@errorreponse,ResponseTemplateID=@reponseID,ErrorResponseTemplateID=@errorreponseID where ID=@id", new { script, id = channelid, prescript = preInBoundScript, reponse = responseTemplate, postscript = postOutBoundScript, errorreponse = errorResponseTemplate, reponseID = respID, errorreponseID = errorResponseRespID })) > 0)
                     {
                         this._log.Info($"ConnectivityApi UpdateScript success.");
                         return Json(true);

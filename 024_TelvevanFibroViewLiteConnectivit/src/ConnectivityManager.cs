@@ -207,7 +207,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     case ChannelChangeAction.ChannelDeleted: await OnChannelDeleted(channelId); break;
                     case ChannelChangeAction.ChannelStatusUpdated: await OnChannelStatusUpdated(channelId, instance); break;
                     case ChannelChangeAction.ChannelInBoundUpdated: await OnChannelInBoundUpdated(channelId, instance); break;
-                    case ChannelChangeAction.ChannelOutBoundUpdated: await OnChannelOutBoundUpdatd(channelId, instance); break;
+                    case ChannelChangeAction.ChannelOutBoundUpdated: await OnChannelOutBoundUpdated(channelId, instance); break;
                 }
             }
             catch (Exception ex)
@@ -306,7 +306,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             }
         }
 
-        async Task OnChannelOutBoundUpdatd(int channelId, object instance)
+        async Task OnChannelOutBoundUpdated(int channelId, object instance)
         {
             var channelInstance = instance as ChannelInstance;
             var isRunning = _runningChannels.TryGetValue(channelId, out var channel);

@@ -648,7 +648,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             IsBusy = true;
             try
             {
-                var succees = await _connectivityService.UpdateScript(ChannelId, new ChannelInstance { Script = Script,
+                var succeeded = await _connectivityService.UpdateScript(ChannelId, new ChannelInstance { Script = Script,
                     PostOutBoundScript = PostOutBoundScript, PreInBoundScript = PreInBoundScript, ResponseTemplate = ResponseTemplate,
                     ErrorResponseTemplate=ErrorResponseTemplate, ResponseTemplateID= ResponseTemplateID, ErrorResponseTemplateID= ErrorResponseTemplateID });
 
@@ -661,7 +661,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     Result = "失败",
                 };
 
-                if (succees)
+                if (succeeded)
                 {
                     // Reloading the saved channel resets the editors and the dirty baseline to
                     // what the server now holds. The channel name in the audit text comes from

@@ -80,7 +80,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     string request = await Request.Content.ReadAsStringAsync();
                     // The reply content type is taken from the request's Content-Type, so a JSON
                     // caller is answered in JSON.
-                    var resContentType = ResloveContentType(Request.Content.Headers.ContentType);
+                    var resContentType = ResolveContentType(Request.Content.Headers.ContentType);
                     if (execChannel.MessageProcessType == MessageProcessType.Queue)
                     {
                         // Queued messages reply with the default "Xml" media type, whatever the
@@ -140,7 +140,7 @@ namespace Telvevan.FibroViewLite.Connectivity
         /// <summary>
         /// Unknown or missing Content-Type falls back to plain text.
         /// </summary>
-        private static ContentTypes ResloveContentType(MediaTypeHeaderValue type)
+        private static ContentTypes ResolveContentType(MediaTypeHeaderValue type)
         {
             switch (type?.MediaType)
             {

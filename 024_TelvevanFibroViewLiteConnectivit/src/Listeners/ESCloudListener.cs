@@ -217,7 +217,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             }
         }
 
-        public async Task<IEnumerable<IDictionary<string, object>>> PollingESCloudWorklists(ESCloudWorklistSettings settings, IClog loggr = null)
+        public async Task<IEnumerable<IDictionary<string, object>>> PollingESCloudWorklists(ESCloudWorklistSettings settings, IClog logger = null)
         {
             try
             {
@@ -345,7 +345,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                                 }
                                 catch (Exception ex)
                                 {
-                                    loggr?.Warn(ex);
+                                    logger?.Warn(ex);
                                 }
                             }
 
@@ -359,7 +359,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             }
             catch (Exception e)
             {
-                loggr?.Error(e);
+                logger?.Error(e);
                 throw;
             }
         }

@@ -279,7 +279,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                                                        ChannelContext cxt,
                                                        string channelName,
                                                        UpdateType wlUpdateType,
-                                                       UpdateType patientUpdateTytpe)
+                                                       UpdateType patientUpdateType)
         {
             var dateFormats = _setting.DateTimeFormat;
             string[] datetimeFormat = null;
@@ -400,7 +400,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                 // patient mode is not Replace, an existing patient is reused if one is found by
                 // DsPatientUid.
                 object dspatientuid;
-                if (patientUpdateTytpe != UpdateType.Replace &&
+                if (patientUpdateType != UpdateType.Replace &&
                     TryGetValue(KEY_DSPATIENTUID, item, out dspatientuid)
                     && dspatientuid != null)
                 {

@@ -259,10 +259,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
                                                 RecordID = scoreModel.ID
                                             };
 
-                                            var socreRslt = await _patientScoreService.UpdateScoreRecordIdData(matchStandard);
-                                            if (socreRslt != null)
+                                            var scoreResult = await _patientScoreService.UpdateScoreRecordIdData(matchStandard);
+                                            if (scoreResult != null)
                                             {
-                                                if (socreRslt.Key)
+                                                if (scoreResult.Key)
                                                 {
                                                     _log.Info($"定时任务 - 发布FS-Score报告成功 - recordID：{batchProcessData.RecordID}");
                                                 }

@@ -51,9 +51,9 @@ namespace Telvevan.FibroViewLite.Connectivity.View
 
         private void TextBlock_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            var chanel = (e.Source as System.Windows.Controls.TextBlock).Tag as ChannelInstance;
-            _vm.SelectedChannel = chanel;
-            _vm.EditCommand.Execute(chanel);
+            var channel = (e.Source as System.Windows.Controls.TextBlock).Tag as ChannelInstance;
+            _vm.SelectedChannel = channel;
+            _vm.EditCommand.Execute(channel);
         }
     }
 }

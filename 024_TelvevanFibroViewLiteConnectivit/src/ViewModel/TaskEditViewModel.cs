@@ -276,10 +276,10 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             {
                 if (Channels == null || !Channels.Any())
                 {
-                    var channs = await _connectivityService.GetAllChannels();
+                    var channels = await _connectivityService.GetAllChannels();
                     // Only activated channels are offered; the list is fetched once and reused
                     // while it holds any items.
-                    var actChans = channs.Where(c => c.Status == Core.Connectivity.ChannelStatus.Activated);
+                    var actChans = channels.Where(c => c.Status == Core.Connectivity.ChannelStatus.Activated);
                     Channels = new ObservableCollection<ChannelInstance>(actChans);
                 }
             }

@@ -420,7 +420,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DICOM
                 // The worklist's study UID wins when present. Otherwise it is built as root,
                 // serial and exam timestamp. The series UID adds ".1" to it and the SOP instance
                 // UID adds ".11", so all three stay tied to one study.
-                var studyInstanceUID = wl?.DICOMStudyInstanceID ?? $"{orgRootId}.{GetExamSeriamNumberFromArchiveId(exam.ExamUID)}.{exam.Date?.ToString(@"yyyyMMddHHmmss")}";
+                var studyInstanceUID = wl?.DICOMStudyInstanceID ?? $"{orgRootId}.{GetExamSerialNumberFromArchiveId(exam.ExamUID)}.{exam.Date?.ToString(@"yyyyMMddHHmmss")}";
                 dicomFile.Dataset.AddOrUpdate(DicomTag.StudyDate, examTime?.ToString(@"yyyyMMdd"));
                 dicomFile.Dataset.AddOrUpdate(DicomTag.StudyTime, examTime?.ToString(@"HHmmss"));
                 dicomFile.Dataset.AddOrUpdate(DicomTag.StudyInstanceUID, studyInstanceUID);
@@ -504,7 +504,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DICOM
             }
         }
 
-        public static string GetExamSeriamNumberFromArchiveId(string archiveId)
+        public static string GetExamSerialNumberFromArchiveId(string archiveId)
         {
             Match match = Regex.Match(archiveId.Split('_')[0], @"([0-9]+)", RegexOptions.None);
             // Takes the first run of digits from the part before the first underscore and puts "9"

@@ -514,10 +514,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.IO
             // path.
             if (!string.IsNullOrEmpty(RelativeFilePath?.Trim()))
             {
-                string trimedValue = RelativeFilePath?.Trim().TrimStart(new[] { '\\', '/' });
+                string trimmedValue = RelativeFilePath?.Trim().TrimStart(new[] { '\\', '/' });
                 // Leading separators are removed so that Path.Combine keeps DestinationFolder. For
                 // "C:\out" and "/a/b.txt" the result is "C:\out\a/b.txt".
-                destFile = System.IO.Path.Combine(DestinationFolder, trimedValue);
+                destFile = System.IO.Path.Combine(DestinationFolder, trimmedValue);
             }
             else
             {

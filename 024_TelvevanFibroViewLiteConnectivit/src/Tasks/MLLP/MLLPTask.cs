@@ -218,8 +218,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
             }
             else if (Setting.ACKTemplateID != null && _context != null)
             {
-                var messageTempalteService = _context.Container.Resolve<IMessageTemplateService>();
-                var template = await messageTempalteService.GetById(Setting.ACKTemplateID?.ToString());
+                var messageTemplateService = _context.Container.Resolve<IMessageTemplateService>();
+                var template = await messageTemplateService.GetById(Setting.ACKTemplateID?.ToString());
                 if (template != null)
                 {
                     var ackMessage = MessageTemplateParser.Parse(message.JsonMessage, template.TemplateText, template.TemplateEngine);

@@ -478,10 +478,10 @@ namespace Telvevan.Core.Connectivity
             // For polling inbounds, the arriving message only triggers a poll. Each returned child
             // is filtered and processed on its own, and only the last processed child's response
             // is returned. The result is null when no child gets processed.
-            if (this.InBound is IPollingListener polinginginbound)
+            if (this.InBound is IPollingListener pollingInbound)
             {
                 MessageResponse response = null;
-                var children = await polinginginbound.ExecutePolling(context, msg, isDebug);
+                var children = await pollingInbound.ExecutePolling(context, msg, isDebug);
                 if (children != null && children.Any())
                 {
                     foreach (var item in children)
