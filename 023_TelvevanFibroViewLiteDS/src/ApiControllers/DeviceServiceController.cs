@@ -78,7 +78,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             try
             {
                 _log.Info($"Calling Device Service GetBySerialNumberId " + uid);
-                var dev = _svc.GetDeviceBySeriaNumberId(uid);
+                var dev = _svc.GetDeviceBySerialNumberId(uid);
                 _log.Info($"End Calling GetBySerialNumberId. {dev}");
                 return Json(dev);
             }

@@ -125,7 +125,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
                         //if no worklist is found, we still need to fetch exam for publishing report
                         examForPublish = await _examSvc.GetById(request.FibxUid).ConfigureAwait(false);
                     }
-                    await _examDataService.CanPublisReport(examForPublish).ConfigureAwait(false);
+                    await _examDataService.CanPublishReport(examForPublish).ConfigureAwait(false);
                 }
 
 

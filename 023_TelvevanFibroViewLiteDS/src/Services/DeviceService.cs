@@ -80,7 +80,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             }
         }
 
-        public Device GetDeviceBySeriaNumberId(string id)
+        public Device GetDeviceBySerialNumberId(string id)
         {
             if (string.IsNullOrEmpty(id))
             {

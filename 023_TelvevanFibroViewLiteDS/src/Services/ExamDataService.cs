@@ -126,7 +126,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             return false;
         }
 
-        public async Task<bool> CanPublisReport(Telvevan.Core.Data.Exam exam)
+        public async Task<bool> CanPublishReport(Telvevan.Core.Data.Exam exam)
         {
             if (_userManager != null)
             {

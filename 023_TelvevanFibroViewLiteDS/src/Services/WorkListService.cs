@@ -1430,9 +1430,9 @@ namespace Telvevan.FibroViewLite.DS.Services
             return await Query(w => uids.Contains(w.Uid), true);
         }
 
-        public async Task<bool> CreateOrUpdate(IEnumerable<Worklist> worklists, UpdateType patientUpdateType, UpdateType worklsitUpdateType)
+        public async Task<bool> CreateOrUpdate(IEnumerable<Worklist> worklists, UpdateType patientUpdateType, UpdateType worklistUpdateType)
         {
-            return await AddOrUpdate(worklists, patientUpdateType, worklsitUpdateType);
+            return await AddOrUpdate(worklists, patientUpdateType, worklistUpdateType);
         }
 
         public async Task<Worklist> Create(Worklist model)
