@@ -86,7 +86,7 @@ namespace Telvevan.FibroViewLite.Data.Services
         {
             // Returns a single fixed patient whatever the institutionId, with ID 0 and today as
             // the birth date.
-            var pitientList = new List<Core.Data.Patient>()
+            var patientList = new List<Core.Data.Patient>()
             {
                 new Core.Data.Patient()
                 {
@@ -99,7 +99,7 @@ namespace Telvevan.FibroViewLite.Data.Services
                 }
             };
 
-            foreach (var patient in pitientList)
+            foreach (var patient in patientList)
             {
                 yield return patient;
             }
