@@ -598,11 +598,11 @@ namespace Telvevan.FibroViewLite.Connectivity
                     int channelId = 0;
                     // The settings are inserted first because the channel row stores their
                     // generated IDs.
-                    inboundId = (int)await conn.InsertAsync(channel.InBound, trans);
-                    outboundId = (int)await conn.InsertAsync(channel.OutBound, trans);
+                    inboundId = await conn.InsertAsync(channel.InBound, trans);
+                    outboundId = await conn.InsertAsync(channel.OutBound, trans);
                     channel.InBoundId = inboundId;
                     channel.OutBoundId = outboundId;
-                    channelId = (int)await conn.InsertAsync(channel, trans);
+                    channelId = await conn.InsertAsync(channel, trans);
 
                     if (inboundId < 0 || outboundId < 0 || channelId < 0)
                     {
@@ -702,8 +702,8 @@ namespace Telvevan.FibroViewLite.Connectivity
 
                         int inboundId = 0;
                         int outboundId = 0;
-                        inboundId = (int)await conn.InsertAsync(channel.InBound, trans);
-                        outboundId = (int)await conn.InsertAsync(channel.OutBound, trans);
+                        inboundId = await conn.InsertAsync(channel.InBound, trans);
+                        outboundId = await conn.InsertAsync(channel.OutBound, trans);
                         channel.InBoundId = inboundId;
                         channel.OutBoundId = outboundId;
                         await conn.InsertAsync(channel, trans);
@@ -744,11 +744,11 @@ namespace Telvevan.FibroViewLite.Connectivity
                     int inboundId = 0;
                     int outboundId = 0;
                     int channelId = 0;
-                    inboundId = (int)await conn.InsertAsync(channel.InBound, trans);
-                    outboundId = (int)await conn.InsertAsync(channel.OutBound, trans);
+                    inboundId = await conn.InsertAsync(channel.InBound, trans);
+                    outboundId = await conn.InsertAsync(channel.OutBound, trans);
                     channel.InBoundId = inboundId;
                     channel.OutBoundId = outboundId;
-                    channelId = (int)await conn.InsertAsync(channel, trans);
+                    channelId = await conn.InsertAsync(channel, trans);
                     // Return the channel again.
                     var chan = await this.QueryChannelInstance(channelId, conn, trans);
                     trans.Commit();
@@ -953,7 +953,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                             channelMessage.MachineName = Environment.MachineName;
                             // The file is written only after the insert, because its name needs
                             // the generated ID.
-                            messageId = (int)await conn.InsertAsync(channelMessage, trans);
+                            messageId = await conn.InsertAsync(channelMessage, trans);
 
                             if (saveRawToDisk && !string.IsNullOrEmpty(raw))
                             {
@@ -1451,7 +1451,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     this._log.Debug($"GetMessageById Resend [{channelid}][{message}]");
                     // When the insert returns no positive ID, nothing is committed and false is
                     // returned.
-                    if ((int)await conn.InsertAsync(message, trans) > 0)
+                    if (await conn.InsertAsync(message, trans) > 0)
                     {
                         trans.Commit();
                         this._log.Info($"ConnectivityApi Resend channelMessage#{channelid}), success.");

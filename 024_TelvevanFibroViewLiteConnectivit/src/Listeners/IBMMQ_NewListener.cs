@@ -200,12 +200,12 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             var dic = new Dictionary<string, object>();
             try
             {
-                ITaskResult taskCanRun = ((ITask)_task).CanExecute();
+                ITaskResult taskCanRun = _task.CanExecute();
                 clog.Log(taskCanRun);
                 if (taskCanRun.IsSuccess)
                 {
                     clog.Info($"{Name}: TaskCanExecute, then start to Execute.");
-                    var result = ((ITask)_task).Execute();
+                    var result = _task.Execute();
                     clog.Log(result);
                     if (result.IsSuccess)
                     {

@@ -593,7 +593,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
         {
             try
             {
-                return ((IChannelManager)_channelService).GetRunningChannel(channelId);
+                return _channelService.GetRunningChannel(channelId);
             }
             catch (Exception ex)
             {
