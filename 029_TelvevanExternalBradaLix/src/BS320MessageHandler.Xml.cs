@@ -23,7 +23,7 @@ namespace Telvevan.External.BradaLix
 
             // Id is the cache key, so the template compiled first keeps being used for the rest of
             // the process.
-            return Engine.Razor.RunCompile(template, this.Id, model.GetType(), model, (DynamicViewBag)null);
+            return Engine.Razor.RunCompile(template, this.Id, model.GetType(), model, null);
         }
 
         /// <summary>
