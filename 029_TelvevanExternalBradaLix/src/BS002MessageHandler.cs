@@ -18,18 +18,16 @@ namespace Telvevan.External.BradaLix
         {
             // Resolved against the application base directory.
             var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"External/Templates/BS002_Template.cshtml");
-            var message = File.ReadAllText(path);
+            var template = File.ReadAllText(path);
 
             // Round-tripping through JSON turns the dictionary into a JObject, so the template
             // reads values by key at runtime; nested values become JSON tokens rather than their
             // original types.
-            var json = JsonConvert.SerializeObject(dic);
-
-            object v = JsonConvert.DeserializeObject(json);
+            object model = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(dic));
 
             // Id is the template cache key; with it fixed, the first compiled template may be
             // reused for this key.
-            return Engine.Razor.RunCompile(message, this.Id, v.GetType(), v);
+            return Engine.Razor.RunCompile(template, this.Id, model.GetType(), model);
         }
 
         public IDictionary<string, string> BuildHeaders(IDictionary<string, object> dic)

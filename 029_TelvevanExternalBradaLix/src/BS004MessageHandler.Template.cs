@@ -12,13 +12,13 @@ namespace Telvevan.External.BradaLix
 	{
 		private string GenerateXML(IDictionary<string, object> dic)
 		{
-			string text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "External/Templates/BS004_Template.cshtml"));
+			string template = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "External/Templates/BS004_Template.cshtml"));
 			// The JSON round trip turns the dictionary into a JObject, so the template reads
 			// values as dynamic members rather than by dictionary key.
 			object model = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(dic));
 			// Id is the cache key, so the compiled template is reused for the same key even if the
 			// template file changes.
-			return Engine.Razor.RunCompile(text, Id, model.GetType(), model, null);
+			return Engine.Razor.RunCompile(template, Id, model.GetType(), model, null);
 		}
 	}
 }

@@ -22,8 +22,7 @@ namespace Telvevan.External.BradaLix
 
         public string Build(IDictionary<string, object> dic)
         {
-            ExpandoObject source = GetObject(dic);
-            return GenerateXML(source);
+            return GenerateXML(GetObject(dic));
         }
 
         public IDictionary<string, string> BuildHeaders(IDictionary<string, object> dic)

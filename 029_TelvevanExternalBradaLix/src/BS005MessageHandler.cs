@@ -24,11 +24,10 @@ namespace Telvevan.External.BradaLix
             var viewText = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "External/Templates/BS005_Template.cshtml"));
             // Round-tripping through JSON turns the dictionary into a Json.NET object graph, and
             // its runtime type is what the template is compiled against.
-            var str = JsonConvert.SerializeObject(dic);
-            var obj = JsonConvert.DeserializeObject(str);
+            var model = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(dic));
             // The template is compiled and cached under the handler Id, so later calls with the
             // same Id reuse the first compiled template rather than rereading a changed file.
-            return Engine.Razor.RunCompile(viewText, Id, obj.GetType(), obj);
+            return Engine.Razor.RunCompile(viewText, Id, model.GetType(), model);
         }
 
         public IDictionary<string, string> BuildHeaders(IDictionary<string, object> dic)

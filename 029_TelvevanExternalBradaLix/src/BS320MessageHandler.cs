@@ -26,9 +26,7 @@ namespace Telvevan.External.BradaLix
 
         public string Build(IDictionary<string, object> dic)
         {
-            var v = GetObject(dic);
-
-            return GenerateXML(v);
+            return GenerateXML(GetObject(dic));
         }
 
         public IDictionary<string, string> BuildHeaders(IDictionary<string, object> dic)
