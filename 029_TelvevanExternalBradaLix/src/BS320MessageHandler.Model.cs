@@ -211,15 +211,15 @@ namespace Telvevan.External.BradaLix
                                     // decimal, so a value of 85 is written as "8.5kPa" and 123 as
                                     // "12.3kPa". This runs once per order item, so every item gets
                                     // the same figure.
-                                    string CAPType = string.Format("{0}kPa", Math.Round(exam.StiffnessMedianValue.Value / 10d, 1));
-                                    examItem.仪器或医生客观所见信息.Add(new { 信息代码 = "77615-3", 信息描述 = "肝硬度", 提供者 = "SC", 工作场地 = CAPType });
+                                    string stiffnessValue = string.Format("{0}kPa", Math.Round(exam.StiffnessMedianValue.Value / 10d, 1));
+                                    examItem.仪器或医生客观所见信息.Add(new { 信息代码 = "77615-3", 信息描述 = "肝硬度", 提供者 = "SC", 工作场地 = stiffnessValue });
                                 }
                                 if (exam.CAPMedian != null)
                                 {
                                     // CAPMedian is written unscaled with the unit appended, so 250
                                     // becomes "250db/m".
-                                    string strCardValue = string.Format("{0}db/m", exam.CAPMedian);
-                                    examItem.仪器或医生客观所见信息.Add(new { 信息代码 = "81894-8", 信息描述 = "超声衰减", 提供者 = "SC", 工作场地 = strCardValue });
+                                    string capValue = string.Format("{0}db/m", exam.CAPMedian);
+                                    examItem.仪器或医生客观所见信息.Add(new { 信息代码 = "81894-8", 信息描述 = "超声衰减", 提供者 = "SC", 工作场地 = capValue });
                                 }
                             }
                         }

@@ -39,17 +39,17 @@ namespace Telvevan.External.BradaLix
         /// Depth-first search with backtracking. If a matching child has no match further down the
         /// path, the next sibling is tried, so the first complete match in document order wins.
         /// </summary>
-        static XElement FindChild(XContainer element, string[] path, int pathDepeth)
+        static XElement FindChild(XContainer element, string[] path, int pathDepth)
         {
-            if (element == null || pathDepeth >= path.Length)
+            if (element == null || pathDepth >= path.Length)
             {
                 return null;
             }
 
             // "item[a=1][b=2]" splits into "item", "a=1" and "b=2", giving two filters.
-            string[] pathProp = path[pathDepeth].Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
-            string chileName = pathProp[0];
-            var children = element.Elements(XName.Get(chileName, Namespace));
+            string[] pathProp = path[pathDepth].Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
+            string elementName = pathProp[0];
+            var children = element.Elements(XName.Get(elementName, Namespace));
             if (children.Count() == 0)
             {
                 return null;
@@ -77,13 +77,13 @@ namespace Telvevan.External.BradaLix
 
                     if (match)
                     {
-                        if (pathDepeth == path.Length - 1)
+                        if (pathDepth == path.Length - 1)
                         {
                             return child;
                         }
                         else
                         {
-                            var result = FindChild(child, path, pathDepeth + 1);
+                            var result = FindChild(child, path, pathDepth + 1);
                             if (result != null)
                             {
                                 return result;
@@ -106,8 +106,8 @@ namespace Telvevan.External.BradaLix
         {
             // Returns the first child with this name whose filters all hold, or null if none does.
             string[] pathValue = childName.Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
-            string chileName = pathValue[0];
-            foreach (var child in element.Elements(XName.Get(chileName, Namespace)))
+            string elementName = pathValue[0];
+            foreach (var child in element.Elements(XName.Get(elementName, Namespace)))
             {
                 if (MatchProperties(child, pathValue))
                 {
@@ -129,8 +129,8 @@ namespace Telvevan.External.BradaLix
             if (element != null)
             {
                 string[] pathValue = childName.Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
-                string chileName = pathValue[0];
-                var children = element.Elements(XName.Get(chileName, Namespace));
+                string elementName = pathValue[0];
+                var children = element.Elements(XName.Get(elementName, Namespace));
                 // The index counts every child with this name, not only the ones that pass the
                 // filters. If the child at that position fails a filter, the result is null even
                 // when a later child would match. A negative index passes this check, and
@@ -252,9 +252,9 @@ namespace Telvevan.External.BradaLix
             }
 
             string[] pathValue = childName.Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries);
-            string chileName = pathValue[0];
+            string elementName = pathValue[0];
 
-            var children = element.Elements(XName.Get(chileName, Namespace));
+            var children = element.Elements(XName.Get(elementName, Namespace));
 
             // Unlike ChildAt, this index counts only matching children, starting at 0 with no
             // gaps.
