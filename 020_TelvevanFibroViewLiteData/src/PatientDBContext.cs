@@ -54,10 +54,10 @@ namespace Telvevan.FibroViewLite.Data
 
             using (var conn = GetConnection())
             {
-                var v = await conn.GetAsync<Core.Data.Patient>(pid);
+                var patient = await conn.GetAsync<Core.Data.Patient>(pid);
                 // When no row matches, the array holds a single null element rather than being
                 // empty.
-                return new Core.Data.Patient[] { v };
+                return new Core.Data.Patient[] { patient };
             }
         }
 
@@ -80,18 +80,18 @@ namespace Telvevan.FibroViewLite.Data
                     using (var conn = GetConnection())
                     {
                         int id = 0;
-                        using (var transation = conn.BeginTransaction())
+                        using (var transaction = conn.BeginTransaction())
                         {
                             try
                             {
                                 // InsertAsync returns the generated key, which becomes the
                                 // method's result.
-                                id = await transation.Connection.InsertAsync(patient, transation);
-                                transation.Commit();
+                                id = await transaction.Connection.InsertAsync(patient, transaction);
+                                transaction.Commit();
                             }
                             catch (Exception e)
                             {
-                                transation.Rollback();
+                                transaction.Rollback();
                                 // Rethrows after rollback so the caller sees the original failure.
                                 throw;
                             }
@@ -138,8 +138,7 @@ namespace Telvevan.FibroViewLite.Data
             // The copy is taken before the insert so the caller's object is left as it was, and
             // the copy gets the new ID.
             var result = (Core.Data.Patient)patient.Clone();
-            var o = await InsertOrUpdate(patient);
-            result.ID = o;
+            result.ID = await InsertOrUpdate(patient);
             return result;
         }
 
@@ -172,9 +171,9 @@ namespace Telvevan.FibroViewLite.Data
 
         public async Task<bool> Update(Core.Data.Patient patient)
         {
-            var r = await InsertOrUpdate(patient);
+            var id = await InsertOrUpdate(patient);
             // An update that matched no row returns -1 and so reports false.
-            return r > 0;
+            return id > 0;
         }
 
         public Task<bool> Remove(string key)
