@@ -69,8 +69,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             {
                 using (var db = dbProvider.GetDb())
                 {
-                    var d = db.GetDeviceById(id);
-                    return d;
+                    return db.GetDeviceById(id);
                 }
             }
             catch (Exception ex)
@@ -94,9 +93,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                     {
                         return null;
                     }
-                    var d= db.GetTable<Device>().FirstOrDefault(x => x.SerialNumber == id);
-               
-                    return d;
+                    return db.GetTable<Device>().FirstOrDefault(x => x.SerialNumber == id);
                 }
             }
             catch (Exception ex)

@@ -160,17 +160,17 @@ namespace Telvevan.FibroViewLite.DS.Services
         {
             int pid = 0;
             patient.Ts = DateTime.UtcNow;
-            using (var transation = dbContext.BeginTransaction())
+            using (var transaction = dbContext.BeginTransaction())
             {
                 try
                 {
-                    pid = await transation.Connection.InsertAsync<Patient>(patient, transation);
-                    transation.Commit();
+                    pid = await transaction.Connection.InsertAsync<Patient>(patient, transaction);
+                    transaction.Commit();
                 }
                 catch (Exception ex)
                 {
 
-                    transation.Rollback();
+                    transaction.Rollback();
                     logger.Error(ex);
                     return -1;
                 }
