@@ -20,9 +20,9 @@ namespace Telvevan.FibroViewLite.IBMMQ7_0_0_4
         public IDictionary<string, object> ReceiveMessage = null;
         private readonly ILogger logger;
 
-        public IBMMQ7(IBMMQSetting IBMMQSetting, ILogger logger)
+        public IBMMQ7(IBMMQSetting setting, ILogger logger)
         {
-            this.Setting = IBMMQSetting;
+            this.Setting = setting;
             this.logger = logger;
             this.logger.Info(" IBM MQ Version : "+ "7.5.0.0");
             this.ReceiveMessage = new Dictionary<string, object>();
@@ -58,13 +58,13 @@ namespace Telvevan.FibroViewLite.IBMMQ7_0_0_4
             // An existing manager is reused, so repeated calls open at most one connection.
             if (this.mQQueueManager == null)
             {
-                var mqm = new Hashtable();
-                mqm.Add("hostname", Setting.Host);
-                mqm.Add("channel", Setting.Channel);
-                mqm.Add("port", Setting.Port);
-                mqm.Add("userID", Setting.User);
-                mqm.Add("password", Setting.Password);
-                this.mQQueueManager = new MQQueueManager(Setting.QueueManager, mqm);
+                var properties = new Hashtable();
+                properties.Add("hostname", Setting.Host);
+                properties.Add("channel", Setting.Channel);
+                properties.Add("port", Setting.Port);
+                properties.Add("userID", Setting.User);
+                properties.Add("password", Setting.Password);
+                this.mQQueueManager = new MQQueueManager(Setting.QueueManager, properties);
             }
         }
 
@@ -136,15 +136,15 @@ namespace Telvevan.FibroViewLite.IBMMQ7_0_0_4
 		/// </summary>
 		private string BytesToHexString(byte[] bytes)
         {
-            var str = string.Empty;
+            var hex = string.Empty;
             if (bytes!=null)
             {
                 for (int i = 0; i < bytes.Length; i++)
                 {
-                    str += bytes[i].ToString("X2");
+                    hex += bytes[i].ToString("X2");
                 }
             }
-            return str;
+            return hex;
         }
 
         private void CheckMQSetting(IBMMQSetting setting, ref TaskResult result)
