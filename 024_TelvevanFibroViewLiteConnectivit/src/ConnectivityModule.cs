@@ -435,11 +435,11 @@ namespace Telvevan.FibroViewLite.Connectivity
                         var mSqlInfo = migrationData.Value;
                         // Unlike the runtime strings, these omit the timeout and pool size
                         // settings, so the MySql.Data defaults apply to the migration target.
-                        string msqlDBConnectionString = string.Format("server={0};Port={1};User Id={2};password={3};Database={4}_connectivity;charset=utf8mb4;SslMode=Disabled;", mSqlInfo.ServerName, mSqlInfo.Port, mSqlInfo.UserName, mSqlInfo.PassWord, mSqlInfo.DataBaseName);
-                        string msqlLogDBConnectionString = string.Format("server={0};Port={1};User Id={2};password={3};Database={4}_connectivity_log;charset=utf8mb4;SslMode=Disabled;", mSqlInfo.ServerName, mSqlInfo.Port, mSqlInfo.UserName, mSqlInfo.PassWord, mSqlInfo.DataBaseName);
-                        var dbProvider = new ConnectivityDBProvider(new MySqlDBProvider(null)) { ConnectionString = msqlDBConnectionString };
+                        string mySqlDBConnectionString = string.Format("server={0};Port={1};User Id={2};password={3};Database={4}_connectivity;charset=utf8mb4;SslMode=Disabled;", mSqlInfo.ServerName, mSqlInfo.Port, mSqlInfo.UserName, mSqlInfo.PassWord, mSqlInfo.DataBaseName);
+                        string mySqlLogDBConnectionString = string.Format("server={0};Port={1};User Id={2};password={3};Database={4}_connectivity_log;charset=utf8mb4;SslMode=Disabled;", mSqlInfo.ServerName, mSqlInfo.Port, mSqlInfo.UserName, mSqlInfo.PassWord, mSqlInfo.DataBaseName);
+                        var dbProvider = new ConnectivityDBProvider(new MySqlDBProvider(null)) { ConnectionString = mySqlDBConnectionString };
                         var logDbProvider = new ConnectivityDBProvider(new MySqlDBProvider(null));
-                        logDbProvider.ConnectionString = msqlLogDBConnectionString;
+                        logDbProvider.ConnectionString = mySqlLogDBConnectionString;
                         InitDBSchema(dbProvider);
                         InitLogDBSchema(logDbProvider);
                     }

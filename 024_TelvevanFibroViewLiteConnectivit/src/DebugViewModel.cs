@@ -588,20 +588,20 @@ namespace Telvevan.FibroViewLite.Connectivity
 
         public string PreInBoundScript => _dview?.textEditorPreInBoundScript?.Text;
 
-        private string _respose;
-        private string _errorrespose;
+        private string _response;
+        private string _errorResponse;
 
         public string ResponseTemplate
         {
             get
             {
-                return _respose;
+                return _response;
             }
             set
             {
-                if (_respose != value)
+                if (_response != value)
                 {
-                    _respose = value;
+                    _response = value;
                     SetDirty(nameof(ResponseTemplate), true);
                     RaisePropertyChanged(nameof(ResponseTemplate));
                 }
@@ -612,13 +612,13 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             get
             {
-                return _errorrespose;
+                return _errorResponse;
             }
             set
             {
-                if (_errorrespose != value)
+                if (_errorResponse != value)
                 {
-                    _errorrespose = value;
+                    _errorResponse = value;
                     SetDirty(nameof(ErrorResponseTemplate), true);
                     RaisePropertyChanged(nameof(ErrorResponseTemplate));
                 }
@@ -701,18 +701,18 @@ namespace Telvevan.FibroViewLite.Connectivity
             _types = Enum.GetValues(typeof(ContentTypes)) as ContentTypes[];
         }
 
-        private bool _overideRaw;
+        private bool _overrideRaw;
         public bool OverrideRawMessage
         {
             get
             {
-                return _overideRaw;
+                return _overrideRaw;
             }
             set
             {
-                if (_overideRaw != value)
+                if (_overrideRaw != value)
                 {
-                    _overideRaw = value;
+                    _overrideRaw = value;
                     RaisePropertyChanged(nameof(OverrideRawMessage));
                 }
 
@@ -723,7 +723,7 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             get
             {
-                return !_overideRaw;
+                return !_overrideRaw;
             }
         }
 

@@ -230,7 +230,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
         private async Task<bool> WaitFileRelease(string path, double timeout = 2000)
         {
             var startTime = DateTime.Now;
-            var fileOpenned = true;
+            var fileOpened = true;
             try
             {
                 if (File.Exists(path))
@@ -242,18 +242,18 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             }
             catch (IOException)
             {
-                fileOpenned = false;
+                fileOpened = false;
             }
             var currentTime = (DateTime.Now - startTime).TotalMilliseconds;
 
-            if (!fileOpenned && currentTime < timeout)
+            if (!fileOpened && currentTime < timeout)
             {
                 await Task.Delay(500);
                 currentTime = (DateTime.Now - startTime).TotalMilliseconds;
                 _log.Info($"FileSystemListener wait, file in use or not ready, wait {currentTime:f2}ms with timout left {timeout - currentTime:f2}ms. file = {path}");
                 return await WaitFileRelease(path, timeout - currentTime);
             }
-            return fileOpenned;
+            return fileOpened;
         }
 
         /// <summary>

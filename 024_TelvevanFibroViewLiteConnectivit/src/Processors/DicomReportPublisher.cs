@@ -55,10 +55,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                     var succeeded = true;
                     if (data != null)
                     {
-                        var canl = _task.CanExecute();
-                        context.Log(canl);
-                        succeeded = canl.IsSuccess;
-                        if (canl.IsSuccess)
+                        var taskCanRun = _task.CanExecute();
+                        context.Log(taskCanRun);
+                        succeeded = taskCanRun.IsSuccess;
+                        if (taskCanRun.IsSuccess)
                         {
 
 

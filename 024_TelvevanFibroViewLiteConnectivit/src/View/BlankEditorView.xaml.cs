@@ -21,7 +21,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             return string.Empty;
         }
 
-        internal override object OnSetContentString(string cotent)
+        internal override object OnSetContentString(string content)
         {
             // The stored content is ignored. A fresh placeholder object is returned in place of a
             // view model.

@@ -14,7 +14,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
 
         private IObservableObject _observableObject;
 
-        internal abstract object OnSetContentString(string cotent);
+        internal abstract object OnSetContentString(string content);
         internal abstract string OnGetContentString();
 
         public bool IsDirty => _observableObject?.IsDirty ?? false;
@@ -25,9 +25,9 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             set => SetContentString(value);
         }
 
-        private void SetContentString(string cotent)
+        private void SetContentString(string content)
         {
-            var contentObj = OnSetContentString(cotent);
+            var contentObj = OnSetContentString(content);
             _observableObject = new ObservableObject<object>(contentObj);
         }
 

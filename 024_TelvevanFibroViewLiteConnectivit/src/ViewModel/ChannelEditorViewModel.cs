@@ -392,7 +392,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                 // If the current editor has unsaved changes, the new method is refused. The field
                 // keeps its old value and no PropertyChanged is raised, so the binding reads back
                 // the old method.
-                if (CheckBeforeInBoundMenthodChanges())
+                if (CheckBeforeInBoundMethodChanges())
                 {
                     _inBoundMethod = value;
                     RaisePropertyChanged("InBoundMethod");
@@ -487,7 +487,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             IsBusy = false;
         }
 
-        private bool CheckBeforeInBoundMenthodChanges()
+        private bool CheckBeforeInBoundMethodChanges()
         {
             if (InBoundEditorView?.IsDirty ?? false)
             {
@@ -589,7 +589,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             {
                 // Same rule as InBoundMethod: a dirty outbound editor blocks the method change and
                 // the old value stays.
-                if (CheckBeforeOutBoundMenthodChanges())
+                if (CheckBeforeOutBoundMethodChanges())
                 {
                     _outBoundMethod = value;
                     RaisePropertyChanged("OutBoundMethod");
@@ -637,7 +637,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             }
         }
 
-        private bool CheckBeforeOutBoundMenthodChanges()
+        private bool CheckBeforeOutBoundMethodChanges()
         {
             if (OutBoundEditorView?.IsDirty ?? false)
             {
@@ -754,11 +754,11 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         {
             get
             {
-                return _deleteChannelCommand ?? (_deleteChannelCommand = new RelayCommand(DeleleChannel));
+                return _deleteChannelCommand ?? (_deleteChannelCommand = new RelayCommand(DeleteChannel));
             }
         }
 
-        async void DeleleChannel()
+        async void DeleteChannel()
         {
             if (SelectedChannel != null)
             {

@@ -231,12 +231,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             {
                 if (this._deleteChannelCommand == null)
                 {
-                    this._deleteChannelCommand = new RelayCommand(this.DeleleChannel, this.IsDeleteChannelCommandEnabled);
+                    this._deleteChannelCommand = new RelayCommand(this.DeleteChannel, this.IsDeleteChannelCommandEnabled);
                 }
                 return this._deleteChannelCommand;
             }
         }
-        private async void DeleleChannel()
+        private async void DeleteChannel()
         {
             try
             {

@@ -358,15 +358,15 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             switch (value)
             {
                 case TemplateEngineType.DotLiquid:
-                    SetDotliquidHighlightDefination();
+                    SetDotliquidHighlightDefinition();
                     break;
                 case TemplateEngineType.CSharp:
-                    SetCSharpHighlightDefination();
+                    SetCSharpHighlightDefinition();
                     break;
             }
         }
 
-        private void SetDotliquidHighlightDefination()
+        private void SetDotliquidHighlightDefinition()
         {
             var assembly = Assembly.GetExecutingAssembly();
             // The .xshd file is read from this assembly's embedded resources. The resource name is
@@ -381,7 +381,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             }
         }
 
-        private void SetCSharpHighlightDefination()
+        private void SetCSharpHighlightDefinition()
         {
             // Uses AvalonEdit's built-in definition registered under the name "C#". If no
             // definition has that name, the result is null and the editor shows no highlighting.

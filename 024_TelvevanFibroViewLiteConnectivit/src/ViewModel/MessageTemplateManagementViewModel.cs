@@ -59,7 +59,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// <summary>
         /// 消息模板数据
         /// </summary>
-        private ObservableCollection<MessageTemplate> _messageTemplatess;
+        private ObservableCollection<MessageTemplate> _messageTemplates;
 
         private MessageTemplate _selectedMessageTemplate;
 
@@ -187,10 +187,10 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// </summary>
         public ObservableCollection<MessageTemplate> MessageTemplates
         {
-            get { return _messageTemplatess; }
+            get { return _messageTemplates; }
             set
             {
-                _messageTemplatess = value;
+                _messageTemplates = value;
                 OnPropertyChanged(() => MessageTemplates);
             }
         }

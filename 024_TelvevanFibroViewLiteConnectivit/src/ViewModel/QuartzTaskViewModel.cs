@@ -30,7 +30,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             RefershTaskCommand = new RelayCommand(RefershTask);
             StarTaskCommand = new RelayCommand<TaskEditInfo>(StarTask);
             StopTaskCommand = new RelayCommand<TaskEditInfo>(StopTask);
-            EditQuzrtzTaskCommand = new RelayCommand<TaskEditInfo>(EditQuzrtzTask);
+            EditQuzrtzTaskCommand = new RelayCommand<TaskEditInfo>(EditQuartzTask);
 
         }
         protected override void OnViewLoaded()
@@ -38,7 +38,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             base.OnViewLoaded();
             RefershTask();
         }
-        private void EditQuzrtzTask(TaskEditInfo task)
+        private void EditQuartzTask(TaskEditInfo task)
         {
             try
             {

@@ -41,7 +41,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         public PublishStatusEnums _selectPublishStatus;
         private readonly IConnectivityService _connectivityService;
         private ObservableCollection<ChannelInstance> _channels;
-        private ChannelInstance _selectedhannel;
+        private ChannelInstance _selectedChannel;
         private readonly ITaskWizardServiceProxy _taskWizardService;
         private readonly IConfiguration _configService;
         private readonly IClientWorkspace _workSpaceService;
@@ -345,7 +345,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         /// <summary>
         /// 根据报告类型筛选模板
         /// </summary>
-        private void FiltTemplates()
+        private void FilterTemplates()
         {
             // _templates must be loaded first; until GetTemplates has filled them, nothing is
             // filtered.
@@ -395,7 +395,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             }
 
             ReportTemplateModels = new ObservableCollection<ReportTemplateModel>(_templates);
-            FiltTemplates();
+            FilterTemplates();
         }
 
         public ObservableCollection<ReportTemplateModel> ReportTemplateModels
@@ -440,7 +440,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             {
                 this.SetProperty(ref this.selectedActionDataType, value, () => this.SelectedActionDataType);
                 //根据报告类型显示模板
-                FiltTemplates();
+                FilterTemplates();
             }
         }
         public PublishStatusEnums SelectPublishStatus
@@ -468,12 +468,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         {
             get
             {
-                return this._selectedhannel;
+                return this._selectedChannel;
             }
 
             set
             {
-                this.SetProperty(ref this._selectedhannel, value, () => this.SelectedChannel);
+                this.SetProperty(ref this._selectedChannel, value, () => this.SelectedChannel);
             }
         }
     }

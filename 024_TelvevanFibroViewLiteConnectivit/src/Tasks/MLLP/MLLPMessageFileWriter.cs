@@ -48,7 +48,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
             WriteToFile(sb.ToString(), _inDirectory);
         }
 
-        public void MesssageOut(string msg)
+        public void MessageOut(string msg)
         {
             var sb = new StringBuilder();
             sb.AppendFormat("Message Sent: {0}", DateTime.Now);

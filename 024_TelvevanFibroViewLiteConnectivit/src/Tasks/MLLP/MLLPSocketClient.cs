@@ -190,7 +190,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
         {
             try
             {
-                MessageFileWriter.MesssageOut(hl7Message);
+                MessageFileWriter.MessageOut(hl7Message);
 
                 var messageHeader = HL7V2MessageHelper.GetMessageHeader(hl7Message);
                 byte[] buffer = HL7V2MessageHelper.GetHL7MessageBytes(hl7Message);

@@ -164,7 +164,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MQ
             {
                 // Runs on failure too; msgId is then null and the writer uses an err_ timestamp
                 // file name.
-                _mqFileWriter.MesssageOut(msgId, message, headers);
+                _mqFileWriter.MessageOut(msgId, message, headers);
             }
         }
 

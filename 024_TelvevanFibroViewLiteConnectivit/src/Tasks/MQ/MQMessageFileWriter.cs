@@ -46,7 +46,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MQ
             WriteToFile(msgId, sb.ToString(), this._inDir);
         }
 
-        public void MesssageOut(string msgId, string msg, IDictionary<string, string> headers)
+        public void MessageOut(string msgId, string msg, IDictionary<string, string> headers)
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("Message#{0} Sent: {1}", msgId, DateTime.Now);

@@ -205,9 +205,9 @@ namespace Telvevan.Core.Connectivity
                         if (msg.ExternalId != externalId && await Task.Run(() => this.IsDuplicated(msg), tokenSource.Token))
                         {
                             msg.Status = JobStatus.Duplicated;
-                            var erroResponse = await this.BuildErrorResponse(msg);
-                            object duplicatedResponse = erroResponse?.Response;
-                            response = MessageResponse.Create(duplicatedResponse, msg.Data, erroResponse.ContentType);
+                            var errorResponse = await this.BuildErrorResponse(msg);
+                            object duplicatedResponse = errorResponse?.Response;
+                            response = MessageResponse.Create(duplicatedResponse, msg.Data, errorResponse.ContentType);
                             return response;
                         }
                     }
