@@ -30,7 +30,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             _userManager = userManager;
         }
 
-        public class FibxUploadResponseInteral
+        public class FibxUploadResponseInternal
         {
             public bool IsUploadCompleted { get; set; }
             public string IsUploadSuccess { get; set; }
@@ -39,7 +39,7 @@ namespace Telvevan.FibroViewLite.DS.Services
 
         }
 
-        public async Task<FibxUploadResponseInteral> SavePatient(PatientUploadRequest req, Dtos.Device device = null)
+        public async Task<FibxUploadResponseInternal> SavePatient(PatientUploadRequest req, Dtos.Device device = null)
         {
             if (req == null)
             {
@@ -65,7 +65,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                         pid = await AddPatient(req.Patient.ToPatient());
                         if (pid == -1)
                         {
-                            return new FibxUploadResponseInteral { IsUploadCompleted = false, IsUploadSuccess = "false", PatientId = null };
+                            return new FibxUploadResponseInternal { IsUploadCompleted = false, IsUploadSuccess = "false", PatientId = null };
                         }
                     }
                     else
@@ -83,10 +83,10 @@ namespace Telvevan.FibroViewLite.DS.Services
                 {
                     if (!await AssignPatient(fibuid, pid))
                     {
-                        return new FibxUploadResponseInteral { IsUploadCompleted = false, IsUploadSuccess = "false", PatientId = pid };
+                        return new FibxUploadResponseInternal { IsUploadCompleted = false, IsUploadSuccess = "false", PatientId = pid };
                     }
                 }
-                return new FibxUploadResponseInteral { IsUploadCompleted = true, IsUploadSuccess = "true", PatientId = pid };
+                return new FibxUploadResponseInternal { IsUploadCompleted = true, IsUploadSuccess = "true", PatientId = pid };
             }
 
             catch (Exception ex)
