@@ -85,14 +85,14 @@ namespace Telvevan.FibroViewLite.Connectivity
                     {
                         // Queued messages reply with the default "Xml" media type, whatever the
                         // request type was.
-                        MessageResponse reslut = await execChannel.EnqueueMessage(JobMessage.NewArrive(request, null, null,null, resContentType));
-                        response.Content = StringContent(reslut?.Response?.ToString());
+                        MessageResponse result = await execChannel.EnqueueMessage(JobMessage.NewArrive(request, null, null,null, resContentType));
+                        response.Content = StringContent(result?.Response?.ToString());
                     }
                     else if (execChannel.MessageProcessType == MessageProcessType.Direct)
                     {
-                        MessageResponse reslut = await execChannel.Execute(request,new MessageData(), resContentType);
+                        MessageResponse result = await execChannel.Execute(request,new MessageData(), resContentType);
                         // Direct execution replies in the content type the channel returns.
-                        response.Content = StringContent(reslut?.Response?.ToString(), reslut.ContentType.ToString());
+                        response.Content = StringContent(result?.Response?.ToString(), result.ContentType.ToString());
                     }
                     else
                     {

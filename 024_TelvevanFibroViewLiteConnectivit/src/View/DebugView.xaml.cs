@@ -26,7 +26,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             InitializeComponent();
             vm.Init(this);
             _configuration = configuration;
-            LoadComplitionData();
+            LoadCompletionData();
 
             textEditorPreInBoundScript.TextArea.TextEntering += TextArea_TextEntering;
             textEditorPreInBoundScript.TextArea.TextEntered += PreInBoundScriptTextArea_TextEntered;
@@ -64,9 +64,9 @@ namespace Telvevan.FibroViewLite.Connectivity.View
 
         private void ProcessTextEntered(TextCompositionEventArgs e, string text, ICSharpCode.AvalonEdit.Editing.TextArea ta)
         {
-            if (e.Text == "." && !string.IsNullOrEmpty(text) && _complitionData.ContainsKey(text))
+            if (e.Text == "." && !string.IsNullOrEmpty(text) && _completionData.ContainsKey(text))
             {
-                MyCompletionData[] data = _complitionData[text];
+                MyCompletionData[] data = _completionData[text];
 
                 completionWindow = new CompletionWindow(ta);
 
@@ -86,9 +86,9 @@ namespace Telvevan.FibroViewLite.Connectivity.View
 
             if (!string.IsNullOrEmpty(text) && char.IsLetter(e.Text[0]))
             {
-                if (_complitionData.ContainsKey("Index"))
+                if (_completionData.ContainsKey("Index"))
                 {
-                    var data = _complitionData["Index"];
+                    var data = _completionData["Index"];
                     if (completionWindow == null && data.Any(i => i.Text.StartsWith(text)))
                     {
                         completionWindow = new CompletionWindow(ta);
@@ -109,19 +109,19 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             }
         }
 
-        private static Dictionary<string, MyCompletionData[]> _complitionData;
+        private static Dictionary<string, MyCompletionData[]> _completionData;
 
-        private void LoadComplitionData()
+        private void LoadCompletionData()
         {
             var value = _configuration.GetValue<IDictionary<string, object>>((KeyPath)"CodeComplition");
-            _complitionData = new Dictionary<string, MyCompletionData[]>();
+            _completionData = new Dictionary<string, MyCompletionData[]>();
             try
             {
                 foreach (var item in value)
                 {
                     if (item.Value is IEnumerable<dynamic> entries)
                     {
-                        _complitionData.Add(item.Key, entries.Select(l => new MyCompletionData($"{l.Text}", $"{l.Desc}")).ToArray());
+                        _completionData.Add(item.Key, entries.Select(l => new MyCompletionData($"{l.Text}", $"{l.Desc}")).ToArray());
                     }
                 }
             }

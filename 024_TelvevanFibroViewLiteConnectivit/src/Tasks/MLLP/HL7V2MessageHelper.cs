@@ -13,9 +13,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
         /// <summary>
         /// Looks for one framed message anywhere in the buffer. Both markers are searched
         /// independently, so an end marker that appears before the begin marker yields false and
-        /// leaves both outputs null. Bytes before the begin marker are not returned in lefted.
+        /// leaves both outputs null. Bytes before the begin marker are not returned in remaining.
         /// </summary>
-        public static bool FindHL7Message(List<byte> bytesBuffer, out byte[] message, out byte[] lefted)
+        public static bool FindHL7Message(List<byte> bytesBuffer, out byte[] message, out byte[] remaining)
         {
             int beginIndex;
 
@@ -32,17 +32,17 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
                 int messageLength = endIndex - messageStartIndex;
                 message = HL7V2ByteHelper.CopyBytes(bytesBuffer, messageStartIndex, messageLength);
 
-                // Get lefted data.
-                int leftedStartIndex = endIndex + HL7V2MessageConstant.EndBytes.Length;
+                // Get remaining data.
+                int remainingStartIndex = endIndex + HL7V2MessageConstant.EndBytes.Length;
                 // Whatever follows the end marker, possibly the start of the next message, for the
                 // caller to keep buffering.
-                int leftedLength = bytesBuffer.Count - leftedStartIndex;
-                lefted = HL7V2ByteHelper.CopyBytes(bytesBuffer, leftedStartIndex, leftedLength);
+                int remainingLength = bytesBuffer.Count - remainingStartIndex;
+                remaining = HL7V2ByteHelper.CopyBytes(bytesBuffer, remainingStartIndex, remainingLength);
 
                 return true;
             }
             message = null;
-            lefted = null;
+            remaining = null;
             return false;
         }
 
