@@ -11,13 +11,13 @@ namespace Telvevan.FibroViewLite.DS
             XDocument xDoc = XDocument.Parse(requestXml);
             var model = xDoc.Element2("FibxSigninRequest").Element2("DeviceData").Element2("Hardware").Element2("Model").Value;
             var sn = xDoc.Element2("FibxSigninRequest").Element2("DeviceData").Element2("Hardware").Element2("SerialNumber").Value;
-            var softewareVersion = xDoc.Element2("FibxSigninRequest").Element2("DeviceData").Element2("Hardware").Element2("SoftwareVersion").Value;
+            var softwareVersion = xDoc.Element2("FibxSigninRequest").Element2("DeviceData").Element2("Hardware").Element2("SoftwareVersion").Value;
             var culture = xDoc.Element2("FibxSigninRequest").Element2("DeviceData").Element2("Culture").Value;
             return new SigninRequest
             {
                 Model = model,
                 SN = sn,
-                SoftewareVersion = softewareVersion,
+                SoftewareVersion = softwareVersion,
                 Culture = culture,
                 RawData = requestXml
             };
@@ -28,12 +28,12 @@ namespace Telvevan.FibroViewLite.DS
             XDocument xDoc = XDocument.Parse(requestXml);
             var model = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("Model").Value;
             var sn = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("SerialNumber").Value;
-            var softewareVersion = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("SoftwareVersion").Value;
+            var softwareVersion = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("SoftwareVersion").Value;
             return new SigninRequest
             {
                 Model = model,
                 SN = sn,
-                SoftewareVersion = softewareVersion,
+                SoftewareVersion = softwareVersion,
                 RawData = requestXml
             };
         }
@@ -43,13 +43,13 @@ namespace Telvevan.FibroViewLite.DS
             XDocument xDoc = XDocument.Parse(requestXml);
             var model = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("Model").Value;
             var sn = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("SerialNumber").Value;
-            var softewareVersion = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("SoftwareVersion").Value;
+            var softwareVersion = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("HardwareData").Element2("SoftwareVersion").Value;
             var culture = xDoc.Element2("FibxSigninRequest").Element2("DataVelmetec").Element2("ConfigFile").Element2("EthernetSettings").Element2("NetworkSettings").Element2("IpAddress").Value;
             return new SigninRequest
             {
                 Model = model,
                 SN = sn,
-                SoftewareVersion = softewareVersion,
+                SoftewareVersion = softwareVersion,
                 RawData = requestXml,
                 IPAddress= culture
             };

@@ -434,44 +434,44 @@ namespace Telvevan.FibroViewLite.DS.Services
                                 await AddOrUpdatePatient(worklist, patientUpdateType, transaction);
 
                                 // Add or update the exam request
-                                Worklist commitedWorklist = null;
+                                Worklist committedWorklist = null;
                                 if (!string.IsNullOrEmpty(worklist.Uid))
                                 {
-                                    commitedWorklist = await transaction.Connection.QueryFirstOrDefaultAsync<Worklist>("SELECT w1.Uid,w1.Active ,w1.Comment ,w1.EsCloudWorklistId ,w1.EmrMessageId ,w1.IsArrived ,w1.SendingApplication ,w1.Status ,w1.TargetDevice ,w1.TimeArrival ,w1.TimeBegin ,w1.TimeEnd ,w1.MessageId ,w1.IsDeleted ,w1.PatientId ,w1.DataField1 ,w1.DataField2 ,w1.LongDataField ,w1.DICOMAccessionNumber ,w1.DICOMPatientID ,w1.DICOMStudyInstanceID ,w1.InPatientNo ,w1.OutPatientNo ,w1.CheckupPatientNo ,w1.BedNo ,w1.PatientType ,w1.ApplyDeptCode ,w1.ApplyDeptName ,w1.ApplyDocNo ,w1.ApplyDocName ,w1.OpDeptCode ,w1.OpDeptName ,w1.ExamTypeCode ,w1.ExamTypeName ,w1.ExamUid ,w1.CheckinNo ,w1.InstitutionId ,w1.Chargestate FROM fsconnect_worklist as w1 WHERE w1.uid=@uid ",
+                                    committedWorklist = await transaction.Connection.QueryFirstOrDefaultAsync<Worklist>("SELECT w1.Uid,w1.Active ,w1.Comment ,w1.EsCloudWorklistId ,w1.EmrMessageId ,w1.IsArrived ,w1.SendingApplication ,w1.Status ,w1.TargetDevice ,w1.TimeArrival ,w1.TimeBegin ,w1.TimeEnd ,w1.MessageId ,w1.IsDeleted ,w1.PatientId ,w1.DataField1 ,w1.DataField2 ,w1.LongDataField ,w1.DICOMAccessionNumber ,w1.DICOMPatientID ,w1.DICOMStudyInstanceID ,w1.InPatientNo ,w1.OutPatientNo ,w1.CheckupPatientNo ,w1.BedNo ,w1.PatientType ,w1.ApplyDeptCode ,w1.ApplyDeptName ,w1.ApplyDocNo ,w1.ApplyDocName ,w1.OpDeptCode ,w1.OpDeptName ,w1.ExamTypeCode ,w1.ExamTypeName ,w1.ExamUid ,w1.CheckinNo ,w1.InstitutionId ,w1.Chargestate FROM fsconnect_worklist as w1 WHERE w1.uid=@uid ",
                                         new { uid = worklist.Uid });
                                 }
 
-                                if (commitedWorklist != null && !string.IsNullOrEmpty(commitedWorklist.Uid))
+                                if (committedWorklist != null && !string.IsNullOrEmpty(committedWorklist.Uid))
                                 {
                                     // Modify forces a write. Update writes only when a stored
                                     // column actually differs, and HasChange lists the columns
                                     // that count.
-                                    if (worklistUpdateType.HasFlag(UpdateType.Modify) || (worklistUpdateType.HasFlag(UpdateType.Update) && HasChange(commitedWorklist, worklist)))
+                                    if (worklistUpdateType.HasFlag(UpdateType.Modify) || (worklistUpdateType.HasFlag(UpdateType.Update) && HasChange(committedWorklist, worklist)))
                                     {
 
                                         if (!worklist.PatientId.HasValue)
                                         {
-                                            worklist.PatientId = commitedWorklist.PatientId;
+                                            worklist.PatientId = committedWorklist.PatientId;
                                         }
 
                                         if (worklist.ExamUid == null)
                                         {
-                                            worklist.ExamUid = commitedWorklist.ExamUid;
+                                            worklist.ExamUid = committedWorklist.ExamUid;
                                         }
 
                                         if (worklist.CheckinNo == null)
                                         {
-                                            worklist.CheckinNo = commitedWorklist.CheckinNo;
+                                            worklist.CheckinNo = committedWorklist.CheckinNo;
                                         }
 
                                         if (!worklist.InstitutionId.HasValue)
                                         {
-                                            worklist.InstitutionId = commitedWorklist.InstitutionId;
+                                            worklist.InstitutionId = committedWorklist.InstitutionId;
                                         }
 
                                         // A row that is already soft-deleted stays deleted even if
                                         // the incoming copy clears the flag.
-                                        if (commitedWorklist.IsDeleted == true)
+                                        if (committedWorklist.IsDeleted == true)
                                         {
                                             worklist.IsDeleted = true;
                                         }
