@@ -300,7 +300,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                         var evData = JsonConvert.DeserializeObject<EventResponse>(await response.Content.ReadAsStringAsync());
                         if (evData.Data != null && evData.Data.Any())
                         {
-                            var list2 = new List<IDictionary<string, object>>();
+                            var checkIns = new List<IDictionary<string, object>>();
                             foreach (var eve in evData.Data)
                             {
                                 // A failure on one event is logged as a warning and the loop moves
@@ -340,7 +340,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                                                 }
                                             }
                                         }
-                                        list2.AddRange(objs);
+                                        checkIns.AddRange(objs);
                                     }
                                 }
                                 catch (Exception ex)
@@ -349,7 +349,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                                 }
                             }
 
-                            return list2;
+                            return checkIns;
                         }
 
                     }

@@ -249,8 +249,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     {
                         this.IsBusy = true;
 
-                        bool result2 = await _connectivityService.DeleteChannel(this.SelectedChannel.ID);
-                        if (result2)
+                        bool deleted = await _connectivityService.DeleteChannel(this.SelectedChannel.ID);
+                        if (deleted)
                         {
                             // The channel is removed from the local list only when the service
                             // reports success, so the list and the server stay aligned.
@@ -264,7 +264,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                         // The null-conditional access is used because the selection may have
                         // changed after the channel was removed from the list. The audit entry is
                         // written on both success and failure of the delete call.
-                        await _userManager.CreateAuditLog(new AuditLog { Place = "通道管理", Operate = string.Format("删除通道,通道ID:{0},通道名称:{1}", this.SelectedChannel?.ID, this.SelectedChannel?.Name), Result = result2 ? "成功" : "失败" });
+                        await _userManager.CreateAuditLog(new AuditLog { Place = "通道管理", Operate = string.Format("删除通道,通道ID:{0},通道名称:{1}", this.SelectedChannel?.ID, this.SelectedChannel?.Name), Result = deleted ? "成功" : "失败" });
                     }
                 }
                 else

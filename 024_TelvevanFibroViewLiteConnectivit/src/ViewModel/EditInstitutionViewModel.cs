@@ -274,10 +274,10 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 
 		private void ImportSignImage()
 		{
-			string text = ConvertImage();
-			if (!string.IsNullOrEmpty(text))
+			string image = ConvertImage();
+			if (!string.IsNullOrEmpty(image))
 			{
-				SignImageSouce = text;
+				SignImageSouce = image;
 			}
 		}
 
@@ -313,10 +313,10 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 
 		private void ImportImage()
 		{
-			string text = ConvertImage();
-			if (!string.IsNullOrEmpty(text))
+			string image = ConvertImage();
+			if (!string.IsNullOrEmpty(image))
 			{
-				ImageSouce = text;
+				ImageSouce = image;
 			}
 		}
 
@@ -406,10 +406,10 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 			{
 				// With a null service, awaiting the null-conditional result throws a
 				// NullReferenceException here.
-				string text = await _institutionImageService?.GetImageStrByInstitutionId(institutionId);
-				if (!string.IsNullOrEmpty(text))
+				string image = await _institutionImageService?.GetImageStrByInstitutionId(institutionId);
+				if (!string.IsNullOrEmpty(image))
 				{
-					return text;
+					return image;
 				}
 			}
 			return string.Empty;

@@ -310,10 +310,10 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     // CreatedAt is copied from the loaded template so an update keeps the original
                     // creation time.
                     template.CreatedAt = _messageTemplate.CreatedAt;
-                    var flag = await _messageTemplatesService.Update(template);
+                    var updated = await _messageTemplatesService.Update(template);
                     log.Operate = $"编辑消息模板,消息模板名称:{template.TemplateName},消息模板引擎:{template.TemplateEngine}";
-                    succeeded = flag;
-                    log.Result = flag ? "成功" : "失败";
+                    succeeded = updated;
+                    log.Result = updated ? "成功" : "失败";
                 }
                 await _userManager.CreateAuditLog(log);
                 // The return value reflects the outcome, as does the audit log's Result.

@@ -382,12 +382,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     // The template captured here is the selected row. The audit text below reads
                     // SelectedMessageTemplate again after the await, so it reflects whatever row
                     // is selected at that moment.
-                    var flag = await _messageTemplatesService.DeleteById(SelectedMessageTemplate.TemplateID.ToString());
+                    var deleted = await _messageTemplatesService.DeleteById(SelectedMessageTemplate.TemplateID.ToString());
                     await _userManager.CreateAuditLog(new AuditLog()
                     {
                         Place = "消息模板管理",
                         Operate = $"删除消息模板,模板名称:{SelectedMessageTemplate.TemplateName},模板引擎:{SelectedMessageTemplate.TemplateEngine.ToString()}",
-                        Result = flag ? "成功" : "失败"
+                        Result = deleted ? "成功" : "失败"
                     });
                     // The list always reloads after a confirmed delete, even when the service
                     // returned false.
@@ -418,8 +418,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     // literal null gives null templates, which the Count() calls below would fail
                     // on.
                     var templates = JsonConvert.DeserializeObject<IEnumerable<MessageTemplate>>(json);
-                    var flag = await _messageTemplatesService.Import(templates);
-                    if (flag)
+                    var imported = await _messageTemplatesService.Import(templates);
+                    if (imported)
                     {
                         ShowNotification(NotificationType.Info, string.Format(Resources.ImportChannelSuccess, templates.Count()));
                         await LoadMessageTemplatesAsync();
@@ -430,7 +430,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     }
                     // The audit entry is written after the notification and reload, and for both
                     // outcomes. If reading or parsing throws, no entry is written.
-                    await _userManager.CreateAuditLog(new AuditLog() { Place = "消息模板管理", Operate = $"导入消息模板记录{templates.Count()}条", Result = flag ? "成功" : "失败" });
+                    await _userManager.CreateAuditLog(new AuditLog() { Place = "消息模板管理", Operate = $"导入消息模板记录{templates.Count()}条", Result = imported ? "成功" : "失败" });
                 }
                 catch (Exception ex)
                 {

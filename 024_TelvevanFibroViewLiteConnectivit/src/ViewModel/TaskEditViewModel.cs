@@ -113,12 +113,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     {
                         Directory.CreateDirectory(instance.FullName);
                     }
-                    string text = Path.Combine(instance.FullName, Path.GetFileName(path));
-                    if (!File.Exists(text))
+                    string targetPath = Path.Combine(instance.FullName, Path.GetFileName(path));
+                    if (!File.Exists(targetPath))
                     {
-                        File.Copy(path, text, overwrite: true);
+                        File.Copy(path, targetPath, overwrite: true);
                     }
-                    return text;
+                    return targetPath;
                 }
                 return string.Empty;
             }
