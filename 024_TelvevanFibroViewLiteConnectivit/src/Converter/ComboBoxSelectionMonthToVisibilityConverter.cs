@@ -10,15 +10,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Converter
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Anything that is not a ComboBoxItem, including null, collapses the element.
-            var oo = value as  ComboBoxItem;
-            if (oo == null)
+            var item = value as  ComboBoxItem;
+            if (item == null)
             {
                 return Visibility.Collapsed;
             }
             // Visible only when the item content is exactly the literal "每月". Any other text
             // collapses.
-            var week = value != null && oo.Content.ToString() == "每月" ? Visibility.Visible : Visibility.Collapsed;
-            return week;
+            return value != null && item.Content.ToString() == "每月" ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

@@ -74,18 +74,18 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                     {
                         JObject parsedJson = JObject.Parse(str);
                         var ExternalId = parsedJson["ExternalId"]?.ToString();
-                        var dd = string.Empty ;
+                        var key = string.Empty ;
                         // Uses the accession number as the key when there is no ExternalId; if
                         // neither exists the key stays null.
                         if (ExternalId == null)
                         {
-                           dd= parsedJson["AccessionNumber"] == null ? null : parsedJson["AccessionNumber"]?.ToString();
+                           key= parsedJson["AccessionNumber"] == null ? null : parsedJson["AccessionNumber"]?.ToString();
                         }
                         else
                         {
-                            dd = ExternalId;
+                            key = ExternalId;
                         }
-                        jobMessage.ExternalId = dd;
+                        jobMessage.ExternalId = key;
 
                         // Duplicate check by ExternalId, so an entry returned again on a later
                         // poll is not queued a second time.

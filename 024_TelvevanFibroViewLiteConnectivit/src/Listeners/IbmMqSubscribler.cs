@@ -150,10 +150,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             var messages = Enumerable.Empty<string>();
             try
             {
-                var tr1 = _task.CanExecute();
-                clog.Log(tr1);
+                var canRun = _task.CanExecute();
+                clog.Log(canRun);
 
-                if (tr1.IsSuccess)
+                if (canRun.IsSuccess)
                 {
                     clog.Info($"{Name}: TaskCanExecute, then start to Execute.");
                     var etr = _task.Execute();

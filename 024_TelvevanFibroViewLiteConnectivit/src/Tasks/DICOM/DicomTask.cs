@@ -450,10 +450,10 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.DICOM
                 var client = new DicomClient(serverIP, serverPort, false, clientAET, serverAET);
                 client.NegotiateAsyncOps();
                 // Each C-STORE response status is appended to the result.
-                var test6 = new DicomCStoreRequest(dicomFile);
-                test6.OnResponseReceived += (DicomCStoreRequest rq, DicomCStoreResponse rp) =>
+                var storeRequest = new DicomCStoreRequest(dicomFile);
+                storeRequest.OnResponseReceived += (DicomCStoreRequest rq, DicomCStoreResponse rp) =>
                     result.Info($"{rp.ToString()}");
-                await client.AddRequestAsync(test6);
+                await client.AddRequestAsync(storeRequest);
                 await client.SendAsync();
                 // The local copy is saved only after the store has completed. Its name combines
                 // the study UID with the time it was saved.

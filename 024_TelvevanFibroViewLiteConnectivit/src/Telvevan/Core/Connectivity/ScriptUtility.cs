@@ -176,8 +176,7 @@ namespace Telvevan.Core.Connectivity
         public string Base64ToUTF8String(string source)
         {
             byte[] bytes = Convert.FromBase64String(source);  // 使用传入的字符串
-            var tt = Encoding.UTF8.GetString(bytes);
-            return tt;
+            return Encoding.UTF8.GetString(bytes);
         }
 
         /// <summary>
