@@ -84,8 +84,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 }
                 if (found)
                 {
-                    var result = await test.GetLogs();
-                    return result;
+                    return await test.GetLogs();
                 }
                 else
                 {

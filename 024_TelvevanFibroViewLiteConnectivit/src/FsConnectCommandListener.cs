@@ -116,8 +116,7 @@ namespace Telvevan.FibroViewLite.Connectivity
         {
             DirectoryInfo root = _serverWorkSpace.ContentRoot;
             byte[] imageArray = File.ReadAllBytes(string.Format("{0}/{1}/ImageReport.png", root, Path.GetFileNameWithoutExtension(examSource)));
-            string base64ImageRepresentation = Convert.ToBase64String(imageArray);
-            return base64ImageRepresentation;
+            return Convert.ToBase64String(imageArray);
         }
 
         private async Task<IDictionary<string, object>> LoadData(ChannelContext context, Core.FsConnectCommand command)
@@ -277,8 +276,7 @@ namespace Telvevan.FibroViewLite.Connectivity
 
         private async Task<Exam> LoadExam(string examUid)
         {
-            var exam = await _examService.GetById(examUid);
-            return exam;
+            return await _examService.GetById(examUid);
         }
 
         private async Task LoadReportData(ChannelContext context, Core.FsConnectCommand command, dynamic data)

@@ -50,8 +50,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         /// <returns></returns>
         protected string Serialize(object obj)
         {
-            var settings = JsonConvert.SerializeObject(obj, _jsonSerializerSettings);
-            return settings;
+            return JsonConvert.SerializeObject(obj, _jsonSerializerSettings);
         }
 
         /// <summary>
@@ -62,8 +61,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         /// <returns></returns>
         protected T Deserialize<T>(string value)
         {
-            var settings = JsonConvert.DeserializeObject<T>(value ?? string.Empty, _jsonSerializerSettings);
-            return settings;
+            return JsonConvert.DeserializeObject<T>(value ?? string.Empty, _jsonSerializerSettings);
         }
     }
 }

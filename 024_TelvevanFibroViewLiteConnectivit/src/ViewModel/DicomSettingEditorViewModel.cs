@@ -265,8 +265,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 
             // Example: "CT       : Computed Tomography" gives "CT". With the entry "XC       :"
             // the text after the colon is empty and dropped, leaving "XC".
-            var modality = Modality.Split(new char[] { ':' }, System.StringSplitOptions.RemoveEmptyEntries)[0].Trim();
-            return modality;
+            return Modality.Split(new char[] { ':' }, System.StringSplitOptions.RemoveEmptyEntries)[0].Trim();
         }
     }
 }

@@ -51,8 +51,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
         /// </summary>
         private T JsonClone<T>(T setting) where T : new()
         {
-            var newSetting = JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(setting));
-            return newSetting;
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(setting));
         }
 
         #region implements of ITask
@@ -618,9 +617,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.Http
 
         private string ParseDotLiquidData(string src, IDictionary<string, object> data)
         {
-            var t = DotLiquid.Template.Parse(src);
-            var result = t.Render(DotLiquid.Hash.FromDictionary(data));
-            return result;
+            return DotLiquid.Template.Parse(src).Render(DotLiquid.Hash.FromDictionary(data));
         }
 
         private bool IsDotLiquidTemplate(string src)

@@ -177,8 +177,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Tasks.MLLP
                 }
                 ms.Write(HL7V2MessageConstant.EndBytes, 0, HL7V2MessageConstant.EndBytes.Length);
 
-                byte[] bytes = ms.ToArray();
-                return bytes;
+                return ms.ToArray();
             }
         }
 

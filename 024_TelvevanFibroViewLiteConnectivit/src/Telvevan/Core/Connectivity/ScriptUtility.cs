@@ -186,16 +186,14 @@ namespace Telvevan.Core.Connectivity
         /// <returns></returns>
         public string UTF8StringToBase64(string source)
         {
-            var result = Convert.ToBase64String(Encoding.UTF8.GetBytes(source));
-            return result;
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(source));
         }
 
         public string ObjectToJson(object obj)
         {
             if (obj != null)
             {
-                string jsonstr = JsonConvert.SerializeObject(obj);
-                return jsonstr;
+                return JsonConvert.SerializeObject(obj);
             }
             return null;
         }
@@ -245,8 +243,7 @@ namespace Telvevan.Core.Connectivity
 
         public string GetSerializeJson(Object obj)
         {
-            var content = JsonConvert.SerializeObject(obj);
-            return content;
+            return JsonConvert.SerializeObject(obj);
         }
 
         public string ComputeSm3Hash(string input)
@@ -455,9 +452,7 @@ namespace Telvevan.Core.Connectivity
 
                 var postJson = HttpUtility.UrlEncode(parms);
 
-                string imgxy = this.GetImageXY(urlHead, ifId, token, postJson);
-
-                return imgxy;
+                return this.GetImageXY(urlHead, ifId, token, postJson);
             }
             catch (Exception ex)
             {
@@ -729,9 +724,7 @@ namespace Telvevan.Core.Connectivity
                 if (sns == null)
                     return null;
 
-                var arr = sns.ToArray();
-
-                return arr;
+                return sns.ToArray();
             }
             catch (Exception e)
             {
@@ -763,8 +756,7 @@ namespace Telvevan.Core.Connectivity
                     return null;
 
                 // 查询机构
-                var ret = _institutionService.QueryByInstitutionIdAsync(property.Value, null).Result;
-                return ret;
+                return _institutionService.QueryByInstitutionIdAsync(property.Value, null).Result;
             }
             catch (Exception ex)
             {
