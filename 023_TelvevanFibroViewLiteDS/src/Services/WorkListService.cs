@@ -1233,8 +1233,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                     {
                         return new[] { worklists.OrderBy(x => x.Ts).LastOrDefault() };
                     }
-                    List<Worklist> worklistsClone = (await this.Query(w => w.Patient.DsPatientUid == id || w.Patient.Code == id, true)).ToList();
-                    return worklistsClone;
+                    return (await this.Query(w => w.Patient.DsPatientUid == id || w.Patient.Code == id, true)).ToList();
                 }
             }
             catch (Exception ex)
@@ -1273,8 +1272,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                     {
                         return new[] { worklists.OrderBy(x => x.Ts).LastOrDefault() };
                     }
-                    List<Worklist> worklistsClone = (await this.Query(w => w.Patient.DsPatientUid == patientuid || w.Patient.Code == patientuid, true)).ToList();
-                    return worklistsClone;
+                    return (await this.Query(w => w.Patient.DsPatientUid == patientuid || w.Patient.Code == patientuid, true)).ToList();
                 }
                 else if (!string.IsNullOrEmpty(inPatientID))
                 {
@@ -1400,8 +1398,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                 beginTime = DateTime.Now.Date.ToUniversalTime();
             }
             
-            var worklists = await this.GetByRange(beginTime, endTime, filter.WorkListStatusArray, filter.FuzzySearch, filter.Devices, null, filter.InstitutionId);
-            return worklists;
+            return await this.GetByRange(beginTime, endTime, filter.WorkListStatusArray, filter.FuzzySearch, filter.Devices, null, filter.InstitutionId);
         }
 
         public async Task<IEnumerable<Worklist>> QueryHISNew(string patientuid, string targetDevices)
