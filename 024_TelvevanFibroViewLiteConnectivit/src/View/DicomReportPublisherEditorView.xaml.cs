@@ -8,7 +8,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         {
             // Runs after the base constructor, which hid nothing, so the interval row ends up
             // collapsed for the report publisher.
-            SetWorklistSettingVisable(true);
+            SetWorklistSettingVisible(true);
         }
     }
 }

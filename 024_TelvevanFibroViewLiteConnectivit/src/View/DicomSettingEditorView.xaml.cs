@@ -17,7 +17,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             InitializeComponent();
             // Called before the view model exists, so it must touch only named controls, never
             // _vm.
-            SetWorklistSettingVisable(false);
+            SetWorklistSettingVisible(false);
             _vm = container.Resolve<DicomSettingEditorViewModel>();
             _vm.Init(this);
         }
@@ -26,9 +26,9 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         /// true collapses the interval label and field; false shows them. The interval value is
         /// still read and saved either way.
         /// </summary>
-        protected void SetWorklistSettingVisable(bool isWorklistSettingVisable)
+        protected void SetWorklistSettingVisible(bool isWorklistSettingVisible)
         {
-            if (isWorklistSettingVisable)
+            if (isWorklistSettingVisible)
             {
                 this.lbInterval.Visibility = System.Windows.Visibility.Collapsed;
                 this.numInterval.Visibility = System.Windows.Visibility.Collapsed;

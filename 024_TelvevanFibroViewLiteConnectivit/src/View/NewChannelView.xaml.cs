@@ -15,17 +15,17 @@ namespace Telvevan.FibroViewLite.Connectivity.View
             InitializeComponent();
             vm.Init(this);
             // A new channel view starts in create mode. Callers switch it to update mode with
-            // SetVisable(false).
-            SetVisable(true);
+            // SetVisible(false).
+            SetVisible(true);
         }
 
         /// <summary>
         /// Exactly one of the Create and Update buttons is visible at a time. Both sit in the same
         /// grid cell.
         /// </summary>
-        public void SetVisable(bool isCreateButtonVisable)
+        public void SetVisible(bool isCreateButtonVisible)
         {
-            if(isCreateButtonVisable)
+            if(isCreateButtonVisible)
             {
                 this.btnCreate.Visibility = System.Windows.Visibility.Visible;
                 this.btnUpdate.Visibility = System.Windows.Visibility.Hidden;

@@ -10,8 +10,8 @@ namespace Telvevan.FibroViewLite.Connectivity.View
         public UpdateChannelView(NewChannelViewModel vm)
             : base(vm)
         {
-            // Passes false to SetVisable to alter the inherited form for editing.
-            SetVisable(false);
+            // Passes false to SetVisible to alter the inherited form for editing.
+            SetVisible(false);
         }
     }
 }

@@ -773,7 +773,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     {
                         ShowNotification(NotificationType.Success, string.Empty, Resources.Connectivity_OperationSuccess);
 
-                        CloseAndRefersh(ChannelEditMode.Delete);
+                        CloseAndRefresh(ChannelEditMode.Delete);
                     }
                     else
                     {
@@ -1103,10 +1103,10 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
 
         private void Close()
         {
-            CloseAndRefersh(ChannelEditMode.Update);
+            CloseAndRefresh(ChannelEditMode.Update);
         }
 
-        private void CloseAndRefersh(ChannelEditMode mode)
+        private void CloseAndRefresh(ChannelEditMode mode)
         {
             // The unsaved-changes prompt appears only when closing for Update. Delete closes
             // without asking, because the channel is already removed.

@@ -27,8 +27,8 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             _taskEditService = container.Resolve<ITaskWizardServiceProxy>();
             TaskEditInfos = new ObservableCollection<TaskEditInfo>();
             CreateTaskCommand = new RelayCommand(CreateTask);
-            RefershTaskCommand = new RelayCommand(RefershTask);
-            StarTaskCommand = new RelayCommand<TaskEditInfo>(StarTask);
+            RefershTaskCommand = new RelayCommand(RefreshTask);
+            StarTaskCommand = new RelayCommand<TaskEditInfo>(StartTask);
             StopTaskCommand = new RelayCommand<TaskEditInfo>(StopTask);
             EditQuzrtzTaskCommand = new RelayCommand<TaskEditInfo>(EditQuartzTask);
 
@@ -36,7 +36,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         protected override void OnViewLoaded()
         {
             base.OnViewLoaded();
-            RefershTask();
+            RefreshTask();
         }
         private void EditQuartzTask(TaskEditInfo task)
         {
@@ -70,7 +70,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                         {
                             if (rets.Key)
                             {
-                                RefershTask();
+                                RefreshTask();
                             }
                             // The service text is shown on success and on failure; a null text
                             // shows as an empty message.
@@ -89,7 +89,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                 _log.Error(ex);
             }
         }
-        private void RefershTask()
+        private void RefreshTask()
         {
             try
             {
@@ -120,7 +120,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                 _log.Error(ex);
             }
         }
-        private void StarTask(TaskEditInfo task)
+        private void StartTask(TaskEditInfo task)
         {
             try
             {
@@ -141,7 +141,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                         {
                             if (rets.Key)
                             {
-                                RefershTask();
+                                RefreshTask();
                             }
                             ShowMessage(rets.Value ?? "");
                         }
@@ -247,7 +247,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     CanExecute = () => true,
                     Callback = (c) =>
                     {
-                        RefershTask();
+                        RefreshTask();
                     }
                 }));
             }

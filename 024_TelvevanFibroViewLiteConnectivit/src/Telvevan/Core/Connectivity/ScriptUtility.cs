@@ -568,7 +568,7 @@ namespace Telvevan.Core.Connectivity
                     if (exams != null)
                     {
                         var exam = exams.OrderByDescending(e => e.Date).FirstOrDefault();
-                        var caculateModel = new ScoreCaculatorReq()
+                        var scoreRequest = new ScoreCaculatorReq()
                         {
                             ScoreTypeList = new List<ScoreIllustrateEnum>
                                 {
@@ -588,7 +588,7 @@ namespace Telvevan.Core.Connectivity
                             ALB = ALB.ToDouble(),
                             WorklistUID = worklistUIDData
                         };
-                        return await _patientScoreService.ScoreCaculatorNewest(caculateModel);
+                        return await _patientScoreService.ScoreCaculatorNewest(scoreRequest);
                     }
                 }
                 return null;
