@@ -99,7 +99,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 case InBoundMethod.IbmMq:
                     {
                         var mqSetting = GetSetting<IbmMqConnectionSetting>(inBound.Content);
-                        return new IbmMqSubscribler(mqSetting);
+                        return new IbmMqSubscriber(mqSetting);
                     }
                 case InBoundMethod.IBMMQ_New:
                     {

@@ -77,9 +77,9 @@ namespace Telvevan.FibroViewLite.Connectivity
             context.Register<DbConnectionEditorViewModel>();
             context.Register<DbPollingEditorViewModel>();
 
-            context.Register<IbmMqCnnectionEditorView>();
-            context.Register<IbmMqCnnectionNewEditorView>();
-            context.Register<IbmMqSubscriblerEditorView>();
+            context.Register<IbmMqConnectionEditorView>();
+            context.Register<IbmMqConnectionNewEditorView>();
+            context.Register<IbmMqSubscriberEditorView>();
             context.Register<IbmMqConnectionEditorViewModel>();
             context.Register<IbmMqConnectionEditorNewViewModel>();
 
@@ -90,7 +90,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             context.Register<DicomReportPublisherEditorView>();
             context.Register<DicomSettingEditorView>();
             context.Register<DicomSettingEditorViewModel>();
-            context.Register<MLLPConnectionListenserSettingView>();
+            context.Register<MLLPConnectionListenerSettingView>();
             context.Register<MLLPConnectionPublisherSettingView>();
             context.Register<MLLPConnectionSettingViewModel>();
             context.Register<HttpInboundSettingEditorView>();

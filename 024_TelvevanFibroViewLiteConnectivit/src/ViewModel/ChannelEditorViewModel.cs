@@ -522,12 +522,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     InBoundEditorView.ContentString = SelectedChannel.InBound.Content;
                     break;
                 case InBoundMethod.IbmMqSubscriber:
-                    InBoundEditorView = _container.Resolve<IbmMqSubscriblerEditorView>();
+                    InBoundEditorView = _container.Resolve<IbmMqSubscriberEditorView>();
                     InBoundEditorView.OnSaved += InBoundEditorView_OnSaved;
                     InBoundEditorView.ContentString = SelectedChannel.InBound.Content;
                     break;
                 case InBoundMethod.IbmMqSubscriberNew:
-                    InBoundEditorView = _container.Resolve<IbmMqCnnectionNewEditorView>();
+                    InBoundEditorView = _container.Resolve<IbmMqConnectionNewEditorView>();
                     InBoundEditorView.OnSaved += InBoundEditorView_OnSaved;
                     InBoundEditorView.ContentString = SelectedChannel.InBound.Content;
                     break;
@@ -553,7 +553,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     InBoundEditorView.ContentString = SelectedChannel.InBound.Content;
                     break;
                 case InBoundMethod.MLLPConnectionListenerSetting:
-                    InBoundEditorView = _container.Resolve<MLLPConnectionListenserSettingView>();
+                    InBoundEditorView = _container.Resolve<MLLPConnectionListenerSettingView>();
                     InBoundEditorView.OnSaved += InBoundEditorView_OnSaved;
                     InBoundEditorView.ContentString = SelectedChannel.InBound.Content;
                     break;
@@ -673,12 +673,12 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
                     OutBoundEditorView.ContentString = SelectedChannel.OutBound.Content;
                     break;
                 case OutBoundMethod.IbmMqPublisher:
-                    OutBoundEditorView = _container.Resolve<IbmMqCnnectionEditorView>();
+                    OutBoundEditorView = _container.Resolve<IbmMqConnectionEditorView>();
                     OutBoundEditorView.OnSaved += OutBoundEditorView_OnSaved;
                     OutBoundEditorView.ContentString = SelectedChannel.OutBound.Content;
                     break;
                 case OutBoundMethod.IbmMqPublisherNew:
-                     OutBoundEditorView = _container.Resolve<IbmMqCnnectionNewEditorView>();
+                     OutBoundEditorView = _container.Resolve<IbmMqConnectionNewEditorView>();
                      OutBoundEditorView.OnSaved += OutBoundEditorView_OnSaved;
                      OutBoundEditorView.ContentString = SelectedChannel.OutBound.Content;
                      break; 

@@ -8,12 +8,12 @@ using Telvevan.FibroViewLite.Connectivity.ViewModel;
 namespace Telvevan.FibroViewLite.Connectivity.View
 {
     /// <summary>
-    /// IbmMqCnnectionEditorView.xaml 的交互逻辑
+    /// IbmMqConnectionEditorView.xaml 的交互逻辑
     /// </summary>
-    public partial class IbmMqCnnectionEditorView : EditorView
+    public partial class IbmMqConnectionEditorView : EditorView
     {
         IbmMqConnectionEditorViewModel _vm;
-        public IbmMqCnnectionEditorView(IServiceContainer container)
+        public IbmMqConnectionEditorView(IServiceContainer container)
         {
             InitializeComponent();
             // The interval controls are hidden by default. The subscriber subclass shows them

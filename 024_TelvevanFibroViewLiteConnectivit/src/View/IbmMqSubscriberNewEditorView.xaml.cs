@@ -7,9 +7,9 @@ using Telvevan.FibroViewLite.Connectivity.ViewModel;
 
 namespace Telvevan.FibroViewLite.Connectivity.View
 {
-    public class IbmMqSubscriblerNewEditorView : IbmMqCnnectionNewEditorView
+    public class IbmMqSubscriberNewEditorView : IbmMqConnectionNewEditorView
     {
-        public IbmMqSubscriblerNewEditorView(IServiceContainer container) : base(container)
+        public IbmMqSubscriberNewEditorView(IServiceContainer container) : base(container)
         {
             // The base constructor has already hidden these controls, so this call must come after
             // it to show them.

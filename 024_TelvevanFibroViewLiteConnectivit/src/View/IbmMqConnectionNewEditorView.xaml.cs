@@ -7,12 +7,12 @@ using Telvevan.FibroViewLite.Connectivity.ViewModel;
 namespace Telvevan.FibroViewLite.Connectivity.View
 {
     /// <summary>
-    /// IbmMqCnnectionNewEditorView.xaml 的交互逻辑
+    /// IbmMqConnectionNewEditorView.xaml 的交互逻辑
     /// </summary>
-    public partial class IbmMqCnnectionNewEditorView : EditorView
+    public partial class IbmMqConnectionNewEditorView : EditorView
     {
         private IbmMqConnectionEditorNewViewModel _vm;
-        public IbmMqCnnectionNewEditorView(IServiceContainer container)
+        public IbmMqConnectionNewEditorView(IServiceContainer container)
         {
             InitializeComponent();
             // The plain connection editor hides the polling interval, and the subscriber subclass

@@ -3,13 +3,13 @@ namespace Telvevan.FibroViewLite.Connectivity.View
     /// <summary>
     /// ibm mq subscriber view
     /// </summary>
-    public class IbmMqSubscriblerEditorView : IbmMqCnnectionEditorView
+    public class IbmMqSubscriberEditorView : IbmMqConnectionEditorView
     {
         /// <summary>
         /// ctor
         /// </summary>
         /// <param name="container"></param>
-        public IbmMqSubscriblerEditorView(Core.IServiceContainer container) : base(container)
+        public IbmMqSubscriberEditorView(Core.IServiceContainer container) : base(container)
         {
             // The base constructor has already collapsed the interval controls, so this call runs
             // after it and shows them for the subscriber.

@@ -9,7 +9,7 @@ namespace Telvevan.FibroViewLite.Connectivity.View
     /// The publisher reuses the listener editor and only flips which rows are shown: the message
     /// template instead of the auto-ACK options.
     /// </summary>
-    public class MLLPConnectionPublisherSettingView : MLLPConnectionListenserSettingView
+    public class MLLPConnectionPublisherSettingView : MLLPConnectionListenerSettingView
     {
         public MLLPConnectionPublisherSettingView(IServiceContainer container) : base(container)
         {
@@ -20,13 +20,13 @@ namespace Telvevan.FibroViewLite.Connectivity.View
     }
 
         /// <summary>
-        /// Interaction logic for MLLPConnectionListenserSettingView.xaml
+        /// Interaction logic for MLLPConnectionListenerSettingView.xaml
         /// </summary>
-        public partial class MLLPConnectionListenserSettingView : EditorView
+        public partial class MLLPConnectionListenerSettingView : EditorView
     {
         private ViewModel.MLLPConnectionSettingViewModel _vm;
 
-        public MLLPConnectionListenserSettingView(IServiceContainer container)
+        public MLLPConnectionListenerSettingView(IServiceContainer container)
         {
             InitializeComponent();
             // Listener layout by default. This must come after InitializeComponent, because the

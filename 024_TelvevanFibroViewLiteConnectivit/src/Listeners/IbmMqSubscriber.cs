@@ -16,7 +16,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
     /// Polls an IBM MQ queue on a timer; each fetched string becomes a job message, and Process
     /// turns the raw text into message data through the configured handler.
     /// </summary>
-    public class IbmMqSubscribler : IInBoundListener
+    public class IbmMqSubscriber : IInBoundListener
     {
         private ChannelContext _context;
 
@@ -29,13 +29,13 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
         private const int MaxInterval = 86400;
 
         public string Name => "InBound.IbmMqSubscribler";
-        public InBoundMethod Type => InBoundMethod.IbmMqSubscribler;
+        public InBoundMethod Type => InBoundMethod.IbmMqSubscriber;
 
         public IbmMqConnectionSetting Setting { get; }
 
         private readonly Timer _timer = new Timer();
 
-        public IbmMqSubscribler(IbmMqConnectionSetting setting)
+        public IbmMqSubscriber(IbmMqConnectionSetting setting)
         {
             Setting = setting ?? throw new ArgumentNullException(nameof(setting));
             _task = new IbmMqGetTask(Setting);
