@@ -58,7 +58,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
             {
                 // Any Quartz job left over for this channel is removed first, so the same database
                 // is not also polled on a schedule.
-                DbPolingJobs.DeleteRunningDBQuartzJob(context.ChannelId, _log);
+                DbPollingJobs.DeleteRunningDBQuartzJob(context.ChannelId, _log);
                 _timer.Elapsed += Timer_Elapsed;
                 // Setting.Interval is in seconds, with a minimum of 5. For example, 10 gives 10000
                 // ms.
@@ -88,7 +88,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 dataMap.Put("_log", _log);
                 dataMap.Put("_task", _task);
                 dataMap.Put("_setting", Setting);
-                QuartzBase.StartQuartzJob<DbPolingJobs>(Setting.QuartzExpression, $"dbPolingJobs_{channelId}", $"dbPolingTrigger_{channelId}", "dbGroup", dataMap, _log);
+                QuartzBase.StartQuartzJob<DbPollingJobs>(Setting.QuartzExpression, $"dbPolingJobs_{channelId}", $"dbPolingTrigger_{channelId}", "dbGroup", dataMap, _log);
             }
             catch (Exception e)
             {

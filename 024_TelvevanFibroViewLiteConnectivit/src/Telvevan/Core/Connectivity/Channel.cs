@@ -431,7 +431,7 @@ namespace Telvevan.Core.Connectivity
             this._externalIdList.Clear();
             if (this.InBound.Type == InBoundMethod.Polling)
             {
-                Telvevan.FibroViewLite.Connectivity.Quartz.DbPolingJobs.DeleteRunningDBQuartzJob(channelId, _logger);
+                Telvevan.FibroViewLite.Connectivity.Quartz.DbPollingJobs.DeleteRunningDBQuartzJob(channelId, _logger);
             }
         }
 

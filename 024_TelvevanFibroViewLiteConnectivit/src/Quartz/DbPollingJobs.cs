@@ -15,7 +15,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
     /// A Quartz job that runs the configured SQL task against an external database and enqueues
     /// each returned row as an inbound message on the channel.
     /// </summary>
-    public class DbPolingJobs : IJob
+    public class DbPollingJobs : IJob
     {
 
         public string Name
