@@ -129,16 +129,16 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
 
                     if (!string.IsNullOrEmpty(_settings.EventPostUrl))
                     {
-                        var ai = new ai<string>("Completed");
-                        var json = JsonConvert.SerializeObject(ai, JsonSerializerSettings);
-                        var ai_content = new StringContent(json, Encoding.UTF8, "application/json");
+                        var eventStatus = new EventStatusPayload<string>("Completed");
+                        var json = JsonConvert.SerializeObject(eventStatus, JsonSerializerSettings);
+                        var eventContent = new StringContent(json, Encoding.UTF8, "application/json");
 
-                        var ai_res = await http.PostAsync(msg.Compile(_settings.EventPostUrl), ai_content);
-                        ai_res.EnsureSuccessStatusCode();
+                        var eventResponse = await http.PostAsync(msg.Compile(_settings.EventPostUrl), eventContent);
+                        eventResponse.EnsureSuccessStatusCode();
 
-                        var ai_result = await ai_res.Content.ReadAsStringAsync();
+                        var eventResult = await eventResponse.Content.ReadAsStringAsync();
 
-                        contextLog?.Info($"post event result:{ai_result}");
+                        contextLog?.Info($"post event result:{eventResult}");
                     }
                 }
             }

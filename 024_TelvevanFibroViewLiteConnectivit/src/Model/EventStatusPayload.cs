@@ -4,9 +4,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Model
 	/// Body of the ES Cloud event post: the event's new status, sent camel-cased as
 	/// {"status":"Completed"} (the status the worklist listener reads from EventDto).
 	/// </summary>
-	public class ai<T>
+	public class EventStatusPayload<T>
 	{
-		public ai(T status)
+		public EventStatusPayload(T status)
 		{
 			Status = status;
 		}
