@@ -1029,16 +1029,13 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             switch (SelectedChannel.Status)
             {
                 case ChannelStatus.ReadyToDeploy:
-                    string message1 = string.Format(Resources.Connectivity_Format_ChannelIsNotStatusYet, Resources.Connectivity_Status_Ready);
-                    ShowNotification(NotificationType.Warning, string.Empty, message1);
+                    ShowNotification(NotificationType.Warning, string.Empty, string.Format(Resources.Connectivity_Format_ChannelIsNotStatusYet, Resources.Connectivity_Status_Ready));
                     return false;
                 case ChannelStatus.Activated:
-                    string message2 = string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Activated);
-                    ShowNotification(NotificationType.Success, string.Empty, message2);
+                    ShowNotification(NotificationType.Success, string.Empty, string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Activated));
                     return false;
                 case ChannelStatus.Deleted:
-                    string message3 = string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Deleted);
-                    ShowNotification(NotificationType.Success, string.Empty, message3);
+                    ShowNotification(NotificationType.Success, string.Empty, string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Deleted));
                     return false;
                 case ChannelStatus.Deactivated:
                 case ChannelStatus.Failure:
@@ -1058,20 +1055,16 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             switch (SelectedChannel.Status)
             {
                 case ChannelStatus.ReadyToDeploy:
-                    string message1 = string.Format(Resources.Connectivity_Format_ChannelIsNotStatusYet, Resources.Connectivity_Status_Ready);
-                    ShowNotification(NotificationType.Warning, string.Empty, message1);
+                    ShowNotification(NotificationType.Warning, string.Empty, string.Format(Resources.Connectivity_Format_ChannelIsNotStatusYet, Resources.Connectivity_Status_Ready));
                     return false;
                 case ChannelStatus.Scheduled:
-                    string message2 = string.Format(Resources.Connectivity_Format_ChannelIsNotStatusYet, Resources.Connectivity_Status_Activated);
-                    ShowNotification(NotificationType.Warning, string.Empty, message2);
+                    ShowNotification(NotificationType.Warning, string.Empty, string.Format(Resources.Connectivity_Format_ChannelIsNotStatusYet, Resources.Connectivity_Status_Activated));
                     return false;
                 case ChannelStatus.Deactivated:
-                    string message3 = string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Deactivated);
-                    ShowNotification(NotificationType.Success, string.Empty, message3);
+                    ShowNotification(NotificationType.Success, string.Empty, string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Deactivated));
                     return false;
                 case ChannelStatus.Deleted:
-                    string message4 = string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Deleted);
-                    ShowNotification(NotificationType.Success, string.Empty, message4);
+                    ShowNotification(NotificationType.Success, string.Empty, string.Format(Resources.Connectivity_Format_ChannelIsNowStatusYet, Resources.Connectivity_Status_Deleted));
                     return false;
                 case ChannelStatus.Activated:
                 case ChannelStatus.Failure:
