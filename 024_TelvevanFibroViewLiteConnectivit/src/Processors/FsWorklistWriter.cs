@@ -363,8 +363,8 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
             object edcFollowupId;
             object institutionId;
 
-            int gender2;
-            string gender3;
+            int genderCode;
+            string genderText;
 
             // When the worklist mode is not Replace, an existing worklist with the given UID is
             // loaded and edited, and isNew becomes false. When no UID is supplied, a fresh GUID is
@@ -900,14 +900,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                         // A numeric gender is cast directly to Gender. Text is upper-cased and
                         // matched against Chinese or English male/female forms. Any other text
                         // leaves Gender unchanged.
-                        if (gender != null && int.TryParse(gender.ToString(), out gender2))
+                        if (gender != null && int.TryParse(gender.ToString(), out genderCode))
                         {
                             patient.Gender = (Gender)Convert.ToInt32(gender);
                         }
                         else if (gender is string)
                         {
-                            gender3 = gender.ToString().ToUpper();
-                            switch (gender3)
+                            genderText = gender.ToString().ToUpper();
+                            switch (genderText)
                             {
                                 case "男":
                                 case "MALE":
