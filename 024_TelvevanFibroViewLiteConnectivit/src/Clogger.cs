@@ -39,14 +39,12 @@ namespace Telvevan.FibroViewLite.Connectivity
 
         public async Task Commit(string clogId)
         {
-            Func<IClog, bool> f = (IClog clog) => clog.ClogId == clogId;
-            await this.CommitLogs(f);
+            await this.CommitLogs((IClog clog) => clog.ClogId == clogId);
         }
 
         public async Task Commit(int messageId)
         {
-            Func<IClog, bool> f = (IClog clog) => clog.MessageId == messageId;
-            await this.CommitLogs(f);
+            await this.CommitLogs((IClog clog) => clog.MessageId == messageId);
         }
 
         private async Task CommitLogs(Func<IClog, bool> filter)

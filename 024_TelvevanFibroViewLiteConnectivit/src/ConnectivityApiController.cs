@@ -887,8 +887,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                                         objStructMessage["Values"] = "已隐藏";
                                         objStructMessage["Value"]["ReportImage"] = "已隐藏";
                                     }
-                                    string strStructMessage = objStructMessage.ToString();
-                                    existed.StructMessage = strStructMessage;
+                                    existed.StructMessage = objStructMessage.ToString();
                                 }
                             }
                             catch (Exception ex)
@@ -936,8 +935,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                                                 objStructMessage["Value"]["ReportImage"] = "已隐藏";
                                             }
                                         }
-                                        string strStructMessage = objStructMessage.ToString();
-                                        channelMessage.StructMessage = strStructMessage;
+                                        channelMessage.StructMessage = objStructMessage.ToString();
 
                                     }
                                 }
