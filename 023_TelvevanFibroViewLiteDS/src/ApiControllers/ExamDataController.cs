@@ -190,8 +190,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
                 if (dicItems == null || dicItems.Count() == 0)
                 {
-                    var list = await _dictionaryItemService.Query(d => d.DictionaryID == UserDicId);
-                    dicItems = list;
+                    dicItems = await _dictionaryItemService.Query(d => d.DictionaryID == UserDicId);
 
                     FSCache.GetOrAdd(CacheKeyDictionaryItem_UserDicId, () => dicItems, TimeSpan.FromHours(1));
                 }
@@ -229,8 +228,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
                 if (dicItems == null||dicItems.Count()==0)
                 {
-                    var list = await _dictionaryItemService.Query(d => d.DictionaryID == DeptDicId);
-                    dicItems = list;
+                    dicItems = await _dictionaryItemService.Query(d => d.DictionaryID == DeptDicId);
                     FSCache.GetOrAdd(CacheKeyDictionaryItem_DeptDicId, () => dicItems, TimeSpan.FromHours(1));
                 }
                    
