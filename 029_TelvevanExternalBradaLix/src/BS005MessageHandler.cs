@@ -83,12 +83,12 @@ namespace Telvevan.External.BradaLix
 
 
             // 　获取控制行为元素
-            var controlActProcess = POOR_IN200901UV.FindChild("controlActProcess/subject/placerGroup");
+            var placerGroup = POOR_IN200901UV.FindChild("controlActProcess/subject/placerGroup");
             // When the placerGroup is absent, no patient, order or visit fields are set at all,
             // so the ExternalId below is built with empty parts.
-            if (controlActProcess != null)
+            if (placerGroup != null)
             {
-                var patient = controlActProcess.FindChild("subject/patient");
+                var patient = placerGroup.FindChild("subject/patient");
                 // Without a patient element, the department and institution fields are never
                 // created either, because they are read under the patient node.
                 if (patient != null)
@@ -114,7 +114,7 @@ namespace Telvevan.External.BradaLix
                 expObject.医嘱 = new List<System.Dynamic.ExpandoObject>();
 
                 // 　获取医嘱
-                controlActProcess.ChildForeach("component2", (component2, index) =>
+                placerGroup.ChildForeach("component2", (component2, index) =>
                 {
                     // The new element is appended before it is filled, so indexing by the loop
                     // index assumes ChildForeach hands out indexes 0, 1, 2… in step with the
@@ -167,11 +167,11 @@ namespace Telvevan.External.BradaLix
                     // The null-conditional skips the extra observations when there is no request
                     // element, whereas the FindAttribute calls above are made on component2
                     // regardless.
-                    substanceAdministrationRequest?.ChildForeach("pertinentInformation", (component23, index3) =>
+                    substanceAdministrationRequest?.ChildForeach("pertinentInformation", (pertinentInformation, index3) =>
                     {
-                        var code = component23.FindAttribute("observation/code", "code");
-                        var value = component23.FindAttribute("observation/value", "value");
-                        var displayName = component23.FindAttribute("observation/value/displayName", "value");
+                        var code = pertinentInformation.FindAttribute("observation/code", "code");
+                        var value = pertinentInformation.FindAttribute("observation/value", "value");
+                        var displayName = pertinentInformation.FindAttribute("observation/value/displayName", "value");
 
                         switch (code)
                         {
@@ -203,13 +203,13 @@ namespace Telvevan.External.BradaLix
 
                 // 获取各个属性编码
                 // 　 就诊次数
-                expObject.就诊次数 = controlActProcess.FindAttribute("componentOf1/encounter/id/item[root=1.2.156.112658.1.2.1.7]", "extension");
+                expObject.就诊次数 = placerGroup.FindAttribute("componentOf1/encounter/id/item[root=1.2.156.112658.1.2.1.7]", "extension");
                 // 　就诊流水号
-                expObject.就诊流水号 = controlActProcess.FindAttribute("componentOf1/encounter/id/item[root=1.2.156.112658.1.2.1.6]", "extension");
+                expObject.就诊流水号 = placerGroup.FindAttribute("componentOf1/encounter/id/item[root=1.2.156.112658.1.2.1.6]", "extension");
                 // 　就诊类别编码
-                expObject.就诊类别编码 = controlActProcess.FindAttribute("componentOf1/encounter/code", "code");
+                expObject.就诊类别编码 = placerGroup.FindAttribute("componentOf1/encounter/code", "code");
                 // 　就诊类别名称    
-                expObject.就诊类别名称 = controlActProcess.FindAttribute("componentOf1/encounter/code/displayName", "value");
+                expObject.就诊类别名称 = placerGroup.FindAttribute("componentOf1/encounter/code/displayName", "value");
             }
 
 
