@@ -51,8 +51,8 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
             try
             {
 
-                var logXml = await Request.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var request = DeserializeFromXml<PatientUploadRequest>(logXml);
+                var requestXml = await Request.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var request = DeserializeFromXml<PatientUploadRequest>(requestXml);
 
                 if (Device != null)
                 {
@@ -64,7 +64,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
                 if (request != null)
                 {
-                    SavePatientXml(request,logXml,_workSpace).ConfigureAwait(false);
+                    SavePatientXml(request,requestXml,_workSpace).ConfigureAwait(false);
                 }
 
                 var response = await _examDataService.SavePatient(request, Device).ConfigureAwait(false);

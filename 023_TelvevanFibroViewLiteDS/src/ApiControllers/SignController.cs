@@ -30,13 +30,13 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
             try
             {
-                var logXml = await Request.Content.ReadAsStringAsync();
-                _log.Debug($"Device SignIn {Environment.NewLine}" + logXml);
-                if (string.IsNullOrEmpty(logXml))
+                var requestXml = await Request.Content.ReadAsStringAsync();
+                _log.Debug($"Device SignIn {Environment.NewLine}" + requestXml);
+                if (string.IsNullOrEmpty(requestXml))
                 {
                     return BadRequest("request is empty");
                 }
-                var request = Utility.MapSigninRequest(logXml);
+                var request = Utility.MapSigninRequest(requestXml);
                
                 var response = await signinService.Signin(request);
                 _log.Debug($"Device SignIn Response {Environment.NewLine}{response}");
@@ -63,13 +63,13 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
             try
             {
-                var logXml = await Request.Content.ReadAsStringAsync();
-                _log.Debug($"Device SignIn {Environment.NewLine}" + logXml);
-                if (string.IsNullOrEmpty(logXml))
+                var requestXml = await Request.Content.ReadAsStringAsync();
+                _log.Debug($"Device SignIn {Environment.NewLine}" + requestXml);
+                if (string.IsNullOrEmpty(requestXml))
                 {
                     return BadRequest("request is empty");
                 }
-                var request = Utility.MapSigninRequestV2(logXml);
+                var request = Utility.MapSigninRequestV2(requestXml);
 
                 var response = await signinService.Signin(request);
                 _log.Debug($"Device SignIn Response {Environment.NewLine}{response}");
@@ -96,13 +96,13 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
             try
             {
-                var logXml = await Request.Content.ReadAsStringAsync();
-                _log.Debug($"Device SignIn {Environment.NewLine}" + logXml);
-                if (string.IsNullOrEmpty(logXml))
+                var requestXml = await Request.Content.ReadAsStringAsync();
+                _log.Debug($"Device SignIn {Environment.NewLine}" + requestXml);
+                if (string.IsNullOrEmpty(requestXml))
                 {
                     return BadRequest("request is empty");
                 }
-                var request = Utility.MapSigninRequestV3(logXml);
+                var request = Utility.MapSigninRequestV3(requestXml);
 
                 var response = await signinService.Signin(request);
                 _log.Debug($"Device SignIn Response {Environment.NewLine}{response}");

@@ -32,8 +32,8 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
             try
             {
-                var logXml = await Request.Content.ReadAsStringAsync();
-                var request = DeserializeFromXml<FibxUploadRequest>(logXml);
+                var requestXml = await Request.Content.ReadAsStringAsync();
+                var request = DeserializeFromXml<FibxUploadRequest>(requestXml);
                 var response = uploadFibxService.UploadFibx(request,Device);
                 return await Task.FromResult(this.Xml(response));
             }
@@ -51,8 +51,8 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
             try
             {
-                var logXml = await Request.Content.ReadAsStringAsync();
-                var request = DeserializeFromXml<FibxUploadRequest>(logXml);
+                var requestXml = await Request.Content.ReadAsStringAsync();
+                var request = DeserializeFromXml<FibxUploadRequest>(requestXml);
                 var response = await uploadFibxService.UploadFibxChunck(request);
                 return this.Xml(response);
             }
@@ -71,8 +71,8 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
             try
             {
-                var logXml = await Request.Content.ReadAsStringAsync();
-                var request = DeserializeFromXml<FibxUploadRequestV3>(logXml);
+                var requestXml = await Request.Content.ReadAsStringAsync();
+                var request = DeserializeFromXml<FibxUploadRequestV3>(requestXml);
                 var response = await uploadFibxService.UploadFibxChunck(request);
 
                 return this.Xml(response);
