@@ -53,7 +53,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             }
         }
 
-        public async Task<bool> Process(string messageType, string rawMassage)
+        public async Task<bool> Process(string messageType, string rawMessage)
         {
             try
             {
@@ -74,7 +74,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     {
                         try
                         {
-                            ls.OnMessageArrived?.Invoke(rawMassage);
+                            ls.OnMessageArrived?.Invoke(rawMessage);
                         }
                         catch (Exception e)
                         {
@@ -104,9 +104,9 @@ namespace Telvevan.FibroViewLite.Connectivity
         /// The same delivery for callers that resolve IChannelMessageProcessor (the server's
         /// controllers and services): false becomes an error response.
         /// </summary>
-        async Task<MessageResponse> IChannelMessageProcessor.Process(string messageType, string rawMassage)
+        async Task<MessageResponse> IChannelMessageProcessor.Process(string messageType, string rawMessage)
         {
-            return await Process(messageType, rawMassage)
+            return await Process(messageType, rawMessage)
                 ? MessageResponse.Create(true, null, ContentTypes.Json)
                 : MessageResponse.CreateError($"no listener took the message of type {messageType}.", false, null, ContentTypes.Json);
         }

@@ -7,6 +7,6 @@ namespace Telvevan.FibroViewLite.Connectivity
         /// <summary>
         /// Resolves to true only when the type has listeners and none threw.
         /// </summary>
-        Task<bool> Process(string messageType, string rawMassage);        
+        Task<bool> Process(string messageType, string rawMessage);        
     }
 }

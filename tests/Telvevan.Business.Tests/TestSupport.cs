@@ -178,9 +178,9 @@ namespace Telvevan.Business.Tests
     {
         public List<KeyValuePair<string, string>> Messages { get; } = new List<KeyValuePair<string, string>>();
 
-        public Task<MessageResponse> Process(string messageType, string rawMassage)
+        public Task<MessageResponse> Process(string messageType, string rawMessage)
         {
-            lock (Messages) Messages.Add(new KeyValuePair<string, string>(messageType, rawMassage));
+            lock (Messages) Messages.Add(new KeyValuePair<string, string>(messageType, rawMessage));
             return Task.FromResult<MessageResponse>(null);
         }
     }

@@ -7,6 +7,6 @@ namespace Telvevan.Core.Connectivity
         /// <summary>
         /// The raw message is routed by its message type.
         /// </summary>
-        Task<MessageResponse> Process(string messageType, string rawMassage);
+        Task<MessageResponse> Process(string messageType, string rawMessage);
     }
 }
