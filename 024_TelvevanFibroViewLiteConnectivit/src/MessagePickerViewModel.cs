@@ -180,7 +180,7 @@ namespace Telvevan.FibroViewLite.Connectivity
       // Cleared first so the list is empty while the new query runs.
       ChannelMessages = null;
       // LoadMessagesAsync is async void and catches its own exceptions; nothing is awaited here.
-      ExecuteOnBackgroudThread(LoadMessagesAsync);
+      ExecuteOnBackgroundThread(LoadMessagesAsync);
     }
 
     private async void LoadMessagesAsync()

@@ -55,7 +55,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // payload string.
             if(this.ViewContainer?.Payload?.ToString()== "QueryActivationInfoOnOpen")
             {
-                this.ExecuteOnBackgroudThread(() => {
+                this.ExecuteOnBackgroundThread(() => {
                     QueryActivationInfo();
                 });
             }

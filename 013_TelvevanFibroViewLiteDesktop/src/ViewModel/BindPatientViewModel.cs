@@ -254,7 +254,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             // Clearing the list first stops a stale page from staying visible while the background
             // query runs.
             this.Patients = null;
-            this.ExecuteOnBackgroudThread(this.LoadAllPatients);
+            this.ExecuteOnBackgroundThread(this.LoadAllPatients);
         }
 
         private async void PageIndexChanged(PageIndexChangedEventArgs args)

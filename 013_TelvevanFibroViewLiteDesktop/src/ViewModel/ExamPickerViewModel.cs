@@ -55,7 +55,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // SearchCommand is used.
                     if (_serviceManager.IsConnected)
                     {
-                        ExecuteOnBackgroudThread(SearchExams);
+                        ExecuteOnBackgroundThread(SearchExams);
                     }
                     OnPropertyChanged("SelectedFilter");
                 }

@@ -473,7 +473,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _userManager = _container.Resolve<IUserManager>();
             // Login work is pushed to a background thread so the login event does not block the
             // thread that raised it.
-            _userManager.LoginSuccessedEvent += (u) => ExecuteOnBackgroudThread(this.Login);
+            _userManager.LoginSuccessedEvent += (u) => ExecuteOnBackgroundThread(this.Login);
             // NamedParameter is matched by the parameter name "conf", so the manager shares this
             // view model's configuration instance.
             _reportTemplateManager = scope.Resolve<IReportTemplateManager>(new Telvevan.Core.NamedParameter("conf", _configuration));

@@ -453,7 +453,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _canLoadPatients = true;
             // The grid is cleared at once, before the background load starts.
             Patients = null;
-            ExecuteOnBackgroudThread(LoadPatientsAsync);
+            ExecuteOnBackgroundThread(LoadPatientsAsync);
         }
 
         private async void LoadPatientsAsync()

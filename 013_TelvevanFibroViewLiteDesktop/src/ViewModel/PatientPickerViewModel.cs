@@ -60,7 +60,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             // Clears the grid right away so old rows are not shown while the search runs.
             Patients = null;
-            ExecuteOnBackgroudThread(LoadAllPatients);
+            ExecuteOnBackgroundThread(LoadAllPatients);
         }
 
         private async void LoadAllPatients()

@@ -648,7 +648,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         {
             try
             {
-                ExecuteOnBackgroudThread(() =>
+                ExecuteOnBackgroundThread(() =>
                 {
                     ReportIndicationsInfo.Key = SelectedIndication.Key;
                     ReportIndicationsInfo.IndicationsName = SelectedIndication.Key;

@@ -350,7 +350,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             // Clearing the list first gives the grid an empty state while the background load
             // runs.
             AuditLogs = null;
-            ExecuteOnBackgroudThread(LoadAuditLogAsync);
+            ExecuteOnBackgroundThread(LoadAuditLogAsync);
         }
         private async void LoadAuditLogAsync()
         {

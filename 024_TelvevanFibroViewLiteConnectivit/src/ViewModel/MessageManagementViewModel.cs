@@ -431,7 +431,7 @@ typeof(Resources))]
             ChannelMessages = null;
 
             // Every search starts again at the first page.
-            ExecuteOnBackgroudThread(LoadMessagesAsync);
+            ExecuteOnBackgroundThread(LoadMessagesAsync);
         }
 
         async void LoadMessagesAsync()

@@ -324,7 +324,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
             // Clearing the collection also disables Export through CanExport until the new page
             // arrives.
             MessageTemplates = null;
-            ExecuteOnBackgroudThread(async () => { await LoadMessageTemplatesAsync(); });
+            ExecuteOnBackgroundThread(async () => { await LoadMessageTemplatesAsync(); });
         }
 
         private async Task LoadMessageTemplatesAsync()

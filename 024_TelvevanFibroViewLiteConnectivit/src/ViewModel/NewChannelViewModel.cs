@@ -100,7 +100,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         {
             if (CanCreateChannel())
             {
-                ExecuteOnBackgroudThread(async () =>
+                ExecuteOnBackgroundThread(async () =>
                 {
                     try
                     {
@@ -152,7 +152,7 @@ namespace Telvevan.FibroViewLite.Connectivity.ViewModel
         {
             if (CanCreateChannel())
             {
-                ExecuteOnBackgroudThread(async () =>
+                ExecuteOnBackgroundThread(async () =>
                 {
                     try
                     {

@@ -288,7 +288,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             RaisePropertyChanged("IsEnableNewIndicationValue");
             RaisePropertyChanged("IsEnableIndicationReport");
 
-            ExecuteOnBackgroudThread(GetIndicationsData);
+            ExecuteOnBackgroundThread(GetIndicationsData);
         }
 
         public bool IsAnonymous
@@ -605,7 +605,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             // Saved headers are restored before the indications load, so a saved column layout
             // shows as soon as the view opens.
             LoadHeader();
-            ExecuteOnBackgroudThread(GetIndicationsData);
+            ExecuteOnBackgroundThread(GetIndicationsData);
         }
 
         private void LoadHeader()

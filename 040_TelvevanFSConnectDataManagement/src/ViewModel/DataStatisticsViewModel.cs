@@ -144,7 +144,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
             if (isActive)
             {
                 // All charts are rebuilt from the service each time the view becomes active.
-                ExecuteOnBackgroudThread(async () =>
+                ExecuteOnBackgroundThread(async () =>
                 {
                     await Initial();
                 });

@@ -258,12 +258,12 @@ namespace Telvevan.Core.Presentation
         /// <summary>
         /// Runs the action on the thread pool; an exception it throws is logged.
         /// </summary>
-        public void ExecuteOnBackgroudThread(Action action)
+        public void ExecuteOnBackgroundThread(Action action)
         {
             Task.Run(action).ContinueWith(t => _log?.Error(t.Exception?.GetBaseException()?.Message, t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
-        public void ExecuteOnBackgroudThread(Func<Task> action)
+        public void ExecuteOnBackgroundThread(Func<Task> action)
         {
             Task.Run(action).ContinueWith(t => _log?.Error(t.Exception?.GetBaseException()?.Message, t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
