@@ -44,7 +44,7 @@ namespace Telvevan.FibroViewLite.DS
 
         static readonly object _signLock = new Object();
 
-        private static KeyValue<DbType, DatabaseConfig> dbTypeConfig = DatabseConfigExtensions.GetDatabaseInfo();
+        private static KeyValue<DbType, DatabaseConfig> dbTypeConfig = DatabaseConfigExtensions.GetDatabaseInfo();
         /// <summary>
         /// 设备登录
         /// </summary>

@@ -815,7 +815,7 @@ namespace Telvevan.FibroViewLite.Connectivity
         /// <summary>
         /// Read once when the type is first used. It decides the commit order in CreateChannel.
         /// </summary>
-        private static KeyValue<DbType, DatabaseConfig> dbTypeConfig = DatabseConfigExtensions.GetDatabaseInfo();
+        private static KeyValue<DbType, DatabaseConfig> dbTypeConfig = DatabaseConfigExtensions.GetDatabaseInfo();
 
         /// <summary>
         /// UPSERT(Insert or Update) a Channel Message.

@@ -82,7 +82,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     ConnectivityLogDBProvider = new ConnectivityDBProvider(new SQLiteDBProvider(null)),
                     FsconnectChannelDBProvider = new ConnectivityDBProvider(new SQLiteDBProvider(null))
                 };
-                var databse = DatabseConfigExtensions.GetDatabaseInfo();
+                var databse = DatabaseConfigExtensions.GetDatabaseInfo();
                 // A null config result keeps the SQLite providers. The same check is repeated in
                 // OnStartup, so the provider type and the connection string format agree only
                 // while both reads return the same config.
@@ -400,7 +400,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                                  ";Password=<db-password>;Polling=Ture";
                     string logDBConnectionString = "Data Source=" + Path.Combine(serverWorkspace.DatabaseRoot.FullName, "connectivity_log.sqlite") +
                                  ";Password=<db-password>;Polling=Ture";
-                    var database = DatabseConfigExtensions.GetDatabaseInfo();
+                    var database = DatabaseConfigExtensions.GetDatabaseInfo();
                     if (database != null && DbType.MySql == database.Key)
                     {
                         var info = database.Value;
@@ -426,7 +426,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                     // started.
                     InitLogDBSchema(dbProviders.ConnectivityLogDBProvider);
                     // 如果开启了数据迁移
-                    var migrationData = DatabseConfigExtensions.GetDatabaseInfoByMigrateData(DbType.MySql);
+                    var migrationData = DatabaseConfigExtensions.GetDatabaseInfoByMigrateData(DbType.MySql);
                     // When migration to MySQL is configured, the target databases get their schema
                     // created or upgraded here. The providers are local and never registered, so
                     // runtime traffic still goes to the stores configured above.

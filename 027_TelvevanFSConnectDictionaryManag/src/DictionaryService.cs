@@ -18,7 +18,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
 
         private IDbContext _db;
         private ILogger _log;
-        private static KeyValue<Telvevan.Core.Data.DbType, DatabaseConfig> dbTypeConfig = DatabseConfigExtensions.GetDatabaseInfo();
+        private static KeyValue<Telvevan.Core.Data.DbType, DatabaseConfig> dbTypeConfig = DatabaseConfigExtensions.GetDatabaseInfo();
 
         public DictionaryService(IServiceContainer container)
         {

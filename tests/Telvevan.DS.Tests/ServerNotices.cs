@@ -65,7 +65,7 @@ namespace Telvevan.DS.Tests
         {
             var connStr = $"Data Source={Path.Combine(host.ServerWorkspace.Root.FullName, "connect_config.sqlite")};Pooling=false";
             FSCache.Set("GetConSqlLiteConfigInfo", connStr, null, DateTime.Now.AddHours(2));
-            FSCache.Remove(nameof(DatabseConfigExtensions.GetDatabaseInfo));
+            FSCache.Remove(nameof(DatabaseConfigExtensions.GetDatabaseInfo));
             using (var conn = new SQLiteConnection(connStr))
             {
                 conn.Execute(@"CREATE TABLE database_config (ID INTEGER PRIMARY KEY, DbType INT, ServerName TEXT, Port INT, DataBaseName TEXT,

@@ -47,7 +47,7 @@ namespace Telvevan.FibroViewLite.Controllers
         private readonly IExamService _examService;
         public string DefaultAPIToken { get; private set; }
 
-        private KeyValue<Core.Data.DbType, DatabaseConfig> dbTypeConfig = Core.Data.Sqlite.DatabseConfigExtensions.GetDatabaseInfo();
+        private KeyValue<Core.Data.DbType, DatabaseConfig> dbTypeConfig = Core.Data.Sqlite.DatabaseConfigExtensions.GetDatabaseInfo();
         public ReportApiController(IServiceContainer container, IDbContext dbContext,
             IExamBIService examBIService,
             IReportService reportService,

@@ -97,7 +97,7 @@ namespace Telvevan.FibroViewLite.Service
                     if (sqliteDBVersion > 1)
                     {
                         //是否已未SQLite库
-                        var connDB = Core.Data.Sqlite.DatabseConfigExtensions.GetDatabaseInfo();
+                        var connDB = Core.Data.Sqlite.DatabaseConfigExtensions.GetDatabaseInfo();
                         // If the active database is no longer SQLite, the switch has already
                         // happened. The job is removed from the scheduler so it never ticks again.
                         if (connDB.Key != DbType.SqlLite)

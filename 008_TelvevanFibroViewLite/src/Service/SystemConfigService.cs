@@ -15,7 +15,7 @@ using DbType = Telvevan.Core.Data.DbType;
 namespace Telvevan.FibroViewLite.Service
 {
     /// <summary>
-    /// Keeps the wizard's choices in connect_config.sqlite, where DatabseConfigExtensions reads
+    /// Keeps the wizard's choices in connect_config.sqlite, where DatabaseConfigExtensions reads
     /// them: a database_config row switches the server to a MySQL database, a migratedata_config row
     /// asks MigratedataQuartzJob to copy the SQLite data there first. Passwords are stored
     /// AES-encrypted as those readers expect.
@@ -108,7 +108,7 @@ namespace Telvevan.FibroViewLite.Service
                                 CreateTime = DateTime.UtcNow
                             });
                         }
-                        FSCache.Remove(nameof(Core.Data.Sqlite.DatabseConfigExtensions.GetDatabaseInfo));
+                        FSCache.Remove(nameof(Core.Data.Sqlite.DatabaseConfigExtensions.GetDatabaseInfo));
                         if (licResult != null)
                         {
                             var connectInfo = new KeyValue<DbType, string> { Key = model.DbType, Value = ServerConnectionString(model, model.DataBaseName) };
@@ -161,7 +161,7 @@ namespace Telvevan.FibroViewLite.Service
                         await conn.ExecuteAsync(sql);
                     }
                 }
-                FSCache.Remove(nameof(Core.Data.Sqlite.DatabseConfigExtensions.GetDatabaseInfo));
+                FSCache.Remove(nameof(Core.Data.Sqlite.DatabaseConfigExtensions.GetDatabaseInfo));
                 auditLog.Place = "初始化安装向导功能";
                 auditLog.Operate = operate;
                 auditLog.Result = "成功";

@@ -69,7 +69,7 @@ namespace Telvevan.FibroViewLite.DS.ApiControllers
 
                 var response = await _examDataService.SavePatient(request, Device).ConfigureAwait(false);
               
-                var dbTypeConfig = DatabseConfigExtensions.GetDatabaseInfo();
+                var dbTypeConfig = DatabaseConfigExtensions.GetDatabaseInfo();
                 Telvevan.Core.Data.Exam examForPublish = null;
                 if (response.PatientId !=null && response.PatientId.GetValueOrDefault() != -1)
                 {

@@ -30,7 +30,7 @@ namespace Telvevan.FibroViewLite.DS.Services
     {
         private const string DATE_MIN = "0001-01-01";
         private const string DATE_MAX = "9999-12-31";
-        private static KeyValue<Telvevan.Core.Data.DbType, string> dbTypeConfig = DatabseConfigExtensions.GetFSDataBaseConnStr();
+        private static KeyValue<Telvevan.Core.Data.DbType, string> dbTypeConfig = DatabaseConfigExtensions.GetFSDataBaseConnStr();
         private IServiceContainer _container;
         private INotificationService _notification;
         private ILogger _log;

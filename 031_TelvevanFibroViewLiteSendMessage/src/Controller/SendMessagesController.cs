@@ -53,7 +53,7 @@ namespace Telvevan.FibroViewLite.SendMessage.Controller
 
                 // On Sqlite the ID is computed by hand inside a transaction; other databases let
                 // InsertAsync return the generated key.
-                if (DatabseConfigExtensions.GetDatabaseInfo().Key ==DbType.Sqlite)
+                if (DatabaseConfigExtensions.GetDatabaseInfo().Key ==DbType.Sqlite)
                 {
                     // A repository's connection comes closed; a transaction needs it open.
                     var connection = _dbContext.SendMessageInfoRepo.Connection;

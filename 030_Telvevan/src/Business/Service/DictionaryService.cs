@@ -381,6 +381,6 @@ namespace Telvevan.Business.Service
                 throw;
             }
         }
-        private static KeyValue<DbType, DatabaseConfig> dbTypeConfig = DatabseConfigExtensions.GetDatabaseInfo();
+        private static KeyValue<DbType, DatabaseConfig> dbTypeConfig = DatabaseConfigExtensions.GetDatabaseInfo();
     }
 }

@@ -767,7 +767,7 @@ namespace Telvevan.Business.Service
             // Only on MySQL, and only with exactly one institution and one serial, is the device
             // linked through UpdateInstitutionInfo. An empty devices string still splits into one
             // empty entry.
-            if (Core.Data.Sqlite.DatabseConfigExtensions.GetDatabaseInfo().Key == DbType.Mysql &&
+            if (Core.Data.Sqlite.DatabaseConfigExtensions.GetDatabaseInfo().Key == DbType.Mysql &&
                 Equals(1, institution.Count()) && Equals(1, devicesArrayTemp.Count()))
             {
                 var institutionInfos = await GetByInstitutionID(institution.First().InstitutionId);

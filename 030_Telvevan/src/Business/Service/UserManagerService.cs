@@ -34,14 +34,14 @@ namespace Telvevan.Business.Service
 
         public async Task<string> GetCurrentDBType()
         {
-            var databseInfo = DatabseConfigExtensions.GetDatabaseInfo();
+            var databseInfo = DatabaseConfigExtensions.GetDatabaseInfo();
             return databseInfo.Key.ToString();
         }
 
         /// <summary>
         /// 日志数据库连接字符串
         /// </summary>
-        private readonly KeyValue<Core.Data.DbType, string> logConnString = DatabseConfigExtensions.GetLogConnString();
+        private readonly KeyValue<Core.Data.DbType, string> logConnString = DatabaseConfigExtensions.GetLogConnString();
         /// <summary>
         /// Failures are logged and swallowed, so the caller never learns that an audit entry was
         /// lost.
@@ -112,7 +112,7 @@ namespace Telvevan.Business.Service
         /// </summary>
         public async Task<bool> IsMigrateData()
         {
-            return DatabseConfigExtensions.GetDatabaseInfoByMigrateData(Core.Data.DbType.MySql).Value != null;
+            return DatabaseConfigExtensions.GetDatabaseInfoByMigrateData(Core.Data.DbType.MySql).Value != null;
         }
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace Telvevan.Business.Service
         /// </summary>
         public async Task<bool> GetMySqlConnIsFail()
         {
-            var connInfo = DatabseConfigExtensions.GetFSDataBaseConnStr();
+            var connInfo = DatabaseConfigExtensions.GetFSDataBaseConnStr();
             if (connInfo.Key != Core.Data.DbType.MySql)
             {
                 return false;

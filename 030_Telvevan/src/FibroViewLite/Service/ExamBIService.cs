@@ -28,7 +28,7 @@ namespace Telvevan.FibroViewLite.Service
         {
             this.log = log;
             this.dbCxt = dbCxt;
-            dbTypeConfig = DatabseConfigExtensions.GetDatabaseInfo();
+            dbTypeConfig = DatabaseConfigExtensions.GetDatabaseInfo();
         }
         
         public async Task<KeyValue<bool, string>> CheckExam(Exam exam)

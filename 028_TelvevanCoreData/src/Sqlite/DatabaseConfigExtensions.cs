@@ -8,7 +8,7 @@ namespace Telvevan.Core.Data.Sqlite
     /// Chooses between the local SQLite store and the MySQL cloud server recorded in
     /// database_config, and builds the matching connection strings.
     /// </summary>
-    public class DatabseConfigExtensions
+    public class DatabaseConfigExtensions
     {
         /// <summary>
         /// 获取当前正在使用的数据库连接信息
