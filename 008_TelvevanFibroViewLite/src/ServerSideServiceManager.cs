@@ -80,7 +80,7 @@ namespace Telvevan.FibroViewLite
             throw new NotImplementedException();
         }
 
-        public void Subscrible(string eventName, Action<object> eventHandler)
+        public void Subscribe(string eventName, Action<object> eventHandler)
         {
             throw new NotImplementedException();
         }

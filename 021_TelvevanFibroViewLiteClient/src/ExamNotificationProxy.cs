@@ -41,7 +41,7 @@ namespace Telvevan.FibroViewLite.Client
         private void SubscribeNotifications()
         {
             _log.Info("ExamNotificationProxy: start to Subscribe notifications: ExamChanged, WorklistChanged.");
-            this._serviceManager.Subscrible("ExamChanged",
+            this._serviceManager.Subscribe("ExamChanged",
                 data =>
                 {
                     // The payload is converted with ToString and then re-parsed as JSON, so it has
@@ -62,7 +62,7 @@ namespace Telvevan.FibroViewLite.Client
                     }
                 });
 
-            this._serviceManager.Subscrible("WorklistChanged",
+            this._serviceManager.Subscribe("WorklistChanged",
                 data =>
                 {
                     var worklistChange = JsonConvert.DeserializeObject<WorklistChange>(data.ToString());

@@ -57,6 +57,6 @@ namespace Telvevan.FibroViewLite.Client
         /// <summary>
         /// Registers a handler for a named hub event; the payload arrives untyped.
         /// </summary>
-        void Subscrible(string eventName, Action<object> eventHandler);
+        void Subscribe(string eventName, Action<object> eventHandler);
     }
 }

@@ -47,7 +47,7 @@ namespace Telvevan.FibroViewLite.Client
         private void SubscribeNotifications()
         {
             _log.Info("start to Subscribe notifications: ExamChanged, WorklistChanged.");
-            _serviceManager.Subscrible("ExamChanged", data =>
+            _serviceManager.Subscribe("ExamChanged", data =>
             {
                 var lastExamChange = JsonConvert.DeserializeObject<ExamChange>(data.ToString());
 
@@ -58,7 +58,7 @@ namespace Telvevan.FibroViewLite.Client
                 }
             });
 
-            _serviceManager.Subscrible("WorklistChanged", data =>
+            _serviceManager.Subscribe("WorklistChanged", data =>
             {
                 var lastWorklistChange = JsonConvert.DeserializeObject<WorklistChange>(data.ToString());
 
@@ -69,7 +69,7 @@ namespace Telvevan.FibroViewLite.Client
                 }
             });
 
-            _serviceManager.Subscrible("SendMessage", data =>
+            _serviceManager.Subscribe("SendMessage", data =>
             {
                 _log.Debug(String.Format("SendMessage [{0}]", data.ToString()));
 
@@ -78,7 +78,7 @@ namespace Telvevan.FibroViewLite.Client
                 OnMessageArrived?.Invoke(this, new MessageEventArgs(lastMessage));
             });
 
-            _serviceManager.Subscrible("ServerEvent", data =>
+            _serviceManager.Subscribe("ServerEvent", data =>
             {
                 var lastMessage = JsonConvert.DeserializeObject<ServerEventType>(data.ToString());
 
@@ -87,7 +87,7 @@ namespace Telvevan.FibroViewLite.Client
                 OnServerEventArrived?.Invoke(this, new ServerEventArgs(lastMessage));
             });
 
-            _serviceManager.Subscrible("PPEChanged", data =>
+            _serviceManager.Subscribe("PPEChanged", data =>
             {
                 var ppeChanged = JsonConvert.DeserializeObject<PPEChanged>(data.ToString(), new JsonSerializerSettings()
                 {
@@ -98,7 +98,7 @@ namespace Telvevan.FibroViewLite.Client
                 OnPPEArrived?.Invoke(this, new PPEEventArgs(ppeChanged));
             });
 
-            _serviceManager.Subscrible("PatientChanged", data =>
+            _serviceManager.Subscribe("PatientChanged", data =>
             {
                 var lastArrivedPatient = JsonConvert.DeserializeObject<PatientChange>(data.ToString());
 

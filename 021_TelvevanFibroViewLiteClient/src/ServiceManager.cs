@@ -327,7 +327,7 @@ namespace Telvevan.FibroViewLite.Client
 			}
 		}
 
-		public void Subscrible(string eventName, Action<object> eventHandler)
+		public void Subscribe(string eventName, Action<object> eventHandler)
 		{
 			_hubSubscriber.Subscribe(eventName, eventHandler);
 			_log.Info("ServiceManager, Subscribed event: " + eventName + ".");
