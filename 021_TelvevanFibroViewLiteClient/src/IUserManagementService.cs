@@ -23,7 +23,7 @@ namespace Telvevan.FibroViewLite.Client
 
         Task<UserViewModel> GetUserById(string id);
 
-        Task<object> CreatrUserAsync(UserViewModel user);
+        Task<object> CreateUserAsync(UserViewModel user);
 
         /// <summary>
         /// Returns the account names belonging to the given institution.

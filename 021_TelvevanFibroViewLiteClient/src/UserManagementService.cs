@@ -133,7 +133,7 @@ namespace Telvevan.FibroViewLite.Client
         /// Returns null on no response, the error text on failure, and true on success, so callers
         /// must check the type of the result.
         /// </summary>
-        public async Task<object> CreatrUserAsync(UserViewModel user)
+        public async Task<object> CreateUserAsync(UserViewModel user)
         {
             var httpResult = await _http.Post<object>($"{Url}/api/UserManager/Add", user);
             if (httpResult == null)

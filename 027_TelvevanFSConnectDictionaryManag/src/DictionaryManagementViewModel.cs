@@ -451,7 +451,7 @@ namespace Telvevan.FSConnect.DictionaryManagement
                     userViewModel.CreateTime = DateTime.UtcNow.ToLongDateString();
                     userViewModel.UpdateTime = DateTime.UtcNow.ToLongDateString();                    
                     userViewModel.IsValid = true;
-                    var isSuccess = await _userService.CreatrUserAsync(userViewModel);
+                    var isSuccess = await _userService.CreateUserAsync(userViewModel);
                     if (isSuccess is bool && (bool)isSuccess)
                     {
                         _log.Info("Create user by user dictionary items successfully.");

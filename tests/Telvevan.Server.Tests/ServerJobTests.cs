@@ -69,7 +69,7 @@ namespace Telvevan.Server.Tests
         public async Task Admin_login_is_refused_by_the_licence_gate()
         {
             var users = new UserManagementService(_host.Http, _host.ServiceManager);
-            await users.CreatrUserAsync(new Telvevan.Data.UserViewModel { Account = "admin1", Name = "Admin", Password = "secret1", Password2 = "secret1", RoleCode = "administrator" });
+            await users.CreateUserAsync(new Telvevan.Data.UserViewModel { Account = "admin1", Name = "Admin", Password = "secret1", Password2 = "secret1", RoleCode = "administrator" });
             var login = new UserManager(_host.Http, new Configuration(), _host.ServiceManager, log4net.LogManager.GetLogger("server-tests"));
             Assert.NotEqual(FibroViewLite.Client.AuthStatus.Successed, await login.AdminLogin(_host.Url, "admin1", "secret1"));
 
@@ -87,7 +87,7 @@ namespace Telvevan.Server.Tests
         public async Task Users_sessions_and_roles()
         {
             var users = new UserManagementService(_host.Http, _host.ServiceManager);
-            await users.CreatrUserAsync(new Telvevan.Data.UserViewModel { Account = "nurse1", Name = "Nurse", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
+            await users.CreateUserAsync(new Telvevan.Data.UserViewModel { Account = "nurse1", Name = "Nurse", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
             var user = await users.GetUserByAccount("nurse1");
             Assert.True(PasswordHash.ValidatePassword("secret1", user.Password));
             Assert.False(PasswordHash.ValidatePassword("wrong", user.Password));
@@ -117,7 +117,7 @@ namespace Telvevan.Server.Tests
 
             // institutionuser_* routes: a user bound to the institution is found by user and by institution.
             var users = new UserManagementService(_host.Http, _host.ServiceManager);
-            await users.CreatrUserAsync(new Telvevan.Data.UserViewModel { Account = "clerk1", Name = "Clerk", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
+            await users.CreateUserAsync(new Telvevan.Data.UserViewModel { Account = "clerk1", Name = "Clerk", Password = "secret1", Password2 = "secret1", RoleCode = "doctor" });
             var userId = (await users.GetUserByAccount("clerk1")).ID.ToString();
             var links = new InstitutionUserServiceProxy(_host.Http, _host.ServiceManager);
             Assert.True(await links.BindAsync("ES-A", userId) > 0);

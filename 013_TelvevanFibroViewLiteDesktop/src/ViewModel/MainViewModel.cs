@@ -977,7 +977,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         userData.CreateTime = DateTime.UtcNow.ToLongDateString();
                         userData.UpdateTime = DateTime.UtcNow.ToLongDateString();
                         userData.IsValid = true;
-                        var result = await _userManagementService.CreatrUserAsync(userData);
+                        var result = await _userManagementService.CreateUserAsync(userData);
                         if (result is bool isSucceed && isSucceed)
                             _log.Info($"Create user by user dictionary items successfully.");
                     }

@@ -43,7 +43,7 @@ namespace Telvevan.FSConnect.UserManagement.Services
         /// </summary>
         /// <param name="user"></param>
         /// <returns></returns>
-        Task<object> CreatrUserAsync(UserViewModel user);
+        Task<object> CreateUserAsync(UserViewModel user);
 
         /// <summary>
         /// 所有account

@@ -130,7 +130,7 @@ namespace Telvevan.FSConnect.UserManagement.Services
         /// </summary>
         /// <param name="user"></param>
         /// <returns></returns>
-        public async Task<object> CreatrUserAsync(UserViewModel user)
+        public async Task<object> CreateUserAsync(UserViewModel user)
         {
             // Returns null with no response, the server's error text on failure and true on
             // success, so callers must check the runtime type.

@@ -140,7 +140,7 @@ namespace Telvevan.FSConnect.UserManagement.ViewModel
                     // The selected institution ids are joined with commas, so ids 3 and 7 become
                     // "3,7". An empty selection sends an empty string.
                     string institutionIdString = String.Join(",", selectedInstitution.Select(s => s.InstitutionId));
-                    object status = await _userManagementService.CreatrUserAsync(new UserViewModel()
+                    object status = await _userManagementService.CreateUserAsync(new UserViewModel()
                     {
                         Account = Account,
                         CreateTime = DateTime.Now.ToString(),
