@@ -131,18 +131,18 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
                 if (taskEditInfo != null)
                 {
                     var id = 0;
-                    using (var transation = _dbContext.BeginTransaction())
+                    using (var transaction = _dbContext.BeginTransaction())
                     {
                         try
                         {
                             // Dapper.Contrib InsertAsync returns the new identity. If it stays 0,
                             // the insert is treated as failed below.
-                            id = await transation.Connection.InsertAsync(taskEditInfo, transation);
-                            transation.Commit();
+                            id = await transaction.Connection.InsertAsync(taskEditInfo, transaction);
+                            transaction.Commit();
                         }
                         catch (Exception ex)
                         {
-                            transation.Rollback();
+                            transaction.Rollback();
                             _log.Error(ex);
                             return new KeyValue<bool, KeyValue<string, TaskEditInfo>>
                             {
