@@ -62,9 +62,9 @@ namespace Telvevan.FibroViewLite
             return ai?.IsDeviceLicensed(sn) ?? false;
         }
 
-        private async Task SignInBoxDevice(FibxManager.Data.Device d)
+        private async Task SiginBoxDevice(FibxManager.Data.Device d)
         {
-            this._log.Info("[Box]: SignInBoxDevice");
+            this._log.Info("[Box]: SiginBoxDevice");
             var ai = await _serviceManager.GetActivationInfoAsync();
             var device = new Telvevan.FibroViewLite.DS.Dtos.Device();
             device.Uid = d?.Uid;
@@ -79,7 +79,7 @@ namespace Telvevan.FibroViewLite
             var res = await deviceService.AddBoxDevice(device);
             if (res > 0)
             {
-                this._log.Info("[Box]:SignInBoxDevice Successfully");
+                this._log.Info("[Box]:SiginBoxDevice Successfully");
             }
         }
 
@@ -1325,11 +1325,11 @@ namespace Telvevan.FibroViewLite
                                 if (Fibx2Loader.BOX_DeviceName.Any(key => key == model.Device.Name.ToLower().Replace(" ", "")) || model.Device.SerialNumber.Contains("F8"))
                                 {
                                     // Device sign-in runs fire-and-forget so the import does not
-                                    // wait for it. A failure inside SignInBoxDevice is never
+                                    // wait for it. A failure inside SiginBoxDevice is never
                                     // observed by this method.
                                     _ = Task.Run(async () =>
                                       {
-                                          await this.SignInBoxDevice(model.Device);
+                                          await this.SiginBoxDevice(model.Device);
                                       });
                                 }
                                 exam = ModelToExam(model);

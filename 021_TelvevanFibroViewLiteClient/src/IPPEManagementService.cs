@@ -26,7 +26,7 @@ namespace Telvevan.FibroViewLite.Client
         /// <summary>
         /// Returns only PPE records for the listed devices.
         /// </summary>
-        Task<IEnumerable<RealtimePPEKeyPayload>> QueryByDevicesAsync(IEnumerable<string> devices);
+        Task<IEnumerable<RealtimePPEKeyPayload>> QueryByDevicesAsync(IEnumerable<string> devies);
 
         //获取等于0时状态栏提示语
         Task<string> GetAlertString(string device, int remainingCount, int remainingNumberOdDay);

@@ -89,7 +89,7 @@ namespace Telvevan.FibroViewLite.Client
 
             _serviceManager.Subscribe("PPEChanged", data =>
             {
-                var ppeChanged = JsonConvert.DeserializeObject<PPEChanged>(data.ToString(), new JsonSerializerSettings()
+                var ppeChanged = JsonConvert.DeserializeObject<PPEChanged>((string)data.ToString(), new JsonSerializerSettings()
                 {
                     TypeNameHandling = TypeNameHandling.Auto,
                     SerializationBinder = new PPETypeBinder(),

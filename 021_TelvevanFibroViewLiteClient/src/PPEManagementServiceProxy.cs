@@ -23,7 +23,7 @@ namespace Telvevan.FibroViewLite.Client
         private string action_getbyuid;
         private string action_getall;
         private string action_synchronous;
-        private string action_querybydevices;
+        private string action_querbydevices;
 
 
         public PPEManagementServiceProxy(IWebClient http, IServiceManager serviceManager) : base(http, serviceManager)
@@ -74,17 +74,17 @@ namespace Telvevan.FibroViewLite.Client
             this.action_getbyuid = "ppe_getbyuid";
             this.action_getall = "ppe_getall";
             this.action_synchronous = "syncppe";
-            this.action_querybydevices = "ppe_querybydevices";            
+            this.action_querbydevices = "ppe_querybydevices";            
         }
 
         #endregion
 
-        public async Task<IEnumerable<RealtimePPEKeyPayload>> QueryByDevicesAsync(IEnumerable<string> devices)
+        public async Task<IEnumerable<RealtimePPEKeyPayload>> QueryByDevicesAsync(IEnumerable<string> devies)
         {
-            string url = this.Url + "//" + action_querybydevices;
+            string url = this.Url + "//" + action_querbydevices;
             // The device list is sent as the POST body, which avoids length limits on the query
             // string.
-            return await PostInternal<IEnumerable<RealtimePPEKeyPayload>, IEnumerable<string>>(url, devices);
+            return await PostInternal<IEnumerable<RealtimePPEKeyPayload>, IEnumerable<string>>(url, devies);
         }
 
         public async Task<int> RemovePPEAsync(RealtimePPEKeyPayload model)

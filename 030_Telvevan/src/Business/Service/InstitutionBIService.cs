@@ -478,9 +478,9 @@ namespace Telvevan.Business.Service
                 }
                 else
                 {
-                    var sqliteConn = new SQLiteConnection(connectInfo.Value) { DefaultTimeout = 120, WaitTimeout = 120 };
-                    sqliteConn.Open();
-                    transaction = sqliteConn.BeginTransaction(System.Data.IsolationLevel.Serializable);
+                    var sqlliteConn = new SQLiteConnection(connectInfo.Value) { DefaultTimeout = 120, WaitTimeout = 120 };
+                    sqlliteConn.Open();
+                    transaction = sqlliteConn.BeginTransaction(System.Data.IsolationLevel.Serializable);
                 }
             }
 
