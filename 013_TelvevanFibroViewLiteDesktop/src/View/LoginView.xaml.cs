@@ -64,7 +64,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
                 pwdGrid.Visibility = Visibility.Collapsed;
                 qrCodeGrid.Visibility = Visibility.Visible;
                 tbError.Visibility = Visibility.Collapsed;
-                vm.ResetInput();
+                vm.ResetInpout();
                 // Waits 3 s before starting the device flow; nothing starts while the license
                 // import command is shown.
                 Task.Delay(3000).ContinueWith(async t =>
@@ -141,7 +141,7 @@ namespace Telvevan.FibroViewLite.Desktop.View
             pwdGrid.Visibility = Visibility.Collapsed;
             qrCodeGrid.Visibility = Visibility.Visible;
             tbError.Visibility = Visibility.Collapsed;
-            vm.ResetInput();
+            vm.ResetInpout();
             // A new adorner is added on every switch to QR login.
             var findPasswordAdornerLayer = AdornerLayer.GetAdornerLayer(qrcodeImage);
             FocusAdorner focusAdorner = new FocusAdorner(qrcodeImage);

@@ -240,7 +240,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                 {
                     _messgeEvent.Send(new MessageEventModel { Data = "LoginSuccess" });
                     await _userManager.CreateAuditLog(new AuditLog { Place = "用户登录登出", Operate = "用户登录系统成功", Result = "成功" });
-                    ResetInput();
+                    ResetInpout();
                     Password = null;
                     Close(true);
                 }
@@ -297,7 +297,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         /// <summary>
         /// Clears the four auth-code boxes.
         /// </summary>
-        public void ResetInput()
+        public void ResetInpout()
         {
             AuthCode1 = AuthCode2 = AuthCode3 = AuthCode4 = string.Empty;
             ErrorMessage = null;
@@ -415,7 +415,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             await LoginWith(() => _userManager.Login(ServerHost, _deviceFlowAccount, code, _deviceFlowToken, false));
             if (!string.IsNullOrEmpty(ErrorMessage))
             {
-                ResetInput();
+                ResetInpout();
             }
             else
             {
