@@ -108,6 +108,25 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task ScriptQueryRefusesADropStatement()
+        {
+            _host.Execute("create table kept_rows (name varchar(40)); insert into kept_rows values ('ann');");
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "drop-query-scale",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Direct,
+                Script = $"util.QueryScale('drop table kept_rows', '{_host.ConnectionString(_host.Database)}', 'mysql');",
+                InBound = HttpDrop(),
+                OutBound = new OutBoundSetting { Type = OutBoundMethod.None, Content = "{}" },
+            });
+
+            await Drop(channel.ID, new { name = "ann" });
+
+            Assert.Equal(new[] { "ann" }, _host.Query<string>(_host.Database, "select name from kept_rows"));
+        }
+
+        [Fact]
         public async Task HttpSenderSendsTheRenderedRequestAndChecksTheAnswer()
         {
             using (var peer = new LocalHttpServer(r => (200, "application/json", "{\"ok\":true}")))
