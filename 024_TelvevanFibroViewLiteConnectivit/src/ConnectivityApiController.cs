@@ -1652,12 +1652,16 @@ namespace Telvevan.FibroViewLite.Connectivity
                     var from = DateTime.UtcNow.AddDays(-days);
                     using (var conn = this._dbContext.GetConnection())
                     {
-                        // Both deletes are sent as one batch on the message connection, with the
-                        // same cutoff. For example, a retention of 30 removes rows last touched
-                        // more than 30 days ago.
-                        int ct = await conn.ExecuteAsync("delete from channel_message where channelId=@channelId and updatedat < @from;" +
-                            "delete from channel_log where channelId=@channelId and StartTime < @from;",
+                        // Messages are deleted on the message connection and logs on the log
+                        // connection, with the same cutoff. For example, a retention of 30 removes
+                        // rows last touched more than 30 days ago.
+                        int ct = await conn.ExecuteAsync("delete from channel_message where channelId=@channelId and updatedat < @from;",
                             new { channelId, from });
+                        using (var logConn = this._dbContext.GetConnectionLog())
+                        {
+                            ct += await logConn.ExecuteAsync("delete from channel_log where channelId=@channelId and StartTime < @from;",
+                                new { channelId, from });
+                        }
                         this._log.Info($"Delete channel message success. rows affacted: {ct}, channelid: {channelId}, retention is days: {days}");
                     }
 

@@ -68,6 +68,17 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task MessageRetentionRemovesTheOldLogsOfAChannel()
+        {
+            var channel = await AddDropChannel("api-retention", "log('got ' + message.Data.name);");
+            await Drop(channel.ID, new { name = "kim" });
+            _host.Query<int>(_host.Database + "_connectivity_log", "update channel_log set StartTime='2000-01-01' where ChannelId=@id", new { id = channel.ID });
+
+            Assert.True(await Service.CheckMessageRetention(channel.ID));
+            Assert.Empty(await Service.GetChannelLogs(channel.ID));
+        }
+
+        [Fact]
         public async Task AuditLogIsWrittenQueriedAndDeleted()
         {
             var users = _host.Get<IUserManager>();

@@ -1,6 +1,6 @@
 -- Connectivity store ({database}_connectivity), schema version 2 in full: the channels' messages
 -- and the task wizard's jobs. Columns follow Telvevan.Core.Data.ChannelMessage and TaskEditInfo;
--- channel_log is here too, as message retention (checkmessageretiention) cleans it in this store.
+-- channel_log is here too, though the channels' logs are written and cleaned in the log store.
 CREATE TABLE IF NOT EXISTS `channel_message` (
   `ID` INT NOT NULL AUTO_INCREMENT,
   `ExternalId` VARCHAR(255) NULL,

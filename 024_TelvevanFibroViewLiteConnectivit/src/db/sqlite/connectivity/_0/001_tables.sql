@@ -1,6 +1,6 @@
 -- Connectivity store (connectivity.sqlite), schema version 7 in full: the channels' messages and
 -- the task wizard's jobs. Columns follow Telvevan.Core.Data.ChannelMessage and TaskEditInfo;
--- channel_log is here too, as message retention (checkmessageretiention) cleans it in this store.
+-- channel_log is here too, though the channels' logs are written and cleaned in the log store.
 CREATE TABLE IF NOT EXISTS channel_message (
   ID INTEGER PRIMARY KEY AUTOINCREMENT,
   ExternalId TEXT NULL,
