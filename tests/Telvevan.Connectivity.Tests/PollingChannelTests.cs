@@ -96,6 +96,23 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task DbPollingAskedWithAMessageWithoutDataKeepsTheRowItRead()
+        {
+            var source = Path.Combine(_host.NewFolder("dbexecute"), "his.sqlite");
+            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
+            {
+                conn.Open();
+                Dapper.SqlMapper.Execute(conn, "create table orders (name text); insert into orders values ('fay');");
+            }
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select name from orders" });
+            var message = new JobMessage();
+
+            await listener.Execute(new ChannelContext(_host.Get<IServiceContainer>(), null), message);
+
+            Assert.Equal("{\"name\":\"fay\"}", message.RawMessage);
+        }
+
+        [Fact]
         public async Task HttpPollingSplitsTheAnswerIntoOneMessagePerItem()
         {
             using (var peer = new LocalHttpServer(r => (200, "application/json", "{\"items\":[{\"id\":\"h1\",\"name\":\"dan\"},{\"id\":\"h2\",\"name\":\"eve\"}]}")))

@@ -151,9 +151,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
         }
 
         /// <summary>
-        /// Passes data to the task as SQL parameters and copies the task's "Error" entry back into
-        /// data. Returns an empty list on failure or when no rows come back, and logs exceptions
-        /// instead of rethrowing them.
+        /// Passes data, when given, to the task as SQL parameters and copies the task's "Error"
+        /// entry back into it. Returns an empty list on failure or when no rows come back, and
+        /// logs exceptions instead of rethrowing them.
         /// </summary>
         private IList<IDictionary<string, object>> PollingDataRows(ref IClog clog, IDictionary<string, object> data)
         {
@@ -172,11 +172,11 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
                     var result = _task.Execute();
                     clog.Log(result);
-                    if (data.ContainsKey("Error"))
+                    if (data?.ContainsKey("Error") == true)
                     {
                         data["Error"] = _task.SqlParameters["Error"];
                     }
-                    else
+                    else if (data != null)
                     {
                         data.Add("Error", _task.SqlParameters["Error"]);
                     }
