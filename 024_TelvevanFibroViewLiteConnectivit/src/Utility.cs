@@ -78,15 +78,15 @@ namespace Telvevan.FibroViewLite.Connectivity
 
     public static void ArchiveHL7Outbound(string path, string content, ILogger log = null)
     {
-      // Files go to <path or current directory>/Outbound/yyyyMMdd/HHmmss.hl7, one name per second.
+      // Files go to <path or current directory>/Outbound/yyyyMMdd/HHmmssfff_<guid>.hl7, one name per message.
       ArchiveFile(Path.Combine(path ?? Environment.CurrentDirectory, "Outbound", DateTime.Today.ToString("yyyyMMdd")),
-        DateTime.Now.ToString("HHmmss") ?? "", content, "hl7", log);
+        DateTime.Now.ToString("HHmmssfff") + "_" + Guid.NewGuid().ToString("N"), content, "hl7", log);
     }
 
     public static void ArchiveHL7Inbound(string path, string content, ILogger log = null)
     {
       ArchiveFile(Path.Combine(path ?? Environment.CurrentDirectory, "Inbound", DateTime.Today.ToString("yyyyMMdd")),
-        DateTime.Now.ToString("HHmmss") ?? "", content, "hl7", log);
+        DateTime.Now.ToString("HHmmssfff") + "_" + Guid.NewGuid().ToString("N"), content, "hl7", log);
     }
   }
 }

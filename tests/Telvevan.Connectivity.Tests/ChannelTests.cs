@@ -193,6 +193,31 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task MllpListenerArchivesEachOfTwoMessagesSentAtOnce()
+        {
+            int port = FreePort();
+            await Service.AddChannel(new ChannelInstance
+            {
+                Name = "mllp-in-archive",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Queue,
+                InBound = new InBoundSetting { Type = InBoundMethod.MLLP, Content = JsonConvert.SerializeObject(new MLLPConnectionSetting { Port = port, ClientReceiveEncoding = "UTF-8", ACKTemplateID = "none" }) },
+                OutBound = new OutBoundSetting { Type = OutBoundMethod.None, Content = "{}" },
+            });
+
+            // Two senders at once, so both messages arrive within the same second.
+            await Task.WhenAll(new[] { "ARC-1", "ARC-2" }.Select(id => Task.Run(async () =>
+            {
+                using (var client = await Eventually(() => { try { return new NHapiTools.Base.Net.SimpleMLLPClient("127.0.0.1", port, Encoding.UTF8); } catch (SocketException) { return null; } }, c => c != null, 10))
+                    client.SendHL7Message($"MSH|^~\\&|HIS|H1|FS|F1|20240101120000||ADT^A01|{id}|P|2.4\rPID|1||P-7||DOE^JOHN\r");
+            })));
+
+            var folder = Path.Combine(_host.Workspace.BackupRoot.FullName, "Inbound", DateTime.Today.ToString("yyyyMMdd"));
+            var archived = await Eventually(() => Directory.Exists(folder) ? Directory.GetFiles(folder).Count(f => File.ReadAllText(f).Contains("|ARC-")) : 0, n => n >= 2, 5);
+            Assert.Equal(2, archived);
+        }
+
+        [Fact]
         public async Task MllpSenderSendsTheTemplatedMessageToTheHl7Server()
         {
             var template = await _host.Get<IMessageTemplateService>().Create(new MessageTemplate
