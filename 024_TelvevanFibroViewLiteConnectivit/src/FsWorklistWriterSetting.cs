@@ -39,7 +39,8 @@ namespace Telvevan.FibroViewLite.Connectivity
         private void InitDic(string mappingString)
         {
             // Lines are split on both CR and LF with empty entries removed, so CRLF, LF-only and
-            // blank lines all parse the same way.
+            // blank lines all parse the same way. Mappings of an earlier text are dropped first.
+            _mappings.Clear();
             var mappings = mappingString.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var map in mappings)
             {
@@ -50,9 +51,8 @@ namespace Telvevan.FibroViewLite.Connectivity
                 var linemap = map.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                 if (linemap.Length == 2)
                 {
-                    // Add throws on a duplicate key, and the dictionary is never cleared, so
-                    // setting FieldMappings twice with overlapping keys throws.
-                    _mappings.Add(linemap[0], new FieldMapping(linemap[0], linemap[1]));
+                    // A key given twice takes its last line.
+                    _mappings[linemap[0]] = new FieldMapping(linemap[0], linemap[1]);
                 }
             }
         }

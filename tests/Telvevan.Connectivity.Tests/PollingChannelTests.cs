@@ -339,6 +339,16 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public void WorklistWriterMappingTakesTheLastLineOfAKeyAndOnlyTheKeysOfItsNewText()
+        {
+            var setting = new FsWorklistWriterSetting { FieldMappings = "CODE=code\r\nCODE=accession" };
+            Assert.Equal("accession", setting.TryGetMapping("CODE", out var code) ? code.MappedKey : null);
+
+            setting.FieldMappings = "LASTNAME=name";
+            Assert.False(setting.TryGetMapping("CODE", out _));
+        }
+
+        [Fact]
         public async Task EsCloudCheckInsArePolledAndExamsArePublished()
         {
             using (var cloud = new LocalHttpServer(r =>
