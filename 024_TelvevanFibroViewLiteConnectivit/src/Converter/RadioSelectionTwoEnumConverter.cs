@@ -26,14 +26,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Converter
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // A checked button writes the parameter back to the source. An unchecked or null value
-            // yields null.
+            // writes nothing back, so the selection made on another button stays.
             if (value != null && value is bool b && b)
             {
                 return parameter;
             }
             else
             {
-                return null;
+                return Binding.DoNothing;
             }
         }
     }
