@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using Dapper;
+using Telvevan.Business.Service;
+using Telvevan.Core;
+using Telvevan.FSConnect.DataManagement.Controller;
 using Telvevan.FSConnect.DataManagement.Interfaces;
 using Telvevan.Server.Tests;
 using Xunit;
@@ -30,6 +35,31 @@ namespace Telvevan.ManagementModules.Tests
             IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
 
             Assert.Empty(await service.QueryByKanbanInfo(Start, End, 5));
+        }
+
+        /// <summary>The SQL the two queries run for the client's filters (below the licence gate: built for no device
+        /// list), run here with its parameters.</summary>
+        private async Task<(string Sql, IEnumerable<string> Rows)> DataManageSql(Dictionary<string, IEnumerable<string>> filters)
+        {
+            var controller = new DataManagementController(_host.Get<IDataManagementDBContext>(), _host.Get<IServiceContainer>(), _host.Get<IInstitutionBIService>());
+            var parameters = new DynamicParameters();
+            var sql = await (Task<string>)typeof(DataManagementController).GetMethod("GetDataManageSql", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(controller, new object[] { "2023-05-01 00:00:00", "2023-05-31 23:59:59", filters, new InstitutionDevice[0], "DataBoardView", parameters });
+            return (sql, _host.Query<string>($"select ExamUID from ({sql}) q order by ExamUID", parameters));
+        }
+
+        /// <summary>The CAP ranges the data screen offers ("CAP < 238", ...) go into the SQL as parameters.</summary>
+        [Fact]
+        public async Task DataManageSql_TakesTheCapRangeAsParameters()
+        {
+            _host.Execute(@"insert into exam (ExamUID, Date, CAPMedian, Organ) values
+                ('DC1', '2023-05-10 08:00:00', 200, 0), ('DC2', '2023-05-11 08:00:00', 300, 0), ('DC3', '2023-05-12 08:00:00', 200, 1)");
+            var filters = new Dictionary<string, IEnumerable<string>> { ["CAP"] = new[] { "CAP < 238" }, ["examOrgan"] = new[] { "0" } };
+
+            var (sql, rows) = await DataManageSql(filters);
+
+            Assert.DoesNotContain("238", sql);
+            Assert.Equal(new[] { "DC1" }, rows);
         }
     }
 

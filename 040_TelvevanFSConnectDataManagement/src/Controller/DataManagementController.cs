@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Results;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 
 namespace Telvevan.FSConnect.DataManagement.Controller
@@ -60,9 +61,10 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                 endTime = endTime.ToUniversalTime();
                 enddatetime = endTime.ToString("yyyy-MM-dd HH:mm:ss");
                 _log.Info("DataMenagementApi Data Query");
-                var sql = await GetDataManageSql(startdateTime, enddatetime, SearchValueDictionary, userInstitution, "DataBoardView");
+                var parameters = new DynamicParameters();
+                var sql = await GetDataManageSql(startdateTime, enddatetime, SearchValueDictionary, userInstitution, "DataBoardView", parameters);
                 _log.Info($"SQL  is running :SQL-- {sql}");
-                var query = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(sql.ToString());
+                var query = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(sql.ToString(), parameters);
                 query = query.GroupBy(x => x.ExamUid).Select(g=>g.First()).Where(x => x.IsDeleted == null).ToArray();
                 List<DataManagementview> retResult = new List<DataManagementview>(query);
                 var indicationItems = await _dicService.QueryItem((i) => i.DictionaryID == 1);
@@ -116,10 +118,11 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                 endTime = endTime.ToUniversalTime();
                 enddatetime = endTime.ToString("yyyy-MM-dd HH:mm:ss");
                 _log.Info("DataMenagementApi Data Query，Method: QueryByKanbanInfo");
-                var sql = await GetDataManageSql(startdateTime, enddatetime, SearchValueDictionary, userInstitution, "DataManagementview");
+                var parameters = new DynamicParameters();
+                var sql = await GetDataManageSql(startdateTime, enddatetime, SearchValueDictionary, userInstitution, "DataManagementview", parameters);
                 _log.Info($"SQL is running:SQL-- {sql}");
 
-                var query = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(sql.ToString());
+                var query = await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<DataManagementview>(sql.ToString(), parameters);
                 if (query != null && query.Count() > 0)
                 {
                     query = query.Where(d => d.IsDeleted == null);
@@ -142,8 +145,9 @@ namespace Telvevan.FSConnect.DataManagement.Controller
         /// <param name="enddatetime"></param>
         /// <param name="SearchValueDictionary"></param>
         /// <param name="institutionDevices"></param>
+        /// <param name="parameters">takes the values of the client's CAP, E and examOrgan filters</param>
         /// <returns></returns>
-        private async Task<string> GetDataManageSql(string startdateTime, string enddatetime, Dictionary<string, IEnumerable<string>> SearchValueDictionary, IEnumerable<InstitutionDevice> institutionDevices, string dbView)
+        private async Task<string> GetDataManageSql(string startdateTime, string enddatetime, Dictionary<string, IEnumerable<string>> SearchValueDictionary, IEnumerable<InstitutionDevice> institutionDevices, string dbView, DynamicParameters parameters)
         {
             Func<string, bool> hasKey = key => SearchValueDictionary?.Keys.Contains(key) ?? false;
             var sql = new StringBuilder($"Select * From {dbView} Where Date BETWEEN '{startdateTime}' and '{enddatetime}' ");
@@ -212,8 +216,8 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                 {
                     if (!string.IsNullOrEmpty(item))
                     {
-                        var oldCap = item.Replace("CAP", "CAPMedian");
-                        var newCap = item.Replace("CAP", "EnhancedCapMean");
+                        var oldCap = RangeSql(item, "CAP", "CAPMedian", parameters);
+                        var newCap = RangeSql(item, "CAP", "EnhancedCapMean", parameters);
                         if (!string.IsNullOrEmpty(sqlitemCAP.ToString()))
                         {
                             sqlitemCAP = $"{sqlitemCAP} or {oldCap} or {newCap}";
@@ -265,10 +269,33 @@ namespace Telvevan.FSConnect.DataManagement.Controller
             var examOrgan = (hasKey("examOrgan") ? SearchValueDictionary["examOrgan"] : null)?.FirstOrDefault();
             if (examOrgan != null)
             {
-                sql.Append(" and examOrgan=" + examOrgan);
+                sql.Append(" and examOrgan=@examOrgan");
+                parameters.Add("examOrgan", examOrgan);
             }
         }
             return sql.ToString();
+        }
+
+        /// <summary>
+        /// The SQL of a CAP or E range the client sends (e.g. "CAP >=  238 and CAP <  259", "E between  73 and 97"):
+        /// the field becomes the given column and each number a parameter; any other word is refused.
+        /// </summary>
+        private static string RangeSql(string range, string field, string column, DynamicParameters parameters)
+        {
+            return Regex.Replace(range, @"\w+|\S", token =>
+            {
+                if (token.Value == field)
+                    return column;
+                if (token.Value.All(char.IsDigit))
+                {
+                    var name = "@range" + parameters.ParameterNames.Count();
+                    parameters.Add(name, int.Parse(token.Value));
+                    return name;
+                }
+                if (new[] { "<", ">", "=", "and", "between", "NULL" }.Contains(token.Value))
+                    return token.Value;
+                throw new ArgumentException($"Not a {field} range: {range}");
+            });
         }
         //相关的数据处理方法
         public async Task ProcessDataAsync(DataManagementview manage)
