@@ -61,6 +61,20 @@ namespace Telvevan.ManagementModules.Tests
             Assert.DoesNotContain("238", sql);
             Assert.Equal(new[] { "DC1" }, rows);
         }
+
+        /// <summary>The E ranges ("E between  73 and 97 ", ...) go into the SQL as parameters.</summary>
+        [Fact]
+        public async Task DataManageSql_TakesTheERangeAsParameters()
+        {
+            _host.Execute(@"insert into exam (ExamUID, Date, StiffnessMedianValue) values
+                ('DE1', '2023-05-10 08:00:00', 80), ('DE2', '2023-05-11 08:00:00', 150)");
+            var filters = new Dictionary<string, IEnumerable<string>> { ["E"] = new[] { "E between  73 and 97 " } };
+
+            var (sql, rows) = await DataManageSql(filters);
+
+            Assert.DoesNotContain("97", sql);
+            Assert.Equal(new[] { "DE1" }, rows);
+        }
     }
 
     [Collection("server")]

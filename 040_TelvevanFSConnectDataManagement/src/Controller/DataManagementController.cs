@@ -245,7 +245,7 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                 {
                     if (!string.IsNullOrEmpty(item))
                     {
-                        var oldE = item.Replace("E", "StiffnessMedianValue");
+                        var oldE = RangeSql(item, "E", "StiffnessMedianValue", parameters);
                         if (!string.IsNullOrEmpty(sqlitemE.ToString()))
                         {
                             sqlitemE = $"{sqlitemE} or {oldE}";
