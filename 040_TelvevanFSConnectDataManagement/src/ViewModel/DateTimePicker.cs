@@ -474,6 +474,9 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     var tableSource = field.Source;
                     var column = columns[i].Trim();
                     var alias = i < fields1.Length ? fields1[i].Trim() : column;
+                    // Only the columns left checked, and those a checked Excel field joins on (by alias).
+                    if (!SelectedItems.Any(s => s.Source == tableSource && s.Column?.Trim() == column || s.Type == SourceType.EXCEL && s.JoinColumn == alias))
+                        continue;
 
                     selectColumns.Add($"{tableSource}.{column} AS '{alias}'");
                 }
