@@ -4,10 +4,12 @@ namespace Telvevan.FibroViewLite.Client
 	using Telvevan.Core.Data;
 	using HtmlAgilityPack;
 	using Newtonsoft.Json;
+	using Newtonsoft.Json.Serialization;
 	using Serialize.Linq.Extensions;
 	using System;
 	using System.Collections.Generic;
 	using System.Dynamic;
+	using System.Linq;
 	using System.Linq.Expressions;
 	using System.Net;
 	using System.Net.Http;
@@ -412,8 +414,35 @@ namespace Telvevan.FibroViewLite.Client
 		public Newtonsoft.Json.JsonSerializerSettings JsonSerializerSettings { get; set; } = new Newtonsoft.Json.JsonSerializerSettings
 		{
 			DateParseHandling = DateParseHandling.DateTimeOffset,
-			TypeNameHandling = TypeNameHandling.Objects
+			TypeNameHandling = TypeNameHandling.Objects,
+			SerializationBinder = new ProjectTypeBinder()
 		};
+
+		/// <summary>
+		/// A $type resolves only to a type of the suite's own assemblies, or to a BCL collection or value of such types.
+		/// </summary>
+		private sealed class ProjectTypeBinder : DefaultSerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				var type = base.BindToType(assemblyName, typeName);
+				if (!IsAllowed(type))
+					throw new JsonSerializationException($"Type '{typeName}' is not allowed.");
+				return type;
+			}
+
+			private static bool IsAllowed(Type type)
+			{
+				if (type.IsArray)
+					return IsAllowed(type.GetElementType());
+				if (type.IsGenericType && !type.IsGenericTypeDefinition)
+					return IsAllowed(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAllowed);
+				var assembly = type.Assembly.GetName().Name;
+				return assembly.StartsWith("Telvevan.") || assembly.StartsWith("Garvoza.")
+					|| type.Namespace == "System.Collections.Generic" || type.Namespace == "System.Collections.ObjectModel"
+					|| (type.Namespace == "System" && (type.IsValueType || type == typeof(string) || type == typeof(object)));
+			}
+		}
 
 		public SessionedWebClient(IConfiguration config)
 		{

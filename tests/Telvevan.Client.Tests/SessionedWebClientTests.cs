@@ -89,6 +89,22 @@ namespace Telvevan.Client.Tests
             }
         }
 
+        /// <summary>A $type in an answer names the suite's own messages (in a BCL collection); a type from elsewhere is refused.</summary>
+        [Fact]
+        public async Task TypeNamesInAnswers_BindOnlyTheSuitesOwnTypes()
+        {
+            using (Serve(ctx => Write(ctx, 200, ctx.Request.Url.AbsolutePath == "/own"
+                ? "{\"$type\":\"System.Collections.Generic.Dictionary`2[[System.String, mscorlib],[System.Object, mscorlib]], mscorlib\",\"p\":{\"$type\":\"Telvevan.Core.Data.PatientChange, Telvevan.Core.Data\",\"PatientID\":\"P1\"}}"
+                : "{\"$type\":\"System.Text.StringBuilder, mscorlib\",\"Capacity\":16}"), out var url))
+            {
+                IWebClient client = new SessionedWebClient(url);
+
+                var own = await client.Get<object>(url + "own");
+                Assert.Equal("P1", ((Telvevan.Core.Data.PatientChange)((Dictionary<string, object>)own.Value)["p"]).PatientID);
+                Assert.True((await client.Get<object>(url + "other")).HasError);
+            }
+        }
+
         [Fact]
         public async Task StringBodiesArriveUnchanged_AndFileUploadsArePosts()
         {
