@@ -428,8 +428,8 @@ namespace Telvevan.FibroViewLite.Controllers
                         {
 
                             Bitmap img = new Bitmap(System.Drawing.Image.FromStream(ms));
-                            viewModel.ImagePath = $"resources/signatureImage/{viewModel.Account}_{DateTime.Now.ToString("yyyyMMddHHmmss")}{imageEx}";
-                            var savePath = $"{workspace}/resources/signatureImage/{viewModel.Account}_{DateTime.Now.ToString("yyyyMMddHHmmss")}{imageEx}";
+                            viewModel.ImagePath = $"resources/signatureImage/{Path.GetFileName(viewModel.Account)}_{DateTime.Now.ToString("yyyyMMddHHmmss")}{imageEx}";
+                            var savePath = $"{workspace}/resources/signatureImage/{Path.GetFileName(viewModel.Account)}_{DateTime.Now.ToString("yyyyMMddHHmmss")}{imageEx}";
                             img.Save(savePath, imageType);
                             ms.Close();//记着释放内存  
                             img = null;
