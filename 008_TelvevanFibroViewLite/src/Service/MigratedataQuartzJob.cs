@@ -873,7 +873,7 @@ namespace Telvevan.FibroViewLite.Service
                             var data = await conn.QueryAsync(entityType, _selectSql);
                             //把查询的数据放到队列中
                             ConcurrentQueue<object> queue = new ConcurrentQueue<object>(data);
-                            //并行插入数据
+                            //插入数据
                             using (MySqlConnection mysqlConn = new MySqlConnection(mySqlConnString))
                             {
                                 mysqlConn.Open();
@@ -881,10 +881,10 @@ namespace Telvevan.FibroViewLite.Service
                                 {
                                     try
                                     {
-                                        int numThread = 10; //插入数据的线程数
-                                        // Ten workers drain the queue, all sharing the page's
-                                        // single connection and transaction. The page commits only
-                                        // after every worker has finished.
+                                        int numThread = 1; //插入数据的线程数
+                                        // One worker drains the queue: the page's single connection
+                                        // and transaction take one command at a time. The page
+                                        // commits only after the worker has finished.
                                         await Task.WhenAll(Enumerable.Range(0, numThread).Select(async i =>
                                         {
                                             while (true)
