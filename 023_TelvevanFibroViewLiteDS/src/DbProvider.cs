@@ -42,6 +42,7 @@ namespace Telvevan.FibroViewLite.DS
 
         public IDbTransaction BeginTransaction(IsolationLevel? il = null)
         {
+            // The connection opened here is the caller's: it disposes transaction.Connection with the transaction.
             var connection = _connProvider.CreateConnection();
             connection.Open();
             if (!il.HasValue)

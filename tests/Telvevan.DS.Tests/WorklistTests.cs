@@ -80,6 +80,19 @@ namespace Telvevan.DS.Tests
             Assert.Null(await proxy.GetById(wl.Uid));
         }
 
+        /// <summary>Each arrival runs in a transaction of its own; its connection goes back when the transaction ends.</summary>
+        [Fact]
+        public async Task PatientArrived_LeavesNoConnectionOpen()
+        {
+            var service = _host.Get<WorkListService>();
+            int Connections() => _host.Query<int>("select count(1) from information_schema.processlist where db = @db", new { db = _host.Database }).Single();
+            await service.PatientArrived(NewId("NA"), DateTimeOffset.UtcNow);
+            var before = Connections();
+            for (var i = 0; i < 10; i++)
+                Assert.False(await service.PatientArrived(NewId("NA"), DateTimeOffset.UtcNow));
+            Assert.True(Connections() - before < 3, $"{Connections() - before} more connections");
+        }
+
         [Fact]
         public async Task MirthWorklist_StoresThePatientAndTheRequest_OnceByVisitUid_AndRefusesOneWithoutLastName()
         {

@@ -161,6 +161,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             int pid = 0;
             patient.Ts = DateTime.UtcNow;
             using (var transaction = dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 try
                 {

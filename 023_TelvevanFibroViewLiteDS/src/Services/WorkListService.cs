@@ -327,6 +327,7 @@ namespace Telvevan.FibroViewLite.DS.Services
         public async Task<bool> PatientArrived(string id, DateTimeOffset dateTime, bool active = false, string targetDevice = null)
         {
             using (var transaction = dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 try
                 {
@@ -1548,6 +1549,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             // device_property is used. When a match is found it is returned without a commit.
             var tArr = targetDevice.Split(',');
             using (var transaction = dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 try
                 {
