@@ -84,6 +84,17 @@ namespace Telvevan.Business.Tests
         }
 
         [Fact]
+        public void CollectionReport_MultiPageJpeg_GivesAPage_AndLeavesNoPageFiles()
+        {
+            var name = "Collection" + Guid.NewGuid().ToString("N");
+            var bytes = new Telvevan.Business.Service.UserCase.CollectionReportService().GetReport(new string('W', 6000), name + ".trdp", 96, out var format, ReportPublishFormat.JPEG);
+
+            Assert.Equal(".jpeg", format);
+            Assert.NotNull(bytes);
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), name + "*"));
+        }
+
+        [Fact]
         public async Task ReportCache_KeepsOneRowPerExamStatusAndType()
         {
             var cache = _host.Get<IReportCacheService>();

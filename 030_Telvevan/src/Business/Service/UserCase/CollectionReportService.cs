@@ -95,12 +95,24 @@ namespace Telvevan.Business.Service.UserCase
         {
             lock (_lockObj)
             {
-                // The renderer calls CreateStream for each output it writes. Only the last path is
-                // kept in _filePath, so a multi-page render returns a single file.
+                // The renderer calls CreateStream for each output it writes, one file per page.
+                _fileImagesPath.Clear();
                 bool ret = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStream, out docName);
 
                 // The streams must be closed before the file is read back or deleted.
                 CloseStreams();
+
+                // A multi-page image gives its first page, as the JPEG publish takes page 0; the
+                // other page files are deleted.
+                _filePath = _fileImagesPath.Count > 0 ? _fileImagesPath[0] : _filePath;
+                foreach (var pagePath in _fileImagesPath)
+                {
+                    if (pagePath != _filePath && File.Exists(pagePath))
+                    {
+                        File.Delete(pagePath);
+                    }
+                }
+                _fileImagesPath.Clear();
 
                 if (ret && File.Exists(_filePath))
                 {
@@ -123,6 +135,7 @@ namespace Telvevan.Business.Service.UserCase
 
         }
         string _filePath;
+        private List<string> _fileImagesPath = new List<string>();
         private Stream CreateStream(string name, string extension, System.Text.Encoding encoding, string mimeType)
         {
             string filePath = Path.GetTempPath();
@@ -131,6 +144,7 @@ namespace Telvevan.Business.Service.UserCase
             // second reuse the same path; FileMode.Create overwrites it.
             _filePath = Path.Combine(filePath, name + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + extension);
 
+            _fileImagesPath.Add(_filePath);
             FileStream fs = new FileStream(_filePath, FileMode.Create);
             this._streams.Add(fs);
             return fs;
