@@ -5,6 +5,7 @@ using Telvevan.Core.Data.Sqlite;
 using Telvevan.FibroViewLite.SendMessage.Interfaces;
 using Dapper;
 using Dapper.Contrib.Extensions;
+using MySql.Data.MySqlClient;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -63,8 +64,9 @@ namespace Telvevan.FibroViewLite.SendMessage.Controller
                         try
                         {
                             // COALESCE makes an empty table yield 0, so the first row gets ID 1;
-                            // with max 41 the next row gets 42.
-                            string sqlIDStr = "SELECT COALESCE(MAX(id),0) FROM sendMessage FOR UPDATE;";
+                            // with max 41 the next row gets 42. FOR UPDATE is MySQL's row lock;
+                            // Sqlite has no such clause.
+                            string sqlIDStr = "SELECT COALESCE(MAX(id),0) FROM sendMessage" + (connection is MySqlConnection ? " FOR UPDATE;" : ";");
 
                             // Passing the transaction is required because a command on a
                             // connection with an open transaction must be enlisted in it.
