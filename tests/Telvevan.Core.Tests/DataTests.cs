@@ -50,5 +50,15 @@ namespace Telvevan.Core.Tests
             Assert.Equal("WHERE (Code like '%7%')", search.GetFullSql());
             Assert.Throws<NotSupportedException>(() => new MatchCriteria("Age", 3, MatchType.GreaterThan).GetSql());
         }
+
+        [Fact]
+        public void Criteria_MatchingOnePropertyTwice_GivesEachMatchItsOwnParameter()
+        {
+            var criteria = SearchCriteria.Default.OrMatch("FirstName", "Ann", MatchType.Equals).OrMatch("FirstName", "Bo", MatchType.Equals);
+
+            Assert.Equal("WHERE ((FirstName=@firstname)) OR (FirstName=@firstname2)", criteria.GetSql());
+            var parameters = (IDictionary<string, object>)criteria.GetParameter();
+            Assert.Equal(("Ann", "Bo"), (parameters["@firstname"], parameters["@firstname2"]));
+        }
     }
 }

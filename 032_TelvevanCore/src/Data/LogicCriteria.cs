@@ -15,6 +15,13 @@ namespace Telvevan.Core.Data
             {
                 throw new ArgumentException("at lest two items to support logic opeartion.");
             }
+            // A property matched again in the chain gets a numbered parameter: @firstname, @firstname2.
+            var names = new HashSet<string>();
+            foreach (var match in GetMatches())
+            {
+                for (var n = 2; !names.Add(match.ParameterName); n++)
+                    match.ParameterName = match.Property.ToLower() + n;
+            }
         }
         public abstract string GetSql();
 
@@ -36,6 +43,11 @@ namespace Telvevan.Core.Data
         protected IEnumerable<ISqlCriteria> GetValidCriterias()
         {
             return _items.Where(item => item.GetType() != typeof(NoneCriteria));
+        }
+
+        private IEnumerable<MatchCriteria> GetMatches()
+        {
+            return _items.SelectMany(item => item is LogicCriteria logic ? logic.GetMatches() : item is MatchCriteria match ? new[] { match } : Enumerable.Empty<MatchCriteria>());
         }
     }
 }

@@ -8,6 +8,7 @@ namespace Telvevan.Core.Data
         public MatchCriteria(string property, object value, MatchType type)
         {
             Property = property;
+            ParameterName = property.ToLower();
             MatchType = type;
             if (type == MatchType.StringContains)
             {
@@ -37,9 +38,19 @@ namespace Telvevan.Core.Data
             get;
         }
 
+        /// <summary>
+        /// The property's name in lower case; a logic criteria numbers it when its chain matches the
+        /// property again, so each match has a parameter of its own.
+        /// </summary>
+        internal string ParameterName
+        {
+            set;
+            get;
+        }
+
         public IEnumerable<Tuple<string, object>> GetParameters()
         {
-            return new[] { new Tuple<string, object>(Property, Value) };
+            return new[] { new Tuple<string, object>(ParameterName, Value) };
         }
 
         public string GetSql()
@@ -47,9 +58,9 @@ namespace Telvevan.Core.Data
             switch (MatchType)
             {
                 case MatchType.Equals:
-                    return $"WHERE {Property}=@{Property.ToLower()}";
+                    return $"WHERE {Property}=@{ParameterName}";
                 case MatchType.StringContains:
-                    return $"WHERE {Property} like @{Property.ToLower()}";
+                    return $"WHERE {Property} like @{ParameterName}";
                 default:
                     throw new NotSupportedException($"MatchType {MatchType} is not support");
             }
