@@ -38,11 +38,9 @@ namespace Telvevan.FSConnect.Localization
                     // resource types used.
                     _cache.Add(resourceTypeName, new ResourceManager(resourceType));
                 }
+                _resourceManager = _cache[resourceTypeName];
             }
 
-            // Read outside the lock; the entry exists because it was added above and is never
-            // removed.
-            _resourceManager = _cache[resourceTypeName];
             _resourceId = resourceKey;
         }
 
