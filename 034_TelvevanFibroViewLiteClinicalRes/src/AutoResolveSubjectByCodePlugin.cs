@@ -29,8 +29,10 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             string subjectCodeDelimiter = context.Configuration.GetValue<string>(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.SubjectCodeDilimiter"));
             var exam = context.Exam;
             // Spaces, underscores and hyphens are removed so that the code can be compared by
-            // prefix with study and subject codes stored without separators.
-            string code = exam.Code?.Replace(" ", string.Empty).Replace("_", string.Empty).Replace("-", string.Empty);
+            // prefix with study and subject codes stored without separators; one that the delimiter
+            // setting names is kept when that delimiter splits the subject code (no fixed length).
+            string code = exam.Code == null ? null : new string(exam.Code.Where(c => !" _-".Contains(c)
+                || (subjectCodeFixedLength <= 0 && (subjectCodeDelimiter?.Contains(c) ?? false))).ToArray());
             if (isEnabled && !string.IsNullOrEmpty(code))
             {
                 var container = context.Container;

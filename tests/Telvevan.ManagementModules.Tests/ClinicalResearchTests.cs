@@ -87,6 +87,20 @@ namespace Telvevan.ManagementModules.Tests
             Assert.Equal(new[] { "X-2" }, _host.Query<string>("select ExamUID from subjectexam where SubjectID = @id", new { id = created.ID }));
         }
 
+        /// <summary>A delimiter that is one of the separators the code drops (here a hyphen) still ends the subject code.</summary>
+        [Fact]
+        public async Task AutoResolveSubjectByCode_SplitsAtAHyphenDelimiter()
+        {
+            var studies = new ClinicalResearchServiceProxy(_host.Http, _host.ServiceManager);
+            var study = await studies.Create(new ClinicalStudy { Code = "HEP", Title = "HEP" });
+            _host.Config.SetValue(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.Enabled"), true);
+            _host.Config.SetValue(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.SubjectCodeDilimiter"), "-");
+
+            await _host.Get<IPluginManager>().ExecuteEventType(PluginEventType.ClinicalStudyAssociated, new Exam { ExamUID = "Z-1", Code = "HEP 021-V3" });
+
+            Assert.Equal(new[] { "021" }, (await studies.GetSubjects(study.ID, false)).Select(s => s.Code));
+        }
+
         /// <summary>Of two subjects whose codes both begin the rest of the exam code, the longer one is meant.</summary>
         [Fact]
         public async Task AutoResolveSubjectByCode_FilesUnderTheLongestMatchingSubjectCode()
