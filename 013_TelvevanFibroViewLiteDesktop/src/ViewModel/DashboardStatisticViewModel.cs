@@ -35,14 +35,16 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         private DashboardStatisticView _dashboardView;
 
         /// <summary>
-        /// Neither the service-connected nor the exam-changed handler is subscribed here, so
-        /// loading happens only from OnViewLoaded.
+        /// Besides OnViewLoaded, the charts reload when the service connects and when an exam
+        /// changes.
         /// </summary>
         public DashboardStatisticViewModel(IServiceContainer container) : base(container)
         {
             _reportingService = container.Resolve<IReportingService>();
             _serviceManager = _container.Resolve<IServiceManager>();
             _examNotificationService = _container.Resolve<INotificationService>();
+            _serviceManager.ServiceConnected += OnServiceConnected;
+            _examNotificationService.OnExamChanged += OnExamChanged;
         }
 
        
