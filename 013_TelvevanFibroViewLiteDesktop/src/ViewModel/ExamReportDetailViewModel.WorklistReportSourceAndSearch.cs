@@ -622,13 +622,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             var firstIndex = 0;
             var lastIndex = 1;
 
-            // Both "WithDelimiter" styles read index 0 as the first name, and both
-            // "WithoutDelimiter" styles read index 1. An unset style falls back to 0/1.
+            // Both "LastNameFirstName" styles read index 1 as the first name, and both
+            // "FirstNameLastName" styles read index 0, in the order PersonNameFormatter joins them.
+            // An unset style is LastNameFirstName_WithDelimiter; others fall back to 0/1.
             switch (_configuration.GetEnumValue<PersonNameStyle>("PersonNameStyle"))
             {
                 case PersonNameStyle.LastNameFirstName_WithDelimiter:
-                    firstIndex = 0;
-                    lastIndex = 1;
+                    firstIndex = 1;
+                    lastIndex = 0;
                     break;
                 case PersonNameStyle.LastNameFirstName_WithoutDelimiter:
                     firstIndex = 1;
@@ -639,8 +640,8 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     lastIndex = 1;
                     break;
                 case PersonNameStyle.FirstNameLastName_WithoutDelimiter:
-                    firstIndex = 1;
-                    lastIndex = 0;
+                    firstIndex = 0;
+                    lastIndex = 1;
                     break;
                 default:
                     break;
