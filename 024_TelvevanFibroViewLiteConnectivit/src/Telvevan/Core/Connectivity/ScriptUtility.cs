@@ -311,7 +311,7 @@ namespace Telvevan.Core.Connectivity
         {
             try
             {
-                if (string.IsNullOrEmpty(sql) || sql.ToLower().Contains("drop") || sql.ToLower().Contains("delete") || sql.ToLower().Contains("truncate"))
+                if (string.IsNullOrEmpty(sql) || System.Text.RegularExpressions.Regex.IsMatch(sql, @"\b(drop|delete|truncate)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 {
                     return new ArgumentException("Query method: sql is invalid");
                 }
