@@ -29,10 +29,8 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
             string subjectCodeDelimiter = context.Configuration.GetValue<string>(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.SubjectCodeDilimiter"));
             var exam = context.Exam;
             // Spaces, underscores and hyphens are removed so that the code can be compared by
-            // prefix with study and subject codes stored without separators; one that the delimiter
-            // setting names is kept when that delimiter splits the subject code (no fixed length).
-            string code = exam.Code == null ? null : new string(exam.Code.Where(c => !" _-".Contains(c)
-                || (subjectCodeFixedLength <= 0 && (subjectCodeDelimiter?.Contains(c) ?? false))).ToArray());
+            // prefix with study and subject codes stored without separators.
+            string code = exam.Code?.Replace(" ", string.Empty).Replace("_", string.Empty).Replace("-", string.Empty);
             if (isEnabled && !string.IsNullOrEmpty(code))
             {
                 var container = context.Container;
@@ -61,8 +59,12 @@ namespace Telvevan.FibroViewLite.ClinicalResearch
                         else if (!string.IsNullOrEmpty(subjectCodeDelimiter))
                         {
                             // Each character of the delimiter setting is a separator on its own.
-                            // If nothing is left after the split, no subject code remains.
-                            var codedel = subjectcode.Split(subjectCodeDelimiter.ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                            // If nothing is left after the split, no subject code remains. The split
+                            // reads the exam code with the delimiter kept, past the study code's characters.
+                            var kept = new string(exam.Code.Where(c => !" _-".Contains(c) || subjectCodeDelimiter.Contains(c)).ToArray());
+                            int skip = 0;
+                            for (int n = 0; n < study.Code.Length && skip < kept.Length; skip++) if (!subjectCodeDelimiter.Contains(kept[skip])) n++;
+                            var codedel = kept.Substring(skip).Split(subjectCodeDelimiter.ToArray(), StringSplitOptions.RemoveEmptyEntries);
                             subjectcode = codedel.Length > 0 ? codedel[0] : string.Empty;
                         }
                         // An exam code that names no subject after the study code is not linked.

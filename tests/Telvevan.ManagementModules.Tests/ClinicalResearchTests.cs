@@ -87,7 +87,7 @@ namespace Telvevan.ManagementModules.Tests
             Assert.Equal(new[] { "X-2" }, _host.Query<string>("select ExamUID from subjectexam where SubjectID = @id", new { id = created.ID }));
         }
 
-        /// <summary>A delimiter that is one of the separators the code drops (here a hyphen) still ends the subject code.</summary>
+        /// <summary>A delimiter that is one of the separators the code drops (here a hyphen) still ends the subject code, also when it stands inside or after the study code.</summary>
         [Fact]
         public async Task AutoResolveSubjectByCode_SplitsAtAHyphenDelimiter()
         {
@@ -96,7 +96,8 @@ namespace Telvevan.ManagementModules.Tests
             _host.Config.SetValue(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.Enabled"), true);
             _host.Config.SetValue(KeyPath.Parse("Plugin.AutoResolveSubjectByCode.SubjectCodeDilimiter"), "-");
 
-            await _host.Get<IPluginManager>().ExecuteEventType(PluginEventType.ClinicalStudyAssociated, new Exam { ExamUID = "Z-1", Code = "HEP 021-V3" });
+            await _host.Get<IPluginManager>().ExecuteEventType(PluginEventType.ClinicalStudyAssociated, new Exam { ExamUID = "Z-1", Code = "HE-P 021-V3" });
+            await _host.Get<IPluginManager>().ExecuteEventType(PluginEventType.ClinicalStudyAssociated, new Exam { ExamUID = "Z-2", Code = "HEP-021-V4" });
 
             Assert.Equal(new[] { "021" }, (await studies.GetSubjects(study.ID, false)).Select(s => s.Code));
         }
