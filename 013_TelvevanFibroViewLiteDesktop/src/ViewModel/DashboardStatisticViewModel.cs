@@ -43,7 +43,6 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             _reportingService = container.Resolve<IReportingService>();
             _serviceManager = _container.Resolve<IServiceManager>();
             _examNotificationService = _container.Resolve<INotificationService>();
-            _serviceManager.ServiceConnected += OnServiceConnected;
             _examNotificationService.OnExamChanged += OnExamChanged;
         }
 
@@ -396,7 +395,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
 
         }
 
-        private async void OnServiceConnected(object sender, EventArgs e)
+        protected override async void OnServiceConnected(object sender, EventArgs e)
         {
             await LoadInternal();
         }
