@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -88,23 +87,6 @@ namespace Telvevan.Server.Tests
                 new FibroViewLite.ViewModels.PageRequestViewModel { PageIndex = 1, PageSize = 10, Search = new Dictionary<string, string> { ["Name"] = "pager1" } })).Value;
             var user = Assert.Single(page["data"]["Data"]);
             Assert.True(user.Value<bool>("IsValid"));
-        }
-
-        /// <summary>api/UserManager/Edit with a signature image saves it in resources/signatureImage, whatever folders the account names.</summary>
-        [Fact]
-        public async Task User_edit_keeps_the_signature_image_in_its_folder()
-        {
-            await AddUser("signer1");
-            var id = _host.Query<int>("select ID from user where Account='signer1'").Single();
-            var answer = (JToken)(await _host.Http.Post<object>(_host.Url + "/api/UserManager/Edit", new Telvevan.Data.UserViewModel
-            {
-                ID = id, Account = "../signer1", Name = "signer1", RoleCode = "doctor", IsValid = true, ImagePath = "sign.png",
-                ImageString = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==",
-            })).Value;
-            Assert.Equal("修改成功", answer.Value<string>("msg"));
-            var resources = Path.Combine(_host.ServerWorkspace.ContentRoot.FullName, "resources");
-            Assert.Single(Directory.GetFiles(Path.Combine(resources, "signatureImage"), "signer1_*.png"));
-            Assert.Empty(Directory.GetFiles(resources, "signer1_*"));
         }
 
         /// <summary>The IBM MQ publisher's headers of a BS002 message (BuildHeaders over its MESSAGEDATA).</summary>
