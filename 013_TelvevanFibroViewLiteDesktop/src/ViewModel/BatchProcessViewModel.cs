@@ -1469,7 +1469,12 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             lock (_lockObj)
             {
                 var result = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStream, out docName);
+                // A multi-page image gives its first page, as the JPEG publish takes page 0; the
+                // other page files are deleted.
+                var pagePaths = _streams.OfType<FileStream>().Select(s => s.Name).ToList();
                 CloseStreams();
+                _filePath = pagePaths.FirstOrDefault() ?? _filePath;
+                pagePaths.Skip(1).Where(File.Exists).ToList().ForEach(File.Delete);
                 if (result && File.Exists(_filePath))
                 {
                     var fileBytes = File.ReadAllBytes(_filePath);
@@ -1489,8 +1494,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         }
         /// <summary>
         /// This field holds the path of the most recently created render stream. GetReportFormat
-        /// reads it only after RenderReport returns, so it reflects the last stream opened during
-        /// that render.
+        /// sets it to the first page's path after RenderReport returns.
         /// </summary>
         private string _filePath;//jpeg、Tiff文件地址
         private Stream CreateStream(string name, string extension, Encoding encoding, string mimeType)

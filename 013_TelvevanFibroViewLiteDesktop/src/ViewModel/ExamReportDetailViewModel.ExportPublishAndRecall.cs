@@ -519,9 +519,14 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             lock (_lockObj)
             {
                 var result = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStream, out docName);
+                // A multi-page image gives its first page, as the JPEG publish takes page 0; the
+                // other page files are deleted.
+                var pagePaths = _streams.OfType<FileStream>().Select(s => s.Name).ToList();
                 // The streams must be closed before the file is read or deleted, or the file is
                 // still held open.
                 CloseStreams();
+                _filePath = pagePaths.FirstOrDefault() ?? _filePath;
+                pagePaths.Skip(1).Where(File.Exists).ToList().ForEach(File.Delete);
 
                 //对localfilepath加锁，防止多线程导致的读取过程中文件被替换现象
 

@@ -512,8 +512,13 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             lock (_lockObj)
             {
                 bool result = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStream, out docName);
+                // A multi-page image gives its first page, as the JPEG publish takes page 0; the
+                // other page files are deleted.
+                var pagePaths = _streams.OfType<FileStream>().Select(s => s.Name).ToList();
                 // The streams must be closed before the temp file can be read back or deleted.
                 CloseStreams();
+                _filePath = pagePaths.FirstOrDefault() ?? _filePath;
+                pagePaths.Skip(1).Where(File.Exists).ToList().ForEach(File.Delete);
                 if (result && File.Exists(_filePath))
                 {
                     var buf = File.ReadAllBytes(_filePath);
