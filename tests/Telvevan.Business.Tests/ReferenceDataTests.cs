@@ -66,6 +66,19 @@ namespace Telvevan.Business.Tests
             Assert.Empty(await templates.GetAll());
         }
 
+        /// <summary>Each call runs in a transaction of its own; its connection goes back when the transaction ends.</summary>
+        [Fact]
+        public async Task ReportTemplate_ReadsLeaveNoConnectionOpen()
+        {
+            var templates = _host.Get<IReportTemplateService>();
+            int Connections() => _host.Query<int>("select count(1) from information_schema.processlist where db = @db", new { db = _host.Database }).Single();
+            await templates.GetByFileName("Standard.trdp");
+            var before = Connections();
+            for (var i = 0; i < 20; i++)
+                Assert.Null(await templates.GetByFileName("Missing.trdp"));
+            Assert.True(Connections() - before < 3, $"{Connections() - before} more connections");
+        }
+
         [Fact]
         public async Task DeviceProperty_BindsDevicesToActiveInstitutions()
         {

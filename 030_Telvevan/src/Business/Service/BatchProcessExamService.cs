@@ -32,6 +32,7 @@ namespace Telvevan.Business.Service
             try
             {
                 using (var tran = _dbCxt.BeginTransaction())
+                using (tran.Connection)
                 {
                     // The total used for paging counts every row of the view, so it ignores the
                     // filter, device list and publish status applied to the data query.
@@ -108,6 +109,7 @@ namespace Telvevan.Business.Service
                 if (!string.IsNullOrEmpty(worklistUid))
                 {
                     using (var tran = _dbCxt.BeginTransaction())
+                    using (tran.Connection)
                     {
                         var sql = "select * from BatchProcessDataView where worklistUid = @worklistUid";
                         var batchProcessList = await tran.Connection.QueryAsync<BatchProcessDataView>(sql, new { worklistUid });
@@ -166,6 +168,7 @@ namespace Telvevan.Business.Service
                 if (examUids != null)
                 {
                     using (var tran = _dbCxt.BeginTransaction())
+                    using (tran.Connection)
                     {
                         var sql = "select distinct examuid from BatchProcessDataView where examuid  in @examUids";
                         return await tran.Connection.QueryAsync<string>(sql, new { examUids });

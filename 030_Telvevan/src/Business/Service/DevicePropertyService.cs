@@ -49,6 +49,7 @@ namespace Telvevan.Business.Service
         public async Task<int> Add(DeviceProperty deviceProperty)
         {
             using (var transaction = dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 try
                 {

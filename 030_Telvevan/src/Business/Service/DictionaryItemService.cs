@@ -139,6 +139,7 @@ namespace Telvevan.Business.Service
         public async Task<string> GetDicItem(string dicName,string disValue)
         {
             using (var conn = _dbContext.BeginTransaction())
+            using (conn.Connection)
             {
                 // The cache key is the method name alone, so every dictionary name and display
                 // value share one cached snapshot of both tables.
@@ -192,6 +193,7 @@ namespace Telvevan.Business.Service
                 if (!string.IsNullOrEmpty(displayValue))
                 {
                     using (var tran = _dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         var sql = "select * from fsconnect_dictionary_item where  DisplayValue = @displayValue";
                         IEnumerable<DictionaryItem> dictionaries;

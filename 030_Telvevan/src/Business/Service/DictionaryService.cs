@@ -269,6 +269,7 @@ namespace Telvevan.Business.Service
                 if (keys.Length > 0)
                 {
                     using (var tran = _db.BeginTransaction())
+                    using (tran.Connection)
                     {
                         var query = "select * from fsconnect_dictionary_item fdi where fdi.`Key` in @keys";
                         var items = await tran.Connection.QueryAsync<DictionaryItem>(query, new { keys });
@@ -303,6 +304,7 @@ namespace Telvevan.Business.Service
                 {
                     Dictionary<string, string> res1 = new Dictionary<string, string>();
                     using (var tran = _db.BeginTransaction())
+                    using (tran.Connection)
                     {
                         // The whole item table is loaded once, and every code is then matched in
                         // memory.

@@ -26,6 +26,7 @@ namespace Telvevan.Business.Service
             try
             {
                 using (var tran = dbContext.BeginTransaction())
+                using (tran.Connection)
                 {
                     try
                     {
@@ -62,6 +63,7 @@ namespace Telvevan.Business.Service
                 // The read runs inside a transaction that is never committed; disposal ends it
                 // without side effects because nothing is written.
                 using (var tran = dbContext.BeginTransaction())
+                using (tran.Connection)
                 {
                     try
                     {
@@ -100,6 +102,7 @@ namespace Telvevan.Business.Service
             try
             {
                 using (var tran = dbContext.BeginTransaction())
+                using (tran.Connection)
                 {
                     try
                     {

@@ -35,6 +35,7 @@ namespace Telvevan.Business.Service
                 if (institutionImage != null)
                 {
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         try
                         {
@@ -113,6 +114,7 @@ namespace Telvevan.Business.Service
                 if (institutionImage != null)
                 {
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         try
                         {
@@ -165,6 +167,7 @@ namespace Telvevan.Business.Service
                 if (id > 0)
                 {
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         string where = "select * from institution_image where id = @id";
                         var current = await tran.Connection.QueryFirstOrDefaultAsync<InstitutionImage>(where, new { id });
@@ -193,6 +196,7 @@ namespace Telvevan.Business.Service
                 if (!string.IsNullOrEmpty(id))
                 {
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         string where = "select * from institution_image where InstitutionId = @id";
                         var current = await tran.Connection.QueryFirstOrDefaultAsync<InstitutionImage>(where, new { id });
@@ -218,6 +222,7 @@ namespace Telvevan.Business.Service
                 if (id > 0)
                 {
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         string where = "select ImageStr from institution_image where id = @id";
                         var imageStr = await tran.Connection.QueryFirstOrDefaultAsync<string>(where, new { id });
@@ -249,6 +254,7 @@ namespace Telvevan.Business.Service
                 if (!string.IsNullOrEmpty(id))
                 {
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         string where = "select ImageStr from institution_image where InstitutionId = @id";
                         var imageStr = await tran.Connection.QueryFirstOrDefaultAsync<string>(where, new { id });

@@ -27,6 +27,7 @@ namespace Telvevan.Business.Service
         public async Task<int> AddOrUpdateSingle(ReportTemplateModelV1 reportTemplate)
         {
             using (var tran = dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 try
                 {
@@ -75,6 +76,7 @@ namespace Telvevan.Business.Service
         public async Task<bool> Delete(int id)
         {
             using (var tran = dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 try
                 {
@@ -99,6 +101,7 @@ namespace Telvevan.Business.Service
         public async Task<IEnumerable<ReportTemplateModelV1>> GetAll()
         {
             using (var tran = dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 try
                 {
@@ -124,6 +127,7 @@ namespace Telvevan.Business.Service
             // The read runs inside a transaction only to share the connection. The commit changes
             // nothing.
             using (var tran = dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 try
                 {
@@ -152,6 +156,7 @@ namespace Telvevan.Business.Service
         public async Task<ReportTemplateModelV1> GetById(int id)
         {
             using (var tran = dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 try
                 {
@@ -175,6 +180,7 @@ namespace Telvevan.Business.Service
         public async Task<bool> UpdateCollection(IEnumerable<ReportTemplateModelV1> collection)
         {
             using (var tran = dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 try
                 {

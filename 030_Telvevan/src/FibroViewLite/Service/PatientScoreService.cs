@@ -70,6 +70,7 @@ namespace Telvevan.FibroViewLite.Service
             int newID = 0;
             //添加一条医疗数据
             using (IDbTransaction transaction = _dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 try
                 {
@@ -313,6 +314,7 @@ namespace Telvevan.FibroViewLite.Service
                 DM = req.DM.Value ? 1 : 0;
             }
             using (var transaction = _dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 try
                 {
@@ -602,6 +604,7 @@ namespace Telvevan.FibroViewLite.Service
                 DM = req.DM.Value ? 1 : 0;
             }
             using (var transaction = _dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 try
                 {
@@ -1174,6 +1177,7 @@ namespace Telvevan.FibroViewLite.Service
 
             //根据患者ID查询相关的评分记录表数据
             using (var transaction = _dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 // Soft-deleted records (IsDelete = 1) are left out. Their score rows are still in
                 // score_calculation.
@@ -1283,6 +1287,7 @@ namespace Telvevan.FibroViewLite.Service
             // The transaction is opened only to reach its connection. The method only reads and
             // never commits.
             using (var transaction = _dbContext.BeginTransaction())
+            using (transaction.Connection)
             {
                 // A missing or soft-deleted record still returns success with an empty model.
                 // Callers must check the model's fields, not only Key.

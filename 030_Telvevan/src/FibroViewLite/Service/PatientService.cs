@@ -42,6 +42,7 @@ namespace Telvevan.FibroViewLite.Service
                 }
                 var result = 0;
                 using (var transaction = _dbContext.BeginTransaction())
+                using (transaction.Connection)
                 {
                     try
                     {

@@ -68,6 +68,7 @@ namespace Telvevan.Business.Service.UserCase
             // the exam row, so both carry the same time.
             var timestampEx = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
             using (var trans = _dbContext.BeginTransaction())
+            using (trans.Connection)
             {
                 try
                 {
@@ -132,6 +133,7 @@ namespace Telvevan.Business.Service.UserCase
             var reportBase64 = Convert.ToBase64String(report.ReportBinary);
             var batchProcessedViewData = report.BatchProcessViewData;
             using (var trans = _dbContext.BeginTransaction())
+            using (trans.Connection)
             {
                 try
                 {
