@@ -754,6 +754,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 _log.Debug("ExamApi Delete [" + id + "]");
 
                 using (var transaction = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
+                using (transaction.Connection)
                 {
                     try
                     {
@@ -823,6 +824,7 @@ namespace Telvevan.FibroViewLite.Controllers
                     return Error(checkResult.Value);
 
                 using (var transaction = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
+                using (transaction.Connection)
                 {
                     try
                     {

@@ -119,6 +119,7 @@ namespace Telvevan.FibroViewLite.Controllers
             {
                 _log.Debug($"PatientApi DeleteById [{id}]");
                 using (var transaction = _dbContext.BeginTransaction(IsolationLevel.ReadCommitted))
+                using (transaction.Connection)
                 {
                     try
                     {

@@ -136,6 +136,7 @@ namespace Telvevan.FibroViewLite.Controllers
             string timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
             var scoreData = report.ScoreData;
             using (var trans = _dbContext.BeginTransaction())
+            using (trans.Connection)
             {
                 try
                 {
@@ -346,6 +347,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 string reportUrl = null;
                 var scoreData = report.ScoreData;
                 using (var trans = _dbContext.BeginTransaction())
+                using (trans.Connection)
                 {
                     try
                     {
@@ -482,6 +484,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 string timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
                 string reportUrl = null;
                 using (var trans = _dbContext.BeginTransaction())
+                using (trans.Connection)
                 {
                     try
                     {
@@ -646,6 +649,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 bool isSuccess = true;
                 string timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
                 using (var trans = _dbContext.BeginTransaction())
+                using (trans.Connection)
                 {
                     try
                     {

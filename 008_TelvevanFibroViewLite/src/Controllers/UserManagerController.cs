@@ -171,6 +171,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 }
 
                 using (IDbTransaction tran = this._dbContext.BeginTransaction(IsolationLevel.RepeatableRead))
+                using (tran.Connection)
                 {
                     try
                     {

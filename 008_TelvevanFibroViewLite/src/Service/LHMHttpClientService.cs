@@ -126,6 +126,7 @@ namespace Telvevan.FibroViewLite.Service
                 if (!string.IsNullOrWhiteSpace(sqlCreateReportCacheTable))
                 {
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         await tran.Connection.ExecuteAsync(sqlCreateReportCacheTable);
                     }
@@ -604,6 +605,7 @@ namespace Telvevan.FibroViewLite.Service
                     // The rows are sent one at a time, because each one carries its own file. Each
                     // row is deleted only after its own upload succeeds.
                     using (var tran = dbContext.BeginTransaction())
+                    using (tran.Connection)
                     {
                         foreach (var reportCache in reports)
                         {
@@ -905,6 +907,7 @@ namespace Telvevan.FibroViewLite.Service
             if (Equals(reportType, "Attachment"))
             {
                 using (var tran = dbContext.BeginTransaction())
+                using (tran.Connection)
                 {
                     string sqlString = @"select Path from fsconnect_report where ExamId = @ExamId ORDER BY ID DESC LIMIT 1";
                     var path = await tran.Connection.QueryFirstOrDefaultAsync<string>(sqlString, new { ExamId = report.ExamUid });

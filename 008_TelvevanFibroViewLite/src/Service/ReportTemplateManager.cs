@@ -89,6 +89,7 @@ namespace Telvevan.FibroViewLite.Service
             _log.Info("Call InitTable");
             string strSql = "SELECT Count(*) FROM `report_template`";
             using (var tran = _dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 // The count and insert run on the transaction's connection, so both steps share
                 // one transaction.
@@ -114,6 +115,7 @@ namespace Telvevan.FibroViewLite.Service
                              ON DUPLICATE KEY UPDATE `ConfigValue` = VALUES(`ConfigValue`),`Timestamp` = UTC_TIMESTAMP();";
             _log.Info("Call UpdateReportTemplateConfig");
             using (var tran = _dbContext.BeginTransaction())
+            using (tran.Connection)
             {
                 var result = await tran.Connection.ExecuteAsync(strSql, new { ConfigValue = configValue });
                 tran.Commit();
@@ -152,6 +154,7 @@ namespace Telvevan.FibroViewLite.Service
             try
             {
                 using (var tran = _dbContext.BeginTransaction())
+                using (tran.Connection)
                 {
                     var result = await tran.Connection.QueryFirstOrDefaultAsync<string>(strSql, new { ConfigName = configName });
                     tran.Commit();
