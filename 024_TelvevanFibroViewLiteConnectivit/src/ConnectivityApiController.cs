@@ -782,6 +782,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 {
                     // Each attempt opens a fresh log connection and transaction.
                     using (var trans = this._dbContext.GetConnectionLog().BeginTransaction())
+                    using (trans.Connection)
                     {
                         try
                         {

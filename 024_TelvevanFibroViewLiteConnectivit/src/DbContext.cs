@@ -76,6 +76,7 @@ namespace Telvevan.FibroViewLite.Connectivity
                 
         public IDbTransaction BeginTransaction(IsolationLevel? il = null)
         {
+            // The connection opened here is the caller's: it disposes transaction.Connection with the transaction.
             var connection = this._connProvider.CreateConnection();
             connection.Open();
 
@@ -88,6 +89,7 @@ namespace Telvevan.FibroViewLite.Connectivity
         }
         public IDbTransaction BeginFSChannelTransaction(IsolationLevel? il = null)
         {
+            // The connection opened here is the caller's: it disposes transaction.Connection with the transaction.
             var connection = this._fsChannelProvider.CreateConnection();
             connection.Open();
 

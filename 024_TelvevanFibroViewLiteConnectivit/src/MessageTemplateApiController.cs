@@ -110,6 +110,7 @@ namespace Telvevan.FibroViewLite.Connectivity
             {
                 _log.Debug($"MessageTemplateApi DeleteById [{id}]");
                 using (var trans = _dbContext.BeginFSChannelTransaction(IsolationLevel.ReadCommitted))
+                using (trans.Connection)
                 {
                     try
                     {

@@ -132,6 +132,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
                 {
                     var id = 0;
                     using (var transaction = _dbContext.BeginTransaction())
+                    using (transaction.Connection)
                     {
                         try
                         {
@@ -246,6 +247,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Service
                                 taskEditInfo.IsStart = true;
 
                                 using (var tran = _dbContext.BeginTransaction())
+                                using (tran.Connection)
                                 {
                                     var update = await tran.Connection.UpdateAsync(taskEditInfo, tran);
                                     tran.Commit();
