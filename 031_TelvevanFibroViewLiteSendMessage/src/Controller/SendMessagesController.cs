@@ -60,6 +60,7 @@ namespace Telvevan.FibroViewLite.SendMessage.Controller
                     var connection = _dbContext.SendMessageInfoRepo.Connection;
                     connection.Open();
                     using (var transaction = connection.BeginTransaction())
+                    using (transaction.Connection)
                     {
                         try
                         {
