@@ -41,6 +41,7 @@ namespace Telvevan.FibroViewLite.Service
        public async  Task<int> Add(DeviceProperty deviceProperty)
         {
             using (IDbTransaction transation = dbContext.BeginTransaction())
+            using (transation.Connection)
             {
                 try
                 {

@@ -66,6 +66,7 @@ namespace Telvevan.FibroViewLite.Service
             };
             var newID = 0;
             using (var transation = _dbContext.BeginTransaction())
+            using (transation.Connection)
             {
                 try
                 {
@@ -250,6 +251,7 @@ namespace Telvevan.FibroViewLite.Service
             // zero. A type whose inputs are missing is skipped silently, so the run can still
             // succeed while storing fewer scores than were requested.
             using (var transation = _dbContext.BeginTransaction())
+            using (transation.Connection)
             {
                 try
                 {
@@ -491,6 +493,7 @@ namespace Telvevan.FibroViewLite.Service
             }
 
             using (var transation = _dbContext.BeginTransaction())
+            using (transation.Connection)
             {
                 // A patient and exam can have several runs. Each stored record becomes one entry
                 // giving its ID and creation time.
@@ -533,6 +536,7 @@ namespace Telvevan.FibroViewLite.Service
 
             var result = new ScoreCaculatorRecordModel();
             using (var transation = _dbContext.BeginTransaction())
+            using (transation.Connection)
             {
                 var sql = $"SELECT *FROM score_calculation_record WHERE ID={recordID};";
                 var recordModel = await SqlMapper.QueryFirstOrDefaultAsync<ScoreCalculationRecord>(transation.Connection, sql);
