@@ -99,7 +99,9 @@ namespace Telvevan.ManagementModules.Tests
             await _host.Get<IPluginManager>().ExecuteEventType(PluginEventType.ClinicalStudyAssociated, new Exam { ExamUID = "Z-1", Code = "HE-P 021-V3" });
             await _host.Get<IPluginManager>().ExecuteEventType(PluginEventType.ClinicalStudyAssociated, new Exam { ExamUID = "Z-2", Code = "HEP-021-V4" });
 
-            Assert.Equal(new[] { "021" }, (await studies.GetSubjects(study.ID, false)).Select(s => s.Code));
+            var subject = (await studies.GetSubjects(study.ID, false)).Single();
+            Assert.Equal("021", subject.Code);
+            Assert.Equal(new[] { "Z-1", "Z-2" }, _host.Query<string>("select ExamUID from subjectexam where SubjectID = @id order by ExamUID", new { id = subject.ID }));
         }
 
         /// <summary>Of two subjects whose codes both begin the rest of the exam code, the longer one is meant.</summary>
