@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Telerik.Reporting;
 using Telerik.Reporting.Processing;
 using RenderingResult = Telerik.Reporting.Processing.RenderingResult;
@@ -96,23 +97,15 @@ namespace Telvevan.Business.Service.UserCase
             lock (_lockObj)
             {
                 // The renderer calls CreateStream for each output it writes, one file per page.
-                _fileImagesPath.Clear();
                 bool ret = reportProcessor.RenderReport("IMAGE", source, deviceInfo, CreateStream, out docName);
+                // A multi-page image gives its first page, as the JPEG publish takes page 0; the
+                // other page files are deleted.
+                var pagePaths = _streams.OfType<FileStream>().Select(s => s.Name).ToList();
 
                 // The streams must be closed before the file is read back or deleted.
                 CloseStreams();
-
-                // A multi-page image gives its first page, as the JPEG publish takes page 0; the
-                // other page files are deleted.
-                _filePath = _fileImagesPath.Count > 0 ? _fileImagesPath[0] : _filePath;
-                foreach (var pagePath in _fileImagesPath)
-                {
-                    if (pagePath != _filePath && File.Exists(pagePath))
-                    {
-                        File.Delete(pagePath);
-                    }
-                }
-                _fileImagesPath.Clear();
+                _filePath = pagePaths.FirstOrDefault() ?? _filePath;
+                pagePaths.Skip(1).Where(File.Exists).ToList().ForEach(File.Delete);
 
                 if (ret && File.Exists(_filePath))
                 {
@@ -135,7 +128,6 @@ namespace Telvevan.Business.Service.UserCase
 
         }
         string _filePath;
-        private List<string> _fileImagesPath = new List<string>();
         private Stream CreateStream(string name, string extension, System.Text.Encoding encoding, string mimeType)
         {
             string filePath = Path.GetTempPath();
@@ -144,7 +136,6 @@ namespace Telvevan.Business.Service.UserCase
             // second reuse the same path; FileMode.Create overwrites it.
             _filePath = Path.Combine(filePath, name + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + extension);
 
-            _fileImagesPath.Add(_filePath);
             FileStream fs = new FileStream(_filePath, FileMode.Create);
             this._streams.Add(fs);
             return fs;
