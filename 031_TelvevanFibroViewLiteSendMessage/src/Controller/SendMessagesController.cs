@@ -76,7 +76,7 @@ namespace Telvevan.FibroViewLite.SendMessage.Controller
 
                             // The ID must be set before the insert so the row is stored with the
                             // computed value.
-                            await transaction.Connection.InsertAsync(sendMessages);
+                            await transaction.Connection.InsertAsync(sendMessages, transaction);
                             transaction.Commit();
                             // Read only after Commit, so a failed insert never reports an ID.
                             ID = sendMessages.ID;
