@@ -163,13 +163,12 @@ namespace Telvevan.Core
         /// <param name="cacheKey">缓存键</param>
         public static T Get<T>(string cacheKey)
         {
-            // A NoData entry is not recognized here. With T as string, the marker text itself is
-            // returned.
+            // A NoData entry reads back as default(T), as a miss does.
             ValidateCacheKey(cacheKey);
 
             // 尝试获取缓存项
             var result = _cache.Get(cacheKey);
-            if (result == null)
+            if (result == null || result.ToString() == NoData)
             {
                 return default;
             }

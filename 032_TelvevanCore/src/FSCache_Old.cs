@@ -112,9 +112,8 @@ namespace  Telvevan.Core
             T t = default(T);
             if (String.IsNullOrEmpty(cacheKey)) return t;
             var obj = Cache.Get(cacheKey);
-            if (obj == null) return t;
-            // Unlike the other Get overloads, this one does not check for the sentinel, so a key
-            // holding NoData goes through the ToT conversion.
+            // A key holding the NoData sentinel reads back as default(T), as a miss does.
+            if (obj == null || obj.ToString() == NoData) return t;
             return obj.ToT(t);
         }
 

@@ -57,6 +57,14 @@ namespace Telvevan.Core.Tests
         }
 
         [Fact]
+        public void FSCache_GenericGet_ReadsAStoredEmptyResultAsNoValue()
+        {
+            var key = "core-tests-" + Guid.NewGuid().ToString("N");
+            Assert.Null(FSCache.GetOrAdd<string>(key, () => null));
+            Assert.Null(FSCache.Get<string>(key));
+        }
+
+        [Fact]
         public void MessageTemplateParser_RendersDotLiquidFromJsonAndFromMessageData()
         {
             const string template = "{{ Patient.Name }}/{{ Exam.Items[1] }}";
