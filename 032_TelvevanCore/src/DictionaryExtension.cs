@@ -83,9 +83,20 @@ namespace Telvevan.Core
 
         public static bool? GetBoolValue(this IDictionary<string, object> dic, KeyPath key)
         {
-            // A missing or null value, or a failed conversion, gives default(bool), which is
-            // false, not null.
-            return dic.GetValue<bool>(key);
+            // A missing or null value, or a text that is no boolean, gives null; a bool or a text
+            // such as "true" gives its value.
+            object val = dic.GetValue(key);
+            if (val == null)
+            {
+                return null;
+            }
+
+            bool result;
+            if (bool.TryParse(val.ToString(), out result))
+            {
+                return result;
+            }
+            return null;
         }
 
 

@@ -65,6 +65,15 @@ namespace Telvevan.Core.Tests
         }
 
         [Fact]
+        public void GetBoolValue_ReadsBoolsAndTextualBooleans_AndGivesNullForAMissingKey()
+        {
+            var dic = new Dictionary<string, object> { ["flag"] = true, ["text"] = "true" };
+            Assert.True(dic.GetBoolValue("flag"));
+            Assert.True(dic.GetBoolValue("text"));
+            Assert.Null(dic.GetBoolValue("missing"));
+        }
+
+        [Fact]
         public void MessageTemplateParser_RendersDotLiquidFromJsonAndFromMessageData()
         {
             const string template = "{{ Patient.Name }}/{{ Exam.Items[1] }}";
