@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Telvevan.Core;
 using Telvevan.Core.Data;
 using Telvevan.FibroViewLite.Client;
 using Telvevan.Server.Tests;
@@ -94,6 +95,22 @@ namespace Telvevan.Modules.Tests
 
             var next = await items.QueryLastItemByDictionaryID(dic.ID);
             Assert.Equal("002", next.Number);
+        }
+
+        [Fact]
+        public async Task NextCode_AnswersNoItem_WhenNoValueHasANumber()
+        {
+            var dictionaries = new DictionaryServiceProxy(_host.Http, _host.ServiceManager);
+            var dic = await dictionaries.Create(new Dictionary
+            {
+                Name = "Region", DisplayName = "Region",
+                Items = new List<DictionaryItem> { new DictionaryItem { Key = "R1", Value = "North", DisplayValue = "North" } },
+            });
+
+            // The 021 proxy hands on only the value, so the answer itself is read: no item, and no server error.
+            var answer = await _host.Http.Get<DictionaryItemHelper>(_host.Url + "/api/dictitem/queryLastItemByDictionaryID/" + dic.ID);
+            Assert.False(answer.HasError, answer.Error);
+            Assert.Null(answer.Value);
         }
     }
 }

@@ -255,16 +255,24 @@ namespace Telvevan.FSConnect.DictionaryManagement.Controller
             {
                 DictionaryItemHelper dictionaryHelper = new DictionaryItemHelper();
                 var Dictionarys = (await _svc.Query(d => d.ID == dictionaryID)).SingleOrDefault();
+                if (Dictionarys?.Items == null)
+                {
+                    return Ok<DictionaryItemHelper>(null);
+                }
 
                 List<int> valueNumberArray = new List<int>();
                 List<DictionaryItem> numberedItems = new List<DictionaryItem>();
                 foreach (DictionaryItem items in Dictionarys.Items)
                 {
-                    if (Int32.TryParse(Regex.Replace(items.Value, @"[a-z]", "", RegexOptions.IgnoreCase), out int number))
+                    if (Int32.TryParse(Regex.Replace(items.Value ?? "", @"[a-z]", "", RegexOptions.IgnoreCase), out int number))
                     {
                         valueNumberArray.Add(number);
                         numberedItems.Add(items);
                     }
+                }
+                if (valueNumberArray.Count == 0)
+                {
+                    return Ok<DictionaryItemHelper>(null);
                 }
                 var maxnumber = valueNumberArray.Max();
                 int maxvalueNumberIndex = valueNumberArray.IndexOf(maxnumber);
