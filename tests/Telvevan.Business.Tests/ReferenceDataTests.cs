@@ -36,6 +36,8 @@ namespace Telvevan.Business.Tests
             var created = await items.Create(new DictionaryItem { DictionaryID = dic.ID, Key = "I003", Value = "A003", DisplayValue = "Cirrhosis" });
             Assert.Equal("Cirrhosis", (await items.GetById(created.ID.ToString())).DisplayValue);
             Assert.Contains("I003", await items.GetDicItem("Indication", "Cirrhosis"));
+            Assert.Equal("004", (await items.QueryLastItemByDictionaryID(dic.ID)).Number);
+            Assert.Null(await items.QueryLastItemByDictionaryID(dic.ID + 1000));
         }
 
         [Fact]

@@ -90,6 +90,10 @@ namespace Telvevan.Business.Service
         {
             DictionaryItemHelper dictionaryItemHelper = new DictionaryItemHelper();
             var dictionaryHelper = (await _svc.Query(d => d.ID == dictionaryID)).SingleOrDefault();
+            if (dictionaryHelper?.Items == null)
+            {
+                return null;
+            }
             List<int> valueNumberArray = new List<int>();
             List<int> itemIndexArray = new List<int>();
             int itemIndex = 0;
@@ -97,14 +101,18 @@ namespace Telvevan.Business.Service
             {
                 // Letters are stripped before parsing, so "ab12" gives 12; values that still do
                 // not parse are skipped.
-                if (int.TryParse(Regex.Replace(item.Value, @"[a-z]", "", RegexOptions.IgnoreCase), out int isInt))
+                if (int.TryParse(Regex.Replace(item.Value ?? "", @"[a-z]", "", RegexOptions.IgnoreCase), out int isInt))
                 {
                     valueNumberArray.Add(isInt);
                     itemIndexArray.Add(itemIndex);
                 }
                 itemIndex++;
             }
-            // Max throws if no value parsed.
+            // No value parsed: there is no last item.
+            if (valueNumberArray.Count == 0)
+            {
+                return null;
+            }
             var maxValue = valueNumberArray.Max();
             // This index counts only parsed items, so it is mapped back to its position in
             // Items.
