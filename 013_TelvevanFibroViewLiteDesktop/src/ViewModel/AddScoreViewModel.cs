@@ -42,7 +42,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             keyValuePairs = new Dictionary<string, object>();
         }
 
-        private void SaveNew()
+        private async Task SaveNew()
         {
             foreach (ScoreMedicalValueModel item in newValueModels)
             {
@@ -54,9 +54,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     Result = item.Result
                 };
                 ScoreMedicalIndexValue result = null;
-                // Each request runs on its own background task, so the messages for several queued
-                // values can appear in any order.
-                Task.Run(async () =>
+                // Each request runs on a background task and is awaited before the next is sent, so
+                // the messages appear in the order the values were queued.
+                await Task.Run(async () =>
                 {
                     result = await _scoreMedicalValueService.CreateScoreMedicalIndexValue(req);
                     if (result != null)
@@ -89,7 +89,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private void SaveDelete() 
+        private async Task SaveDelete() 
         {
             // This loop sends the queued edits from updateValueModels as edit requests, despite
             // the method's name; values with ID 0 have never been stored on the server, so they
@@ -104,7 +104,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                         Notes = item.Notes,
                         Result = item.Result
                     };
-                    Task.Run(async () => {
+                    await Task.Run(async () => {
                         if (await _scoreMedicalValueService.UpdateMedicalIndexValue(req))
                         {
                             foreach (ScoreMedicalModel model in ScoreMedicals)
@@ -129,7 +129,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             }
         }
 
-        private void SaveUpdate()
+        private async Task SaveUpdate()
         {
             // This loop sends the queued removals from deleteValueModels, despite the method's
             // name; only values with a server ID (non-zero) can be deleted.
@@ -137,7 +137,7 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
             {
                 if(item.ID != 0)
                 {
-                    Task.Run(async () => {
+                    await Task.Run(async () => {
                         if (await _scoreMedicalValueService.DeleteMedicalIndexValue(item.ID))
                         {
                             foreach (ScoreMedicalModel model in ScoreMedicals)
@@ -164,22 +164,21 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
         }
 
 
-        private void Save()
+        private async void Save()
         {
             try
             {
-                SaveNew();
-                SaveDelete();
-                SaveUpdate();
+                await SaveNew();
+                await SaveDelete();
+                await SaveUpdate();
    
 
                 if (ViewContainer != null)
                 {
                     ViewContainer.Payload = ScoreMedicals;
-                    // The server calls started above run on background tasks that are not awaited,
-                    // so the popup closes and hands back ScoreMedicals before any response
-                    // arrives; the success handlers then replace value lists on these same
-                    // ScoreMedicalModel objects later.
+                    // The server calls above have all answered, so the success handlers have
+                    // already replaced the value lists on these ScoreMedicalModel objects; a call
+                    // that throws skips this and the catch below reports it.
                     ViewContainer.Close(true);
                 }
             }
