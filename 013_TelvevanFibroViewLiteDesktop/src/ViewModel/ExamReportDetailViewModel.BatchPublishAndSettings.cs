@@ -607,10 +607,9 @@ namespace Telvevan.FibroViewLite.Desktop.ViewModel
                     // Selected keys are joined with commas, for example "A,B". A null selection
                     // gives null.
                     string? indicationStr = this.SelectedIndications?.Select(s => s.Key)?.Pipe(s => string.Join(",", s));
-                    // The exam is written only when its Indication is non-null and differs from
-                    // the new string. A null Indication yields null here rather than false, so it
-                    // is never overwritten from this setter.
-                    if (object.Equals(false, this.SelectedExam.Indication?.Equals(indicationStr)))
+                    // The exam is written only when its Indication differs from the new string,
+                    // a null Indication included.
+                    if (this.SelectedExam.Indication != indicationStr)
                     {
                         this.SelectedExam.Indication = indicationStr;
                     }
