@@ -277,7 +277,7 @@ namespace Telvevan.FSConnect.DataManagement.Controller
         }
 
         /// <summary>
-        /// The SQL of a CAP or E range the client sends (e.g. "CAP >=  238 and CAP <  259", "E between  73 and 97"):
+        /// The SQL of a CAP or E range the client sends (e.g. "CAP >=  238 and CAP <  259", "E >= 73 and E < 97"):
         /// the field becomes the given column and each number a parameter; any other word is refused.
         /// </summary>
         private static string RangeSql(string range, string field, string column, DynamicParameters parameters)

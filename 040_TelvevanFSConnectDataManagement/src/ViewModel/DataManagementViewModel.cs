@@ -257,9 +257,9 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 // E keys are stored at ten times the displayed value. For example, key 73 is shown
                 // as 7.3 and key 124 as 12.4.
                 ESearchDictionary.Add(new SearchDictionary { Key = "E < 73 ", DisplayValue = "E < 7.3" });
-                ESearchDictionary.Add(new SearchDictionary { Key = "E between  73 and 97 ", DisplayValue = "7.3≤ E <9.7" });
-                ESearchDictionary.Add(new SearchDictionary { Key = "E between  97 and 124", DisplayValue = "9.7≤ E <12.4" });
-                ESearchDictionary.Add(new SearchDictionary { Key = "E between  124 and 175", DisplayValue = "12.4≤ E <17.5" });
+                ESearchDictionary.Add(new SearchDictionary { Key = "E >= 73 and E < 97", DisplayValue = "7.3≤ E <9.7" });
+                ESearchDictionary.Add(new SearchDictionary { Key = "E >= 97 and E < 124", DisplayValue = "9.7≤ E <12.4" });
+                ESearchDictionary.Add(new SearchDictionary { Key = "E >= 124 and E < 175", DisplayValue = "12.4≤ E <17.5" });
                 ESearchDictionary.Add(new SearchDictionary { Key = "E >= 175", DisplayValue = "E ≥ 17.5" });
             }
             else
