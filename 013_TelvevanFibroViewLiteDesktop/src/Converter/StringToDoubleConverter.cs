@@ -18,7 +18,7 @@ namespace Telvevan.FibroViewLite.Desktop.Converter
             }
             else
             {
-                return 0;
+                return 0d;
             }
         }
 
@@ -38,7 +38,7 @@ namespace Telvevan.FibroViewLite.Desktop.Converter
             }
             else
             {
-                return 0;
+                return 0d;
             }
         }
     }

@@ -16,7 +16,7 @@ namespace Telvevan.FibroViewLite.Desktop.Converter
                     return (value / maximum) * 100;
                 }
             }
-            return 0;
+            return 0d;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
