@@ -93,6 +93,22 @@ namespace Telvevan.DS.Tests
             Assert.True(Connections() - before < 3, $"{Connections() - before} more connections");
         }
 
+        /// <summary>A worklist the database refuses (its devices overflow TargetDevice) is not reported as saved to the
+        /// channel writer that resolves the service through 041's IWorklistService.</summary>
+        [Fact]
+        public async Task CreateOrUpdate_ReportsFalse_WhenTheWorklistIsNotStored()
+        {
+            var service = _host.Get<Telvevan.Business.Interface.UserCase.Interface.IWorklistService>();
+            var pid = NewId("R");
+            var wl = new Worklist
+            {
+                Uid = Guid.NewGuid().ToString(), TimeBegin = DateTime.UtcNow, TargetDevice = string.Join("|", Enumerable.Range(0, 30).Select(i => "SN-DEVICE-" + i)),
+                Patient = new Patient { DsPatientUid = pid, Code = pid, FirstName = "Ann", LastName = "Lee" },
+            };
+            Assert.False(await service.CreateOrUpdate(new[] { wl }, UpdateType.AddOrUpdate, UpdateType.AddOrUpdate));
+            Assert.Empty(_host.Query<string>("select Uid from fsconnect_worklist where Uid = @u", new { u = wl.Uid }));
+        }
+
         [Fact]
         public async Task MirthWorklist_StoresThePatientAndTheRequest_OnceByVisitUid_AndRefusesOneWithoutLastName()
         {

@@ -563,6 +563,7 @@ namespace Telvevan.FibroViewLite.DS.Services
                             {
                                 LogError(ex);
                                 hasException = true;
+                                throw;
                             }
                             finally
                             {
@@ -589,6 +590,7 @@ namespace Telvevan.FibroViewLite.DS.Services
             catch (Exception ex)
             {
                 LogError(ex);
+                throw;
             }
 
             return worklist;
@@ -861,7 +863,7 @@ namespace Telvevan.FibroViewLite.DS.Services
 
         /// <summary>
         /// Each worklist is added in its own transaction, so a failure in one does not undo the
-        /// others. Add swallows its own errors, so the result is true for any non-empty input.
+        /// others. Add rethrows a failed save, which ends the loop with the result false.
         /// </summary>
         public async Task<bool> AddOrUpdate(IEnumerable<Worklist> worklists, UpdateType patientUpdateType, UpdateType worklistUpdateType)
         {
