@@ -267,10 +267,9 @@ namespace Telvevan.FibroViewLite.Service
                     if (migrateDataConfig.State == (int)MigratedataState.Fail)
                     {
                         //重试执行
-                        var connectivityLogTableError = migratedataInfoModel.DataTableInfo.FirstOrDefault(p => p.DataBase == DataBaseEnum.ConnectivityLog);
-                        // On retry, only the first ConnectivityLog failure entry is examined. It
-                        // is re-run if it names channel_log or audit_log.
-                        if (connectivityLogTableError != null)
+                        // On retry, every ConnectivityLog failure entry is examined. Each is re-run
+                        // if it names channel_log or audit_log.
+                        foreach (var connectivityLogTableError in migratedataInfoModel.DataTableInfo.Where(p => p.DataBase == DataBaseEnum.ConnectivityLog).ToList())
                         {
                             if (connectivityLogTableError.DataTableName == "channel_log")
                             {
