@@ -387,10 +387,6 @@ namespace Telvevan.FibroViewLite.Service
                 if (activated != null && !string.IsNullOrEmpty(activated.Value))
                 {
                     channelIds = JsonConvert.DeserializeObject<List<int>>(activated.Value);
-                    // Every ActivatedChannels entry is deleted here, outside any transaction and
-                    // before the MySQL update runs.
-                    sql = "delete from dic_config where Key='ActivatedChannels';";
-                    await conn.ExecuteAsync(sql);
                 }
                 _log.Info("migrate data cache activatedChannels is:" + JsonConvert.SerializeObject(channelIds));
                 // A null or empty list skips the MySQL step, so the IN clause below never has an
@@ -439,8 +435,8 @@ namespace Telvevan.FibroViewLite.Service
                 //修改迁移数据状态
                 using (var tran = conn.BeginTransaction())
                 {
-                    // The record update and the new DatabaseConfig row share one SQLite
-                    // transaction. Either both are stored or neither is.
+                    // The record update, the new DatabaseConfig row and the removal of the cached
+                    // ActivatedChannels share one SQLite transaction. Either all are stored or none is.
                     try
                     {
                         //判断是否迁移成功
@@ -448,6 +444,11 @@ namespace Telvevan.FibroViewLite.Service
                         {
                             //更新为完成
                             migrateDataConfig.State = (int)MigratedataState.Success;
+
+                            // Every ActivatedChannels entry is deleted only with the success record,
+                            // so a retry still finds the list and resets the re-copied channels.
+                            sql = "delete from dic_config where Key='ActivatedChannels';";
+                            await conn.ExecuteAsync(sql, transaction: tran);
 
                             //更新数据库配置
                             await conn.InsertAsync(new DatabaseConfig()
