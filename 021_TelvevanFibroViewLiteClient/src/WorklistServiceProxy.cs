@@ -74,6 +74,7 @@ namespace Telvevan.FibroViewLite.Client
 					To = to.HasValue ? to?.ToUniversalTime() : default(DateTime?)
 				},
 				WorkListStatusArray = workListStatusArray,
+				FuzzySearch = fuzzySearch,
 				Devices = devices,
                 Label = label
             });

@@ -93,6 +93,20 @@ namespace Telvevan.DS.Tests
             Assert.True(Connections() - before < 3, $"{Connections() - before} more connections");
         }
 
+        /// <summary>The desktop's range query with a search text lists only the worklists whose patient matches it.</summary>
+        [Fact]
+        public async Task GetByRange_WithASearchText_ListsOnlyTheMatchingPatient()
+        {
+            var proxy = new WorklistServiceProxy(_host.Http, _host.ServiceManager);
+            var from = DateTime.UtcNow.AddMinutes(-1);
+            var pid = NewId("F");
+            var wl = await proxy.Create(new Worklist { TimeBegin = DateTime.UtcNow, Patient = new Patient { DsPatientUid = pid, Code = pid, FirstName = "Ann", LastName = "Lee" } });
+            var other = NewId("F");
+            await proxy.Create(new Worklist { TimeBegin = DateTime.UtcNow, Patient = new Patient { DsPatientUid = other, Code = other, FirstName = "Bob", LastName = "Kim" } });
+            var found = await proxy.GetByRange(from, null, null, pid);
+            Assert.Equal(new[] { wl.Uid }, found.Select(w => w.Uid));
+        }
+
         /// <summary>A worklist the database refuses (its devices overflow TargetDevice) is not reported as saved to the
         /// channel writer that resolves the service through 041's IWorklistService.</summary>
         [Fact]
