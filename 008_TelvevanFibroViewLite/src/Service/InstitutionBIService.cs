@@ -186,8 +186,8 @@ namespace Telvevan.FibroViewLite.Service
                 int total = Convert.ToInt32(conn.ExecuteScalar(countSql + tempSql, parameters));
                 string pageSql = null;
                 // GetPagedSql returns the response shell and writes the paged statement into
-                // pageSql through the ref parameter.
-                var data = (selectSql + tempSql + " order by CreateTime desc").GetPagedSql<InstitutionViewModel>(total, filter.PageSize, filter.PageIndex, ref pageSql);
+                // pageSql through the ref parameter. Without a filter the statement is left unpaged.
+                var data = (selectSql + tempSql + " order by CreateTime desc").GetPagedSql<InstitutionViewModel>(total, filter?.PageSize ?? 0, filter?.PageIndex ?? 0, ref pageSql, paging: filter != null);
                 var institutionData = await conn.QueryAsync<Institution>(pageSql, parameters);
                 
                 List<InstitutionViewModel> institutionViewModel = new List<InstitutionViewModel>();
