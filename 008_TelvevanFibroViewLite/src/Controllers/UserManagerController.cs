@@ -446,7 +446,7 @@ namespace Telvevan.FibroViewLite.Controllers
                 userInfo.ImageString = viewModel.ImageString;
                 userInfo.InstitutionId = viewModel.InstitutionId;
                 userInfo.IsValid = viewModel.IsValid;
-                userInfo.CreateTime = userInfo.CreateTime.ToUniversalTime();
+                userInfo.CreateTime = userInfo.CreateTime.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(userInfo.CreateTime, DateTimeKind.Utc) : userInfo.CreateTime.ToUniversalTime();
                 
 
                 if (await connection.UpdateAsync(userInfo, transaction))
