@@ -36,6 +36,9 @@ namespace Telvevan.Business.Tests
             var page = await institutions.QueryInstitutionPagination(new InstitutionFilter { PageIndex = 0, PageSize = 10, InstitutionName = "Clinic NEW" });
             Assert.Equal(2, page.ItemsCount);
             Assert.Equal(new[] { false, true }, page.Data.OrderBy(i => i.InstitutionId).Select(i => i.IsActive));
+            var all = await institutions.QueryInstitutionPagination(null);
+            Assert.Equal(all.ItemsCount, all.Data.Count());
+            Assert.Contains("NEW-B", all.Data.Select(i => i.InstitutionId));
         }
 
         [Fact]

@@ -380,8 +380,8 @@ namespace Telvevan.Business.Service
             {
                 var count = Convert.ToInt32(conn.ExecuteScalar(countSql + cmd, parameters));
                 // The total is counted before paging so the response can report the page count.
-                // filter is dereferenced here even though it is null-checked above.
-                var response = (columnsSql + cmd + " order by CreateTime desc,ID DESC").GetPagedSql<InstitutionViewModel>(count, filter.PageSize, filter.PageIndex, out string sqlWithPagin, null, true);
+                // Without a filter the statement is left unpaged.
+                var response = (columnsSql + cmd + " order by CreateTime desc,ID DESC").GetPagedSql<InstitutionViewModel>(count, filter?.PageSize ?? 0, filter?.PageIndex ?? 0, out string sqlWithPagin, null, filter != null);
 
                 var sqlData = await conn.QueryAsync<Institution>(sqlWithPagin, parameters);
 

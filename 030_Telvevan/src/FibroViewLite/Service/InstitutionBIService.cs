@@ -264,8 +264,9 @@ namespace Telvevan.FibroViewLite.Service
                 // The total is counted before paging so that GetPagedSql can fill in the page
                 // metadata from it.
                 var count = Convert.ToInt32(conn.ExecuteScalar(sqlSelectCount + sql, parameters));
-                // Newest clinics come first. Paging uses filter.PageSize and filter.PageIndex.
-                var response = (sqlSelect + sql + " order by CreateTime desc").GetPagedSql<InstitutionViewModel>(count, filter.PageSize, filter.PageIndex, out var pagedSql);
+                // Newest clinics come first. Paging uses filter.PageSize and filter.PageIndex; without a
+                // filter the statement is left unpaged.
+                var response = (sqlSelect + sql + " order by CreateTime desc").GetPagedSql<InstitutionViewModel>(count, filter?.PageSize ?? 0, filter?.PageIndex ?? 0, out var pagedSql, paging: filter != null);
                 var dataList = await conn.QueryAsync<Institution>(pagedSql, parameters);
                 var userInsList = new List<InstitutionViewModel>();
                 if (dataList != null && dataList.Count() > 0)
