@@ -163,20 +163,20 @@ namespace Telvevan.FibroViewLite.Connectivity
                     }
 
                     // Identity and status fields come from the batch-process row and score values
-                    // from the score record, so bpData must be non-null here; a worklist with no
-                    // batch-process row throws on the first bpData read.
+                    // from the score record; a worklist with no batch-process row leaves the
+                    // identity and status fields empty.
                     data.BatchProcessData = new BatchProcessDataV1
                     {
-                        RecordID = bpData.RecordID,
-                        ExamUid = bpData.ExamUid,
+                        RecordID = bpData?.RecordID,
+                        ExamUid = bpData?.ExamUid,
                         Name = exam?.LastName + exam?.FirstName,
                         Code = exam?.Patient?.Code ?? exam?.Code,
-                        WorklistUid = bpData.WorklistUid,
-                        PatientId = bpData.PatientId,
-                        Device = bpData.Device,
-                        ScoreReportStatus = bpData.ScoreReportStatus,
-                        CreateTime = bpData.CreateTime,
-                        InstitutionId = bpData.InstitutionId,
+                        WorklistUid = bpData?.WorklistUid,
+                        PatientId = bpData?.PatientId,
+                        Device = bpData?.Device,
+                        ScoreReportStatus = bpData?.ScoreReportStatus ?? default,
+                        CreateTime = bpData?.CreateTime,
+                        InstitutionId = bpData?.InstitutionId,
                         LSM = mainData.LSM,
                         CAP = mainData.CAP,
                         AMAP = mainData.AMAP,

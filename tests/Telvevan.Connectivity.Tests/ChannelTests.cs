@@ -345,6 +345,32 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task FsConnectScoreCommandOfAWorklistWithoutBatchProcessRowReachesTheOutbound()
+        {
+            var exam = Exams.SetUp(_host, "EX-SCORE");
+            // A score calculated without a worklist: no batch-process row carries the exam's worklist.
+            _host.Execute("insert into score_calculation_record (PatientID, ExamUID, CreateTime) select ID, @examUid, UTC_TIMESTAMP() from fsconnect_patient where Code=@code",
+                new { examUid = exam.ExamUID, code = "P-" + exam.ExamUID });
+            var recordId = _host.Query<int>(_host.Database, "select ID from score_calculation_record where ExamUID=@examUid", new { examUid = exam.ExamUID }).Single();
+            var folder = _host.NewFolder("score");
+            var channel = await Service.AddChannel(new ChannelInstance
+            {
+                Name = "score-to-file",
+                Status = ChannelStatus.Running,
+                MessageProcessType = MessageProcessType.Queue,
+                InBound = new InBoundSetting { Type = InBoundMethod.FsConnect, Content = Setting(new FsConnectCommandListenerSetting { MessageType = Telvevan.Core.CommandType.PublishScoreReport.ToString() }) },
+                OutBound = FileWriter(folder, "{{EXAMUID}}", "score.txt"),
+            });
+
+            await _host.Post("httpinbound", new StringContent(JsonConvert.SerializeObject(new Telvevan.Core.FsConnectCommand { Type = Telvevan.Core.CommandType.PublishScoreReport, ExamUid = exam.ExamUID, RecordId = recordId }), Encoding.UTF8, "application/json"));
+            var stored = await Eventually(() => _host.Messages(channel.ID), m => m.Any(x => x.Status == JobStatus.Success || x.Status == JobStatus.Error));
+            await Service.UpdateChannelStatus(channel.ID, ChannelStatus.Stop);
+
+            Assert.True(stored.Single().IsSuccess);
+            Assert.Equal("EX-SCORE", File.ReadAllText(Path.Combine(folder, "score.txt")));
+        }
+
+        [Fact]
         public async Task ScriptQueuesAHisCallThatTheClientsPull()
         {
             var channel = await Service.AddChannel(new ChannelInstance
