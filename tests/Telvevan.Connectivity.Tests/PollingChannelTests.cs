@@ -113,6 +113,37 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task DbPollingAskedByCallersAtOnceAnswersEachWithTheRowOfItsOwnParameter()
+        {
+            var source = Path.Combine(_host.NewFolder("dbcallers"), "his.sqlite");
+            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
+            {
+                conn.Open();
+                Dapper.SqlMapper.Execute(conn, "create table orders (ExternalId text, name text); insert into orders values ('O-1', 'ann'), ('O-2', 'bob'), ('O-3', 'cid'), ('O-4', 'dan'), ('O-5', 'eve'), ('O-6', 'fay');");
+            }
+            var arguments = new Telerik.Windows.Data.ObservableItemCollection<StoredProcedureArgument>
+            {
+                new StoredProcedureArgument { ArgumentName = "@id", ArgumentMapping = "{{id}}", ArgumentType = System.Data.DbType.String, ParameterDirection = System.Data.ParameterDirection.Input },
+            };
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders where ExternalId = @id", StoredProcedureArguments = arguments });
+            var context = new ChannelContext(_host.Get<IServiceContainer>(), null);
+
+            // Six callers (as API calls to the channel) poll the one listener at the same time, each for its own order.
+            var answers = await Task.WhenAll(Enumerable.Range(1, 6).Select(caller => Task.Run(async () =>
+            {
+                var got = new List<string>();
+                for (int i = 0; i < 300; i++)
+                {
+                    var polled = await listener.ExecutePolling(context, JobMessage.NewArrive("{}", new MessageData(new Dictionary<string, object> { ["id"] = "O-" + caller })));
+                    got.Add(string.Join(",", polled.Select(m => m.ExternalId)));
+                }
+                return got.Where(id => id != "O-" + caller).Select(id => $"O-{caller} got '{id}'");
+            })));
+
+            Assert.Empty(answers.SelectMany(a => a));
+        }
+
+        [Fact]
         public async Task HttpPollingSplitsTheAnswerIntoOneMessagePerItem()
         {
             using (var peer = new LocalHttpServer(r => (200, "application/json", "{\"items\":[{\"id\":\"h1\",\"name\":\"dan\"},{\"id\":\"h2\",\"name\":\"eve\"}]}")))

@@ -165,20 +165,26 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 if (taskCanRun.IsSuccess)
                 {
                     clog.Info($"{Name}: TaskCanExecute, then start to Execute.");
-                    if (data != null)
+                    ITaskResult result;
+                    // The task is shared with the timer, the Quartz job and the API calls, so its
+                    // parameters are set and used under its lock.
+                    lock (_task)
                     {
-                        _task.SqlParameters = data;
-                    }
+                        if (data != null)
+                        {
+                            _task.SqlParameters = data;
+                        }
 
-                    var result = _task.Execute();
-                    clog.Log(result);
-                    if (data?.ContainsKey("Error") == true)
-                    {
-                        data["Error"] = _task.SqlParameters["Error"];
-                    }
-                    else if (data != null)
-                    {
-                        data.Add("Error", _task.SqlParameters["Error"]);
+                        result = _task.Execute();
+                        clog.Log(result);
+                        if (data?.ContainsKey("Error") == true)
+                        {
+                            data["Error"] = _task.SqlParameters["Error"];
+                        }
+                        else if (data != null)
+                        {
+                            data.Add("Error", _task.SqlParameters["Error"]);
+                        }
                     }
                     if (result.IsSuccess)
                     {

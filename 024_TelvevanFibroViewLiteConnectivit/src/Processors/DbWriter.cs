@@ -49,8 +49,14 @@ namespace Telvevan.FibroViewLite.Connectivity.Processors
                     success = rst.IsSuccess;
                     if (rst.IsSuccess)
                     {
-                        _task.SqlParameters = messageData;
-                        var result = _task.Execute();
+                        ITaskResult result;
+                        // Messages of one channel can be written at the same time (immediate
+                        // mode), so the shared task's parameters are set and used under its lock.
+                        lock (_task)
+                        {
+                            _task.SqlParameters = messageData;
+                            result = _task.Execute();
+                        }
                         // The result list is stored under "Error" whether or not execution
                         // succeeded.
                         message.IsExitKeyAdd("Error", (result as TaskResult).Results);

@@ -116,19 +116,25 @@ namespace Telvevan.FibroViewLite.Connectivity.Quartz
                 if (execution.IsSuccess)
                 {
                     clog.Info($"{Name}: TaskCanExecute, then start to Execute.");
-                    if (data != null)
+                    ITaskResult result;
+                    // The task is the listener's, shared with its timer and API calls, so its
+                    // parameters are set and used under its lock.
+                    lock (_task)
                     {
-                        _task.SqlParameters = data;
-                    }
-                    var result = _task.Execute();
-                    clog.Log(result);
+                        if (data != null)
+                        {
+                            _task.SqlParameters = data;
+                        }
+                        result = _task.Execute();
+                        clog.Log(result);
 
-                    // The task's "Error" parameter is copied back into the caller's dictionary,
-                    // overwriting any earlier value.
-                    if (data.ContainsKey("Error"))
-                        data["Error"] = _task.SqlParameters["Error"];
-                    else
-                        data.Add("Error", _task.SqlParameters["Error"]);
+                        // The task's "Error" parameter is copied back into the caller's dictionary,
+                        // overwriting any earlier value.
+                        if (data.ContainsKey("Error"))
+                            data["Error"] = _task.SqlParameters["Error"];
+                        else
+                            data.Add("Error", _task.SqlParameters["Error"]);
+                    }
 
                     if (result.IsSuccess)
                     {
