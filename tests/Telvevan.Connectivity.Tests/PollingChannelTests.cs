@@ -113,6 +113,24 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task DbPollingAskedWithAMessageWithoutDataThatFindsNoRowAnswersNothingWithAnError()
+        {
+            var source = Path.Combine(_host.NewFolder("dbnorows"), "his.sqlite");
+            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
+            {
+                conn.Open();
+                Dapper.SqlMapper.Execute(conn, "create table orders (name text);");
+            }
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select name from orders" });
+            var message = new JobMessage();
+
+            var polled = await listener.ExecutePolling(new ChannelContext(_host.Get<IServiceContainer>(), null), message);
+
+            Assert.Empty(polled);
+            Assert.StartsWith("[Error]", (string)message.Data["Error"]);
+        }
+
+        [Fact]
         public async Task DbPollingAskedByCallersAtOnceAnswersEachWithTheRowOfItsOwnParameter()
         {
             var source = Path.Combine(_host.NewFolder("dbcallers"), "his.sqlite");

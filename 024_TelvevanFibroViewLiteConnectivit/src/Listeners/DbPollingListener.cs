@@ -290,6 +290,9 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
         public async Task<IEnumerable<JobMessage>> ExecutePolling(ChannelContext context, JobMessage message, bool isDebug = false)
         {
             var clog = context.NewChannelLog(message?.ID, Name);
+            // A message without data polls with empty parameters and still gets the error entry
+            // below.
+            message.Data = message.Data ?? new Core.Connectivity.MessageData();
             var dataRows = PollingDataRows(ref clog, message.Data);
             clog.Info($"got {dataRows.Count} data rows from polling.");
             if (dataRows != null && dataRows.Count == 0)
