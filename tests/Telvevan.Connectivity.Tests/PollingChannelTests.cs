@@ -113,6 +113,23 @@ namespace Telvevan.Connectivity.Tests
         }
 
         [Fact]
+        public async Task DbPollingAskedForARowWithANumericExternalIdTakesItAsText()
+        {
+            var source = Path.Combine(_host.NewFolder("dbnumericid"), "his.sqlite");
+            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
+            {
+                conn.Open();
+                Dapper.SqlMapper.Execute(conn, "create table orders (ExternalId integer, name text); insert into orders values (7, 'gus');");
+            }
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders" });
+            var message = new JobMessage();
+
+            await listener.Execute(new ChannelContext(_host.Get<IServiceContainer>(), null), message);
+
+            Assert.Equal("7", message.ExternalId);
+        }
+
+        [Fact]
         public async Task DbPollingAskedWithAMessageWithoutDataThatFindsNoRowAnswersNothingWithAnError()
         {
             var source = Path.Combine(_host.NewFolder("dbnorows"), "his.sqlite");

@@ -244,7 +244,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
                 var dataRow = dataRows.FirstOrDefault();//1 row/msg per callback
                 if (dataRow != null)
                 {
-                    if (dataRow.ContainsKey("ExternalId")) { message.ExternalId = (string)dataRow["ExternalId"]; }
+                    if (dataRow.ContainsKey("ExternalId")) { message.ExternalId = $"{dataRow["ExternalId"]}"; }
                     message.RawMessage = JsonConvert.SerializeObject(dataRow);
                     if (message.Data == null)
                     {
