@@ -101,7 +101,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
                 if (parsed.ContainsKey("ExternalId"))
                 {
-                    message.ExternalId = (string)parsed["ExternalId"];
+                    message.ExternalId = $"{parsed["ExternalId"]}";
                 }
             }
         }
