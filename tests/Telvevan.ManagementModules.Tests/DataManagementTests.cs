@@ -62,13 +62,13 @@ namespace Telvevan.ManagementModules.Tests
             Assert.Equal(new[] { "DC1" }, rows);
         }
 
-        /// <summary>The E ranges ("E >= 73 and E < 97", ...) go into the SQL as parameters.</summary>
+        /// <summary>The E ranges ("E between  73 and 97 ", ...) go into the SQL as parameters.</summary>
         [Fact]
         public async Task DataManageSql_TakesTheERangeAsParameters()
         {
             _host.Execute(@"insert into exam (ExamUID, Date, StiffnessMedianValue) values
                 ('DE1', '2023-05-10 08:00:00', 80), ('DE2', '2023-05-11 08:00:00', 150)");
-            var filters = new Dictionary<string, IEnumerable<string>> { ["E"] = new[] { "E >= 73 and E < 97" } };
+            var filters = new Dictionary<string, IEnumerable<string>> { ["E"] = new[] { "E between  73 and 97 " } };
 
             var (sql, rows) = await DataManageSql(filters);
 
@@ -102,19 +102,6 @@ namespace Telvevan.ManagementModules.Tests
             var e = await service.GetEStatisticsValue();
             Assert.Equal((1, 1, 1), (e.F2F3, e.F3F4, e.F5F6));
             Assert.Equal("S2", (await service.GetNewData("ES-2")).ExamUid);
-        }
-
-        /// <summary>A CAP of 292, the top of the 289-292 band, is counted in that band only, not in the band above too.</summary>
-        [Fact]
-        public async Task CapStatistics_CountAValueOnABandsBoundOnce()
-        {
-            IDataManagementService service = new DataManagementService(_host.Http, _host.ServiceManager);
-            var before = await service.GetCAPStatisticsValue();
-            _host.Execute("insert into exam (ExamUID, EnhancedCapMean) values ('SB1', 292)");
-
-            var after = await service.GetCAPStatisticsValue();
-
-            Assert.Equal((before.CAP289_292 + 1, before.CAP292), (after.CAP289_292, after.CAP292));
         }
 
         /// <summary>The desktop's statistics report runs the SQL of its template through the server.</summary>

@@ -130,7 +130,7 @@ namespace Telvevan.FSConnect.DataManagement.Controller
                                 sum(case when (EnhancedCapMean <= '279' and EnhancedCapMean >'269')  then '1' else 0 end) as  CAP269_279,
                                 sum(case when (EnhancedCapMean <= '289' and EnhancedCapMean >'279')  then '1' else 0 end) as  CAP279_289,
                                 sum(case when (EnhancedCapMean <= '292' and EnhancedCapMean >'289')  then '1' else 0 end) as  CAP289_292,
-                                sum(case when (EnhancedCapMean > '292')  then '1' else 0 end) as  CAP292
+                                sum(case when (EnhancedCapMean >= '292')  then '1' else 0 end) as  CAP292
                                 from DataManagementview;";
                 CAPModel QueryResult = (await _dbContext.DataMagementInfoRepo.Connection.QueryAsync<CAPModel>(Sql)).First();
                 return Ok(QueryResult);
