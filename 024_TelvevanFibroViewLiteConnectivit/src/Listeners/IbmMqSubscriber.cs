@@ -81,7 +81,7 @@ namespace Telvevan.FibroViewLite.Connectivity.Listeners
 
         /// <summary>
         /// Parsed fields are merged into existing data without overwriting it; an ExternalId key,
-        /// when present, sets the message id and must hold a string.
+        /// when present, sets the message id, taken as text.
         /// </summary>
         public async Task Process(ChannelContext cxt, JobMessage message)
         {
