@@ -119,8 +119,10 @@ namespace Telvevan.DS.Tests
                 Uid = Guid.NewGuid().ToString(), TimeBegin = DateTime.UtcNow, TargetDevice = string.Join("|", Enumerable.Range(0, 30).Select(i => "SN-DEVICE-" + i)),
                 Patient = new Patient { DsPatientUid = pid, Code = pid, FirstName = "Ann", LastName = "Lee" },
             };
-            Assert.False(await service.CreateOrUpdate(new[] { wl }, UpdateType.AddOrUpdate, UpdateType.AddOrUpdate));
+            var next = new Worklist { Uid = Guid.NewGuid().ToString(), TimeBegin = DateTime.UtcNow, Patient = wl.Patient };
+            Assert.False(await service.CreateOrUpdate(new[] { wl, next }, UpdateType.AddOrUpdate, UpdateType.AddOrUpdate));
             Assert.Empty(_host.Query<string>("select Uid from fsconnect_worklist where Uid = @u", new { u = wl.Uid }));
+            Assert.Single(_host.Query<string>("select Uid from fsconnect_worklist where Uid = @u", new { u = next.Uid }));
         }
 
         [Fact]

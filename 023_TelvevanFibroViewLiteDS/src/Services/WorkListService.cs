@@ -863,7 +863,7 @@ namespace Telvevan.FibroViewLite.DS.Services
 
         /// <summary>
         /// Each worklist is added in its own transaction, so a failure in one does not undo the
-        /// others. Add rethrows a failed save, which ends the loop with the result false.
+        /// others. Add logs and rethrows a failed save; the loop goes on and the result is false.
         /// </summary>
         public async Task<bool> AddOrUpdate(IEnumerable<Worklist> worklists, UpdateType patientUpdateType, UpdateType worklistUpdateType)
         {
@@ -871,12 +871,20 @@ namespace Telvevan.FibroViewLite.DS.Services
             {
                 if (worklists?.Any() == true)
                 {
+                    bool saved = true;
                     foreach (var worklist in worklists)
                     {
-                        await Add(worklist, patientUpdateType, worklistUpdateType);
+                        try
+                        {
+                            await Add(worklist, patientUpdateType, worklistUpdateType);
+                        }
+                        catch (Exception)
+                        {
+                            saved = false;
+                        }
                     }
 
-                    return true;
+                    return saved;
                 }
 
                 return false;
