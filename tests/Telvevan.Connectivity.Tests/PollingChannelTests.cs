@@ -50,15 +50,22 @@ namespace Telvevan.Connectivity.Tests
             }
         }
 
+        /// <summary>A SQLite file in the folder, made with the given SQL; gives its connection string.</summary>
+        private static string SqliteSource(string folder, string sql)
+        {
+            var source = "Data Source=" + Path.Combine(folder, "his.sqlite");
+            using (var conn = new System.Data.SQLite.SQLiteConnection(source))
+            {
+                conn.Open();
+                Dapper.SqlMapper.Execute(conn, sql);
+            }
+            return source;
+        }
+
         [Fact]
         public async Task DbPollingOnTheTimerReadsTheRowsOfASqliteFile()
         {
-            var source = Path.Combine(_host.Workspace.Root.FullName, "his.sqlite");
-            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
-            {
-                conn.Open();
-                Dapper.SqlMapper.Execute(conn, "create table orders (ExternalId text, name text); insert into orders values ('O-1', 'ann'), ('O-2', 'bob');");
-            }
+            var source = SqliteSource(_host.Workspace.Root.FullName, "create table orders (ExternalId text, name text); insert into orders values ('O-1', 'ann'), ('O-2', 'bob');");
             var folder = _host.NewFolder("dbtimer");
 
             var files = await Run(new ChannelInstance
@@ -67,7 +74,7 @@ namespace Telvevan.Connectivity.Tests
                 InBound = new InBoundSetting
                 {
                     Type = InBoundMethod.DbPolling,
-                    Content = Setting(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders", Interval = 1, PollingType = PollingType.TimerInterval }),
+                    Content = Setting(new DbConnectionSetting { ConnectionString = source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders", Interval = 1, PollingType = PollingType.TimerInterval }),
                 },
                 OutBound = FileWriter(folder, "{{name}}", "{{ExternalId}}.txt"),
             }, folder, 2);
@@ -98,13 +105,8 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task DbPollingAskedWithAMessageWithoutDataKeepsTheRowItRead()
         {
-            var source = Path.Combine(_host.NewFolder("dbexecute"), "his.sqlite");
-            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
-            {
-                conn.Open();
-                Dapper.SqlMapper.Execute(conn, "create table orders (name text); insert into orders values ('fay');");
-            }
-            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select name from orders" });
+            var source = SqliteSource(_host.NewFolder("dbexecute"), "create table orders (name text); insert into orders values ('fay');");
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = source, DbProvider = DbType.SQLite, SqlScript = "select name from orders" });
             var message = new JobMessage();
 
             await listener.Execute(new ChannelContext(_host.Get<IServiceContainer>(), null), message);
@@ -115,13 +117,8 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task DbPollingAskedForARowWithANumericExternalIdTakesItAsText()
         {
-            var source = Path.Combine(_host.NewFolder("dbnumericid"), "his.sqlite");
-            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
-            {
-                conn.Open();
-                Dapper.SqlMapper.Execute(conn, "create table orders (ExternalId integer, name text); insert into orders values (7, 'gus');");
-            }
-            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders" });
+            var source = SqliteSource(_host.NewFolder("dbnumericid"), "create table orders (ExternalId integer, name text); insert into orders values (7, 'gus');");
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders" });
             var message = new JobMessage();
 
             await listener.Execute(new ChannelContext(_host.Get<IServiceContainer>(), null), message);
@@ -132,13 +129,8 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task DbPollingAskedWithAMessageWithoutDataThatFindsNoRowAnswersNothingWithAnError()
         {
-            var source = Path.Combine(_host.NewFolder("dbnorows"), "his.sqlite");
-            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
-            {
-                conn.Open();
-                Dapper.SqlMapper.Execute(conn, "create table orders (name text);");
-            }
-            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select name from orders" });
+            var source = SqliteSource(_host.NewFolder("dbnorows"), "create table orders (name text);");
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = source, DbProvider = DbType.SQLite, SqlScript = "select name from orders" });
             var message = new JobMessage();
 
             var polled = await listener.ExecutePolling(new ChannelContext(_host.Get<IServiceContainer>(), null), message);
@@ -150,17 +142,12 @@ namespace Telvevan.Connectivity.Tests
         [Fact]
         public async Task DbPollingAskedByCallersAtOnceAnswersEachWithTheRowOfItsOwnParameter()
         {
-            var source = Path.Combine(_host.NewFolder("dbcallers"), "his.sqlite");
-            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + source))
-            {
-                conn.Open();
-                Dapper.SqlMapper.Execute(conn, "create table orders (ExternalId text, name text); insert into orders values ('O-1', 'ann'), ('O-2', 'bob'), ('O-3', 'cid'), ('O-4', 'dan'), ('O-5', 'eve'), ('O-6', 'fay');");
-            }
+            var source = SqliteSource(_host.NewFolder("dbcallers"), "create table orders (ExternalId text, name text); insert into orders values ('O-1', 'ann'), ('O-2', 'bob'), ('O-3', 'cid'), ('O-4', 'dan'), ('O-5', 'eve'), ('O-6', 'fay');");
             var arguments = new Telerik.Windows.Data.ObservableItemCollection<StoredProcedureArgument>
             {
                 new StoredProcedureArgument { ArgumentName = "@id", ArgumentMapping = "{{id}}", ArgumentType = System.Data.DbType.String, ParameterDirection = System.Data.ParameterDirection.Input },
             };
-            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = "Data Source=" + source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders where ExternalId = @id", StoredProcedureArguments = arguments });
+            var listener = new DbPollingListener(new DbConnectionSetting { ConnectionString = source, DbProvider = DbType.SQLite, SqlScript = "select ExternalId, name from orders where ExternalId = @id", StoredProcedureArguments = arguments });
             var context = new ChannelContext(_host.Get<IServiceContainer>(), null);
 
             // Six callers (as API calls to the channel) poll the one listener at the same time, each for its own order.
