@@ -228,11 +228,12 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                 {
                     return;
                 }
-                // The query covers one year back up to today 23:59:59 (tomorrow minus one second)
-                // for the current user. Rows flagged deleted as "True" or "1" are dropped before
-                // any chart sees them.
-                IEnumerable<DataManagementview> data = (await dataManagementService?.QueryByKanbanInfo(DateTime.Today.AddYears(-1), DateTime.Today.AddDays(1).AddSeconds(-1), user.ID.ToInt()))
+                // The query covers fifteen months back, for the monthly chart, up to today 23:59:59
+                // (tomorrow minus one second) for the current user; the other charts take the last
+                // year of it. Rows flagged deleted as "True" or "1" are dropped before any chart sees them.
+                IEnumerable<DataManagementview> nearly15MonthData = (await dataManagementService?.QueryByKanbanInfo(DateTime.Today.AddMonths(-15), DateTime.Today.AddDays(1).AddSeconds(-1), user.ID.ToInt()))
                                 .Where(d => d.IsDeleted != "True" && d.IsDeleted != "1");
+                IEnumerable<DataManagementview> data = nearly15MonthData.Where(d => d.Date >= DateTime.Today.AddYears(-1));
                 // Distinct non-empty patient uids seed datasBase. UpdateBarData later relies on
                 // this list to tell new patients from known ones.
                 IEnumerable<string> dataBase = data?.Where(d => !string.IsNullOrEmpty(d.Dspatientuid))?.GroupBy(g => g.Dspatientuid)?.Select(g => g.Key);
@@ -247,7 +248,7 @@ namespace Telvevan.FSConnect.DataManagement.ViewModel
                     // Only SetPieSeries is awaited. The async void setters run on past this point,
                     // so IsBusy can clear before their charts are assigned.
                     await SetPieSeries(data);
-                    SetYearLineSeries(data);
+                    SetYearLineSeries(nearly15MonthData);
                 }
             }
             catch (Exception e)
